@@ -1,0 +1,13 @@
+#if NET45 || NET46
+namespace QuaveRen.Server.Controller.Licensing.Activation
+{
+    internal interface IActivationSystem
+    {
+        void ValidateSerialKey(string serialKey);
+
+        string CreateActivationKey();
+
+        LicenseValidationResult CheckLicense(string serialKey, string activationKey, string licenseKey);
+    }
+}
+#endif

@@ -1,0 +1,46 @@
+namespace QuaveRen.Server.Auditing
+{
+    [System.Serializable]
+    public enum AuditActionType
+    {
+        ModelGeneration = 0,
+        ParametersResolving,
+        Rendering,
+        Exporting,
+        Distribution,
+        Download,
+        Upload,
+        Design,
+        Overwrite,
+        AuditToggling,
+        Logon,
+        Logoff,
+        Delete,
+        ExecuteDataSetQuery,
+        ValidateDataSetQuery,
+        GetDataSourceSchema,
+        PrintReport,
+        GetQuerySchema,
+    }
+
+    [System.Serializable]
+    public enum AuditResourceType
+    {
+        Report,
+        Model,
+    }
+
+    public enum AuditRequestSource
+    {
+        Designer,
+        ReportPortal,
+        MobileReportPortal,
+        AdminSite,
+        MobileAdminSite,
+        ReportService,
+        DirectLink,
+        Scheduler,
+        RestApi,
+        WebDesigner,
+    }
+}

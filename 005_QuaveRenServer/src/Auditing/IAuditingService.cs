@@ -1,0 +1,7 @@
+namespace QuaveRen.Server.Auditing
+{
+    public interface IAuditingService
+    {
+        void Log(AuditRecord auditRecord);
+    }
+}

@@ -1,0 +1,19 @@
+using QuaveRen.Server.Execution;
+
+namespace QuaveRen.Server.Implementation
+{
+    /// <summary>
+    /// Defines a specification of a task that must extract schema from dataset query.
+    /// </summary>
+    [System.Serializable]
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Usage", "CA2237:MarkISerializableTypesWithSerializable", Justification = "Serializable is inherited")]
+    public class GetDataSetQuerySchemaTask : DataSetQueryTask
+    {
+        /// <summary>
+        /// Constructs task.
+        /// </summary>
+        public GetDataSetQuerySchemaTask()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using QuaveRen.Server.Journal;
+using System;
+
+namespace QuaveRen.Server.Implementation
+{
+    /// <summary>
+    /// Adds no members. Binary serialization also requires ReportTask to be serializable.
+    /// </summary>
+    [Serializable]
+    public class PopulateParametersTask : ReportTask
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using QuaveRen.Server.Interop;
+
+namespace QuaveRen.Server.Implementation
+{
+    /// <summary>
+    /// Represents a collection of ReportParameter objects. 
+    /// </summary>
+    [Serializable]
+    public class ReportParameterCollection : List<ReportParameter>
+    {
+    }
+}

@@ -1,0 +1,17 @@
+namespace QuaveRen.Server
+{
+    public enum ResourceLinkType
+    {
+        Reports,
+
+        Themes,
+
+        DataSources,
+
+        DataSets,
+
+        StyleSheets,
+
+        Images
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuaveRen.Server.Scheduling
+{
+    public enum ScheduleSecurity
+    {
+        Public,
+        Role,
+        Private
+    }
+}

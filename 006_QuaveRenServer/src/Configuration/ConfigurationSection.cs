@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace QuaveRen.Server.Configuration
+{
+    /// <remarks><threadsafety>Constants are safe for concurrent reads.</threadsafety></remarks>
+    [DataContract(Namespace = Namespace.Ars)]
+    public enum ConfigurationSection : byte
+    {
+        /// <summary>
+        /// Byte-backed enum; the values depend on the order of the members, so new sections go at
+        /// the end.
+        /// </summary>
+        [EnumMember] Smtp,
+        [EnumMember] Agent,
+        [EnumMember] SecurityProvider,
+        [EnumMember] Site,
+        [EnumMember] Auditing,
+        [EnumMember] ScheduleSecurity
+    }
+}

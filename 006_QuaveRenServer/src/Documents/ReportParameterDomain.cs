@@ -1,0 +1,16 @@
+using System;
+
+namespace QuaveRen.Server.Documents
+{
+    /// <remarks><threadsafety>Constants are safe for concurrent reads.</threadsafety></remarks>
+    [Serializable]
+    public enum ReportParameterDomain : byte
+    {
+        /// <summary>
+        /// Byte-backed; serialized by number, so keep the order of the members.
+        /// </summary>
+        SpecifiedValues,
+        SelectAll,
+        AcceptingDynamicValues
+    }
+}

@@ -1,0 +1,25 @@
+using System.Runtime.Serialization;
+
+namespace QuaveRen.Server.Journal
+{
+    /// <summary>
+    /// Represents status of a journal entry.
+    /// </summary>
+    /// <remarks><threadsafety>All members are safe for concurrent access.</threadsafety></remarks>
+    [DataContract(Namespace = Namespace.Ars)]
+    public enum JournalEntryStatus
+    {
+        /// <summary>Indicates queued state.</summary>
+        [EnumMember] Queued,
+        /// <summary>Indicates executing state.</summary>
+        [EnumMember] Executing,
+        /// <summary>Indicates accomplished state.</summary>
+        [EnumMember] Accomplished,
+        /// <summary>Indicates cancelled state.</summary>
+        [EnumMember] Cancelled,
+        /// <summary>Indicates failed state.</summary>
+        [EnumMember] Failed,
+        /// <summary>Indicates unavailable state.</summary>
+        [EnumMember] Unavailable
+    }
+}

@@ -1,0 +1,17 @@
+namespace QuaveRen.Server.Journal
+{
+    /// <remarks><threadsafety>Constants are safe for concurrent reads.</threadsafety></remarks>
+    public enum OperationStatus
+    {
+        /// <summary>
+        /// The order of the members sets their numeric values; keep it when adding states.
+        /// </summary>
+        Pending, 
+        Executing, 
+        Accepted, 
+        Aborted, 
+        Accomplished, 
+        Cancelled, 
+        Failed
+    }
+}

@@ -1,0 +1,15 @@
+namespace QuaveRen.Server.Journal
+{
+    /// <remarks><threadsafety>Constants are safe for concurrent reads.</threadsafety></remarks>
+    public enum TransactionStatus
+    {
+        /// <summary>
+        /// Implicit values start from Pending = 0.
+        /// </summary>
+        Pending, 
+        Executing, 
+        Cancelled, 
+        Commited, 
+        Aborted
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Web;
+using QuaveRen.Server.Storage;
+using TeslaDb.Common;
+using QuaveRen.Server.Security;
+
+namespace QuaveRen.Server.Management
+{
+	/// <summary>
+	/// Checks the admin site autentication cookie.
+	/// </summary>
+	internal static class AuthImpl
+	{
+		/// <summary>
+		/// Gets the authentication token.
+		/// </summary>
+		/// <returns>Authentication token</returns>
+		public static string GetAdminToken()
+		{
+			// Outside a request there is no cookie and so no token.
+			if (HttpContext.Current == null)
+				return null;
+			HttpCookie cookie = HttpContext.Current.Request.Cookies["AdminSiteAuthToken"];
+			if (cookie == null || string.IsNullOrEmpty(cookie.Value))
+				return null;
+			return cookie.Value;
+		}
+
+		/// <summary>
+		/// Checks authentication cookie.
+		/// </summary>
+		public static void CheckAdminCookie()
+		{
+			if (VerifyAdminToken(GetAdminToken()))
+				return;
+			// Redirect without an endResponse argument ends the response with
+			// ThreadAbortException.
+			HttpContext.Current.Response.Redirect("~/admin/login");
+		}
+
+		/// <summary>
+		/// Checks authentication token.
+		/// </summary>
+		/// <param name="token">Authentication token.</param>
+		/// <returns>True if authentication token is valid and false otherwise.</returns>
+		public static bool VerifyAdminToken(string token)
+		{
+			if (string.IsNullOrEmpty(token))
+				return false;
+			// Any exception from the services counts as a failed check, so the caller is sent to
+			// the login page.
+			try
+			{
+                // The token must validate and the current user must be an administrator.
+                if (!ServiceFactory.Get<ISecurityProvider>().ValidateToken(token))
+					return false;
+                IUser user = ServiceFactory.Get<RestStorageClient>().GetCurrentUser();
+				return user != null && user.IsAdmin();
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+	}
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+
+namespace QuaveRen.Server.Management.Controls
+{
+  internal static class ScriptExpressionDslExtension
+  {
+    public static Const ToExpression(this ClientControl value)
+    {
+      // The instance name is left as a string-typed constant, so Build emits it quoted rather than
+      // as a bare identifier.
+      return new Const{ Value = value.InstanceName };
+    }
+
+    public static MethodInvoke Invoke(this ScriptExpression value, string name, params ScriptExpression[] parameters)
+    {
+      var ret = new MethodInvoke(value, name);
+      ret.Parameters.AddRange(parameters);
+      return ret;
+    }
+
+    public static Return Return(this ScriptExpression value)
+    {
+      return new Return(value);
+    }
+
+    public static Func Function(this ScriptExpression value, params string[] parameters)
+    {
+      var ret = new Func();
+      // A null or empty parameter list yields a function with no arguments.
+      if (parameters != null && parameters.Length > 0)
+        ret.Arguments.AddRange(parameters);
+
+      ret.Body.Add(value);
+
+      return ret;
+    }
+  }
+
+}

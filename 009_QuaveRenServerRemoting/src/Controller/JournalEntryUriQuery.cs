@@ -1,0 +1,10 @@
+using System.Runtime.Serialization;
+using QuaveRen.Server.Extensions;
+
+namespace QuaveRen.Server.Remoting.Controller
+{
+    [DataContract(Namespace = "http://schemas.datadynamics.com/quaverenserver")]
+    public class JournalEntryUriQuery : SingleJournalEntryQuery
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using System.Runtime.Serialization;
+
+namespace QuaveRen.Server.Remoting.Diagnostics {
+
+    /// <summary>
+    /// Serialized by member name, so renaming or removing a member breaks existing clients.
+    /// </summary>
+    [DataContract( Namespace = "http://schemas.datadynamics.com/quaverenserver" )]
+    public enum DiagnosticTestStatus {
+
+        [EnumMember]
+        Report,
+
+        [EnumMember]
+        Information,
+
+        [EnumMember]
+        Healthy,
+
+        [EnumMember]
+        Error,
+
+        [EnumMember]
+        Warning,
+
+    }
+
+}

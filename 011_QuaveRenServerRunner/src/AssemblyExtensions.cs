@@ -1,0 +1,31 @@
+using System;
+using System.Reflection;
+
+namespace QuaveRen.Server.Runner
+{
+    internal static class AssemblyExtensions
+    {
+        /// <summary>
+        /// Builds StrongName evidence from the public key, simple name and version; an unsigned
+        /// assembly throws ArgumentException.
+        /// </summary>
+        public static System.Security.Policy.StrongName GetStrongName(this Assembly assembly)
+        {
+            if (!IsStrongNamed(assembly))
+                throw new ArgumentException("Assembly is not strong named", "assembly");
+
+            var assemblyName = assembly.GetName();
+            var strongNameBlob = new System.Security.Permissions.StrongNamePublicKeyBlob(assemblyName.GetPublicKey());
+            return new System.Security.Policy.StrongName(strongNameBlob, assemblyName.Name, assemblyName.Version);
+        }
+
+        /// <summary>
+        /// A null or zero-length public key both mean the assembly is not strong named.
+        /// </summary>
+        public static bool IsStrongNamed(this Assembly assembly)
+        {
+            var publicKey = assembly.GetName().GetPublicKey();
+            return publicKey != null && publicKey.Length > 0;
+        }
+    }
+}

@@ -1,0 +1,38 @@
+namespace QuaveRen.Server.Runner.Executing.Parameters
+{
+    using System.Collections.Generic;
+    using GrapeCity.QuaveRen.Expressions.ExpressionObjectModel;
+
+    internal static class ParameterSorting
+    {
+        /// <summary>
+        /// Depth-first: a parameter's DependentParameters are pushed before it, so it sits above
+        /// them. A name already in the set is skipped, so each parameter is pushed once.
+        /// </summary>
+        private static void SortParameters(ParameterCollection reportParameters,
+            Stack<Parameter> sortedParameters,
+            HashSet<string> hashParameters)
+        {
+            foreach (Parameter reportParameter in reportParameters)
+            {
+                if (!hashParameters.Contains(reportParameter.Name))
+                {
+                    SortParameters(reportParameter.DependentParameters, sortedParameters, hashParameters);
+                    sortedParameters.Push(reportParameter);
+                    hashParameters.Add(reportParameter.Name);
+                }
+            }
+        }
+
+        internal static IEnumerable<Parameter> SortParameters(ParameterCollection parameters)
+        {
+            //topological sorting. The parameter follows his dependent parameter (depth-first search)
+            var storageParameters = new Stack<Parameter>(); //Final container
+            var forCyclicalClearance = new HashSet<string>(); //Hash for clearing loops. Each parameter pass once
+            SortParameters(parameters, storageParameters, forCyclicalClearance);
+            // A stack enumerates the last pushed first, so each parameter comes before its
+            // DependentParameters.
+            return storageParameters;
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using QuaveRen.Server.Runner.Executing.Parameters;
+
+namespace QuaveRen.Server.Runner.Executing
+{
+    /// <summary>
+    /// Representation of rendering info which contains rendered report name and execution start time
+    /// </summary>
+    internal sealed class RenderingInfo
+    {
+        /// <summary>
+        /// This constructor leaves IsEmptyReport false.
+        /// </summary>
+        public RenderingInfo(string reportName, DateTime executionTime, IEnumerable<IReportParameter> reportParameters, string snapshotId, long streamLength, int previewPages)
+        {
+            ReportName = reportName;
+            ExecutionTime = executionTime;
+            ReportParameters = reportParameters;
+            SnapshotId = snapshotId;
+            StreamLength = streamLength;
+            PreviewPages = previewPages;
+        }
+
+        /// <summary>
+        /// Same as the other constructor plus an explicit empty-report flag. Note that isEmpty
+        /// comes before streamLength in the argument order.
+        /// </summary>
+        public RenderingInfo(string reportName, DateTime executionTime, IEnumerable<IReportParameter> reportParameters, string snapshotId, bool isEmpty, long streamLength, int previewPages)
+            : this(reportName, executionTime, reportParameters, snapshotId, streamLength, previewPages)
+        {
+                IsEmptyReport = isEmpty;
+        }
+
+        /// <summary>
+        /// All properties are set only through the constructors.
+        /// </summary>
+        public string ReportName { get; private set; }
+
+        public DateTime ExecutionTime { get; private set; }
+
+        public IEnumerable<IReportParameter> ReportParameters { get; private set; }
+
+        public string SnapshotId { get; private set; }
+
+        public bool IsEmptyReport { get; private set; }
+
+        public long StreamLength { get; private set; }
+
+        public int PreviewPages { get; private set; }
+    }
+}

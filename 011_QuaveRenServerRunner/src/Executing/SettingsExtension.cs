@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace QuaveRen.Server.Runner.Executing
+{
+    internal static class SettingsExtension
+    {
+        /// <summary>
+        /// A null dictionary, a missing key, or text that bool.TryParse rejects all yield false.
+        /// </summary>
+        internal static bool GetSettingsBoolValue(this IDictionary<string, string> settings, string key)
+        {
+            if (settings == null || !settings.ContainsKey(key)) return false;
+
+            bool result;
+            bool.TryParse(settings[key], out result);
+            return result;
+        }
+    }
+}

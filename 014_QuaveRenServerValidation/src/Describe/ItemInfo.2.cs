@@ -1,0 +1,10 @@
+namespace QuaveRen.Server.Validation.Describe
+{
+    using System;
+
+    [Serializable]
+    public abstract class ItemInfo
+    {
+        protected ItemInfo() { }
+    }
+}

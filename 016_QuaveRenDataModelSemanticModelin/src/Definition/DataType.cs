@@ -1,0 +1,52 @@
+using System;
+
+namespace QuaveRen.DataModel.SemanticModeling.Definition
+{
+    /// <summary>
+    /// Defines the set of datatypes supported by the semantic model.
+    /// </summary>
+    [Flags]
+    public enum DataType
+    {
+        /// <summary>
+        /// None
+        /// </summary>
+        Null = 0,
+        /// <summary>
+        /// Datetime
+        /// </summary>
+        DateTime = 0x1,
+        /// <summary>
+        /// Float
+        /// </summary>
+        Float = 0x2,
+        /// <summary>
+        /// Decimal
+        /// </summary>
+        Decimal = 0x4,
+        /// <summary>
+        /// Integer
+        /// </summary>
+        Integer = 0x8,
+        /// <summary>
+        /// Boolean
+        /// </summary>
+        Boolean = 0x10,
+        /// <summary>
+        /// String
+        /// </summary>
+        String = 0x20,
+        /// <summary>
+        /// Binary Data
+        /// </summary>
+        Binary = 0x40,
+        /// <summary>
+        /// All data types
+        /// </summary>
+        All = 0x7f,
+        /// <summary>
+        /// Entity Key
+        /// </summary>
+        EntityKey = 0x80
+    }
+}

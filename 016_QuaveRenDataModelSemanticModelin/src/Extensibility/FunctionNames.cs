@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Linq;
+
+namespace QuaveRen.DataModel.SemanticModeling.Extensibility
+{
+    /// <summary>
+    /// Names collects every public const string field through reflection, so a new const here is
+    /// listed automatically; a non-string const would make the cast in the static constructor
+    /// throw.
+    /// </summary>
+    public static class FunctionNames
+    {
+        // Summarization
+
+        public const string Count = "Count";
+        public const string CountDistinct = "CountDistinct";
+        public const string Max = "Max";
+        public const string Min = "Min";
+        public const string SqSum = "SqSum";
+        public const string Sum = "Sum";
+
+        // Statistical
+
+        public const string Average = "Avg";
+        public const string StDev = "StDev";
+        public const string StDevP = "StDevP";
+        public const string Var = "Var";
+        public const string VarP = "VarP";
+
+        // Other
+
+        public const string Aggregate = "Aggregate";
+        public const string If = "If";
+        public const string In = "In";
+        public const string Switch = "Switch";
+
+        // Conversion
+
+        public const string Binary16 = "Binary16";
+        public const string Decimal = "Decimal";
+        public const string Int = "Int";
+        public const string Float = "Float";
+        public const string Text = "Text";
+        public const string Guid = "Guid";
+        
+        // Date
+
+        public const string DateAdd = "DateAdd";
+        public const string DateDiff = "DateDiff";
+        public const string Date = "Date";
+        public const string DateOnly = "DateOnly";
+        public const string DateTime = "DateTime";
+        public const string Now = "Now";
+        public const string Today = "Today";
+
+        public const string Day = "Day";
+        public const string DayOfWeek = "DayOfWeek";
+        public const string Week = "Week";
+        public const string DayOfYear = "DayOfYear";
+        public const string Month = "Month";
+        public const string Quarter = "Quarter";
+        public const string Year = "Year";
+        public const string Hour = "Hour";
+        public const string Minute = "Minute";
+        public const string Second = "Second";
+
+        // Logical
+
+        public const string And = "And";
+        public const string Or = "Or";
+        public const string Not = "Not";
+
+        // Mathematical
+
+        public const string Mod = "Mod";
+        public const string Trunc = "Trunc";
+        public const string Round = "Round";
+
+        // Operations
+
+        public const string Add = "Add";
+        public const string Subtract = "Subtract";
+        public const string Multiply = "Multiply";
+        public const string Divide = "Divide";
+        public const string EqualTo = "EqualTo";
+        public const string GreaterThan = "GreaterThan";
+        public const string GreaterThanOrEqualTo = "GreaterThanOrEqualTo";
+        public const string LessThan = "LessThan";
+        public const string LessThanOrEqualTo = "LessThanOrEqualTo";
+        public const string NotEqualTo = "NotEqualTo";
+        public const string Exponential = "Exponential";
+        public const string Negate = "Negate";
+
+        // String
+
+        public const string Substring = "Substring";
+        public const string Left = "Left";
+        public const string Right = "Right";
+        public const string Upper = "Upper";
+        public const string Lower = "Lower";
+        public const string LeftTrim = "LeftTrim";
+        public const string RightTrim = "RightTrim";
+        public const string Concat = "Concat";
+        /// <summary>
+        /// Find and Replace are string functions; they share names with collection methods but are
+        /// unrelated to them.
+        /// </summary>
+        public const string Find = "Find";
+        public const string Length = "Length";
+        public const string Replace = "Replace";
+
+        public const string Contains = "Contains";
+        public const string DoesNotContain = "DoesNotContain";
+        public const string DoesNotBeginWith = "DoesNotBeginWith";
+        public const string BeginsWith = "BeginsWith";
+        public const string Between = "Between";
+
+        public const string Filter = "Filter";
+
+        // Parameters
+
+        public const string GetUserValue = "GetUserValue";
+        public const string GetUserValues = "GetUserValues";
+
+
+        private static readonly List<string> _names;
+
+        /// <summary>
+        /// Reflection order is not guaranteed, so treat Names as an unordered set.
+        /// </summary>
+        static FunctionNames()
+        {
+            _names = GetConstants(typeof (FunctionNames))
+                .Select(fieldInfo => (string) fieldInfo.GetValue(null)).ToList();
+        }
+
+        private static IEnumerable<FieldInfo> GetConstants(Type type)
+        {
+            return from field in type.GetFields(BindingFlags.Public | BindingFlags.Static)
+                   where field.IsLiteral
+                   select field;
+        }
+
+        /// <summary>
+        /// Returns the inner List itself, so a caller could cast it back and modify it.
+        /// </summary>
+        public static IEnumerable<string> Names
+        {
+            get { return _names; }
+        }
+    }
+}

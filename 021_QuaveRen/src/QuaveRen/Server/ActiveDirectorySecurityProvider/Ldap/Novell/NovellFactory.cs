@@ -1,0 +1,37 @@
+using Novell.Directory.Ldap;
+
+namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
+{
+  internal sealed class NovellFactory : ILdapConnectionFactory
+  {
+    public ILdapConnection Create()
+    {
+      return new NovellConnection();
+    }
+
+    sealed class NovellConnection : ILdapConnection
+    {
+      readonly LdapConnection _connection;
+
+      public NovellConnection()
+      {
+        _connection = new LdapConnection();
+      }
+
+      public void Connect(string host, int port)
+      {
+        _connection.Connect(host, port);
+      }
+
+      public void Bind(string dn, string password)
+      {
+        _connection.Bind(dn, password);
+      }
+
+      public SearchResponse Search(SearchRequest request)
+      {
+        return _connection.Search(request);
+      }
+    }
+  }
+}
