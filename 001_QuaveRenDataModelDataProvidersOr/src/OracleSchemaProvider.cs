@@ -12,6 +12,10 @@ namespace QuaveRen.DataModel.DataProviders.Oracle {
 	using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 	using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 	using SchemaType = QuaveRen.DataModel.SemanticModeling.Data.SchemaType;
+	using DbConnection = System.Data.Common.DbConnection;
+	using DbCommand = System.Data.Common.DbCommand;
+	using CommandType = System.Data.CommandType;
+	using CommandBehavior = System.Data.CommandBehavior;
 
 	/// <summary>
 	/// Provides schema information for data sources that implement an Oracle driver.
@@ -36,7 +40,8 @@ namespace QuaveRen.DataModel.DataProviders.Oracle {
 			switch (schemaType) {
 				case SchemaType.Tables:
 				case SchemaType.Views:
-					return GetTableSchema(connection, relationalFilter, schemaType == SchemaType.Tables).ToList().AsReadOnly();
+					// Views (tables and views with columns) reads the columns; Tables lists names only.
+					return GetTableSchema(connection, relationalFilter, schemaType == SchemaType.Views).ToList().AsReadOnly();
 
 				case SchemaType.Indices:
 					return GetIndexSchema(connection, relationalFilter).ToList().AsReadOnly();

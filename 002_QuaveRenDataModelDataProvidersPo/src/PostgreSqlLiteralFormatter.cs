@@ -19,5 +19,12 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
             // fixed whatever the thread culture.
             return $"TIMESTAMP '{value.ToString(value.Millisecond == 0 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}'";
         }
+
+        protected override string FormatBinary(byte[] value)
+        {
+            // PostgreSQL reads no 0x literal; bytea takes hex text, so bytes 0x0A, 0xFF become
+            // '\x0AFF'::bytea.
+            return $"'\\x{BitConverter.ToString(value).Replace("-", string.Empty)}'::bytea";
+        }
     }
 }

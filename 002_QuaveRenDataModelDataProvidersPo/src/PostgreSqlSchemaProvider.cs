@@ -18,6 +18,12 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
     using Index = QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.Index;
     using IndexedColumn = QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.IndexedColumn;
     using ForeignKey = QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.ForeignKey;
+    using DbConnection = System.Data.Common.DbConnection;
+    using DbCommand = System.Data.Common.DbCommand;
+    using IDbCommand = System.Data.IDbCommand;
+    using CommandType = System.Data.CommandType;
+    using CommandBehavior = System.Data.CommandBehavior;
+    using SchemaType = QuaveRen.DataModel.SemanticModeling.Data.SchemaType;
 
     internal class PostgreSqlSchemaProvider : SchemaProvider
     {
@@ -124,9 +130,9 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
             {
                 case SchemaType.Table:
                 case SchemaType.View:
-                    // Columns are loaded for tables only; views are listed with an empty column
-                    // list.
-                    return GetTableSchema(connection, connectionFilter, schemaType == SchemaType.Table).ToList().AsReadOnly();
+                    // Columns are loaded for View (tables and views with columns); Table lists both
+                    // with empty column lists.
+                    return GetTableSchema(connection, connectionFilter, schemaType == SchemaType.View).ToList().AsReadOnly();
                 case SchemaType.Index:
                     return GetIndexSchema(connection, connectionFilter).ToList().AsReadOnly();
                 case SchemaType.ForeignKey:

@@ -7,7 +7,6 @@ using System.Xml;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.Diagnostics;
 using QuaveRen.DataModel.SemanticModeling.Extensibility;
-using QuaveRen.DataModel.SemanticModeling.Resources.Schema;
 using QuaveRen.DataModel.SemanticModeling.Serialization;
 
 namespace QuaveRen.DataModel.SemanticModeling
@@ -179,7 +178,7 @@ namespace QuaveRen.DataModel.SemanticModeling
             {
                 // Content outside the semantic modeling namespace is rejected before anything is
                 // read, and the current model is kept.
-                if (reader.CheckCurrentNodeNamespace(new XmlNamespace(Resources.Schema.SemanticModeling.TargetNamespace)))
+                if (reader.CheckCurrentNodeNamespace(XmlNamespace.SemanticModelNamespace))
                 {
                     _model = _manager.Read(reader);
                     // This applies the read-only setting given at construction to each newly

@@ -11,6 +11,11 @@ using QuaveRen.DataModel.SemanticModeling.Data.Definition;
 using QuaveRen.DataModel.SemanticModeling.Diagnostics;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 using MySql.Data.MySqlClient;
+using SchemaType = QuaveRen.DataModel.SemanticModeling.Data.SchemaType;
+using IDataRecord = System.Data.IDataRecord;
+using IDataReader = System.Data.IDataReader;
+using CommandType = System.Data.CommandType;
+using CommandBehavior = System.Data.CommandBehavior;
 
 namespace QuaveRen.DataModel.DataProviders.MySQL
 {

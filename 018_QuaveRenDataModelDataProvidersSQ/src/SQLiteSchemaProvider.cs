@@ -13,6 +13,9 @@ namespace QuaveRen.DataModel.DataProviders.SQLite
 	using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 	using RelationalModel = QuaveRen.DataModel.SemanticModeling.RelationalModel;
 	using SchemaType = QuaveRen.DataModel.SemanticModeling.Data.SchemaType;
+	using IDbConnection = System.Data.IDbConnection;
+	using CommandType = System.Data.CommandType;
+	using CommandBehavior = System.Data.CommandBehavior;
 
 	/// <summary>
 	/// Acquires schema information from a <i>SQLite database</i>.
@@ -27,6 +30,7 @@ namespace QuaveRen.DataModel.DataProviders.SQLite
 		private static class TableInfo
 		{
 			public const string CollectionName = "Tables"; // Added on System.Data.SQLite
+			public const string ViewsCollectionName = "Views"; // Added on System.Data.SQLite; same schema and name columns, no type
 
 			public const string Schema     = "TABLE_SCHEMA"; // Listed in MSDN database catalog.
 			public const string Name       = "TABLE_NAME"; // Listed in MSDN database catalog.
@@ -154,11 +158,13 @@ namespace QuaveRen.DataModel.DataProviders.SQLite
 		private IEnumerable<SchemaItem> GetTableSchema(DbConnection connection, string[] restrictionValues, bool getColumns)
 		{
 			var tables = connection.GetSchema(TableInfo.CollectionName, restrictionValues);
-			foreach (DataRow row in tables.Rows)
+			// System.Data.SQLite lists no views among the tables; they come from their own collection.
+			var views = connection.GetSchema(TableInfo.ViewsCollectionName, restrictionValues);
+			foreach (DataRow row in tables.Rows.Cast<DataRow>().Concat(views.Rows.Cast<DataRow>()))
 			{
 				var tableSchema = row[TableInfo.Schema].ToString();
 				var tableName = row[TableInfo.Name].ToString();
-				var tableType = ConvertToTableType(row[TableInfo.Type]);
+				var tableType = row.Table == views ? RelationalModel.Definition.TableType.View : ConvertToTableType(row[TableInfo.Type]);
 				// KeyInfo is requested only for base tables. Views and system objects get
 				// SchemaOnly.
 				var columns = getColumns ? GetColumnSchema(connection, tableSchema, tableName, tableType == RelationalModel.Definition.TableType.Table) : null;

@@ -6,6 +6,7 @@ using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 using IDbConnection = System.Data.IDbConnection;
 using DbTransaction = QuaveRen.DataModel.SemanticModeling.RelationalModel.DbTransaction;
 using DbCommand = QuaveRen.DataModel.SemanticModeling.RelationalModel.DbCommand;
+using DbConnection = System.Data.Common.DbConnection;
 
 namespace QuaveRen.DataModel.DataProviders.MSSQL
 {

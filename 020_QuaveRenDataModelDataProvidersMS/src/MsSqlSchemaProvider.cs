@@ -11,6 +11,13 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
 	using QuaveRen.DataModel.SemanticModeling.Diagnostics;
 	using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 	using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
+	using DbConnection = System.Data.Common.DbConnection;
+	using SchemaType = QuaveRen.DataModel.SemanticModeling.Data.SchemaType;
+	using IDataReader = System.Data.IDataReader;
+	using IDbCommand = System.Data.IDbCommand;
+	using DbCommand = System.Data.Common.DbCommand;
+	using CommandType = System.Data.CommandType;
+	using CommandBehavior = System.Data.CommandBehavior;
 	
 	/// <summary>
 	/// MS SQL Database schema provider.

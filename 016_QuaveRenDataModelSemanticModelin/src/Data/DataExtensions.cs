@@ -17,7 +17,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
 		/// </summary>
 		/// <param name="reader">The specified <see cref="IDataReader"/>.</param>
 		/// <returns><see cref="IEnumerable{T}"/> of <see cref="IDataRecord"/> objects.</returns>
-		public static IEnumerable<IDataRecord> ReadAll(this IDataReader reader)
+		public static IEnumerable<System.Data.IDataRecord> ReadAll(this System.Data.IDataReader reader)
 		{
 			// The same reader instance is yielded for every row, so a caller that stores the
 			// records and reads them after the loop advances sees only the current row.
@@ -33,7 +33,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
 		/// <param name="record">The specified <see cref="IDataRecord"/>.</param>
 		/// <param name="name">The name of the column.</param>
 		/// <returns>The value of the specified column.</returns>
-		public static string GetString(this IDataRecord record, string name)
+		public static string GetString(this System.Data.IDataRecord record, string name)
 		{
 			// GetOrdinal throws when the column name does not exist; nothing here turns that into
 			// a default.
@@ -49,7 +49,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
 		/// <param name="record">The specified <see cref="IDataRecord"/>.</param>
 		/// <param name="name">The name of the column.</param>
 		/// <returns>The value of the specified column.</returns>
-		public static int GetInt32(this IDataRecord record, string name)
+		public static int GetInt32(this System.Data.IDataRecord record, string name)
 		{
 			var value = record.GetValue(record.GetOrdinal(name));
 			// DBNull cannot be converted and throws, so callers should check IsDBNull first on
@@ -63,7 +63,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
 		/// <param name="record">The specified <see cref="IDataRecord"/>.</param>
 		/// <param name="name">The name of the column.</param>
 		/// <returns>The value of the specified column.</returns>
-		public static bool GetBoolean(this IDataRecord record, string name)
+		public static bool GetBoolean(this System.Data.IDataRecord record, string name)
 		{
 			var value = record.GetValue(record.GetOrdinal(name));
 			// String columns must hold "True" or "False"; numeric columns convert with zero as
@@ -77,7 +77,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
 		/// <param name="record">The specified <see cref="IDataRecord"/>.</param>
 		/// <param name="name">The name of the column.</param>
 		/// <returns>true if the specified column value is equivalent to DBNull; otherwise false.</returns>
-		public static bool IsDBNull(this IDataRecord record, string name)
+		public static bool IsDBNull(this System.Data.IDataRecord record, string name)
 		{
 			var value = record.GetValue(record.GetOrdinal(name));
 			// DBNull.Value is a singleton, so a reference comparison is enough to detect it.

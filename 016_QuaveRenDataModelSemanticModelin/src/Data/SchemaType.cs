@@ -28,6 +28,30 @@ namespace QuaveRen.DataModel.SemanticModeling.Data
         /// <summary>
         /// Stored procedures
         /// </summary>
-        Procedures
+        Procedures,
+        /// <summary>
+        /// Unique keys (no provider returns any)
+        /// </summary>
+        UniqueKeys,
+        /// <summary>
+        /// Nothing (an empty result)
+        /// </summary>
+        Unknown,
+
+        // The names the providers and their callers use for the same kinds: tables and views
+        // without columns, with columns, indexes, foreign keys and procedures.
+        Table = Tables,
+        Base = Tables,
+        Original = Tables,
+        Views = TablesWithColumns,
+        View = TablesWithColumns,
+        Columns = TablesWithColumns,
+        Schema = TablesWithColumns,
+        Index = Indexes,
+        Indices = Indexes,
+        ForeignKey = ForeignKeys,
+        Procedure = Procedures,
+        StoredProcedures = Procedures,
+        Routine = Procedures
     }
 }

@@ -7,6 +7,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
     {
         Table,
         Column,
-        Relation
+        Relation,
+        ForeignKey
     }
 }

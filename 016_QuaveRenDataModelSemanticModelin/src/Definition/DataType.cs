@@ -47,6 +47,10 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         /// <summary>
         /// Entity Key
         /// </summary>
-        EntityKey = 0x80
+        EntityKey = 0x80,
+        /// <summary>
+        /// Unknown type; literals of it are formatted as NULL
+        /// </summary>
+        Unknown = 0x100
     }
 }

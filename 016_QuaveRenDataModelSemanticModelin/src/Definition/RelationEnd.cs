@@ -13,6 +13,13 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         /// <summary>
         /// Target part of a relation.
         /// </summary>
-        Target
+        Target,
+
+        // The names the management pages use for the same two ends: a role bound to the Target
+        // end sits on the many side and leads to one instance.
+        End1 = Source,
+        End2 = Target,
+        Many = Target,
+        Inverse = Target
     }
 }

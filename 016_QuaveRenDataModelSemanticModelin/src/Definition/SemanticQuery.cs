@@ -95,6 +95,26 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         }
 
         /// <summary>
+        /// First grouping of any hierarchy with exactly this name, or null; SubtotalSetGroupingItem
+        /// resolves through this.
+        /// </summary>
+        public Grouping FindGrouping( string groupingName )
+        {
+            return _hierarchies.SelectMany( hierarchy => hierarchy.Groupings ).FirstOrDefault(
+                grouping => grouping.Name == groupingName );
+        }
+
+        /// <summary>
+        /// First measure of any measure group with exactly this name, or null;
+        /// SubtotalSetMeasureItem resolves through this.
+        /// </summary>
+        public Expression FindMeasure( string measureName )
+        {
+            return _measureGroups.SelectMany( measureGroup => measureGroup.Measures ).FirstOrDefault(
+                measure => measure.Name == measureName );
+        }
+
+        /// <summary>
         /// Case-sensitive exact match, first one wins; ParameterReferenceNode resolves through
         /// this.
         /// </summary>

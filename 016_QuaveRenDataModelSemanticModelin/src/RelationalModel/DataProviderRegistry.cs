@@ -132,9 +132,13 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
             return null;
           }
 
-          // A file with the right name but a different version, culture or key is refused rather
-          // than substituted.
-          if (!assembly.FullName.Equals(assemblyToResolve.FullName, StringComparison.InvariantCultureIgnoreCase))
+          // A file with the right name, culture and key is taken when its version is the one asked
+          // for or newer, as a binding redirect would pick it: the plug-ins' packages share this
+          // folder and ask for each other's libraries in older versions. Any other file is refused.
+          var foundName = assembly.GetName();
+          if (!string.Equals(foundName.CultureName, assemblyToResolve.CultureName, StringComparison.InvariantCultureIgnoreCase)
+              || !(foundName.GetPublicKeyToken() ?? new byte[0]).SequenceEqual(assemblyToResolve.GetPublicKeyToken() ?? new byte[0])
+              || (assemblyToResolve.Version != null && foundName.Version < assemblyToResolve.Version))
           {
             return null;
           }
@@ -264,7 +268,9 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
         path = Path.Combine(AssemblyDirectory, DefaultProvidersPath);
       }
 
-      else if (!Path.IsPathRooted(path))
+      // Backslashes of Windows-style settings become the platform's separator (e.g. '/' on Linux).
+      path = path.Replace('\\', Path.DirectorySeparatorChar);
+      if (!Path.IsPathRooted(path))
       {
         path = Path.Combine(AssemblyDirectory, path);
       }

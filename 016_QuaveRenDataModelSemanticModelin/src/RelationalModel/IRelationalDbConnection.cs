@@ -22,6 +22,6 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
 		/// <summary>
 		/// Gets underlaying ADO.NET connection.
 		/// </summary>
-		DbConnection UnderlayingConnection { get; }
+		System.Data.Common.DbConnection UnderlayingConnection { get; }
 	}
 }

@@ -23,14 +23,14 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
         /// </summary>
         /// <param name="connection">The connection to a database to read schema from.</param>
         /// <param name="schemaType">The type of items in table cache.</param>
-        protected abstract IEnumerable<SchemaItem> GetSchemaImpl(DbConnection connection, SchemaType schemaType, ISchemaFilter filter);
+        protected abstract IEnumerable<SchemaItem> GetSchemaImpl(System.Data.Common.DbConnection connection, SchemaType schemaType, ISchemaFilter filter);
 
         /// <summary>
         /// Gets the schema of the specified type from the system tables of a specified relational database.
         /// </summary>
         /// <param name="connection">The connection to a database to read schema from.</param>
         /// <param name="schemaType">The type of items in table cache.</param>
-        public IEnumerable<SchemaItem> GetSchema(DbConnection connection, SchemaType schemaType)
+        public IEnumerable<SchemaItem> GetSchema(System.Data.Common.DbConnection connection, SchemaType schemaType)
         {
             return GetSchema(connection, schemaType, null);
         }
@@ -41,7 +41,7 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
         /// <param name="connection">The connection to a database to read schema from.</param>
         /// <param name="schemaType">The type of items in table cache.</param>
         /// <param name="filter"></param>
-        public IEnumerable<SchemaItem> GetSchema(DbConnection connection, SchemaType schemaType, ISchemaFilter filter)
+        public IEnumerable<SchemaItem> GetSchema(System.Data.Common.DbConnection connection, SchemaType schemaType, ISchemaFilter filter)
         {
             try
             {

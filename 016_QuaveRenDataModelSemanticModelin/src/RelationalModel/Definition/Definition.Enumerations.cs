@@ -27,6 +27,13 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition
 		/// Paramterer is a result set.
 		/// </summary>
 		Result = 0x4,
+
+		// The names the providers and the management pages use for the same modes.
+		In = Input,
+		IN = Input,
+		Out = Output,
+		ReturnValue = Result,
+		ResultReturn = Result,
 	}
 
 	/// <summary>
