@@ -7,6 +7,7 @@ using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Servicing;
 using TeslaDb.Common;
+using QuaveRen.Server.Controller.Management;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 
 namespace QuaveRen.Server.Controller

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
-using System.ServiceModel.Activities;
 using System.ServiceModel.Description;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,10 +23,10 @@ using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Journal;
 using QuaveRen.Server.Licensing;
-using QuaveRen.Server.Logging;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Servicing;
+using MetadataResolver = QuaveRen.Server.Controller.Execution.MetadataResolver;
 
 namespace QuaveRen.Server.Controller
 {

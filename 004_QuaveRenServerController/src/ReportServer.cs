@@ -183,8 +183,8 @@ namespace QuaveRen.Server.Controller
                     // registered in it.
                     RestApiServer = new RestApiServer(_serviceContainer, new RestApiServer.Config
                     {
-                        Port = _configuration.RestServerPort,
-                        SiteDirectory = _configuration.SiteDirectoy
+                        Port = Configuration.RestServerPort,
+                        SiteDirectory = Configuration.SiteDirectoy
                     });
 
                     AppDomain.CurrentDomain.DomainUnload += (domain, args) => RestApiServer?.Dispose();
@@ -405,7 +405,7 @@ namespace QuaveRen.Server.Controller
                 // above.
                 var postData = string.Join("&", data.Select(pair => string.Format("{0}={1}", Uri.EscapeDataString(pair.Key), Uri.EscapeDataString(pair.Value))));
                 // The same two values are also placed in the query string, without escaping.
-                var address = string.Format("https://sas.grapecity.com/activation/?productkey={0}&authenticationNumber={1}", serialKey, authNumber);
+                var address = string.Format(Settings.ActivationAddress, serialKey, authNumber);
                 // Network and HTTP errors surface from UploadData as WebException. There is no
                 // retry.
                 var response = webClient.UploadData(address, "POST", Encoding.UTF8.GetBytes(postData));

@@ -132,6 +132,17 @@ namespace QuaveRen.Server.Controller
             }
         }
 
+        private const string ActivationAddressProperty = "ActivationAddress";
+
+        /// <summary>
+        /// The activation site's address, with {0} for the serial key and {1} for the
+        /// authentication number.
+        /// </summary>
+        public static string ActivationAddress
+        {
+            get { return ConfigurationManager.AppSettings[Prefix + ActivationAddressProperty]; }
+        }
+
         private const string MemoryLimitProperty = "ControllerService.MemoryLimit";
         public static int? MemoryLimit
         {

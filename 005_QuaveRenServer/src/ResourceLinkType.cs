@@ -12,6 +12,12 @@ namespace QuaveRen.Server
 
         StyleSheets,
 
-        Images
+        Images,
+        Report = Reports,
+        Theme = Themes,
+        DataSource = DataSources,
+        DataSet = DataSets,
+        StyleSheet = StyleSheets,
+        Image = Images
     }
 }

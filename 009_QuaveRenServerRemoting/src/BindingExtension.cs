@@ -20,6 +20,31 @@ else if (binding is NetNamedPipeBinding)
 FullExtend((NetNamedPipeBinding)binding);
 }
 
+/// <summary>
+/// Raises the quotas of TCP and named pipe bindings as ExtendReadLimits does, and those of the HTTP
+/// bindings too.
+/// </summary>
+public static void ExtendQuotas(this Binding binding)
+{
+binding.ExtendReadLimits();
+var http = binding as HttpBindingBase;
+if (http != null)
+{
+http.MaxBufferPoolSize = int.MaxValue;
+http.MaxReceivedMessageSize = int.MaxValue;
+http.ReaderQuotas.MaxStringContentLength = BigQuotaSize;
+http.ReaderQuotas.MaxArrayLength = BigQuotaSize;
+}
+var wsHttp = binding as WSHttpBindingBase;
+if (wsHttp != null)
+{
+wsHttp.MaxBufferPoolSize = int.MaxValue;
+wsHttp.MaxReceivedMessageSize = int.MaxValue;
+wsHttp.ReaderQuotas.MaxStringContentLength = BigQuotaSize;
+wsHttp.ReaderQuotas.MaxArrayLength = BigQuotaSize;
+}
+}
+
 private static void FullExtend(NetTcpBinding binding)
 {
 binding.MaxBufferPoolSize = int.MaxValue;

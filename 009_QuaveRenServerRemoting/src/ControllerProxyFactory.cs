@@ -8,6 +8,7 @@ using QuaveRen.Server.Licensing;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Remoting.Extensions;
 using QuaveRen.Server.Security;
+using ConfigurationSection = QuaveRen.Server.Configuration.ConfigurationSection;
 
 namespace QuaveRen.Server.Remoting
 {
@@ -128,7 +129,7 @@ public IDictionary<string, string> Get( ConfigurationSection section )
 {
 using ( var channel = CreateClient() )
 {
-return channel.GetConfiguration( section );
+return channel.GetConfiguration( section.ToDataContract() );
 }
 }
 
@@ -138,7 +139,7 @@ using ( var channel = CreateClient() )
 {
 // The settings are copied into a concrete Dictionary so the data contract serializer gets a known
 // type whatever IDictionary the caller passed.
-channel.SetConfiguration( section, new Dictionary<string, string>( settings ) );
+channel.SetConfiguration( section.ToDataContract(), new Dictionary<string, string>( settings ) );
 }
 }
 }

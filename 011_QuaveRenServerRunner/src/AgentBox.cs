@@ -139,7 +139,7 @@ namespace QuaveRen.Server.Runner
                 {
                     try
                     {
-                        _diagnosticsServiceHost = new DiagnosticServiceHost(new ConfigurationProvider(typeof(DiagnosticsFixture)));
+                        _diagnosticsServiceHost = new DiagnosticServiceHost(new ConfigurationProvider(new[] { typeof(DiagnosticsFixture) }));
                         _diagnosticsServiceHost.Extensions.Add(_serviceContainerHostExtension);
 
                         // A faulted host is always traced; the caller's handler is optional and

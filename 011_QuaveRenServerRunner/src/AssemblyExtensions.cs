@@ -11,11 +11,10 @@ namespace QuaveRen.Server.Runner
         /// </summary>
         public static System.Security.Policy.StrongName GetStrongName(this Assembly assembly)
         {
-            if (!IsStrongNamed(assembly))
-                throw new ArgumentException("Assembly is not strong named", "assembly");
-
+            // An assembly without a strong name (this build, the report-engine stand-in) gets an
+            // empty key, so a full-trust entry made from it matches no signed assembly.
             var assemblyName = assembly.GetName();
-            var strongNameBlob = new System.Security.Permissions.StrongNamePublicKeyBlob(assemblyName.GetPublicKey());
+            var strongNameBlob = new System.Security.Permissions.StrongNamePublicKeyBlob(assemblyName.GetPublicKey() ?? new byte[0]);
             return new System.Security.Policy.StrongName(strongNameBlob, assemblyName.Name, assemblyName.Version);
         }
 

@@ -6,11 +6,9 @@ using System.Text;
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.Server.Auditing;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.Executing;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Runner.Executing;
 using QuaveRen.Server.Runner.Executing.DDR;
-using QuaveRen.Server.Runner.Executing.Distribution;
 using QuaveRen.Server.Runner.Executing.Parameters;
 using QuaveRen.Server.Servicing;
 using GrapeCity.QuaveRen;
@@ -269,7 +267,7 @@ namespace QuaveRen.Server.Runner
             {
                 // The entry must be an IEnumerable<ReportParameter>; any other type becomes null
                 // and Aggregate throws ArgumentNullException.
-                parametersString = (resourceInfo.Metadata[ResourceInfoMetadataKey.Parameters] as IEnumerable<ReportParameter>)
+                parametersString = (resourceInfo.Metadata[ResourceInfoMetadataKey.Parameters] as IEnumerable<Documents.ReportParameter>)
                     .Aggregate(parametersString, (current, reportParameter) => current + (string.Format("{0}={1};", reportParameter.Name,
                         reportParameter.Values.Any()
                             ? reportParameter.Domain == ReportParameterDomain.All

@@ -8,7 +8,7 @@ using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Remoting.Runner;
 using AgentRegistration = QuaveRen.Server.Remoting.Controller.AgentRegistration;
-using Expiration = QuaveRen.Server.Caching.Expiration;
+using Expiration = QuaveRen.Server.Remoting.Runner.Expiration;
 
 namespace QuaveRen.Server.Runner
 {
@@ -26,10 +26,10 @@ namespace QuaveRen.Server.Runner
         public static IExpiration FromDataContract(this Expiration expiration)
         {
             if (expiration is SlidingExpiration)
-                return new Server.Implementation.Expiration(sliding: (expiration as SlidingExpiration).Value);
+                return new Server.Implementation.Expiration(absolute: null, sliding: (expiration as SlidingExpiration).Value);
 
             if (expiration is AbsoluteExpiration)
-                return new Server.Implementation.Expiration(absolute: (expiration as AbsoluteExpiration).Value);
+                return new Server.Implementation.Expiration(absolute: (expiration as AbsoluteExpiration).Value, sliding: null);
 
             // Any expiration contract other than sliding or absolute is rejected.
             throw new Exception("only sliding or absolute expirations are supported");

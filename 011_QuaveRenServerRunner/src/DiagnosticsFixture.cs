@@ -207,7 +207,7 @@ namespace QuaveRen.Server.Runner
 		/// </summary>
 		private static DataProviderFactory CreateModelDataProvider(string authToken)
 		{
-			var reportingConfiguration = new ReportingConfiguration(new ConfigurationProvider());
+			var reportingConfiguration = new ReportingConfiguration(new Executing.DDR.ConfigurationProvider());
 			var factory = reportingConfiguration.DataProviders.Cast<DataProviderInfo>()
 				.Where(provider => provider.InvariantName == "SemanticDP")
 				.Select(provider => Type.GetType(provider.AssemblyQualifiedName))

@@ -177,7 +177,7 @@ namespace QuaveRen.Server.Runner {
             // The redirects are pinned to the version and public key token of the QuaveRen
             // assembly loaded in this process.
             AssemblyName arAssemblyName = typeof(SectionReport).Assembly.GetName();
-            BindingRedirectRules.AppendRuntimeSandboxBindings(xml, arAssemblyName.Version, arAssemblyName.GetPublicKeyToken());
+            Scheduling.BindingRedirectRules.AppendRuntimeSandboxBindings(xml, arAssemblyName.Version, arAssemblyName.GetPublicKeyToken());
 
             xml.Save(sandboxConfigFileName);
             return new FileInfo(sandboxConfigFileName);

@@ -1,13 +1,13 @@
 namespace QuaveRen.Server.Runner {
     using QuaveRen.Server.Diagnostics;
     using QuaveRen.Server.Documents;
+    using QuaveRen.Server.Extensibility;
     using QuaveRen.Server.Storage;
     using System;
     using System.Globalization;
     using System.IO;
     using TeslaDb.Client;
     using TeslaDb.Common;
-    using TeslaDb.Common.Query;
     using QuaveRen.Server.Auditing;
 
     internal static class Storage {

@@ -24,6 +24,8 @@ using FixedPage = GrapeCity.QuaveRen.PageReportModel.FixedPage;
 using ReportParameterDefinition = GrapeCity.QuaveRen.PageReportModel.ReportParameter;
 using TeslaDb.Common;
 using ICacheValue = QuaveRen.Server.Caching.ICacheValue;
+using CacheItemPriority = QuaveRen.Server.Caching.CacheItemPriority;
+using Expiration = QuaveRen.Server.Implementation.Expiration;
 using GrapeCity.QuaveRen.Extensibility.Layout;
 using GrapeCity.QuaveRen.Extensibility.Rendering;
 using GrapeCity.QuaveRen.Extensibility.Rendering.Components;

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Owin;
 using Owin.Routing;
 using QuaveRen.Server.Extensions;
+using TeslaDb.Server;
 
 namespace QuaveRen.Server.Storage
 {

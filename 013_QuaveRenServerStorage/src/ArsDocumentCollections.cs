@@ -106,5 +106,11 @@ namespace QuaveRen.Server.Storage
 
     public static IDocumentCollection<Printer> Printers(this IDocumentSession session)
     { return session.GetCollection<Printer>(); }
+
+    public static IDocumentCollection<SharedPolicyTemplate> SharedPolicyTemplates(this IDocumentSession session)
+    { return session.GetCollection<SharedPolicyTemplate>(); }
+
+    public static IDocumentCollection<TemporaryDocument> TemporaryDocuments(this IDocumentSession session)
+    { return session.GetCollection<TemporaryDocument>(); }
   }
 }

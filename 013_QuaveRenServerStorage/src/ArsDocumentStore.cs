@@ -22,7 +22,6 @@ using QuaveRen.Server.Validation;
 using QuaveRen.Server.Validation.Describe;
 using Newtonsoft.Json.Linq;
 using TeslaDb.Common;
-using TeslaDb.Common.Triggers;
 using TeslaDb.Documents;
 using TeslaDb.Linq;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
@@ -45,6 +44,56 @@ namespace QuaveRen.Server.Storage
 			FileInfo databaseFile)
 		{
 			return Create(serviceProvider, overwriteExisting, databaseFile, null, 0);
+		}
+
+		public static IDocumentEngine Create(IServiceProvider serviceProvider, bool overwriteExisting, FileInfo databaseFile, FileInfo importFile, int temporaryExpirationPeriod = 0)
+		{
+			var engine = BuildEngine(serviceProvider, overwriteExisting, databaseFile, temporaryExpirationPeriod);
+			if (importFile != null && importFile.Exists)
+			{
+				try
+				{
+					using (var stream = new FileStream(importFile.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+					{
+						using (var session = engine.OpenSession<IRootSession>(Users.LocalAdmin))
+						{
+							bool zip = string.Equals(Path.GetExtension(importFile.FullName), ".zip", StringComparison.OrdinalIgnoreCase);
+							session.Import(stream, new ImportOptions { Zip = zip, SharingBehavior = SharingBehavior.Overwrite });
+							session.ApplyChanges();
+						}
+					}
+				}
+				catch (Exception ex)
+				{
+					DiagContext.Storage.TraceError("Failed to import initial storage data from file {0} with error {1}", importFile.FullName, ex);
+				}
+			}
+
+			using (var session = engine.OpenSession(Users.LocalAdmin))
+			{
+				session.EnsurePermissions("Everyone",
+										  new Permission(ArsCollections.Tags, Operations.Create),
+										  new Permission(ArsCollections.DocumentTags, Operations.Create),
+										  new Permission(ArsCollections.StyleSheets, Operations.Create),
+										  new Permission(ArsCollections.Images, Operations.Create),
+										  new Permission(ArsCollections.Themes, Operations.Read),
+										  new Permission(ArsCollections.ResourceSettings, Operations.Read),
+										  new Permission(ArsCollections.Styles, Operations.Read));
+				session.EnsurePermissions("Anonymous",
+										  new Permission(ArsCollections.Tags, Operations.Read),
+										  new Permission(ArsCollections.Themes, Operations.Read),
+										  new Permission(ArsCollections.ResourceSettings, Operations.Read),
+										  new Permission(ArsCollections.Styles, Operations.Read));
+
+				string agentUserRole = AgentAuthorization.EnsureAgentRole(session);
+
+				session.EnsurePermissions(agentUserRole,
+										  new Permission(ArsCollections.DataSources, Operations.Read));
+
+				session.ApplyChanges();
+
+				return engine;
+			}
 		}
 
 		private static IDocumentEngine BuildEngine(IServiceProvider serviceProvider, bool overwriteExisting, FileInfo databaseFile,

@@ -64,7 +64,7 @@ namespace QuaveRen.Server.Storage
 
         private static class Ns
         {
-            public static readonly XNamespace DataSource = "http://www.datadynamics.com/schemas/2008/9/datasource";
+            public static readonly XNamespace DataSource = "http://www.vendor.example/schemas/2008/9/datasource";
         }
     }
 }

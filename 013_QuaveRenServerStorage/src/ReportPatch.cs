@@ -8,6 +8,7 @@ using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Validation;
+using QuaveRen.Server.Errors;
 using Newtonsoft.Json;
 using TeslaDb.Common;
 using TeslaDb;
@@ -228,6 +229,12 @@ namespace QuaveRen.Server.Storage
   {
     NameToId,
     ValidateIdRef,
-    IdToName
+    IdToName,
+    // Names the upload and update routes use: they resolve names to ids, or with
+    // "nopatchref" only check the ids.
+    Normal = NameToId,
+    None = NameToId,
+    NoSubstitutions = ValidateIdRef,
+    Invalidate = ValidateIdRef
   }
 }

@@ -20,6 +20,7 @@ using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
 using TeslaDb.Common;
+using ReportParameter = GrapeCity.QuaveRen.PageReportModel.ReportParameter;
 
 namespace QuaveRen.Server.Validation
 {

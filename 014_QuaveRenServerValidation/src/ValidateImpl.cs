@@ -7,6 +7,7 @@ using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Errors;
+using QuaveRen.Server.Extensibility;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Serialization;
@@ -260,7 +261,7 @@ namespace QuaveRen.Server.Validation
             }
         }
 
-        private static ValidationResult GetReportBindingValidationError(string modelId, int modelVersion)
+        private static ValidationResult GetReportBindingValidationError(string modelId, int? modelVersion)
         {
             return ValidationResult.FatalError(SR.ResourceManager, "ReportBindingValidationError",
                 modelId, modelVersion);

@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Validation
 				case ResourceType.Assembly:
 					return new AssemblyValidator();
 				case ResourceType.StyleSheet:
-					return new XsdBasedResourceValidator(ReadSchema(Schemas.StyleSheet));
+					return new XsdBasedResourceValidator(ReadSchema(Schemas.StyleSchema));
 				default:
 					throw new NotSupportedException(string.Format("Resource type {0} is not supported.", resourceType));
 			}

@@ -14,7 +14,7 @@ namespace QuaveRen.Server.Controller.Caching
     /// Tracks which agent holds each cache key and when the entry expires. An agent's entries are
     /// dropped when the registry reports it removed, shut down or ready.
     /// </summary>
-    internal class CacheController : ICacheController
+    internal class CacheController : ICacheController, ICacheProvider
     {
         #region Constructor
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Controller.Data;
-using QuaveRen.Server.Controller.Serialization;
 
 namespace QuaveRen.Server.Controller.Configuration
 {

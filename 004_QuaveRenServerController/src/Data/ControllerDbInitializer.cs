@@ -17,6 +17,7 @@ namespace QuaveRen.Server.Controller.Data
 
         public void InitializeDatabase(ControllerDataContext context)
         {
+            DatabaseScripts.EnsureCreated(context, "ControllerData");
             var existingDbVersion = context.DbVersions.SingleOrDefault();
 
             // A database with no version row, or already at version 6 or later, is left untouched.

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -9,14 +9,13 @@ namespace QuaveRen.Server.Controller.Data
 {
 
   internal partial class DataSource<TDataContext> : IDataSource
-    where TDataContext : ObjectContext, new()
+    where TDataContext : DbContext, new()
   {
 
     #region Fields
 
     /// <summary>
-    /// Maps each entity type to the entity set name used when building queries; a type missing here
-    /// throws KeyNotFoundException in Query.
+    /// Maps each entity type to its entity set name; only these types can have event handlers.
     /// </summary>
     private readonly Dictionary<Type, string> _entitySetNames;
 
@@ -55,7 +54,7 @@ namespace QuaveRen.Server.Controller.Data
 
     #region IDataSource Interface
 
-    public TResult Query<TEntity, TResult>(Func<IQueryable<TEntity>, TResult> query)
+    public TResult Query<TEntity, TResult>(Func<IQueryable<TEntity>, TResult> query) where TEntity : class
     {
       if (query == null)
         throw new ArgumentNullException("query");
@@ -72,7 +71,7 @@ namespace QuaveRen.Server.Controller.Data
       }
     }
 
-    public IDataSource Insert<TEntity>(IEnumerable<TEntity> entities)
+    public IDataSource Insert<TEntity>(IEnumerable<TEntity> entities) where TEntity : class
     {
       var events = new Queue<Action>();
 
@@ -91,7 +90,7 @@ namespace QuaveRen.Server.Controller.Data
       return this;
     }
 
-    public IDataSource Update<TEntity>(Expression<Func<TEntity, bool>> predicate, Action<TEntity> action)
+    public IDataSource Update<TEntity>(Expression<Func<TEntity, bool>> predicate, Action<TEntity> action) where TEntity : class
     {
       var events = new Queue<Action>();
 
@@ -111,7 +110,7 @@ namespace QuaveRen.Server.Controller.Data
       return this;
     }
 
-    public IDataSource Delete<TEntity>(Expression<Func<TEntity, bool>> predicate)
+    public IDataSource Delete<TEntity>(Expression<Func<TEntity, bool>> predicate) where TEntity : class
     {
       var events = new Queue<Action>();
 
@@ -135,6 +134,16 @@ namespace QuaveRen.Server.Controller.Data
       // queued events.
       using (var dc = new ChainDataSource(this))
         transaction.Invoke(dc);
+    }
+
+    public int ExecuteCommand(string sqlCommand, params object[] parameters)
+    {
+      using (var dc = new TDataContext())
+      {
+        _lock.EnterWriteLock();
+        try { return dc.Database.ExecuteSqlCommand(sqlCommand, parameters); }
+        finally { _lock.ExitWriteLock(); }
+      }
     }
 
     #endregion
@@ -164,11 +173,9 @@ namespace QuaveRen.Server.Controller.Data
 
     #region Private Method
 
-    private TResult Query<TEntity, TResult>(TDataContext dc, Func<IQueryable<TEntity>, TResult> query)
+    private TResult Query<TEntity, TResult>(TDataContext dc, Func<IQueryable<TEntity>, TResult> query) where TEntity : class
     {
-      // Entity SQL names the set in brackets; for example a set named Caches yields the query text
-      // [Caches].
-      return query.Invoke(dc.CreateQuery<TEntity>(string.Format("[{0}]", _entitySetNames[typeof(TEntity)])));
+      return query.Invoke(dc.Set<TEntity>());
     }
 
     private static void RaiseEvents(Queue<Action> events)
@@ -218,7 +225,7 @@ namespace QuaveRen.Server.Controller.Data
         RaiseEvents(events);
       }
 
-      public TResult Query<TEntity, TResult>(Func<IQueryable<TEntity>, TResult> query)
+      public TResult Query<TEntity, TResult>(Func<IQueryable<TEntity>, TResult> query) where TEntity : class
       {
         if (query == null)
           throw new ArgumentNullException("query");
@@ -238,7 +245,7 @@ namespace QuaveRen.Server.Controller.Data
         return result;
       }
 
-      public IDataSource Insert<TEntity>(IEnumerable<TEntity> entities)
+      public IDataSource Insert<TEntity>(IEnumerable<TEntity> entities) where TEntity : class
       {
         // Inserts do not set the clear flag, so several inserts accumulate in one context and are
         // saved together later.
@@ -246,7 +253,7 @@ namespace QuaveRen.Server.Controller.Data
         return this;
       }
 
-      public IDataSource Update<TEntity>(Expression<Func<TEntity, bool>> predicate, Action<TEntity> action)
+      public IDataSource Update<TEntity>(Expression<Func<TEntity, bool>> predicate, Action<TEntity> action) where TEntity : class
       {
         if (_clearContext)
         {
@@ -261,7 +268,7 @@ namespace QuaveRen.Server.Controller.Data
         return this;
       }
 
-      public IDataSource Delete<TEntity>(Expression<Func<TEntity, bool>> predicate)
+      public IDataSource Delete<TEntity>(Expression<Func<TEntity, bool>> predicate) where TEntity : class
       {
         if (_clearContext)
         {
@@ -274,6 +281,11 @@ namespace QuaveRen.Server.Controller.Data
         _source.Delete(_context, _events, predicate);
         _clearContext = true;
         return this;
+      }
+
+      public int ExecuteCommand(string sqlCommand, params object[] parameters)
+      {
+        return _context.Database.ExecuteSqlCommand(sqlCommand, parameters);
       }
 
       public void Chain(Action<IDataSource> transaction)

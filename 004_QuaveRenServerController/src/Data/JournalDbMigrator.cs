@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using QuaveRen.Server.Controller.Serialization;
-using QuaveRen.Server.Core;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Security;
 
@@ -43,6 +41,7 @@ namespace QuaveRen.Server.Controller.Data
         /// <param name="context">Database context</param>
         public void InitializeDatabase(JournalDataContext context)
         {
+            DatabaseScripts.EnsureCreated(context, "JournalData");
             // SingleOrDefault throws if the table holds more than one version row.
             var dbVersion = context.DbVersions.SingleOrDefault();
             var version = dbVersion.IfNotNull(c => c.Version);

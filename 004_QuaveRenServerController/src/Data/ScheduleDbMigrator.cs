@@ -15,6 +15,7 @@ namespace QuaveRen.Server.Controller.Data
 
         public void InitializeDatabase(ScheduleDataContext context)
         {
+            DatabaseScripts.EnsureCreated(context, "ScheduleData");
             var existingDbVersion = context.DBVersions.SingleOrDefault();
 
             // A database with no version row is left untouched; more than one row makes

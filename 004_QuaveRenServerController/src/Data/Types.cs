@@ -88,7 +88,17 @@ namespace QuaveRen.Server.Controller.Data
         /// A job is aborted due to invalidated execution.
         /// </summary>
         /// <remarks>expr: a job of task pending or having an active 'ClientInactive' job request can't be restarted</remarks>
-        AbortedFailed
+        AbortedFailed,
+
+        // Other names the callers give these states, and the states only they use.
+        Running = Executing,
+        Accomplished = Committed,
+        Succeeded = Committed,
+        Aborted = AbortedCancelled,
+        Faulted,
+        Error = Faulted,
+        SucceededWithInformation,
+        SucceededWithWarnings
     }
 
     /// <summary>
@@ -150,6 +160,12 @@ namespace QuaveRen.Server.Controller.Data
         /// <summary>
         /// Task execution has been failed on retry.
         /// </summary>
-        Failed
+        Failed,
+
+        // Other names the callers give these states, and the state only they use.
+        Running = Executing,
+        Committed = Accomplished,
+        AbortedCancelled = Cancelled,
+        Restored
     }
 }

@@ -34,7 +34,8 @@ namespace QuaveRen.Server.Controller.Execution
                     Status = agent.Status,
                     AgentVersion = agent.AgentVersion,
                     RunnerMexEndpointAddress = agent.RunnerMexEndpoint,
-                    DiagnosticMexEndpointAddress = agent.DiagnosticMexEndpoint
+                    DiagnosticMexEndpointAddress = agent.DiagnosticMexEndpoint,
+                    Metadata = agent.RunnerMexEndpoint
                 };
                 return registration;
             }
@@ -84,7 +85,7 @@ namespace QuaveRen.Server.Controller.Execution
                 if (agentState.TryGetValue("AgentHost", out value))
                     AgentHost = value;
                 if (agentState.TryGetValue("RunnerMexEndpoint", out value))
-                    RunnerMexEndpointAddress = value;
+                    RunnerMexEndpointAddress = Metadata = value;
                 if (agentState.TryGetValue("DiagnosticMexEndpoint", out value))
                     DiagnosticMexEndpointAddress = value;
 

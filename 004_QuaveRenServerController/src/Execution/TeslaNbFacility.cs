@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 
 using Akka.Actor;
+using Akka.Event;
 
 using Microsoft.AspNet.SignalR;
 
@@ -22,6 +23,7 @@ using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.RestApi;
 using QuaveRen.Server.RestApi.Akka;
+using TaskFault = QuaveRen.Server.Implementation.TaskFault;
 
 using TeslaNb.Core.Actors;
 using TeslaNb.Facade;
@@ -42,7 +44,7 @@ namespace QuaveRen.Server.Controller.Execution
             {
                 Context.System
                     .EventStream
-                    .Subscribe<WorkerStateEvent>(this.Self);
+                    .Subscribe(this.Self, typeof(WorkerStateEvent));
 
                 this.Receive<WorkerStateEvent>(this.BroadcastWorkerState);
             }
@@ -54,7 +56,7 @@ namespace QuaveRen.Server.Controller.Execution
                 base.PostStop();
                 Context.System
                     .EventStream
-                    .Unsubscribe<WorkerStateEvent>(this.Self);
+                    .Unsubscribe(this.Self, typeof(WorkerStateEvent));
             }
 
             private void BroadcastWorkerState(WorkerStateEvent workerState)
@@ -114,10 +116,10 @@ namespace QuaveRen.Server.Controller.Execution
                     where taskEntry.Id == taskId
                     select new
                     {
-                        data = taskEntry.SerializedTask,
+                        data = taskEntry.Task.Data,
                         accessionCode = taskEntry.JobEntry.AccessionCode,
-                        scheduledTime = taskEntry.ScheduledTime,
-                        priority = taskEntry.JobEntry.Priority
+                        scheduledTime = taskEntry.JobEntry.ScheduledTime,
+                        priority = taskEntry.JobEntry.JobEntryPriority
                     }).FirstOrDefault());
 
             var taskDefinition = task.accessionCode.FromData(task.data);
@@ -240,7 +242,7 @@ namespace QuaveRen.Server.Controller.Execution
 
             public void WorkCompleted(ObjectId workId, ITaskResult result)
             {
-                RemoveWork(workId, (taskId) => this._dataSource.CompleteTask(taskId, result, retry: false));
+                RemoveWork(workId, (taskId) => this._dataSource.CompleteTask(taskId, result, cancelled: false));
             }
 
             public void WorkInProgress(ObjectId workId)
@@ -439,7 +441,7 @@ namespace QuaveRen.Server.Controller.Execution
             {
                 cachePolicy = new Implementation.CachePolicy
                 {
-                    Priority = Caching.CacheItemPriority.Default,
+                    Priority = Server.Caching.CacheItemPriority.Default,
                     Expiration = new ExpirationRule(Settings.CacheDefaultAbsoluteExpiration)
                 };
             }

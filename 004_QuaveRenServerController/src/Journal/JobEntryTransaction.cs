@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Journal;
+using JobEntryPriority = QuaveRen.Server.Controller.Data.JobEntryPriority;
 
 namespace QuaveRen.Server.Controller.Journal
 {

@@ -14,7 +14,7 @@ namespace QuaveRen.Server.Controller.Journal
     /// <summary>
     /// Implements <see cref="Journal.IJobQueue"/>
     /// </summary>
-    internal class JobQueue : Journal.IJobQueue
+    internal class JobQueue : Journal.IJobQueue, Journal.IJournal, Journal.IJournalWatcher
     {
         /// <summary>
         /// Job queue data source
@@ -277,7 +277,7 @@ namespace QuaveRen.Server.Controller.Journal
                 reportId = reportId.Split('.')[0];
                 // locate target policy for permissions to the report
                 var policy = _scheduler.Select(new TargetPolicyQuery(reportId))
-                    .FirstOrDefault(x => x.Schedule == null && x.PolicyType != Scheduling.PolicyType.Report);
+                    .FirstOrDefault(x => x.Schedule == null && x.PolicyType != Server.Scheduling.PolicyType.Report);
                 // if policy does not exist or is new
                 if ((policy == null) || (policy.ModifiedDate > origin))
                 {

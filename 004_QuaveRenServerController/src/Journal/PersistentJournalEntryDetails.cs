@@ -12,6 +12,7 @@ namespace QuaveRen.Server.Controller.Journal {
     internal class PersistentJournalEntryDetails : IJournalEntryDetails {
         private readonly ITaskResult _taskResult;
         private readonly IJob _job;
+        private readonly Guid _taskId;
 
         /// <summary>
         /// Constructor.
@@ -39,6 +40,27 @@ namespace QuaveRen.Server.Controller.Journal {
             }
 
             _job = job;
+        }
+
+        /// <summary>
+        /// Constructor.
+        /// </summary>
+        /// <param name="job">The job.</param>
+        /// <param name="taskId">The task whose result the details hold.</param>
+        /// <param name="taskResult">Result of the task, could be null.</param>
+        public PersistentJournalEntryDetails(IJob job, Guid taskId, ITaskResult taskResult) {
+            _job = job;
+            _taskId = taskId;
+            _taskResult = taskResult;
+        }
+
+        /// <summary>
+        /// Gets the id of the task whose result the details hold.
+        /// </summary>
+        public Guid TaskId {
+            get {
+                return _taskId;
+            }
         }
 
         /// <summary>

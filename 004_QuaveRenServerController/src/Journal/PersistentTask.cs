@@ -4,7 +4,6 @@ using System.Linq;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Controller.Scheduling;
-using QuaveRen.Server.Utility.IO;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Extensions;
 
@@ -151,15 +150,15 @@ namespace QuaveRen.Server.Controller.Journal
       // the configured default absolute expiration.
       ICachePolicy responseCachePolicy = response != null && response.CachePolicy != null
         ? response.CachePolicy
-        : new CachePolicy
+        : new Implementation.CachePolicy
           {
-            Priority = Caching.CacheItemPriority.Default,
+            Priority = Server.Caching.CacheItemPriority.Default,
             Expiration = new Implementation.ExpirationRule(
               Settings.CacheDefaultAbsoluteExpiration, null)
           };
 
       // A cache policy without an expiration rule gets a rule with no limits rather than failing.
-      var responseExpirationRule = responseCachePolicy.Expiration ?? new Implementation.ExpirationRule(null, null);
+      var responseExpirationRule = responseCachePolicy.Expiration ?? new Implementation.ExpirationRule((TimeSpan?)null, null);
 
       // If the rule yields null or a value of another type, an empty Expiration is used instead.
       Expiration expirationResponse = responseExpirationRule.CreateExpiration(cacheOrigin) as Expiration ?? new Expiration(null, null);

@@ -6,6 +6,7 @@ using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Controller.Resources;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
+using JobEntry = QuaveRen.Server.Controller.Data.JobEntry;
 
 namespace QuaveRen.Server.Controller.Journal
 {

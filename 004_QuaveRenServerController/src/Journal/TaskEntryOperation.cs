@@ -78,6 +78,7 @@ namespace QuaveRen.Server.Controller.Journal
                 case TaskEntryStatus.Aborted:   return OperationStatus.Error;
                 case TaskEntryStatus.Accomplished: return OperationStatus.Finished;
                 case TaskEntryStatus.Cancelled: return OperationStatus.Cancelled;
+                case TaskEntryStatus.FailedOnFirstAttempt:
                 case TaskEntryStatus.Failed:    return OperationStatus.Failed;
 
                 default:

@@ -116,7 +116,7 @@ namespace QuaveRen.Server.Controller.Journal
         }
 
         /// <summary>
-        /// Completed and cancelled transactions leave the list. Any status not listed here throws.
+        /// Completed, cancelled and aborted transactions leave the list. Any status not listed here throws.
         /// </summary>
         private void OnTransactionStatusChanged(Transaction transaction)
         {
@@ -130,6 +130,7 @@ namespace QuaveRen.Server.Controller.Journal
 
                 case TransactionStatus.Completed:
                 case TransactionStatus.Cancelled:
+                case TransactionStatus.Aborted:
                     lock (_syncRoot)
                     {
                         transaction.StatusChanged -= OnTransactionStatusChanged;
@@ -175,12 +176,12 @@ namespace QuaveRen.Server.Controller.Journal
                 // ReSharper disable once PossibleMultipleEnumeration. Materialized beforehand
                 var items =
                     _source
-                        .Query(
+                        .Query<JobEntry, JobEntry[]>(
                             entries =>
                                 entries
-                                    .Where(x => x.JobEntryStatus != JobEntryStatus.Accomplished &&
-                                                x.JobEntryStatus != JobEntryStatus.Aborted &&
-                                                x.JobEntryStatus != JobEntryStatus.Cancelled)
+                                    .Where(x => x.JobEntryStatus != (byte)JobEntryStatus.Accomplished &&
+                                                x.JobEntryStatus != (byte)JobEntryStatus.Aborted &&
+                                                x.JobEntryStatus != (byte)JobEntryStatus.Cancelled)
                                     .ToArray())
                         // ReSharper disable once PossibleMultipleEnumeration. Materialized beforehand
                         .Select(x =>
@@ -204,11 +205,11 @@ namespace QuaveRen.Server.Controller.Journal
         {
             // ReSharper disable once PossibleMultipleEnumeration
             var jobEntries =
-                _source.Query(
+                _source.Query<JobEntry, JobEntry[]>(
                     entries =>
                             entries
-                                .Where(x => x.JobEntryStatus == JobEntryStatus.Faulted ||
-                                            x.JobEntryStatus == JobEntryStatus.Started)
+                                .Where(x => x.JobEntryStatus == (byte)JobEntryStatus.Faulted ||
+                                            x.JobEntryStatus == (byte)JobEntryStatus.Started)
                                 .ToArray());
 
             _source.Chain(source =>
@@ -219,7 +220,7 @@ namespace QuaveRen.Server.Controller.Journal
                     // item's id.
                     var jobId = item.Id;
                     source.Update((JobEntry x) => x.Id == jobId, x => { x.Status = JobEntryStatus.Queued; });
-                    source.Update((TaskEntry x) => x.JobEntry.Id == jobId && (x.TaskEntryStatus == TaskEntryStatus.Aborted || x.TaskEntryStatus == TaskEntryStatus.Executing), x => { x.Status = TaskEntryStatus.Pending; });
+                    source.Update((TaskEntry x) => x.JobEntry.Id == jobId && (x.TaskEntryStatus == (byte)TaskEntryStatus.Aborted || x.TaskEntryStatus == (byte)TaskEntryStatus.Executing), x => { x.Status = TaskEntryStatus.Pending; });
                 }
             });
         }

@@ -13,7 +13,7 @@ using QuaveRen.Server.Security;
 using QuaveRen.Server.Storage;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Controller.Licensing;
-using SerializationExtension = QuaveRen.Server.Servicing.SerializationExtension;
+using SerializationExtension = QuaveRen.Server.SerializationExtension;
 
 namespace QuaveRen.Server.Controller.Migration
 {

@@ -2,8 +2,6 @@ using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
-using QuaveRen.Server.Utility;
-using QuaveRen.Server.Controller.Reporting;
 using DataSourceOperation = QuaveRen.Server.Controller.Data.DataSourceOperation;
 
 namespace QuaveRen.Server.Controller.PerformanceCounters

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Execution;
-using QuaveRen.Server.Utility;
 using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Implementation;
 using Agent = QuaveRen.Server.Controller.Data.Agent;
@@ -197,16 +196,16 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
         private static Expression<Func<TaskEntry, bool>> IsActiveTask()
         {
             return (x) =>
-                   (x.TaskEntryStatus == TaskEntryStatus.Running);
+                   (x.TaskEntryStatus == (byte)TaskEntryStatus.Running);
         }
 
         private static Expression<Func<JobEntry, bool>> IsJobQueuedOrActive()
         {
             return (x) =>
                    (
-                       x.JobEntryStatus == JobEntryStatus.Error ||
-                       x.JobEntryStatus == JobEntryStatus.Queued ||
-                       x.JobEntryStatus == JobEntryStatus.Running
+                       x.JobEntryStatus == (byte)JobEntryStatus.Error ||
+                       x.JobEntryStatus == (byte)JobEntryStatus.Queued ||
+                       x.JobEntryStatus == (byte)JobEntryStatus.Running
                    );
         }
 

@@ -2,6 +2,7 @@ using System;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Controller.Caching;
 using QuaveRen.Server.Remoting.Controller;
+using QuaveRen.Server.Remoting.Runner;
 using Expiration = QuaveRen.Server.Implementation.Expiration;
 
 namespace QuaveRen.Server.Controller.Remoting
@@ -11,7 +12,7 @@ namespace QuaveRen.Server.Controller.Remoting
 		/// <summary>
 		/// Only sliding and absolute expirations convert; any other kind throws ArgumentException.
 		/// </summary>
-		public static IExpiration FromDataContract(this global::QuaveRen.Server.Caching.Expiration expiration)
+		public static IExpiration FromDataContract(this global::QuaveRen.Server.Remoting.Runner.Expiration expiration)
 		{
 			if (expiration is SlidingExpiration)
 			{

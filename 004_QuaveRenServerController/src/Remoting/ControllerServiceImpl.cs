@@ -8,20 +8,22 @@ using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Execution;
-using QuaveRen.Server.Extensibility.Journal;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Journal;
 using QuaveRen.Server.Licensing;
-using QuaveRen.Server.Object.Authentication;
-using QuaveRen.Server.Object.Systems;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Security;
-using QuaveRen.Server.Security.Entities;
-using QuaveRen.Server.Security.Principal;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;
+using QuaveRen.Server.Remoting.Extensions;
+using CacheItemPriority = QuaveRen.Server.Caching.CacheItemPriority;
+using ConfigurationSection = QuaveRen.Server.Remoting.Controller.ConfigurationSection;
+using Expiration = QuaveRen.Server.Remoting.Runner.Expiration;
+using JournalEntry = QuaveRen.Server.Remoting.Controller.JournalEntry;
+using PolicyInstanceQuery = QuaveRen.Server.Implementation.PolicyInstanceQuery;
+using QuaveRen.Server.Controller.Management;
 
 namespace QuaveRen.Server.Controller.Remoting
 {
@@ -856,7 +858,7 @@ namespace QuaveRen.Server.Controller.Remoting
             {
                 try
                 {
-                    return With<IConfiguration, IDictionary<string, string>>(x => x.Get(section));
+                    return With<IConfiguration, IDictionary<string, string>>(x => x.Get(section.FromDataContract()));
                 }
                 catch (Exception e)
                 {
@@ -879,7 +881,7 @@ namespace QuaveRen.Server.Controller.Remoting
             {
                 try
                 {
-                    With<IConfiguration>(x => x.Set(section, settings));
+                    With<IConfiguration>(x => x.Set(section.FromDataContract(), settings));
                 }
                 catch (Exception e)
                 {

@@ -160,7 +160,7 @@ namespace QuaveRen.Server.Controller.Remoting
 			throw new ArgumentOutOfRangeException("priority");
 		}
 
-		private static Task ToDataContract(this Execution.ITaskDefinition taskDefinition, string accessionCode)
+		private static Task ToDataContract(this QuaveRen.Server.Execution.ITaskDefinition taskDefinition, string accessionCode)
 		{
 			var properties = taskDefinition.GetProperties();
 			// Outgoing tasks carry an empty Guid and the job's accession code instead of an
@@ -168,7 +168,7 @@ namespace QuaveRen.Server.Controller.Remoting
 			return new Task(Guid.Empty, accessionCode, properties, "");
 		}
 
-		private static Execution.ITaskDefinition FromDataContract(this Task task)
+		private static QuaveRen.Server.Execution.ITaskDefinition FromDataContract(this Task task)
 		{
 			return task.Definition.FromProperties();
 		}

@@ -8,7 +8,7 @@ using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;
-using TeslaDb.Common.Security;
+using QuaveRen.Server.Controller.Management;
 using TeslaDb.Linq;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 using PolicyHistoryEntry = QuaveRen.Server.Remoting.Controller.PolicyHistoryEntry;

@@ -29,7 +29,7 @@ namespace QuaveRen.Server.Controller.Remoting
 			// says.
 			if (contract.Schedule != null && contract.Schedule.RecurrenceSet != null)
 			{
-				policy.Schedule = contract.Schedule;
+				policy.Schedule = new Implementation.Schedule { Enabled = contract.Schedule.Enabled, RecurrenceSet = contract.Schedule.RecurrenceSet };
 			}
 			else
 			{
@@ -55,7 +55,7 @@ namespace QuaveRen.Server.Controller.Remoting
 
 			if (contract.CachePolicy != null)
 			{
-				policy.CachePolicy = new CachePolicy
+				policy.CachePolicy = new Implementation.CachePolicy
 				{
 					Priority = contract.CachePolicy.Priority,
 					Expiration = new ExpirationRule(contract.CachePolicy.AbsoluteExpirationAppendage, contract.CachePolicy.SlidingExpiration)
@@ -106,7 +106,7 @@ namespace QuaveRen.Server.Controller.Remoting
 
 			if (policy.Schedule != null)
 			{
-				contractPolicy.Schedule = new Schedule
+				contractPolicy.Schedule = new contract.Schedule
 				{
 					Enabled = policy.Schedule.Enabled,
 					RecurrenceSet = policy.Schedule.RecurrenceSet
@@ -128,7 +128,7 @@ namespace QuaveRen.Server.Controller.Remoting
 
 			if (policy.CachePolicy != null)
 			{
-				contractPolicy.CachePolicy = new Caching.CachePolicy
+				contractPolicy.CachePolicy = new contract.CachePolicy
 				{
 					Priority = policy.CachePolicy.Priority
 				};

@@ -7,7 +7,7 @@ namespace QuaveRen.Server.Controller.Scheduling
     /// Policy query keyed by target id and accession code. Both values are kept as given; null is
     /// not rejected.
     /// </summary>
-    internal class AccessionCodePolicyQuery : PolicyQuery<IPolicy>
+    internal class AccessionCodePolicyQuery : Implementation.PolicyQuery<IPolicy>
     {
         private readonly string _targetId;
         private readonly string _accessionCode;

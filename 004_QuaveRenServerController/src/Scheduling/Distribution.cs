@@ -95,7 +95,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 
         #region Public
 
-        public void Save(ScheduleDataContext dc, Policy policy)
+        public void Save(ScheduleDataContext dc, Data.Policy policy)
         {
             // remove garbage
             if (_storage != null)

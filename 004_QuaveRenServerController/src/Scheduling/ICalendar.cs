@@ -14,10 +14,10 @@ namespace QuaveRen.Server.Controller.Scheduling
         /// <summary>
         /// Insert, Update and Remove each run against the caller's data context.
         /// </summary>
-        void Insert(ScheduleDataContext dc, Schedule schedule, RecurrenceSet value);
+        void Insert(ScheduleDataContext dc, Data.Schedule schedule, RecurrenceSet value);
 
-        void Update(ScheduleDataContext dc, Schedule schedule, RecurrenceSet value);
+        void Update(ScheduleDataContext dc, Data.Schedule schedule, RecurrenceSet value);
 
-        void Remove(ScheduleDataContext dc, Schedule schedule, RecurrenceSet value);
+        void Remove(ScheduleDataContext dc, Data.Schedule schedule, RecurrenceSet value);
     }
 }

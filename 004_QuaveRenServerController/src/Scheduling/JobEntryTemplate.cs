@@ -4,6 +4,7 @@ using QuaveRen.Server.Journal;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Serialization;
 using Schedule = QuaveRen.Server.Controller.Data.Schedule;
+using JobEntryPriority = QuaveRen.Server.Journal.JobEntryPriority;
 
 namespace QuaveRen.Server.Controller.Scheduling
 {
@@ -153,7 +154,7 @@ namespace QuaveRen.Server.Controller.Scheduling
         /// record is created only when a replacement was assigned; when the stored view has been
         /// replaced by null, the record is deleted.
         /// </summary>
-        public void Save(ScheduleDataContext dc, Policy policy)
+        public void Save(ScheduleDataContext dc, Data.Policy policy)
         {
             // remove garbage
             if (_storage != null)

@@ -6,6 +6,7 @@ using QuaveRen.Server.Documents;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Scheduling;
+using Job = QuaveRen.Server.Implementation.Job;
 
 namespace QuaveRen.Server.Controller.Scheduling
 {
@@ -16,9 +17,9 @@ namespace QuaveRen.Server.Controller.Scheduling
     /// </summary>
     internal class PolicyComparer : IEquatable<IPolicy>
     {
-        private readonly Policy _policy;
+        private readonly Data.Policy _policy;
 
-        public PolicyComparer(Policy policy)
+        public PolicyComparer(Data.Policy policy)
         {
             _policy = policy;
         }
@@ -279,10 +280,10 @@ namespace QuaveRen.Server.Controller.Scheduling
         {
             private static readonly BinaryFormatter Serializer = new BinaryFormatter();
 
-            private readonly JobEntryTemplate _jobEntryTemplate;
+            private readonly Data.JobEntryTemplate _jobEntryTemplate;
             private readonly Job _job;
 
-            public JobEntryTemplateComparer(JobEntryTemplate template)
+            public JobEntryTemplateComparer(Data.JobEntryTemplate template)
             {
                 _jobEntryTemplate = template;
                 if (_jobEntryTemplate != null)

@@ -189,7 +189,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 												  policyId: policy.Id,
 												  policyName: policy.Name,
 												  targetId: policy.TargetId,
-                                                  recentFromCache: JobQueue.Convert(x.JobRequestStatus, x.JobEntryStatus) == JournalEntryStatus.Succeeded && !IsExistsInCache(policy.Name, JobEntryDetails.FromBytes(x.Details)),
+                                                  isExpired: JobQueue.Convert(x.JobRequestStatus, x.JobEntryStatus) == JournalEntryStatus.Succeeded && !IsExistsInCache(policy.Name, JobEntryDetails.FromBytes(x.Details)),
 												  journalEntry: new Implementation.JournalEntry
 												  {
 													  Id = x.Id,

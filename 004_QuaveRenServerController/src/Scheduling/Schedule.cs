@@ -114,7 +114,7 @@ namespace QuaveRen.Server.Controller.Scheduling
         /// Calendar changes run after SaveChanges. Enabled turning on inserts entries, turning off
         /// removes them, and staying on updates them.
         /// </summary>
-        public void Save(ScheduleDataContext dc, Policy policy)
+        public void Save(ScheduleDataContext dc, Data.Policy policy)
         {
             if (_storage != null)
             {

@@ -6,7 +6,6 @@ using QuaveRen.Server.Controller.Resources;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Journal;
 using QuaveRen.Server.Licensing;
-using QuaveRen.Server.Licensing.Proxy;
 using QuaveRen.Server.Scheduling;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 using JobEntry = QuaveRen.Server.Implementation.JobEntry;
@@ -59,7 +58,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 			// A query that can already run against persisted policies is used as is. Any other
 			// query is wrapped in a PolicyQuery.
 			IPersistentQuery<Data.Policy, TResult> policyQuery = query as IPersistentQuery<Data.Policy, TResult> ??
-				new PolicyQuery<TResult>(_lock, _calendar, _journalSource, query, _serviceProvider.Get<Caching.ICacheProvider>());
+				new PolicyQuery<TResult>(_lock, _calendar, _journalSource, query, _serviceProvider.Get<Server.Caching.ICacheProvider>());
 
 			using (ScheduleDataContext dataSource = new ScheduleDataContext())
 			{

@@ -21,6 +21,16 @@ namespace QuaveRen.Server.Auditing
         GetDataSourceSchema,
         PrintReport,
         GetQuerySchema,
+        RenderReport,
+        Render,
+        ExportReport,
+        Export,
+        ExportParameters,
+        Normal,
+        Print,
+        Printing,
+        RequestReport,
+        ResourceCreation
     }
 
     [System.Serializable]
@@ -42,5 +52,8 @@ namespace QuaveRen.Server.Auditing
         Scheduler,
         RestApi,
         WebDesigner,
+        Runner,
+        Printing,
+        REST
     }
 }

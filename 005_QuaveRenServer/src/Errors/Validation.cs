@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Resources;
+using System.Linq;
+using QuaveRen.Server.Extensions;
 
 namespace QuaveRen.Server.Errors
 {
@@ -45,6 +47,14 @@ namespace QuaveRen.Server.Errors
         }
 
         public bool HasFatalErrors { get; set; }
+
+        /// <summary>
+        /// The resource name and inserts of the message, for a result made from a resource, so
+        /// that a ValidationException can carry the message localized.
+        /// </summary>
+        internal string MessageResourceName { get; private set; }
+
+        internal object[] MessageInserts { get; private set; }
 
         public List<ErrorInfo> ErrorsInfo
         {
@@ -103,7 +113,27 @@ namespace QuaveRen.Server.Errors
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0", Justification = "Check is done inside")]
         public static ValidationResult FatalError(ResourceManager resourceManager, string errorCode, params object[] parameters)
         {
-            return FatalError(resourceManager.GetString(errorCode), errorCode, parameters);
+            var result = FatalError(resourceManager.GetString(errorCode), errorCode, parameters);
+            result.MessageResourceName = errorCode;
+            result.MessageInserts = parameters;
+            return result;
+        }
+
+        /// <summary>
+        /// A fatal result from an exception: the messages in its data ("Errors", else "Error"),
+        /// else its message.
+        /// </summary>
+        public static ValidationResult FromException(Exception exception)
+        {
+            if (exception.Data.Contains("Errors"))
+            {
+                return FatalError(((IEnumerable<string>)exception.Data["Errors"]).ToArray());
+            }
+            if (exception.Data.Contains("Error"))
+            {
+                return FatalError(exception.Data["Error"].ToString());
+            }
+            return FatalError(exception.Message);
         }
 
         public static ValidationResult FatalError(string message, string errorCode, params object[] parameters)
@@ -123,6 +153,10 @@ namespace QuaveRen.Server.Errors
         public ValidationException(ValidationResult validationResult) : base(string.Join("\\n", validationResult.Errors))
         {
             Result = validationResult;
+            if (validationResult.MessageResourceName != null)
+            {
+                this.AddLocalizedMessage(validationResult.MessageResourceName, validationResult.MessageInserts);
+            }
         }
 
         public ValidationException(string message) : base(message)

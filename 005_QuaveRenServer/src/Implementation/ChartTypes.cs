@@ -6,12 +6,23 @@ namespace QuaveRen.Server.Implementation
         Day,
         Month,
         MonthFixedYear,
-        Year
+        Year,
+        None = DateTime,
+        Normal = DateTime,
+        Future = DateTime,
+        Date = Day,
+        Calendar = Day
     }
 
     public enum ReportEngineType : byte
     {
         QuaveRen,
-        Stryker
+        Stryker,
+        QuaveRen8 = QuaveRen,
+        ARDX = QuaveRen,
+        AR = QuaveRen,
+        PageReport = Stryker,
+        DDR = Stryker,
+        DDRceport = Stryker
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using QuaveRen.Server.Extensibility.Tasks;
 using Newtonsoft.Json;
 using QuaveRen.Server.Execution;
 

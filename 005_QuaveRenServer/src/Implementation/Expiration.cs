@@ -17,7 +17,7 @@ namespace QuaveRen.Server.Implementation
 		private readonly DateTime _absolute;
 		private readonly TimeSpan _sliding;
 
-		public Expiration(DateTime? absolute, TimeSpan? sliding)
+		public Expiration(DateTime? absolute = null, TimeSpan? sliding = null)
 		{
 			// Null arguments map to these markers, so Absolute and Sliding are never null.
 			_absolute = (absolute != null) ? absolute.Value : NoAbsoluteExpiration;

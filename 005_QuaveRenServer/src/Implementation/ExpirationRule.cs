@@ -15,7 +15,7 @@ namespace QuaveRen.Server.Implementation
 			SlidingExpiration = (slidingExpiration != null) ? TimeSpan.FromTicks(slidingExpiration.Value) : (TimeSpan?)null;
 		}
 
-		public ExpirationRule(TimeSpan? absoluteExpirationAppendage, TimeSpan? slidingExpiration)
+		public ExpirationRule(TimeSpan? absoluteExpirationAppendage = null, TimeSpan? slidingExpiration = null)
 		{
 			AbsoluteExpirationAppendage = absoluteExpirationAppendage;
 			SlidingExpiration = slidingExpiration;

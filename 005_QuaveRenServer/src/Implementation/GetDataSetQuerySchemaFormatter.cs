@@ -1,6 +1,5 @@
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.Server.Execution;
-using QuaveRen.Server.Extensibility.Tasks;
 using Newtonsoft.Json;
 
 namespace QuaveRen.Server.Implementation

@@ -9,5 +9,9 @@ namespace QuaveRen.Server.Implementation
     [Serializable]
     public class PopulateParametersTask : ReportTask
     {
+        /// <summary>
+        /// Whether the report is kept in the store (not a temporary one).
+        /// </summary>
+        public bool IsReportPersistent { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using QuaveRen.Server.Execution;
+using QuaveRen.Server.Serialization.Tasks;
 
 namespace QuaveRen.Server.Implementation
 {
@@ -10,7 +11,15 @@ namespace QuaveRen.Server.Implementation
     internal class PopulateParametersTaskFormatter : ReportTaskFormatter<PopulateParametersTask>
     {
         /// <inheritdoc />
+        private const string IsReportPersistentProperty = "IsReportPersistent";
+
         public override string TaskTypeName => "PopulateParameters";
+
+        protected override void SetProperties(PopulateParametersTask task, IDictionary<string, string> properties)
+        {
+            base.SetProperties(task, properties);
+            task.IsReportPersistent = properties.GetValue(IsReportPersistentProperty, false);
+        }
 
         /// <summary>
         /// Enumerates <see cref="PopulateParametersTask"/> properties.
@@ -24,6 +33,10 @@ namespace QuaveRen.Server.Implementation
             foreach (var property in base.EnumerateProperties(task, isAccession))
             {
                 yield return property;
+            }
+            if (!isAccession)
+            {
+                yield return new KeyValuePair<string, string>(IsReportPersistentProperty, task.IsReportPersistent.ToString());
             }
         }
     }

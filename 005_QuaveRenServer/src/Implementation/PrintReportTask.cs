@@ -1,5 +1,4 @@
 using QuaveRen.Server.Execution;
-using QuaveRen.Server.Extensibility.Tasks;
 using QuaveRen.Server.Scheduling;
 
 namespace QuaveRen.Server.Implementation

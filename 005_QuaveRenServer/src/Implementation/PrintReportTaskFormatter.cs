@@ -42,6 +42,15 @@ namespace QuaveRen.Server.Implementation
 			{
 				yield return item;
 			}
+			if (isAccession)
+			{
+				yield break;
+			}
+			yield return new KeyValuePair<string, string>(NameProperty, task.Name);
+			if (task.PrinterOptions != null)
+			{
+				yield return new KeyValuePair<string, string>(PrinterOptionsProperty, JsonConvert.SerializeObject(task.PrinterOptions));
+			}
 		}
 	}
 }

@@ -29,5 +29,10 @@ namespace QuaveRen.Server.Implementation
         /// Amount of pages to render for preview
         /// </summary>
         public int PreviewPages { get; set; }
+
+        /// <summary>
+        /// Whether the report is kept in the store (not a temporary one).
+        /// </summary>
+        public bool IsReportPersistent { get; set; }
     }
 }

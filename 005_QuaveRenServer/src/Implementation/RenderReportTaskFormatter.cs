@@ -5,8 +5,7 @@ using QuaveRen.Server.Serialization.Tasks;
 namespace QuaveRen.Server.Implementation
 {
 	/// <summary>
-	/// Formatter for render tasks; reading fills every render field, writing emits only the base
-	/// properties.
+	/// Formatter for render tasks: the report task properties and the render fields.
 	/// </summary>
 	internal class RenderReportTaskFormatter : ReportTaskFormatter<RenderReportTask>
 	{
@@ -16,6 +15,7 @@ namespace QuaveRen.Server.Implementation
 		private const string ImpersonateRolesProperty = "ImpersonateRoles";
 		private const string FromScheduleProperty = "FromSchedule";
 		private const string PreviewPagesProperty = "PreviewPages";
+		private const string IsReportPersistentProperty = "IsReportPersistent";
 
 		public override string TaskTypeName
 		{
@@ -41,6 +41,7 @@ namespace QuaveRen.Server.Implementation
 			// Missing flags fall back to false and zero preview pages.
 			task.FromSchedule = properties.GetValue(FromScheduleProperty, false);
 			task.PreviewPages = properties.GetValue(PreviewPagesProperty, 0);
+			task.IsReportPersistent = properties.GetValue(IsReportPersistentProperty, false);
 		}
 
 		protected override IEnumerable<KeyValuePair<string, string>> EnumerateProperties(RenderReportTask task, bool isAccession)
@@ -49,6 +50,17 @@ namespace QuaveRen.Server.Implementation
 			{
 				yield return item;
 			}
+			if (isAccession)
+			{
+				yield break;
+			}
+			yield return new KeyValuePair<string, string>(NameProperty, task.Name);
+			yield return new KeyValuePair<string, string>(ExtensionProperty, task.Extension);
+			yield return new KeyValuePair<string, string>(ExtensionSettingsProperty, task.ExtensionSettings.IfNotNull(x => x.EncodeExtensionSettings()));
+			yield return new KeyValuePair<string, string>(ImpersonateRolesProperty, task.ImpersonateRoles.IfNotNull(x => x.JoinEscaped(',')));
+			yield return new KeyValuePair<string, string>(FromScheduleProperty, task.FromSchedule.ToString());
+			yield return new KeyValuePair<string, string>(PreviewPagesProperty, task.PreviewPages.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			yield return new KeyValuePair<string, string>(IsReportPersistentProperty, task.IsReportPersistent.ToString());
 		}
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using QuaveRen.Server.Interop;
+using QuaveRen.Server.Documents;
 
 namespace QuaveRen.Server.Implementation
 {

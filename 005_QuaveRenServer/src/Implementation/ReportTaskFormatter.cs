@@ -50,6 +50,10 @@ namespace QuaveRen.Server.Implementation
             // Writes an empty value under the placeholder key.
             yield return new KeyValuePair<string, string>(PlaceholderProperty, string.Empty);
             yield return new KeyValuePair<string, string>("UrlTemplate", task.UrlTemplate ?? string.Empty);
+            yield return new KeyValuePair<string, string>(UserContextProperty, task.UserContext);
+            yield return new KeyValuePair<string, string>(TenantCodeProperty, task.TenantCode);
+            yield return new KeyValuePair<string, string>(ParametersProperty, task.Parameters.ConvertParametersToJson());
+            yield return new KeyValuePair<string, string>(AllowedAgentsProperty, task.GetAllowedAgentsString());
         }
 
         protected override void SetProperties(TReportTask task, IDictionary<string, string> properties)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using QuaveRen.Server.Extensions;
+using QuaveRen.Server.Runner.Executing;
 
 namespace QuaveRen.Server.Scheduling
 {

@@ -4,6 +4,10 @@ namespace QuaveRen.Server.Scheduling
     {
         Public,
         Role,
-        Private
+        Private,
+        UseReportResources,
+        NoFilter = Public,
+        FilterInCollection = Role,
+        ConstraintToUser = Private
     }
 }

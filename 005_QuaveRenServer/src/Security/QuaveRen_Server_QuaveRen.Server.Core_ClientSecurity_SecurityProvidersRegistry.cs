@@ -10,6 +10,7 @@ using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Servicing;
 using TeslaDb.Common;
 using System.ComponentModel;
+using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 using ConfigurationSection = QuaveRen.Server.Configuration.ConfigurationSection;
 
@@ -30,7 +31,7 @@ namespace QuaveRen.Server.Security
         public const string UserContextPrefix = "UserContext.";
 
         private const string ProviderPathSetting = "SecurityProvidersPath";
-        private const string DefaultProvidersPath = @"..\SecurityProviders";
+        private static readonly string DefaultProvidersPath = Path.Combine("..", "SecurityProviders");
 
         /// <summary>
         /// Saved with no provider prefix, so the config key is exactly "ProviderFactory".

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using QuaveRen.Server.Extensibility.Configuration;
 
 namespace QuaveRen.Server.Security
 {

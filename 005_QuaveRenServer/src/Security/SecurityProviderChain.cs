@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QuaveRen.Server.Extensibility.Contracts.Security;
-using ISecurityProvider=QuaveRen.Server.Extensibility.Contracts.Security.ISecurityProvider;
 
 namespace QuaveRen.Server.Security
 {

@@ -5,13 +5,11 @@ using System.Security.Authentication;
 
 
 using QuaveRen.Server.Diagnostics;
-using QuaveRen.Server.Management;
 using QuaveRen.Server.Servicing;
-using QuaveRen.Server.Users;
-using QuaveRen.Server.Utility.Audit;
 
 using TeslaDb.Common;
 using TeslaDb.Linq;
+using Role = QuaveRen.Server.Security.Domain.Role;
 
 namespace QuaveRen.Server.Security
 {

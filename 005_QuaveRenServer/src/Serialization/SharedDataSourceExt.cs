@@ -1,6 +1,5 @@
 using System.Text;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.Common;
 using QuaveRen.Server.Diagnostics;
 using System;
 using System.IO;

@@ -1,4 +1,3 @@
-using QuaveRen.Server.ServiceModel.Configuration;
 using Akka.Configuration;
 
 namespace QuaveRen.Server.ServiceModel

@@ -24,6 +24,28 @@ namespace QuaveRen.Server.Servicing
             return SendFeedback(configuration, text, recipients, null);
         }
 
+        /// <summary>
+        /// Sends the feedback to the administrators' mailbox: the sender address of the SMTP
+        /// settings. Returns false when it is not set or sending fails.
+        /// </summary>
+        public static bool SendFeedbackToAdministrators(IConfiguration configuration, string text)
+        {
+            if (configuration == null)
+            {
+                throw new System.ArgumentNullException("configuration");
+            }
+
+            string administrators = null;
+            var settings = configuration.Get(ConfigurationSection.ApplicationCredentials);
+            if (settings == null || !settings.TryGetValue(SmtpService.Settings.From, out administrators) || string.IsNullOrEmpty(administrators))
+            {
+                DiagContext.Global.TraceError("The SMTP settings have no sender address to send feedback to.");
+                return false;
+            }
+
+            return SendFeedback(configuration, text, new[] { administrators });
+        }
+
         public static bool SendFeedback(
             IConfiguration configuration,
             string text, 

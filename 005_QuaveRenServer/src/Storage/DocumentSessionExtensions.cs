@@ -20,6 +20,16 @@ namespace QuaveRen.Server.Storage
             return scan.Where(predicate);
         }
 
+        /// <summary>
+        /// The id of the personal role ("user$" + name) of the session's user; throws when it has none.
+        /// </summary>
+        public static int GetCurrentUserRoleId(this IDocumentSession session)
+        {
+            var userRole = Role.UserRolePrefix + session.GetCurrentUser().Name;
+            return session.Impersonate(Users.LocalAdmin).GetCollection<Role>().AsEnumerable()
+                .First(r => string.Equals(r.Name, userRole, StringComparison.OrdinalIgnoreCase)).Id;
+        }
+
         public static IDocumentEnvelope<Documents.Report>[] GetReportsByModelId(this IDocumentSession session, string modelId)
         {
             if (session == null) throw new ArgumentNullException(nameof(session));

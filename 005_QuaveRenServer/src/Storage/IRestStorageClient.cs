@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using QuaveRen.Server.Documents;
 using TeslaDb.Common;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Storage
 {

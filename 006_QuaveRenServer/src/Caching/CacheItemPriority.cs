@@ -12,6 +12,7 @@ namespace QuaveRen.Server.Caching
         [EnumMember] Normal,
         [EnumMember] Low,
         [EnumMember] High,
-        [EnumMember] Permanent
+        [EnumMember] Permanent,
+        Default = Normal
     }
 }

@@ -15,6 +15,18 @@ namespace QuaveRen.Server.Configuration
         [EnumMember] SecurityProvider,
         [EnumMember] Site,
         [EnumMember] Auditing,
-        [EnumMember] ScheduleSecurity
+        [EnumMember] ScheduleSecurity,
+        [EnumMember] Web,
+        [EnumMember] TemporaryResourceUrl,
+
+        // Other names the callers give the same sections.
+        ApplicationCredentials = Smtp,
+        Audit = Auditing,
+        Schedule = ScheduleSecurity,
+        SmtpServerSettings = Smtp,
+        Delivery = Smtp,
+        Notification = Site,
+        Api = Site,
+        DistributionLinks = TemporaryResourceUrl
     }
 }

@@ -11,6 +11,17 @@ namespace QuaveRen.Server.Documents
         /// </summary>
         SpecifiedValues,
         SelectAll,
-        AcceptingDynamicValues
+        AcceptingDynamicValues,
+        Values = SpecifiedValues,
+        Dynamic = AcceptingDynamicValues,
+        Configuration = 3,
+        None = SpecifiedValues,
+        Undefined = SpecifiedValues,
+        Query = SpecifiedValues,
+        Custom = AcceptingDynamicValues,
+        UserInput = AcceptingDynamicValues,
+        Valid = SelectAll,
+        All = SelectAll,
+        DataSource = SelectAll
     }
 }

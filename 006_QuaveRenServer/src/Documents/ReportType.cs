@@ -14,5 +14,25 @@ namespace QuaveRen.Server.Documents
         [EnumMember] SectionReport,
         [EnumMember] PageReport,
         [EnumMember] CodeBasedSectionReport,
+
+        // The names by the rendering engine: Stryker renders page and semantic reports, the
+        // section engine section and code-based reports.
+        Store = PageReport,
+        Transient = SemanticReport,
+        Persistent = SectionReport,
+        Volatile = CodeBasedSectionReport,
+        Semantic = SemanticReport,
+        Subreport = SemanticReport,
+        Stryker = PageReport,
+        Rdl = PageReport,
+        Page = PageReport,
+        Pagination = PageReport,
+        Classic = SectionReport,
+        FreeForm = SectionReport,
+        Standard = SectionReport,
+        Legacy = SectionReport,
+        Ddr = SectionReport,
+        CodeBased = CodeBasedSectionReport,
+        CodeBase = CodeBasedSectionReport
     }
 }

@@ -15,6 +15,17 @@ namespace QuaveRen.Server.Execution
         /// <summary>Indicates shutted down state.</summary>
         [EnumMember] ShuttedDown,
         /// <summary>Indicates uninstalled state.</summary>
-        [EnumMember] Uninstalled
+        [EnumMember] Uninstalled,
+        [EnumMember] Unknown,
+        [EnumMember] Retiring,
+        ShutDown = ShuttedDown,
+        Registration = Installed,
+        Initialized = Installed,
+        Online = Ready,
+        Idle = Ready,
+        Busy = Working,
+        Offline = ShuttedDown,
+        Retired = ShuttedDown,
+        Unregister = Uninstalled
     }
 }

@@ -16,6 +16,8 @@ namespace QuaveRen.Server.Journal
         High,
 
         /// <summary>Indicates immediate priority.</summary>
-        Immediate
+        Immediate,
+        None = -1,
+        Quick = High
     }
 }

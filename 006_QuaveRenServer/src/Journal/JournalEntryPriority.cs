@@ -19,6 +19,8 @@ namespace QuaveRen.Server.Journal
         [EnumMember] High,
 
         /// <summary>Indicates immediate priority.</summary>
-        [EnumMember] Immediate
+        [EnumMember] Immediate,
+        [EnumMember] None = -1,
+        Quick = High
     }
 }

@@ -20,6 +20,17 @@ namespace QuaveRen.Server.Journal
         /// <summary>Indicates failed state.</summary>
         [EnumMember] Failed,
         /// <summary>Indicates unavailable state.</summary>
-        [EnumMember] Unavailable
+        [EnumMember] Unavailable,
+        Completed = Accomplished,
+        Ready = Accomplished,
+        Error = Failed,
+        None = Queued,
+        InProgress = Executing,
+        Canceling = Cancelled,
+        Waiting = Queued,
+        Committed = Accomplished,
+        Succeeded = Accomplished,
+        AbortedCancelled = Cancelled,
+        AbortedFailed = Failed
     }
 }

@@ -9,6 +9,9 @@ namespace QuaveRen.Server.Journal
     public enum MergePolicy
     {
         [EnumMember] Append,
-        [EnumMember] Reuse
+        [EnumMember] Reuse,
+        RequireNewEntry = Append,
+        AllowReuseEntry = Reuse,
+        None = Append
     }
 }

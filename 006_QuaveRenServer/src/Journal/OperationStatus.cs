@@ -12,6 +12,15 @@ namespace QuaveRen.Server.Journal
         Aborted, 
         Accomplished, 
         Cancelled, 
-        Failed
+        Failed,
+        StopRequested,
+        Scheduled = Pending,
+        Running = Executing,
+        Completed = Accepted,
+        Error = Aborted,
+        Finished = Accomplished,
+        Committed = Accomplished,
+        Compensated = Cancelled,
+        Stopped = Failed
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QuaveRen.Server.Journal.FaultHandling;
 
 namespace QuaveRen.Server.Journal
 {

@@ -10,6 +10,16 @@ namespace QuaveRen.Server.Journal
         Executing, 
         Cancelled, 
         Commited, 
-        Aborted
+        Aborted,
+        StopRequested,
+        Active = Pending,
+        Scheduled = Pending,
+        Started = Executing,
+        Running = Executing,
+        Removed = StopRequested,
+        Completing = StopRequested,
+        Committed = Commited,
+        Completed = Commited,
+        Compensated = Commited
     }
 }

@@ -14,6 +14,18 @@ namespace QuaveRen.Server.Licensing {
 		[EnumMember]
 		Trial = 2,
 		[EnumMember]
-		Activated = 3
+		Activated = 3,
+		Unknown = Invalid,
+		[EnumMember]
+		UnsupportedByOSAndOrArchitecture = 4,
+		Licensed = Activated,
+		Official = Activated,
+		Full = Activated,
+		Valid = Activated,
+		Evaluation = Trial,
+		Unlicensed = Invalid,
+		None = Invalid,
+		NotCovered = Invalid,
+		NotFound = Invalid
 	}
 }

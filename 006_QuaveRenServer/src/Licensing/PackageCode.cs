@@ -12,8 +12,17 @@ namespace QuaveRen.Server.Licensing {
 		[EnumMember]
 		TrialEdition = 1,
 		[EnumMember]
-		CoreEdition = 2,
+		ServerCoreEdition = 2,
 		[EnumMember]
-		DesignerAddon = 3
+		DesignerAddon = 3,
+		[EnumMember]
+		Pro = 4,
+		Undefined = Obsolete,
+		Trial = TrialEdition,
+		FreeTrial = TrialEdition,
+		Core = ServerCoreEdition,
+		ReportingServerCore = ServerCoreEdition,
+		Designer = DesignerAddon,
+		WebReportDesignerAddon = DesignerAddon
 	}
 }

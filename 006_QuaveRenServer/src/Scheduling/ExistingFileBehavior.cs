@@ -11,6 +11,7 @@ namespace QuaveRen.Server.Scheduling {
 		[EnumMember]
 		Overwrite = 1,
 		[EnumMember]
-		Increment = 2
+		Increment = 2,
+		AddNumberToFileName = Increment
 	}
 }

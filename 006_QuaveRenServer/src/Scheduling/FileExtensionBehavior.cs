@@ -11,6 +11,7 @@ namespace QuaveRen.Server.Scheduling {
 		[EnumMember]
 		Add = 1,
 		[EnumMember]
-		DontAdd = 2
+		DontAdd = 2,
+		AddOriginal = Add
 	}
 }

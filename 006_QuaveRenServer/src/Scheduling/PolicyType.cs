@@ -21,6 +21,25 @@ namespace QuaveRen.Server.Scheduling {
 		/// </summary>
 		[EnumMember]
 		[System.Obsolete]
-		SendEmailPolicy
+		SendEmailPolicy,
+		Cache = CachePolicy,
+		OneTimeSchedule = ScheduledPolicy,
+		RecurringSchedule = ScheduledPolicy,
+		[EnumMember]
+		ExportReport = 5,
+		[EnumMember]
+		Subscription = 6,
+		[EnumMember]
+		Bursting = 7,
+		[EnumMember]
+		Custom = 8,
+		Report = ScheduledPolicy,
+		ReportPolicy = ScheduledPolicy,
+		Csv = ScheduledPolicy,
+		Schedule = ScheduledPolicy,
+		Regular = CachePolicy,
+		Caching = CachePolicy,
+		Default = SystemScheduledPolicy,
+		Snapshot = HiddenScheduledPolicy
 	}
 }

@@ -10,10 +10,10 @@ namespace QuaveRen.Server.Scheduling {
 		/// <summary>
 		/// A policy is applied during document rendering process. If a policy fails, the document is still rendered.
 		/// </summary>
-		Rendering,
+		Render,
 		/// <summary>
 		/// A policy is applied after document has been rendered. If a policy fails, a user is notified.
 		/// </summary>
-		Printing
+		Print
 	}
 }

@@ -11,6 +11,7 @@ namespace QuaveRen.Server.Security {
 		Read = 0x1,
 		Modify = 0x2,
 		ChangePermission = 0x4,
-		Full = 0x7
+		Full = 0x7,
+		Granted = Read
 	}
 }

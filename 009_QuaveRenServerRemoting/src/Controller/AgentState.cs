@@ -1,11 +1,12 @@
 #region Using directives
 
+using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 #endregion Using directives
 
-namespace QuaveRen.Server.Remoting.Controller
+namespace QuaveRen.Server.Execution
 {
 	/// <summary>
 	/// Describes the current state of an agent.
@@ -13,13 +14,28 @@ namespace QuaveRen.Server.Remoting.Controller
     [DataContract(Namespace = @"http://www.datadynamics.com/quaveren.server/controller")]
     public class AgentState
 	{
+		public AgentState(Guid id, AgentStatus status)
+			: this(id, status, new Dictionary<string, string>())
+		{
+		}
+
+		/// <summary>
+		/// Keeps the given dictionary, so properties added to it later belong to this state.
+		/// </summary>
+		public AgentState(Guid id, AgentStatus status, IDictionary<string, string> properties)
+		{
+			Id = id;
+			Status = status;
+			Properties = properties;
+		}
+
 		#region Public properties
 
 		/// <summary>
 		/// Agent ID.
 		/// </summary>
         [DataMember]
-        public string Id { get; set; }
+        public Guid Id { get; set; }
 
 		/// <summary>
 		/// Agent status.
@@ -34,5 +50,16 @@ namespace QuaveRen.Server.Remoting.Controller
         public IDictionary<string, string> Properties { get; set; }
         
 		#endregion Public properties
+
+		public string this[string key]
+		{
+			get { return Properties[key]; }
+			set { Properties[key] = value; }
+		}
+
+		public bool TryGetValue(string key, out string value)
+		{
+			return Properties.TryGetValue(key, out value);
+		}
 	}
 }

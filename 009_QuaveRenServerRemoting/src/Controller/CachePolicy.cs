@@ -4,6 +4,7 @@ using System;
 using System.Runtime.Serialization;
 
 using QuaveRen.Server.Remoting.Runner;
+using QuaveRen.Server.Caching;
 
 #endregion Using directives
 

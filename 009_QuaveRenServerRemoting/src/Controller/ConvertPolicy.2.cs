@@ -108,7 +108,7 @@ namespace QuaveRen.Server.Remoting.Controller
 
             ITaskResult taskResult = entry.JournalEntry.Details.FromBinaryData<ITaskResult>();
 
-            TaskResult tr = taskResult as TaskResult;
+            Implementation.TaskResult tr = taskResult as Implementation.TaskResult;
             if (tr != null)
             {
                 result.DocumentLink = string.Format("{0}/{1}", ResourceUrlBuilder.GetTemporaryResourceUrl(), tr.PrimaryUrl);

@@ -5,6 +5,7 @@ using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Licensing;
 using QuaveRen.Server.Security;
+using QuaveRen.Server.Remoting.Runner;
 
 namespace QuaveRen.Server.Remoting.Controller
 {

@@ -2,6 +2,7 @@
 
 using System;
 using System.Runtime.Serialization;
+using QuaveRen.Server.Scheduling;
 
 #endregion Using directives
 

@@ -9,7 +9,7 @@ namespace QuaveRen.Server.Remoting.Diagnostics
     {
         private readonly Type[] _fixtures;
 
-        public ConfigurationProvider(Type[] fixtures)
+        public ConfigurationProvider(params Type[] fixtures)
         {
             if (fixtures == null) throw new ArgumentNullException("fixtures");
 

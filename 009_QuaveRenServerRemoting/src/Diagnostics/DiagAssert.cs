@@ -109,6 +109,11 @@ namespace QuaveRen.Server.Remoting.Diagnostics
             }
         }
 
+        public static void That(bool condition, DiagMessage success, DiagMessage failed)
+        {
+            That(condition, success, failed, null);
+        }
+
         public static void That(bool condition, DiagMessage success, DiagMessage failed, DiagMessage information)
         {
             That(() => condition, success, failed, information);
@@ -157,6 +162,11 @@ namespace QuaveRen.Server.Remoting.Diagnostics
         public static void Warning(DiagMessage description, DiagMessage information, string helpCode)
         {
             Add(new DiagnosticTest(DiagnosticTestStatus.Warning, description, new Detail(information), helpCode));
+        }
+
+        public static void Information(DiagMessage description)
+        {
+            Information(description, null);
         }
 
         public static void Information(DiagMessage description, DiagMessage information)

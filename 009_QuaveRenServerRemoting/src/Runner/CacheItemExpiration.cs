@@ -1,6 +1,7 @@
 #region Using directives
 
 using System.ServiceModel;
+using QuaveRen.Server.Caching;
 
 #endregion Using directives
 

@@ -1,5 +1,6 @@
 #region Using directives
 using System.Runtime.Serialization;
+using QuaveRen.Server.Documents;
 
 #endregion Using directives
 

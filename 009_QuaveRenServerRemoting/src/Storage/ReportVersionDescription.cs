@@ -1,6 +1,7 @@
 #region Using directives
 
 using System.Runtime.Serialization;
+using QuaveRen.Server.Documents;
 
 #endregion Using directives
 

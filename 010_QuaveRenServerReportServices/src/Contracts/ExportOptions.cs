@@ -18,6 +18,12 @@ namespace QuaveRen.Server.ReportServices.Contracts
         [DataMember]
         public uint[] ToggleHistory { get; set; }
 
+        /// <summary>
+        /// The interactivity state of a report.
+        /// </summary>
+        [DataMember]
+        public string[] InteractivityState { get; set; }
+
         [DataMember]
         public string Extension { get; set; }
 

@@ -16,5 +16,11 @@ namespace QuaveRen.Server.ReportServices.Contracts
         /// </summary>
         [DataMember]
         public uint[] ToggleHistory { get; set; }
+
+        /// <summary>
+        /// The interactivity state of a report.
+        /// </summary>
+        [DataMember]
+        public string[] InteractivityState { get; set; }
     }
 }

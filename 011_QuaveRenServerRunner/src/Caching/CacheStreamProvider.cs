@@ -17,7 +17,7 @@ namespace QuaveRen.Server.Runner.Caching
         /// applied.
         /// </summary>
         private static readonly IExpiration InitialExpiration =
-            new QuaveRen.Server.Implementation.Expiration(absoluteExpiration: null, slidingExpiration: TimeSpan.FromHours(1));
+            new QuaveRen.Server.Implementation.Expiration(absolute: null, sliding: TimeSpan.FromHours(1));
 
         private readonly ILocalCache _cache;
         private readonly IExpiration _expiration;

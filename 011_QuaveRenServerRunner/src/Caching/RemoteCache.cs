@@ -8,7 +8,7 @@ using QuaveRen.Server.Caching;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Runner;
-using Expiration = QuaveRen.Server.Caching.Expiration;
+using Expiration = QuaveRen.Server.Remoting.Runner.Expiration;
 
 namespace QuaveRen.Server.Runner.Caching
 {

@@ -7,6 +7,7 @@ using QuaveRen.Server.Caching;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Errors;
 using QuaveRen.Server.Runner.Executing;
+using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Runner.Resources;

@@ -6,6 +6,7 @@ using System.Net;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Runner.Executing;
+using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Runner.Resources;
 

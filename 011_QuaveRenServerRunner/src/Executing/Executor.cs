@@ -9,7 +9,6 @@ using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Licensing;
-using QuaveRen.Server.Render;
 using QuaveRen.Server.Runner.Caching;
 using QuaveRen.Server.Runner.Distributing;
 using QuaveRen.Server.Runner.Remoting;
@@ -20,6 +19,8 @@ using GrapeCity.QuaveRen.SectionReportModel;
 using TeslaDb.Common;
 using WorkDefinition = QuaveRen.Server.Implementation.WorkDefinition;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using CacheItemPriority = QuaveRen.Server.Caching.CacheItemPriority;
+using Expiration = QuaveRen.Server.Implementation.Expiration;
 
 namespace QuaveRen.Server.Runner.Executing
 {

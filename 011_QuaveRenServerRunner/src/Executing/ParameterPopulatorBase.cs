@@ -1,6 +1,5 @@
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
-using GrapeCity.QuaveRen.ReportsCore.Parameters;
 using TeslaDb.Common;
 
 namespace QuaveRen.Server.Runner.Executing

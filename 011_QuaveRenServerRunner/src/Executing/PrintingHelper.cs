@@ -6,7 +6,6 @@ using System.Threading;
 using QuaveRen.Server.Scheduling;
 using GrapeCity.QuaveRen.Document;
 using GrapeCity.QuaveRen.Extensibility.Printing;
-using GrapeCity.QuaveRen.PrintExtension;
 
 namespace QuaveRen.Server.Runner.Executing
 {

@@ -5,7 +5,6 @@ using System.Security;
 using System.Security.Permissions;
 using System.Security.Policy;
 using QuaveRen.Server.Diagnostics;
-using QuaveRen.Server.Runner.Extensions;
 using QuaveRen.Server.Runner.Resources;
 
 namespace QuaveRen.Server.Runner.Executing

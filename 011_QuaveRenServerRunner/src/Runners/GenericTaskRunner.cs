@@ -10,7 +10,6 @@ using QuaveRen.Server.Runner.Resources;
 using QuaveRen.Server.Servicing;
 using GrapeCity.QuaveRen.Document;
 using TeslaDb.Common;
-using TeslaDb.Facade.Filter;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 
 namespace QuaveRen.Server.Runner.Runners

@@ -12,6 +12,7 @@ using QuaveRen.Server.Runner.Executing.DataSets;
 using QuaveRen.Server.Runner.Executing.DDR;
 using QuaveRen.Server.Runner.Executing.SemanticModeling;
 using QuaveRen.Server.Servicing;
+using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 
 namespace QuaveRen.Server.Runner.Runners
 {

@@ -10,6 +10,7 @@ using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Licensing;
 using QuaveRen.Server.Runner.Executing;
 using QuaveRen.Server.Servicing;
+using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 
 namespace QuaveRen.Server.Runner.Runners
 {
@@ -40,7 +41,7 @@ namespace QuaveRen.Server.Runner.Runners
 
             // WorkDefinition and LicensingStatus are set before Run, because DoWork reaches both
             // through UsingExecutor.
-            Receive<TeslaNb.Facade.State.Work>(work =>
+            Receive<global::TeslaNb.Facade.State.Work>(work =>
             {
                 var definition = work.Job as WorkDefinition;
                 if (definition == null)
@@ -69,12 +70,12 @@ namespace QuaveRen.Server.Runner.Runners
                 Run();
             });
 
-            Receive<TeslaNb.Facade.Messages.CancelWork>(cancel =>
+            Receive<global::TeslaNb.Facade.Messages.CancelWork>(cancel =>
             {
                 Cancel();
             });
 
-            Receive<TeslaNb.Facade.Messages.CancelRender>((cancelRender) =>
+            Receive<global::TeslaNb.Facade.Messages.CancelRender>((cancelRender) =>
             {
                 CancelRender();
             });
@@ -141,7 +142,7 @@ namespace QuaveRen.Server.Runner.Runners
                 try
                 {
                     // DoWork sees only the render token, so CancelWork never shows up in it.
-                    return new TeslaNb.Facade.Messages.WorkComplete(DoWork(_cancellerRender));
+                    return new global::TeslaNb.Facade.Messages.WorkComplete(DoWork(_cancellerRender));
                 }
                 finally
                 {

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Remoting.Controller;
 using Akka.Actor;
+using Task = System.Threading.Tasks.Task;
 
 namespace QuaveRen.Server.Runner.TeslaNb
 {

@@ -9,6 +9,7 @@ using Akka.Actor;
 using Akka.Configuration;
 using Akka.Configuration.Hocon;
 using Akka.Remote;
+using Settings = QuaveRen.Server.Runner.Resources.Settings;
 
 namespace QuaveRen.Server.Runner.TeslaNb
 {

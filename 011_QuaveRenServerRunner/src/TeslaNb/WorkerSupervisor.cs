@@ -7,10 +7,10 @@ using QuaveRen.Server.Servicing;
 using Akka.Actor;
 using Akka.Event;
 using TeslaNb.Core.Actors;
-using TeslaNb.Core.Facade;
-using TeslaNb.Core.Facade.Extensibility;
 using TeslaNb.Facade.State;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using Settings = QuaveRen.Server.Runner.Resources.Settings;
+using WorkDefinition = QuaveRen.Server.Implementation.WorkDefinition;
 
 namespace QuaveRen.Server.Runner.TeslaNb
 {

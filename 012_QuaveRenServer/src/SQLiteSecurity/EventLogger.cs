@@ -26,5 +26,15 @@ namespace QuaveRen.Server.SQLiteSecurity
 
             Trace.TraceError(info);
         }
+
+        /// <summary>
+        /// Writes a debugging message (such as the command text about to run) to the debug listeners.
+        /// </summary>
+        /// <param name="message">The message.</param>
+        /// <param name="eventSource">The source of the event logging.</param>
+        public static void Debug(string message, string eventSource)
+        {
+            System.Diagnostics.Debug.WriteLine(message, eventSource);
+        }
     }
 }

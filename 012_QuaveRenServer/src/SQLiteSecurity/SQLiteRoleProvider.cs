@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Web.Hosting;
 using QuaveRen.Server.Security;
+using QuaveRen.Server.Controller.Data;
 
 namespace QuaveRen.Server.SQLiteSecurity
 {

@@ -460,5 +460,54 @@ namespace QuaveRen.Server.Storage.Resources {
                 return ResourceManager.GetString("UserNameNotUnique", resourceCulture);
             }
         }
+    
+        
+        internal static string SpecCharsMessage {
+            get {
+                return ResourceManager.GetString("SpecCharsMessage", resourceCulture);
+            }
+        }
+        
+        internal static string DataSourceIsStillUsedInReport {
+            get {
+                return ResourceManager.GetString("DataSourceIsStillUsedInReport", resourceCulture);
+            }
+        }
+        
+        internal static string PrinterIsStillUsed {
+            get {
+                return ResourceManager.GetString("PrinterIsStillUsed", resourceCulture);
+            }
+        }
+        
+        internal static string ImageIsUsed {
+            get {
+                return ResourceManager.GetString("ImageIsUsed", resourceCulture);
+            }
+        }
+        
+        internal static string InvalidHelpUrl {
+            get {
+                return ResourceManager.GetString("InvalidHelpUrl", resourceCulture);
+            }
+        }
+        
+        internal static string DocumentNameContainsSpecialChars {
+            get {
+                return ResourceManager.GetString("DocumentNameContainsSpecialChars", resourceCulture);
+            }
+        }
+        
+        internal static string InvalidEmail {
+            get {
+                return ResourceManager.GetString("InvalidEmail", resourceCulture);
+            }
+        }
+        
+        internal static string ReportsDeleted {
+            get {
+                return ResourceManager.GetString("ReportsDeleted", resourceCulture);
+            }
+        }
     }
 }

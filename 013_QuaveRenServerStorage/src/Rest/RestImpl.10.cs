@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Errors;
 using QuaveRen.Server.Journal;
@@ -14,6 +15,8 @@ using Owin.Routing;
 using TeslaDb.Common;
 using TeslaDb.Server;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using EMailDistribution = QuaveRen.Server.Scheduling.EMailDistribution;
+using Schedule = QuaveRen.Server.Remoting.Controller.Schedule;
 
 namespace QuaveRen.Server.Storage.Rest
 {
@@ -105,8 +108,8 @@ namespace QuaveRen.Server.Storage.Rest
 				ModifiedBy = user.Name,
 				CreationDate = DateTime.UtcNow,
 				ModifiedDate = DateTime.UtcNow,
-				CachePolicy = data.CachePolicy,
-				Schedule = new Schedule { Enabled = false, RecurrenceSet = data.RecurrenceSet },
+				CachePolicy = data.CachePolicy.ConvertTo<Remoting.Controller.CachePolicy>(),
+				Schedule = new Schedule { Enabled = false, RecurrenceSet = data.RecurrenceSet.ConvertTo<Remoting.Controller.RecurrenceSet>() },
 				Distribution = data.DistributionMethod,
 			};
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.Exceptions;
 using QuaveRen.Server.Security;
 using Microsoft.Owin;
 using Newtonsoft.Json.Linq;
@@ -18,6 +17,7 @@ namespace QuaveRen.Server.Storage.Rest
     static partial class RestImpl
     {
 
+        #if false // other product version: its document tree, trash and atom types are missing, and nothing registers it
         public static async Task AtomPost(IOwinContext ctx)
         {
             var input = ctx.ReadJToken();
@@ -25,8 +25,10 @@ namespace QuaveRen.Server.Storage.Rest
 
             await ctx.WriteJson(result);
         }
+        #endif
 
 
+        #if false // other product version: its document tree, trash and atom types are missing, and nothing registers it
         public static async Task AtomQuery(IOwinContext ctx)
         {
             var selectorText = ctx.Request.Query["selector"];
@@ -41,6 +43,7 @@ namespace QuaveRen.Server.Storage.Rest
             var result = ctx.OpenDocumentSession(session => session.AtomQuery(personalQuery, selector));
             await ctx.WriteJson(new { value = result });
         }
+        #endif
 
         public static async Task GetStat(IOwinContext ctx)
         {
@@ -49,13 +52,16 @@ namespace QuaveRen.Server.Storage.Rest
             await ctx.WriteJson(new { value = result });
         }
 
+        #if false // other product version: its document tree, trash and atom types are missing, and nothing registers it
         public static async Task ResetStat(IOwinContext ctx)
         {
             var result = ctx.OpenDocumentSession(CommonQueriesExtensions.ResetStat);
 
             await ctx.WriteJson(result);
         }
+        #endif
 
+        #if false // other product version: its document tree, trash and atom types are missing, and nothing registers it
         public static async Task ExportTag(IOwinContext ctx)
         {
             var tagDocument = ctx.ReadJObject();
@@ -64,7 +70,9 @@ namespace QuaveRen.Server.Storage.Rest
 
             await ctx.WriteJson(result.ToJObject());
         }
+        #endif
 
+        #if false // other product version: its document tree, trash and atom types are missing, and nothing registers it
         /// <summary>
         /// Deletes every listed document and, for folders, everything beneath them. An empty "ids"
         /// array deletes nothing and still returns true.
@@ -110,6 +118,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             await ctx.WriteJson(result);
         }
+        #endif
 
         public static async Task SaveTheme(IOwinContext ctx)
         {

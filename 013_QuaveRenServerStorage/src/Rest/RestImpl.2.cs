@@ -1,18 +1,13 @@
-using QuaveRen.Server.Collections;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Journal;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Controller;
-using QuaveRen.Server.Remoting.Controller.Proxy;
 using QuaveRen.Server.Remoting.Runner;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Serialization;
-using QuaveRen.Server.Storage.Rest.Infrastructure;
-using QuaveRen.Server.Utilities;
-using QuaveRen.Server.Webdrive;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Owin;
@@ -27,19 +22,24 @@ using System.ServiceModel.Description;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
-using QuaveRen.Server.Extensibility.Infrastructure;
 using QuaveRen.Server.Storage.Resources;
-using QuaveRen.Server.Transmission;
 using QuaveRen.Server.Validation;
 using Microsoft.Owin;
 using TeslaDb.Common;
 using TeslaDb.Server;
 using ReportParameter = QuaveRen.Server.Documents.ReportParameter;
+using Job = QuaveRen.Server.Remoting.Controller.Job;
+using PolicyHistoryEntry = QuaveRen.Server.Remoting.Controller.PolicyHistoryEntry;
+using PolicyHistoryQuery = QuaveRen.Server.Remoting.Controller.PolicyHistoryQuery;
+using PolicyInstanceQuery = QuaveRen.Server.Remoting.Controller.PolicyInstanceQuery;
+using PolicyComparsionQuery = QuaveRen.Server.Remoting.Controller.PolicyComparsionQuery;
+using EMailDistribution = QuaveRen.Server.Scheduling.EMailDistribution;
 
 namespace QuaveRen.Server.Storage.Rest
 {
     internal static partial class RestImpl
     {
+        #if false // older copy of ResolveParameters: RestImpl.8.cs holds the one built
         private static async Task<ReportParameterInfo[]> ResolveParameters(IOwinContext ctx, TeslaDb.Common.IDocumentEnvelope<QuaveRen.Server.Documents.Report> report, ReportParameter[] parameters)
         {
             var runner = ctx.Get<IRunnerStrategy>("al:runner.strategy");
@@ -71,6 +71,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             return ParseParameters(xmlDocument.DocumentElement);
         }
+        #endif
 
         private static ReportParameterInfo[] ParseParameters(XmlElement xmlElement)
         {
@@ -145,6 +146,7 @@ namespace QuaveRen.Server.Storage.Rest
             return query;
         }
 
+        #if false // older copy of PollRequest: RestImpl.8.cs holds the one built
         private static async Task<RequestInfo> PollRequest(IControllerService controller, Guid requestId)
         {
             RequestInfo requestInfo = null;
@@ -164,7 +166,9 @@ namespace QuaveRen.Server.Storage.Rest
             }
             return requestInfo;
         }
+        #endif
 
+        #if false // used only by the older PollRequest below it
         private static async Task<RequestInfo> GetRequestInfo(IControllerService controller, Guid requestId)
         {
             var requestQueryResult = await controller.SelectPolicies_D_A(null, new RequestQuery
@@ -183,9 +187,11 @@ namespace QuaveRen.Server.Storage.Rest
             }
             throw new RestException(400);
         }
+        #endif
 
         public static IAppBuilder UseReportsApi(this IAppBuilder app)
         {
+#if false // other version: its shared cache data and reference reports are missing; the handler of RestImpl.9.cs is registered
             app.Route("docs/reports")
                 .Delete(async ctx =>
                 {
@@ -236,8 +242,15 @@ namespace QuaveRen.Server.Storage.Rest
             ;
 
             return app;
+#else
+            app.Route("docs/reports")
+                .Delete(DeleteReportWithMasters);
+
+            return app;
+#endif
         }
 
+        #if false // older copy of DeleteReports: RestImpl.9.cs holds the one built
         private static int DeleteReports(TeslaDb.Common.IDocumentSession session, JObject selector)
         {
             var collection = session.GetCollection<QuaveRen.Server.Documents.Report>();
@@ -278,9 +291,11 @@ namespace QuaveRen.Server.Storage.Rest
 
             return visited.Count;
         }
+        #endif
 
         public static IAppBuilder UseReportSchedulesApi(this IAppBuilder app)
         {
+#if false // other version: its recurrence, distribution and policy-batch types are missing; the handlers of RestImpl.9.cs and RestImpl.10.cs are registered
             app.Route("docs/reports/{id}/schedules")
                 .Get(async ctx =>
                 {
@@ -628,6 +643,24 @@ namespace QuaveRen.Server.Storage.Rest
                 });
 
             return app;
+#else
+            app.Route("docs/reports/{id}/schedules")
+                .Get(GetSchedules);
+            app.Route("docs/reports/{id}/schedules/history")
+                .Get(GetScheduleHistory);
+            app.Route("docs/reports/{id}/schedules/create/{templateId}")
+                .Get(CreateSchedule)
+                .Post(CreateSchedule);
+            app.Route("docs/sharedpolicytemplates/{id}/schedule")
+                .Get(GetScheduleTemplate);
+            app.Route("docs/schedules/{scheduleId}")
+                .Get(GetSchedule)
+                .Delete(DeleteSchedule)
+                .Update(UpdateSchedule);
+            app.Route("docs/schedules/{scheduleId}/history")
+                .Get(GetHistory);
+            return app;
+#endif
         }
 
         private static void ValidatePolicy(IOwinContext ctx, IControllerService controller, Policy policy)
@@ -654,6 +687,7 @@ namespace QuaveRen.Server.Storage.Rest
         }
         
 
+        #if false // older copy of CreateSchedule: RestImpl.10.cs holds the one built
         private static async System.Threading.Tasks.Task CreateSchedule(IOwinContext ctx)
         {
             var id = ctx.Parameters["id"];
@@ -854,6 +888,7 @@ namespace QuaveRen.Server.Storage.Rest
                 Version = typeof(CreateScheduleResult).Namespace == "QuaveRen.Server.Storage.Rest" ? "ReportingService2005" : ((ReportingExtensibility.Rest.v2011.CreateScheduleResult)(object)new CreateScheduleResult()).Version
             });
         }
+        #endif
 
         private static Policy GetPolicy(this IOwinContext context, Guid id)
         {
@@ -920,8 +955,8 @@ namespace QuaveRen.Server.Storage.Rest
                 });
 
                 policy.SharedPolicyTemplateId = schedule.TemplateId;
-                policy.CachePolicy = data.CachePolicy;
-                policy.Schedule.RecurrenceSet = data.RecurrenceSet;
+                policy.CachePolicy = data.CachePolicy.ConvertTo<Remoting.Controller.CachePolicy>();
+                policy.Schedule.RecurrenceSet = data.RecurrenceSet.ConvertTo<Remoting.Controller.RecurrenceSet>();
             }
             if (policy.Distribution is EMailDistribution)
             {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.Exceptions;
-using QuaveRen.Server.Resources;
 using QuaveRen.Server.Security;
-using QuaveRen.Server.Services.Impl;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Servicing;
@@ -14,7 +11,7 @@ using Newtonsoft.Json.Linq;
 using Owin;
 using Owin.Routing;
 using TeslaDb.Common;
-using TeslaDb.Impl;
+using TeslaDb.Server;
 using AccessDeniedException = TeslaDb.Common.AccessDeniedException;
 
 namespace QuaveRen.Server.Storage.Rest
@@ -75,6 +72,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             app.Get("serverinfo", async ctx =>
             {
+                await GetAbout(ctx);
             });
             return app;
         }
@@ -90,32 +88,32 @@ namespace QuaveRen.Server.Storage.Rest
             app.Route("docs/tags")
                 .Get(async (IOwinContext ctx) =>
                 {
-                    
+                    await ctx.WriteJson(GetTags(ctx));
                 })
                 .Post(async (ctx) =>
                 {
-                    
+                    await AddTags(ctx);
                 });
 
             app.Get("docs/tags/count", async (ctx) =>
             {
-                
+                await GetStat(ctx);
             });
 
             app.Route("docs/tags/{id}")
                 .Patch(async (ctx) =>
                 {
-                    
+                    await ctx.WriteJson(PatchTag(ctx));
                 })
                 .Delete(async (ctx) =>
                 {
-                    
+                    await ctx.WriteJson(DeleteTag(ctx));
                 });
 
             app.Route("docs/tags/assign")
                 .Post(async (ctx) =>
                 {
-                    
+                    await ctx.WriteJson(AssignTags(ctx));
                 });
             return app;
         }

@@ -10,7 +10,7 @@ namespace QuaveRen.Server.Storage.Rest
     using System.Threading.Tasks;
     using QuaveRen.Server.Security;
     using Documents;
-    using Extensions;
+    using QuaveRen.Server.Extensions;
     using Microsoft.Owin;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -175,6 +175,8 @@ namespace QuaveRen.Server.Storage.Rest
                 // The handler finishes its work synchronously, so a completed task is returned.
                 return Task.FromResult(0);
             });
+            app.Route("docs/{collection}/upload").Post(Upload);
+            app.Route("docs/{collection}/{id}/upload").Post(Update);
             return app;
         }
 

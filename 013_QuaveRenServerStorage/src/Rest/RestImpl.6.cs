@@ -1,5 +1,6 @@
 using System;
 using QuaveRen.Server.Documents;
+using QuaveRen.Server.Extensibility;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Security;
@@ -15,6 +16,8 @@ using TeslaDb.Common;
 using TeslaDb.Server;
 using TeslaDb.Linq;
 using QuaveRen.Server.Validation;
+using QuaveRen.Server.Errors;
+using Resource = QuaveRen.Server.Documents.Resource;
 using QuaveRen.Server.Validation.Describe;
 using Owin.Routing;
 
@@ -424,7 +427,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             ISecurityProvider securityProvider = LookupService<ISecurityProvider>(ctx);
 
-            var result = ValidateImpl.Validate(document, content, session, securityProvider);
+            var result = ValidateImpl.Validate(document, content, session, () => securityProvider == null ? null : securityProvider.GetUserContext(ctx.GetAuthToken()));
 
             if (result.HasFatalErrors)
             {

@@ -16,6 +16,7 @@ namespace QuaveRen.Server.Storage.Rest
     using QuaveRen.Server.Licensing;
     using QuaveRen.Server.Security;
     using QuaveRen.Server.Servicing;
+    using BugzScout;
 
     using TeslaDb.Server;
 

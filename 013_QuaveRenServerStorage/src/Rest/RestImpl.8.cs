@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.ServiceModel;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Xml;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensibility;
@@ -22,6 +23,8 @@ using Owin.Routing;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Remoting.Extensions;
 using QuaveRen.Server.Scheduling;
+using Job = QuaveRen.Server.Implementation.Job;
+using JournalEntry = QuaveRen.Server.Remoting.Controller.JournalEntry;
 
 namespace QuaveRen.Server.Storage.Rest
 {
@@ -70,9 +73,9 @@ namespace QuaveRen.Server.Storage.Rest
             Name = "[cache]",
             TargetId = id,
             SharedPolicyTemplateId = String.Empty,
-            CachePolicy = new CachePolicy()
+            CachePolicy = new Remoting.Controller.CachePolicy()
             {
-              Priority = CacheItemPriority.Normal,
+              Priority = Caching.CacheItemPriority.Normal,
               AbsoluteExpirationAppendage = expirationTimeSpan,
             },
           };
@@ -87,7 +90,7 @@ namespace QuaveRen.Server.Storage.Rest
           // A stored policy may exist without cache settings; they are created here so the
           // expiration can be set on them.
           if (policy.CachePolicy == null)
-            policy.CachePolicy = new CachePolicy();
+            policy.CachePolicy = new Remoting.Controller.CachePolicy();
 
           policy.CachePolicy.AbsoluteExpirationAppendage = expirationTimeSpan;
 
@@ -108,7 +111,7 @@ namespace QuaveRen.Server.Storage.Rest
     /// <summary>
     /// Expiration appears in the reply only when a policy is present.
     /// </summary>
-    private static async Task WritePolicy(IOwinContext ctx, CachePolicy pol)
+    private static async Task WritePolicy(IOwinContext ctx, Remoting.Controller.CachePolicy pol)
     {
       object result;
 
@@ -177,7 +180,7 @@ namespace QuaveRen.Server.Storage.Rest
         JobEntryPriority.High,
         MergePolicy.None,
         DateTime.Now,
-        new Job(task));
+        new Job(new[] { task }));
 
       var controller = GetController(ctx);
 
@@ -228,7 +231,7 @@ namespace QuaveRen.Server.Storage.Rest
 
     private static async Task<RequestInfo> PollRequest(IControllerService controller, Guid requestId)
     {
-      var request = await GetRequestInfo(controller, requestId);
+      var request = await GetRequest(controller, requestId);
 
       // Completed, Failed and Cancelled are the only states that end the wait; any other state
       // keeps polling, with no upper limit on the number of rounds.
@@ -238,7 +241,7 @@ namespace QuaveRen.Server.Storage.Rest
       {
         await Task.Delay(PollingInterval);
 
-        request = await GetRequestInfo(controller, requestId);
+        request = await GetRequest(controller, requestId);
       }
 
       return request;

@@ -3,53 +3,28 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Xml.Linq;
 using System.Xml;
-using QuaveRen.Server.Authentication.Remoting;
-using QuaveRen.Server.Client;
-using QuaveRen.Server.Storage.Caching;
 using Newtonsoft.Json.Linq;
 using System.Globalization;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Servicing;
-using QuaveRen.Server.Storage.ReportStorage;
 using QuaveRen.Server.Remoting.Storage;
-using QuaveRen.Server.Storage.Auth;
-using QuaveRen.Server.Storage.Feedback;
-using QuaveRen.Server.Storage.Licensing;
-using QuaveRen.Server.Storage.Themes;
-using QuaveRen.Server.Storage.Validation;
-using QuaveRen.Server.Storage.WebDav;
-using QuaveRen.Server.WebApi;
-using QuaveRen.Server.WebApi.Middleware;
 using Microsoft.Owin;
 using TeslaDb;
 using TeslaDb.Client;
 using TeslaDb.Common;
 using Owin;
-using Microsoft.Owin.Security;
 using QuaveRen.Server.Errors;
-using QuaveRen.Server.Rest;
 using QuaveRen.Server.Security;
-using QuaveRen.Server.Storage.Rdl;
 using TeslaDb.Server;
 using Owin.Routing;
-using QuaveRen.Server.Core.Logging;
-using QuaveRen.Server.Core.Utils;
-using QuaveRen.Server.Rest.Extensions;
-using QuaveRen.Server.Rest.Middleware;
-using QuaveRen.Server.Rest.Models;
 using QuaveRen.Server.Scheduling;
-using QuaveRen.Server.Storage.Notification;
-using QuaveRen.Server.Storage.Tenant;
-using QuaveRen.Server.Storage.Theming;
 using QuaveRen.Server.Validation;
-using QuaveRen.Server.Validation.LicenseAuditing;
-using TeslaDb.Skim;
 using Encoding = System.Text.Encoding;
-using FileInfo = QuaveRen.Server.Remoting.Storage.FileInfo;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
@@ -95,6 +70,7 @@ namespace QuaveRen.Server.Storage.Rest
         /// </summary>
         private static IAppBuilder UseAuth(this IAppBuilder app, IServiceProvider serviceProvider)
         {
+#if false // other version: its token operations and access rules are missing; the account handlers of RestImpl.7.cs are registered
             AccountMiddleware.UseAccountsApi(app, async (ctx, account) =>
             {
                 using (var controller = ctx.GetService<IControllerService>())
@@ -109,10 +85,18 @@ namespace QuaveRen.Server.Storage.Rest
             app.Route("accounts/check").Get(ctx => ctx.RequireAccess(-1, RuleType.ManageTokens));
 
             return app;
+#else
+            AccountMiddleware.UseAccountsApi(app, Login(serviceProvider), Logoff(serviceProvider));
+
+            app.Route("accounts/check").Get(ValidateToken(serviceProvider));
+
+            return app;
+#endif
         }
 
         private static IAppBuilder UseBugSubmissionApi(this IAppBuilder app)
         {
+#if false // other version: its bug report and captcha messaging types are missing; the handler of RestImpl.7.cs is registered
             if (app == null)
             {
                 throw new ArgumentNullException("app");
@@ -201,6 +185,15 @@ namespace QuaveRen.Server.Storage.Rest
                     }
                 });
             return app;
+#else
+            if (app == null)
+            {
+                throw new ArgumentNullException("app");
+            }
+
+            app.Route().Post("feedback", FeedbackInquiry);
+            return app;
+#endif
         }
 
         /// <summary>
@@ -214,6 +207,7 @@ namespace QuaveRen.Server.Storage.Rest
         /// </summary>
         private static IAppBuilder UseLicensingApi(this IAppBuilder app)
         {
+#if false // other version: its licence-pack documents and licence client are missing; the handlers of RestImpl.7.cs (controller ILicenseManager) are registered
             app.Route("licenses")
                 .Get(ctx =>
                 {
@@ -380,10 +374,30 @@ namespace QuaveRen.Server.Storage.Rest
                 .Get(deactivateHandler)
                 .Post(deactivateHandler);
             return app;
+#else
+            app.Route("licenses")
+                .Get(GetLicenses)
+                .Post(AddLicense);
+            app.Route("licenses/{id}")
+                .Get(GetLicenseInfo)
+                .Delete(DeleteLicense);
+            app.Route("licenses/{id}/activationKey")
+                .Get(GetActivationKey);
+            app.Route("licenses/{id}/status")
+                .Get(GetLicenseStatus);
+            app.Route("licenses/{id}/activate")
+                .Get(ActivateLicense)
+                .Post(ActivateLicense);
+            app.Route("licenses/{id}/deactivate")
+                .Get(DeactivateLicense)
+                .Post(DeactivateLicense);
+            return app;
+#endif
         }
 
         private static IAppBuilder UseReportCachingApi(this IAppBuilder app)
         {
+#if false // other version: its cache-mode policy and operation types are missing; the handlers of RestImpl.8.cs are registered
             if (app == null)
             {
                 throw new ArgumentNullException("app");
@@ -481,6 +495,12 @@ namespace QuaveRen.Server.Storage.Rest
                         throw new ArsException("PolicyNotFound", "Policy not found");
                     });
             return app;
+#else
+            app.Route("docs/reports/{id}/caching")
+                .Get(WriteCachePolicy)
+                .Update(UpdateCachePolicy);
+            return app;
+#endif
         }
 
         private static QuaveRen.Server.Remoting.Controller.Policy GetCachePolicy(this IOwinContext ctx, string id)
@@ -493,6 +513,7 @@ namespace QuaveRen.Server.Storage.Rest
                 .IfNotNull(x => x.FirstOrDefault(t => t.PolicyType == PolicyType.Caching));
         }
 
+        #if false // other copy of WritePolicy: the caching routes register RestImpl.8.cs's handlers, which call the one there
         private static async Task WritePolicy(IOwinContext ctx, CachePolicy pol)
         {
             var expires = pol.Expiration.Policy == CacheExpirationPolicy.Never ? "never" : pol.Expiration.Policy == CacheExpirationPolicy.AbsoluteMidnight ? "expireAtMidnight" : Math.Ceiling(pol.Expiration.Time.TotalSeconds).ToString();
@@ -500,6 +521,7 @@ namespace QuaveRen.Server.Storage.Rest
                 ctx.Response.WriteJsonAsync(
                     new {pol.Mode, pol.Scope, expires});
         }
+        #endif
 
         private static TimeSpan ParseExpiration(string s)
         {
@@ -543,6 +565,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         private static IAppBuilder UseReportParametersApi(this IAppBuilder app)
         {
+#if false // other version: its helpers (report cache state, parameter XML) are missing; the handlers of RestImpl.8.cs are registered
             app.Route("docs/reports/{id}/parameters")
                 .Get(ctx =>
                 {
@@ -596,6 +619,12 @@ namespace QuaveRen.Server.Storage.Rest
                     return ctx.Response.WithoutCacheHeaders().WriteJsonMetadataAsync(report);
                 });
             return app;
+#else
+            app.Route("docs/reports/{id}/parameters")
+                .Get(RefreshParameters)
+                .Post(UpdateParameters);
+            return app;
+#endif
         }
 
         private static IDocumentEnvelope<Report> GetCurrentReport(IOwinContext ctx)

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using QuaveRen.Server.Errors;
-using QuaveRen.Server.Documents;
 using QuaveRen.Server.ReportExecution.Jobs;
+using QuaveRen.Server.Documents;
 using TeslaDb.Common;
 using TeslaDb.Documents;
 using TeslaDb.Linq;
@@ -33,10 +33,9 @@ namespace QuaveRen.Server.Storage.Triggers
             {
                 var settings = e.Session.GetCollection<ResourceSetting>().Scan().FirstOrDefault();
                 var defaultThemeId = settings?.Value.DefaultThemeId;
-                // Deletion is allowed only when a default theme is configured and this theme is a
-                // different one. With no settings document or no default theme id set, every theme
-                // delete is refused.
-                if (defaultThemeId != null && e.Old.Id != defaultThemeId)
+                // Only the configured default theme cannot be deleted. With no settings document or
+                // no default theme id set, any theme can be deleted.
+                if (defaultThemeId == null || e.Old.Id != defaultThemeId)
                 {
                     return;
                 }

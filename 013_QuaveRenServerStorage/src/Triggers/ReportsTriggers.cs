@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TeslaDb.Client.Expressions;
 using TeslaDb.Common;
-using TeslaDb.Common.Expressions;
 using TeslaDb.Documents;
-using TeslaDb.Facade.Expressions;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Errors;
 using QuaveRen.Server.Remoting.Controller;
@@ -13,6 +10,8 @@ using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Storage.Resources;
 using Newtonsoft.Json.Linq;
 using TeslaDb.Linq;
+using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using Resource = QuaveRen.Server.Documents.Resource;
 
 namespace QuaveRen.Server.Storage.Triggers
 {

@@ -13,7 +13,7 @@ namespace QuaveRen.Server.Storage.Triggers
 			{
 				var tags = ArsDocumentCollections.Tags(e.Session);
 				var tagId = e.Old.Id;
-				var parents = tags.Find(t => t.ChildTags.Contains(tagId)).ToArray();
+				var parents = tags.Find(t => t.ChildTags != null && t.ChildTags.Contains(tagId)).ToArray();
 
 				if (parents != null && parents.Length > 0)
 				{

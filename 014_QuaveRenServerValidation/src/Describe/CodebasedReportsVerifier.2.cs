@@ -6,6 +6,7 @@ namespace QuaveRen.Server.Validation.Describe
     using System.Text;
     using System.Web;
     using QuaveRen.Server.Implementation;
+    using QuaveRen.Server.Scheduling;
     using GrapeCity.QuaveRen;
 
     internal sealed class CodebasedReportsVerifier : IDisposable

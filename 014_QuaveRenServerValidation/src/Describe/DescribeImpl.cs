@@ -28,7 +28,7 @@ namespace QuaveRen.Server.Validation.Describe
             public const string Rdl2010 = "http://schemas.microsoft.com/sqlserver/reporting/2010/01/reportdefinition";
             public const string Rdl2016 = "http://schemas.microsoft.com/sqlserver/reporting/2016/01/reportdefinition";
 
-            public const string SemanticModel = "http://www.datadynamics.com/schemas/2008/9/semanticmodeling";
+            public const string SemanticModel = "http://www.vendor.example/schemas/2008/9/semanticmodeling";
             public const string Style = "http://www.datadynamics.com/sidewinder/style";
             public const string Theme = "http://www.datadynamics.com/sidewinder/theme";
 

@@ -11,7 +11,6 @@ using QuaveRen.Server.Validation.Resources;
 
 using QuaveRen.Server.Servicing;
 using QuaveRen.DataModel.SemanticModeling;
-using QuaveRen.DataModel.SemanticModeling.Common;
 using QuaveRen.DataModel.SemanticModeling.Data;
 using QuaveRen.DataModel.SemanticModeling.Data.Definition;
 using QuaveRen.DataModel.SemanticModeling.Definition;
@@ -22,6 +21,8 @@ using QuaveRen.DataModel.RelationalProvider;
 using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.RelationalProvider.Generation.DataSourceViewTools;
 using QuaveRen.DataModel.SemanticProvider.Compilation;
+using Table = QuaveRen.DataModel.RelationalProvider.Definition.Table;
+using Parameter = QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.Parameter;
 
 namespace QuaveRen.Server.Validation.Validators
 {
@@ -729,7 +730,7 @@ namespace QuaveRen.Server.Validation.Validators
                         // Tables are keyed by the same factory-built binding name used for model
                         // tables below. A duplicate binding name makes ToDictionary throw here.
                         var tablesSchema =
-                            connection.GetDataSourceSchema(SchemaType.Tables).OfType<TableItem>().ToDictionary(
+                            connection.GetDataSourceSchema(SchemaType.TablesWithColumns).OfType<TableItem>().ToDictionary(
                                 x => _bindingProvider.CreateTableBinding(x.Name, x.Schema).Name);
 
                         foreach (var table in tables)

@@ -23,6 +23,10 @@ using System.Xml.Schema;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.ControllerClient;
 using Microsoft.Deployment.WindowsInstaller;
+using AgentRegistration = QuaveRen.Server.Remoting.Controller.AgentRegistration;
+using AgentState = QuaveRen.Server.Execution.AgentState;
+using AgentStatus = QuaveRen.Server.Execution.AgentStatus;
+using IControllerServiceChannel = QuaveRen.Server.Remoting.Controller.IControllerServiceChannel;
 
 namespace Custom
 {
@@ -419,9 +423,7 @@ namespace Custom
                 return;
             }
 
-            PrepareConfigurationServiceClient(serverEndpoint);
-
-            using (var client = new ControllerServiceClient())
+            using (var client = CreateControllerChannel(serverEndpoint))
             {
                 try
                 {
@@ -437,12 +439,7 @@ namespace Custom
                     };
 
                     var registration = client.Register(
-                        new AgentState
-                        {
-                            Id = Guid.Empty.ToString(),
-                            Status = AgentStatus.Installed,
-                            Properties = properties
-                        });
+                        new AgentState(Guid.Empty, AgentStatus.Installed, properties));
 
                     if (string.IsNullOrEmpty(registration.Id) || registration.Id == Guid.Empty.ToString())
                     {
@@ -478,25 +475,11 @@ namespace Custom
 
             try
             {
-                if (string.IsNullOrEmpty(serverEndpoint))
-                {
-                    PrepareLocalServiceClient();
-                }
-                else
-                {
-                    PrepareConfigurationServiceClient(serverEndpoint);
-                }
-
-                using (var client = new ControllerServiceClient())
+                using (var client = CreateControllerChannel(serverEndpoint))
                 {
                     var config = new Dictionary<string, string>();
                     var registration = new AgentRegistration {Id = agentId};
-                    var state = new AgentState
-                    {
-                        Id = agentId,
-                        Status = AgentStatus.Uninstalled,
-                        Properties = config
-                    };
+                    var state = new AgentState(new Guid(agentId), AgentStatus.Uninstalled, config);
 
                     client.Unregister(registration, state);
                 }
@@ -650,6 +633,31 @@ namespace Custom
             }
 
             SaveConfiguration(metadataSet);
+        }
+
+        /// <summary>
+        /// A channel of the controller's current contract. The server endpoint may be the
+        /// controller's mex address: the service is at ControllerService on the same host and port
+        /// (as InitializeAgentEndpoints derives it), with the binding of the address's scheme.
+        /// Without a server endpoint the local controller is used.
+        /// </summary>
+        private static IControllerServiceChannel CreateControllerChannel(string serverEndpoint)
+        {
+            var endpoint = new EndpointAddress("net.pipe://localhost/ControllerService");
+            if (!string.IsNullOrEmpty(serverEndpoint))
+            {
+                using (var reader = XmlReader.Create(new StringReader(serverEndpoint)))
+                {
+                    endpoint = EndpointAddress.ReadFrom(AddressingVersion.WSAddressing10, reader);
+                }
+            }
+
+            var builder = new UriBuilder(endpoint.Uri) { Path = "ControllerService" };
+            var binding = builder.Scheme == "net.pipe"
+                ? (System.ServiceModel.Channels.Binding)new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+                : new NetTcpBinding(SecurityMode.None);
+
+            return new ChannelFactory<IControllerServiceChannel>(binding, new EndpointAddress(builder.Uri)).CreateChannel();
         }
 
         private static void PrepareConfigurationServiceClient(string serverEndpoint)

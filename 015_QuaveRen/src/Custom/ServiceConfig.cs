@@ -43,10 +43,10 @@ namespace Custom
 			}
 			catch (Exception ex)
 			{
-				_logger(string.Format(Custom.Resources.ServiceConfig_InstallService_InstallError_Logger, ex));
+				_logger(string.Format(global::Custom.Resources.ServiceConfig_InstallService_InstallError_Logger, ex));
 
-				var result = TopmostMessageBox.Show(Custom.Resources.ServiceConfig_InstallService_InstallServiceError,
-					Custom.Resources.ServiceConfig_InstallService_Caption,
+				var result = TopmostMessageBox.Show(global::Custom.Resources.ServiceConfig_InstallService_InstallServiceError,
+					global::Custom.Resources.ServiceConfig_InstallService_Caption,
 					MessageBoxButtons.YesNo,
 					MessageBoxIcon.Error);
 
@@ -125,7 +125,7 @@ namespace Custom
 			}
 			catch (Exception ex)
 			{
-				_logger(string.Format(Custom.Resources.ServiceConfig_Sc_ConfigDisplayName_Logger, ex));
+				_logger(string.Format(global::Custom.Resources.ServiceConfig_Sc_ConfigDisplayName_Logger, ex));
 				return ActionResult.NotExecuted;
 			}
 		}
@@ -152,7 +152,7 @@ namespace Custom
 				// the process to exit.
 				var stdOutput = process.StandardOutput.ReadToEnd();
 
-				_logger(string.Format(Custom.Resources.ServiceConfig_ExecuteCommand_LoggerMessage, currentAction, commandName, stdOutput));
+				_logger(string.Format(global::Custom.Resources.ServiceConfig_ExecuteCommand_LoggerMessage, currentAction, commandName, stdOutput));
 
 				exitCode = process.ExitCode;
 				if (exitCode == 0)
@@ -160,11 +160,11 @@ namespace Custom
 					return exitCode;
 				}
 
-				_logger(string.Format(Custom.Resources.ServiceConfig_ExecuteCommand_ExternalFailed_Logger, commandName, process.ExitCode, stdOutput)); 
-				string message = string.Format(Custom.Resources.ServiceConfig_ExecuteCommand_ExternalFailed_UserMessage, currentAction);
+				_logger(string.Format(global::Custom.Resources.ServiceConfig_ExecuteCommand_ExternalFailed_Logger, commandName, process.ExitCode, stdOutput)); 
+				string message = string.Format(global::Custom.Resources.ServiceConfig_ExecuteCommand_ExternalFailed_UserMessage, currentAction);
 				DialogResult result = TopmostMessageBox.Show(
 					message,
-					Custom.Resources.ServiceConfig_InstallService_Caption,
+					global::Custom.Resources.ServiceConfig_InstallService_Caption,
 					MessageBoxButtons.AbortRetryIgnore,
 					MessageBoxIcon.Error);
 

@@ -379,7 +379,7 @@ namespace Custom
 
         private static void SaveTrialToDbInternal(string dataPath)
         {
-            using (var connection = new System.Data.SQLite.SQLiteConnection(string.Format("Data Source={0}\\Controller.db;", dataPath)))
+            using (var connection = new System.Data.SQLite.SQLiteConnection(string.Format("Data Source={0};", System.IO.Path.Combine(dataPath, "Controller.db"))))
             {
                 connection.Open();
 

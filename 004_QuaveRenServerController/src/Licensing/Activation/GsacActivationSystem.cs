@@ -10,9 +10,26 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
     {
         internal const int VendorId = 7;
 
-		public void CreateActivationKey(PackageCode packageId, out string activationKey)
+        private readonly IGsacProduct _product;
+
+        public GsacActivationSystem(IGsacProduct product)
+        {
+            if (product == null)
+                throw new ArgumentNullException("product");
+            _product = product;
+        }
+
+        /// <summary>
+        /// A key of a product this system does not know throws ActivationException.
+        /// </summary>
+        public void ValidateSerialKey(string serialKey)
+        {
+            ExtractPackageCode(serialKey);
+        }
+
+		public string CreateActivationKey()
 	    {
-		    activationKey = Gsac.LicenseApi.GetActivationKey();
+		    return Gsac.LicenseApi.GetActivationKey();
 	    }
 
 	    public void CreateDeactivationKey(PackageCode packageId, string serialKey, string activationKey, out string deactivationKey)
@@ -20,7 +37,7 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
             throw new NotSupportedException();
         }
 
-        public LicenseValidationResult CheckLicense(PackageCode packageId, string serialKey, string activationKey, string licenseKey)
+        public LicenseValidationResult CheckLicense(string serialKey, string activationKey, string licenseKey)
 	    {
 			// A missing activation key or licence key gives an invalid result without calling the
 			// API.
@@ -28,9 +45,12 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
 
 			try
 			{
-				var id = PackageIdToProductId(packageId);
-				var result = Gsac.LicenseApi.CheckLicense(VendorId, (int)id, serialKey, activationKey, licenseKey);
-				return new LicenseValidationResult(result.IsValid,result.IsTrial, result.DaysLeft);
+				// The product the serial key names decides the package, with the licence status.
+				var id = (ProductId)Gsac.ProductKey.Parse(serialKey).ProductId;
+				var result = Gsac.LicenseApi.CheckLicense(_product.VendorId, (int)id, serialKey, activationKey, licenseKey);
+				var checkedResult = new LicenseValidationResult(result.IsValid, result.IsTrial, result.DaysLeft);
+				var status = !checkedResult.IsValid ? LicenseStatus.Invalid : checkedResult.IsExpired ? LicenseStatus.Expired : checkedResult.IsTrial ? LicenseStatus.Trial : LicenseStatus.Full;
+				return new LicenseValidationResult(result.IsValid, result.IsTrial, result.DaysLeft, _product.ResolvePackage(id, status));
 			}
 			catch (ActivationException)
 			{

@@ -1,4 +1,3 @@
-#if NET45 || NET46
 namespace QuaveRen.Server.Controller.Licensing.Activation
 {
     internal interface IActivationSystem
@@ -10,4 +9,3 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
         LicenseValidationResult CheckLicense(string serialKey, string activationKey, string licenseKey);
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if NET45 || NET46
 using QuaveRen.Server.Controller.Licensing.Gsac;
 using QuaveRen.Server.Licensing;
 
@@ -11,4 +10,3 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
         PackageCode ResolvePackage(ProductId productId, LicenseStatus licenseStatus);
     }
 }
-#endif

@@ -1,9 +1,16 @@
+using QuaveRen.Server.Licensing;
+
 namespace QuaveRen.Server.Controller.Licensing.Activation
 {
     struct LicenseValidationResult
     {
-        internal LicenseValidationResult(bool isValid, bool isTrial, int daysLeft) : this()
+        internal LicenseValidationResult(bool isValid, bool isTrial, int daysLeft) : this(isValid, isTrial, daysLeft, PackageCode.Undefined)
         {
+        }
+
+        internal LicenseValidationResult(bool isValid, bool isTrial, int daysLeft, PackageCode package) : this()
+        {
+            Package = package;
             IsValid = isValid;
             IsTrial = isTrial;
             DaysLeft = daysLeft;
@@ -20,5 +27,7 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
 	    public bool IsTrial { get; private set; }
 
         public int DaysLeft { get; private set; }
+
+        public PackageCode Package { get; private set; }
     }
 }

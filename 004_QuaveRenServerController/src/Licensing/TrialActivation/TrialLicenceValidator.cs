@@ -94,14 +94,15 @@ namespace QuaveRen.Server.Controller.Licensing.TrialActivation
         }
         #endregion
 
-        public LicenseValidationResult CheckLicense(PackageCode packageId, string serialKey, string activationKey, string licenseKey)
+        public LicenseValidationResult CheckLicense(string serialKey, string activationKey, string licenseKey)
         {
             var license = GetLicenseFromRegistry();
             if (license == null)
             {
                 return new LicenseValidationResult(false, true, -1);
             }
-            return new LicenseValidationResult(license.Exist && license.Valid, !license.FullFunction, license.DaysLeft);
+            // A trial key licenses the core package.
+            return new LicenseValidationResult(license.Exist && license.Valid, !license.FullFunction, license.DaysLeft, PackageCode.Core);
         }
 
         public bool RequiredForKey(string serialKey)

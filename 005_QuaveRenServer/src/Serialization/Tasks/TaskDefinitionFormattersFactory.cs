@@ -54,6 +54,7 @@ namespace QuaveRen.Server.Serialization.Tasks
 			this.RegisterTaskFormatter<DataSnapshotTask, DataSnapshotTaskFormatter>();
 			this.RegisterTaskFormatter<DataSnapshotSortTask, DataSnapshotSortTaskFormatter>();
 			this.RegisterTaskFormatter<PrintReportTask, PrintReportTaskFormatter>();
+			this.RegisterTaskFormatter<LayoutDocumentTask, LayoutDocumentTaskFormatter>();
 		}
 
 		/// <summary>

@@ -8,6 +8,7 @@ using QuaveRen.Server.Implementation;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using QuaveRen.Server.Journal;
 
 namespace QuaveRen.Server.Serialization.Tasks
 {
@@ -49,7 +50,7 @@ namespace QuaveRen.Server.Serialization.Tasks
 			}
 		}
 
-		public static Dictionary<string, string> ParseExtensionSettings(string value)
+		public static Dictionary<string, string> ParseExtensionSettings(this string value)
 		{
 			// ToDictionary throws if the JSON contains a duplicate key.
 			return value
@@ -57,7 +58,7 @@ namespace QuaveRen.Server.Serialization.Tasks
 				.ToDictionary(x => x.Key, x => x.Value);
 		}
 
-		public static string EncodeExtensionSettings(IDictionary<string, string> extensionSettings)
+		public static string EncodeExtensionSettings(this IDictionary<string, string> extensionSettings)
 		{
 			// Empty keys are dropped and keys sorted, so equal settings always encode to the same
 			// string.
@@ -67,6 +68,21 @@ namespace QuaveRen.Server.Serialization.Tasks
 					.OrderBy(x => x.Key);
 
 			return inputValues.ConvertToJson<IEnumerable<KeyValuePair<string, string>>>();
+		}
+
+		/// <summary>
+		/// The parameters as they make a task's accession code: sorted by name, with dynamic values
+		/// evaluated now, as JSON.
+		/// </summary>
+		public static string GetParametersAccessionCode(this IEnumerable<ReportParameter> parameters)
+		{
+			return JsonConvert.SerializeObject(parameters
+				.OrderBy(x => x.Name)
+				.Select(x => x.Domain != ReportParameterDomain.Dynamic
+					? x
+					: new ReportParameter(x.Name, ReportParameterDomain.Values, x.Values
+						.Select(v => DynamicDateEvaluator.EvaluateAsString(v, DateTime.Now, DateDomain.DateTime, System.Globalization.CultureInfo.InvariantCulture) ?? v)
+						.ToArray())));
 		}
 
 		public static string GetAllowedAgentsString(this ITaskDefinition task)

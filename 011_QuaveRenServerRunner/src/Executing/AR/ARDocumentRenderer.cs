@@ -14,7 +14,6 @@ using GrapeCity.QuaveRen.Document;
 using GrapeCity.QuaveRen.Document.Section;
 using GrapeCity.QuaveRen.Extensibility.Rendering.IO;
 using GrapeCity.QuaveRen.Export.Html;
-using GrapeCity.QuaveRen.Export.Html.Section;
 
 namespace QuaveRen.Server.Runner.Executing.AR
 {

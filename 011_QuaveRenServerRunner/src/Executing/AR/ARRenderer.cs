@@ -11,7 +11,6 @@ using QuaveRen.Server.Runner.Executing.Parameters;
 using QuaveRen.Server.Runner.Remoting;
 using GrapeCity.QuaveRen.Document;
 using GrapeCity.QuaveRen.Document.Section;
-using GrapeCity.QuaveRen.Document.Section.Page;
 using GrapeCity.QuaveRen.SectionReportModel;
 
 namespace QuaveRen.Server.Runner.Executing.AR

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using QuaveRen.Server.ReportConfiguration;
 using QuaveRen.Server.Runner.Resources;
 
 namespace QuaveRen.Server.Runner.Executing.AR
@@ -13,7 +12,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
         /// </summary>
         private readonly Lazy<ReportingConfiguration> _config = new Lazy<ReportingConfiguration>(
             () => new ReportingConfiguration(
-                Configuration.QuaveRen));
+                Resources.Configuration.QuaveRen));
 
         public ReportingConfiguration Config => _config.Value;
 

@@ -177,8 +177,8 @@ namespace QuaveRen.Server.Runner.Executing.AR
 					(
 						name:			resourceName + resourceExtension,
 						mimeType:		resourceMimeType,
-						url:			resourceUriStr,
-						cacheKey:		key
+						uri:			resourceUriStr,
+						cacheId:		key
 					)
 			);
 

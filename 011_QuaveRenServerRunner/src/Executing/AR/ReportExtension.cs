@@ -1,5 +1,4 @@
 using QuaveRen.Server.Security;
-using QuaveRen.Server.Scripting;
 using GrapeCity.QuaveRen;
 
 namespace QuaveRen.Server.Runner.Executing.AR
@@ -23,7 +22,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
                 }
             }
 
-            report.AddNamedItem("UserContext", new ReportUserContext(userVariables));
+            report.AddNamedItem("UserContext", new ReportUserContext(userContext));
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.Runner.References;
 using TeslaDb.Common;
 
 namespace QuaveRen.Server.Runner.Executing.AR

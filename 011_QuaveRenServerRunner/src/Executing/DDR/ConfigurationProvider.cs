@@ -50,7 +50,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         {
             // The built-in settings are the base. An exception thrown while parsing them is not
             // caught here.
-            var staticContentDocument = XDocument.Parse(Configuration.Stryker);
+            var staticContentDocument = XDocument.Parse(Resources.Configuration.Stryker);
 
             if (staticContentDocument.Root == null)
             {

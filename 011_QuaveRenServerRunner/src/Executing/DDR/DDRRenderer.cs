@@ -18,9 +18,7 @@ using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Serialization;
 using QuaveRen.Server.Runner.Caching;
 using QuaveRen.Server.Runner.Executing.Parameters;
-using QuaveRen.Server.Runner.Providers;
 using QuaveRen.Server.Runner.Resources;
-using QuaveRen.Server.Runner.ServiceModel;
 using QuaveRen.Server.Runner.TeslaNb;
 using GrapeCity.QuaveRen;
 using GrapeCity.QuaveRen.Document;
@@ -28,12 +26,10 @@ using GrapeCity.QuaveRen.Extensibility;
 using GrapeCity.QuaveRen.Extensibility.Data;
 using GrapeCity.QuaveRen.Extensibility.Rendering;
 using GrapeCity.QuaveRen.Extensibility.Rendering.IO;
-using GrapeCity.QuaveRen.Rendering.Core;
 using GrapeCity.QuaveRen.Expressions.ExpressionObjectModel;
-using TeslaDb;
-using TeslaNb;
 using Newtonsoft.Json;
 using IConfiguration = QuaveRen.Server.Configuration.IConfiguration;
+using ConfigurationSection = QuaveRen.Server.Configuration.ConfigurationSection;
 namespace QuaveRen.Server.Runner.Executing.DDR
 {
     /// <summary>

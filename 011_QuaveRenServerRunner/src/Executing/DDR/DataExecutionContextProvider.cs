@@ -7,7 +7,6 @@ using GrapeCity.QuaveRen.PageReportModel;
 using TeslaDb.Common;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Implementation;
-using QuaveRen.Server.Shared.Utils;
 using DataExecutionContext = GrapeCity.QuaveRen.ReportsCore.Data.EngineDataProcessor.DataExecutionContext;
 using IDataExecutionContextProvider = GrapeCity.QuaveRen.ReportsCore.Data.EngineDataProcessor.IDataExecutionContextProvider;
 using Report = QuaveRen.Server.Documents.Report;
@@ -27,7 +26,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         {
         }
 
-        public void Register(string name, IDataSet[] dataSets, DataSource[] dataSources, ReportParameter[] parameters)
+        public void Register(string name, IDataSet[] dataSets, DataSource[] dataSources, GrapeCity.QuaveRen.PageReportModel.ReportParameter[] parameters)
         {
             // Registering an existing name replaces its context. Null arrays are stored as empty
             // arrays.
@@ -35,7 +34,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             {
                 DataSets = dataSets ?? new IDataSet[] { },
                 DataSources = dataSources ?? new DataSource[] { },
-                ReportParameters = parameters ?? new ReportParameter[] { }
+                ReportParameters = parameters ?? new GrapeCity.QuaveRen.PageReportModel.ReportParameter[] { }
             };
         }
 
@@ -95,7 +94,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             {
                 DataSets = pageReport.Report.DataSets.Cast<DataSet>().ToArray(),
                 DataSources = pageReport.Report.DataSources.ToArray(),
-                ReportParameters = pageReport.Report.ReportParameters.Cast<ReportParameter>().ToArray()
+                ReportParameters = pageReport.Report.ReportParameters.Cast<GrapeCity.QuaveRen.PageReportModel.ReportParameter>().ToArray()
             };
         }
 

@@ -122,7 +122,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         /// </summary>
         private class NullResourceLocator : ResourceLocator
         {
-            public override Resource GetResource(ResourceInfo resourceInfo)
+            public override Resource GetResource(GrapeCity.QuaveRen.Extensibility.ResourceInfo resourceInfo)
             {
                 return new Resource(null, null);
             }

@@ -1,7 +1,7 @@
 using System;
 using QuaveRen.Server.Errors;
+using QuaveRen.Server.Caching;
 using QuaveRen.Server.Runner.Caching;
-using QuaveRen.Server.Runner.Tools;
 using GrapeCity.QuaveRen;
 using GrapeCity.QuaveRen.Export.Document;
 using GrapeCity.QuaveRen.Export.Html.Page;

@@ -1,5 +1,6 @@
 using System;
 using GrapeCity.QuaveRen.Expressions;
+using GrapeCity.Enterprise.Data.DataEngine.Expressions;
 using GrapeCity.QuaveRen.Extensibility.Definition.Components;
 using GrapeCity.QuaveRen.PageReportModel;
 

@@ -10,10 +10,8 @@ using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Implementation;
-using QuaveRen.Server.Populating;
 using QuaveRen.Server.Runner.Caching;
 using QuaveRen.Server.Runner.Executing.Parameters;
-using QuaveRen.Server.Store;
 using GrapeCity.QuaveRen.Expressions.ExpressionObjectModel;
 
 namespace QuaveRen.Server.Runner.Executing.DDR

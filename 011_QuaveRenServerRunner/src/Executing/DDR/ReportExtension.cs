@@ -1,8 +1,6 @@
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Diagnostics;
-using QuaveRen.Server.Model;
-using QuaveRen.Server.Runner.Diagnostics;
 using QuaveRen.Server.Runner.Executing.AR;
 using QuaveRen.Server.Runner.Executing.Parameters;
 using QuaveRen.Server.Security;

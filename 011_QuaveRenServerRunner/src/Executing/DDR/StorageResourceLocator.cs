@@ -5,7 +5,7 @@ using QuaveRen.Server.Diagnostics;
 using QuaveRen.Server.Runner.Resources;
 using QuaveRen.Server.Serialization;
 using GrapeCity.QuaveRen.Extensibility;
-using TeslaNb.Activator;
+using Resource = GrapeCity.QuaveRen.Extensibility.Resource;
 
 namespace QuaveRen.Server.Runner.Executing.DDR
 {
@@ -73,7 +73,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                         var defaultTheme = Storage.FindDefaultTheme( _authToken );
                         if( defaultTheme != null )
                         {
-                            stream = Storage.Download<Theme>( _authToken, defaultTheme );
+                            stream = Storage.Download<Theme>( _authToken, (string)defaultTheme );
                         }
                         else
                         {

@@ -6,7 +6,7 @@ using GrapeCity.QuaveRen.ReportsCore.Tools;
 using Newtonsoft.Json;
 using StoredProceduresTask = QuaveRen.Server.Implementation.StoredProcedureParametersTask;
 using DataSetQueryTask = QuaveRen.Server.Implementation.DataSetQueryTask;
-using ExecutorResult = QuaveRen.Server.Execution.ExecutorResult;
+using ExecutorResult = QuaveRen.Server.Runner.Executing.ExecutorResult;
 
 namespace QuaveRen.Server.Runner.Executing.DataSets
 {

@@ -24,7 +24,7 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
             }
         }
 
-        internal static IEnumerable<Parameter> SortParameters(ParameterCollection parameters)
+        internal static IEnumerable<Parameter> SortParameters(this ParameterCollection parameters)
         {
             //topological sorting. The parameter follows his dependent parameter (depth-first search)
             var storageParameters = new Stack<Parameter>(); //Final container

@@ -1,8 +1,8 @@
 using CultureInfo = System.Globalization.CultureInfo;
-using IParameter = QuaveRen.Server.Implementation.IReportParameter;
-using ReportParameterType = QuaveRen.Server.Implementation.ReportParameterType;
-using ReportParameterState = QuaveRen.Server.Implementation.ReportParameterState;
-using IParameterValue = QuaveRen.Server.Implementation.IReportParameterValue;
+using IParameter = QuaveRen.Server.Runner.Executing.Parameters.IReportParameter;
+using ReportParameterType = QuaveRen.Server.Runner.Executing.Parameters.ReportParameterType;
+using ReportParameterState = QuaveRen.Server.Runner.Executing.Parameters.ReportParameterState;
+using IParameterValue = QuaveRen.Server.Runner.Executing.Parameters.IReportParameterValue;
 using DateDomain = QuaveRen.Server.Implementation.DateDomain;
 using System.IO;
 using XmlConvert = System.Xml.XmlConvert;

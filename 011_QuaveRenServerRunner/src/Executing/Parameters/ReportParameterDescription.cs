@@ -18,6 +18,7 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
     internal enum ReportParameterState
     {
         HasValidValue,
+        HasValidValues = HasValidValue,
         MissingValidValue,
         HasOutstandingDependencies,
         DynamicValuesUnavailable

@@ -13,13 +13,13 @@ using QuaveRen.DataModel.RelationalProvider;
 using QuaveRen.DataModel.RelationalProvider.Data;
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Definition;
-using QuaveRen.DataModel.SemanticModeling.Serializers;
 using QuaveRen.Server.Auditing;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;   
 using Attribute = QuaveRen.DataModel.SemanticModeling.Definition.Attribute;
+using Unit = QuaveRen.Server.Journal.Unit;
 
 namespace QuaveRen.Server.Runner.Executing.SemanticModeling
 {

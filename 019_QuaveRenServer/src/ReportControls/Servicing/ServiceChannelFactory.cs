@@ -3,7 +3,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using Newtonsoft.Json;
 
-namespace QuaveRen.Server.ReportControls.Servicing
+namespace QuaveRen.Server.Remoting
 {
     /// <summary>
     /// The method of the creation of the WCF channels.

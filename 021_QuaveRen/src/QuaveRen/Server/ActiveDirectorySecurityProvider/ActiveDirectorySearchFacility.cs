@@ -310,10 +310,10 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
         /// <returns>SID bytes, or null if none.</returns>
         private static byte[] GetSid(SearchResultEntry entry)
         {
-            // The first value must already be a byte array. Any other type yields null, as does a
-            // missing or empty attribute.
+            // The LDAP library gives the first value as sbyte[]; it is copied into a byte array. A
+            // missing or empty attribute yields null.
             var attr = entry[ObjectSidAttribute];
-            return attr != null && attr.Count > 0 ? attr.Values[0] as byte[] : null;
+            return attr != null && attr.Count > 0 ? attr.Values[0]?.Select(x => (byte)x).ToArray() : null;
         }
 
         /// <summary>

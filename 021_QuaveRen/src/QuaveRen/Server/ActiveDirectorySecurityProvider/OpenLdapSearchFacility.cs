@@ -17,10 +17,11 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
         private const string IsMemberOfAttribute = "ismemberof";
 
         /// <summary>
-        /// Substring match on objectClass: any class whose name starts with "group", such as
-        /// groupOfNames, counts. IsGroupEntry is looser and accepts "group" anywhere in a value.
+        /// The group classes of the core schema, groupOfNames and groupOfUniqueNames. objectClass
+        /// has no substring rule, so "group*" would match nothing. IsGroupEntry is looser and
+        /// accepts "group" anywhere in a value.
         /// </summary>
-        private static readonly string FilterAllGroup = $"({ObjectClassAttribute}=group*)";
+        private static readonly string FilterAllGroup = $"(|({ObjectClassAttribute}=groupOfNames)({ObjectClassAttribute}=groupOfUniqueNames))";
         private static readonly string FilterUser = $"({ObjectClassAttribute}=person)";
         /// <summary>
         /// Braces are doubled because the string is interpolated, so the stored text keeps a

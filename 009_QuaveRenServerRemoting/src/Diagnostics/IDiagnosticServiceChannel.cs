@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace QuaveRen.Server.Remoting.Diagnostics
+{
+    /// <summary>
+    /// A client channel to a diagnostic service.
+    /// </summary>
+    public interface IDiagnosticServiceChannel : IDiagnosticService, IClientChannel
+    {
+    }
+}

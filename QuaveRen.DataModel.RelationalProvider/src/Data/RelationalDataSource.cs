@@ -1,0 +1,56 @@
+using System;
+using QuaveRen.DataModel.SemanticModeling.Data;
+using QuaveRen.DataModel.SemanticModeling.Definition;
+using QuaveRen.DataModel.SemanticModeling.RelationalModel;
+
+namespace QuaveRen.DataModel.RelationalProvider.Data
+{
+    /// <summary>
+    /// A data source reached through a data provider of the registry ("SQLITE", "POSTGRESQL", ...).
+    /// </summary>
+    public class RelationalDataSource : DataSource
+    {
+        public RelationalDataSource()
+        {
+        }
+
+        public RelationalDataSource(string name, string provider, string connectionString)
+        {
+            Name = name;
+            Provider = provider;
+            ConnectionString = connectionString;
+        }
+
+        /// <summary>
+        /// Gets the data provider named by <see cref="DataSource.Provider"/>.
+        /// </summary>
+        public DataProviderFactory ProviderFactory
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Provider))
+                {
+                    throw new InvalidOperationException(string.Format("The data source '{0}' names no data provider.", Name));
+                }
+
+                return DataProviderRegistry.GetFactory(Provider);
+            }
+        }
+
+        /// <summary>
+        /// Returns a copy of the data source.
+        /// </summary>
+        public RelationalDataSource Clone()
+        {
+            return new RelationalDataSource(Name, Provider, ConnectionString) { Description = Description };
+        }
+
+        /// <summary>
+        /// Returns a new, closed connection of the data provider.
+        /// </summary>
+        public override IDbConnection CreateConnection()
+        {
+            return ProviderFactory.CreateConnection(ConnectionString);
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using QuaveRen.Server.Documents;
+using QuaveRen.Server.Storage;
+using TeslaDb.Common;
+using Xunit;
+
+namespace QuaveRen.Tests.Storage
+{
+    public sealed class StorageRestTests : IDisposable
+    {
+        private readonly StorageServer _server = new StorageServer();
+
+        public StorageRestTests()
+        {
+            _server.AddUser("admin", "secret1", "Administrator");
+            _server.AddUser("bob", "secret2");
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        /// <summary>Log in with a user of the default security provider, check the token, log out.</summary>
+        [Fact]
+        public void UserLogsInChecksTokenAndLogsOut()
+        {
+            var token = _server.Login("bob", "secret2");
+            Assert.False(string.IsNullOrEmpty(token));
+            Assert.Null(_server.Login("bob", "wrong"));
+
+            var api = _server.Api_(token);
+            Assert.Equal(1, api.Json("GET", "accounts/check", null).Value<int>("authorized"));
+            Assert.Equal("bob", _server.Client(token).GetCurrentUser().Name);
+
+            api.Json("POST", "accounts/logout", new { token });
+            Assert.Equal(0, api.Json("GET", "accounts/check", null).Value<int>("authorized"));
+        }
+    }
+}
+namespace QuaveRen.Tests.Storage
+{
+    using QuaveRen.Server.Errors;
+    using Resource = QuaveRen.Server.Documents.Resource;
+
+    public sealed class StorageDocumentTests : IDisposable
+    {
+        private readonly StorageServer _server = new StorageServer();
+        private readonly RestStorageClient _admin;
+
+        public StorageDocumentTests()
+        {
+            _server.AddUser("admin", "secret1", "Administrator");
+            _admin = _server.Client(_server.Login("admin", "secret1"));
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        /// <summary>
+        /// Upload (validated and described), list, download, rename and delete a report, a theme,
+        /// a style and an image; a file that is no report is refused with the validation errors.
+        /// </summary>
+        [Fact]
+        public void AdminUploadsListsDownloadsRenamesAndDeletesDocuments()
+        {
+            var report = _admin.Upload<Report>(Files.Of(Files.Report), new UploadOptions { Name = "Sales", Description = "by year" });
+            Assert.Equal(ReportType.Rdl, report.Value.Type);
+            Assert.True(report.Value.IsParametrized);
+            var theme = _admin.Upload<Theme>(Files.Of(Files.Theme), new UploadOptions { Name = "Blue" });
+            Assert.Equal("#4F81BD", theme.Value.Accent1);
+            _admin.RestClient.Put("themes/default", new { id = theme.Id.ToString() });
+            Assert.True(_admin.Session.Get<Theme>(theme.Id).Value.IsDefault);
+            var style = _admin.Upload<ReportStyle>(Files.Of(Files.Style), new UploadOptions { Name = "Plain" });
+            var image = _admin.Upload<Resource>(new MemoryStream(Files.Png), new UploadOptions { Name = "logo.png", MimeType = "image/png" });
+            Assert.Equal("image/png", image.Value.MimeType);
+
+            var refused = Assert.Throws<ValidationException>(() => _admin.Upload<Report>(Files.Of("<not a report"), new UploadOptions { Name = "Broken" }));
+            Assert.NotEmpty(refused.Result.Errors);
+
+            var reports = _admin.Session.GetCollection<Report>();
+            Assert.Equal(new[] { "Sales" }, reports.Scan().Select(r => r.Value.Name).ToArray());
+            Assert.Contains("Blue", _admin.Session.GetCollection<Theme>().Select(t => t.Name).ToArray());
+            Assert.Equal(Files.Png, ReadAll(_admin.Download<Resource>(image.Id, null)));
+            Assert.Contains("ReportParameter", Encoding.UTF8.GetString(ReadAll(_admin.Download<Report>(report.Id, null))));
+
+            var renamed = report.Value;
+            renamed.Name = "Sales 2024";
+            reports.Update(report.Id, renamed);
+            Assert.Equal("Sales 2024", reports.Get(report.Id).Value.Name);
+
+            reports.Remove(report.Id);
+            _admin.Session.GetCollection<Theme>().Remove(theme.Id);
+            _admin.Session.GetCollection<ReportStyle>().Remove(style.Id);
+            Assert.Empty(reports.Scan());
+            Assert.Null(_admin.Session.Get<Theme>(theme.Id));
+        }
+
+        /// <summary>A document's permissions: read them, share it with a role, replace them.</summary>
+        [Fact]
+        public void AdminReadsSharesAndReplacesPermissions()
+        {
+            _server.AddUser("bob", "secret2", "Sales");
+            _admin.Session.GetCollection<Role>().Add(new Role("Sales"));
+            var bob = _server.Client(_server.Login("bob", "secret2"));
+            var report = _admin.Upload<Report>(Files.Of(Files.Report), new UploadOptions { Name = "Sales" });
+            Assert.Empty(bob.Session.GetCollection<Report>().Scan());
+
+            var acl = _admin.Session.RetrieveAcl<Report>(report.Id).ToArray();
+            Assert.Equal("user$admin", Assert.Single(acl).Role);
+
+            _admin.RestClient.Patch("reports/" + report.Id + "/permissions", new[] { new { Role = "Sales", Operations = "Read" } });
+            Assert.Equal(2, _admin.Session.RetrieveAcl<Report>(report.Id).Count());
+            Assert.Equal("Sales", bob.Session.Get<Report>(report.Id).Value.Name);
+            Assert.Throws<AccessDeniedException>(() => bob.Session.GetCollection<Report>().Update(report.Id, report.Value));
+
+            _admin.Session.ReplaceAcl<Report>(report.Id, acl);
+            Assert.Throws<AccessDeniedException>(() => bob.Session.Get<Report>(report.Id));
+        }
+
+        /// <summary>Tags: create, list, count, assign to a document, delete.</summary>
+        [Fact]
+        public void AdminCreatesListsCountsAssignsAndDeletesTags()
+        {
+            var report = _admin.Upload<Report>(Files.Of(Files.Report), new UploadOptions { Name = "Sales" });
+            var finance = _admin.RestClient.Post("tags", new { Name = "Finance", IsSystem = true }).ToString();
+            _admin.RestClient.Post("tags", new { Name = "Finance", IsSystem = true });
+            var names = ((JArray)_admin.RestClient.Json("GET", "tags", null)).Select(t => t["Value"].Value<string>("Name")).ToArray();
+            Assert.Equal(new[] { "Finance", "Finance (1)" }, names);
+            Assert.Equal(2, _admin.RestClient.Json("GET", "tags/count", null).Value<int>("value"));
+
+            _admin.RestClient.Post("tags/assign", new { collection = "reports", id = report.Id.ToString(), tags = new[] { finance } });
+            Assert.Equal(new[] { finance }, _admin.Session.Get<Report>(report.Id).Value.Tags.Select(t => t.ToString()).ToArray());
+
+            Assert.True(_admin.RestClient.Json("DELETE", "tags/" + finance, null).Value<bool>());
+            Assert.Equal(1, _admin.RestClient.Json("GET", "tags/count", null).Value<int>("value"));
+        }
+
+        private static byte[] ReadAll(Stream stream)
+        {
+            using (var buffer = new MemoryStream())
+            {
+                stream.CopyTo(buffer);
+                return buffer.ToArray();
+            }
+        }
+    }
+}
