@@ -46,7 +46,9 @@ namespace QuaveRen.Server.Controller
 			try
 			{
                 // Ports are tried in order and the first one that binds is kept. A bind failure on
-                // one port is swallowed so the next port can be tried.
+                // one port is swallowed so the next port can be tried. The port is not shared, so a
+                // port another listener holds fails to bind (Mono would share it otherwise).
+                Client.ExclusiveAddressUse = true;
                 foreach (int port in Ports)
                 {
                     try

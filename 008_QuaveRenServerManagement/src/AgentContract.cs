@@ -1,6 +1,5 @@
-using QuaveRen.Server.Controls;
-using QuaveRen.Server.Management.Security;
 using QuaveRen.Server.Management.Resources;
+using QuaveRen.Server.Management.Security;
 using System;
 using System.Diagnostics.CodeAnalysis;
 

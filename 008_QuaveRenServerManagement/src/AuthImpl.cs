@@ -62,5 +62,39 @@ namespace QuaveRen.Server.Management
 				return false;
 			}
 		}
+
+		/// <summary>
+		/// The cookie that carries the token; a remembered sign-in outlives the browser session
+		/// for the forms-authentication timeout.
+		/// </summary>
+		public static HttpCookie CreateAdminCookie(string token, bool remember)
+		{
+			var cookie = new HttpCookie(AuthCookies.AdminPortal, token) { HttpOnly = true };
+			if (remember)
+				cookie.Expires = DateTime.Now.Add(System.Web.Security.FormsAuthentication.Timeout);
+			return cookie;
+		}
+
+		/// <summary>
+		/// Disposes the token of the request, drops its cookie and the forms-authentication
+		/// ticket.
+		/// </summary>
+		public static void AdminSignOut()
+		{
+			var token = GetAdminToken();
+			if (!string.IsNullOrEmpty(token))
+			{
+				try
+				{
+					ServiceFactory.Get<ISecurityProvider>().DisposeToken(token);
+				}
+				catch (Exception)
+				{
+					// The token expires by itself; the sign-out goes on without the service.
+				}
+			}
+			HttpContext.Current.Response.Cookies.Add(new HttpCookie(AuthCookies.AdminPortal, string.Empty) { HttpOnly = true, Expires = DateTime.Now.AddDays(-1) });
+			System.Web.Security.FormsAuthentication.SignOut();
+		}
 	}
 }

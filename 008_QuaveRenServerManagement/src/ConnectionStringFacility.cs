@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.Server.Management.Servicing;
-using QuaveRen.Server.Management.Utility;
 using QuaveRen.Server.Security;
 
 namespace QuaveRen.Server.Management
@@ -24,7 +23,7 @@ namespace QuaveRen.Server.Management
 		/// originals back by index, so the DataSources list must keep its order and count until
 		/// then.
 		/// </summary>
-		public static IDataSourceViewState ProcessConnectionStringTokens(DataSourceView dataSourceView)
+		public static IDataSourceViewState ProcessConnectionStringTokens(this DataSourceView dataSourceView)
 		{
 			if (dataSourceView == null)
 				throw new ArgumentNullException("dataSourceView");

@@ -35,7 +35,7 @@ namespace QuaveRen.Server.Management
 			// other checks still run.
 			try
 			{
-				types.Add(Type.GetType("QuaveRen.Server.ReportServices.DesignerFixture, QuaveRen.Server.ReportServices, Culture=neutral, PublicKeyToken=d557f2f30a260da2"));
+				types.Add(Type.GetType("QuaveRen.Server.ReportServices.DesignerFixture, QuaveRen.Server"));
 			}
 			catch
 			{ }

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using QuaveRen.Server.Documents;
-using QuaveRen.Server.StorageSecurity;
 using TeslaDb.Common;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Management
 {

@@ -1,6 +1,7 @@
 using System.Linq;
 using QuaveRen.Server.Documents;
 using TeslaDb.Common;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Management
 {

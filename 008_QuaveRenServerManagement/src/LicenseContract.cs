@@ -1,7 +1,6 @@
-using QuaveRen.Server.Controls;
 using QuaveRen.Server.Licensing;
-using QuaveRen.Server.Management.Security;
 using QuaveRen.Server.Management.Resources;
+using QuaveRen.Server.Management.Security;
 using System;
 using System.Linq;
 

@@ -9,6 +9,7 @@ using TeslaDb.Common;
 using TeslaDb.Linq;
 using System.Web.Security;
 using QuaveRen.Server.Documents;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Management
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.Serialization;
 using System.Web.UI;
-using QuaveRen.Server.Management.Controls.ModelEditorImpl.EntityTreeData;
 
 internal static class Scripts
 {

@@ -4,8 +4,8 @@ using System.Linq;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Security;
-using QuaveRen.Server.StorageSecurity;
 using TeslaDb.Common;
+using PermissionOps = TeslaDb.Common.Operations;
 
 namespace QuaveRen.Server.Management
 {

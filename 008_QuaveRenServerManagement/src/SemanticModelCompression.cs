@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using QuaveRen.Server.Validation;
+using QuaveRen.Server.Errors;
 
 namespace QuaveRen.Server.Management
 {

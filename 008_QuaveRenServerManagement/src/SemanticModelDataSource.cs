@@ -5,6 +5,8 @@ using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
 using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.RelationalProvider.Generation;
+using SemanticModelTools = QuaveRen.DataModel.RelationalProvider.Generation.SemanticModelTools;
+using QuaveRen.DataModel.RelationalProvider.Generation.SemanticModelTools;
 using QuaveRen.Server.Management.Controls.ModelEditorImpl;
 using QuaveRen.Server.Management.Servicing;
 using QuaveRen.Server.Management.Data;

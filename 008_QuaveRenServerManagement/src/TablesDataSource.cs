@@ -12,6 +12,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Table = QuaveRen.DataModel.RelationalProvider.Definition.Table;
+using Column = QuaveRen.DataModel.RelationalProvider.Definition.Column;
 
 namespace QuaveRen.Server.Management
 {

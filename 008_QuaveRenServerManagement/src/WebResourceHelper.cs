@@ -8,7 +8,6 @@ using System.Text;
 using System.Web.UI;
 using QuaveRen.Server.Management.Controls;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Management.Utility;
 
 namespace QuaveRen.Server.Management
 {
@@ -33,7 +32,7 @@ namespace QuaveRen.Server.Management
 		private static void RegisterCallbackScript(ClientScriptManager clientScript)
 		{
 			RegisterScript(typeof(CallbackableKey), clientScript, "QuaveRen.Server.Management.Resources.Scripts.Callbackable.js");
-			RegisterReflectingType(typeof(CallbackContract.CallbackStatus), clientScript);
+			RegisterReflectingType(typeof(Controls.CallbackContract.CallbackStatus), clientScript);
 		}
 
 		public static void RegisterScript(Type type, ClientScriptManager clientScript, string script)

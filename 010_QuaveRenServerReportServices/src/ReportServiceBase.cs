@@ -19,6 +19,7 @@ using QuaveRen.Server.Storage;
 using TeslaDb.Client;
 using TeslaDb.Common;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using ExportOptions = QuaveRen.Server.ReportServices.Contracts.ExportOptions;
 
 namespace QuaveRen.Server.ReportServices
 {

@@ -6,8 +6,7 @@ namespace QuaveRen.Server.Runner
     internal static class AssemblyExtensions
     {
         /// <summary>
-        /// Builds StrongName evidence from the public key, simple name and version; an unsigned
-        /// assembly throws ArgumentException.
+        /// Builds StrongName evidence from the public key, simple name and version.
         /// </summary>
         public static System.Security.Policy.StrongName GetStrongName(this Assembly assembly)
         {

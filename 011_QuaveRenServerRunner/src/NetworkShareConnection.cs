@@ -111,6 +111,15 @@ namespace QuaveRen.Server.Runner
 
         public void Open()
         {
+            // Without mpr.dll (off Windows) a share is a folder of this machine (e.g. a mount): it
+            // is used as it is, and a missing one is reported as a bad path.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                if (!System.IO.Directory.Exists(_networkName))
+                    throw new NetworkInformationException((int)ErrorCode.ERROR_NO_NET_OR_BAD_PATH);
+                return;
+            }
+
             NetResource netResource = new NetResource
             {
                 Scope = ResourceScope.GlobalNetwork,
@@ -174,7 +183,8 @@ namespace QuaveRen.Server.Runner
         {
             // Runs whether or not Open succeeded, and its result is ignored; force true drops the
             // connection even while files on it are open.
-            WNetCancelConnection2(_networkName, 0, true);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                WNetCancelConnection2(_networkName, 0, true);
         }
 
         #endregion

@@ -48,6 +48,7 @@ namespace QuaveRen.Server.Validation
         /// <summary>
         /// Specified data is a stylesheet.
         /// </summary>
-        StyleSheet
+        StyleSheet,
+        Report = SemanticReport
     }
 }

@@ -77,7 +77,7 @@ namespace QuaveRen.Tests.Core
             var host = new DiagnosticServiceHost(new ConfigurationProvider(typeof(SampleFixture)));
             host.Extensions.Add(new HostServices(services));
             host.AddServiceEndpoint(typeof(IDiagnosticService), binding, address);
-            host.Open();
+            TestThreads.Run(host.Open);
             try
             {
                 var channel = ServiceChannelFactory<IDiagnosticServiceChannel>.Create(binding, new EndpointAddress(address));

@@ -79,8 +79,10 @@ namespace QuaveRen.Server.Controller.Execution
                 address = address.Substring(0, address.Length - MexSuffix.Length);
 
             Binding binding;
+            // net.tcp without security and without the transaction-flow element (which, under
+            // Mono, leaves an ambient transaction on the thread that opens the channel).
             if (mex.Scheme == Uri.UriSchemeNetTcp)
-                binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue };
+                binding = new CustomBinding(new BinaryMessageEncodingBindingElement(), new TcpTransportBindingElement { MaxReceivedMessageSize = int.MaxValue });
             else if (mex.Scheme == Uri.UriSchemeHttp)
                 binding = new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue };
             else

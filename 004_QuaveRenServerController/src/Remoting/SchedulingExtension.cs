@@ -3,6 +3,7 @@ using contract = QuaveRen.Server.Remoting.Controller;
 using System.Linq;
 using QuaveRen.Server.Implementation;
 using JournalEntryTemplate = QuaveRen.Server.Implementation.JobEntryTemplate;
+using QuaveRen.Server.Storage.Rest;
 
 namespace QuaveRen.Server.Controller.Remoting
 {
@@ -29,7 +30,7 @@ namespace QuaveRen.Server.Controller.Remoting
 			// says.
 			if (contract.Schedule != null && contract.Schedule.RecurrenceSet != null)
 			{
-				policy.Schedule = new Implementation.Schedule { Enabled = contract.Schedule.Enabled, RecurrenceSet = contract.Schedule.RecurrenceSet };
+				policy.Schedule = new Implementation.Schedule { Enabled = contract.Schedule.Enabled, RecurrenceSet = contract.Schedule.RecurrenceSet.ConvertTo<RecurrenceSet>() };
 			}
 			else
 			{
@@ -109,7 +110,7 @@ namespace QuaveRen.Server.Controller.Remoting
 				contractPolicy.Schedule = new contract.Schedule
 				{
 					Enabled = policy.Schedule.Enabled,
-					RecurrenceSet = policy.Schedule.RecurrenceSet
+					RecurrenceSet = policy.Schedule.RecurrenceSet.ConvertTo<contract.RecurrenceSet>()
 				};
 			}
 

@@ -81,6 +81,14 @@ namespace QuaveRen.Server.Controller.Scheduling
 
             public bool Equals(ISchedule other)
             {
+                if ((_schedule == null && other != null) || (_schedule != null && other == null))
+                {
+                    return false;
+                }
+                if (_schedule == null && other == null)
+                {
+                    return true; // both null
+                }
                 if (_recurrenceSet.StartDate != other.RecurrenceSet.StartDate)
                 {
                     return false;

@@ -452,7 +452,9 @@ namespace QuaveRen.Server.Controller.Scheduling
                 // would never see matching ticks.
                 if (HasExpansions(rule))
                 {
-                    if (CanUseSubspan(tick, rule, interval))
+                    // The finer step is taken only while the tick it reaches stays inside an
+                    // interval the rule fires in.
+                    if (CanUseSubspan(tick + GetSubspan(rule, span), rule, interval))
                     {
                         span = GetSubspan(rule, span);
                     }
@@ -609,8 +611,9 @@ namespace QuaveRen.Server.Controller.Scheduling
                     return TimeSpan.FromMinutes((currentSpan.Minutes / interval) * interval);
                 case Frequency.Hourly:
                     return TimeSpan.FromHours((currentSpan.Hours / interval) * interval);
-                case Frequency.Daily:
                 case Frequency.Weekly:
+                    return TimeSpan.FromDays(currentSpan.Days / (7 * interval) * 7 * interval);
+                case Frequency.Daily:
                 case Frequency.Monthly:
                 case Frequency.Yearly:
                     return TimeSpan.FromDays(currentSpan.Days / interval * interval);

@@ -30,7 +30,11 @@ namespace QuaveRen.Server.Auditing
         Print,
         Printing,
         RequestReport,
-        ResourceCreation
+        ResourceCreation,
+        Login,
+        Logout,
+        Other,
+        ToggleAuditing
     }
 
     [System.Serializable]
@@ -54,6 +58,9 @@ namespace QuaveRen.Server.Auditing
         WebDesigner,
         Runner,
         Printing,
-        REST
+        REST,
+        AdminConsole = AdminSite,
+        Wizard = REST + 1,
+        Management
     }
 }

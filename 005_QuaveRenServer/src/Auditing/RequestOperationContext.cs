@@ -6,6 +6,7 @@ using System.Web;
 
 namespace QuaveRen.Server.Auditing
 {
+    [System.Serializable]
     public class RequestOperationContext : AuditOperationContext
     {
         /// <summary>

@@ -8,6 +8,9 @@ namespace QuaveRen.Server.Scheduling
         UseReportResources,
         NoFilter = Public,
         FilterInCollection = Role,
-        ConstraintToUser = Private
+        ConstraintToUser = Private,
+        PublicAccess = Public,
+        RoleAccess = Role,
+        PrivateSharing = Private
     }
 }

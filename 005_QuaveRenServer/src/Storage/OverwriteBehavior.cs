@@ -4,6 +4,12 @@ namespace QuaveRen.Server.Storage
     {
         Fail = 0,
         ReplaceExisting = 1,
-        CreateNew = 2
+        CreateNew = 2,
+        Rename = CreateNew,
+        Gendered = ReplaceExisting,
+        OverwriteNever = Fail,
+        OverwriteAlways = CreateNew,
+        OverwriteSameName = ReplaceExisting,
+        Allow = ReplaceExisting
     }
 }

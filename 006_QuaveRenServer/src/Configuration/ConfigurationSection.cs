@@ -27,6 +27,8 @@ namespace QuaveRen.Server.Configuration
         Delivery = Smtp,
         Notification = Site,
         Api = Site,
-        DistributionLinks = TemporaryResourceUrl
+        DistributionLinks = TemporaryResourceUrl,
+        SiteSettings = Site,
+        SmtpServer = Smtp
     }
 }

@@ -33,6 +33,8 @@ namespace QuaveRen.Server.Documents
         Legacy = SectionReport,
         Ddr = SectionReport,
         CodeBased = CodeBasedSectionReport,
-        CodeBase = CodeBasedSectionReport
+        CodeBase = CodeBasedSectionReport,
+        Rdlx = PageReport,
+        Code = CodeBasedSectionReport
     }
 }

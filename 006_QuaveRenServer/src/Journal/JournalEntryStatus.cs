@@ -31,6 +31,13 @@ namespace QuaveRen.Server.Journal
         Committed = Accomplished,
         Succeeded = Accomplished,
         AbortedCancelled = Cancelled,
-        AbortedFailed = Failed
+        AbortedFailed = Failed,
+        Rejected = Failed,
+        Pending = Queued,
+        Running = Executing,
+        // The model wizard's names: a request waiting in the queue is Submitted; one that has
+        // left it, done, no longer exists there.
+        Submitted = Queued,
+        DoesNotExist = Accomplished
     }
 }

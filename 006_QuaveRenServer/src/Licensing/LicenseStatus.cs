@@ -26,6 +26,9 @@ namespace QuaveRen.Server.Licensing {
 		Unlicensed = Invalid,
 		None = Invalid,
 		NotCovered = Invalid,
-		NotFound = Invalid
+		NotFound = Invalid,
+		Active = Activated,
+		Demo = Trial,
+		Dependent = Activated
 	}
 }

@@ -12,6 +12,10 @@ namespace QuaveRen.Server.Scheduling {
 		Overwrite = 1,
 		[EnumMember]
 		Increment = 2,
-		AddNumberToFileName = Increment
+		AddNumberToFileName = Increment,
+		OverwriteFile = Overwrite,
+		AutoIncrement = Increment,
+		[EnumMember]
+		Ignore = 3
 	}
 }

@@ -12,6 +12,10 @@ namespace QuaveRen.Server.Scheduling {
 		Add = 1,
 		[EnumMember]
 		DontAdd = 2,
-		AddOriginal = Add
+		AddOriginal = Add,
+		AddOnlyIfMissing = Add,
+		Ignore = DontAdd,
+		[EnumMember]
+		UpdateExisting = 3
 	}
 }

@@ -12,6 +12,10 @@ namespace QuaveRen.Server.Security {
 		Modify = 0x2,
 		ChangePermission = 0x4,
 		Full = 0x7,
-		Granted = Read
+		Granted = Read,
+		Delete = ChangePermission,
+		NoChange = 0x80,
+		Custom = NoChange,
+		DenyAll = NoChange
 	}
 }

@@ -90,11 +90,9 @@ namespace QuaveRen.Server.Management.Controls
                 client.RestClient.Post("tags/assign",
                     new
                     {
-                        itemKinds = "reports",
-                        hierarchicalPath = string.Empty,
-                        itemIds = reportIds,
-                        tagIds = resultCategoryIds,
-                        inheritTags = true
+                        collection = "reports",
+                        ids = reportIds,
+                        tags = resultCategoryIds
                     });
             }
         }

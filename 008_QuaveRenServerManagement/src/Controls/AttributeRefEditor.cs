@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.IO;
-using QuaveRen.DataModel.SemanticModeling.Client;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using Attribute = QuaveRen.DataModel.SemanticModeling.Definition.Attribute;
 

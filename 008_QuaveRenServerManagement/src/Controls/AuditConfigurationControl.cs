@@ -15,8 +15,6 @@ using QuaveRen.DataModel.RelationalProvider.Data;
 using QuaveRen.DataModel.SemanticModeling.Data;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel;
-using QuaveRen.DataModel.SemanticModeling.RelationalModel.DefaultOptions;
-using QuaveRen.DataModel.SemanticProvider.Query;
 using QuaveRen.Server.Auditing;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Documents;
@@ -26,24 +24,24 @@ using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Management.Controls.CallbackContract;
 using QuaveRen.Server.Management.Controls.Connection;
-using QuaveRen.Server.Management.Controls.DocumentNavigator;
-using QuaveRen.Server.Integration.Storage.WebApplication;
-using QuaveRen.Server.Management.Controls.Script;
-using QuaveRen.Server.Management.Controls.Tools;
 using QuaveRen.Server.Management.Servicing;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Remoting.Extensions;
 using QuaveRen.Server.Scheduling;
-using QuaveRen.Server.Services;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;
 using TeslaDb.Linq;
 using QuaveRen.Server.Share;
 using QuaveRen.Server.Validation;
-using QuaveRen.DataProvider.Handlers.Builders.Scopes;
 using QuaveRen.DataProvider.Handlers.Builders;
 using QuaveRen.Server.Implementation;
 using Implementation = QuaveRen.Server.Implementation;
+using DataSource = QuaveRen.DataModel.SemanticModeling.Definition.DataSource;
+using SemanticModelDefinition = QuaveRen.DataModel.SemanticModeling.SemanticModelDefinition;
+using ValidationException = QuaveRen.Server.Errors.ValidationException;
+using Schedule = QuaveRen.Server.Remoting.Controller.Schedule;
+using RecurrenceSet = QuaveRen.Server.Remoting.Controller.RecurrenceSet;
+using RecurrenceRule = QuaveRen.Server.Remoting.Controller.RecurrenceRule;
 
 #endregion
 
@@ -375,7 +373,7 @@ namespace QuaveRen.Server.Management.Controls {
           }
 
           string insertedReportId;
-          StorageDataSource.InsertReport(report.Key.Name, report.Value, out insertedReportId);
+          StorageDataSource.InsertReport(report.Key.Name, report.Value, out insertedReportId, false);
           if (insertedReportId != null) {
               //// Model and reports need to be accessible by all users.
               AclHelpers.Unshare<Report>(session, insertedReportId);

@@ -12,6 +12,7 @@ namespace QuaveRen.Server.Management.Controls
 	using QuaveRen.Server.Management.Resources;
 	using TeslaDb.Common;
 	using TeslaDb.Linq;
+	using QuaveRen.Server.Extensibility;
 
 	/// <summary>
 	/// This is the top level control that draws a dashboard page.

@@ -8,8 +8,8 @@ using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Storage;
-using QuaveRen.Server.StorageSecurity.Management;
 using TeslaDb.Common;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Management.Controls
 {

@@ -9,12 +9,12 @@ using System.Web;
 using QuaveRen.Server.Auditing;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensibility;
-using QuaveRen.Server.Management.Controls.DialogsManager;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Storage;
 using TeslaDb.Client;
 using TeslaDb.Common;
+using Image = System.Web.UI.WebControls.Image;
 namespace QuaveRen.Server.Management.Controls
 {
     [ToolboxItem(false)]

@@ -13,6 +13,8 @@ using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Storage;
 using QuaveRen.Server.Share;
 using QuaveRen.Server.Validation.Describe;
+using QuaveRen.Server.Errors;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuaveRen.Server.Management.Controls
 {

@@ -1,11 +1,14 @@
 namespace QuaveRen.Server.Management.Controls
 {
   using Connection;
+  using CallbackContract;
   using DataModel.SemanticModeling;
   using DataModel.SemanticModeling.Data;
   using DataModel.SemanticModeling.Definition;
   using DataModel.SemanticModeling.RelationalModel.Definition;
   using DataModel.SemanticModeling.RelationalModel;
+  using DataModel.RelationalProvider.Data;
+  using DataModel.RelationalProvider.Definition;
   using SR = Resources.SR;
   using Servicing;
   using System;

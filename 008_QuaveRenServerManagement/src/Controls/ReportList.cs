@@ -8,7 +8,6 @@ using QuaveRen.Server.Documents;
 using QuaveRen.Server.Extensibility;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.StorageSecurity;
 using TeslaDb.Common;
 using TeslaDb.Linq;
 
@@ -367,10 +366,10 @@ namespace QuaveRen.Server.Management.Controls
             base.BindHeader(header);
 
             var manager = Page.ClientScript;
-            header.With<HyperLink>("_sortByModelNameAsc",
+            With<HyperLink>(header, "_sortByModelNameAsc",
                 x => x.NavigateUrl = manager.GetPostBackClientHyperlink(this, String.Join("$", "OrderBy", "ModelName", "Asc"))
                 );
-            header.With<HyperLink>("_sortByModelNameDesc",
+            With<HyperLink>(header, "_sortByModelNameDesc",
                 x => x.NavigateUrl = manager.GetPostBackClientHyperlink(this, String.Join("$", "OrderBy", "ModelName", "Desc"))
                 );
         }

@@ -8,6 +8,7 @@ using QuaveRen.Server.Documents;
 using TeslaDb.Common;
 using QuaveRen.Server.Licensing;
 using System.ComponentModel;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuaveRen.Server.Management.Controls
 {

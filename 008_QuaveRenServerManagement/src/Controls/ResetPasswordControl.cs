@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Diagnostics;
-using TeslaDb.Extensions;
 
 namespace QuaveRen.Server.Management.Controls
 {

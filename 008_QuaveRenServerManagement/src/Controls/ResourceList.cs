@@ -10,6 +10,7 @@ namespace QuaveRen.Server.Management.Controls
     using QuaveRen.Server.Security;
     using Documents;
     using TeslaDb.Common;
+    using QuaveRen.Server.Extensibility;
 
     /// <summary>
     /// Base for document lists with sorting, per-row deletion and a message area; subclasses supply

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using QuaveRen.Server.Errors;
 namespace QuaveRen.Server.Management.Controls
 {
     /// <summary>

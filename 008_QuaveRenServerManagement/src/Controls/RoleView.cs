@@ -6,8 +6,6 @@ namespace QuaveRen.Server.Management.Controls
     using System.Web.UI;
     using System.Web.UI.WebControls;
 
-    using QuaveRen.Extensibility.Security;
-    using QuaveRen.Server.Core;
     using QuaveRen.Server.Management.Resources;
 
     /// <summary>

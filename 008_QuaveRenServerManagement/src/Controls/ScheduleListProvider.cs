@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Management.Utils;
 using QuaveRen.Server.Management.Data;
 
 namespace QuaveRen.Server.Management.Controls

@@ -10,6 +10,7 @@ using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using TeslaDb.Client;
 using TeslaDb.Common;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuaveRen.Server.Management.Controls
 {

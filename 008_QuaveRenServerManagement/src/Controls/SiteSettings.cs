@@ -1,8 +1,8 @@
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Diagnostics;
-using QuaveRen.Server.DI;
 using System;
 using System.Collections.Generic;
+using System.Web;
 
 namespace QuaveRen.Server.Management.Controls
 {
@@ -27,11 +27,61 @@ namespace QuaveRen.Server.Management.Controls
     }
 
     /// <summary>
-    /// A missing section yields a new empty dictionary on each read.
+    /// A missing section yields a new empty dictionary. Within a request the section is read
+    /// once, so the setters change one dictionary that Apply stores.
     /// </summary>
-    private static IDictionary<string, string> Settings =>
-      ConfigurationService.Get(ConfigurationSection.SiteSettings)
-      ?? new Dictionary<string, string>();
+    private static IDictionary<string, string> Settings
+    {
+      get
+      {
+        var items = HttpContext.Current?.Items;
+        var settings = items?[SettingsItemKey] as IDictionary<string, string>;
+        if (settings == null)
+        {
+          settings = new Dictionary<string, string>(ConfigurationService.Get(ConfigurationSection.SiteSettings)
+            ?? new Dictionary<string, string>());
+          if (items != null)
+            items[SettingsItemKey] = settings;
+        }
+        return settings;
+      }
+    }
+
+    /// <summary>
+    /// The site address the server's mails link to (password recovery, distributed results);
+    /// empty when the requests' own address is used.
+    /// </summary>
+    public static string NotificationLinkUrl
+    {
+      get
+      {
+        string value;
+        return Settings.TryGetValue(NotificationLinkUrlKey, out value) ? value : string.Empty;
+      }
+      set => Settings[NotificationLinkUrlKey] = value ?? string.Empty;
+    }
+
+    /// <summary>
+    /// Whether the storage keeps non-administrators from granting rights to the Everyone role.
+    /// </summary>
+    public static bool IsEveryoneRoleDisabled
+    {
+      get
+      {
+        string value;
+        return Settings.TryGetValue(IsEveryoneRoleDisabledKey, out value) && bool.TrueString.Equals(value);
+      }
+      set => Settings[IsEveryoneRoleDisabledKey] = value.ToString();
+    }
+
+    /// <summary>
+    /// Stores the settings changed in this request.
+    /// </summary>
+    public static void Apply()
+    {
+      ConfigurationService.Set(ConfigurationSection.SiteSettings, Settings);
+      HttpContext.Current?.Items.Remove(SettingsItemKey);
+    }
 
     public static PreviewModes PreviewMode
     {
@@ -53,6 +103,9 @@ namespace QuaveRen.Server.Management.Controls
     #region Constants
 
     private const string PreviewModeKey = "PreviewMode";
+    private const string NotificationLinkUrlKey = "NotificationLinkUrl";
+    private const string IsEveryoneRoleDisabledKey = "IsEveryoneRoleDisabled";
+    private const string SettingsItemKey = "QuaveRen.Server.Management.Controls.SiteSettings";
     #endregion
 
     #region Enums

@@ -143,7 +143,7 @@ namespace QuaveRen.Server.Management.Controls
 
 		static string SerializeMessages(params StatusListenerState[] states)
 		{
-			var serializer = new DataContractJsonSerializer(typeof(StatusListenerState[]));
+			var serializer = new DataContractJsonSerializer(typeof(int[]));
 			using (var stream = new MemoryStream())
 			{
 				serializer.WriteObject(stream, states.Select(x => (int)x).ToArray());

@@ -5,8 +5,8 @@ using QuaveRen.Server.Management.Resources;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI.WebControls;
-using JsRadix;
 using System.Web.UI;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuaveRen.Server.Management.Controls
 {

@@ -1,7 +1,6 @@
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Servicing;
-using JsRadix;
 using System;
 using System.Web.UI;
 
@@ -82,7 +81,7 @@ namespace QuaveRen.Server.Management.Controls
 
 			try
 			{
-				string retVal = BugzScout.ReportInquiry("[Customer Feedback]: " + feedback, feedback, email);
+				string retVal = BugzScout.BugzScout.ReportInquiry("[Customer Feedback]: " + feedback, feedback, email);
 
 				// An empty result is treated as a failure and goes through the same handling as
 				// any exception.

@@ -194,7 +194,7 @@ namespace QuaveRen.Server.Management.Controls
 				var url = string.Join("/", "tags", tagId);
 				// A single PATCH sets both the name and the parent. An empty newParentId is still
 				// sent as a one-element array.
-				client.Patch(url, new {Name = newName, ParentIds = new[] {newParentId}});
+				client.Patch(url, new {Name = newName, ParentTags = new[] {newParentId}});
 			}
 		}
 	}

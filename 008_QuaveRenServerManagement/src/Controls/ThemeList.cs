@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Security.Common;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;
 using TeslaDb.Client;

@@ -7,7 +7,6 @@ using System.Web.UI;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Security.Common;
 using TeslaDb.Common;
 
 namespace QuaveRen.Server.Management.Controls

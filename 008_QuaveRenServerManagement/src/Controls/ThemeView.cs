@@ -6,6 +6,7 @@ using QuaveRen.Server.Documents;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using TeslaDb.Common;
+using Image = System.Web.UI.WebControls.Image;
 
 namespace QuaveRen.Server.Management.Controls
 {
@@ -104,14 +105,14 @@ namespace QuaveRen.Server.Management.Controls
                 {
                     // GetPostBackEventReference yields bare script without a "javascript:" prefix,
                     // because it is embedded in DeleteConfirmation, which supplies its own.
-                    deleteCommand = clientScript.GetPostBackEventReference(List, string.Join("$", new[] {"Delete", Model.Id}));
+                    deleteCommand = clientScript.GetPostBackEventReference(List, string.Join("$", new[] {"Delete", (string)Model.Id}));
                     deleteCommand = string.Format(DeleteConfirmation, List.RelatedItemsDialog.InstanceName, ModelName.JsEscape(), Model.Id, deleteCommand);
                 }
                 else
                 {
                     // Here the hyperlink form is used and spliced into the callback body of the
                     // plain confirmation dialog.
-                    deleteCommand = clientScript.GetPostBackClientHyperlink(List, string.Join("$", new[] {"Delete", Model.Id}));
+                    deleteCommand = clientScript.GetPostBackClientHyperlink(List, string.Join("$", new[] {"Delete", (string)Model.Id}));
                     deleteCommand = string.Format("javascript:{0}.show('{1}', '{2}', '{3}', function() {{ {4} }});",
                         List.DeleteConfirmationDialog.InstanceName, SR.ConfirmationDialog_DeleteAction,
                         SR.ConfirmationDialog_ThemeEntityType, ModelName.JsEscape(), deleteCommand);
@@ -126,7 +127,7 @@ namespace QuaveRen.Server.Management.Controls
                         1,
                         new Command(SR.ThemeView_SetAsDefault,
                             clientScript.GetPostBackClientHyperlink(List,
-                                string.Join("$", new string[] {"SetAsDefault", Model.Id}))));
+                                string.Join("$", new string[] {"SetAsDefault", (string)Model.Id}))));
                 }
                 commands.DataSource = commandsData;
                 // Handler is attached before DataBind so every item gets its separator and link.

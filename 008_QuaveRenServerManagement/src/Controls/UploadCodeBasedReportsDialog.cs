@@ -4,11 +4,12 @@ using System.ComponentModel;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using QuaveRen.Server.Core;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Validation;
 using QuaveRen.Server.Validation.Describe;
+using QuaveRen.Server.Errors;
+using QuaveRen.Server.Documents;
 
 namespace QuaveRen.Server.Management.Controls
 {

@@ -10,6 +10,7 @@ using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Validation;
 using QuaveRen.Server.Validation.Describe;
+using QuaveRen.Server.Errors;
 
 namespace QuaveRen.Server.Management.Controls
 {

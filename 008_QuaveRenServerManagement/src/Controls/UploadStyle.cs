@@ -5,12 +5,12 @@ using System.Text.RegularExpressions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using QuaveRen.Server.Data;
 using QuaveRen.Server.Extensibility;
 using QuaveRen.Server.Management.Controls.ModelEditorImpl;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Validation;
+using QuaveRen.Server.Errors;
 
 namespace QuaveRen.Server.Management.Controls
 {

@@ -6,6 +6,7 @@ using System.Web.UI.WebControls;
 using QuaveRen.Server.Extensibility;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Validation;
+using QuaveRen.Server.Errors;
 
 namespace QuaveRen.Server.Management.Controls
 {

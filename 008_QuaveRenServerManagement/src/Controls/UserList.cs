@@ -7,7 +7,6 @@ namespace QuaveRen.Server.Management.Controls
     using System.Web.UI;
     using System.Web.UI.WebControls;
 
-    using QuaveRen.Server.Data;
     using QuaveRen.Server.Management.Data;
     using QuaveRen.Server.Management.Resources;
     

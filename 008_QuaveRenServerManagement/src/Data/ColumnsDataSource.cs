@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TeslaDb;
-using QuaveRen.DataModel.RelationalModel.Data;
-using QuaveRen.DataModel.RelationalModel.Data.Generation;
-using QuaveRen.DataModel.RelationalModel.Definition;
-using QuaveRen.DataModel.RelationalModel.Services;
-using QuaveRen.DataModel.RelationalModel.Transformations;
 using QuaveRen.DataModel.RelationalProvider;
 using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.RelationalProvider.Generation;
@@ -18,8 +13,9 @@ using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 using QuaveRen.Server.Management.Servicing;
-using Constraint = QuaveRen.DataModel.SemanticModeling.Definition.Constraint;
-using DataField = QuaveRen.DataModel.SemanticModeling.Definition.DataField;
+using Constraint = QuaveRen.DataModel.RelationalProvider.Definition.Constraint;
+using Table = QuaveRen.DataModel.RelationalProvider.Definition.Table;
+using Model = QuaveRen.DataModel.RelationalProvider.Definition;
 
 namespace QuaveRen.Server.Management.Data
 {
@@ -96,8 +92,8 @@ namespace QuaveRen.Server.Management.Data
                             return new ProcedureParameterDescription(x.Name, param != null ? param.Value : DBNull.Value);
                           });
         var procDescr = new ProcedureDescription(dataSource.Name, table.DbTableName, table.DbSchemaName, procParams);
-        dataSourceView = dsvState.DataSourceView = (RelationalDataSourceView)ServiceFactory.Get<IGeneratorFactory>()
-                                                                                           .CreateDataSourceViewGenerator(dataSource)
+        dsvState.DataSourceView = dataSourceView = (RelationalDataSourceView)ServiceFactory.Get<IGeneratorFactory>()
+                                                                                           .CreateDataSourceViewGenerator(dataSource, null)
                                                                                            .GenerateUnits(dataSourceView, procDescr);
       }
       // Columns are read from the generated view, which reflects the procedure run with these
@@ -194,7 +190,7 @@ namespace QuaveRen.Server.Management.Data
           };
       var generator2 = ServiceFactory.Get<IGeneratorFactory>().CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), columns2);
       using (var dsvState = ConnectionStringFacility.ProcessConnectionStringTokens(dataSourceView))
-        dataSourceView = dsvState.DataSourceView = (RelationalDataSourceView)generator2.GenerateUnits(dataSourceView, columns2);
+        dsvState.DataSourceView = dataSourceView = (RelationalDataSourceView)generator2.GenerateUnits(dataSourceView, columns2);
 
       if (string.CompareOrdinal(columnName, friendlyName) != 0)
       {

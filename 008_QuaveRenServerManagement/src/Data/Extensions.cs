@@ -3,6 +3,7 @@ using System.IO;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Storage;
 using TeslaDb.Common;
+using QuaveRen.Server.Extensibility;
 
 namespace QuaveRen.Server.Management.Data
 {

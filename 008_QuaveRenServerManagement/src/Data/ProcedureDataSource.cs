@@ -9,12 +9,10 @@ using QuaveRen.DataModel.RelationalProvider.Generation.DataSourceViewTools;
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Data;
 using QuaveRen.DataModel.SemanticModeling.Data.Definition;
-using QuaveRen.DataModel.SemanticModeling.Data.Sorting;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.Extensibility;
 using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
-using QuaveRen.Server.Extensibility.Servicing;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Management.Servicing;
 using Column = QuaveRen.DataModel.RelationalProvider.Definition.Column;
@@ -328,8 +326,8 @@ namespace QuaveRen.Server.Management.Data
 			// rebuilds. The schema-only query runs the procedure with the given parameters.
 			if (ParameterComparer.AreSame(parametersA, parametersB))
 			{
-				IEnumerable<Server.Management.Data.TablesDataSource.ColumnComparer.Column> oldColumns = procedure.Columns.Select(x => new Management.Data.TablesDataSource.ColumnComparer.Column {Name = x.DbColumnName, DataType = x.Type});
-				IEnumerable<Server.Management.Data.TablesDataSource.ColumnComparer.Column> newColumns = GetData(model, CreateProcedureBinding(dataSourceView, schemaName, viewName), parameters, GetDataBehavior.SchemaOnly).GetSchema().OfType<SchemaColumn>().Select(x => new Management.Data.TablesDataSource.ColumnComparer.Column {Name = x.Name, DataType = x.DataType});
+				IEnumerable<TablesDataSource.ColumnComparer.Column> oldColumns = procedure.Columns.Select(x => new TablesDataSource.ColumnComparer.Column {Name = x.DbColumnName, DataType = x.Type});
+				IEnumerable<TablesDataSource.ColumnComparer.Column> newColumns = GetData(model, CreateProcedureBinding(dataSourceView, schemaName, viewName), parameters, GetDataBehavior.SchemaOnly).GetSchema().OfType<SchemaColumn>().Select(x => new TablesDataSource.ColumnComparer.Column {Name = x.Name, DataType = x.DataType});
 				if (TablesDataSource.ColumnComparer.AreSame(oldColumns.ToList(), newColumns.ToList()))
 				{
 					return false;

@@ -1,16 +1,16 @@
-extern alias MgmtDMSL;
-extern alias MgmtDMRP;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuaveRen.Server.Extensibility.Web;
 using QuaveRen.Server.Management.Servicing;
-using MgmtDMRP::QuaveRen.DataModel.RelationalProvider.Definition;
-using MgmtDMRP::QuaveRen.DataModel.RelationalProvider.Generation.DataSourceViewTools;
-using MgmtDMSL::QuaveRen.DataModel.SemanticModeling.Data;
-using MgmtDMSL::QuaveRen.DataModel.SemanticModeling.Data.Definition;
-using MgmtDMSL::QuaveRen.DataModel.SemanticModeling.Definition;
-using MgmtDMSL::QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
+using QuaveRen.DataModel.RelationalProvider.Definition;
+using QuaveRen.DataModel.RelationalProvider.Generation.DataSourceViewTools;
+using QuaveRen.DataModel.SemanticModeling.Data;
+using QuaveRen.DataModel.SemanticModeling.Data.Definition;
+using QuaveRen.DataModel.SemanticModeling.Definition;
+using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
+using Table = QuaveRen.DataModel.RelationalProvider.Definition.Table;
+using Column = QuaveRen.DataModel.RelationalProvider.Definition.Column;
+using DataSource = QuaveRen.DataModel.SemanticModeling.Definition.DataSource;
 
 namespace QuaveRen.Server.Management.Data
 {
@@ -75,7 +75,7 @@ namespace QuaveRen.Server.Management.Data
             RelationalDataSourceView dsv = (RelationalDataSourceView)model.DataSourceView;
             // Only the view's first data source takes the new relation; its name goes into the
             // relation description.
-            MgmtDMSL::QuaveRen.DataModel.SemanticModeling.Definition.DataSource dataSource = dsv.DataSources[0];
+            QuaveRen.DataModel.SemanticModeling.Definition.DataSource dataSource = dsv.DataSources[0];
             Table btable = dsv.Tables.Find(baseTableName);
             Table rtable = dsv.Tables.Find(relatedTableName);
 

@@ -6,7 +6,6 @@ using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Diagnostics;
-using QuaveRen.Server.DI;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Errors;
 using QuaveRen.Server.Extensions;

@@ -9,12 +9,11 @@ using QuaveRen.Server.Management.Remoting;
 using QuaveRen.Server.Management.Resources;
 using QuaveRen.Server.Serialization;
 using QuaveRen.Server.Storage;
-using QuaveRen.Server.StorageSecurity;
 using QuaveRen.Server.Validation;
 using TeslaDb.Common;
-using TeslaDb.Connector;
 using TeslaDb.Linq;
-using TeslaDb.Service;
+using QuaveRen.Server.Extensibility;
+using QuaveRen.Server.Errors;
 
 namespace QuaveRen.Server.Management.Data
 {
@@ -38,7 +37,7 @@ namespace QuaveRen.Server.Management.Data
         /// Loads every report, then sorts, skips and takes in memory, so each call costs a full
         /// scan regardless of page size.
         /// </summary>
-        public static IDocumentEnvelope<Report>[] SelectReports(int maximumRows, int startRowIndex, string orderBy, bool resetReportModelVersion = false)
+        public static IDocumentEnvelope<Report>[] SelectReports(int maximumRows = -1, int startRowIndex = 0, string orderBy = null, bool resetReportModelVersion = false)
         {
             IDocumentEnvelope<Report>[] result;
             using (var session = ServiceFactory.Get<IDocumentSession>())

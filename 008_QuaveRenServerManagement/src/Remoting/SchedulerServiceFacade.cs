@@ -10,6 +10,14 @@ using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Extensions;
 using QuaveRen.Server.Storage;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
+using QuaveRen.Server.Storage.Rest;
+using EMailDistribution = QuaveRen.Server.Scheduling.EMailDistribution;
+using FileShareDistribution = QuaveRen.Server.Scheduling.FileShareDistribution;
+using RecurrenceSet = QuaveRen.Server.Remoting.Controller.RecurrenceSet;
+using RecurrenceRule = QuaveRen.Server.Remoting.Controller.RecurrenceRule;
+using TargetPolicyQuery = QuaveRen.Server.Remoting.Controller.TargetPolicyQuery;
+using TemplatePolicyQuery = QuaveRen.Server.Remoting.Controller.TemplatePolicyQuery;
+using TemplatePolicyCountQuery = QuaveRen.Server.Remoting.Controller.TemplatePolicyCountQuery;
 
 namespace QuaveRen.Server.Management.Remoting
 {
@@ -88,7 +96,7 @@ namespace QuaveRen.Server.Management.Remoting
 				recurrenceSet.StartDate = templateData.RecurrenceSet.StartDate;
                                 // Copies the rules into a new array, so the policy and the
                                 // template do not share one array instance.
-                                recurrenceSet.RecurrenceRules = templateData.RecurrenceSet.RecurrenceRules.Select(recurrenceRule => recurrenceRule).ToArray();
+                                recurrenceSet.RecurrenceRules = templateData.RecurrenceSet.RecurrenceRules.Select(recurrenceRule => recurrenceRule.ConvertTo<RecurrenceRule>()).ToArray();
 				recurrenceSet.RecurrenceDates = new DateTime[0];
 				recurrenceSet.ExceptionDates = new DateTime[0];
 				recurrenceSet.ExceptionRules = new RecurrenceRule[0];

@@ -47,6 +47,18 @@ namespace QuaveRen.Server.Management.Resources {
             }
         }
         
+        internal static string SiteMap_Admin {
+            get {
+                return ResourceManager.GetString("SiteMap_Admin", resourceCulture);
+            }
+        }
+        
+        internal static string SiteMap_Config {
+            get {
+                return ResourceManager.GetString("SiteMap_Config", resourceCulture);
+            }
+        }
+        
         internal static string SiteBinList {
             get {
                 return ResourceManager.GetString("SiteBinList", resourceCulture);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using QuaveRen.Server.Management.Utility;
 
 using QuaveRen.Server.Serialization;
 

@@ -23,6 +23,13 @@ namespace QuaveRen.Server.Remoting.Diagnostics {
         [EnumMember]
         Warning,
 
+        Passed = Healthy,
+        Attention = Warning,
+        Failed = Error,
+        Failure = Error,
+        Checking = Information,
+        Unknown = Report,
+
     }
 
 }

@@ -7,6 +7,8 @@ using System.Xml;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Remoting.Controller;
+using QuaveRen.Server.Remoting.Runner;
+using QuaveRen.Server.Runner.Caching;
 
 namespace QuaveRen.Server.ReportServices.Remoting {
   internal static class CacheExtensions {

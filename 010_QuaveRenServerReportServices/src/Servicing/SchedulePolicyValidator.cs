@@ -7,6 +7,7 @@ using QuaveRen.Server.ReportServices.Contracts.Policy;
 using QuaveRen.Server.ReportServices.Resources;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Storage;
+using CachePolicy = QuaveRen.Server.Storage.CachePolicy;
 
 namespace QuaveRen.Server.ReportServices.Servicing
 {

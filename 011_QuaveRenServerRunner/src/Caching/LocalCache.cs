@@ -57,6 +57,8 @@ namespace QuaveRen.Server.Runner.Caching
 			if (oldCacheValue != null)
 			{
 				_cacheStorage.RemoveCacheValue(oldCacheValue);
+				// Mono's cache breaks its own bookkeeping when a present key is inserted again.
+				Instance.Remove(key);
 			}
 
 			DateTime absoluteExpration;
@@ -95,6 +97,7 @@ namespace QuaveRen.Server.Runner.Caching
             // Re-inserting the same value refreshes its expiry. The Removed callback this raises
             // leaves the storage intact.
             var localCacheValue = _cacheStorage.EnsureLocalValue(cacheValue);
+            Instance.Remove(key);
 
             Instance.Insert(
 					key: key,

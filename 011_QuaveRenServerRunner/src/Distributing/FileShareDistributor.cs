@@ -118,11 +118,11 @@ namespace QuaveRen.Server.Runner.Distributing
             }
             catch (System.Net.NetworkInformation.NetworkInformationException networkEx)
             {
-                throw new InformationException(SR.FileShareDistribution_PathIsNotAccessible, networkEx);
+                throw new InformationException(string.Format(SR.FileShareDistribution_PathIsNotAccessible, _method.Path), networkEx);
             }
             catch (System.Security.Authentication.AuthenticationException authEx)
             {
-                throw new InformationException(SR.FileShareDistribution_WrongCredentials, authEx);
+                throw new InformationException(string.Format(SR.FileShareDistribution_WrongCredentials, _method.Path), authEx);
             }
             catch
             {

@@ -55,7 +55,7 @@ namespace QuaveRen.Server.Runner.Remoting
                 {
                     // The expiration and value arrive as data contracts and are converted before
                     // reaching the local cache. The value also carries the item's metadata.
-                    With<ICache>(x => x.Insert(item.Key, item.Priority, item.Expiration.FromDataContract(), item.Value.FromDataContract(item.MetaData)));
+                    With<ICache>(x => x.Insert(item.Key, item.Priority, item.Expiration.OrIncomingHeader().FromDataContract(), item.Value.FromDataContract(item.MetaData)));
                 }
                 catch (Exception e)
                 {
@@ -72,7 +72,7 @@ namespace QuaveRen.Server.Runner.Remoting
             {
                 try
                 {
-                    With<ICache>(x => x.ResetExpiration(itemExpiration.Key, itemExpiration.Priority, itemExpiration.Expiration.FromDataContract()));
+                    With<ICache>(x => x.ResetExpiration(itemExpiration.Key, itemExpiration.Priority, itemExpiration.Expiration.OrIncomingHeader().FromDataContract()));
                 }
                 catch (Exception e)
                 {

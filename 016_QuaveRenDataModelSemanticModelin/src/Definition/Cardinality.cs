@@ -8,6 +8,13 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         One,
         Many,
         OptionalOne,
-        OptionalMany
+        OptionalMany,
+
+        // The names the management pages use: a role to one related row (OneToOne), to at most
+        // one (ManyToOne, ZeroOrMore: the related row may be missing), to any number (ZeroOrMany).
+        OneToOne = One,
+        ManyToOne = OptionalOne,
+        ZeroOrMore = OptionalOne,
+        ZeroOrMany = OptionalMany
     }
 }

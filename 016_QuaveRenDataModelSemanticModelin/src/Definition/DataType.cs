@@ -51,6 +51,28 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         /// <summary>
         /// Unknown type; literals of it are formatted as NULL
         /// </summary>
-        Unknown = 0x100
+        Unknown = 0x100,
+        /// <summary>
+        /// Globally unique identifier
+        /// </summary>
+        Guid = 0x200,
+        /// <summary>
+        /// Signed byte
+        /// </summary>
+        SByte = 0x400,
+        /// <summary>
+        /// Time of day
+        /// </summary>
+        Time = 0x800,
+
+        // The names the management pages use for the same types.
+        Number = Decimal,
+        Numeric = Decimal,
+        FixedNumber = Integer,
+        Byte = Integer,
+        Currency = Float,
+        Blob = Binary,
+        Image = Binary,
+        Any = All
     }
 }

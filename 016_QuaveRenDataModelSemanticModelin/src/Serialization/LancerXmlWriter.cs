@@ -136,7 +136,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
             // underlying value, not necessarily zero.
             if (!value.Equals(Enum.GetValues(value.GetType()).GetValue(0)))
             {
-                WriteElement(xmlNamespace, elementName, Convert.ToString(value, CultureInfo.InvariantCulture));
+                WriteElement(xmlNamespace, elementName, ToText(value));
             }
         }
 
@@ -296,7 +296,25 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
                 return;
             }
 
-            _writer.WriteString(Convert.ToString(value, CultureInfo.InvariantCulture));
+            _writer.WriteString(ToText(value));
+        }
+
+        /// <summary>
+        /// An enum value is written under the first name declared for it: the enums also carry
+        /// other names for some values (the names the management pages use), and Enum.ToString
+        /// may pick any of them.
+        /// </summary>
+        private static string ToText(object value)
+        {
+            if (value is Enum)
+            {
+                foreach (var field in value.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                {
+                    if (field.GetValue(null).Equals(value))
+                        return field.Name;
+                }
+            }
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         // Check that namespace has the same prefix as declared

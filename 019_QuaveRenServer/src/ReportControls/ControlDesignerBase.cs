@@ -5,7 +5,6 @@ using System.Web.UI;
 using System.Web.UI.Design;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using QuaveRen.Server.ReportControls.UITypeEditors;
 using EnvDTE;
 
 namespace QuaveRen.Server.ReportControls

@@ -10,6 +10,7 @@ using System.Drawing;
 using System.Text;
 using QuaveRen.Server.ReportControls.Resources;
 using QuaveRen.Server.Management.Controls;
+using EmbeddedResourceManager = QuaveRen.Server.Management.Resources.EmbeddedResourceManager;
 using System.ComponentModel;
 using System.Web.UI.WebControls;
 using System.Globalization;

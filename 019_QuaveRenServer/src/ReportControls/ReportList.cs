@@ -12,6 +12,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.IO;
 using QuaveRen.Server.Management.Controls;
+using EmbeddedResourceManager = QuaveRen.Server.Management.Resources.EmbeddedResourceManager;
 using QuaveRen.Server.ReportControls.Resources;
 using Newtonsoft.Json;
 using System.Threading;
@@ -583,8 +584,8 @@ namespace QuaveRen.Server.ReportControls
 		{
 			// ScriptManager emits the references in the order returned, so jQuery is loaded before
 			// the list script.
-			yield return new ScriptReference("QuaveRen.Server.ReportControls.Resources.jquery-1.4.1.min.js", "QuaveRen.Server.ReportControls");
-			yield return new ScriptReference("QuaveRen.Server.ReportControls.Resources.ReportList.js", "QuaveRen.Server.ReportControls");
+			yield return new ScriptReference("QuaveRen.Server.ReportControls.Resources.jquery-1.4.1.min.js", "QuaveRen.Server");
+			yield return new ScriptReference("QuaveRen.Server.ReportControls.Resources.ReportList.js", "QuaveRen.Server");
 		}
 
 		/// <summary>

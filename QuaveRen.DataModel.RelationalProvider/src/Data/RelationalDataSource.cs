@@ -46,11 +46,18 @@ namespace QuaveRen.DataModel.RelationalProvider.Data
         }
 
         /// <summary>
-        /// Returns a new, closed connection of the data provider.
+        /// Returns a new, closed connection of the data provider. A "provider=..." entry of the
+        /// connection string (the form the admin site's connection panels write) is left out.
         /// </summary>
         public override IDbConnection CreateConnection()
         {
-            return ProviderFactory.CreateConnection(ConnectionString);
+            var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = ConnectionString };
+            if (!builder.Remove("provider"))
+            {
+                return ProviderFactory.CreateConnection(ConnectionString);
+            }
+
+            return ProviderFactory.CreateConnection(builder.ConnectionString);
         }
     }
 }

@@ -112,7 +112,12 @@ namespace QuaveRen.DataModel.RelationalProvider.Definition
         /// <summary>
         /// From an SQL expression.
         /// </summary>
-        Expression
+        Expression,
+
+        /// <summary>
+        /// The name the management pages use for RefName.
+        /// </summary>
+        Regular = RefName
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Management.Resources.Scripts;
 using QuaveRen.Server.Management.Servicing;
 using QuaveRen.Server.Remoting;
 

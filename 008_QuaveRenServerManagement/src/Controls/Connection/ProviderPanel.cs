@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Data;
 using QuaveRen.Server.Management.Servicing;
-using JetBrains.Annotations;
 
 namespace QuaveRen.Server.Management.Controls.Connection
 {

@@ -58,17 +58,16 @@ namespace QuaveRen.Server.Management.Controls.Connection
 			return CreateCell(row, control, 1);
 		}
 
-		public static WebControl AddAttribute(this WebControl control, string key, string value)
+		public static T AddAttribute<T>(this T control, string key, string value) where T : WebControl
 		{
 			control.Attributes.Add(key, value);
 			return control;
 		}
 
 		/// <summary>
-		/// Returns the control so that calls can be chained. Callers cast the result back, e.g. to
-		/// Table, when they need the concrete type.
+		/// Returns the control, with its own type, so that calls can be chained.
 		/// </summary>
-		public static WebControl Apply(this WebControl control, Action<WebControl> action)
+		public static T Apply<T>(this T control, Action<T> action) where T : WebControl
 		{
 			action(control);
 			return control;
@@ -78,7 +77,7 @@ namespace QuaveRen.Server.Management.Controls.Connection
 		/// Wraps the control in a single-cell table with no padding and no spacing. The control is
 		/// moved into the new table, so it must not already be placed elsewhere.
 		/// </summary>
-		public static WebControl WrapInput(Control control)
+		public static WebControl WrapInput(this Control control)
 		{
 			return new Table
 			{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using QuaveRen.DataModel.RelationalProvider.Generation;
+using SemanticModelTools = QuaveRen.DataModel.RelationalProvider.Generation.SemanticModelTools;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using System.Text.RegularExpressions;
 using QuaveRen.Server.Management.Resources;

@@ -5,7 +5,6 @@ using System.Linq;
 using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.Server.Errors;
-using QuaveRen.Server.Extensibility.SemanticModelProvider;
 using QuaveRen.Server.Management.Data;
 using QuaveRen.Server.Management.Servicing;
 using QuaveRen.Server.Security;

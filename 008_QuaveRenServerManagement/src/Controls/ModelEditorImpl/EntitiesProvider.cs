@@ -8,6 +8,7 @@ using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 using QuaveRen.Server.Management.Resources;
+using Table = QuaveRen.DataModel.RelationalProvider.Definition.Table;
 
 namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 {

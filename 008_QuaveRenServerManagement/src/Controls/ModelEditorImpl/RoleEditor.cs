@@ -12,14 +12,13 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 
 	using QuaveRen.DataModel.SemanticModeling.Definition;
 
-	using QuaveRen.Server.Remoting.Dsl;
 	using QuaveRen.DataModel.RelationalProvider.Definition;
 	using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
 	using QuaveRen.Server.Management.Data;
 	using QuaveRen.Server.Management.Resources;
 	using QuaveRen.Server.Management.Servicing;
 
-	using Dialog = QuaveRen.Server.Management.Controls.ModelEditorImpl.Dialog;
+	using Dialog = QuaveRen.Server.Management.Controls.Dialog;
 	using Label = System.Web.UI.WebControls.Label;
 	using ListItem = System.Web.UI.WebControls.ListItem;
 	using TextBox = System.Web.UI.WebControls.TextBox;

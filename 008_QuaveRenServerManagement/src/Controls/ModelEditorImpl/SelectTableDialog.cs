@@ -3,7 +3,6 @@ using System.Web.UI.WebControls;
 using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.Server.Management.Resources;
-using QuaveRen.Server.Management.Scripting;
 
 namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 {

@@ -61,7 +61,7 @@ namespace QuaveRen.Server.ReportServices.Contracts.Policy
 
         /// <summary>Gets or sets cache policy.</summary>
         [DataMember]
-        public CachePolicy CachePolicy { get; set; }
+        public Storage.CachePolicy CachePolicy { get; set; }
 
         /// <summary>Gets or sets journal entry template.</summary>
         [DataMember]

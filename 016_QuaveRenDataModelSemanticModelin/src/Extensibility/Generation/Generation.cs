@@ -18,7 +18,12 @@ namespace QuaveRen.DataModel.SemanticModeling.Extensibility.Generation
 		/// <summary>
 		/// Data may be sample (e.g., query command text).
 		/// </summary>
-		Sample
+		Sample,
+
+		/// <summary>
+		/// The name the management pages use for Schema.
+		/// </summary>
+		SchemaOnly = Schema
 	}
 
 	/// <summary>

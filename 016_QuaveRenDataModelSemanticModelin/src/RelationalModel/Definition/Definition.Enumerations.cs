@@ -55,5 +55,12 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition
 		Function,
 		/// <summary>A stored procedure.</summary>
         StoredProcedure,
+		/// <summary>A view built by the business-view designer.</summary>
+		BusinessView,
+		/// <summary>A view built by the model wizard.</summary>
+		WizardView,
+
+		// The name the management pages use for a stored procedure.
+		Procedure = StoredProcedure,
 	}
 }

@@ -4,6 +4,7 @@ using QuaveRen.Server.ReportServices.Contracts;
 using QuaveRen.Server.ReportServices.Contracts.Descriptions;
 using QuaveRen.Server.ReportServices.Contracts.Feedback;
 using QuaveRen.Server.ReportServices.Contracts.Policy;
+using QuaveRen.Server.ReportServices.Runtime;
 using QuaveRen.Server.ReportServices.Servicing;
 using QuaveRen.Server.Scheduling;
 

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
+using QuaveRen.Server.Remoting;
 
 namespace QuaveRen.Server.ReportControls.Servicing
 {

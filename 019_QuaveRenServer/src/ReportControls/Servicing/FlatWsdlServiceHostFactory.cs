@@ -11,5 +11,14 @@ namespace QuaveRen.Server.ReportControls.Servicing
         {
             return new FlatWsdlServiceHost(serviceType, baseAddresses);
         }
+
+        /// <summary>
+        /// Mono's ServiceHostFactory leaves this overload unimplemented: the .svc file's service
+        /// type is resolved here as ASP.NET resolves it.
+        /// </summary>
+        public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
+        {
+            return CreateServiceHost(System.Web.Compilation.BuildManager.GetType(constructorString, true), baseAddresses);
+        }
     }
 }

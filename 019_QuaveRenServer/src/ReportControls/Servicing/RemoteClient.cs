@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using QuaveRen.Server.Remoting;
 
 namespace QuaveRen.Server.ReportControls.Servicing
 {

@@ -9,7 +9,9 @@ namespace QuaveRen.Server.ReportControls.Servicing
     {
         public override ServiceHostBase CreateServiceHost(string constructorString, Uri[] baseAddresses)
         {
-            var host = base.CreateServiceHost(constructorString, baseAddresses);
+            // The service type is resolved as ASP.NET resolves the .svc file's service (Mono's
+            // ServiceHostFactory leaves the base overload unimplemented).
+            var host = CreateServiceHost(System.Web.Compilation.BuildManager.GetType(constructorString, true), baseAddresses);
 
             host.RegisterCorsBehavior();
             return host;

@@ -6,6 +6,7 @@ using QuaveRen.Server.ReportServices.Contracts.Descriptions;
 using QuaveRen.Server.ReportServices.Runtime;
 using QuaveRen.Server.ReportServices.Servicing;
 using QuaveRen.Server.Scheduling;
+using QuaveRen.Server.Storage;
 using ServiceProxyBase = QuaveRen.Server.ReportControls.Servicing.ServiceProxyBase;
 
 namespace QuaveRen.Server.ReportControls.Servicing

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Channels;
 using System.Web;
+using QuaveRen.Server.Remoting;
 using QuaveRen.Server.ReportControls.Servicing;
 using QuaveRen.Server.ReportServices.Runtime;
 using QuaveRen.Server.Scheduling;

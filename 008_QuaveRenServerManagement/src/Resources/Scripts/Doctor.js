@@ -1,0 +1,2 @@
+// SideWinder.Doctor: a dialog host (see Core.js); its own screen logic is not written yet.
+SideWinder.define('SideWinder.Doctor', SideWinder.DialogHost, {});

@@ -1,0 +1,1 @@
+SideWinder.define('SideWinder.MessagePanelStatusListener', SideWinder.IStatusListener, {});

@@ -1,0 +1,2 @@
+// SideWinder.ModelAlreadyExistsDialog: a dialog host (see Core.js); its own screen logic is not written yet.
+SideWinder.define('SideWinder.ModelAlreadyExistsDialog', SideWinder.DialogHost, {});

@@ -1,0 +1,2 @@
+// SideWinder.ResourceListDialog: a dialog host (see Core.js); its own screen logic is not written yet.
+SideWinder.define('SideWinder.ResourceListDialog', SideWinder.DialogHost, {});

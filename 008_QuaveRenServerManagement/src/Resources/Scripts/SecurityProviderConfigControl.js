@@ -1,0 +1,2 @@
+// SideWinder.SecurityProviderConfigControl: a dialog host (see Core.js); its own screen logic is not written yet.
+SideWinder.define('SideWinder.SecurityProviderConfigControl', SideWinder.DialogHost, {});

@@ -1,0 +1,2 @@
+// SideWinder.ThemeRelatedItemsDialog: a dialog host (see Core.js); its own screen logic is not written yet.
+SideWinder.define('SideWinder.ThemeRelatedItemsDialog', SideWinder.DialogHost, {});

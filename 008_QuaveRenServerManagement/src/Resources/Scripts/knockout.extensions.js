@@ -1,0 +1,1 @@
+// Knockout bindings of the admin controls: none beyond knockout's own are needed yet.

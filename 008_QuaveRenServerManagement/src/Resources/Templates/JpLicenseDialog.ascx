@@ -1,0 +1,2 @@
+<%@ Control Language="C#" LinePragmas="false" %>
+<div class="sw-JpLicenseDialog"></div>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<qr:AgentInstaller ID="_installer" runat="server" />
