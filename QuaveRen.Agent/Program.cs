@@ -17,6 +17,8 @@ namespace QuaveRen.Server.Agent
             // The runner keeps its cache and sandbox configuration relative to the working directory.
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 
+            // Set up before anything can ask the agent to stop.
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             AgentBox agent;
             try
             {
@@ -29,7 +31,6 @@ namespace QuaveRen.Server.Agent
             }
 
             Console.WriteLine("The agent is running. Stop it with Ctrl+C or SIGTERM.");
-            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             UnixSignal.WaitAny(signals);
 
             agent.Dispose();

@@ -49,11 +49,25 @@ namespace QuaveRen.SiteHost
 
         public override string GetAppPathTranslated() => HttpRuntime.AppDomainAppPath;
 
-        public override string GetFilePath() => GetUriPath();
+        /// <summary>
+        /// The path up to the handler it names, as xsp4 splits it: "/ReportService.svc/json/Select"
+        /// gives "/ReportService.svc" and the path info "/json/Select".
+        /// </summary>
+        public override string GetFilePath()
+        {
+            var path = GetUriPath();
+            foreach (var extension in new[] { ".svc/", ".asmx/", ".aspx/", ".ashx/" })
+            {
+                var i = path.IndexOf(extension, StringComparison.OrdinalIgnoreCase);
+                if (i >= 0)
+                    return path.Substring(0, i + extension.Length - 1);
+            }
+            return path;
+        }
 
         public override string GetFilePathTranslated() => MapPath(GetFilePath());
 
-        public override string GetPathInfo() => string.Empty;
+        public override string GetPathInfo() => GetUriPath().Substring(GetFilePath().Length);
 
         public override string MapPath(string virtualPath)
         {

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Web.Hosting;
 
@@ -10,6 +13,8 @@ namespace QuaveRen.SiteHost
     /// Serves an ASP.NET folder over HTTP: QuaveRen.SiteHost.exe --address 127.0.0.1 --port 8080
     /// --root site [--nonstop]. The folder's bin/ must hold this program (the site's bin is the
     /// build output). It runs until stopped (SIGINT/SIGTERM), or, without --nonstop, until Enter.
+    /// The site runs in a child process of this program, started again when the site changes or
+    /// the child dies.
     /// </summary>
     internal static class Program
     {
@@ -19,6 +24,7 @@ namespace QuaveRen.SiteHost
             var port = 8080;
             var root = Directory.GetCurrentDirectory();
             var nonstop = false;
+            var parent = 0;
             for (var i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -27,11 +33,18 @@ namespace QuaveRen.SiteHost
                     case "--port": port = int.Parse(args[++i]); break;
                     case "--root": root = args[++i]; break;
                     case "--nonstop": nonstop = true; break;
+                    case "--parent": parent = int.Parse(args[++i]); break;
                     default:
                         Console.Error.WriteLine("Usage: QuaveRen.SiteHost.exe --address <ip> --port <port> --root <folder> [--nonstop]");
                         return 2;
                 }
             }
+
+            if (parent == 0)
+            {
+                return Supervise(args);
+            }
+            Watch(parent);
 
             root = Path.GetFullPath(root);
             var host = Start(address, port, root);
@@ -45,7 +58,7 @@ namespace QuaveRen.SiteHost
             }
 
             // ASP.NET unloads the site's domain when the site changes (web.config, bin); the site
-            // is then started again in a new one.
+            // is then started again in a new process.
             while (!stop.WaitOne(1000))
             {
                 try
@@ -54,11 +67,63 @@ namespace QuaveRen.SiteHost
                 }
                 catch (AppDomainUnloadedException)
                 {
-                    host = Start(address, port, root);
+                    return Restart;
                 }
             }
             host.Stop();
             return 0;
+        }
+
+        internal const int Restart = 3;
+
+        private static int Supervise(string[] args)
+        {
+            var arguments = string.Join(" ", args.Select(x => "\"" + x + "\""));
+            var program = typeof(Program).Assembly.Location;
+            while (true)
+            {
+                var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} --parent {2}", program, arguments, Process.GetCurrentProcess().Id))
+                {
+                    UseShellExecute = false
+                };
+                // A crash report without gdb's backtrace, which can take minutes.
+                start.EnvironmentVariables["MONO_DEBUG"] = "no-gdb-backtrace";
+                using (var child = Process.Start(start))
+                {
+                    child.WaitForExit();
+                    if (child.ExitCode == 0)
+                    {
+                        return 0;
+                    }
+                    if (child.ExitCode != Restart)
+                    {
+                        Console.Error.WriteLine("The site's process ended ({0}); starting it again.", child.ExitCode);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Ends the child when this program's first process is gone (killed or stopped).</summary>
+        private static void Watch(int parent)
+        {
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(1000);
+                    try
+                    {
+                        if (!Process.GetProcessById(parent).HasExited)
+                        {
+                            continue;
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                    Process.GetCurrentProcess().Kill();
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private static Listener Start(string address, int port, string root)
@@ -86,14 +151,28 @@ namespace QuaveRen.SiteHost
             _listener = new HttpListener();
             _listener.Prefixes.Add(string.Format("http://{0}:{1}/", address, port));
             _listener.Start();
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => _listener.Close();
+            // ASP.NET unloads this domain when the site changes: the process ends at once instead,
+            // and the first one starts another (Mono's unload at times crashes or hangs).
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                if (!_stopped)
+                {
+                    Exit(Program.Restart);
+                }
+            };
             new Thread(Accept) { IsBackground = true, Name = "SiteHost" }.Start();
         }
 
         public void Stop()
         {
+            _stopped = true;
             _listener.Stop();
         }
+
+        private bool _stopped;
+
+        [DllImport("libc", EntryPoint = "_exit")]
+        private static extern void Exit(int status);
 
         public void Ping()
         {

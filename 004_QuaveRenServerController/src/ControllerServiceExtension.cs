@@ -155,7 +155,7 @@ namespace QuaveRen.Server.Controller
 		    Register<IJournalCleaner>(new JournalCleanupDaemon(journalSource, null));
             #endregion
 
-            var akkaFacade = new TeslaNbFacility(journalSource,scheduler, agentReception,licenseManager);
+            var akkaFacade = new TeslaNbFacility(journalSource,scheduler, agentReception,() => container.Get<ILicenseManager>());
 			Register<ITeslaNbFacility>(akkaFacade);
 
 			// Director is constructed on a separate task, but opening blocks until it finishes. A

@@ -253,7 +253,7 @@ namespace QuaveRen.Server.Controller
 
             foreach (var registration in registrations)
             {
-                DiagAssert.Warning(DiagMessage.Create("AgentNotRegistered", registration.RunnerMexEndpoint),
+                DiagAssert.Warning(DiagMessage.Create("AgentNotRegistered", registration.RunnerMexEndpoint.Uri),
                     DiagMessage.Create("AgentNotRegisteredInfo"));
             }
         }
@@ -274,7 +274,7 @@ namespace QuaveRen.Server.Controller
 
             foreach (var registration in registrations)
             {
-                DiagAssert.Warning(DiagMessage.Create("AgentVersionMissmatch", registration.RunnerMexEndpoint, registration.AgentVersion, controllerVersion),
+                DiagAssert.Warning(DiagMessage.Create("AgentVersionMissmatch", registration.RunnerMexEndpoint.Uri, registration.AgentVersion, controllerVersion),
                     DiagMessage.Create("AgentVersionMissmatchInfo"));
             }
         }

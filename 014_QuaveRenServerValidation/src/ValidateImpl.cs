@@ -103,7 +103,8 @@ namespace QuaveRen.Server.Validation
                 return Validate(ResourceType.Theme, resource);
             if (document is ReportStyle)
                 return Validate(ResourceType.Style, resource);
-            if (document is ScheduleTemplate)
+            // The upload and update handlers pass the template as a SharedPolicyTemplate.
+            if (document is ScheduleTemplate || document is SharedPolicyTemplate)
             {
                 try
                 {

@@ -24,6 +24,13 @@ namespace InstallerHost
 				return 2;
 			}
 
+			var controller = args.Length > 4 ? args[4] : "net.tcp://localhost:" + args[3] + "/ControllerService";
+			if (!new Uri(controller).IsLoopback)
+			{
+				Console.Error.WriteLine("The controller address must name this machine (localhost or 127.0.0.1).");
+				return 2;
+			}
+
 			var session = new Session(Console.Out);
 			var failures = 0;
 
@@ -37,7 +44,6 @@ namespace InstallerHost
 
 			failures += Run(session, PortChecker.VerifyPortAvailability, args[3] + ";PORT_AVAILABLE;TCP;Available;Unknown");
 
-			var controller = args.Length > 4 ? args[4] : "net.tcp://localhost:" + args[3] + "/ControllerService";
 			// The server endpoint as VerifyServer leaves it in the session: a WS-Addressing endpoint reference.
 			var builder = new StringBuilder();
 			using (var writer = XmlWriter.Create(builder))

@@ -201,6 +201,8 @@ namespace QuaveRen.Server.ReportServices
                 try
                 {
                     var accessionCode = "mail-" + Guid.NewGuid().ToString("N");
+                    // The policy's job renders the described report, of the description's type.
+                    options.ReportType = description.ReportType;
                     var now = DateTime.UtcNow;
 #pragma warning disable 612
                     var policy = new Ctl.Policy

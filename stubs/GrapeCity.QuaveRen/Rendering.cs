@@ -178,7 +178,10 @@ namespace GrapeCity.QuaveRen.Export.Html.Page
         internal override void Write(TextWriter writer, IReportData data, NameValueCollection settings)
         {
             var name = WebUtility.HtmlEncode(data.ReportName ?? string.Empty);
-            writer.WriteLine($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{name}</title></head><body>");
+            // The id under which the renderer keeps the document for its exports (metaDocumentId),
+            // for the page's reader.
+            var documentId = settings["metaDocumentId"] == null ? string.Empty : $"<meta name=\"DocumentId\" content=\"{WebUtility.HtmlEncode(settings["metaDocumentId"])}\">";
+            writer.WriteLine($"<!DOCTYPE html><html><head><meta charset=\"utf-8\">{documentId}<title>{name}</title></head><body>");
             writer.WriteLine($"<h1>{name}</h1>");
             foreach (var dataSet in data.RenderedDataSets)
             {

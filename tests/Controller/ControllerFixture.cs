@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -72,7 +73,11 @@ namespace QuaveRen.Tests.Controller
             var channel = Client();
             try
             {
-                return call(channel);
+                var result = call(channel);
+                // Closed, not aborted: under Mono sessions the clients drop stay counted against
+                // the service's session throttle, and the controller then accepts no connection.
+                channel.Close();
+                return result;
             }
             finally
             {
@@ -114,6 +119,22 @@ namespace QuaveRen.Tests.Controller
         public void Dispose()
         {
             Server.Dispose();
+            // Akka.Remote stops DotNetty's event-loop threads ("SingleThreadEventExecutor worker")
+            // some seconds after the actor system (up to 15 s); if xunit unloads the test domain
+            // before they are gone, it deadlocks. Their names are in /proc/self/task.
+            Eventually(() => !System.IO.Directory.GetDirectories("/proc/self/task").Any(IsTransportThread), 30000);
+        }
+
+        private static bool IsTransportThread(string task)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(task, "comm")).StartsWith("SingleThreadEve", StringComparison.Ordinal);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
     }
 

@@ -216,10 +216,6 @@ namespace QuaveRen.Tests.Installer
         [Fact]
         public void SaveTrialKey_WritesTheTrialDataOnceAndNoValidInstallDate()
         {
-            var identities = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IsolatedIdentities");
-            var identitiesExisted = Directory.Exists(identities);
-            var gsac = Path.Combine(Path.GetTempPath(), TrialActivation.PATHNAME);
-            var gsacExisted = Directory.Exists(gsac);
             var database = Path.Combine(folder, "Controller.db");
             using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + database))
             using (var command = connection.CreateCommand())
@@ -229,7 +225,7 @@ namespace QuaveRen.Tests.Installer
                 command.ExecuteNonQuery();
             }
 
-            try
+            KeepingTrialFolders(() =>
             {
                 Assert.Equal(ActionResult.Failure, TrialActivation.SaveTrialKey(Session("DATA=")));
                 Assert.Equal(ActionResult.Success, TrialActivation.SaveTrialKey(Session("INSTALLDIR=C:\\x=y;DATA=" + folder + "\\")));
@@ -263,6 +259,21 @@ namespace QuaveRen.Tests.Installer
                 // does not read back, so no trial is made valid.
                 DateTime installDate;
                 Assert.Equal(RegistryStatus.Damaged, LicenseHelper.GetProductInstallDate(out installDate));
+            });
+        }
+
+        /// <summary>
+        /// Runs SaveTrialKey's work, then removes the shared-data and temporary folders it made.
+        /// </summary>
+        internal static void KeepingTrialFolders(Action action)
+        {
+            var identities = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IsolatedIdentities");
+            var identitiesExisted = Directory.Exists(identities);
+            var gsac = Path.Combine(Path.GetTempPath(), TrialActivation.PATHNAME);
+            var gsacExisted = Directory.Exists(gsac);
+            try
+            {
+                action();
             }
             finally
             {

@@ -59,8 +59,10 @@ namespace QuaveRen.Tests.Site
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 });
-                _process.OutputDataReceived += (sender, e) => { };
-                _process.ErrorDataReceived += (sender, e) => { };
+                // The host's output goes to a log beside the site (its restarts and errors).
+                var log = TextWriter.Synchronized(new StreamWriter(Path.Combine(folder, "sitehost.log"), true) { AutoFlush = true });
+                _process.OutputDataReceived += (sender, e) => { if (e.Data != null) log.WriteLine(e.Data); };
+                _process.ErrorDataReceived += (sender, e) => { if (e.Data != null) log.WriteLine(e.Data); };
                 _process.BeginOutputReadLine();
                 _process.BeginErrorReadLine();
                 AppDomain.CurrentDomain.DomainUnload += (sender, e) => Stop();
@@ -133,6 +135,9 @@ namespace QuaveRen.Tests.Site
         {
             var values = new Dictionary<string, string>();
             foreach (Match m in Regex.Matches(page.Body, "<input[^>]*type=\"hidden\"[^>]*>"))
+                values[Attribute(m.Value, "name")] = WebUtility.HtmlDecode(Attribute(m.Value, "value") ?? string.Empty);
+            // A browser posts the checked radio buttons too (server RadioButtons validate theirs).
+            foreach (Match m in Regex.Matches(page.Body, "<input[^>]*type=\"radio\"[^>]*checked=\"checked\"[^>]*>"))
                 values[Attribute(m.Value, "name")] = WebUtility.HtmlDecode(Attribute(m.Value, "value") ?? string.Empty);
             values["__EVENTTARGET"] = eventTarget;
             foreach (var field in fields)

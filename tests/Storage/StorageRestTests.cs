@@ -60,7 +60,7 @@ namespace QuaveRen.Tests.Storage
 
         /// <summary>
         /// Upload (validated and described), list, download, rename and delete a report, a theme,
-        /// a style and an image; a file that is no report is refused with the validation errors.
+        /// a style and an image; a file that is no report is refused with the validation errors, the default theme is not deleted.
         /// </summary>
         [Fact]
         public void AdminUploadsListsDownloadsRenamesAndDeletesDocuments()
@@ -91,10 +91,11 @@ namespace QuaveRen.Tests.Storage
             Assert.Equal("Sales 2024", reports.Get(report.Id).Value.Name);
 
             reports.Remove(report.Id);
-            _admin.Session.GetCollection<Theme>().Remove(theme.Id);
+            var refusal = Assert.Throws<InvalidOperationException>(() => _admin.Session.GetCollection<Theme>().Remove(theme.Id));
+            Assert.Contains("CannotDeleteDefaultTheme", refusal.Message);
             _admin.Session.GetCollection<ReportStyle>().Remove(style.Id);
             Assert.Empty(reports.Scan());
-            Assert.Null(_admin.Session.Get<Theme>(theme.Id));
+            Assert.Null(_admin.Session.Get<ReportStyle>(style.Id));
         }
 
         /// <summary>A document's permissions: read them, share it with a role, replace them.</summary>

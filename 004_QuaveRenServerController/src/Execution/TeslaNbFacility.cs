@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Controller.Execution
             }
         }
 
-        public TeslaNbFacility(Data.IDataSource dataSource, QuaveRen.Server.Scheduling.IScheduler scheduler, IAgentReception agentReception, ILicenseManager licenseManager)
+        public TeslaNbFacility(Data.IDataSource dataSource, QuaveRen.Server.Scheduling.IScheduler scheduler, IAgentReception agentReception, Func<ILicenseManager> licenseManager)
         {
             if (dataSource == null)
                 throw new ArgumentNullException(nameof(dataSource));
@@ -564,7 +564,8 @@ namespace QuaveRen.Server.Controller.Execution
                 return false;
             }
 
-            var status = this._licenseManager.GetLicenseStatus(agentId);
+            // The licence manager registered at the time of the check.
+            var status = this._licenseManager().GetLicenseStatus(agentId);
 
             // Expired licenses are still accepted; any status other than Valid or Expired refuses
             // the agent.
@@ -591,6 +592,6 @@ namespace QuaveRen.Server.Controller.Execution
         private readonly IActorRef _frontend;
         private readonly IActorRef _statusWatcher;
         private readonly WorkRegistry _workRegistry;
-        private readonly ILicenseManager _licenseManager;
+        private readonly Func<ILicenseManager> _licenseManager;
     }
 }

@@ -50,7 +50,8 @@ namespace QuaveRen.Server.Controller.Journal
                 return default(TResult);
 
             if (_query is JournalEntryStatusQuery)
-                return (TResult)(object)JobQueue.Convert(request.JobRequestStatus, request.JobEntryStatus);
+                return (TResult)(object)EndWithTasks(JobQueue.Convert(request.JobRequestStatus, request.JobEntryStatus),
+                    request.TaskEntries.Select(x => x.Status).ToArray());
 
             // The entry's details name the task whose result stands for the entry; an entry whose
             // task completed with a primary address keeps only the address.
@@ -75,6 +76,26 @@ namespace QuaveRen.Server.Controller.Journal
                     ?? (details == null ? request.Details.IfNotNull(x => x.GetString()) : null));
 
             throw new NotSupportedException(string.Format("The journal does not answer {0}", _query.GetType().Name));
+        }
+
+        /// <summary>
+        /// An entry commits once its tasks are taken (TaskEntryOperation: an accepted task ends its
+        /// operation), so a taken or executing entry is done only when its tasks are: still
+        /// executing while one of them runs, failed when one failed (no task is run again). A waiting
+        /// entry fails too: the work distribution's fault may outrun its acceptance, which then
+        /// finds the work gone (TeslaNbFacility.Enqueue) and leaves the entry started.
+        /// </summary>
+        private static Journal.JournalEntryStatus EndWithTasks(Journal.JournalEntryStatus status, TaskEntryStatus[] tasks)
+        {
+            var waiting = status == Journal.JournalEntryStatus.Waiting;
+            if (!waiting && status != Journal.JournalEntryStatus.Committed && status != Journal.JournalEntryStatus.Executing)
+                return status;
+            if (tasks.Any(x => x == TaskEntryStatus.Pending || x == TaskEntryStatus.Executing || x == TaskEntryStatus.Reexecuting ||
+                               x == TaskEntryStatus.Accepted || x == TaskEntryStatus.Reaccepted))
+                return waiting ? status : Journal.JournalEntryStatus.Executing;
+            if (tasks.Any(x => x == TaskEntryStatus.Failed || x == TaskEntryStatus.FailedOnFirstAttempt || x == TaskEntryStatus.Aborted))
+                return Journal.JournalEntryStatus.AbortedFailed;
+            return status;
         }
 
         private Guid GetRequestId()

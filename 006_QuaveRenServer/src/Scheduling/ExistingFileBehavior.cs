@@ -15,7 +15,6 @@ namespace QuaveRen.Server.Scheduling {
 		AddNumberToFileName = Increment,
 		OverwriteFile = Overwrite,
 		AutoIncrement = Increment,
-		[EnumMember]
-		Ignore = 3
+		Ignore = NotSpecified
 	}
 }

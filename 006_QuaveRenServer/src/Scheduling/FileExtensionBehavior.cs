@@ -13,9 +13,8 @@ namespace QuaveRen.Server.Scheduling {
 		[EnumMember]
 		DontAdd = 2,
 		AddOriginal = Add,
+		Ignore = NotSpecified,
 		AddOnlyIfMissing = Add,
-		Ignore = DontAdd,
-		[EnumMember]
-		UpdateExisting = 3
+		UpdateExisting = DontAdd
 	}
 }

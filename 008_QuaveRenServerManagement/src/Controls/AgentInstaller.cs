@@ -36,11 +36,12 @@ namespace QuaveRen.Server.Management.Controls
 			{
 				// The installer file name is resolved relative to the current request's path.
 				var fi = new FileInfo(Page.Request.MapPath(AgentInstallerName));
-				response.AddHeader("Content-Length", fi.Length.ToString());
+				// The length is that of the bytes sent (the file may be a link to the program).
+				var content = File.ReadAllBytes(fi.FullName);
+				response.AddHeader("Content-Length", content.Length.ToString());
 				response.AddHeader("Content-Disposition", "attachment; filename=\"" + fi.Name + "\"");
 				response.ContentType = "application/octet-stream";
 
-				var content = File.ReadAllBytes(fi.FullName);
 				response.BinaryWrite(content);
 				// Response.End throws ThreadAbortException. It is caught below so that a
 				// successful download is not turned into a 404.

@@ -20,15 +20,18 @@ namespace QuaveRen.Server.Management.Controls
 	public sealed class AttributeRefEditor : CallbackableControl, ISemanticModelProviderClient
 	{
 		/// <summary>
-		/// Tree view whose Render raises OnPreRender itself, so a tree rendered outside the page
-		/// lifecycle, as SetEntity does during a callback, still runs the pre-render work the base
-		/// tree needs before writing markup.
+		/// Tree view whose Render raises OnPreRender itself when it is rendered outside the page
+		/// lifecycle, as SetEntity does during a callback, so the pre-render work the base tree
+		/// needs runs before writing markup. On the page it has run already: a second run would
+		/// register the tree's hidden fields twice, whose joined values the next postback cannot
+		/// read.
 		/// </summary>
 		private class Tree : TreeView
 		{
 			protected override void Render(HtmlTextWriter writer)
 			{
-				OnPreRender(EventArgs.Empty);
+				if (Page == null || Page.IsCallback)
+					OnPreRender(EventArgs.Empty);
 				base.Render(writer);
 			}
 		}

@@ -309,7 +309,10 @@ namespace QuaveRen.Server.Management.Controls
                     break;
 
                 case "Delete":
-                    var ids = args.Skip(1).Select(id => new DocumentId(id)).ToArray();
+                    // The store refuses to delete a subreport while a report still uses it, so
+                    // the selected masters go before their subreports.
+                    var ids = args.Skip(1).Select(id => new DocumentId(id))
+                        .OrderBy(id => GetDataSource().Any(x => x.Value.SubreportIds != null && x.Value.SubreportIds.Contains(id))).ToArray();
                     using(var store = ServiceFactory.Get<IDocumentSession>()) {
                         store.GetCollection<Report>().Remove(ids);
                     }

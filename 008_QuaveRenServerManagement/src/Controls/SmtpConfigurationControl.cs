@@ -158,13 +158,14 @@ namespace QuaveRen.Server.Management.Controls
 		}
 		protected override void OnPreRender(EventArgs e)
 		{
-			// Without authentication the rows are dropped before rendering, and their required
+			// Without authentication the rows are hidden before rendering, and their required
 			// validators are never added. Adding the validators here, rather than in
 			// CreateContent, makes them apply only when the checkbox is on.
 			if (!_useAuth.Checked)
 			{
-				_table.Rows.Remove(_usernameRow);
-				_table.Rows.Remove(_passwordRow);
+				// Hidden, not removed: the next postback loads its view state into the same rows.
+				_usernameRow.Visible = false;
+				_passwordRow.Visible = false;
 			}
 			else
 			{

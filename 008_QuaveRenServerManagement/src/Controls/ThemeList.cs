@@ -147,7 +147,7 @@ namespace QuaveRen.Server.Management.Controls
 		private static void SetDefault(string themeId)
 		{
 			var client = ServiceFactory.Get<RestStorageClient>().RestClient;
-			client.Put(string.Format("themes/default"), new { DefaultThemeId = themeId });
+			client.Put(string.Format("themes/default"), new { id = themeId });
 		}
 
 		private static void SetNextDefaultTheme(IDocumentEnvelope<Theme>[] dataSource, string id)

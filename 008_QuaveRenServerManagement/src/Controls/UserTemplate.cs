@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using System.Web.Compilation;
 using System.Web.UI;
 
@@ -30,6 +31,10 @@ namespace QuaveRen.Server.Management.Controls
       // The path is compiled on every instantiation. The cast throws unless the result is a
       // UserControl.
       var control = (UserControl)BuildManager.CreateInstanceFromVirtualPath(_virtualPath, typeof(TemplateControl));
+      // The template's controls resolve relative URLs (such as the client URLs the views compute
+      // for their links) in the folder of the requested page, not in the template's folder.
+      if (HttpContext.Current != null)
+        control.AppRelativeVirtualPath = HttpContext.Current.Request.AppRelativeCurrentExecutionFilePath;
       // The control is bound to the container's page before it is added to the container.
       control.InitializeAsUserControl(container.Page);
 

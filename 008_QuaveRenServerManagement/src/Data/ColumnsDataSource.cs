@@ -240,8 +240,8 @@ namespace QuaveRen.Server.Management.Data
     private static IEnumerable<ColumnContract> GetDbColumns(DataSourceView dataSourceView, string tableName, SchemaFilter filter)
     {
       // The schema filter can return several items, so the table name is matched exactly once
-      // more.
-      var table = dataSourceView.GetSchema(SchemaType.Table, filter).OfType<TableItem>().FirstOrDefault(x => x.Name == tableName);
+      // more. The tables are read with their columns (the providers leave them out for Table).
+      var table = dataSourceView.GetSchema(SchemaType.Columns, filter).OfType<TableItem>().FirstOrDefault(x => x.Name == tableName);
       if (table == null)
         return new ColumnContract[0];
       // Database columns are never expressions, and Name equals DbName.

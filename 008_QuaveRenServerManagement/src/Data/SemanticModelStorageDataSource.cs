@@ -143,7 +143,7 @@ namespace QuaveRen.Server.Management.Data
         public static Stream Download(string modelId)
         {
             using (var session = ServiceFactory.Get<IDocumentSession>())
-                return session.GetContent<Model>(modelId);
+                return Extensions.GetContent<Model>(session, modelId);
         }
 
         /// <summary>

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Remoting;
@@ -13,13 +16,26 @@ using QuaveRen.Server.Runner.Caching;
 namespace QuaveRen.Server.ReportServices.Remoting {
   internal static class CacheExtensions {
     /// <summary>
-    /// Builds a remote cache client from the WSDL metadata carried in the contract. Only the first
-    /// imported endpoint is used, and First throws if there is none.
+    /// Builds a remote cache client from the metadata of the agent's runner service: the contract
+    /// carries the address of its metadata endpoint (the endpoint reference the agent registered).
+    /// Only the first imported endpoint is used, and First throws if there is none.
     /// </summary>
     public static ICache FromDataContract ( this Cache cache ) {
       using ( var stream = new MemoryStream( Encoding.UTF8.GetBytes( cache.MetaData ) ) ) {
         using ( var reader = XmlReader.Create( stream ) ) {
-          var endpoint = new WsdlImporter( MetadataSet.ReadFrom( reader ) ).ImportAllEndpoints().First();
+          var mex = EndpointAddress.ReadFrom( AddressingVersion.WSAddressing10, reader );
+          ServiceEndpoint endpoint;
+          try {
+            endpoint = new WsdlImporter( new MetadataExchangeClient( mex ).GetMetadata() ).ImportAllEndpoints().First();
+          } catch ( InvalidOperationException ) {
+            // Mono exchanges no metadata over HTTP: the service is at the metadata address
+            // without "/mex", with the plain binding of its scheme (as the controller's agent
+            // clients find it).
+            endpoint = new ServiceEndpoint( ContractDescription.GetContract( typeof( IRunnerService ) ),
+              mex.Uri.Scheme == Uri.UriSchemeHttp ? (Binding)new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }
+                : new CustomBinding( new BinaryMessageEncodingBindingElement(), new TcpTransportBindingElement { MaxReceivedMessageSize = int.MaxValue } ),
+              new EndpointAddress( Regex.Replace( mex.Uri.AbsoluteUri, "/mex$", string.Empty ) ) );
+          }
           // Raised before RemoteCache is created, because RemoteCache receives this binding.
           BindingExtension.ExtendReadLimits( endpoint.Binding );
           return new RemoteCache( endpoint.Binding, endpoint.Address, cache.NonExistentKey );

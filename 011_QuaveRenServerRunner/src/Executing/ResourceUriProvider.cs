@@ -1,7 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
-using System.Web;
 
 namespace QuaveRen.Server.Runner.Executing
 {
@@ -39,7 +39,9 @@ namespace QuaveRen.Server.Runner.Executing
             // A name made only of removed characters or dots becomes "Report".
             if (String.IsNullOrEmpty(fileName)) fileName = "Report";
 
-            return new Uri(string.Format(template, HttpUtility.UrlEncode(resourceName),
+            // WebUtility: under Mono, HttpUtility starts System.Web's configuration in the executors'
+            // sandbox domain, which then no longer reads the sandbox's configuration file.
+            return new Uri(string.Format(template, WebUtility.UrlEncode(resourceName),
                                                    fileName + extension), UriKind.RelativeOrAbsolute);
         }
 

@@ -1,6 +1,7 @@
+using System;
 using System.IO;
-using System.Linq;
-using System.ServiceModel.Description;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Text;
 using System.Xml;
 using QuaveRen.Server.Caching;
@@ -28,19 +29,22 @@ namespace QuaveRen.Server.Runner.Remoting
             return _clientFactory.UsingRetries(
                 client =>
                 {
-                    // The controller returns WSDL metadata as a string, which is read back as
-                    // UTF-8. The first endpoint it describes supplies the binding and address. If
-                    // the metadata describes no endpoint, First throws.
+                    // The controller returns the metadata address the holding agent advertised
+                    // (Mono's WsdlImporter imports no endpoint from a published description), read
+                    // back as UTF-8. The runner service listens at that address without "/mex";
+                    // its binding follows the scheme.
                     var remoteCache = client.LookupCache(key);
                     using (MemoryStream str = new MemoryStream(Encoding.UTF8.GetBytes(remoteCache.MetaData)))
                     {
                         using (var reader = XmlReader.Create(str))
                         {
-                            var endPoint = new WsdlImporter(MetadataSet.ReadFrom(reader)).ImportAllEndpoints().First();
+                            var mex = EndpointAddress.ReadFrom(AddressingVersion.WSAddressing10, reader).Uri.AbsoluteUri;
+                            var address = new EndpointAddress(mex.EndsWith("/mex") ? mex.Substring(0, mex.Length - 4) : mex);
+                            var binding = address.Uri.Scheme == Uri.UriSchemeNetTcp ? (Binding)new NetTcpBinding(SecurityMode.None) : new BasicHttpBinding();
                             // The read limits are extended before RemoteCache receives the
                             // binding, so its channels are built with them.
-                            endPoint.Binding.ExtendReadLimits();
-                            return new RemoteCache(endPoint.Binding, endPoint.Address, remoteCache.NonExistentKey);
+                            binding.ExtendReadLimits();
+                            return new RemoteCache(binding, address, remoteCache.NonExistentKey);
                         }
                     }
                 });

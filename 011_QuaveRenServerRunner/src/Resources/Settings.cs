@@ -201,9 +201,9 @@ namespace QuaveRen.Server.Runner.Resources
             {
                 try
                 {
-                    // A missing key passes null to the Guid constructor, which throws. That case
-                    // and a malformed value both return Guid.Empty.
-                    return new Guid(ConfigurationManager.AppSettings[AgentIdProperty]);
+                    // Read from the file, as the setter saves it (Mono's RefreshSection does not
+                    // reload AppSettings). A missing key or a malformed value gives Guid.Empty.
+                    return new Guid(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[AgentIdProperty].Value);
                 }
                 catch
                 {

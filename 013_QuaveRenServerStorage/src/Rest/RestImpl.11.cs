@@ -148,6 +148,14 @@ namespace QuaveRen.Server.Storage.Rest
                 using (var adminSession = session.Impersonate(Users.LocalAdmin, true))
                 {
                     adminSession.Update(theme.Id, theme.Value);
+                    // There is one default theme: the others lose the mark, and the resource
+                    // settings (read by the runner and the delete trigger) name it.
+                    foreach (var other in ArsDocumentCollections.Themes(adminSession).Scan().Where(x => x.Id != theme.Id && x.Value.IsDefault).ToArray())
+                    {
+                        other.Value.IsDefault = false;
+                        adminSession.Update(other.Id, other.Value);
+                    }
+                    adminSession.UpdateDefaultTheme(theme.Id);
                     adminSession.ApplyChanges();
                 }
                 return true;

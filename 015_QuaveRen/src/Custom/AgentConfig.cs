@@ -435,7 +435,7 @@ namespace Custom
                     {
                         { "AgentVersion", string.Empty },
                         { "RunnerMexEndpoint", SerializeToString(mexAddress) },
-                        { "DiagnosticMexEndpointProperty", SerializeToString(mexDiagAddress) }
+                        { "DiagnosticMexEndpoint", SerializeToString(mexDiagAddress) }
                     };
 
                     var registration = client.Register(

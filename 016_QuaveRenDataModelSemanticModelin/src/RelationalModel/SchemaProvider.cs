@@ -103,17 +103,17 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
                 bool hasIsAutoIncrement = schemaTable.Columns.Contains(SchemaColumn.IsAutoIncrement);
                 bool hasIsLong = schemaTable.Columns.Contains(SchemaColumn.IsLong);
 
-                // Name, nullability and size are required and converted directly; a DBNull in
-                // AllowDBNull or ColumnSize makes the conversion throw.
+                // A column whose nullability or size the provider leaves unknown (DBNull, as for a
+                // computed column) counts as nullable, of size 0.
                 var columns = from DataRow row in schemaTable.Rows
                               let name = Convert.ToString(row[SchemaColumn.Name], System.Globalization.CultureInfo.InvariantCulture)
                               let dataType = GetValue<Type>(row, SchemaColumn.DataType)
-                              let isNullable = Convert.ToBoolean(row[SchemaColumn.IsNullable], System.Globalization.CultureInfo.InvariantCulture)
+                              let isNullable = ToBoolean(row[SchemaColumn.IsNullable], true)
                               let isReadOnly = hasIsReadOnly && ToBoolean(row[SchemaColumn.IsReadOnly], false)
                               let isAutoIncrement = hasIsAutoIncrement && ToBoolean(row[SchemaColumn.IsAutoIncrement], false)
                               let isLong = hasIsLong && ToBoolean(row[SchemaColumn.IsLong], false)
                               let providerType = row[SchemaColumn.ProviderType] is int ? Convert.ToInt32(row[SchemaColumn.ProviderType], System.Globalization.CultureInfo.InvariantCulture) : 0
-                              let size = Convert.ToInt32(row[SchemaColumn.DataSize], System.Globalization.CultureInfo.InvariantCulture)
+                              let size = ToInt32(row[SchemaColumn.DataSize], 0)
                               let numericPrecision = ToInt32(row[SchemaColumn.NumericPrecision], 0)
                               let numericScale = ToInt32(row[SchemaColumn.NumericScale], 0)
                               select (SchemaItem)new Column(name, AdjustType(dataType), size, isNullable, isAutoIncrement, isLong)

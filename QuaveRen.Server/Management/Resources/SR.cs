@@ -112,6 +112,8 @@ namespace QuaveRen.Server.Management.Resources
         internal static string InvalidModelIdErrorMessage => ResourceManager.GetString("InvalidModelIdErrorMessage", resourceCulture);
         internal static string InvalidTimeout => ResourceManager.GetString("InvalidTimeout", resourceCulture);
         internal static string JpLicenseDialog_Title => ResourceManager.GetString("JpLicenseDialog_Title", resourceCulture);
+        internal static string Js_AuditConfiguration_Connected => ResourceManager.GetString("Js_AuditConfiguration_Connected", resourceCulture);
+        internal static string Js_AuditConfiguration_CreateSchema => ResourceManager.GetString("Js_AuditConfiguration_CreateSchema", resourceCulture);
         internal static string Js_MessagePanel_LabelErrors => ResourceManager.GetString("Js_MessagePanel_LabelErrors", resourceCulture);
         internal static string Js_MessagePanel_LabelMessages => ResourceManager.GetString("Js_MessagePanel_LabelMessages", resourceCulture);
         internal static string Js_MessagePanel_LabelWarnings => ResourceManager.GetString("Js_MessagePanel_LabelWarnings", resourceCulture);

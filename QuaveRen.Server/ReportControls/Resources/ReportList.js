@@ -179,7 +179,12 @@ QuaveRen.Server.Designer.Controls.ReportList.prototype = {
 
     _invoke: function (method, parameters, onSuccess) {
         var self = this;
-        Sys.Net.WebServiceProxy.invoke(this._reportServicePath, method, false, parameters,
+        // A parameter left out of the query string reaches the service as null (Mono's script
+        // endpoints read a written "null" as the text "null").
+        for (var name in parameters)
+            if (parameters[name] === null) delete parameters[name];
+        // GET: the service reads the parameters of these operations from the query string.
+        Sys.Net.WebServiceProxy.invoke(this._reportServicePath, method, true, parameters,
             function (result) { onSuccess(result && result.d !== undefined ? result.d : result); },
             function (error) { self._onError(error && error.get_message ? error.get_message() : String(error)); },
             null, this._timeout > 0 ? this._timeout * 1000 : 0);

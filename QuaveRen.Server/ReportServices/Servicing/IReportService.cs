@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using System.ServiceModel.Web;
 using QuaveRen.Server.ReportServices.Contracts;
 using QuaveRen.Server.ReportServices.Contracts.Descriptions;
 using QuaveRen.Server.Scheduling;
@@ -10,6 +11,9 @@ namespace QuaveRen.Server.ReportServices.Servicing
     /// The report service of the report list and other client sites (ReportService.svc): reports,
     /// models, themes, styles and assemblies, their rendering and export. The operations that
     /// answer arrays report failures as faults; the others answer a result carrying the error.
+    /// The operations the report list's script calls are read with GET on the script endpoint
+    /// (their parameters JSON in the query string): Mono's script endpoints cannot read the
+    /// parameters of a POST.
     /// </summary>
     [ServiceContract(
         Name = "ReportService",
@@ -27,16 +31,20 @@ namespace QuaveRen.Server.ReportServices.Servicing
 
         /// <summary>Every report matching the query.</summary>
         [OperationContract]
+        [WebGet]
         ReportDescription[] Select(string securityToken, Query query);
 
         /// <summary>The reports matching the query that run on their own (no master reports, no subreports).</summary>
         [OperationContract]
+        [WebGet]
         ReportDescription[] SelectReports(string securityToken, Query query);
 
         [OperationContract]
+        [WebGet]
         SemanticModelDescription[] SelectModels(string securityToken, Query query);
 
         [OperationContract]
+        [WebGet]
         ItemDescription[] SelectDescriptions(string securityToken, DescriptionType descriptionType, Query query);
 
         [OperationContract]
@@ -61,12 +69,14 @@ namespace QuaveRen.Server.ReportServices.Servicing
         DataResult DeleteResource(string securityToken, DescriptionType descriptionType, string id);
 
         [OperationContract]
+        [WebGet]
         RequestResult RenderReport(string securityToken, ReportDescription description, RenderOptions options);
 
         [OperationContract]
         RequestResult ExportDocument(string securityToken, ReportDescription description, ExportOptions options);
 
         [OperationContract]
+        [WebGet]
         RequestResult GetRequestStatus(string securityToken, string requestId);
 
         [OperationContract]

@@ -134,7 +134,8 @@ namespace TeslaDb.Client
             if (comment != null) query.Add("comment=" + Uri.EscapeDataString(comment));
             if (!ReferenceEquals(id, null) && !id.IsNull) query.Add("id=" + Uri.EscapeDataString(id.ToString()));
             var answer = Client.Json("POST", Uri.EscapeDataString(Name) + (query.Count > 0 ? "?" + string.Join("&", query) : string.Empty), JToken.FromObject(value));
-            return new DocumentId(answer.Value<string>("Id"));
+            // The store's own routes (such as docs/tags) answer with the bare id.
+            return new DocumentId(answer.Type == JTokenType.String ? (string)answer : answer.Value<string>("Id"));
         }
 
         private void WriteContent(DocumentId id, Action<Stream> content, string comment, bool newRevision)

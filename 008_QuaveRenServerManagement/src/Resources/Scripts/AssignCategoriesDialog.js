@@ -14,9 +14,13 @@ SideWinder.define('SideWinder.AssignCategoriesDialog', SideWinder.Callbackable, 
     show: function (reportIds, categoryIds) {
         this._reportIds = reportIds;
         this._initial = categoryIds ? categoryIds.split('$') : [];
-        this._tree().setChecked(this._initial);
-        this._dialog.setStatus('', SideWinder.StatusListenerState.None);
-        this._dialog.show();
+        var self = this;
+        var tree = this._tree();
+        tree.ready(function () {
+            tree.setChecked(self._initial);
+            self._dialog.setStatus('', SideWinder.StatusListenerState.None);
+            self._dialog.show();
+        });
     },
     _onAssignButtonClick: function () {
         var self = this;

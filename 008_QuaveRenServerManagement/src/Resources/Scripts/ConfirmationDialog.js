@@ -4,7 +4,7 @@ SideWinder.define('SideWinder.ConfirmationDialog', SideWinder.DialogHost, {
     show: function (action, entityType, names, onConfirmed) {
         this._done = onConfirmed;
         var hint = $(this._dialog.get_element()).find('.sw-confirmation-dialog-hint span');
-        hint.text(action + ' ' + entityType + ' "' + names + '"?');
+        hint.text($.grep([action, entityType, names ? '"' + names + '"' : ''], function (x) { return !!x; }).join(' ') + '?');
         this._dialog.show();
     }
 });

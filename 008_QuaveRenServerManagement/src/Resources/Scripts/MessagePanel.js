@@ -1,32 +1,51 @@
-// The message panel of a list: Messages([{Text, MessageType}]) is written by the server after an
-// upload; the panel counts errors, warnings and messages and lists them, errors first.
-SideWinder.define('SideWinder.MessagePanel', SideWinder.IStatusListener, {
+// The message panel of a list or of the model editor: Messages([{Text, MessageType}]) (a JSON
+// array, MessageType 1 message, 2 warning, 3 error) shows them with a count of each kind;
+// add(text, type) appends one, clear() empties it.
+SideWinder.define('SideWinder.MessagePanel', null, {
+    _classes: { 1: 'sw-message', 2: 'sw-warning', 3: 'sw-error' },
+    // The server writes the calls before the panel's markup: it is drawn once the page is ready.
+    constructed: function () {
+        var panel = this;
+        $(function () { panel._ready = true; panel._render(); });
+    },
     Messages: function (messages) {
-        var self = this;
-        this._messages = messages || [];
-        $(function () { self._render(); });
+        if (typeof messages === 'string') {
+            messages = messages ? JSON.parse(messages) : [];
+        }
+        this._list = [];
+        this._render();
+        for (var i = 0; i < (messages || []).length; i++) {
+            this.add(messages[i].Text, messages[i].MessageType);
+        }
+    },
+    clear: function () {
+        this._list = [];
+        this._render();
+    },
+    add: function (text, type) {
+        this._list = this._list || [];
+        this._list.push({ Text: text, MessageType: type || 1 });
+        this._render();
     },
     _render: function () {
+        if (!this._ready) {
+            return;
+        }
         var element = $(this.get_element());
-        var types = SideWinder.MessageType;
-        var count = function (type) {
-            return $.grep(self._messages, function (m) { return m.MessageType === type; }).length;
-        };
-        var self = this;
-        var label = function (name, fallback) {
-            return window.SR && SR[name] ? SR[name]() : fallback;
-        };
-        element.find('[cid=errorFilter]').text(count(types.Error) + ' ' + label('MessagePanel_LabelErrors', 'errors'));
-        element.find('[cid=warningFilter]').text(count(types.Warning) + ' ' + label('MessagePanel_LabelWarnings', 'warnings'));
-        element.find('[cid=messageFilter]').text(count(types.Message) + ' ' + label('MessagePanel_LabelMessages', 'messages'));
         var list = element.find('[cid=messages]').empty();
-        var css = {};
-        css[types.Error] = 'sw-error';
-        css[types.Warning] = 'sw-warning';
-        css[types.Message] = 'sw-message';
-        var sorted = this._messages.slice().sort(function (a, b) { return b.MessageType - a.MessageType; });
-        $.each(sorted, function (_, message) {
-            list.append($('<div/>').addClass(css[message.MessageType] || 'sw-message').text(message.Text));
-        });
+        var counts = { 1: 0, 2: 0, 3: 0 };
+        for (var i = 0; i < (this._list || []).length; i++) {
+            var message = this._list[i];
+            counts[message.MessageType] = (counts[message.MessageType] || 0) + 1;
+            $('<div/>').addClass(this._classes[message.MessageType] || 'sw-message')
+                .html(SideWinder.encode(message.Text).replace(/&lt;br\s*\/?&gt;/gi, '<br/>')).appendTo(list);
+        }
+        var labels = element.find('[cid=errorFilter]');
+        element.find('[cid=errorFilter]').text(counts[3] + ' ' + labels.text().replace(/^\d+\s*/, ''));
+        labels = element.find('[cid=warningFilter]');
+        labels.text(counts[2] + ' ' + labels.text().replace(/^\d+\s*/, ''));
+        labels = element.find('[cid=messageFilter]');
+        labels.text(counts[1] + ' ' + labels.text().replace(/^\d+\s*/, ''));
+        element.toggle((this._list || []).length > 0);
     }
 });

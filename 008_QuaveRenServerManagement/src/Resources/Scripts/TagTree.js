@@ -1,5 +1,5 @@
-// The categories (tags) as a tree. The template holds the tags (data-tags: id, name, children);
-// initialize(addEditDialog, removeDialog, viewMode) is written by the server. In view mode each
+// The categories (tags) as a tree, read from the store (the template's data-url: the site's
+// docs/tags); only system categories are shown. initialize(addEditDialog, removeDialog, viewMode) is written by the server. In view mode each
 // category has a check box (setChecked/getChecked, used by the assignment dialog); otherwise
 // categories are added, renamed (and moved) and deleted through the AddTag, UpdateTag and
 // DeleteTag commands, and the page is loaded again to show the result.
@@ -13,11 +13,20 @@ SideWinder.define('SideWinder.TagTree', SideWinder.Callbackable, {
         this._addEditDialog = addEditDialog;
         this._removeDialog = removeDialog;
         this._viewMode = viewMode;
+        this._loaded = $.Deferred();
         $(function () { self._load(); });
     },
     _load: function () {
+        var self = this;
         var holder = $(this.get_element()).find('.sw-TagTree').first();
-        var tags = JSON.parse(holder.attr('data-tags') || '[]');
+        $.getJSON(holder.attr('data-url'), function (docs) {
+            self._show(holder, $.map($.grep(docs, function (doc) { return doc.Value.IsSystem && !doc.Value.IsFavorites; }), function (doc) {
+                return { Id: doc.Id, Name: doc.Value.Name, ChildTags: doc.Value.ChildTags || [] };
+            }));
+            self._loaded.resolve();
+        });
+    },
+    _show: function (holder, tags) {
         this._tags = {};
         var children = {};
         for (var i = 0; i < tags.length; i++) {
@@ -100,6 +109,10 @@ SideWinder.define('SideWinder.TagTree', SideWinder.Callbackable, {
         this._removeDialog.show('Delete', 'category', this._tags[tagId].Name, function () {
             self.invoke('DeleteTag', { tagId: tagId, parentId: self._parents[tagId] || '' }, self._reload);
         });
+    },
+    // Runs the function once the categories are shown.
+    ready: function (fn) {
+        this._loaded.done(fn);
     },
     setChecked: function (ids) {
         $(this.get_element()).find('input[type=checkbox]').each(function () {

@@ -19,6 +19,7 @@
         <li><a href="settings.aspx">%SiteMap_Settings_Title%</a></li>
         <li><a href="smtp.aspx">%SiteMap_Smtp_Title%</a></li>
         <li><a href="securityprovider.aspx">%SiteMap_SecurityProvider_Title%</a></li>
+        <li><a href="audit.aspx">%AuditConfiguration_Title%</a></li>
         <li><a href="diagnostics.aspx">%SiteMap_Diagnostics_Title%</a></li>
     </ul>
     <asp:Panel ID="_content" runat="server" CssClass="sw-content" />

@@ -2,7 +2,6 @@
 <div class="sw-list">
     <h2>%SiteMap_Themes_Title%</h2>
     
-    <asp:UpdatePanel ID="_listHolder" runat="server" UpdateMode="Conditional"><ContentTemplate>
     <asp:Repeater ID="_list" runat="server">
         <HeaderTemplate><table class="sw-grid"><tr><th>%List_Header_Name% <asp:HyperLink ID="_sortByNameAsc" runat="server" Text="&#9650;" /><asp:HyperLink ID="_sortByNameDesc" runat="server" Text="&#9660;" /></th><th>%List_Header_CreationDate% <asp:HyperLink ID="_sortByCreationDateAsc" runat="server" Text="&#9650;" /><asp:HyperLink ID="_sortByCreationDateDesc" runat="server" Text="&#9660;" /></th><th>%List_Header_CreatedBy% <asp:HyperLink ID="_sortByCreatedByAsc" runat="server" Text="&#9650;" /><asp:HyperLink ID="_sortByCreatedByDesc" runat="server" Text="&#9660;" /></th><th>%List_Header_Modified% <asp:HyperLink ID="_sortByModifiedAsc" runat="server" Text="&#9650;" /><asp:HyperLink ID="_sortByModifiedDesc" runat="server" Text="&#9660;" /></th><th>%List_Header_ModifiedBy% <asp:HyperLink ID="_sortByModifiedByAsc" runat="server" Text="&#9650;" /><asp:HyperLink ID="_sortByModifiedByDesc" runat="server" Text="&#9660;" /></th></tr></HeaderTemplate>
         <ItemTemplate>
@@ -17,6 +16,5 @@
         </ItemTemplate>
         <FooterTemplate></table></FooterTemplate>
     </asp:Repeater>
-    </ContentTemplate></asp:UpdatePanel>
     
 </div>

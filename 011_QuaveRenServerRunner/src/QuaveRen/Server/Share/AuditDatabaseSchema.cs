@@ -193,7 +193,7 @@ namespace QuaveRen.Server.Share
                             errors.Add(new ColumnDataTypeMistmatchValidationError(table.TableName, column.Name, column.Type,
                                 schemaColumn.DataType));
                         }
-                        else if (column.Size > schemaColumn.Size)
+                        else if (schemaColumn.Size >= 0 && column.Size > schemaColumn.Size)
                         {
                             errors.Add(new ColumnSizeMistmatchValidationError(table.TableName, column.Name, column.Size,
                                 schemaColumn.Size));

@@ -1,3 +1,4 @@
+using System;
 using Novell.Directory.Ldap;
 
 namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
@@ -16,6 +17,20 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
       public NovellConnection()
       {
         _connection = new LdapConnection();
+        // Mono's LdapConnection finalizer can throw (its reader thread clears the field it uses),
+        // which ends the process: the connection is closed by this class's finalizer instead.
+        GC.SuppressFinalize(_connection);
+      }
+
+      ~NovellConnection()
+      {
+        try
+        {
+          _connection.Disconnect();
+        }
+        catch (Exception)
+        {
+        }
       }
 
       public void Connect(string host, int port)
