@@ -57,19 +57,9 @@ namespace QuaveRen.SiteHost
                 new Thread(() => { Console.ReadLine(); stop.Set(); }) { IsBackground = true }.Start();
             }
 
-            // ASP.NET unloads the site's domain when the site changes (web.config, bin); the site
-            // is then started again in a new process.
-            while (!stop.WaitOne(1000))
-            {
-                try
-                {
-                    host.Ping();
-                }
-                catch (AppDomainUnloadedException)
-                {
-                    return Restart;
-                }
-            }
+            // When the site changes (web.config, bin), the Listener ends this process and the first
+            // one starts another.
+            stop.WaitOne();
             host.Stop();
             return 0;
         }
@@ -173,10 +163,6 @@ namespace QuaveRen.SiteHost
 
         [DllImport("libc", EntryPoint = "_exit")]
         private static extern void Exit(int status);
-
-        public void Ping()
-        {
-        }
 
         private void Accept()
         {
