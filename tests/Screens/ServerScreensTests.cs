@@ -302,8 +302,10 @@ namespace QuaveRen.Tests.Screens
                 Assert.False(new AuditConfiguration(Configuration).IsTurnedOn);
                 Assert.True(page.Callback(control, "ToggleAuditing", new { isTurnedOn = true }).Succeeded);
                 Assert.True(new AuditConfiguration(Configuration).IsTurnedOn);
-                Assert.Equal(new[] { "Turned OFF|" + SiteHost.Admin, "Turned ON|" + SiteHost.Admin },
-                    Audit(database, "SELECT \"Details\", \"User\" FROM \"ServiceRecord\" WHERE \"ActionType\" = 'ToggleAuditing' ORDER BY \"Date\""));
+                // The auditing service writes its records on a pool thread.
+                const string toggles = "SELECT \"Details\", \"User\" FROM \"ServiceRecord\" WHERE \"ActionType\" = 'ToggleAuditing' ORDER BY \"Date\"";
+                ControllerFixture.Eventually(() => Audit(database, toggles).Count == 2);
+                Assert.Equal(new[] { "Turned OFF|" + SiteHost.Admin, "Turned ON|" + SiteHost.Admin }, Audit(database, toggles));
                 Assert.Contains("Upload|Model|Audit", Audit(database, "SELECT \"ActionType\", \"ResourceType\", \"ResourceName\" FROM \"OperationInfo\""));
             }
             finally
