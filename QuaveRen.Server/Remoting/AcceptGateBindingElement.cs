@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
@@ -12,11 +12,13 @@ namespace QuaveRen.Server.Remoting
     /// connection, while a channel that closes on another thread takes itself out of that list;
     /// when the two meet, the walk throws and the new connection is dropped unread, and its client
     /// waits forever. This element, placed above tcpTransport in a service's binding, closes the
-    /// transport's channels only while the listener is not taking a connection: a channel that
-    /// closes meanwhile is closed when the listener has taken it.
+    /// transport's channels only between the listener's waits for a connection, which last at most
+    /// <see cref="Wait"/> each (a connection that arrives wakes the wait at once).
     /// </summary>
     public sealed class AcceptGateBindingElement : BindingElement
     {
+        private static readonly TimeSpan Wait = TimeSpan.FromMilliseconds( 100 );
+
         public override BindingElement Clone()
         {
             return new AcceptGateBindingElement();
@@ -43,8 +45,8 @@ namespace QuaveRen.Server.Remoting
         private sealed class Listener : ChannelListenerBase<IDuplexSessionChannel>
         {
             private readonly IChannelListener<IDuplexSessionChannel> _inner;
-            private readonly object _gate = new object();
-            private readonly ConcurrentQueue<IDuplexSessionChannel> _closed = new ConcurrentQueue<IDuplexSessionChannel>();
+            // The waits for a connection read under it; closes write, so that a waiting close goes first.
+            private readonly ReaderWriterLockSlim _gate = new ReaderWriterLockSlim();
             private readonly Func<TimeSpan, IDuplexSessionChannel> _accept;
 
             public Listener( IDefaultCommunicationTimeouts timeouts, IChannelListener<IDuplexSessionChannel> inner )
@@ -66,40 +68,54 @@ namespace QuaveRen.Server.Remoting
 
             protected override IDuplexSessionChannel OnAcceptChannel( TimeSpan timeout )
             {
-                lock( _gate )
+                var watch = Stopwatch.StartNew();
+                while( true )
                 {
+                    var left = timeout - watch.Elapsed;
+                    if( left <= TimeSpan.Zero )
+                        return null;
+                    IDuplexSessionChannel channel;
+                    _gate.EnterReadLock();
                     try
                     {
-                        var channel = _inner.AcceptChannel( timeout );
-                        return channel == null ? null : new Channel( this, channel );
+                        channel = _inner.AcceptChannel( left < Wait ? left : Wait );
                     }
                     finally
                     {
-                        IDuplexSessionChannel channel;
-                        while( _closed.TryDequeue( out channel ) )
-                            channel.Abort();
+                        _gate.ExitReadLock();
                     }
+                    if( channel != null )
+                        return new Channel( this, channel );
+                    if( _inner.State != CommunicationState.Opened )
+                        return null;
                 }
             }
 
-            /// <summary>Closes the transport's channel now, or after the connection being taken.</summary>
+            /// <summary>Closes (or, with a zero timeout, aborts) the transport's channel between two waits.</summary>
             internal void Close( IDuplexSessionChannel channel, TimeSpan timeout )
             {
-                if( !Monitor.TryEnter( _gate ) )
-                {
-                    _closed.Enqueue( channel );
-                    return;
-                }
+                _gate.EnterWriteLock();
                 try
                 {
                     if( timeout == TimeSpan.Zero )
+                    {
                         channel.Abort();
-                    else
+                        return;
+                    }
+                    try
+                    {
                         channel.Close( timeout );
+                    }
+                    catch
+                    {
+                        // Aborted, it leaves the listener's list all the same.
+                        channel.Abort();
+                        throw;
+                    }
                 }
                 finally
                 {
-                    Monitor.Exit( _gate );
+                    _gate.ExitWriteLock();
                 }
             }
 
