@@ -8,12 +8,14 @@ using TeslaDb.Common;
 
 using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Implementation;
+using QuaveRen.Server.Journal;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.Storage;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Server.Controller.Licensing;
 using SerializationExtension = QuaveRen.Server.SerializationExtension;
+using ReportSchedule = QuaveRen.Server.Documents.ReportSchedule;
 
 namespace QuaveRen.Server.Controller.Migration
 {
@@ -133,7 +135,7 @@ namespace QuaveRen.Server.Controller.Migration
 			// Job, no RenderReportTask, or no user context.
 			var policies = dataContext.Policies.Where(policy => policy.Id == policyId);
 			return policies.Select(policy => new {policy, jet = policy.JobEntryTemplate}).Select(h => h.jet.Data).FirstOrDefault()
-				.IfNotNull(c => SerializationExtension.FromBinaryData<IJob>(c) as Job)
+				.IfNotNull(c => SerializationExtension.FromBinaryData<IJob>(c) as Implementation.Job)
 				.IfNotNull(j => j.Tasks.OfType<RenderReportTask>().FirstOrDefault())
 				.IfNotNull(t => t.UserContext)
 				.IfNotNull(uc => uc.Deserialize());
