@@ -39,13 +39,13 @@ namespace QuaveRen.Server.Controller
         // ReSharper disable once UnusedMember.Global
         public void DiagnoseProductLicense(ILicenseManager licenseManager)
         {
-            // A missing license record counts as NotCovered, so it is reported as not licensed
+            // A missing license record counts as Invalid, so it is reported as not licensed
             // instead of throwing.
             var licenseInfo = licenseManager.GetLicenseInfo(SubjectFactory.GetControllerId());
-            var licenseStatus = licenseInfo?.Status ?? LicenseStatus.NotCovered;
+            var licenseStatus = licenseInfo?.Status ?? LicenseStatus.Invalid;
             var productKey = licenseInfo == null ? string.Empty : FormatProductKey(licenseInfo.SerialKey);
 
-            // Evaluation counts as licensed and only changes which success message is shown.
+            // Trial counts as licensed and only changes which success message is shown.
             DiagAssert.That(IsLicensed(licenseStatus),
                 DiagMessage.Create(
                     !IsEvaluation(licenseStatus) ? "Diag_ProductIsLicensed" : "Diag_ProductIsLicensedAsEvaluation",
@@ -68,7 +68,7 @@ namespace QuaveRen.Server.Controller
                 agentState.TryGetValue("AgentHost", out var agentHost);
 
                 var licenseInfo = licenseManager.GetLicenseInfo(agentState.Id);
-                var licenseStatus = licenseInfo?.Status ?? LicenseStatus.NotCovered;
+                var licenseStatus = licenseInfo?.Status ?? LicenseStatus.Invalid;
                 var productKey = licenseInfo == null ? string.Empty : FormatProductKey(licenseInfo.SerialKey);
 
                 DiagAssert.That(IsLicensed(licenseStatus),
@@ -78,16 +78,16 @@ namespace QuaveRen.Server.Controller
         }
 
         /// <summary>
-        /// Licensed and Evaluation pass; every other status, including NotCovered, fails.
+        /// Activated and Trial pass; every other status, including Invalid, fails.
         /// </summary>
         private static bool IsLicensed(LicenseStatus licenseStatus)
         {
-            return licenseStatus == LicenseStatus.Licensed || licenseStatus == LicenseStatus.Evaluation;
+            return licenseStatus == LicenseStatus.Activated || licenseStatus == LicenseStatus.Trial;
         }
 
         private static bool IsEvaluation(LicenseStatus licenseStatus)
         {
-            return licenseStatus == LicenseStatus.Evaluation;
+            return licenseStatus == LicenseStatus.Trial;
         }
 
         /// <summary>

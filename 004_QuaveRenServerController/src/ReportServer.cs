@@ -377,7 +377,7 @@ namespace QuaveRen.Server.Controller
             if (licenseManager == null)
                 return null;
 
-            if (licenseManager.GetLicenseStatus(subjectId) == LicenseStatus.Valid)
+            if (licenseManager.GetLicenseStatus(subjectId) == LicenseStatus.Activated)
                 return null; // Service is already licensed!
 
             // The authentication number sent to the activation site is derived from the serial key
@@ -458,7 +458,7 @@ namespace QuaveRen.Server.Controller
             if (licenseManager == null)
                 return;
 
-            if (licenseManager.GetLicenseStatus(subjectId) == LicenseStatus.Valid)
+            if (licenseManager.GetLicenseStatus(subjectId) == LicenseStatus.Activated)
                 return; // Service is already licensed!
 
             licenseManager.AddLicense(serialKey, authKey, licenseKey);

@@ -15,7 +15,7 @@ namespace QuaveRen.Server.Management
             ProductKey = FormatProductKey(info.SerialKey);
             Status = FormatStatus(info);
             // Trial licences count as activated as well as fully licensed ones.
-            IsActivated = (info.Status == LicenseStatus.Licensed) || (info.Status == LicenseStatus.Trial);
+            IsActivated = (info.Status == LicenseStatus.Activated) || (info.Status == LicenseStatus.Trial);
         }
 
         public string Name { get; private set; }
@@ -66,7 +66,7 @@ namespace QuaveRen.Server.Management
                 case LicenseStatus.Trial:
                     // Days left fills the first placeholder of the trial text.
                     return string.Format(SR.LicenseStatus_Trial, info.DaysLeft);
-                case LicenseStatus.Licensed:
+                case LicenseStatus.Activated:
                     return SR.LicenseStatus_Valid;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -1104,7 +1104,7 @@ namespace QuaveRen.Server.Storage
         private static void CheckLicense(IServiceProvider serviceProvider)
         {
             var status = GetLicenseStatus(serviceProvider);
-            if (status == LicenseStatus.NotFound)
+            if (status == LicenseStatus.Invalid)
             {
                 // A missing license manager counts as no license, so on a store built without a
                 // service provider, inserts by anyone but the local administrator fail.
@@ -1121,7 +1121,7 @@ namespace QuaveRen.Server.Storage
             var licenseManager = serviceProvider.Get<ILicenseManager>();
             if (licenseManager == null)
             {
-                return LicenseStatus.NotFound;
+                return LicenseStatus.Invalid;
             }
             return licenseManager.GetLicenseStatus(SubjectFactory.GetControllerId());
         }

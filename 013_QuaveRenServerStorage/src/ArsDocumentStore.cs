@@ -667,7 +667,7 @@ namespace QuaveRen.Server.Storage
 		private static void CheckLicense(IServiceProvider serviceProvider)
 		{
 			var licenseStatus = GetLicenseStatus(serviceProvider);
-			if (licenseStatus == LicenseStatus.NotFound)
+			if (licenseStatus == LicenseStatus.Invalid)
 			{
 				throw ArsException.InvalidLicenseException();
 			}
@@ -680,9 +680,9 @@ namespace QuaveRen.Server.Storage
 		private static LicenseStatus GetLicenseStatus(IServiceProvider serviceProvider)
 		{
 			ILicenseManager lmgr = serviceProvider.Get<ILicenseManager>();
-			// With no licence manager registered, the status is NotFound and the insert is
+			// With no licence manager registered, the status is Invalid and the insert is
 			// rejected.
-			return lmgr != null ? lmgr.GetLicenseStatus(SubjectFactory.GetControllerId()) : LicenseStatus.NotFound;
+			return lmgr != null ? lmgr.GetLicenseStatus(SubjectFactory.GetControllerId()) : LicenseStatus.Invalid;
 		}
 	}
 }

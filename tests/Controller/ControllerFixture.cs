@@ -165,8 +165,8 @@ namespace QuaveRen.Tests.Controller
         {
         }
 
-        public LicenseStatus GetLicenseStatus(Guid subjectId) => LicenseStatus.Full;
+        public LicenseStatus GetLicenseStatus(Guid subjectId) => LicenseStatus.Activated;
 
-        public LicenseInfo GetLicenseInfo(Guid subjectId) => new LicenseInfo("TEST", PackageCode.Pro, LicenseStatus.Full, 30);
+        public LicenseInfo GetLicenseInfo(Guid subjectId) => new LicenseInfo("TEST", PackageCode.Pro, LicenseStatus.Activated, 30);
     }
 }

@@ -166,6 +166,7 @@ namespace QuaveRen.Tests.Controller
             var state = ControllerFixture.Call(x => x.QueryAgentStates()).Single(s => s.Id == id);
             Assert.Equal(AgentStatus.Ready, state.Status);
             Assert.Equal("jobs-agent-host", state["AgentHost"]);
+            Assert.Equal("Invalid", state["LicenseStatus"]);
 
             ControllerFixture.Call(x => x.Unregister(registration, new AgentState(id, AgentStatus.Uninstalled)));
             Assert.DoesNotContain(ControllerFixture.Call(x => x.QueryAgentStates()), s => s.Id == id);
@@ -197,14 +198,14 @@ namespace QuaveRen.Tests.Controller
         {
             var controller = SubjectFactory.GetControllerId();
             const string serial = "123456789012345678901234";
-            Assert.Equal(LicenseStatus.Unlicensed, ControllerFixture.Call(x => x.GetLicenseStatus(controller)));
+            Assert.Equal(LicenseStatus.Invalid, ControllerFixture.Call(x => x.GetLicenseStatus(controller)));
             Assert.Empty(ControllerFixture.Call(x => x.GetLicenses()));
 
             Assert.ThrowsAny<FaultException>(() => ControllerFixture.Call(x => x.AddLicense(serial, "000000000000000000000000", "0000000000000000000000000000")));
             Assert.ThrowsAny<FaultException>(() => ControllerFixture.Call(x => x.GetActivationKey(serial)));
             Assert.Throws<LicensingException>(() => _fixture.Server.Activate(serial));
             ControllerFixture.Call(x => x.Activate(controller));
-            Assert.Equal(LicenseStatus.Unlicensed, ControllerFixture.Call(x => x.GetLicenseStatus(controller)));
+            Assert.Equal(LicenseStatus.Invalid, ControllerFixture.Call(x => x.GetLicenseStatus(controller)));
         }
 
         [Fact]

@@ -171,9 +171,9 @@ namespace QuaveRen.Tests.Controller
             // A full licence replaces the trial, and the agents follow it.
             manager.AddLicense("FULL", "a", "l");
             Assert.Equal(new[] { "FULL" }, manager.GetLicenses().Select(x => x.SerialKey));
-            Assert.Equal(LicenseStatus.Full, manager.GetLicenseStatus(agent));
+            Assert.Equal(LicenseStatus.Activated, manager.GetLicenseStatus(agent));
             manager.AddLicense("ADDON", "a", "l");
-            Assert.Equal(LicenseStatus.Full, manager.GetLicenseStatus(SubjectFactory.GetDesignerAddonId()));
+            Assert.Equal(LicenseStatus.Activated, manager.GetLicenseStatus(SubjectFactory.GetDesignerAddonId()));
 
             // Without the controller's licence no agent is licensed.
             manager.RemoveLicense("FULL");

@@ -35,7 +35,7 @@ namespace QuaveRen.Tests.Storage
             var api = _server.Api_(_token);
             Assert.Empty((JArray)api.Json("GET", "licenses", null));
             var id = Guid.NewGuid();
-            Assert.Equal(LicenseStatus.Invalid, (LicenseStatus)Enum.Parse(typeof(LicenseStatus), api.Json("GET", "licenses/" + id + "/status", null).Value<string>()));
+            Assert.Equal("Invalid", api.Json("GET", "licenses/" + id + "/status", null).Value<string>());
             Assert.Throws<InvalidOperationException>(() => api.Json("POST", "licenses", new { serialKey = "ABC", activationKey = "", licenseKey = "" }));
             Assert.Equal(new[] { "GetLicenses", "GetLicenseStatus", "AddLicense ABC" }, _server.Licenses.Calls.ToArray());
 

@@ -236,7 +236,7 @@ namespace QuaveRen.Server.Controller.Execution
             if (licenseManager == null)
                 return false;
             var status = licenseManager.GetLicenseStatus(agent.Id);
-            return status == LicenseStatus.Valid || status == LicenseStatus.AboutToExpire;
+            return status == LicenseStatus.Activated || status == LicenseStatus.AboutToExpire;
         }
 
         private Guid? FindAssignee(Guid taskId)
@@ -287,7 +287,7 @@ namespace QuaveRen.Server.Controller.Execution
             switch (licenseStatus)
             {
                 case LicenseStatus.AboutToExpire:
-                case LicenseStatus.Valid:
+                case LicenseStatus.Activated:
                     return true;
                 case LicenseStatus.NoLicense:
                     FailTask(taskId, InvalidLicenseFault);

@@ -49,8 +49,8 @@ namespace QuaveRen.Server.Controller.Execution
             // registration.Id.
             Guid agentId = SubjectFactory.GetAgentId(registration);
             LicenseInfo license = _licenseManager.GetLicenseInfo(agentId);
-            // Without a license the status is None and no ProductKey entry is added.
-            LicenseStatus status = license != null ? license.Status : LicenseStatus.None;
+            // Without a license the status is Invalid and no ProductKey entry is added.
+            LicenseStatus status = license != null ? license.Status : LicenseStatus.Invalid;
             state["AgentVersion"] = registration.AgentVersion;
             state["AgentHost"] = registration.AgentHost;
             state["LicenseStatus"] = Convert.ToString(status);

@@ -567,9 +567,9 @@ namespace QuaveRen.Server.Controller.Execution
             // The licence manager registered at the time of the check.
             var status = this._licenseManager().GetLicenseStatus(agentId);
 
-            // Expired licenses are still accepted; any status other than Valid or Expired refuses
+            // Expired licenses are still accepted; any status other than Activated or Expired refuses
             // the agent.
-            if (status != LicenseStatus.Valid && status != LicenseStatus.Expired)
+            if (status != LicenseStatus.Activated && status != LicenseStatus.Expired)
             {
                 return false;
             }

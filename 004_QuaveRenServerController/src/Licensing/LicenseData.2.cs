@@ -51,7 +51,7 @@ namespace QuaveRen.Server.Controller.Licensing
             // Invalid wins over everything, and expiry wins over trial, so an expired trial
             // reports Expired.
             return r.IsValid
-                       ? r.IsExpired ? LicenseStatus.Expired : r.IsTrial ? LicenseStatus.Trial : LicenseStatus.Active
+                       ? r.IsExpired ? LicenseStatus.Expired : r.IsTrial ? LicenseStatus.Trial : LicenseStatus.Activated
                        : LicenseStatus.Invalid;
         }
 

@@ -72,7 +72,7 @@ namespace QuaveRen.Server.Controller.Licensing
         {
             // Expired takes precedence over Trial. An invalid result is Invalid whatever its other
             // flags say.
-            return r.IsValid ? r.IsExpired ? LicenseStatus.Expired : r.IsTrial ? LicenseStatus.Trial : LicenseStatus.Full : LicenseStatus.Invalid;
+            return r.IsValid ? r.IsExpired ? LicenseStatus.Expired : r.IsTrial ? LicenseStatus.Trial : LicenseStatus.Activated : LicenseStatus.Invalid;
         }
 
         /// <summary>

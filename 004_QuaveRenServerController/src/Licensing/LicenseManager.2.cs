@@ -280,14 +280,14 @@ namespace QuaveRen.Server.Controller.Licensing {
       if( subjectId == SubjectFactory.GetControllerId() ) {
         return licenses.Where( lic => !lic.IsAddonLicense ).FirstOrDefault();
       }
-      // The designer addon gets the Additional license only when the controller's status is Valid.
+      // The designer addon gets the Additional license only when the controller's status is Activated.
       // Otherwise it takes the controller's own license data, which may be null.
       if( subjectId == SubjectFactory.GetDesignerAddonId() ) {
         var controllerLicenseData = GetLicenseData( SubjectFactory.GetControllerId() );
         // NOTE: Designer addon should be available:
         //    - when controller has AT LEAST trial license
         //    - when addon license exists ONLY
-        if( controllerLicenseData != null && controllerLicenseData.Status == LicenseStatus.Valid ) {
+        if( controllerLicenseData != null && controllerLicenseData.Status == LicenseStatus.Activated ) {
           return licenses.Where( lic => lic.IsAddonLicense && lic.Package == PackageCode.Additional ).FirstOrDefault();
         }
         return controllerLicenseData;
@@ -295,12 +295,11 @@ namespace QuaveRen.Server.Controller.Licensing {
       // NOTE: only licenses bound to active agents (subjects) are returned!
       //    Actual for core license only! Addon licenses are used for other components.
       LicenseStatus controllerLicenseStatus = GetLicenseStatus( SubjectFactory.GetControllerId() );
-      var hasControllerLicense = controllerLicenseStatus == LicenseStatus.Valid ||
-                                 controllerLicenseStatus == LicenseStatus.Full ||
+      var hasControllerLicense = controllerLicenseStatus == LicenseStatus.Activated ||
                                  controllerLicenseStatus == LicenseStatus.Trial;
 
       // A regular agent gets a license only when it has a subject record whose serial matches a
-      // cached license and the controller holds a Valid, Full or Trial status. Otherwise the
+      // cached license and the controller holds an Activated or Trial status. Otherwise the
       // result is null.
       var subjects = GetSubjectsSafe().ToList();
       var query = from subject in subjects.Where( sl => sl.SubjectId == subjectId )

@@ -250,17 +250,17 @@ namespace QuaveRen.Server.Controller.Licensing
             else if (subjectId == SubjectFactory.GetDesignerAddonId())
             {
                 var controllerLicenseData = GetLicenseData(SubjectFactory.GetControllerId());
-                if (controllerLicenseData != null && controllerLicenseData.Status == LicenseStatus.Full && controllerLicenseData.Package != PackageCode.Undefined)
+                if (controllerLicenseData != null && controllerLicenseData.Status == LicenseStatus.Activated && controllerLicenseData.Package != PackageCode.Undefined)
                     foundLicenses = licenses.Where(lic => lic.IsAddonLicense && lic.Package == PackageCode.Designer);
                 else return controllerLicenseData;
             }
             else
             {
                 var controllerLicenseStatus = GetLicenseStatus(SubjectFactory.GetControllerId());
-                // An agent keeps its registered license only while the controller has a Full,
+                // An agent keeps its registered license only while the controller has an Activated,
                 // Trial or Expired license. With an Invalid controller license, every agent
                 // resolves to null.
-                bool hasControllerLicense = controllerLicenseStatus == LicenseStatus.Full || controllerLicenseStatus == LicenseStatus.Trial || controllerLicenseStatus == LicenseStatus.Expired;
+                bool hasControllerLicense = controllerLicenseStatus == LicenseStatus.Activated || controllerLicenseStatus == LicenseStatus.Trial || controllerLicenseStatus == LicenseStatus.Expired;
                 foundLicenses = (from sl in GetSubjectsSafe() where sl.SubjectId == subjectId from lic in licenses  select new{sl, lic}).
                               Where(c=>hasControllerLicense && c.lic.SerialKey == c.sl.SerialKey).Select(c=>c.lic);
             }

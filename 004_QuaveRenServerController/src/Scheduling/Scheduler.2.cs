@@ -206,7 +206,7 @@ namespace QuaveRen.Server.Controller.Scheduling
             }
 
             var info = manager.GetLicenseInfo(SubjectFactory.GetControllerId());
-            if (info == null || info.Status == LicenseStatus.Unlicensed)
+            if (info == null || info.Status == LicenseStatus.Invalid)
             {
                 throw new InformationException(Controller.Resources.SR.Scheduler_NoLicense);
             }

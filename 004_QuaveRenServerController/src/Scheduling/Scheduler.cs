@@ -209,7 +209,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 		}
 
 		/// <summary>
-		/// A missing manager, missing info or Unlicensed status gives the no-licence message.
+		/// A missing manager, missing info or Invalid status gives the no-licence message.
 		/// Expired gives its own message. Any other status passes.
 		/// </summary>
 		private void CheckLicense()
@@ -219,7 +219,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 				throw new InformationException(SR.Scheduler_NoLicense);
 
 			var info = lm.GetLicenseInfo(SubjectFactory.GetControllerId());
-			if (info == null || info.Status == LicenseStatus.Unlicensed)
+			if (info == null || info.Status == LicenseStatus.Invalid)
 				throw new InformationException(SR.Scheduler_NoLicense);
 
 			if (info.Status == LicenseStatus.Expired)

@@ -10,7 +10,7 @@ namespace QuaveRen.Server.Controller.Tests
 
         public MockLicenseManager()
         {
-            LicenseStatus = LicenseStatus.Valid;
+            LicenseStatus = LicenseStatus.Activated;
         }
 
         public IList<Guid> UnlicensedAgents { get { return _unlicensedAgents; } }
@@ -54,7 +54,7 @@ namespace QuaveRen.Server.Controller.Tests
         {
             if (!IsActivated(subjectId))
             {
-                return LicenseStatus.Unlicensed;
+                return LicenseStatus.Invalid;
             }
 
             return LicenseStatus;

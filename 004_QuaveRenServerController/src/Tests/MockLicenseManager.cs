@@ -21,8 +21,8 @@ namespace QuaveRen.Server.Controller.Tests
 
 	    public MockLicenseManager()
         {
-            // Starts as Valid so tests see licensed agents unless they change it.
-            LicenseStatus = LicenseStatus.Valid;
+            // Starts as Activated so tests see licensed agents unless they change it.
+            LicenseStatus = LicenseStatus.Activated;
         }
 
 	    public IList<Guid> UnlicensedAgents

@@ -15,20 +15,7 @@ namespace QuaveRen.Server.Licensing {
 		Trial = 2,
 		[EnumMember]
 		Activated = 3,
-		Unknown = Invalid,
 		[EnumMember]
-		UnsupportedByOSAndOrArchitecture = 4,
-		Licensed = Activated,
-		Official = Activated,
-		Full = Activated,
-		Valid = Activated,
-		Evaluation = Trial,
-		Unlicensed = Invalid,
-		None = Invalid,
-		NotCovered = Invalid,
-		NotFound = Invalid,
-		Active = Activated,
-		Demo = Trial,
-		Dependent = Activated
+		UnsupportedByOSAndOrArchitecture = 4
 	}
 }

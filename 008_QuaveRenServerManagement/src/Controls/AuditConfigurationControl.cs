@@ -121,7 +121,7 @@ namespace QuaveRen.Server.Management.Controls {
           }
 
           switch (GetLicenseStatus()) {
-              case LicenseStatus.NotFound:
+              case LicenseStatus.Invalid:
                   throw new InformationException(SR.AuditConfigurationControl_NoLicense);
               case LicenseStatus.Expired:
                   throw new InformationException(SR.AuditConfigurationControl_LicenseExpired);
@@ -545,7 +545,7 @@ namespace QuaveRen.Server.Management.Controls {
           // A missing license manager is treated the same as a missing license, which makes
           // Connect refuse.
           if (licenseManager == null) {
-              return LicenseStatus.NotFound;
+              return LicenseStatus.Invalid;
           }
 
           return licenseManager.GetLicenseStatus(SubjectFactory.GetControllerId());

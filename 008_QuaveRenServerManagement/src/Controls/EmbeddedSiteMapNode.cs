@@ -179,9 +179,9 @@ namespace QuaveRen.Server.Management.Controls
 					if (service != null)
 					{
 						QuaveRen.Server.Licensing.LicenseStatus licenseStatus = service.GetLicenseStatus(QuaveRen.Server.Licensing.SubjectFactory.GetDesignerAddonId());
-						// Trial, Full and Dependent all count as licensed here. Every other status
+						// Trial and Activated count as licensed here. Every other status
 						// hides "designerAddon" entries.
-						return licenseStatus == QuaveRen.Server.Licensing.LicenseStatus.Trial || licenseStatus == QuaveRen.Server.Licensing.LicenseStatus.Full || licenseStatus == QuaveRen.Server.Licensing.LicenseStatus.Dependent;
+						return licenseStatus == QuaveRen.Server.Licensing.LicenseStatus.Trial || licenseStatus == QuaveRen.Server.Licensing.LicenseStatus.Activated;
 					}
 					return false;
 				}

@@ -29,9 +29,8 @@ namespace QuaveRen.Server.Management.Controls
 				{
 					return true;
 				}
-				// Unlike the site map filter, this check accepts only Trial and Full, not
-				// Dependent.
-				return designerAddonInfo.Status == LicenseStatus.Full;
+				// Like the site map filter, this check accepts Trial and Activated.
+				return designerAddonInfo.Status == LicenseStatus.Activated;
 			}
 		}
 

@@ -687,7 +687,7 @@ namespace QuaveRen.Server.Management.Controls
         {
             ILicenseManager licenseManager = ServiceFactory.Instance.Get<ILicenseManager>();
             LicenseInfo info = licenseManager.GetLicenseInfo(SubjectFactory.GetControllerId());
-            return info != null && (info.Status == LicenseStatus.Active || info.Status == LicenseStatus.Demo);
+            return info != null && (info.Status == LicenseStatus.Activated || info.Status == LicenseStatus.Trial);
         }
 
         private static string FormatProviderTestingResult(UserContext adminContext)

@@ -46,9 +46,9 @@ namespace QuaveRen.Server.Remoting.Controller
 
         public static void CheckLicense(this IControllerService controller)
         {
-            LicenseStatus status = controller != null ? controller.GetLicenseStatus(SubjectFactory.GetControllerId()) : LicenseStatus.Unknown;
+            LicenseStatus status = controller != null ? controller.GetLicenseStatus(SubjectFactory.GetControllerId()) : LicenseStatus.Invalid;
 
-            if (status == LicenseStatus.Unknown)
+            if (status == LicenseStatus.Invalid)
             {
                 throw ArsException.InvalidLicenseException();
             }

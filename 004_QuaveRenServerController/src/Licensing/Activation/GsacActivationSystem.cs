@@ -49,7 +49,7 @@ namespace QuaveRen.Server.Controller.Licensing.Activation
 				var id = (ProductId)Gsac.ProductKey.Parse(serialKey).ProductId;
 				var result = Gsac.LicenseApi.CheckLicense(_product.VendorId, (int)id, serialKey, activationKey, licenseKey);
 				var checkedResult = new LicenseValidationResult(result.IsValid, result.IsTrial, result.DaysLeft);
-				var status = !checkedResult.IsValid ? LicenseStatus.Invalid : checkedResult.IsExpired ? LicenseStatus.Expired : checkedResult.IsTrial ? LicenseStatus.Trial : LicenseStatus.Full;
+				var status = !checkedResult.IsValid ? LicenseStatus.Invalid : checkedResult.IsExpired ? LicenseStatus.Expired : checkedResult.IsTrial ? LicenseStatus.Trial : LicenseStatus.Activated;
 				return new LicenseValidationResult(result.IsValid, result.IsTrial, result.DaysLeft, _product.ResolvePackage(id, status));
 			}
 			catch (ActivationException)

@@ -119,7 +119,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
 
                         // The banner is drawn onto the document before saving or export, so every
                         // output format carries it when the license is not valid.
-                        if (this.LicensingStatus != Licensing.LicenseStatus.Valid)
+                        if (this.LicensingStatus != Licensing.LicenseStatus.Activated)
                         {
                             ARDocumentRenderer.DrawEvaluationBanner(document);
                         }

@@ -99,8 +99,8 @@ namespace QuaveRen.Server.Runner.Executing.AR
 			parameters.SetParameters(Task.Parameters);
 			report.Run();
 
-			// Any status other than Licensed draws the evaluation banner on the rendered document.
-			if (LicensingStatus != Licensing.LicenseStatus.Licensed)
+			// Any status other than Activated draws the evaluation banner on the rendered document.
+			if (LicensingStatus != Licensing.LicenseStatus.Activated)
 				report.Document.DrawEvaluationBanner();
 
 			report.Document.EmbedDocumentId(documentId);

@@ -104,7 +104,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
 
             report.Run();
 
-            if (LicensingStatus != LicenseStatus.Licensed)
+            if (LicensingStatus != LicenseStatus.Activated)
             {
                 ARDocumentRenderer.DrawEvaluationBanner(report.Document);
             }

@@ -222,7 +222,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                             ReportName = reportName,
                             ModelId = modelId,
                             ModelVersion = modelVersion,
-                            DrawEvaluationBanner = LicensingStatus != LicenseStatus.Licensed,
+                            DrawEvaluationBanner = LicensingStatus != LicenseStatus.Activated,
                             TaskParameters = Task.Parameters,
                             UserContext = Task.ResolveUserContext(),
                             DataContext = Task.ResolveDataContext()

@@ -48,7 +48,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                     ReportName = reportName,
                     ModelId = modelId,
                     ModelVersion = modelVersion,
-                    DrawEvaluationBanner = LicensingStatus != Licensing.LicenseStatus.Valid,
+                    DrawEvaluationBanner = LicensingStatus != Licensing.LicenseStatus.Activated,
                     TaskParameters = Task.Parameters,
                     UserContext = Task.ResolveUserContext(),
                     DataContext = Task.ResolveDataContext()

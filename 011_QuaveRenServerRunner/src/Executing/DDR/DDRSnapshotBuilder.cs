@@ -32,8 +32,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             using (var reportReader = new StreamReader(downloadStream))
             {
                 CommandProcessingObserver observer;
-                // The evaluation banner is drawn for every licensing status other than Official.
-                using (var document = Utils.PreparePageDocument(new PreparePageDocumentParams{AuthToken = AuthToken, ReportReader = reportReader, ReportName = reportName, ModelId = modelId, ModelVersion = modelVersion, DrawEvaluationBanner = LicensingStatus != LicenseStatus.Official, TaskParameters = Task.Parameters, UserContext = Task.ResolveUserContext(), DataContext = Task.ResolveDataContext()}, out observer))
+                // The evaluation banner is drawn for every licensing status other than Activated.
+                using (var document = Utils.PreparePageDocument(new PreparePageDocumentParams{AuthToken = AuthToken, ReportReader = reportReader, ReportName = reportName, ModelId = modelId, ModelVersion = modelVersion, DrawEvaluationBanner = LicensingStatus != LicenseStatus.Activated, TaskParameters = Task.Parameters, UserContext = Task.ResolveUserContext(), DataContext = Task.ResolveDataContext()}, out observer))
                 using (document.PageReport)
                 {
                     // The report runs before caching, so the cached document holds the executed

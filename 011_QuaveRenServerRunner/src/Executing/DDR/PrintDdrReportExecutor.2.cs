@@ -54,7 +54,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                     ReportName = reportName,
                     ModelId = modelId,
                     ModelVersion = modelVersion,
-                    DrawEvaluationBanner = LicensingStatus != Licensing.LicenseStatus.Full,
+                    DrawEvaluationBanner = LicensingStatus != Licensing.LicenseStatus.Activated,
                     TaskParameters = Task.Parameters,
                     UserContext = Task.ResolveUserContext(),
                     DataContext = Task.ResolveDataContext()
