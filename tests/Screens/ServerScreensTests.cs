@@ -31,10 +31,6 @@ namespace QuaveRen.Tests.Screens
         {
             _controller = controller;
             SiteHost.Start(controller);
-            // The site finds the security providers beside its folder, as in an installation.
-            var providers = Path.Combine(controller.Directory, "SecurityProviders");
-            if (!Directory.Exists(providers))
-                System.Diagnostics.Process.Start("ln", string.Format("-s \"{0}\" \"{1}\"", Path.Combine(CoreTestHelpers.RepositoryRoot(), "build", "SecurityProviders"), providers)).WaitForExit();
         }
 
         private IConfiguration Configuration => _controller.Container.Get<IConfiguration>();
@@ -169,6 +165,9 @@ namespace QuaveRen.Tests.Screens
                 var page = AdminPage.Open("/admin/securityprovider.aspx");
                 var control = page.Instance("SecurityProviderConfigControl");
                 const string ldap = "QuaveRen.Server.ActiveDirectorySecurityProvider.OpenLdapSecurityProviderFactory";
+                // The plug-ins of the site's registry (web.config's SecurityProvidersPath).
+                Assert.Contains("value=\"" + ldap + "\"", page.Page.Body);
+                Assert.Contains("value=\"QuaveRen.Server.ActiveDirectorySecurityProvider.ActiveDirectorySecurityProviderFactory\"", page.Page.Body);
                 var settings = new JArray(new[]
                 {
                     new[] { "$provider", ldap },
@@ -320,6 +319,7 @@ namespace QuaveRen.Tests.Screens
         [Fact]
         public void TheAgentInstallerIsDownloaded()
         {
+            Assert.EndsWith("/admin/login", new SiteClient().Get("/admin/agentinstaller.aspx").Location);
             var page = AdminPage.Open("/admin/dashboard.aspx");
             Assert.Contains("agentinstaller.aspx", page.Page.Body);
             var agent = File.ReadAllBytes(Path.Combine(CoreTestHelpers.RepositoryRoot(), "build", "bin", "QuaveRen.Agent.exe"));

@@ -41,6 +41,8 @@ namespace QuaveRen.Tests.Site
                 Directory.CreateDirectory(folder);
                 Link(Path.Combine(root, "site", "admin"), Path.Combine(folder, "admin"));
                 Link(Path.Combine(root, "build", "bin"), Path.Combine(folder, "bin"));
+                // The security-provider plug-ins where web.config looks for them (../build/SecurityProviders).
+                Link(Path.Combine(root, "build"), Path.Combine(controller.Directory, "build"));
                 var config = File.ReadAllText(Path.Combine(root, "site", "web.config"))
                     .Replace("http://localhost:42011/api/", "http://localhost:" + controller.RestPort + "/api/")
                     .Replace("net.tcp://localhost:7923/", ControllerFixture.ControllerAddress.Replace("ControllerService", string.Empty))

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using QuaveRen.Server.Configuration;
+using QuaveRen.Server.Documents;
 using QuaveRen.Server.Management;
 using QuaveRen.Server.Servicing;
 using QuaveRen.Tests.Controller;
 using QuaveRen.Tests.Core;
+using TeslaDb.Common;
 using Xunit;
 
 namespace QuaveRen.Tests.Site
@@ -65,6 +68,62 @@ namespace QuaveRen.Tests.Site
             var afterwards = client.Get("/admin/dashboard.aspx");
             Assert.Equal(302, afterwards.Status);
             Assert.EndsWith("/admin/login", afterwards.Location);
+        }
+
+        [Fact]
+        public void TheConfigurationPageCreatesTheFirstAdministrator()
+        {
+            // The store is as a new one's: its administrators lose the role for the test.
+            string[] admins = null;
+            ChangeUsers(x => x.Roles != null && x.Roles.Contains(Role.AdministratorRole), x => x.Roles = x.Roles.Except(new[] { Role.AdministratorRole }).ToArray(), names => admins = names);
+            try
+            {
+                var client = new SiteClient();
+                Assert.EndsWith("/admin/configuration.aspx", client.Get("/admin/login.aspx").Location);
+                var welcome = client.Get("/admin/configuration.aspx");
+                var credentials = client.Post("/admin/configuration.aspx", welcome, new Dictionary<string, string> { { "StartNextButton", "Next" } });
+                Func<string, string, SiteClient.Response> create = (name, confirmation) => client.Post("/admin/configuration.aspx", credentials, new Dictionary<string, string>
+                {
+                    { "UserName", name },
+                    { "Password", "first-pw" },
+                    { "ConfirmPassword", confirmation },
+                    { "Email", "first@example.test" },
+                    { "StepNextButtonButton", "Next" }
+                });
+                Assert.Contains("User Name is required.", create("", "first-pw").Body);
+                Assert.Contains("The Password and Confirmation Password must match.", create("first", "other").Body);
+                var licence = create("first", "first-pw");
+                Assert.Contains("href=\"licenses.aspx\"", licence.Body);
+                var finish = client.Post("/admin/configuration.aspx", licence, new Dictionary<string, string> { { "FinishButton", "Next" } });
+                Assert.EndsWith("/admin/login.aspx", client.Post("/admin/configuration.aspx", finish, new Dictionary<string, string> { { "ContinueButtonButton", "Next" } }).Location);
+
+                Assert.Equal(302, SignIn(client, "first", "first-pw").Status);
+                Assert.Equal(200, client.Get("/admin/dashboard.aspx").Status);
+                var refused = new SiteClient().Get("/admin/configuration.aspx");
+                Assert.Contains("sw-info", refused.Body);
+                Assert.Null(refused.Name("StartNextButton"));
+            }
+            finally
+            {
+                ChangeUsers(x => admins.Contains(x.Name), x => x.Roles = x.Roles.Concat(new[] { Role.AdministratorRole }).ToArray());
+                ChangeUsers(x => x.Name == "first", x => x.Roles = new string[0]);
+            }
+        }
+
+        private void ChangeUsers(Func<User, bool> which, Action<User> change, Action<string[]> names = null)
+        {
+            using (var session = _controller.Container.Get<IDocumentEngine>().OpenSession(Users.LocalAdmin))
+            {
+                var users = session.GetCollection<User>();
+                var found = users.Find(which);
+                names?.Invoke(found.Select(x => x.Value.Name).ToArray());
+                foreach (var user in found)
+                {
+                    change(user.Value);
+                    users.Update(user.Id, user.Value);
+                }
+                session.ApplyChanges();
+            }
         }
 
         [Fact]

@@ -127,6 +127,11 @@ namespace QuaveRen.Server.Security
                     path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"../SecurityProviders");
                 }
             }
+            else if (HttpContext.Current != null && !Path.IsPathRooted(path))
+            {
+                // A relative setting of a web app is taken relative to its root, as the default is.
+                path = Path.Combine(HttpContext.Current.Server.MapPath("~"), path);
+            }
 
             DiagContext.ReportService.TraceInformation("Reading custom provider assemblies from file system folder '{0}'", path);
             // Only concrete types that implement ISecurityProviderFactory and have a public
