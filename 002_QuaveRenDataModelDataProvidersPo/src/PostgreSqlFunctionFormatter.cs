@@ -39,33 +39,33 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
             interval = interval.Replace("'", string.Empty);
 
             // YEAR, QUARTER and MONTH compare calendar fields only, so Dec 31 to Jan 1 counts as 1
-            // year. Smaller units divide the elapsed epoch seconds and the INT cast drops the
-            // fraction.
+            // year. Smaller units divide the elapsed epoch seconds and TRUNC drops the fraction
+            // (an INT cast alone would round it).
             switch (interval.ToUpper())
             {
                 case "YEAR":
                     return $"(EXTRACT( YEAR FROM {endDate} ) - EXTRACT( YEAR FROM {startDate} ))";
 
                 case "QUARTER":
-                    // Month difference divided by 3: Jan to Jul is 6 months, giving 2.
-                    return $"((((EXTRACT( YEAR FROM {endDate} ) - EXTRACT( YEAR FROM {startDate} )) * 12) + EXTRACT(MONTH FROM {endDate} ) - EXTRACT(MONTH FROM {startDate} )) / 3)";
+                    // Month difference divided by 3 as integers: Jan to Jul is 6 months, giving 2.
+                    return $"(CAST(((EXTRACT( YEAR FROM {endDate} ) - EXTRACT( YEAR FROM {startDate} )) * 12) + EXTRACT(MONTH FROM {endDate} ) - EXTRACT(MONTH FROM {startDate} ) AS INT) / 3)";
 
                 case "MONTH":
-                    return $"((EXTRACT( YEAR FROM {endDate} ) - EXTRACT( YEAR FROM {startDate} )) * 12) + EXTRACT(MONTH FROM {endDate} ) - EXTRACT(MONTH FROM {startDate} )";
+                    return $"(((EXTRACT( YEAR FROM {endDate} ) - EXTRACT( YEAR FROM {startDate} )) * 12) + EXTRACT(MONTH FROM {endDate} ) - EXTRACT(MONTH FROM {startDate} ))";
 
                 case "WEEK":
-                    return $"(CAST(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (7 * 24 * 60 * 60) AS INT))";
+                    return $"(CAST(TRUNC(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (7 * 24 * 60 * 60)) AS INT))";
 
                 case "DAYOFYEAR":
                 case "WEEKDAY":
                 case "DAY":
-                    return $"(CAST(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (24 * 60 * 60) AS INT))";
+                    return $"(CAST(TRUNC(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (24 * 60 * 60)) AS INT))";
 
                 case "HOUR":
-                    return $"(CAST(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (60 * 60) AS INT))";
+                    return $"(CAST(TRUNC(EXTRACT(EPOCH FROM {endDate} - {startDate}) / (60 * 60)) AS INT))";
 
                 case "MINUTE":
-                    return $"(CAST(EXTRACT(EPOCH FROM {endDate} - {startDate}) / 60 AS INT))";
+                    return $"(CAST(TRUNC(EXTRACT(EPOCH FROM {endDate} - {startDate}) / 60) AS INT))";
 
                 case "SECOND":
                     return $"(EXTRACT(EPOCH FROM {endDate} - {startDate}))";

@@ -197,7 +197,7 @@ namespace QuaveRen.DataModel.DataProviders.SQLite
 
         public override string FormatTrunc(string number, string digits)
         {
-            return String.Format("(ROUND({0} * POWER(10, {1})) * POWER(10, -{1}))", number, digits);
+            return String.Format("(CAST({0} * POWER(10, {1}) AS INTEGER) / POWER(10, {1}))", number, digits);
         }
 
         public override string FormatSubstring(string source, string start, string length)

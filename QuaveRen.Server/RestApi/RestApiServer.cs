@@ -179,7 +179,8 @@ namespace QuaveRen.Server.RestApi
                 ["ErrorCode"] = code,
                 ["Error"] = handled.Value<string>("message"),
                 ["ErrorParameters"] = new JArray(error is AccessDeniedException && ((AccessDeniedException)error).DocumentId != null
-                    ? new object[] { ((AccessDeniedException)error).DocumentId.ToString() } : new object[0]),
+                    ? new object[] { ((AccessDeniedException)error).DocumentId.ToString() }
+                    : error is ArsException ? ((ArsException)error).Parameters.Select(p => (object)p?.ToString()).ToArray() : new object[0]),
                 ["Errors"] = handled["errors"] ?? new JArray(),
                 ["Warnings"] = handled["warnings"] ?? new JArray(),
                 ["ErrorsInfo"] = error is ValidationException && ((ValidationException)error).Result != null

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 using Xunit;
@@ -20,6 +22,20 @@ namespace QuaveRen.Tests.DataModel
             Assert.Equal(new[] { "MYSQL", "ORACLE", "POSTGRESQL", "SQLCLIENT", "SQLITE" }, factories.Keys.OrderBy(k => k));
             Assert.Same(factories["SQLITE"], DataProviderRegistry.GetFactory("sqlite"));
             Assert.Throws<Exception>(() => DataProviderRegistry.GetFactory("DM_NO_SUCH_PROVIDER"));
+        }
+
+        /// <summary>
+        /// A thread that comes while the first caller fills the registry finds it filled: the
+        /// dictionary is published only when complete.
+        /// </summary>
+        [Fact]
+        public void ACallDuringTheFirstFillFindsTheProvider()
+        {
+            var field = typeof(DataProviderRegistry).GetField("_registeredFactories", BindingFlags.NonPublic | BindingFlags.Static);
+            field.SetValue(null, null);
+            var first = Task.Run(() => DataProviderRegistry.GetFactory("SQLITE"));
+            while (field.GetValue(null) == null && !first.IsCompleted) { }
+            Assert.Same(DataProviderRegistry.GetFactory("SQLITE"), first.Result);
         }
 
         /// <summary>

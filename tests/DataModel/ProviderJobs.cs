@@ -201,6 +201,25 @@ namespace QuaveRen.Tests.DataModel
         }
 
         [Fact]
+        public void TruncAndDateDiffDropFractionsAndNestInExpressions()
+        {
+            var syntax = Factory.CreateSyntaxProvider();
+            var functions = syntax.FunctionFormatter;
+            Func<string, DateTime, DateTime, string> dateDiff = (part, start, end) => functions.FormatDateDiff("'" + part + "'",
+                syntax.LiteralFormatter.Format(DataType.DateTime, start).Single(), syntax.LiteralFormatter.Format(DataType.DateTime, end).Single());
+            DateTime january = new DateTime(2021, 1, 1), may = new DateTime(2021, 5, 1), later = new DateTime(2021, 5, 12, 13, 15, 0);
+            var sql = "SELECT " + string.Join(", ", functions.FormatTrunc("300.75", "0"), functions.FormatTrunc("300.75", "1"),
+                dateDiff("DAY", may, later), dateDiff("WEEK", may, later), dateDiff("QUARTER", january, may),
+                functions.FormatMultiply("2", dateDiff("MONTH", january, may)));
+
+            using (var connection = Open())
+            {
+                // 11.55 days, 1.65 weeks and 4 months (1.33 quarters) count whole units only.
+                Assert.Equal(new[] { 300m, 300.7m, 11m, 1m, 1m, 8m }, Query(connection, sql).Single().Select(Convert.ToDecimal));
+            }
+        }
+
+        [Fact]
         public void LiteralsReadBackUnchanged()
         {
             // Quotes, backslashes and backticks are escaped the provider's way; bytes and dates

@@ -40,6 +40,7 @@ namespace QuaveRen.Tests.Relational
         {
             Execute(CreateSchemaSql.Concat(new[]
             {
+                "DROP TABLE IF EXISTS " + Name("rp_link"),
                 "DROP TABLE IF EXISTS " + Name("rp_order"),
                 "DROP TABLE IF EXISTS " + Name("rp_customer"),
                 "CREATE TABLE " + Name("rp_customer") + " (id INT PRIMARY KEY, name VARCHAR(40) NOT NULL, city VARCHAR(20))",
@@ -60,7 +61,7 @@ namespace QuaveRen.Tests.Relational
             return new DbTableName(SchemaName, table).ToString();
         }
 
-        private void Execute(IEnumerable<string> statements)
+        protected void Execute(IEnumerable<string> statements)
         {
             using (var connection = (IRelationalDbConnection)DataProviderRegistry.GetFactory(ProviderName).CreateConnection(ConnectionString))
             {

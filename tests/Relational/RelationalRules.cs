@@ -1,10 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using QuaveRen.DataModel.RelationalProvider;
+using QuaveRen.DataModel.RelationalProvider.Data;
 using QuaveRen.DataModel.RelationalProvider.Definition;
 using QuaveRen.DataModel.RelationalProvider.Generation.DataSourceViewTools;
 using QuaveRen.DataModel.RelationalProvider.Generation.SemanticModelTools;
+using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
+using QuaveRen.Server.Runner.Executing.SemanticModeling;
 using Xunit;
 
 namespace QuaveRen.Tests.Relational
@@ -57,6 +60,25 @@ namespace QuaveRen.Tests.Relational
             }
 
             Assert.Equal(new[] { 21m, 40.5m, 14m }, rows);
+        }
+
+        /// <summary>
+        /// As the runner generates a model: a link table whose columns all belong to foreign keys
+        /// is hidden and collapsed in the roles through it.
+        /// </summary>
+        [Fact]
+        public void GenerationHidesAManyToManyLinkTable()
+        {
+            Execute(new[] { "CREATE TABLE rp_link (customer_id INT NOT NULL REFERENCES rp_customer (id), order_id INT NOT NULL REFERENCES rp_order (id), PRIMARY KEY (customer_id, order_id))" });
+            var view = DataSourceViewManager.GenerateDataSourceView(new RelationalDataSource("DataSource", ProviderName, ConnectionString), null,
+                update: true, loadRelations: true, unitNames: new[] { "rp_customer", "rp_order", "rp_link" });
+
+            var model = SemanticModelManager.Generate(view, x => x.Add(new ManyToManyTableFinder()));
+
+            var link = model.Entities.Single(x => x.Binding.Name == "rp_link");
+            Assert.True(link.Hidden);
+            Assert.Equal(true, link.CustomProperties.Find("CollapseInRoles").Value);
+            Assert.DoesNotContain(model.Entities, x => x.Hidden && x != link);
         }
 
         [Fact]

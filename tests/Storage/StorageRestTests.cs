@@ -136,6 +136,18 @@ namespace QuaveRen.Tests.Storage
 
             Assert.True(_admin.RestClient.Json("DELETE", "tags/" + finance, null).Value<bool>());
             Assert.Equal(1, _admin.RestClient.Json("GET", "tags/count", null).Value<int>("value"));
+            Assert.Empty(_admin.Session.Get<Report>(report.Id).Value.Tags);
+        }
+
+        /// <summary>A store error over REST carries its message's parameters: a duplicate name names the collection.</summary>
+        [Fact]
+        public void DuplicateNameErrorNamesTheCollection()
+        {
+            JObject error = null;
+            var api = new global::TeslaDb.Client.RestClient(e => error = e, _admin.RestClient.BaseAddress, _admin.RestClient.AuthToken);
+            api.Post("reports", new { Name = "Sales" });
+            Assert.Throws<WebException>(() => api.Post("reports", new { Name = "Sales" }));
+            Assert.Equal("A document with this name already exists in \"reports\".", string.Format(error.Value<string>("Error"), error["ErrorParameters"].ToObject<object[]>()));
         }
 
         private static byte[] ReadAll(Stream stream)

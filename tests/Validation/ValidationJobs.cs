@@ -274,6 +274,14 @@ namespace QuaveRen.Tests.Validation
             var missing = ValidateImpl.ValidateModel(Utf8(Encoding.UTF8.GetString(bytes).Replace("vl_customer", "vl_client")), () => null);
             Assert.Contains("A table 'vl_client' is not found in an underlying provider.", missing.Errors);
 
+            // A binding the view lacks fails the compile, whose message the error shows.
+            model.Entities.Single().Attributes.Single(x => x.Name == "Name").Binding = new ColumnBinding("nom");
+            using (var stream = new MemoryStream())
+            {
+                new SemanticModelDefinition(model).Save(stream);
+                Assert.Contains("Compilation error: Invalid attribute binding. (Vl Customer.Name: Column 'nom').", ValidateImpl.ValidateModel(stream.ToArray(), () => null).Errors);
+            }
+
             Assert.True(ValidateImpl.ValidateModel(Utf8("<SemanticModel"), () => null).HasFatalErrors);
             Assert.Throws<ValidationException>(() => DescribeImpl.DescribeDataModel(Utf8("<SemanticModel xmlns=\"http://www.vendor.example/schemas/2008/9/semanticmodeling\"")));
         }

@@ -67,7 +67,16 @@ namespace QuaveRen.Server.Storage.Triggers
 
 			triggers.BeforeDelete<Tag>(e => 
 			{
-				
+				var tagId = e.Old.Id;
+				// Strips the tag from the Tags of the reports it is assigned to, whoever owns them.
+				using (var session = e.Session.Impersonate(TeslaDb.Common.Users.LocalAdmin))
+				{
+					ArsDocumentCollections.Reports(session).Find(r => r.Tags != null && r.Tags.Contains(tagId)).ForEach(r =>
+					{
+						r.Value.Tags = r.Value.Tags.Where(t => t != tagId).ToArray();
+						ArsDocumentCollections.Reports(session).Update(r.Id, r.Value);
+					});
+				}
 			});
 		}
 	}

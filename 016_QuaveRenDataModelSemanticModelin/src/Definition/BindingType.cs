@@ -7,7 +7,6 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
     {
         Table,
         Column,
-        Relation,
-        ForeignKey
+        Relation
     }
 }

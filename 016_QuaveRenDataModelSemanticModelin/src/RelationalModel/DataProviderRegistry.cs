@@ -50,9 +50,9 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
 
     private static void InitRegisteredFactories()
     {
-      // The field is assigned before loading, so Register can reach the same dictionary through
-      // the property without recursing into initialisation.
-      _registeredFactories = new Dictionary<string, DataProviderFactory>();
+      // Filled here and published only when complete, so a thread that skips the lock never
+      // finds it half filled.
+      var factories = new Dictionary<string, DataProviderFactory>();
 
       var path = GetProvidersLocation();
 
@@ -149,7 +149,8 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
         return null;
       };
 
-      LoadFoundDataProviders(path);
+      LoadFoundDataProviders(path, factories);
+      _registeredFactories = factories;
     }
 
     /// <summary>
@@ -192,7 +193,7 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
     /// or
     /// factory
     /// </exception>
-    private static void Register(string dataProviderName, DataProviderFactory factory)
+    private static void Register(Dictionary<string, DataProviderFactory> factories, string dataProviderName, DataProviderFactory factory)
     {
       if (string.IsNullOrEmpty(dataProviderName))
       {
@@ -206,13 +207,13 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
 
       string key = dataProviderName.ToUpper();
 
-      if (RegisteredFactories.Keys.Contains(key))
+      if (factories.Keys.Contains(key))
       {
-        RegisteredFactories[key] = factory;
+        factories[key] = factory;
       }
       else
       {
-        RegisteredFactories.Add(key, factory);
+        factories.Add(key, factory);
       }
     }
 
@@ -278,7 +279,7 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
     }
 
 
-    private static void LoadFoundDataProviders(string path)
+    private static void LoadFoundDataProviders(string path, Dictionary<string, DataProviderFactory> factories)
     {
       // Each OnError stage logs the exception and continues, so one bad file or assembly does not
       // stop the scan.
@@ -314,7 +315,7 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
         // A constructor or Name getter that throws here is not caught and aborts the whole
         // initialisation.
         var factory = (DataProviderFactory)Activator.CreateInstance(providerType);
-        Register(factory.Name, factory);
+        Register(factories, factory.Name, factory);
       }
     }
 
