@@ -49,6 +49,14 @@ namespace QuaveRen.Tests.ReportServices
         }
     
         [Fact]
+        public void TheExamplePagesListIsTheFirstCaller_AndTheServicesAnswerAfterwards()
+        {
+            Assert.StartsWith("{\"d\":[", _services.FirstList);
+            Assert.False(_services.Reports().IsLoggedIn(string.Empty));
+            Assert.Equal("{\"d\":false}", _services.GetJson("ReportService.svc/json/IsLoggedIn", "securityToken", "\"\""));
+        }
+
+        [Fact]
         public void TheExamplePageHostsTheReportListAndTheDesigner()
         {
             var page = _services.Get("example/reports.aspx");

@@ -81,6 +81,23 @@ namespace QuaveRen.Tests.ReportServices
             }
         }
 
+        [Fact]
+        public void TheScriptEndpointReadsARealToken_AndAWrongOneLeavesTheSiteRunning()
+        {
+            var token = "\"" + Token() + "\"";
+            Assert.Contains("=", token);
+            Assert.Equal("{\"d\":true}", Json("IsLoggedIn", "securityToken", token));
+            Assert.StartsWith("{\"d\":[", Json("SelectReports", "securityToken", token, "query", "{\"FilterBy\":\"RS a=b&c\"}"));
+            Assert.StartsWith("{\"d\":[", Json("SelectDescriptions", "securityToken", token, "descriptionType", "2"));
+
+            var wrong = "\"x" + token.Substring(2);
+            Assert.Equal("{\"d\":false}", Json("IsLoggedIn", "securityToken", wrong));
+            Assert.Contains("Fault", Json("SelectReports", "securityToken", wrong));
+            Assert.True(_services.Reports().IsLoggedIn(Token()));
+        }
+
+        private string Json(string operation, params string[] namesAndValues) => _services.GetJson("ReportService.svc/json/" + operation, namesAndValues);
+
         /// <summary>Gives the documents a category (a tag with that name) and returns the tag's id.</summary>
         private string AddTag(string name, params string[] reportIds)
         {

@@ -67,16 +67,8 @@ namespace QuaveRen.Tests.ReportServices
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => Stop();
             if (!ControllerFixture.Eventually(() => Get("DesignerService.svc?wsdl").Contains("DesignerService"), 60000))
                 throw new InvalidOperationException("The site did not start: " + Output);
-            // The server's services start before the example's proxies call them: under Mono a
-            // service started from within another service's first request breaks both.
-            try
-            {
-                Reports().IsLoggedIn(string.Empty);
-            }
-            catch (Exception e)
-            {
-                throw new InvalidOperationException("The report service did not start: " + Get("ReportService.svc/soap") + Output, e);
-            }
+            // The example page's list is the first caller of the report services, through its proxy.
+            FirstList = GetJson("example/ReportService.svc/SelectReports", "query", "{\"FilterBy\":null,\"OrderBy\":\"Name\"}");
         }
 
         public static ServicesHost Start(ControllerFixture controller)
@@ -86,6 +78,9 @@ namespace QuaveRen.Tests.ReportServices
         }
 
         public string BaseUrl { get; }
+
+        /// <summary>The answer of the site's first call of the report services (the example page's list).</summary>
+        public string FirstList { get; }
 
         public string Output
         {

@@ -11,9 +11,9 @@ namespace QuaveRen.Server.ReportServices.Servicing
     /// The report service of the report list and other client sites (ReportService.svc): reports,
     /// models, themes, styles and assemblies, their rendering and export. The operations that
     /// answer arrays report failures as faults; the others answer a result carrying the error.
-    /// The operations the report list's script calls are read with GET on the script endpoint
-    /// (their parameters JSON in the query string): Mono's script endpoints cannot read the
-    /// parameters of a POST.
+    /// The operations the report list's script calls, and IsLoggedIn, are read with GET on the
+    /// script endpoint (their parameters JSON in the query string): Mono's script endpoints cannot
+    /// read the parameters of a POST.
     /// </summary>
     [ServiceContract(
         Name = "ReportService",
@@ -24,6 +24,7 @@ namespace QuaveRen.Server.ReportServices.Servicing
         string Login(string username, string password, string custom, bool isPersistent);
 
         [OperationContract]
+        [WebGet, ScriptQuery]
         bool IsLoggedIn(string securityToken);
 
         [OperationContract]
@@ -31,20 +32,20 @@ namespace QuaveRen.Server.ReportServices.Servicing
 
         /// <summary>Every report matching the query.</summary>
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         ReportDescription[] Select(string securityToken, Query query);
 
         /// <summary>The reports matching the query that run on their own (no master reports, no subreports).</summary>
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         ReportDescription[] SelectReports(string securityToken, Query query);
 
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         SemanticModelDescription[] SelectModels(string securityToken, Query query);
 
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         ItemDescription[] SelectDescriptions(string securityToken, DescriptionType descriptionType, Query query);
 
         [OperationContract]
@@ -69,14 +70,14 @@ namespace QuaveRen.Server.ReportServices.Servicing
         DataResult DeleteResource(string securityToken, DescriptionType descriptionType, string id);
 
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         RequestResult RenderReport(string securityToken, ReportDescription description, RenderOptions options);
 
         [OperationContract]
         RequestResult ExportDocument(string securityToken, ReportDescription description, ExportOptions options);
 
         [OperationContract]
-        [WebGet]
+        [WebGet, ScriptQuery]
         RequestResult GetRequestStatus(string securityToken, string requestId);
 
         [OperationContract]
