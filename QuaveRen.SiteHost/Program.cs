@@ -141,12 +141,14 @@ namespace QuaveRen.SiteHost
             _listener = new HttpListener();
             _listener.Prefixes.Add(string.Format("http://{0}:{1}/", address, port));
             _listener.Start();
-            // ASP.NET unloads this domain when the site changes: the process ends at once instead,
-            // and the first one starts another (Mono's unload at times crashes or hangs).
+            // ASP.NET unloads this domain when the site changes: the process ends instead, once the
+            // requests under way are done (a page that saves web.config is still writing it), and
+            // the first one starts another (Mono's unload at times crashes or hangs).
             AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
             {
                 if (!_stopped)
                 {
+                    SpinWait.SpinUntil(() => Volatile.Read(ref _requests) == 0, 10000);
                     Exit(Program.Restart);
                 }
             };
@@ -160,6 +162,8 @@ namespace QuaveRen.SiteHost
         }
 
         private bool _stopped;
+
+        private int _requests;
 
         [DllImport("libc", EntryPoint = "_exit")]
         private static extern void Exit(int status);
@@ -181,7 +185,12 @@ namespace QuaveRen.SiteHost
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Process(context));
+                Interlocked.Increment(ref _requests);
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    Process(context);
+                    Interlocked.Decrement(ref _requests);
+                });
             }
         }
 
