@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using QuaveRen.Server.Controller.Data;
+using QuaveRen.Server.Controller.Execution;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Extensions;
@@ -194,6 +195,26 @@ namespace QuaveRen.Tests.Controller
         }
 
         [Fact]
+        public void AgentClients_AnAgentsHttpMetadataIsAskedForWithoutLeavingATransactionOnTheThread()
+        {
+            var registration = Register("jobs-http-agent", "<EndpointReference xmlns=\"http://www.w3.org/2005/08/addressing\"><Address>http://localhost:1/RunnerService/mex</Address></EndpointReference>");
+            var left = true;
+            try
+            {
+                TestThreads.Run(() =>
+                {
+                    _fixture.Container.Get<IAgentClientFactory>().Create<Server.Remoting.Runner.IRunnerServiceChannel>(Guid.Parse(registration.Id));
+                    left = System.Transactions.Transaction.Current != null;
+                });
+            }
+            finally
+            {
+                ControllerFixture.Call(x => x.Unregister(registration, new AgentState(Guid.Parse(registration.Id), AgentStatus.Uninstalled)));
+            }
+            Assert.False(left);
+        }
+
+        [Fact]
         public void Licences_TheStatusIsUnlicensed_AddingAKeyAndActivatingAreRefused()
         {
             var controller = SubjectFactory.GetControllerId();
@@ -361,12 +382,12 @@ namespace QuaveRen.Tests.Controller
             return result.GetType().GetProperty("Value").GetValue(result);
         }
 
-        private static Contract.AgentRegistration Register(string host)
+        private static Contract.AgentRegistration Register(string host, string runnerMex = RunnerMex)
         {
             var state = new AgentState(Guid.Empty, AgentStatus.Installed);
             state["AgentHost"] = host;
             state["AgentVersion"] = typeof(QuaveRen.Server.Controller.ReportServer).Assembly.GetName().Version.ToString();
-            state["RunnerMexEndpoint"] = RunnerMex;
+            state["RunnerMexEndpoint"] = runnerMex;
             state["DiagnosticMexEndpoint"] = "<EndpointReference xmlns=\"http://www.w3.org/2005/08/addressing\"><Address>net.tcp://localhost:15051/DiagnosticService/mex</Address></EndpointReference>";
             return ControllerFixture.Call(x => x.Register(state));
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.Transactions;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Remoting.Diagnostics;
 
@@ -59,6 +60,7 @@ namespace QuaveRen.Server.Controller.Execution
 
             var contract = ContractDescription.GetContract(clientType);
             ServiceEndpoint endpoint = null;
+            var ambient = Transaction.Current;
             try
             {
                 endpoint = new WsdlImporter(new MetadataSet(new TResolver().Resolve(mex))).ImportAllEndpoints()
@@ -67,6 +69,14 @@ namespace QuaveRen.Server.Controller.Execution
             catch (Exception e)
             {
                 Diagnostics.DiagContext.Controller.TraceWarning(string.Format("Metadata of agent {0} at {1} could not be read: {2}", id, mex.Uri, e.Message));
+            }
+            finally
+            {
+                // Mono's exchange binding for http (WSHttpBinding) has the transaction-flow element,
+                // which leaves an open ambient transaction on the thread that opens its channel: the
+                // audit and storage work done later on this pool thread would enlist in it and never
+                // be committed.
+                Transaction.Current = ambient;
             }
 
             return endpoint ?? FromExchangeAddress(contract, mex.Uri);
