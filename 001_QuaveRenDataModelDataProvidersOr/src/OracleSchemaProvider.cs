@@ -188,15 +188,15 @@ namespace QuaveRen.DataModel.DataProviders.Oracle {
 				.Select(x => new { x, isPrimary = primary.Contains(x.fullName) })
 				.Select(x => new { x, isUnique = unique.Contains(x.x.fullName) || primary.Contains(x.x.fullName) })
 				.Select(x => new { x, columnName = (string)x.x.x.x.row[IndexColumn.ColumnName] })
-				.Select(x => new { name = x.x.x.x.x.name, x.x.x.isPrimary, x.x.isUnique, x.columnName })
+				.Select(x => new { name = x.x.x.x.x.name, x.x.x.x.fullName, x.x.x.isPrimary, x.x.isUnique, x.columnName })
 				.ToList();
 
 
-			// Rows are grouped by index name alone, and the flags come from the group's first row;
+			// Rows are grouped by owner and index name, and the flags come from the group's first row;
 			// column order follows the order of the IndexColumns rows.
 			return
-				query.GroupBy(x => x.name)
-				.Select(x => new Index("", x.Key, x.First().isPrimary, x.First().isUnique, x.Select(y => new IndexedColumn(y.columnName))));
+				query.GroupBy(x => x.fullName)
+				.Select(x => new Index("", x.First().name, x.First().isPrimary, x.First().isUnique, x.Select(y => new IndexedColumn(y.columnName))));
 		}
 
 		static IEnumerable<SchemaItem> GetForeignKeySchema(DbConnection connection, SchemaFilter filter) {
