@@ -116,8 +116,11 @@ namespace QuaveRen.Server.Agent
       if (_runnerServiceHost != null)
       {
         // Each host is closed before its extensions are removed. A host that was built but failed
-        // to open still gets closed here.
-        _runnerServiceHost.Close();
+        // to open is aborted here instead, since Close would throw on it.
+        if (_runnerServiceHost.State == CommunicationState.Faulted)
+          _runnerServiceHost.Abort();
+        else
+          _runnerServiceHost.Close();
 
         // Only the runner host was given a RunnerServiceExtension, so only this host removes one.
         _runnerServiceHost.Extensions.Remove(_runnerServiceHost.Extensions.Find<RunnerServiceExtension>());
@@ -130,7 +133,10 @@ namespace QuaveRen.Server.Agent
 
       if (_diagnosticsServiceHost != null)
       {
-        _diagnosticsServiceHost.Close();
+        if (_diagnosticsServiceHost.State == CommunicationState.Faulted)
+          _diagnosticsServiceHost.Abort();
+        else
+          _diagnosticsServiceHost.Close();
 
         _diagnosticsServiceHost.Extensions.Remove(_serviceContainerHostExtension);
         _diagnosticsServiceHost = null;
