@@ -42,6 +42,10 @@ namespace QuaveRen.Server.Controller.Data
                             webConfigValue.Add(IsWebDesignerDisabledKey, "True");
                         }
                     }
+                    else
+                    {
+                        webConfigValue.Add(IsWebDesignerDisabledKey, "True");
+                    }
 
                     // The section byte is the key, so the row is removed and added again instead
                     // of edited.
