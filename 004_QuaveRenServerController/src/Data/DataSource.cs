@@ -216,12 +216,17 @@ namespace QuaveRen.Server.Controller.Data
         // cleared.
         var events = _events;
         _events = null;
-        // If SaveChanges throws, the write lock is not released and the queued events are never
-        // raised.
-        _context.SaveChanges();
-        _context.Dispose();
-        _context = default(TDataContext);
-        _source._lock.ExitWriteLock();
+        // If SaveChanges throws, the queued events are never raised.
+        try
+        {
+          _context.SaveChanges();
+        }
+        finally
+        {
+          _context.Dispose();
+          _context = default(TDataContext);
+          _source._lock.ExitWriteLock();
+        }
         RaiseEvents(events);
       }
 
