@@ -41,12 +41,22 @@ namespace QuaveRen.Server.Controller.Data
             // different sessions share them. When an object with the name already exists it is
             // opened, and the initial values below apply only to whoever creates it first.
             Func<string, string> globalName = id => String.Format("Global\\{0}", id);
-            _mutex = new Mutex(false, globalName(MutexId));
-            // Starts full: each active reader holds one of the MaxReadersCount slots, and all
-            // slots free means no reader is inside.
-            _semaphore = new Semaphore(MaxReadersCount, MaxReadersCount, globalName(SemaphoreId));
-            // Starts signaled. Auto-reset means each Set wakes at most one waiting writer.
-            _event = new EventWaitHandle(true, EventResetMode.AutoReset, globalName(EventId));
+            try
+            {
+                _mutex = new Mutex(false, globalName(MutexId));
+                // Starts full: each active reader holds one of the MaxReadersCount slots, and all
+                // slots free means no reader is inside.
+                _semaphore = new Semaphore(MaxReadersCount, MaxReadersCount, globalName(SemaphoreId));
+                // Starts signaled. Auto-reset means each Set wakes at most one waiting writer.
+                _event = new EventWaitHandle(true, EventResetMode.AutoReset, globalName(EventId));
+            }
+            catch
+            {
+                if (_mutex != null) _mutex.Close();
+                if (_semaphore != null) _semaphore.Close();
+                GC.SuppressFinalize(this);
+                throw;
+            }
         }
 
         /// <summary>
