@@ -151,7 +151,7 @@ namespace QuaveRen.Server.Controller.Data
         {
             // Only RenderReport entries shorter than expected are padded, and Array.Resize fills
             // the new fields with null. Longer arrays and other commands are returned unchanged.
-            if (string.Equals(array[0], "RenderReport") && array.Length < expectedLengthOfArray)
+            if (string.Equals(array.FirstOrDefault(), "RenderReport") && array.Length < expectedLengthOfArray)
             {
                 Array.Resize(ref array, expectedLengthOfArray);
             }
@@ -164,12 +164,17 @@ namespace QuaveRen.Server.Controller.Data
         {
             // The value is written when the first field is empty, or for a RenderReport entry
             // whose field differs. Other commands are returned unchanged.
-            if (!string.IsNullOrEmpty(array[0]))
+            if (!string.IsNullOrEmpty(array.FirstOrDefault()))
             {
                 if (!string.Equals(array[0], "RenderReport") || array[index] == value)
                 {
                     return array;
                 }
+            }
+
+            if (array.Length <= index)
+            {
+                Array.Resize(ref array, index + 1);
             }
 
             array[index] = value;
