@@ -342,7 +342,10 @@ namespace QuaveRen.Server.Controller
                 }
 
                 var events = waitHandles.ToArray();
-                WaitHandle.WaitAll(events);
+                foreach (var waitEvent in events)
+                {
+                    waitEvent.WaitOne();
+                }
             }
             finally
             {
