@@ -99,7 +99,7 @@ namespace QuaveRen.Server.Controller.Execution
 
                 FailTask(taskId, NoAgentsAvailableFault);
 
-                return false;
+                return true;
             }
 
             var assignee = FindAssignee(taskId);
