@@ -338,6 +338,7 @@ namespace QuaveRen.Server.Controller.Execution
 			private System.Threading.Timer _validateTimer;
 			private DateTime _executeTimeout;
 			private System.Threading.Timer _executeTimer;
+			private readonly object _timerLock = new object();
 
 			public AgentTask(AgentProxy agent, Guid id)
 			{
@@ -424,7 +425,7 @@ namespace QuaveRen.Server.Controller.Execution
 
 				// The null check is repeated under the lock because another thread may clear the
 				// field between the first check and taking the lock.
-				lock (_validateTimer) {
+				lock (_timerLock) {
 					if (_validateTimer == null) {
 						return false;
 					}
@@ -441,7 +442,7 @@ namespace QuaveRen.Server.Controller.Execution
 					return false;
 				}
 
-				lock (_executeTimer) {
+				lock (_timerLock) {
 					if (_executeTimer == null) {
 						return false;
 					}
