@@ -32,6 +32,7 @@ namespace QuaveRen.Server.Controller.Execution
         private readonly ITransactionJournal _transactionJournal;
         private readonly LinkedList<Operation> _executeQueue;
         private bool _executing;
+        private bool _executePending;
 
         private void Initialize()
         {
@@ -44,7 +45,7 @@ namespace QuaveRen.Server.Controller.Execution
                 {
                     // Operations that are not waiting for or holding an agent are only watched, so
                     // later status changes can still cancel them or complete their transaction.
-                    if (operation.Status != OperationStatus.InQueue && operation.Status != OperationStatus.Delegating && operation.Status != OperationStatus.Running)
+                    if (operation.Status != OperationStatus.InQueue && operation.Status != OperationStatus.Delegating && operation.Status != OperationStatus.Running && operation.Status != OperationStatus.Restarting)
                     {
                         operation.StatusChanged += OnOperationStatusChanged;
                         continue;
@@ -120,13 +121,30 @@ namespace QuaveRen.Server.Controller.Execution
         {
             // Stops nested calls: a handler raised while the queue drains would otherwise start a
             // second drain loop inside the first.
-            if (_executing)
-                return;
-            _executing = true;
+            lock (_executeQueue)
+            {
+                if (_executing)
+                {
+                    _executePending = true;
+                    return;
+                }
+                _executing = true;
+            }
 
-            while (Dequeue()) ;
+            while (true)
+            {
+                while (Dequeue()) ;
 
-            _executing = false;
+                lock (_executeQueue)
+                {
+                    if (!_executePending)
+                    {
+                        _executing = false;
+                        return;
+                    }
+                    _executePending = false;
+                }
+            }
         }
 
         private bool Dequeue()
