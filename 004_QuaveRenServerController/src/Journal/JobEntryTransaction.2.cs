@@ -159,18 +159,15 @@ namespace QuaveRen.Server.Controller.Journal
 		private void Initialize()
 		{
 			var operations = _source.Query<TaskEntry, TaskEntry[]>(entries => entries.Where(x => x.JobEntry.Id == _entry.Id).ToArray());
-			// An insert event may fill the list before the query returns; if so, the query result
-			// is dropped instead of adding duplicates.
-			if (_operations.Count > 0)
-				return;
-
+			// An insert event may fill the list before the query returns; entries already in the
+			// list are skipped instead of adding duplicates.
 			lock (_operations)
 			{
-				if (_operations.Count > 0)
-					return;
-
 				foreach (var entry in operations)
 				{
+					if (_operations.Any(x => x.TaskId == entry.Id))
+						continue;
+
 					var operation = new TaskEntryOperation(this, _source, entry);
 					_operations.Add(operation);
 				}
