@@ -174,16 +174,14 @@ namespace QuaveRen.Server.Controller.Journal
     {
       var array = _source.Query<TaskEntry, TaskEntry[]>(entries =>
         entries.Where(x => x.JobEntry.Id == _entry.Id).ToArray());
-      if (_operations.Count > 0)
-        return;
       lock (_operations)
       {
-        // Checked again under the lock because the insert handler may have added operations since
-        // the first check.
-        if (_operations.Count > 0)
-          return;
+        // Tasks the insert handler may have added since the query are skipped, so each task id has
+        // at most one operation.
         foreach (var entry in array)
         {
+          if (_operations.Any(x => x.TaskId == entry.Id))
+            continue;
           var operation = new TaskEntryOperation(this, _source, entry);
           _operations.Add(operation);
         }
