@@ -74,7 +74,9 @@ namespace QuaveRen.Server.Controller.Journal
             {
                 case TaskEntryStatus.Pending:   return OperationStatus.Scheduled;
                 case TaskEntryStatus.Executing: return OperationStatus.Running;
+                case TaskEntryStatus.Reexecuting: return OperationStatus.Running;
                 case TaskEntryStatus.Accepted:  return OperationStatus.Completed;
+                case TaskEntryStatus.Reaccepted: return OperationStatus.Completed;
                 case TaskEntryStatus.Aborted:   return OperationStatus.Error;
                 case TaskEntryStatus.Accomplished: return OperationStatus.Finished;
                 case TaskEntryStatus.Cancelled: return OperationStatus.Cancelled;
