@@ -154,15 +154,16 @@ namespace QuaveRen.Server.Controller.Journal
             JobEntry[] entries = _source.Query<JobEntry, JobEntry[]>(entryRecords => entryRecords.Where(x =>
                 x.JobEntryStatus != JobEntryStatus.Closed && x.JobEntryStatus != JobEntryStatus.Failed &&
                     x.JobEntryStatus != JobEntryStatus.Suspended).ToArray());
-            // The query runs outside the lock; the count is then checked again inside the lock
-            // before the list is filled.
-            if (_transactions.Count > 0)
+            // The query runs outside the lock; entries already tracked are then skipped inside the
+            // lock before the list is filled.
+            if (entries.Length == 0)
             {
                 return;
             }
             lock (_syncRoot)
             {
-                if (_transactions.Count > 0)
+                entries = entries.Where(x => !_transactions.Any(y => y.Id == x.Id)).ToArray();
+                if (entries.Length == 0)
                 {
                     return;
                 }
