@@ -16,6 +16,7 @@ namespace QuaveRen.Server.Controller.Journal
         private readonly IDataSource _source;
         private readonly object _syncRoot;
         private readonly List<JobEntryTransaction> _transactions;
+        private bool _initialized;
 
         public event Action TransactionAvailable;
 
@@ -161,12 +162,12 @@ namespace QuaveRen.Server.Controller.Journal
         private void Initialize()
         {
             // Fast path outside the lock. The check is repeated inside the lock before loading.
-            if (_transactions.Count > 0)
+            if (_initialized)
                 return;
 
             lock (_syncRoot)
             {
-                if (_transactions.Count > 0)
+                if (_initialized)
                     return;
 
                 // Interrupted jobs are requeued first, so the query below loads them again as
@@ -183,6 +184,7 @@ namespace QuaveRen.Server.Controller.Journal
                                                 x.JobEntryStatus != (byte)JobEntryStatus.Aborted &&
                                                 x.JobEntryStatus != (byte)JobEntryStatus.Cancelled)
                                     .ToArray())
+                        .Where(x => _transactions.All(t => t.Id != x.Id))
                         // ReSharper disable once PossibleMultipleEnumeration. Materialized beforehand
                         .Select(x =>
                         {
@@ -194,6 +196,7 @@ namespace QuaveRen.Server.Controller.Journal
                 // The Select is deferred, so each transaction is created and subscribed here,
                 // inside the lock.
                 _transactions.AddRange(items);
+                _initialized = true;
             }
         }
 
