@@ -198,7 +198,7 @@ namespace QuaveRen.Server.Controller.Migration
 				Dictionary<string, string> collectionMap;
 				string map;
 				// An id with no entry for its collection is returned unchanged.
-				if (_idMapper.TryGetValue(collection, out collectionMap) && collectionMap.TryGetValue(id, out map))
+				if (id != null && _idMapper.TryGetValue(collection, out collectionMap) && collectionMap.TryGetValue(id, out map))
 				{
 					return map;
 				}
