@@ -78,7 +78,7 @@ namespace QuaveRen.Server.Controller.Migration
 						{
 							Key = repSch.Id,
 							Name = repSch.Value.Name,
-							Owner = userContext.ToDictionary(),
+							Owner = userContext.IfNotNull(uc => uc.ToDictionary()),
 							CreatedBy = repSch.CreatedBy,
 							ReportId = repSch.Value.ReportId
 						};
