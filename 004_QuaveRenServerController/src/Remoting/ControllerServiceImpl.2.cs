@@ -317,15 +317,17 @@ namespace QuaveRen.Server.Controller.Remoting
 
                     With<IScheduler>(x =>
                     {
+                        // The policy is looked up by the contract id. For report policies the same
+                        // id also locates the schedule document.
+                        var p = x.Select(new PolicyInstanceQuery(policy.Id));
+                        // Access is also checked on the stored policy before anything is changed.
+                        AuthorizationImpl.DenyAccess(ServiceProvider, user, p.ToDataContract());
                         // The report schedule document is updated first. If that update throws,
                         // the scheduler policy below is not changed.
                         if (policy.PolicyType == PolicyType.Report)
                         {
                             UpdateReportSchedule(policy, user);
                         }                       
-                        // The policy is looked up by the contract id. For report policies the same
-                        // id also locates the schedule document.
-                        var p = x.Select(new PolicyInstanceQuery(policy.Id));
                         p.FromDataContract(policy);
                         p.Save();
                     });
