@@ -195,7 +195,8 @@ namespace QuaveRen.Server.Controller.Remoting
 			switch (security)
 			{
 				case ScheduleSecurity.ById:
-					// In by-id mode the requested ids pass through unchanged, including null.
+					// In by-id mode the requested ids, or all target policies for null, are narrowed
+					// to schedules the user may read.
 					return GetHistoryPolicyById();
 
 				case ScheduleSecurity.ByRoles:
@@ -210,7 +211,16 @@ namespace QuaveRen.Server.Controller.Remoting
 
 			string[] GetHistoryPolicyById()
 			{
-				return historyQuery.PolicyIds;
+				var policies = scheduler.Select(new Implementation.TargetPolicyQuery(historyQuery.TargetId));
+
+				if (historyQuery.PolicyIds != null)
+				{
+					policies = policies.Where(p => historyQuery.PolicyIds.Contains(p.Id.ToString(),
+						StringComparer.OrdinalIgnoreCase));
+				}
+
+				return policies.Select(p => p.Id.ToString())
+					.Where(id => store.CanReadSchedule(user, id)).ToArray();
 			}
 
 			string[] GetHistoryPolicyByRoles(Controller.PolicyHistoryQuery query, IScheduler sched, TeslaDb.Common.IDocumentEngine _store,
