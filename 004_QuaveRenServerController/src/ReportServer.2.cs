@@ -273,7 +273,15 @@ namespace QuaveRen.Server.Controller
 			{
 				// The extensions are detached only after Close. The shared container extension is
 				// removed from both hosts.
-				_controllerServiceHost.Close();
+				try
+				{
+					_controllerServiceHost.Close();
+				}
+				catch (Exception exception)
+				{
+					DiagContext.Controller.TraceError("Failed to close a controller service host.", exception);
+					_controllerServiceHost.Abort();
+				}
 				_controllerServiceHost.Extensions.Remove(_controllerServiceHost.Extensions.Find<ControllerServiceExtension>());
 				_controllerServiceHost.Extensions.Remove(_serviceContainerHostExtension);
 				_controllerServiceHost = null;
@@ -281,7 +289,15 @@ namespace QuaveRen.Server.Controller
 			}
 			if (DiagnosticsHost != null)
 			{
-				DiagnosticsHost.Close();
+				try
+				{
+					DiagnosticsHost.Close();
+				}
+				catch (Exception exception)
+				{
+					DiagContext.Controller.TraceError("Failed to close a diagnostics service host.", exception);
+					DiagnosticsHost.Abort();
+				}
 				DiagnosticsHost.Extensions.Remove(_serviceContainerHostExtension);
 				DiagnosticsHost = null;
 				DiagContext.Controller.TraceVerbose(Resources.SR.DiagnosticHostStopped);
