@@ -135,10 +135,10 @@ namespace QuaveRen.Server.Controller
                 {
                     // The app setting holds the name of a connection string, and that connection
                     // string is used as the database file path. An unknown name makes the lookup
-                    // return null, so this throws. It is read even when the configuration supplies
-                    // StorageFile.
+                    // return null, so this throws. It is read only when the configuration supplies
+                    // no StorageFile.
                     var dbConfigSetting = System.Configuration.ConfigurationManager.AppSettings["Settings.SidewinderConnection"];
-                    var dbConfig = System.Configuration.ConfigurationManager.ConnectionStrings[dbConfigSetting].ConnectionString;
+                    var dbConfig = Configuration.StorageFile == null ? System.Configuration.ConfigurationManager.ConnectionStrings[dbConfigSetting].ConnectionString : null;
 
                     var fromFile = Configuration.StorageFile ?? new FileInfo(dbConfig);
                     var importFile = default(FileInfo);
