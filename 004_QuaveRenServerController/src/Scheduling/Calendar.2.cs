@@ -167,6 +167,12 @@ namespace QuaveRen.Server.Controller.Scheduling
 				log.Data = recurrence.State;
 				dc.SaveChanges();
 
+				if (_nextItem == null)
+				{
+					_nextItem = GetNextItem();
+					UpdateTimer();
+				}
+
 				// driven by non-infinity and more close to now than others
 				if (_nextItem == null || recurrence.NextOccurrence < _nextItem.NextOccurrence)
 				{
@@ -273,9 +279,8 @@ namespace QuaveRen.Server.Controller.Scheduling
 				}
 				else
 				{
-					// Already due: fires synchronously, on the caller's thread, with the monitor
-					// already held.
-					OnOccurance(_nextItem.Id);
+					// Already due: fires at once on a timer thread, after the monitor is released.
+					_timer = new Timer(OnOccurance, _nextItem.Id, TimeSpan.Zero, Negative);
 				}
 			}
 		}
