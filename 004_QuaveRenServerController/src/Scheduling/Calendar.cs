@@ -123,6 +123,12 @@ namespace QuaveRen.Server.Controller.Scheduling
                 log.Data = item.State;
                 dc.SaveChanges();
 
+                if (_nextItem == null)
+                {
+                    _nextItem = GetNextItem();
+                    UpdateTimer();
+                    return;
+                }
                 if (_nextItem != null && item.NextOccurrence >= _nextItem.NextOccurrence)
                 {
                     return;
@@ -206,10 +212,10 @@ namespace QuaveRen.Server.Controller.Scheduling
             }
 
             var wait = _nextItem.NextOccurrence - DateTime.Now;
-            // An item that is already due fires synchronously inside this call.
+            // An item that is already due fires at once on a timer thread.
             if (wait <= TimeSpan.Zero)
             {
-                OnOccurance(_nextItem.Id);
+                _timer = new Timer(OnOccurance, _nextItem.Id, TimeSpan.Zero, Negative);
             }
             else
             {
