@@ -198,8 +198,8 @@ namespace QuaveRen.Server.Controller.Scheduling
 				// just use storage
 				if (UseStorage)
 				{
-					// CopyData reads _value.Job, not the _job field; when storage is in use _value
-					// is null here.
+					// CopyData reads the Job property, which gives the _job field when storage is in
+					// use and _value is null here.
 					CopyData();
 					dc.ApplyJobEntryTemplateChanges(_storage);
 				}
@@ -254,7 +254,7 @@ namespace QuaveRen.Server.Controller.Scheduling
 		/// </summary>
 		private void CopyData()
 		{
-			var data = Serialize(_value.Job);
+			var data = Serialize(Job);
 
 			// job entry data has been modified, increment version
 			if (_storage.Data == null || data == null)
