@@ -71,13 +71,21 @@ namespace QuaveRen.Server.Controller.Scheduling
 			{
 				_schedule = schedule;
 				// Only the serialized recurrence set is kept; when the schedule is null it stays
-				// null, and Equals then dereferences it without a check.
+				// null, and Equals checks for that before reading it.
 				if (_schedule != null)
 					_recurrenceSet = Deserialize(_schedule.RecurrenceSet);
 			}
 
 			public bool Equals(ISchedule other)
 			{
+				if ((_schedule == null) != (other == null))
+					return false;
+				if (_schedule == null)
+					return true;
+				if ((_recurrenceSet == null) != (other.RecurrenceSet == null))
+					return false;
+				if (_recurrenceSet == null)
+					return true;
 
 				if (_recurrenceSet.StartDate != other.RecurrenceSet.StartDate)
 					return false;
@@ -306,12 +314,14 @@ namespace QuaveRen.Server.Controller.Scheduling
 							if (param.Domain != otherParam.Domain)
 								return false;
 
-							// The length check is skipped when the incoming values are null;
-							// param.Values is read without a null check on either side.
-							if (otherParam.Values != null && param.Values.Length != otherParam.Values.Length)
+							// Values differ when only one side is null; two null value lists
+							// are treated as equal.
+							if ((param.Values == null) != (otherParam.Values == null))
+								return false;
+							if (param.Values != null && param.Values.Length != otherParam.Values.Length)
 								return false;
 
-							for (int j = 0; j < param.Values.Length; j++)
+							for (int j = 0; param.Values != null && j < param.Values.Length; j++)
 							{
 								var value = param.Values[j];
 								var otherValue = otherParam.Values[j];
