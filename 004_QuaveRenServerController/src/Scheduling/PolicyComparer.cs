@@ -413,6 +413,10 @@ namespace QuaveRen.Server.Controller.Scheduling
                     {
                         return false;
                     }
+                    if (parameter1.Values.Length != parameter2.Values.Length)
+                    {
+                        return false;
+                    }
                     for (int k = 0; k < parameter1.Values.Length; k++)
                     {
                         string value1 = parameter1.Values[k];
