@@ -239,6 +239,11 @@ namespace QuaveRen.Server.Controller.Scheduling
 		{
 			// Key is the task id as 32 hex digits without hyphens, a backslash, then the policy
 			// name.
+			if (details == null)
+			{
+				return false;
+			}
+
 			var cacheKey = string.Format("{0}\\{1}", details.TaskId.ToString("N"), name);
 			var value = _cacheProvider.Lookup(cacheKey);
 			var cache = value as RemoteCache;
