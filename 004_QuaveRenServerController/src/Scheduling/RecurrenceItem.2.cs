@@ -200,7 +200,9 @@ namespace QuaveRen.Server.Controller.Scheduling
             // A null list adds DateTime.MaxValue, so it never wins the Min.
             var ruleOccurrences = rules == null
                 ? new[] { DateTime.MaxValue }
-                : rules.Where(x => IsActive(origin, x)).Select((x, index) => GetNextOccurrence(origin, index + offset, x));
+                : rules.Select((x, index) => new { Rule = x, Index = index })
+                    .Where(x => IsActive(origin, x.Rule))
+                    .Select(x => GetNextOccurrence(origin, x.Index + offset, x.Rule));
             var dateOccurrences = dates == null
                 ? new[] { DateTime.MaxValue }
                 : dates.Where(x => x > origin);
@@ -312,10 +314,10 @@ namespace QuaveRen.Server.Controller.Scheduling
                 int index = value > 0 ? value - 1 : occurrences.Count + value;
                 indexes[i] = index % occurrences.Count;
             }
-            // The occurrence counter is kept in the rule state and goes up on every call.
-            // Skip(pause) then leaves out the hits of earlier units.
+            // Each call sees the dates of one unit only, so the counter kept in the rule state is
+            // reset and Skip(pause) leaves out no hits.
+            state.Occurrence = 0;
             int pause = state.Occurrence;
-            state.Occurrence++;
             return indexes
                 .Where(x => x >= 0)
                 .OrderBy(x => x)
