@@ -221,7 +221,7 @@ namespace QuaveRen.Server.Controller.Scheduling
             // list contributes MaxValue in place of its items.
             return Enumerable.Concat(
                 rules != null
-                    ? rules.Where(x => IsActive(origin, x)).Select((x, index) => GetNextOccurrence(origin, index + offset, x))
+                    ? rules.Select((x, index) => new { Rule = x, Index = index }).Where(y => IsActive(origin, y.Rule)).Select(y => GetNextOccurrence(origin, y.Index + offset, y.Rule))
                     : new[] { DateTime.MaxValue },
                 dates != null ? dates.Where(x => x > origin) : new[] { DateTime.MaxValue }).Min();
         }
@@ -606,11 +606,11 @@ namespace QuaveRen.Server.Controller.Scheduling
             switch (rule.Frequency)
             {
                 case Frequency.Secondly:
-                    return TimeSpan.FromSeconds((currentSpan.Seconds / interval) * interval);
+                    return TimeSpan.FromSeconds(((long)currentSpan.TotalSeconds / interval) * interval);
                 case Frequency.Minutely:
-                    return TimeSpan.FromMinutes((currentSpan.Minutes / interval) * interval);
+                    return TimeSpan.FromMinutes(((long)currentSpan.TotalMinutes / interval) * interval);
                 case Frequency.Hourly:
-                    return TimeSpan.FromHours((currentSpan.Hours / interval) * interval);
+                    return TimeSpan.FromHours(((long)currentSpan.TotalHours / interval) * interval);
                 case Frequency.Weekly:
                     return TimeSpan.FromDays(currentSpan.Days / (7 * interval) * 7 * interval);
                 case Frequency.Daily:
