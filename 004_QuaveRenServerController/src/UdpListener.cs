@@ -74,11 +74,24 @@ namespace QuaveRen.Server.Controller
 			if (_disposed)
 				return;
 			IPEndPoint val = new IPEndPoint( IPAddress.Any, 0 );
-			EndReceive( asyncResult, ref val );
-			// The reply goes to the sender address that EndReceive filled in.
-			Send( _endpoint, _endpoint.Length, val );
+			try
+			{
+				EndReceive( asyncResult, ref val );
+				// The reply goes to the sender address that EndReceive filled in.
+				Send( _endpoint, _endpoint.Length, val );
+			}
+			catch ( SocketException ) {}
+			catch ( ObjectDisposedException )
+			{
+				return;
+			}
 			// Re-arm the receive so the next request is also answered.
-			BeginReceive( ReceiveCallback, null );
+			try
+			{
+				BeginReceive( ReceiveCallback, null );
+			}
+			catch ( SocketException ) {}
+			catch ( ObjectDisposedException ) {}
 		}
 
 		#endregion
