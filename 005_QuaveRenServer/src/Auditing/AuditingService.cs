@@ -178,9 +178,12 @@ namespace QuaveRen.Server.Auditing
                         if (printingOperationInfo != null)
                         {
                             result.AddIfNotEmpty("RenderingFormat", printingOperationInfo.RenderingFormat);
-                            // A context that already carried Details would make this Add throw on
-                            // the duplicate key; the exception is swallowed by the caller's catch.
-                            result.AddIfNotEmpty("Details", printingOperationInfo.Details);
+                            // Details already taken from the context are kept; the printing info
+                            // Details are stored only when the context carried none.
+                            if (!result.ContainsKey("Details"))
+                            {
+                                result.AddIfNotEmpty("Details", printingOperationInfo.Details);
+                            }
                         }
                     }
                 }
