@@ -379,14 +379,13 @@ namespace QuaveRen.Server.Implementation
 
                 if (shift != 0)
                 {
-                    // Shift only crosses a single year boundary: any result below 1 becomes
-                    // December of the previous year and above 12 becomes January of the next, e.g.
-                    // March with shift -5 gives December.
+                    // Shift may cross several year boundaries: a result below 1 or above 12 carries
+                    // into earlier or later years, e.g. March with shift -5 gives October.
                     var m = res.Month + shift;
 
                     if (m <= 0)
                     {
-                        var year = res.Year - 1;
+                        var year = res.Year + (m - 12) / 12;
 
                         if (year <= 0)
                         {
@@ -400,12 +399,15 @@ namespace QuaveRen.Server.Implementation
                             return DateTime.MinValue;
                         }
 
-                        res = new DateTime(res.Year - 1, 12, 1);
+                        res = new DateTime(year, m - (year - res.Year) * 12, 1);
                     }
                     else if (m <= 12)
                         res = new DateTime(res.Year, m, 1);
                     else
-                        res = new DateTime(res.Year + 1, 1, 1);
+                    {
+                        var year = res.Year + (m - 1) / 12;
+                        res = new DateTime(year, m - (year - res.Year) * 12, 1);
+                    }
                 }
             }
 
@@ -446,11 +448,12 @@ namespace QuaveRen.Server.Implementation
             var quarter = (from.Month + 2) / 3 + shift;
             int month;
 
-            // Any quarter below 1 maps to Q4 of the previous year and any above 4 to Q1 of the
-            // next, regardless of shift size.
+            // A quarter below 1 or above 4 carries into earlier or later years.
             if (quarter <= 0)
             {
-                if (year - 1 <= 0)
+                var years = (quarter - 4) / 4;
+
+                if (year + years <= 0)
                 {
                     month = 1;
                     year = 1;
@@ -461,15 +464,16 @@ namespace QuaveRen.Server.Implementation
                     return new DateTime(year, month, 1);
                 }
 
-                month = 10;
-                year -= 1;
+                month = (quarter - years * 4 - 1) * 3 + 1;
+                year += years;
             }
             else if (quarter <= 4)
                 month = (quarter - 1) * 3 + 1;
             else
             {
-                month = 1;
-                year += 1;
+                var years = (quarter - 1) / 4;
+                month = (quarter - years * 4 - 1) * 3 + 1;
+                year += years;
             }
 
             if (end)
