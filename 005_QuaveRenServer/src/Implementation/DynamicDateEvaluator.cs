@@ -326,13 +326,18 @@ namespace QuaveRen.Server.Implementation
 				int startMonth = start.Month + shift;
 				if (0 >= startMonth)
 				{
+					long yearsBack = (12L - startMonth) / 12;
 					// Before January of year 1 the result clamps the same way as above.
-					if (start.Year - 1 <= 0)
+					if (start.Year - yearsBack <= 0)
 						return end ? new DateTime(domain == DateDomain.MonthFixedYear ? FixedYear : 1, 1, 1) : DateTime.MinValue;
-					start = new DateTime(start.Year - 1, (int) Month.December, 1);
+					start = new DateTime((int)(start.Year - yearsBack), (int)(startMonth + 12 * yearsBack), 1);
 				}
 				else if (12 >= startMonth) start = new DateTime(start.Year, startMonth, 1);
-				else start = new DateTime(start.Year + 1, (int)Month.January, 1);
+				else
+				{
+					int yearsAhead = (startMonth - 1) / 12;
+					start = new DateTime(start.Year + yearsAhead, startMonth - 12 * yearsAhead, 1);
+				}
 			}
 			start = end ? EndOfMonth(start, domain) : FixDate(start, domain);
 			return start;
@@ -370,24 +375,26 @@ namespace QuaveRen.Server.Implementation
 			int month;
 			if (quarter <= 0)
 			{
-				if (year - 1 <= 0)
+				long yearsBack = (4L - quarter) / 4;
+				if (year - yearsBack <= 0)
 				{
 					month = 1;
 					year = 1;
 					if (end && domain == DateDomain.MonthFixedYear) year = FixedYear;
 					return new DateTime(year, month, 1);
 				}
-				// A quarter below 1 becomes the fourth quarter of the prior year, starting in
-				// October.
-				month = 10;
-				--year;
+				// A quarter below 1 wraps into prior years; 0 becomes the fourth quarter of the
+				// prior year, starting in October.
+				month = (int)(quarter + 4 * yearsBack - 1) * 3 + 1;
+				year = (int)(year - yearsBack);
 			}
 			else if (quarter <= 4)
 				month = (quarter - 1) * 3 + 1;
 			else
 			{
-				month = 1;
-				++year;
+				int yearsAhead = (quarter - 1) / 4;
+				month = (quarter - 4 * yearsAhead - 1) * 3 + 1;
+				year += yearsAhead;
 			}
 			// The end points to the quarter's last month, e.g. Q3 moves from July to September.
 			// EndOfMonth then finds its last day.
