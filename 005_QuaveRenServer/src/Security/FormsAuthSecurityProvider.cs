@@ -35,7 +35,7 @@ namespace QuaveRen.Server.Security
                 try
                 {
                     var ticket = FormsAuthentication.Decrypt(token);
-                    if (ticket != null)
+                    if (ticket != null && !ticket.Expired)
                     {
                         // A token is accepted only while its user still exists in the membership
                         // store.
