@@ -91,7 +91,7 @@ namespace QuaveRen.Server.Security
                     return latestExtensibilityAssembly;
                 }
 
-                if (argsVersion.Major <= currentVersion.Major && argsVersion.Minor <= currentVersion.Minor)
+                if (argsVersion.Major < currentVersion.Major || (argsVersion.Major == currentVersion.Major && argsVersion.Minor <= currentVersion.Minor))
                 {
                     return latestExtensibilityAssembly;
                 }
