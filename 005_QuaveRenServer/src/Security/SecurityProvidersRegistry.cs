@@ -87,10 +87,10 @@ namespace QuaveRen.Server.Security
                     return result;
                 }
 
-                // Otherwise the requested version is accepted only when both its major and minor
-                // numbers are no higher than the core's; for example, a request for 1.2 against
+                // Otherwise the requested version is accepted only when its major number is lower
+                // than the core's, or equal with a minor number no higher; for example, a request for 1.2 against
                 // core 1.3 is accepted, but 2.0 against 1.3 is not.
-                if (version.Major <= coreVersion.Major && version.Minor <= coreVersion.Minor)
+                if (version.Major < coreVersion.Major || (version.Major == coreVersion.Major && version.Minor <= coreVersion.Minor))
                 {
                     return result;
                 }
