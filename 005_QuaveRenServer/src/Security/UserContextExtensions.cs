@@ -119,6 +119,7 @@ namespace QuaveRen.Server.Security
 					? new Dictionary<string, string>()
 					: userContext.Keys
 						.Where(key => !string.IsNullOrEmpty(key))
+						.Distinct()
 						.ToDictionary(key => key, key => string.Join(",", EnumerateValues(userContext, key)));
 		}
 
