@@ -33,7 +33,7 @@ namespace QuaveRen.Server.Serialization
             catch (Exception exc)
             {
                 DiagContext.Global.TraceWarning("Failed to encrypt SharedDataSource: {0}", exc.Message);
-                return dataSource;
+                throw;
             }
         }
 
