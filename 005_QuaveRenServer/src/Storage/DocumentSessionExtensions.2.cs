@@ -190,7 +190,12 @@ namespace QuaveRen.Server.Storage
             }
 
             var gA = Guid.Parse(a);
-            var gB = Guid.Parse(b);
+            Guid gB;
+            if (!Guid.TryParse(b, out gB))
+            {
+                return false;
+            }
+
             return gA.Equals(gB);
         }
 
