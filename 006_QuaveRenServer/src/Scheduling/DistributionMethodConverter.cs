@@ -12,13 +12,13 @@ namespace QuaveRen.Server.Scheduling
 	public class DistributionMethodConverter : JsonConverter
 	{
 		/// <summary>
-		/// Only these two subclasses are recognised. Any other Type value, DistributionChain
-		/// included, makes ReadJson return null.
+		/// Only these subclasses are recognised. Any other Type value makes ReadJson return null.
 		/// </summary>
 		private readonly Dictionary<string, Type> _distributions = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
 			{"EMailDistribution", typeof (EMailDistribution)},
 			{"FileShareDistribution", typeof (FileShareDistribution)},
+			{"DistributionChain", typeof (DistributionChain)},
 			{"QuaveRen.Server.Scheduling.EMailDistribution, QuaveRen.Server.Extensibility", typeof (EMailDistribution)},
 			{"QuaveRen.Server.Scheduling.FileShareDistribution, QuaveRen.Server.Extensibility", typeof (FileShareDistribution)},
 		};
@@ -74,7 +74,7 @@ namespace QuaveRen.Server.Scheduling
         /// <inheritdoc />
         public override bool CanConvert(Type objectType)
         {
-            return objectType.IsSubclassOf(typeof(DistributionMethod));
+            return typeof(DistributionMethod).IsAssignableFrom(objectType);
 	    }
     }
 }
