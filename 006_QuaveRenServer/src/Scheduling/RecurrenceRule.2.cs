@@ -107,8 +107,7 @@ namespace QuaveRen.Server.Scheduling
         /// <summary>
         /// Hash combining with the multiplier 397 in unchecked arithmetic, so overflow wraps
         /// silently. Array hashes are reference-based, in step with how Equals treats the int[]
-        /// lists. ByDayList is hashed by reference too, even though Equals compares it
-        /// element-wise.
+        /// lists. ByDayList is hashed element by element, in step with how Equals compares it.
         /// </summary>
         public override int GetHashCode()
         {
@@ -120,7 +119,7 @@ namespace QuaveRen.Server.Scheduling
                 result = (result * 397) ^ (BySecondList != null ? BySecondList.GetHashCode() : 0);
                 result = (result * 397) ^ (ByMinuteList != null ? ByMinuteList.GetHashCode() : 0);
                 result = (result * 397) ^ (ByHourList != null ? ByHourList.GetHashCode() : 0);
-                result = (result * 397) ^ (ByDayList != null ? ByDayList.GetHashCode() : 0);
+                result = (result * 397) ^ HashDays(ByDayList);
                 result = (result * 397) ^ (ByMonthDayList != null ? ByMonthDayList.GetHashCode() : 0);
                 result = (result * 397) ^ (ByYearDayList != null ? ByYearDayList.GetHashCode() : 0);
                 result = (result * 397) ^ (ByWeekList != null ? ByWeekList.GetHashCode() : 0);
@@ -142,6 +141,18 @@ namespace QuaveRen.Server.Scheduling
         public static bool operator !=(RecurrenceRule left, RecurrenceRule right)
         {
             return !Equals(left, right);
+        }
+
+        private static int HashDays(Day[] days)
+        {
+            if (days == null)
+                return 0;
+            unchecked {
+                int hash = days.Length;
+                foreach (object day in days)
+                    hash = (hash * 397) ^ (day != null ? day.GetHashCode() : 0);
+                return hash;
+            }
         }
 
         /// <summary>
