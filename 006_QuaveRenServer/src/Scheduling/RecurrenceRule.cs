@@ -149,7 +149,7 @@ namespace QuaveRen.Server.Scheduling
 				result = (result * 397) ^ (BySecondList != null ? BySecondList.GetHashCode() : 0);
 				result = (result * 397) ^ (ByMinuteList != null ? ByMinuteList.GetHashCode() : 0);
 				result = (result * 397) ^ (ByHourList != null ? ByHourList.GetHashCode() : 0);
-				result = (result * 397) ^ (ByDayList != null ? ByDayList.GetHashCode() : 0);
+				result = (result * 397) ^ (ByDayList != null ? GetDayListHashCode(ByDayList) : 0);
 				result = (result * 397) ^ (ByMonthDayList != null ? ByMonthDayList.GetHashCode() : 0);
 				result = (result * 397) ^ (ByYearDayList != null ? ByYearDayList.GetHashCode() : 0);
 				result = (result * 397) ^ (ByWeekList != null ? ByWeekList.GetHashCode() : 0);
@@ -212,6 +212,22 @@ namespace QuaveRen.Server.Scheduling
 				}
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Combines the hash codes of the days in order, so arrays with equal contents hash alike.
+		/// </summary>
+		private static int GetDayListHashCode(Day[] days)
+		{
+			unchecked
+			{
+				int result = 0;
+				foreach (Day day in days)
+				{
+					result = (result * 397) ^ ((object)day != null ? day.GetHashCode() : 0);
+				}
+				return result;
+			}
 		}
 	}
 }
