@@ -153,7 +153,14 @@ namespace QuaveRen.Server.Host
         {
             if (_storageServiceHost != null)
             {
-                _storageServiceHost.Close();
+                if (_storageServiceHost.State == CommunicationState.Faulted)
+                {
+                    _storageServiceHost.Abort();
+                }
+                else
+                {
+                    _storageServiceHost.Close();
+                }
                 // When the storage host was built with a singleton service object, that object is
                 // disposed here after Close.
                 if (_storageServiceHost.SingletonInstance != null)
@@ -171,7 +178,14 @@ namespace QuaveRen.Server.Host
 
             if (_controllerServiceHost != null)
             {
-                _controllerServiceHost.Close();
+                if (_controllerServiceHost.State == CommunicationState.Faulted)
+                {
+                    _controllerServiceHost.Abort();
+                }
+                else
+                {
+                    _controllerServiceHost.Close();
+                }
                 // The extensions are removed after Close so the shared container extension is
                 // detached from hosts that are being dropped.
                 _controllerServiceHost.Extensions.Remove(_controllerServiceHost.Extensions.Find<ControllerServiceExtension>());
@@ -183,7 +197,14 @@ namespace QuaveRen.Server.Host
 
             if (_diagnosticsServiceHost != null)
             {
-                _diagnosticsServiceHost.Close();
+                if (_diagnosticsServiceHost.State == CommunicationState.Faulted)
+                {
+                    _diagnosticsServiceHost.Abort();
+                }
+                else
+                {
+                    _diagnosticsServiceHost.Close();
+                }
                 _diagnosticsServiceHost.Extensions.Remove(_serviceContainerHostExtension);
                 _diagnosticsServiceHost = null;
 
