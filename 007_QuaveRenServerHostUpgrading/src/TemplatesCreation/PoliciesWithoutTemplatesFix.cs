@@ -183,10 +183,13 @@ namespace QuaveRen.Server.Host.Upgrading.TemplatesCreation
             };
             //ARS 4.0 serialized StartDate with too much ticks
             //We have to fix it manually to avoid serialization exception
-            var startDate = template.RecurrenceSet.StartDate;
-            // Truncates to whole seconds. For example, 12:00:00.1234567 becomes 12:00:00. This
-            // throws a NullReferenceException if the policy had no schedule.
-            template.RecurrenceSet.StartDate = startDate.AddTicks(-(startDate.Ticks % TimeSpan.TicksPerSecond));
+            if (template.RecurrenceSet != null)
+            {
+                var startDate = template.RecurrenceSet.StartDate;
+                // Truncates to whole seconds. For example, 12:00:00.1234567 becomes 12:00:00. A
+                // policy with no schedule is left without one.
+                template.RecurrenceSet.StartDate = startDate.AddTicks(-(startDate.Ticks % TimeSpan.TicksPerSecond));
+            }
             using (var stream = new MemoryStream())
             {
                 SharedPolicyTemplateDataSerializer.Serialize(template, stream);
