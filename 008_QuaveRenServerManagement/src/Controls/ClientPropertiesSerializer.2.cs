@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Web.UI;
@@ -17,7 +18,7 @@ namespace QuaveRen.Server.Management.Controls
 			{
 				// Converters are built on first access; concurrent first calls may each build a
 				// dictionary, and the last one assigned wins.
-				Func<object,string> simple = x => x.ToString();
+				Func<object,string> simple = x => Convert.ToString(x, CultureInfo.InvariantCulture);
 				return _converters ?? (_converters = new Dictionary<Type, Func<object, string>>
 					{
 						{ typeof(string), x => "'" + ((string)x).JsEscape() + "'" },
