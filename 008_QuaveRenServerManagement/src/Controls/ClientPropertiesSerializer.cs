@@ -19,7 +19,7 @@ namespace QuaveRen.Server.Management.Controls
 		{
 			get
 			{
-				Func<object, string> simpleConverter = x => x.ToString();
+				Func<object, string> simpleConverter = x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture);
 				if (_converters == null)
 				{
 					_converters = new Dictionary<Type, Func<object, string>>
