@@ -266,6 +266,7 @@ namespace QuaveRen.Server.Management.Controls
                 case Command.Select:
                     _selectionKey.Value = InputOutputProcessor.HtmlDecode(
                         GetRequestArgument(actionData, Command.ArgName.SelectionKey));
+                    ItemSelected?.Invoke(this, new ParametrizedEventArgs<string>(_selectionKey.Value));
                     break;
 
                 case Command.Reorder:
