@@ -131,7 +131,7 @@ namespace QuaveRen.Server.Management.Controls.Connection
                         break;
 
                     case MsSqlPanel.Settings.IntegratedSecurity:
-                        connectionInfo.Add(MsSqlPanel.CustomId.Auth, MsSqlPanel.AuthSchema.Sspi);
+                        connectionInfo[MsSqlPanel.CustomId.Auth] = MsSqlPanel.AuthSchema.Sspi;
                         break;
 
                     case MsSqlPanel.Settings.UserId:
