@@ -110,8 +110,8 @@ namespace QuaveRen.Server.Management.Controls
 			if (IsMaxRequestExceededException(error as HttpException))
 				return String.Format(SR.CustomError_InternalError_MaxRequestLengthExceeded,
 									 error.InnerException != null ?
-										 error.InnerException.Message.AsLabel() :
-										 error.Message.AsLabel());
+										 error.InnerException.Message :
+										 error.Message);
 
 			// file opening exception
 			if (error.InnerException is DocumentNotFoundException)
