@@ -16,11 +16,12 @@ namespace QuaveRen.Server.Management.Controls
 
         public DefaultFieldTemplate(Type type)
         {
-            // This assignment is always replaced by the switch below, because an enum's type code
+            // Enums are handled before the switch below, because an enum's type code
             // is its underlying integer type, which falls to the default case.
             if (type.IsEnum)
             {
                 _templateMethod = InstantiateEnum;
+                return;
             }
 
             switch (Type.GetTypeCode(type))
@@ -53,7 +54,7 @@ namespace QuaveRen.Server.Management.Controls
             if (stateSetter != null)
             {
                 // Value must not be null, because ToString is called on it.
-                var textBox = new TextBox { Enabled = !field.IsReadOnly, Text = InputOutputProcessor.HtmlEncode(field.Value.ToString()) };
+                var textBox = new TextBox { Enabled = !field.IsReadOnly, Text = field.Value.ToString() };
                 stateSetter.Value = new Const { Value = "this.text" };
                 textBox.Attributes.Add("onfocusout", _scriptWriter.Write(stateSetter));
                 container.Controls.Add(textBox);
