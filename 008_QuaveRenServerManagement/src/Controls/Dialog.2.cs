@@ -92,7 +92,7 @@ namespace QuaveRen.Server.Management.Controls
 
             var buttons = BuildButtons();
 
-            var options = $"{{ title: '{Title.Replace("'", "''")}', width: {(int)Width.Value}, height: {(int)Height.Value}, buttons: {buttons}, resizable: {Resizable.ToString().ToLower()}, modal: {Modal.ToString().ToLower()}}}";
+            var options = $"{{ title: '{System.Web.HttpUtility.JavaScriptStringEncode(Title)}', width: {(int)Width.Value}, height: {(int)Height.Value}, buttons: {buttons}, resizable: {Resizable.ToString().ToLower()}, modal: {Modal.ToString().ToLower()}}}";
 
             var initialization = $"{InstanceName}.init({options});";
 
@@ -179,7 +179,10 @@ namespace QuaveRen.Server.Management.Controls
                 sb.AppendFormat("{{text: '{0}', click: function() {{ {1} }}, id: '{2}' }},", button.Name, button.Handler, button.CustomId);
             }
 
-            sb.Length--;
+            if (sb.Length > 0)
+            {
+                sb.Length--;
+            }
 
             return "[ " + sb + " ]";
         }
