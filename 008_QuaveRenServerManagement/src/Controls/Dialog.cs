@@ -230,11 +230,11 @@ namespace QuaveRen.Server.Management.Controls
 
             // Example: Title "Edit", Width 400px and Height 300px give "{ title: 'Edit', width:
             // 400, height: 300, buttons: [ ... ], resizable: true, modal: true}". Width and Height
-            // are truncated to whole numbers with the unit dropped. Title must be non-null, and
-            // only its single quotes are escaped. ToLower turns "True" into the script literal
+            // are truncated to whole numbers with the unit dropped. A null Title gives an empty
+            // title, and only its single quotes are escaped. ToLower turns "True" into the script literal
             // true.
             var args = String.Format(@"{{ title: '{0}', width: {1}, height: {2}, buttons: {3}, resizable: {4}, modal: {5}}}",
-                this.Title.Replace("'", "\\'"), (int)this.Width.Value, (int)this.Height.Value, buttons, this.Resizable.ToString().ToLower(), this.Modal.ToString().ToLower());
+                (this.Title ?? String.Empty).Replace("'", "\\'"), (int)this.Width.Value, (int)this.Height.Value, buttons, this.Resizable.ToString().ToLower(), this.Modal.ToString().ToLower());
             var script = String.Format("{0}.init({1});", this.InstanceName, args);
             // The key includes InstanceName, so each dialog registers its own init block, and a
             // repeated registration with the same key is ignored.
@@ -319,7 +319,7 @@ namespace QuaveRen.Server.Management.Controls
             // Buttons with Visible set to false are left out. Name and CustomId are placed inside
             // single-quoted strings, and Handler is inserted as raw script.
             foreach (var button in _buttons.Where(x => x.Visible))
-                builder.AppendFormat("{{text: '{0}', click: function() {{ {1} }}, id: '{2}' }},", button.Name, button.Handler, button.CustomId);
+                builder.AppendFormat("{{text: '{0}', click: function() {{ {1} }}, id: '{2}' }},", (button.Name ?? String.Empty).Replace("'", "\\'"), button.Handler, button.CustomId);
 
             // Drops the trailing comma, so no visible buttons gives "[  ]". Example with one
             // button: "[ {text: 'OK', click: function() { save() }, id: 'ok' } ]".
