@@ -128,13 +128,13 @@ namespace QuaveRen.Server.Management.Controls
                     }
                 }
 
-                // Details are HTML-encoded here. Label is not encoded, and RenderContents writes
-                // it into the markup as it stands.
+                // Details and Label are HTML-encoded here, and RenderContents writes them into
+                // the markup as they stand.
                 return new TestRecord
                     {
                         Category = categoryName,
                         SubCategory = subCategoryName,
-                        Label = FormatDiagMessage(test.Description),
+                        Label = InputOutputProcessor.HtmlEncode(FormatDiagMessage(test.Description)),
                         Details = InputOutputProcessor.HtmlEncode(sb.ToString()),
                         Status = toRecordStatus(test.Status),
                         HelpCode = test.HelpCode
