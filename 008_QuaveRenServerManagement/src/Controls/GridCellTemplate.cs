@@ -87,6 +87,7 @@ namespace QuaveRen.Server.Management.Controls
                     }
                     else
                     {
+                        label.Attributes.Add(_expression, Convert.ToString(value, CultureInfo.CurrentCulture));
                         SetText(label, InputOutputProcessor.HtmlEncode(Convert.ToString(value, CultureInfo.CurrentCulture)));    
                     }
                     
@@ -118,8 +119,8 @@ namespace QuaveRen.Server.Management.Controls
         {
             var label = (WebControl)container.FindControl(_baseId + LabelId);
             var dictionary = new OrderedDictionary();
-            // The raw attribute exists only for formatted values, so other values come back as the
-            // HTML-encoded display text.
+            // The raw attribute holds the unencoded value, so the display text is used only when
+            // no value was bound.
             dictionary.Add(_expression, label.Attributes[_expression] ?? ExtractText(label));
             return dictionary;
         }
