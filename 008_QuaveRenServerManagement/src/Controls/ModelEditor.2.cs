@@ -1158,9 +1158,8 @@ namespace QuaveRen.Server.Management.Controls {
         var span = date - modified;
         // True when the draft was modified on an earlier calendar day, which also covers spans
         // under 24 hours that cross midnight. For example, 23:00 to 01:00 the next day gives 0
-        // days plus a day-of-month difference of 1. Across a month boundary the day-of-month term
-        // can go negative, but then the whole-day span is large enough to keep the sum positive.
-        if (span.Days + date.Day - modified.Day > 0) {
+        // days, but the calendar date of the draft is earlier, also across a month boundary.
+        if (span.Days > 0 || date.Date > modified.Date) {
           // Drafts a week old or older show only the long date. Newer drafts from earlier days
           // keep the time and append the weekday and short date.
           if ((date - modified).Days >= 7) {
