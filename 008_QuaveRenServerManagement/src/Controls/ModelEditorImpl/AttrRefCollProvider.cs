@@ -81,6 +81,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
                     case "DefaultDetailAttributes":
                     case "IdentifyingAttributes":
                     case "SecurityFilters":
+                    case "SortAttributes":
                         return new AttributeRefCollectionDescriptor();
                     default:
                         throw new NotSupportedException();
