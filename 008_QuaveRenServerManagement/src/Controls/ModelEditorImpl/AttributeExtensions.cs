@@ -11,7 +11,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
         /// </summary>
         public static Column GetAttributeColumn(this Attribute attribute)
         {
-            if ((attribute == null) || (attribute.Entity == null) || (attribute.SemanticModel == null) || (attribute.Binding == null))
+            if ((attribute == null) || (attribute.Entity == null) || (attribute.Entity.Binding == null) || (attribute.SemanticModel == null) || (attribute.Binding == null))
             {
                 return null;
             }
