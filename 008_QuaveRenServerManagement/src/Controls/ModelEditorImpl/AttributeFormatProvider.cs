@@ -172,7 +172,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 			}
 
 			builder.Append("<div>");
-			builder.AppendFormat("  <select name=\"{0}\" id=\"{0}\" disabled=\"{1}\" class=\"editable-select\">", PropertyName, !isEnabled);
+			builder.AppendFormat("  <select name=\"{0}\" id=\"{0}\"{1} class=\"editable-select\">", PropertyName, isEnabled ? string.Empty : " disabled=\"disabled\"");
 			var isSelected = false;
 			var options = new StringBuilder();
 			for (ushort i = 0; i < formats.Count; i++)
