@@ -219,7 +219,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
             private static string FormatLocalReference(AttributeReference attributeReference)
             {
                 var attribute = attributeReference.Attribute;
-                return string.Format("{0}: {1}", attribute.Name, attribute.Expression.Format());
+                return string.Format("{0}: {1}", InputOutputProcessor.HtmlEncode(attribute.Name), InputOutputProcessor.HtmlEncode(attribute.Expression.Format()));
             }
 
             private string FormatRemoteReference(AttributeReference attributeReference)
