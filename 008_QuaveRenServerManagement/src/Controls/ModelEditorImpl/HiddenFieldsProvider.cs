@@ -88,7 +88,8 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 
         public void RemoveAt(int index)
         {
-            _role.HiddenFields.RemoveAt(index);
+            var item = (FieldFolderItem)Items[index];
+            _role.HiddenFields.RemoveAt(_role.HiddenFields.Cast<FieldFolderItem>().ToList().IndexOf(item));
         }
 
         #endregion
