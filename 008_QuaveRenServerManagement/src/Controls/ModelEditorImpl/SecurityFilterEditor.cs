@@ -547,7 +547,9 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
                 }
                 else
                 {
-                    var existingAttributeId = GetAttributeId(securityFilter.Expression);
+                    var existingAttributeId = securityFilter.Expression != null
+                        ? GetAttributeId(securityFilter.Expression)
+                        : null;
                     // If the name, the compared field's path and the formatted expression all
                     // match, the model is left alone and ModelUpdated is not raised.
                     if (securityFilter.Expression != null && 
