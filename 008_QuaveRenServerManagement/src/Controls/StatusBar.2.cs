@@ -149,9 +149,9 @@ namespace QuaveRen.Server.Management.Controls
 
     private static string SerializeMessages(params StatusListenerState[] states)
     {
-      // The serializer is created for StatusListenerState[] but is given an int[]; the output is a
+      // The serializer is created for int[] and is given an int[]; the output is a
       // JSON number array such as [0,1,2,3].
-      DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(StatusListenerState[]));
+      DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(int[]));
       using (var stream = new MemoryStream())
       {
         ser.WriteObject(stream, states.Select(x => (int)x).ToArray());
