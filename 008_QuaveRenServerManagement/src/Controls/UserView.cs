@@ -244,6 +244,21 @@ namespace QuaveRen.Server.Management.Controls
 
 		private void OnEditApply()
 		{
+			// Only this row's validators are run; the other rows' editors are hidden and their
+			// validators have no expression set.
+			foreach (var id in new[] { "_emailValidator", "_descriptionValidator" })
+			{
+				var validator = FindControl(id) as BaseValidator;
+				if (validator != null)
+				{
+					validator.Validate();
+					if (!validator.IsValid)
+					{
+						return;
+					}
+				}
+			}
+
 			var activityCheckbox = FindControl("_activityCheckbox") as CheckBox;
 			if (activityCheckbox != null)
 			{
