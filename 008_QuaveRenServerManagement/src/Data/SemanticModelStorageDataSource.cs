@@ -245,7 +245,7 @@ namespace QuaveRen.Server.Management.Data
             if (completeRewrite)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(copyPath));
-                using (var stream = File.OpenWrite(copyPath))
+                using (var stream = File.Create(copyPath))
                 {
                     // Hashing left the stream at its end, so it is rewound before copying.
                     content.Seek(0, SeekOrigin.Begin);
