@@ -81,6 +81,10 @@ namespace QuaveRen.Server.Management
 					CacheItemPriority.Normal,
 					null);
 			}
+			catch (Exception)
+			{
+				// A failed run caches nothing, so the next call starts a new one.
+			}
 			finally
 			{
 				// Clearing the flag in finally lets the next call start a new run even when the
