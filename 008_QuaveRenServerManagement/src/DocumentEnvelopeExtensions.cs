@@ -18,6 +18,7 @@ namespace QuaveRen.Server.Management
             using (var session = ServiceFactory.Get<IDocumentSession>())
             {
                 session.Delete<T>(doc.Id);
+                session.ApplyChanges();
             }
         }
 
