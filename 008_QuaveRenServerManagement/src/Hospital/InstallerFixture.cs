@@ -24,12 +24,24 @@ namespace QuaveRen.Server.Management.Hospital
 					{
 						// The install log is looked for in the parent of the website folder.
 						var logPath = Path.Combine(websitePath, "..\\install.log");
-						if (File.Exists(logPath))
+						try
 						{
-							var attached = File.ReadAllText(logPath);
-							items.Add(new DiagnosticTest(DiagnosticTestStatus.Passed, DiagMessage.Create("DiagnosticAttachedLogs"), new Detail(DiagMessage.Create("", attached))));
+							if (File.Exists(logPath))
+							{
+								var attached = File.ReadAllText(logPath);
+								items.Add(new DiagnosticTest(DiagnosticTestStatus.Passed, DiagMessage.Create("DiagnosticAttachedLogs"), new Detail(DiagMessage.Create("", attached))));
+							}
 						}
-						((AutoResetEvent)eventHandle).Set();
+						catch (IOException)
+						{
+						}
+						catch (System.UnauthorizedAccessException)
+						{
+						}
+						finally
+						{
+							((AutoResetEvent)eventHandle).Set();
+						}
 					}, handle);
 
 				// Blocks until the queued read has signalled, so the log item is in place before
