@@ -52,7 +52,7 @@ namespace QuaveRen.Server.Share
 				if (dsv != null && dsvSchemaVersionValue == string.Empty)
 				{
 					// workaround of v2 TeslaModel with empty DataSourceView.SchemaVersion property
-					dsv.Add(new XElement(nameDsvSchemaVersion, "1.0"));
+					dsv.SetElementValue(nameDsvSchemaVersion, "1.0");
 
 					// #10114 Cannot use compound names because of binding by physical names
 
