@@ -42,11 +42,14 @@ namespace QuaveRen.Server.Share
 				var dataSourceViewElement = document.XPathSelectElement("/sm:SemanticModel/dsv:DataSourceView", manager);
 				var versionElement = dataSourceViewElement != null ? dataSourceViewElement.Element(versionElementName) : null;
 			    var version = versionElement != null ? versionElement.Value : string.Empty;
-				// A missing element and an empty one both count as unversioned; the added element
-				// marks the model as version 1.0.
+				// A missing element and an empty one both count as unversioned; the version element
+				// is then set to mark the model as version 1.0.
 				if (dataSourceViewElement != null && string.Empty == version)
 				{
-					dataSourceViewElement.Add(new XElement(versionElementName, "1.0"));
+					if (versionElement != null)
+						versionElement.Value = "1.0";
+					else
+						dataSourceViewElement.Add(new XElement(versionElementName, "1.0"));
 					foreach (var tableElement in document.XPathSelectElements("//sm:Entity/sm:Table", manager))
 					{
 						var nameAttribute = tableElement.Attribute("Name");
