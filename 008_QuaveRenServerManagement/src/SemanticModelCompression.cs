@@ -16,7 +16,7 @@ namespace QuaveRen.Server.Management
             MemoryStream outStr = new MemoryStream();
             // The archive must be disposed before the stream is read, since disposing writes the
             // zip's central directory.
-            using (var archive = new ZipArchive(outStr, ZipArchiveMode.Create))
+            using (var archive = new ZipArchive(outStr, ZipArchiveMode.Create, true))
             {
                 // The entry name is the model name with ".xml" added.
                 ZipArchiveEntry modelFile = archive.CreateEntry(modelName + ".xml");
