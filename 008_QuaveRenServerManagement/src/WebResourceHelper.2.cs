@@ -70,13 +70,18 @@ internal static partial class WebResourceHelper
   {
     if (type == null) throw new ArgumentNullException("type");
     if (clientScript == null) throw new ArgumentNullException("clientScript");
-    // Built scripts are cached per type for the process lifetime; the dictionary has no locking,
-    // so concurrent first requests for the same type can race on Add.
-    if (!_reflectedScripts.ContainsKey(type))
-      _reflectedScripts.Add(type, BuildReflectedScript(type));
+    // Built scripts are cached per type for the process lifetime; access to the dictionary is
+    // serialized by a lock.
+    string reflected;
+    lock (_reflectedScripts)
+    {
+      if (!_reflectedScripts.ContainsKey(type))
+        _reflectedScripts.Add(type, BuildReflectedScript(type));
+      reflected = _reflectedScripts[type];
+    }
     // The type's full name is the registration key, so registering the same type twice on one page
     // emits the block once.
-    clientScript.RegisterClientScriptBlock(type, type.FullName, _reflectedScripts[type], true);
+    clientScript.RegisterClientScriptBlock(type, type.FullName, reflected, true);
   }
 
   #endregion
