@@ -67,13 +67,18 @@ namespace QuaveRen.Server.Management
 				throw new ArgumentNullException("clientScript");
 
 			// The generated text for a type is built once and reused for every later page.
-			if (!_reflectedScripts.ContainsKey(type))
+			string reflected;
+			lock (_reflectedScripts)
 			{
-				_reflectedScripts.Add(type, BuildReflectedScript(type));
+				if (!_reflectedScripts.TryGetValue(type, out reflected))
+				{
+					reflected = BuildReflectedScript(type);
+					_reflectedScripts.Add(type, reflected);
+				}
 			}
 			// ClientScriptManager ignores a second block with the same type and key, so repeated
 			// calls on one page emit it once.
-			clientScript.RegisterClientScriptBlock(type, type.FullName, _reflectedScripts[type], true);
+			clientScript.RegisterClientScriptBlock(type, type.FullName, reflected, true);
 		}
 
 		public static string GetReflectingTypeClientName(Type type)
