@@ -139,8 +139,8 @@ namespace QuaveRen.Server.Remoting
 					lock (_queue)
 					{
 						// Clear may have emptied the queue while the call ran, so the head is
-						// removed only if something remains.
-						if (_queue.Count != 0)
+						// removed only if it is still the call that ran.
+						if (_queue.Count != 0 && ReferenceEquals(_queue.Peek(), communicationAction))
 						{
 							_queue.Dequeue();
 						}
