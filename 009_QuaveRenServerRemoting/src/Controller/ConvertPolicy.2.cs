@@ -106,7 +106,7 @@ namespace QuaveRen.Server.Remoting.Controller
                 ScheduleType = task is RenderReportTask || task is ExportDocumentTask ? ScheduleType.Render: ScheduleType.Print
             };
 
-            ITaskResult taskResult = entry.JournalEntry.Details.FromBinaryData<ITaskResult>();
+            ITaskResult taskResult = entry.JournalEntry.IfNotNull(e => e.Details.FromBinaryData<ITaskResult>());
 
             Implementation.TaskResult tr = taskResult as Implementation.TaskResult;
             if (tr != null)
