@@ -15,8 +15,23 @@ namespace QuaveRen.Server.Remoting.Controller
                 return null;
             }
             Type type = Type.GetType(exceptionFault.AssemblyQualifiedName);
-            var result = (Exception)Activator.CreateInstance(type, new object[] {exceptionFault.Message,
-                        ConvertToException(exceptionFault.InnerException)});
+            Exception inner = ConvertToException(exceptionFault.InnerException);
+            Exception result = null;
+            if (type != null)
+            {
+                try
+                {
+                    result = (Exception)Activator.CreateInstance(type, new object[] {exceptionFault.Message,
+                        inner});
+                }
+                catch (MissingMethodException)
+                {
+                }
+            }
+            if (result == null)
+            {
+                result = new Exception(exceptionFault.Message, inner);
+            }
             var dict = exceptionFault.Data.FromBinaryData<IDictionary>();
 
             foreach (DictionaryEntry pair in dict)
