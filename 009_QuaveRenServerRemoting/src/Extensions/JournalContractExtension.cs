@@ -31,6 +31,8 @@ namespace QuaveRen.Server.Remoting.Extensions
                     return JournalEntryPriority.Normal;
                 case JobEntryPriority.High:
                     return JournalEntryPriority.High;
+                case JobEntryPriority.Immediate:
+                    return JournalEntryPriority.Immediate;
             }
 
             throw new ArgumentOutOfRangeException("priority");
