@@ -17,6 +17,7 @@ namespace QuaveRen.Server.ReportServices.Contracts.Descriptions
         /// <summary>
         /// Gets or sets a count of shared policies associated with the template.
         /// </summary>
+        [DataMember]
         public int ScheduleCount { get; set; }
     }
 }
