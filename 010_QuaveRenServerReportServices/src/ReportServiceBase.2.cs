@@ -66,15 +66,15 @@ namespace QuaveRen.Server.ReportServices
         public void Logout(string token)
         {
             var securityProvider = GetSecurityProvider();
-            // The token is disposed before the audit lookup below, so GetUserDescription is called
-            // with a token that has already been disposed.
-            securityProvider.DisposeToken(token);
-
+            // The token is disposed after the audit lookup below, so GetUserDescription is called
+            // with a token that is still valid.
             if (IsAuditEnabled)
             {
                 var userDescription = securityProvider.GetUserDescription(token);
                 Audit(AuditActionType.LogOff, userDescription, true);
             }
+
+            securityProvider.DisposeToken(token);
         }
 
         private void Audit(AuditActionType actionType, UserDescription userDescription, bool isSuccess)
@@ -365,8 +365,8 @@ namespace QuaveRen.Server.ReportServices
         {
             var serviceProvider = GetServiceProvider(token);
             // With no token, a token is created from Basic authentication credentials when a name
-            // is present. The provider above was already built with the null token, and only
-            // UserInfo sees the new one.
+            // is present. The provider is then rebuilt with the new token, so the service and
+            // UserInfo both see it.
             if (token == null)
             {
                 var authInfo = AuthenticationInfo.Basic;
@@ -375,6 +375,7 @@ namespace QuaveRen.Server.ReportServices
                     if (!string.IsNullOrEmpty(authInfo.Name))
                     {
                         token = serviceProvider.Get<ISecurityProvider>().CreateToken(authInfo.Name, authInfo.Password, null);
+                        serviceProvider = GetServiceProvider(token);
                     }
                 }
             }
