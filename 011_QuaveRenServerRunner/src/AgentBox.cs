@@ -221,7 +221,10 @@ namespace QuaveRen.Server.Runner
 
             if (_runnerServiceHost != null)
             {
-                _runnerServiceHost.Close();
+                if (_runnerServiceHost.State == CommunicationState.Faulted)
+                    _runnerServiceHost.Abort();
+                else
+                    _runnerServiceHost.Close();
                 // Extensions are removed only after Close, which detaches the shared container
                 // from the closed host.
                 _runnerServiceHost.Extensions.Remove(_runnerServiceHost.Extensions.Find<RunnerServiceExtension>());
@@ -233,7 +236,10 @@ namespace QuaveRen.Server.Runner
 
             if (_diagnosticsServiceHost != null)
             {
-                _diagnosticsServiceHost.Close();
+                if (_diagnosticsServiceHost.State == CommunicationState.Faulted)
+                    _diagnosticsServiceHost.Abort();
+                else
+                    _diagnosticsServiceHost.Close();
                 _diagnosticsServiceHost.Extensions.Remove(_serviceContainerHostExtension);
                 _diagnosticsServiceHost = null;
 
