@@ -86,8 +86,10 @@ namespace QuaveRen.Server.Runner.Distributing
                     // created, and stays open until the copy ends.
                     connection.Open();
 
-                    // The indexer throws if the metadata has no report name entry.
-                    var reportName = (string)resource.Metadata[ResourceInfoMetadataKey.ReportName];
+                    // The metadata may have no report name entry; the name is then null.
+                    var reportName = resource.Metadata.ContainsKey(ResourceInfoMetadataKey.ReportName)
+                        ? (string)resource.Metadata[ResourceInfoMetadataKey.ReportName]
+                        : null;
 
                     string name = resource.Name;
 
