@@ -161,14 +161,15 @@ namespace QuaveRen.Server.Runner.Distributing
                 char c = text[i];
                 // Parameters are matched only outside a token, and at the exact position after
                 // "?"; with no match "?" falls through as ordinary text.
-                if (c == ParameterTokenPreffix && Is(State.Text))
+                if (c == ParameterTokenPreffix && !Is(State.Verbose))
                 {
                     // find parameters in text
-                    ReportParameter parameter = parameters.FirstOrDefault(p => text.IndexOf(p.Name, i + 1, p.Name.Length, StringComparison.InvariantCulture) == i + 1);
+                    ReportParameter parameter = parameters.FirstOrDefault(p => i + 1 + p.Name.Length <= text.Length && text.IndexOf(p.Name, i + 1, p.Name.Length, StringComparison.InvariantCulture) == i + 1);
                     if (parameter != null)
                     {
-                        // Aggregate throws if the parameter has no values.
-                        buffer.Append(parameter.Values.Aggregate((p1, p2) => p1 + ParameterValueDelimeter + p2));
+                        append();
+                        // A parameter with no values is replaced by an empty string.
+                        buffer.Append(string.Join(ParameterValueDelimeter, parameter.Values));
                         i += parameter.Name.Length;
                         continue;
                     }
