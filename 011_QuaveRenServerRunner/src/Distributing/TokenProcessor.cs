@@ -148,13 +148,14 @@ namespace QuaveRen.Server.Runner.Distributing
             {
                 var symbol = text[i];
 
-                if (symbol == ParameterTokenPreffix && Is(State.Text))
+                if (symbol == ParameterTokenPreffix && !Is(State.Verbose))
                 {
                     // Parameters are matched only outside tokens, case-sensitively, right after
                     // the "?".
                     var param = parameters.FirstOrDefault(p => i + 1 + p.Name.Length <= text.Length && text.IndexOf(p.Name, (i + 1), p.Name.Length, StringComparison.InvariantCulture) == i + 1);
                     if (param != null)
                     {
+                        ProcessToken();
                         // Multiple values are joined with ";", e.g. values A and B give "A;B".
                         output.Append(param.Values.Aggregate((p1, p2) => p1 + ParameterValueDelimeter + p2));
                         i += param.Name.Length;
