@@ -90,10 +90,11 @@ namespace QuaveRen.Server.Runner.Executing.AR
             if(report.SubreportIds == null) return;
 
             // The skip list is built before the loop, so an id reached deeper inside an earlier
-            // sibling's recursion still reaches Add and throws on the duplicate key.
+            // sibling's recursion is checked again inside the loop.
             var currentSubreportIds = report.SubreportIds.Where(sid => !subreports.ContainsKey((string)sid)).Distinct().ToList();
             foreach(var sid in currentSubreportIds)
             {
+                if(subreports.ContainsKey((string)sid)) continue;
                 var subreport = Storage.Storage.Get<Server.Documents.Report>(_authToken, (string)sid);
                 var subreportContent = Storage.Storage.Download<Server.Documents.Report>(_authToken, (string)sid, null);
 
