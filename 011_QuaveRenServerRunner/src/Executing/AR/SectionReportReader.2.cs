@@ -88,7 +88,11 @@ namespace QuaveRen.Server.Runner.Executing.AR
                         foreach(var subreport in subreports)
                         {
                             // Each run of ReportStart parses a fresh report from the stream; a
-                            // stream already read to its end is not rewound here.
+                            // seekable stream is rewound to its start first.
+                            if(subreport.content.CanSeek)
+                            {
+                                subreport.content.Position = 0;
+                            }
                             var subReport = ReadReport(subreport.content);
                             subreport.subReport.Report = subReport;
                             CreateReportStartHandler(subReport, subReportData);
