@@ -69,6 +69,8 @@ namespace QuaveRen.Server.Runner.Executing.AR
 				{
 					foreach (var sr in subReports)
 					{
+						if (sr.ResData.CanSeek)
+							sr.ResData.Position = 0;
 						var subReport = ReadReport(sr.ResData);
 						sr.subReport.Report = subReport;
 						CreateReportStartHandler(subReport, subReportData);
