@@ -143,8 +143,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                             {
                                 var token = GetCancellationToken();
                                 // Throwing from PageReady is what interrupts the renderer between
-                                // pages. The resulting OperationCanceledException is swallowed
-                                // below, so a cancelled export still goes on to the TOC and audit
+                                // pages. The resulting OperationCanceledException is passed on
+                                // below, so a cancelled export skips the TOC and audit
                                 // steps.
                                 processingExtension.PageReady += renderingPageEventHandler ?? (renderingPageEventHandler =
                                                                      (sender, args) =>
@@ -162,6 +162,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                         }
                         catch (OperationCanceledException)
                         {
+                            throw;
                         }
 
 
