@@ -62,10 +62,10 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 				               {"Report", GetContext(rootReportId, reportProvider)}
 			               };
 
-			// Dictionary.Add throws on a duplicate key, so a subreport reached twice through
-			// different parents makes Create fail.
+			// A subreport reached twice through different parents is stored once; the later entry
+			// replaces the earlier one.
 			GetSubreports((DocumentId)rootReportId, authToken)
-				.ForEach(subRepId => contexts.Add("server:///reports/" + (string)subRepId, GetContext((string)subRepId, reportProvider)));
+				.ForEach(subRepId => contexts["server:///reports/" + (string)subRepId] = GetContext((string)subRepId, reportProvider));
 
 			contexts.ForEach(c => contextProvider.Register(c.Key, c.Value.DataSets, c.Value.DataSources, c.Value.ReportParameters));
 
