@@ -61,7 +61,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 							},
 						};
 					}
-					else if (runtimeParameter.SelectAllValue != null)
+					else if (rdlParameter.SelectAllValue != null)
 					{
 						parameterValues = new[]
 						{
@@ -140,10 +140,10 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 						break;
 				}
 			}
-			catch (FormatException)
+			catch (Exception ex) when (ex is FormatException || ex is OverflowException)
 			{
-				// Only FormatException is caught; an overflow, such as an integer above
-				// int.MaxValue, still throws.
+				// Format errors and overflows, such as an integer above int.MaxValue,
+				// keep the raw string.
 				Diagnostics.DiagContext.Runner.TraceError($"Cannot convert {value} value to {type} type.");
 			}
 
