@@ -35,7 +35,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             get
             {
                 var providedConfiguration = Get<IConfiguration>();
-                return providedConfiguration == null ? null : providedConfiguration.Get(ConfigurationSection.Application);
+                return providedConfiguration == null ? null : providedConfiguration.Get(ConfigurationSection.Site);
             }
         }
 
