@@ -598,8 +598,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 
         /// <summary>
         /// Collects, transitively, the report parameters named by the dataset's query parameters.
-        /// It pairs them by the query parameter's own name, not by the name captured in the
-        /// expression. A parameter whose name equals the one being expanded is skipped.
+        /// It pairs them by the name captured in the expression, not by the query parameter's own
+        /// name. A parameter whose name equals the one being expanded is skipped.
         /// </summary>
         private static IEnumerable<ReportParameter> GetRelatedParameters(ReportParameter parameter, Report report)
         {
@@ -618,11 +618,18 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 dataSetRelatedToSelectAll.Query.QueryParameters.Cast<QueryParameter>().
                     Where(p => Regex.Match(p.Value.Expression, RegexParameterPattern).Success);
 
-            foreach (QueryParameter queryParameter in queryParameters.Where(qp => qp.Name != parameter.Name))
+            foreach (QueryParameter queryParameter in queryParameters)
             {
+                Match match = Regex.Match(queryParameter.Value.Expression, RegexParameterPattern);
+                string referencedName = match.Groups["name"].Success ? match.Groups["name"].Value : match.Groups["name2"].Value;
+                if (referencedName == parameter.Name)
+                {
+                    continue;
+                }
+
                 ReportParameter relatedParameter =
                     report.ReportParameters.Cast<GrapeCity.QuaveRen.PageReportModel.ReportParameter>().
-                        FirstOrDefault(p => p.Name == queryParameter.Name);
+                        FirstOrDefault(p => p.Name == referencedName);
 
                 if (relatedParameter != null)
                 {
