@@ -431,6 +431,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         private static IEnumerable<SD.ReportParameter> GetRelatedParameters(SD.ReportParameter parameter, SD.Report report)
         {
             var toReturn = new List<SD.ReportParameter>();
+            if (parameter.ValidValues == null || parameter.ValidValues.DataSetReference == null)
+                return toReturn;
             var relatedDataSet = report.DataSets.Cast<SD.DataSet>().FirstOrDefault(d => d.Name == parameter.ValidValues.DataSetReference.DataSetName);
             if (relatedDataSet == null || relatedDataSet.Query == null)
                 return toReturn;
