@@ -33,7 +33,7 @@ namespace QuaveRen.Server.Runner.Executing
         {
             // Executors come from a pool and are reused. Every reference set below must be cleared
             // in finally, or the next task could see this task's state.
-            var executor = ExecutorPool.FetchExecutor<TExecutor>();
+            var executor = ExecutorPool.FetchExecutor<TExecutor>(specialization);
 
             try
             {
