@@ -188,7 +188,7 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
                         }
                         SerializeNullValue(valuesElement);
                     }
-                    else if (IsBlankValue(value))
+                    else if (parameter.DataType == ReportParameterType.String && IsBlankValue(value))
                     {
                         SerializeBlankValue(valuesElement, parameter);
                     }
@@ -300,12 +300,11 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
                     case ReportParameterType.String:
                         var strValue = Convert.ToString(value.Value, CultureInfo.InvariantCulture);
                         // Text with characters XML cannot hold is rewritten as hex, and the Label
-                        // is overwritten with the same text. This assumes a Label attribute
-                        // exists, which is only true when the value had a non-empty label.
+                        // is set to the same text, and is added when the value had no label.
                         if (strValue.HasInvalidXmlChars())
                         {
                             strValue = strValue.ConvertInvalidXmlCharsToHex();
-                            valueElement.Attribute(LabelAttribute).Value = strValue;
+                            valueElement.SetAttributeValue(LabelAttribute, strValue);
                         }
                         if (strValue.RequiresCData())
                         {
