@@ -218,7 +218,7 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
                         // Value is null, so add special element.
                         SerializeNullValue(valuesElement);
                     }
-                    else if (IsBlankValue(value))
+                    else if (parameter.DataType == ReportParameterType.String && IsBlankValue(value))
                     {
                         // Value is blank, so add special element.
                         SerializeBlankValue(valuesElement, parameter);
@@ -347,11 +347,11 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
                     case ReportParameterType.String:
                         var converted = Convert.ToString(value.Value, CultureInfo.InvariantCulture);
                         // When HasInvalidXmlChars reports true, the ConvertInvalidXmlCharsToHex
-                        // result replaces both the value text and the existing Label.
+                        // result replaces both the value text and the Label.
                         if (converted.HasInvalidXmlChars())
                         {
                             converted = converted.ConvertInvalidXmlCharsToHex();
-                            valueElement.Attribute(LabelAttribute).Value = converted;
+                            valueElement.SetAttributeValue(LabelAttribute, converted);
                         }
 
                         if (converted.RequiresCData())
