@@ -76,7 +76,7 @@ namespace QuaveRen.Server.Runner.Executing.SemanticModeling
                     HashSet<Guid> roleEntityIds;
                     if (relationsDictionary.TryGetValue(relationName, out roleEntityIds))
                     {
-                        if (roleEntityIds.Contains(role.RelatedEntity.Id))
+                        if (relatedEntity.Roles.Where(x => x.Id != roleId).Any(x => roleEntityIds.Contains(x.RelatedEntity.Id)))
                         {
                             relationName = string.Format("{0} ({1})", role.RelatedEntity.CollectionName, relatedEntity.Name);
                         }
