@@ -95,7 +95,7 @@ namespace QuaveRen.Server.Runner.TeslaNb
         private void Restart()
         {
             // Several remoting events can report the same failure, and only the first one starts a
-            // restart. The flag is cleared only after a successful start.
+            // restart. The flag is cleared once the start has succeeded or failed.
             if (_isRestarting)
                 return;
             
@@ -116,6 +116,8 @@ namespace QuaveRen.Server.Runner.TeslaNb
                     // An OutOfMemoryException anywhere in the exception tree ends the process with
                     // exit code -1. Any other error is rethrown into the continuation task.
                     HandleOutOfMemoryException(e);
+                    DiagContext.Runner.TraceError("Failed to restart the actor system: " + e);
+                    _isRestarting = false;
                     throw;
                 }
                 DiagContext.Runner.TraceInformation("Actor system was started");
