@@ -66,9 +66,9 @@ namespace QuaveRen.Server
         {
             // Runs while the shared handles are still open.
             this.DisposeImpl();
-            _mutex.Close();
-            _semaphore.Close();
-            _event.Close();
+            if (_mutex != null) _mutex.Close();
+            if (_semaphore != null) _semaphore.Close();
+            if (_event != null) _event.Close();
             GC.SuppressFinalize(this);
         }
 
