@@ -698,7 +698,7 @@ namespace QuaveRen.Server.SQLiteSecurity
             var currentPermission = defaultValue;
             using (var connection = CreateConnection())
             using (var selectCommand = new ExclusiveCommand<ReaderExclusiveLock>(
-                "SELECT Permission FROM `" + PermissionsTable + "`  WHERE Rolename = $Rolename COLLATE ARSRN AND Resource LIKE $Resource",
+                "SELECT Permission FROM `" + PermissionsTable + "`  WHERE Rolename = $Rolename COLLATE ARSRN AND Resource = $Resource",
                 connection))
             {
                 try
