@@ -430,7 +430,9 @@ namespace QuaveRen.Server.Storage
                     // drill-through output if there was one, otherwise the original bytes.
                     drillthroughMapper.MapFromReferences(new MemoryStream(data), mapLink, out result);
                     var ddrReportsSubreportMapper = new DdrReportsSubreportMapper();
-                    ddrReportsSubreportMapper.MapFromReferences(new MemoryStream(result ?? data), mapLink, out result);
+                    byte[] subreportResult;
+                    ddrReportsSubreportMapper.MapFromReferences(new MemoryStream(result ?? data), mapLink, out subreportResult);
+                    result = subreportResult ?? result;
                     // DD and Pages report use the Theme property as report reference here
                     result = UpdateThemeReference(result ?? data, mapper);
                     break;
@@ -785,7 +787,7 @@ namespace QuaveRen.Server.Storage
                 var tagId = e.Old.Id;
                 // The deleted tag is first removed from the ChildTags of every parent, as the
                 // local administrator.
-                var parentTags = tags.Find(t => t.ChildTags.Contains(tagId));
+                var parentTags = tags.Find(t => t.ChildTags != null && t.ChildTags.Contains(tagId));
                 if (parentTags != null && parentTags.Length > 0)
                 {
                     using (var session = e.Session.Impersonate(Users.LocalAdmin))
