@@ -182,7 +182,7 @@ namespace QuaveRen.Server.Storage
         {
           string childId;
 
-          if(!map.TryGetValue(childName, out childId))
+          if(!map.TryGetValue(childName, out childId) || childId == null)
             map[childName] = childId = mapReportName(childName);
 
           // Also thrown for a name that maps to several reports, per the message, because the
