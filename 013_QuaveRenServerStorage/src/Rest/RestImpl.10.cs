@@ -177,6 +177,7 @@ namespace QuaveRen.Server.Storage.Rest
 		{
 			JObject selector = ctx.ReadQuery();
 			var personalQuery = selector.Value<bool?>("personalQuery") ?? false;
+			selector.Remove("personalQuery");
 			return ctx.OpenDocumentSession(session =>
 			{
 				var user = session.GetCurrentUser();
