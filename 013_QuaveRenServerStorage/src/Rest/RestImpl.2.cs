@@ -118,8 +118,22 @@ namespace QuaveRen.Server.Storage.Rest
                 BindingExtension.ExtendReadLimits(endpoint.Binding);
                 var channelFactory = new ChannelFactory<IRunnerServiceChannel>(endpoint.Binding, endpoint.Address);
                 var channel = channelFactory.CreateChannel();
-                var cacheValue = channel.Get(new CacheKey { Value = key });
-                return cacheValue.Value;
+                try
+                {
+                    var cacheValue = channel.Get(new CacheKey { Value = key });
+                    var result = new MemoryStream();
+                    using (var source = cacheValue.Value)
+                    {
+                        source.CopyTo(result);
+                    }
+                    result.Position = 0;
+                    return result;
+                }
+                finally
+                {
+                    ((ICommunicationObject)channel).Abort();
+                    channelFactory.Abort();
+                }
             }
         }
 
@@ -179,7 +193,7 @@ namespace QuaveRen.Server.Storage.Rest
             var requestQueryResultValue = requestQueryResult as RequestQueryResult;
             if (requestQueryResultValue != null)
             {
-                if (requestQueryResultValue.Instance != null && requestQueryResultValue.Instance.Expiration <= DateTime.UtcNow)
+                if (requestQueryResultValue.Instance != null && requestQueryResultValue.Instance.Expiration > DateTime.UtcNow)
                 {
                     return requestQueryResultValue.Instance;
                 }
@@ -318,7 +332,7 @@ namespace QuaveRen.Server.Storage.Rest
                             p.Schedule.ExecutionStateDate,
                             p.Schedule.NextUtcClosingTime,
                             p.Schedule.LastUtcExecutionTime,
-                            p.Schedule.RecurrenceSet.Recurrences[p.Schedule.RecurrenceSet.Recurrences.Length - 1].EndDate,
+                            EndDate = p.Schedule.RecurrenceSet.Recurrences.LastOrDefault()?.EndDate,
                             p.Schedule.Description,
                             p.Name
                         }).ToArray()
