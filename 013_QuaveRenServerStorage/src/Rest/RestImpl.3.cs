@@ -155,7 +155,7 @@ namespace QuaveRen.Server.Storage.Rest
         {
             return reportIds
                 .Select(reportId => session.GetCollection<Report>().Get((string)reportId))
-                .Select(x => x.Value)
+                .Select(x => x != null ? x.Value : null)
                 .Where(report => report != null)
                 .Select(report => report.Tags ?? new DocumentId[0])
                 .Aggregate((IEnumerable<DocumentId>)null, (current, filter) => current == null ? filter : current.Intersect(filter))
@@ -321,7 +321,7 @@ namespace QuaveRen.Server.Storage.Rest
                     oldTags = new JArray(oldTags.Where(tagId => !sysTags.ContainsKey(tagId.ToObject<String>())));
                 else
                     tags = new JArray(tags.Where(tagId => !sysTags.ContainsKey(tagId.ToObject<String>())));
-                report.Value["Tags"] = new JArray(oldTags.Concat(tags));
+                report.Value["Tags"] = new JArray(oldTags.Concat(tags.Where(tagId => !oldTags.Any(old => JToken.DeepEquals(old, tagId)))));
                 collection.Update(id, report.Value);
             }
 
