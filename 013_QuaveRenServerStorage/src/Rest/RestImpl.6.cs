@@ -253,6 +253,12 @@ namespace QuaveRen.Server.Storage.Rest
                                 documentName)));
                 }
 
+                if (themeEnvelope != null && string.Equals(overwrite, "new", StringComparison.OrdinalIgnoreCase))
+                {
+                    theme.Name = GetUniqueName(session, collectionName, theme.Name);
+                    themeEnvelope = null;
+                }
+
                 if (themeEnvelope == null)
                 {
                     theme.IsDefault = query.Get("default", false);
@@ -418,7 +424,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         private static void Validate(IOwinContext ctx, Document document, byte[] content, IDocumentSession session)
         {
-            bool disableValidation = ctx.Request.Query.Get("novalidation", false);
+            bool disableValidation = ctx.Request.Query.Get("novalidation", false) && ctx.GetCurrentUser().IsAdmin();
 
             if (disableValidation)
             {
