@@ -112,6 +112,10 @@ namespace QuaveRen.Server.Validation.Describe
                 {
                     throw new ValidationException(ValidationResult.FatalError(SR.UnknownModelContent + " " + ex.Message, "UnknownModelContent"));
                 }
+                catch (ArgumentException ex)
+                {
+                    throw new ValidationException(ValidationResult.FatalError(SR.UnknownModelContent + " " + ex.Message, "UnknownModelContent"));
+                }
 
                 if (id == null)
                 {
