@@ -154,6 +154,10 @@ namespace QuaveRen.Server.Validation.Describe
                     throw new ValidationException(ValidationResult.FatalError(SR.UnknownModelContent + ' ' + e.Message,
                         SystemMessageIds.UnknownModelContent));
                 }
+                catch (ArgumentException)
+                {
+                    throw new ValidationException(ValidationResult.FatalError(SR.UnknownModelContent, SystemMessageIds.UnknownModelContent));
+                }
                 
                 if (modelId == null)
                 {
