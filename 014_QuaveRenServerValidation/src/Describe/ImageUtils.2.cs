@@ -7,11 +7,9 @@ namespace QuaveRen.Server.Validation.Describe
         public static System.Drawing.Image CreateImage(byte[] data)
         {
             // Image.FromStream requires the stream to stay open for the image's lifetime, so the
-            // returned image depends on a disposed stream here.
-            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(data))
-            {
-                return System.Drawing.Image.FromStream(ms);
-            }
+            // stream is left open here and lives as long as the returned image.
+            System.IO.MemoryStream ms = new System.IO.MemoryStream(data);
+            return System.Drawing.Image.FromStream(ms);
         }
 
         public static System.Drawing.Size GetThumbnailSize(System.Drawing.Size imageSize, int maxSize)
