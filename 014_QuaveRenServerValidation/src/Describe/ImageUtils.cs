@@ -12,10 +12,9 @@ namespace QuaveRen.Server.Validation.Describe
         /// </summary>
         public static Image CreateImage(byte[] data)
         {
-            using (var imageStream = new MemoryStream(data))
-            {
-                return Image.FromStream(imageStream);
-            }
+            // The stream must stay open for the lifetime of the image, so it is not disposed here.
+            var imageStream = new MemoryStream(data);
+            return Image.FromStream(imageStream);
         }
 
         /// <summary>
