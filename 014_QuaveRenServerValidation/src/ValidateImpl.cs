@@ -225,8 +225,14 @@ namespace QuaveRen.Server.Validation
                     if (resourceContent == null)
                         return ValidationResult.FatalError(SR.AssemblyNotFound);
 
-                    validator = this.CreateValidator(resourceType, resourceContent);
-                    break;
+                    using (resourceContent)
+                    {
+                        validator = this.CreateValidator(resourceType, resourceContent);
+                        using (var reportStream = new MemoryStream(resource))
+                        {
+                            return validator.Validate(reportStream);
+                        }
+                    }
                 default:
                     throw new NotSupportedException("Not supported resource type.");
             }
