@@ -490,7 +490,7 @@ namespace QuaveRen.Server.Validation.Validators
 				// The entity is matched by the same binding name that the procedure table
 				// produces. With no match, or an entity without parameters, the procedure runs
 				// with no parameter values.
-				var entity = model.Entities.FirstOrDefault(x => x.Binding.Name == binding);
+				var entity = model.Entities.FirstOrDefault(x => x.Binding != null && x.Binding.Name == binding);
 				if (entity == null || entity.Parameters.Count == 0)
 				{
 					return new ProcedureParameterDescription[0];
