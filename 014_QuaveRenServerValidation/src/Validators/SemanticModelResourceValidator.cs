@@ -644,7 +644,7 @@ namespace QuaveRen.Server.Validation.Validators
 
                 // The first entity whose binding name matches supplies the parameter values. With
                 // no such entity or no parameters, the procedure runs with none.
-                var entity = model.Entities.FirstOrDefault(x => x.Binding.Name == binding);
+                var entity = model.Entities.FirstOrDefault(x => x.Binding != null && x.Binding.Name == binding);
                 if (entity == null || entity.Parameters.Count == 0)
                 {
                     return new ProcedureParameterDescription[0];
