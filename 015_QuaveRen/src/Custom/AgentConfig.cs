@@ -469,8 +469,9 @@ namespace Custom
                 document.Load(Path.Combine(
                     propertyNames[2], "QuaveRen.Server.Agent.exe.config"));
 
-                agentId = document.SelectSingleNode(
-                    "/configuration/appSettings/add[@key='RunnerService.AgentId']/@value").Value;
+                var agentIdNode = document.SelectSingleNode(
+                    "/configuration/appSettings/add[@key='RunnerService.AgentId']/@value");
+                agentId = agentIdNode != null ? agentIdNode.Value : null;
             }
 
             try
