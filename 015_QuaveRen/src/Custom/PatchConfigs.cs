@@ -256,9 +256,13 @@ namespace Custom
 
     internal static void PatchAssembliesSection(XDocument webConfig)
     {
-      // The whole assemblies element under system.web/compilation is replaced, and any assembly
-      // references added earlier by hand are dropped.
-      ReplaceSection(webConfig, AssembliesElement, "system.web", "compilation");
+      // Each assembly reference under system.web/compilation/assemblies is added only when
+      // absent, so references added earlier by hand are kept.
+      var assembliesSection = EnsureSection(webConfig, "system.web", "compilation", "assemblies");
+      foreach (var assemblyElement in AssembliesElement.Elements("add"))
+      {
+        PatchSection(assembliesSection, new XElement(assemblyElement), GetComparerByAttribute("assembly"));
+      }
     }
 
     private static void ReplaceSection(XDocument webConfig, XElement section, params string[] path)
