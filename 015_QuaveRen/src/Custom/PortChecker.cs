@@ -83,9 +83,10 @@ namespace Custom
 						case "UDP":
 							// This client is never closed, so the port stays bound until the
 							// process ends or the object is collected.
-							UdpClient udpListener = new UdpClient(new IPEndPoint(IPAddress.Broadcast, port));
-							udpListener.EnableBroadcast = true;
+							UdpClient udpListener = new UdpClient(AddressFamily.InterNetwork);
 							udpListener.ExclusiveAddressUse = true;
+							udpListener.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+							udpListener.EnableBroadcast = true;
 							result = available;
 							break;
 						default:
