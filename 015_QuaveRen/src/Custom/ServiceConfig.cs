@@ -50,9 +50,8 @@ namespace Custom
 					MessageBoxButtons.YesNo,
 					MessageBoxIcon.Error);
 
-				// Yes (continue anyway) maps to Failure and No to Success; the mapping is kept as
-				// written.
-				return result == DialogResult.Yes ? ActionResult.Failure : ActionResult.Success;
+				// Yes (continue anyway) maps to Success and No to Failure.
+				return result == DialogResult.Yes ? ActionResult.Success : ActionResult.Failure;
 			}
 		}
 
