@@ -100,7 +100,7 @@ namespace Custom
                 {
                 }
 
-                if (string.IsNullOrEmpty(password) && !empty_pass_allow)
+                if (task != "Predefined" && string.IsNullOrEmpty(password) && !empty_pass_allow)
                 {
                     TopmostMessageBox.Show(Resources.UserConfig_EmptyPassword);
                     session[condition] = "Invalid";
