@@ -232,9 +232,9 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 			}
 			set
 			{
-				// Assigning null leaves the stored id as it was, so a pending lookup can still
-				// return the old target.
+				// Assigning null leaves the stored id as it was; any pending lookup is dropped.
 				_defaultAggregateAttribute = value;
+				_resolveDefaultAggregateAttribute = false;
 				if (_defaultAggregateAttribute != null)
 				{
 					_defaultAggregateAttributeId = _defaultAggregateAttribute.Id;
