@@ -21,8 +21,8 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 		/// </summary>
 		public Expression()
 		{
-            // The parameterless constructor leaves Node null, so Clone throws on an expression
-            // built this way with no node assigned.
+            // The parameterless constructor leaves Node null; Clone copies such an expression
+            // with a null node.
             _name = String.Empty;
 			_path = new ExpressionPath(this);
 			_customProperties = new CustomPropertyCollection();
@@ -245,10 +245,10 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
         {
             Expression expression = new Expression();
 
-            // Fields are copied directly rather than through setters, so the cloned node is not
-            // re-parented and still refers to the original expression.
+            // Fields are copied directly, except the node, which goes through the Node setter so
+            // the cloned node refers to the new expression.
             expression._name = _name;
-            expression._node = (ExpressionNode) _node.Clone();
+            if (_node != null) expression.Node = (ExpressionNode) _node.Clone();
             // The clone keeps the same query and parents, yet the parent collections do not hold
             // it.
             expression._semanticQuery = _semanticQuery;
