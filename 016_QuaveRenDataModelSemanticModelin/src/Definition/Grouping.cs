@@ -34,9 +34,9 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
             if (expression == null) throw new ArgumentNullException("expression");
 
             _name = name;
-            // Assigned to the field, not through the setter, so this expression is not given the
-            // grouping as its parent.
-            _expression = expression;
+            // Assigned through the setter, so this expression is given the grouping as its
+            // parent.
+            Expression = expression;
             _details = new DetailCollection(this);
         }
 
