@@ -70,6 +70,10 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
                     // wins.
                     _parameter = SemanticQuery.FindParameter( _parameterName );
                 }
+                else
+                {
+                    return;
+                }
                 if ( _parameter == null )
                 {
                     Diagnostics.DiagContext.SemanticModeling.TraceWarning( "Unable to resolve item: {0}.", _parameterName );
