@@ -81,7 +81,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
                 var semanticQuery = this.SemanticQuery;
                 if (semanticQuery != null)
                     _grouping = semanticQuery.FindGrouping(_groupingName);
-                if (_grouping == null)
+                if (semanticQuery == null || _grouping == null)
                 {
                     DiagContext.SemanticModeling.TraceWarning("Unable to resolve item: {0}.", _groupingName);
                 }
