@@ -17,7 +17,7 @@ namespace QuaveRen.DataModel.SemanticModeling.RelationalModel
     {
       // Exceptions are caught only while moving next; errors in the consumer of yielded items pass
       // through.
-      var enumerator = source.GetEnumerator();
+      using (var enumerator = source.GetEnumerator())
       while (true)
       {
         bool hasNext;
