@@ -39,6 +39,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
                     {
                         case NameProperty:
                             customProperty.Name = reader.ReadStringAttributeValueLookupNamespace(out xmlNamespace);
+                            customProperty.XmlNamespace = xmlNamespace;
                             break;
                         default:
                             // Unknown attributes are traced and ignored, so reading goes on.
@@ -139,11 +140,16 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
         {
             var customProperty = (CustomProperty)obj;
             writer.WriteStartElement(XmlNamespace, ElementName);
-            // The Name attribute is written only when the property carries no namespace of its
-            // own.
+            // The Name attribute is qualified with the property's own namespace, declared on this
+            // element, when it carries one.
             if (customProperty.XmlNamespace == null)
             {
                 writer.WriteAttribute(XmlNamespace, NameProperty, customProperty.Name);
+            }
+            else
+            {
+                writer.WriteNamespace(customProperty.XmlNamespace);
+                writer.WriteAttributeWithAnotherNamespaceValue(XmlNamespace, NameProperty, customProperty.XmlNamespace, customProperty.Name);
             }
 
             // A null value writes no Value child, and Read then leaves Value null.
