@@ -74,9 +74,11 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
         {
             var linguistics = (Linguistics) obj;
             writer.WriteStartElement(XmlNamespace, ElementName);
-            // WriteValue throws on null, so both names must be set before writing.
-            writer.WriteElement(XmlNamespace, SingularNameProperty, linguistics.SingularName);
-            writer.WriteElement(XmlNamespace, PluralNameProperty, linguistics.PluralName);
+            // WriteValue throws on null, so a name that is not set is omitted.
+            if (linguistics.SingularName != null)
+                writer.WriteElement(XmlNamespace, SingularNameProperty, linguistics.SingularName);
+            if (linguistics.PluralName != null)
+                writer.WriteElement(XmlNamespace, PluralNameProperty, linguistics.PluralName);
             writer.WriteEndElement();
         }
 
