@@ -150,10 +150,10 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
 				surr.Write(model.Entities, writer);
 				surr = this.SerializationManager.GetSurrogate(model.Perspectives.GetType());
 				surr.Write(model.Perspectives, writer);
-				// Dereferences DataSourceView unconditionally, so a model without a data source
-				// view throws here.
-				var provider = model.DataSourceView.Provider;
+				// A model without a data source view writes no data source view element.
+				if(model.DataSourceView != null)
 				{
+					var provider = model.DataSourceView.Provider;
 					var dsvSerializer = ((SemanticModelSerializationManager) this.SerializationManager).ResolveDataSourceViewWriter(provider);
 					// With no writer resolved, the data source view is left out of the output.
 					if(dsvSerializer != null)
