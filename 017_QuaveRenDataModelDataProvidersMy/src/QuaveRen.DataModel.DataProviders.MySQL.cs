@@ -259,6 +259,7 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
 
                     indexesInfo.Add(new IndexConstraintInfo
                     {
+                        TableName = ToString(indexRow[Index.TableName]),
                         Name = indexName,
                         IsPrimary = isPk,
                         IsUnique = isUnique,
@@ -267,13 +268,13 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
                 }
             }
 
-            // Grouping is by index name only, so same-named indexes on different tables are merged
-            // into one Index, and their flags come from the first column row.
+            // Grouping is by table and index name, so same-named indexes on different tables stay
+            // separate, and their flags come from the first column row.
             return indexesInfo
-                .GroupBy(x => x.Name)
+                .GroupBy(x => new { x.TableName, x.Name })
                 .Select(x => new SemanticModeling.RelationalModel.Definition.Index(
                     string.Empty,
-                    x.Key,
+                    x.Key.Name,
                     x.First().IsPrimary,
                     x.First().IsUnique,
                     x.Select(y => new IndexedColumn(y.ColumnName))));
@@ -375,7 +376,7 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
             }
 
             IDictionary<string, IDictionary<string, IList<string>>> tables = new Dictionary<string, IDictionary<string, IList<string>>>();
-            DataTable cols = GetIndexColumns(connection, restrictionValues);
+            DataTable cols = GetIndexColumns(connection, restrictionValues == null ? null : new[] { restrictionValues[0], restrictionValues[1] });
             foreach (DataRow row in cols.Rows)
             {
                 // Tables are keyed as ":schema:table", the same format used for
@@ -695,6 +696,7 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
 
         private struct IndexConstraintInfo
         {
+            public string TableName;
             public string Name;
             public bool IsPrimary;
             public bool IsUnique;
