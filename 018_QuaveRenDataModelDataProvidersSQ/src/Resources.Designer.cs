@@ -19,7 +19,7 @@ namespace QuaveRen.DataModel.DataProviders.SQLite {
         internal static ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    ResourceManager temp = new ResourceManager("QuaveRen.DataModel.DataProviders.MSSQL.Resources", typeof(Resources).Assembly);
+                    ResourceManager temp = new ResourceManager("QuaveRen.DataModel.DataProviders.SQLite.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
