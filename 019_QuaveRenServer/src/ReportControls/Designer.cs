@@ -335,13 +335,13 @@ namespace QuaveRen.Server.ReportControls
                 this.Page.ClientScript.RegisterClientScriptBlock(typeof(Designer), "_sidewinderDesignerInitialize", script.ToString(), true);
             }
 
-            // The stylesheet goes into Page.Header, which is null unless the page has a
-            // server-side head element.
+            // The stylesheet goes into Page.Header when the page has a server-side head
+            // element.
             string noflashStylesheetUrl = Page.ClientScript.GetWebResourceUrl(GetType(), "QuaveRen.Server.ReportControls.Resources.Designer.noflash.css");
             HtmlLink link = new HtmlLink { Href = noflashStylesheetUrl };
             link.Attributes["type"] = "text/css";
             link.Attributes["rel"] = "stylesheet";
-            Page.Header.Controls.Add(link);
+            if (Page.Header != null) Page.Header.Controls.Add(link);
         }
 
         protected override void Render(HtmlTextWriter writer)
@@ -570,7 +570,7 @@ namespace QuaveRen.Server.ReportControls
             /// </summary>
             protected override void Render(HtmlTextWriter writer)
             {
-                writer.AddAttribute(HtmlTextWriterAttribute.Id, ID);
+                writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
                 writer.AddAttribute(HtmlTextWriterAttribute.Style, "display:none");
                 writer.RenderBeginTag(HtmlTextWriterTag.Div);
                 if (!Width.IsEmpty)
