@@ -12,7 +12,7 @@ namespace QuaveRen.Server.ReportControls.Servicing
 {
     [ServiceBehavior(
 		Namespace = "http://schemas.datadynamics.com/quaverenserver",
-		IncludeExceptionDetailInFaults = true)]
+		IncludeExceptionDetailInFaults = false)]
     public class DesignerServiceProxy : ServiceProxyBase, IDesignerService
     {
         #region IDesignerService implementation
