@@ -137,7 +137,7 @@ namespace QuaveRen.Server.ReportControls.Servicing
         public Result SendReportEmail(string token, ReportDescription description, RenderOptions options,
             EMailDistribution distribution)
         {
-            return Call((client, s) => client.SendReportEmail(token, description, options, distribution));
+            return Call((client, s) => client.SendReportEmail(ChooseSecurityToken(token, s), description, options, distribution));
         }
 
         public UserCapabilitiesResult GetUserCapabilities(string token)
