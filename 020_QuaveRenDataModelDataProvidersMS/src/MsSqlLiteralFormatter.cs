@@ -24,11 +24,12 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
             var v = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
             var s = Convert.ToString(value, CultureInfo.InvariantCulture);
             // Values at or beyond the int bounds, or with a decimal point in their invariant text,
-            // get an explicit INT cast; others use the base formatting. For example 3.7 becomes
-            // CAST(3.7 AS INT).
+            // get an explicit cast (BIGINT at or beyond the int bounds, otherwise INT); others use
+            // the base formatting. For example 3.7 becomes CAST(3.7 AS INT).
             if (v >= int.MaxValue || v <= int.MinValue || s.IndexOf(".", StringComparison.Ordinal) >= 0)
             {
-                return string.Format("CAST({0} AS INT)", s);
+                var type = (v >= int.MaxValue || v <= int.MinValue) ? "BIGINT" : "INT";
+                return string.Format("CAST({0} AS {1})", s, type);
             }
             return base.FormatInteger(value);
         }
