@@ -779,7 +779,7 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
 								"varbinary",
 								typeof(byte[]),
 								MaxBinarySize) { IsLargeType = true },
-							new DataTypeMapping("float", typeof(float), MaxPrecision, false),
+							new DataTypeMapping("float", typeof(double), MaxPrecision, false),
 							new DataTypeMapping("decimal", typeof(decimal), MaxPrecision, true),
 							new DataTypeMapping("numeric", typeof(decimal), MaxPrecision, true)
 						};
