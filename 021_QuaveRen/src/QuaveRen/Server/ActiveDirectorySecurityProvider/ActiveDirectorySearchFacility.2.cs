@@ -169,10 +169,15 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
         }
 
         /// <summary>
-        /// Walks memberOf links depth first and skips DNs not among the known groups. Nothing
-        /// tracks visited groups, so a membership cycle recurses without end.
+        /// Walks memberOf links depth first and skips DNs not among the known groups. A group
+        /// already on the current path is skipped, so a membership cycle ends.
         /// </summary>
         private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn, IEnumerable<string> memberof)
+        {
+            return GetGroupsByDn(groupByDn, memberof, new HashSet<string>(StringComparer.InvariantCultureIgnoreCase));
+        }
+
+        private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn, IEnumerable<string> memberof, HashSet<string> path)
         {
             if (memberof != null)
             {
@@ -180,17 +185,19 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
                 {
                     GroupInfo group;
 
-                    if (!groupByDn.TryGetValue(dn, out group))
+                    if (!groupByDn.TryGetValue(dn, out group) || !path.Add(group.Dn))
                     {
                         continue;
                     }
 
                     yield return group;
 
-                    foreach (var g in GetGroupsByDn(groupByDn, group.MemberOf))
+                    foreach (var g in GetGroupsByDn(groupByDn, group.MemberOf, path))
                     {
                         yield return g;
                     }
+
+                    path.Remove(group.Dn);
                 }
             }
         }
