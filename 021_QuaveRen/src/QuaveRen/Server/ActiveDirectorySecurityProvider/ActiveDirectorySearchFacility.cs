@@ -196,22 +196,31 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
         /// <summary>
         /// Depth-first: each matched DN is yielded, then its parents recursively. A DN absent from
         /// groupByDn is skipped together with everything above it. A null memberof yields nothing.
+        /// A group already on the current path is skipped, so nested memberships may form a cycle.
         /// </summary>
         private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn,
             IEnumerable<string> memberof)
+        {
+            return GetGroupsByDn(groupByDn, memberof, new HashSet<string>(System.StringComparer.InvariantCultureIgnoreCase));
+        }
+
+        private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn,
+            IEnumerable<string> memberof, HashSet<string> path)
         {
             if (memberof == null)
                 yield break;
             foreach (var s in memberof)
             {
                 GroupInfo group;
-                if (groupByDn.TryGetValue(s, out group))
+                if (groupByDn.TryGetValue(s, out group) && path.Add(group.Dn))
                 {
                     yield return group;
-                    foreach (var subgroup in GetGroupsByDn(groupByDn, group.MemberOf))
+                    foreach (var subgroup in GetGroupsByDn(groupByDn, group.MemberOf, path))
                     {
                         yield return subgroup;
                     }
+
+                    path.Remove(group.Dn);
 
                     group = null;
                 }
