@@ -46,6 +46,8 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Diagnostics
 
 		void Trace(string message, TraceLevel level)
 		{
+			if (message != null && level != TraceLevel.Info)
+				message = message.Replace("{", "{{").Replace("}", "}}");
 			switch (level)
 			{
 				case TraceLevel.Error:
