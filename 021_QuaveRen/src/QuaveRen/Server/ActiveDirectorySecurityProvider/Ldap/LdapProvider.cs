@@ -107,7 +107,17 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap
 
     private bool CanBind(string username, string password)
     {
-      return Bind(username, password) != null;
+      var connection = Bind(username, password);
+      if (connection == null)
+      {
+        return false;
+      }
+      var disposable = connection as IDisposable;
+      if (disposable != null)
+      {
+        disposable.Dispose();
+      }
+      return true;
     }
 
     internal SearchResponse Search(SearchRequest request)
