@@ -171,18 +171,26 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
         private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn,
             IEnumerable<string> memberof)
         {
+            return GetGroupsByDn(groupByDn, memberof, new HashSet<string>(System.StringComparer.InvariantCultureIgnoreCase));
+        }
+
+        private static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn,
+            IEnumerable<string> memberof, ISet<string> path)
+        {
             if (memberof == null)
                 yield break;
             foreach (var s in memberof)
             {
                 GroupInfo group;
-                if (groupByDn.TryGetValue(s, out group))
+                if (!path.Contains(s) && groupByDn.TryGetValue(s, out group))
                 {
                     yield return group;
-                    foreach (var subgroup in GetGroupsByDn(groupByDn, group.MemberOf))
+                    path.Add(s);
+                    foreach (var subgroup in GetGroupsByDn(groupByDn, group.MemberOf, path))
                     {
                         yield return subgroup;
                     }
+                    path.Remove(s);
 
                     group = null;
                 }
