@@ -94,7 +94,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public bool ValidateToken(string token)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "ValidateToken", token))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "ValidateToken", "*"))
 			{
 				return SecurityTicket.Parse(token) != null;
 			}
@@ -102,7 +102,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public void DisposeToken(string token)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "DisposeToken", token))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "DisposeToken", "*"))
 			{
 				_userDataCache.Remove(token);
 			}
@@ -110,7 +110,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public IEnumerable<IRole> FilterRoles(string token, IEnumerable<IRole> roles)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "FilterRoles", token, roles))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "FilterRoles", "*", roles))
 			{
 				var userData = GetUserDataByToken(token);
 				if (userData == null)
@@ -131,7 +131,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public UserDescription GetUserDescription(string token)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetUserDescription", token))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetUserDescription", "*"))
 			{
 				var userData = GetUserDataByToken(token);
 				return userData != null
@@ -146,7 +146,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public UserContext GetUserContext(string token)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetUserContext", token))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetUserContext", "*"))
 			{
 				var userData = GetUserDataByToken(token);
 				return userData == null ? null : ToUserContext(userData);
@@ -174,7 +174,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Provider
 
 		public string GetCacheKeySalt(string token)
 		{
-			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetCacheKeySalt", token))
+			using (new MethodTraceBlock(DiagContext.Instance, GetType(), "GetCacheKeySalt", "*"))
 			{
 				// let exception fall out, caller would not call this method if no security provider is configured,
 				// so I think it's fine
