@@ -10,7 +10,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
       return new NovellConnection();
     }
 
-    sealed class NovellConnection : ILdapConnection
+    sealed class NovellConnection : ILdapConnection, IDisposable
     {
       readonly LdapConnection _connection;
 
@@ -24,6 +24,18 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
 
       ~NovellConnection()
       {
+        try
+        {
+          _connection.Disconnect();
+        }
+        catch (Exception)
+        {
+        }
+      }
+
+      public void Dispose()
+      {
+        GC.SuppressFinalize(this);
         try
         {
           _connection.Disconnect();
