@@ -117,20 +117,27 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 
 		/// <summary>
 		/// Follows memberOf links recursively, yielding direct groups first and then their parents;
-		/// a group can appear more than once, and a membership cycle never ends.
+		/// a group can appear more than once, and a group already on the current path is skipped,
+		/// so a membership cycle ends.
 		/// </summary>
 		static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn, IEnumerable<string> memberof)
+		{
+			return GetGroupsByDn(groupByDn, memberof, new HashSet<string>(StringComparer.InvariantCultureIgnoreCase));
+		}
+
+		static IEnumerable<GroupInfo> GetGroupsByDn(IDictionary<string, GroupInfo> groupByDn, IEnumerable<string> memberof, HashSet<string> path)
 		{
 			if (memberof != null)
 			{
 				foreach (var dn in memberof)
 				{
 					GroupInfo group;
-					if (!groupByDn.TryGetValue(dn, out group))
+					if (!groupByDn.TryGetValue(dn, out group) || !path.Add(group.Dn))
 						continue;
 					yield return group;
-					foreach (var inner in GetGroupsByDn(groupByDn, group.MemberOf))
+					foreach (var inner in GetGroupsByDn(groupByDn, group.MemberOf, path))
 						yield return inner;
+					path.Remove(group.Dn);
 				}
 			}
 		}
