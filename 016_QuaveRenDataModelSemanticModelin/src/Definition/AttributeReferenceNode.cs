@@ -70,6 +70,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 			set
 			{
 				_attribute = value;
+				_resolveAttribute = false;
 				if (_attribute != null)
 				{
 					_attributeId = _attribute.Id;
@@ -91,6 +92,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 			set
 			{
 				_calculatedAttribute = value;
+				_resolveCalculatedAttribute = false;
 				if (_calculatedAttribute != null)
 				{
 					_calculatedAttributeName = _calculatedAttribute.Name;
