@@ -55,9 +55,9 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
             set
             {
                 _entity = value;
+                _resolveEntity = false;
 
-                // Setting null keeps the old _entityId. A pending resolve flag also stays set, so
-                // the next read may bring back the entity for that id.
+                // Setting null keeps the old _entityId; any pending lookup is dropped.
                 if (_entity != null)
                 {
                     _entityId = _entity.Id;
