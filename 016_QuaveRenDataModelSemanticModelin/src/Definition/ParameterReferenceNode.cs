@@ -30,10 +30,11 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
                 ResolveParameter();
                 return _parameter;
             }
-            // Assigning a parameter copies its name but leaves any pending resolution flag set.
+            // Assigning a parameter copies its name and drops any pending lookup.
             set
             {
                 _parameter = value;
+                _resolveParameter = false;
                 if ( _parameter != null )
                 {
                     _parameterName = _parameter.Name;
