@@ -49,6 +49,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
             set
             {
                 _grouping = value;
+                _resolveGrouping = false;
                 if (_grouping != null)
                     _groupingName = _grouping.Name;
             }
