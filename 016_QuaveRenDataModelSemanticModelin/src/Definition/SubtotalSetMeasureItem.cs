@@ -49,6 +49,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
             set
             {
                 _measure = value;
+                _resolveMeasure = false;
                 if (_measure != null)
                     _measureName = _measure.Name;
             }
