@@ -242,17 +242,18 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
                            let isPrimaryKey = record.GetBoolean(IndexInfo.IsPrimaryKey)
                            let isUnique = record.GetBoolean(IndexInfo.IsUnique)
                            let columnName = record.GetString(IndexInfo.ColumnName)
-                           select new { name = indexName, isPrimaryKey, isUnique, columnName };
+                           let schemaName = record.GetString("SchemaName")
+                           select new { schemaName, name = indexName, isPrimaryKey, isUnique, columnName };
                 // An index spanning several columns yields one row per column; all rows of one
                 // index share the primary and unique flags, so the first row's values stand for
                 // the group.
                 var indexed = (from row in rows
-                               group row by row.name into g
+                               group row by new { row.schemaName, row.name } into g
                                let first = g.First()
                                select new { g, first });
 
                 return indexed
-                            .Select(c => (SchemaItem)new Index("", c.g.Key, c.first.isPrimaryKey, c.first.isUnique, c.g.Select(y => new IndexedColumn(y.columnName))))
+                            .Select(c => (SchemaItem)new Index("", c.g.Key.name, c.first.isPrimaryKey, c.first.isUnique, c.g.Select(y => new IndexedColumn(y.columnName))))
                             .ToList()
                             .AsReadOnly();
             }
