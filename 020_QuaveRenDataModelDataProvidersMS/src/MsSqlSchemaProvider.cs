@@ -338,13 +338,13 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
 										   let isPrimaryKey = record.GetBoolean("PRIMARY_KEY")
 										   let isUnique = record.GetBoolean("UNIQUE")
 										   select new { record, name, isPrimaryKey, isUnique })
-											.Select(g => new { Name = g.name, IsPrimaryKey = g.isPrimaryKey, IsUnique = g.isUnique, ColumnName = g.record.GetString("COLUMN_NAME") })
-											.GroupBy(row => row.Name)
+											.Select(g => new { TableSchema = g.record.GetString("TABLE_SCHEMA"), TableName = g.record.GetString("TABLE_NAME"), Name = g.name, IsPrimaryKey = g.isPrimaryKey, IsUnique = g.isUnique, ColumnName = g.record.GetString("COLUMN_NAME") })
+											.GroupBy(row => new { row.TableSchema, row.TableName, row.Name })
 											.Select(g => new { g, first = g.First() })
 											.Select(
 												g => new Index(
 							string.Empty,
-							g.g.Key,
+							g.g.Key.Name,
 							g.first.IsPrimaryKey,
 							g.first.IsUnique,
 							g.g.Select(y => new IndexedColumn(y.ColumnName))))
