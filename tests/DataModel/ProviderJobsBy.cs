@@ -85,6 +85,19 @@ namespace QuaveRen.Tests.DataModel
                 Assert.Equal(new[] { typeof(Guid), typeof(TimeSpan), typeof(byte[]), typeof(int) }, columns.Values);
             }
         }
+
+        [Fact]
+        public void PairsTheColumnsOfACompositeForeignKey()
+        {
+            using (var connection = Open())
+            {
+                Execute(connection, "DROP TABLE IF EXISTS dm_pair_child", "DROP TABLE IF EXISTS dm_pair",
+                    "CREATE TABLE dm_pair (a INT, b INT, PRIMARY KEY (a, b))",
+                    "CREATE TABLE dm_pair_child (x INT, y INT, CONSTRAINT dm_pair_fk FOREIGN KEY (x, y) REFERENCES dm_pair (a, b))");
+                var key = connection.GetDataSourceSchema(SchemaType.ForeignKeys).OfType<ForeignKey>().Single(k => k.Name == "dm_pair_fk");
+                Assert.Equal(new[] { "x=a", "y=b" }, key.Relations.Select(r => r.Source.ColumnName + "=" + r.Target.ColumnName).OrderBy(n => n));
+            }
+        }
     }
 
     public class MySqlProviderJobs : ProviderJobs
@@ -105,6 +118,18 @@ namespace QuaveRen.Tests.DataModel
                     .OfType<Table>().Single().Columns.ToDictionary(c => c.Name, c => c.DataType);
                 // Unsigned types widen to the next signed type, so every value still fits.
                 Assert.Equal(new[] { typeof(short), typeof(short), typeof(long), typeof(DateTime) }, columns.Values);
+            }
+        }
+
+        [Fact]
+        public void KeepsIndexesOfEachTableAndKeysOfAFilteredTable()
+        {
+            using (var connection = Open())
+            {
+                // dm_parent and dm_child both have a primary key named PRIMARY.
+                Assert.True(connection.GetDataSourceSchema(SchemaType.Indexes).OfType<Index>().Count(i => i.Name == "PRIMARY") >= 2);
+                var keys = connection.GetDataSourceSchema(SchemaType.ForeignKeys, new SchemaFilter(SchemaName, "dm_child")).OfType<ForeignKey>();
+                Assert.Equal("dm_fk", keys.Single().Name);
             }
         }
     }
