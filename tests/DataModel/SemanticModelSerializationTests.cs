@@ -132,6 +132,23 @@ namespace QuaveRen.Tests.DataModel
         }
 
         [Fact]
+        public void ModelWithoutDataSourceViewIsSaved()
+        {
+            var model = new SemanticModelDefinition(new MemoryStream(Encoding.UTF8.GetBytes(Model))).Model;
+            Assert.Null(model.DataSourceView);
+            Assert.Equal(Write(Read(Model)), Write(model));
+        }
+
+        [Fact]
+        public void CustomPropertyKeepsItsNamespace()
+        {
+            var model = Read(Model.Replace("<CustomProperty Name='Empty' />", "<CustomProperty Name='x:Tag' xmlns:x='urn:x' />"));
+            var property = Read(Write(model)).Entities.Single().CustomProperties[1];
+            Assert.Equal("Tag", property.Name);
+            Assert.Equal("urn:x", property.XmlNamespace.Uri);
+        }
+
+        [Fact]
         public void QueryRoundTrips()
         {
             var manager = new SemanticQuerySerializationManager();
