@@ -53,7 +53,7 @@ namespace QuaveRen.Tests.DataModel
             // the int range get a cast.
             var sqlServer = DataProviderRegistry.GetFactory("SQLCLIENT").CreateSyntaxProvider().LiteralFormatter;
             Assert.Equal("'2021-03-04 05:06:07.997'", sqlServer.Format(DataType.DateTime, date).Single());
-            Assert.Equal(new[] { "7", "CAST(3000000000 AS INT)" }, sqlServer.Format(DataType.Integer, new object[] { 7, 3000000000L }));
+            Assert.Equal(new[] { "7", "CAST(3000000000 AS BIGINT)" }, sqlServer.Format(DataType.Integer, new object[] { 7, 3000000000L }));
         }
     }
 }
