@@ -97,8 +97,8 @@ namespace QuaveRen.Tests.Installer
             var runtime = root.Element("system.web").Element("httpRuntime");
             Assert.Equal("2097151", (string)runtime.Attribute("maxRequestLength"));
             Assert.Equal("2.0", (string)runtime.Attribute("requestValidationMode"));
-            Assert.Equal(4, root.Descendants("assemblies").Single().Elements("add").Count());
-            Assert.DoesNotContain(root.Descendants("add"), add => (string)add.Attribute("assembly") == "Old");
+            Assert.Equal(5, root.Descendants("assemblies").Single().Elements("add").Count());
+            Assert.Contains(root.Descendants("add"), add => (string)add.Attribute("assembly") == "Old");
             Assert.Equal(2, root.Elements("location").Count());
             Assert.Equal(@"..\..\DataProviders", (string)root.Element("quaveRen.server").Element("dataModel").Element("dataProviders").Attribute("LocationPath"));
         }
@@ -184,6 +184,17 @@ namespace QuaveRen.Tests.Installer
                 Assert.Equal(ActionResult.Success, PortChecker.VerifyPortAvailability(session));
                 Assert.Equal(data.StartsWith(port + ";RESULT;TCP") ? "Available" : "Unknown", session["RESULT"]);
             }
+
+            var udp = Session(port + ";RESULT;UDP;Available;Unknown");
+            Assert.Equal(ActionResult.Success, PortChecker.VerifyPortAvailability(udp));
+            Assert.Equal("Available", udp["RESULT"]);
+        }
+
+        [Fact]
+        public void UnregisterAgent_ConfigWithoutAgentIdDoesNotFailTheUninstall()
+        {
+            Write("QuaveRen.Server.Agent.exe.config", AgentConfigText);
+            Assert.Equal(ActionResult.Success, AgentConfig.UnregisterAgent(Session("SERVER;AGENTID;" + folder)));
         }
 
         [Fact]
