@@ -142,5 +142,26 @@ namespace QuaveRen.Tests.Ldap
             Assert.Equal("", user.Properties["mail"]);
             Assert.Null(user.PrimaryGroupSid);
         }
+
+        [Fact]
+        public void GroupsThatAreMembersOfEachOtherAreWalkedOnce()
+        {
+            var user = new UserInfo("uid=a,dc=x", new Dictionary<string, string>(), new[] { "cn=A,dc=x" });
+            var cycle = new SearchResponse(new[]
+            {
+                Entry("cn=A,dc=x", Attr("objectClass", "groupOfNames"), Attr("objectCategory", "group"), Attr("cn", "A"), Attr("memberOf", "cn=B,dc=x")),
+                Entry("cn=B,dc=x", Attr("objectClass", "groupOfNames"), Attr("objectCategory", "group"), Attr("cn", "B"), Attr("memberOf", "cn=A,dc=x")),
+            });
+            var openLdap = new OpenLdapSearchFacility(OpenLdap());
+            openLdap.Initialize(new LdapProvider(openLdap, new Directory()));
+            Assert.Equal(new[] { "A", "B" }, openLdap.GroupSearchStrategy.ProcessResponse(user, cycle));
+
+            var directory = new Directory();
+            directory.Passwords["svc"] = "pw";
+            directory.Answers["CN=Schema,CN=Configuration,dc=x?(objectclass=*)"] = new[] { Entry("CN=Schema,CN=Configuration,dc=x", Attr("objectVersion", "31")) };
+            var ad = new ActiveDirectorySearchFacility(new ActiveDirectoryLdapSettings(new Dictionary<string, string>()));
+            new LdapProvider(ad, directory).Initialize("LDAP://127.0.0.1/dc=x", "svc", "pw");
+            Assert.Equal(new[] { "A", "B" }, ad.GroupSearchStrategy.ProcessResponse(user, cycle));
+        }
     }
 }
