@@ -84,11 +84,24 @@ namespace QuaveRen.Server.Controller
             var endpoint = new IPEndPoint(IPAddress.Any, 0);
             // Request content is ignored; any datagram gets the endpoint reply, sent back to the
             // sender's address.
-            EndReceive(asyncResult, ref endpoint);
-            Send(_endpoint, _endpoint.Length, endpoint);
+            try
+            {
+                EndReceive(asyncResult, ref endpoint);
+                Send(_endpoint, _endpoint.Length, endpoint);
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
 
             // Re-arms the receive, so only one receive is outstanding at a time.
-            BeginReceive(ReceiveCallback, null);
+            try
+            {
+                BeginReceive(ReceiveCallback, null);
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
         }
 
         /// <summary>
