@@ -87,7 +87,7 @@ namespace QuaveRen.Server.Controller
 				try
 				{
 					var connectionName = ConfigurationManager.AppSettings["Settings.SidewinderConnection"];
-					var connectionString = ConfigurationManager.ConnectionStrings[connectionName].ConnectionString;
+					var connectionString = Configuration.StorageFile == null ? ConfigurationManager.ConnectionStrings[connectionName].ConnectionString : null;
 					// An explicitly configured storage file wins over the named connection string.
 					// The connection string itself is used as the database file path.
 					var dbFile = Configuration.StorageFile ?? new FileInfo(connectionString);
