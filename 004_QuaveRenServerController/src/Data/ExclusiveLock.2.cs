@@ -24,11 +24,21 @@ namespace QuaveRen.Server.Controller.Data
             // every session open the same mutex, semaphore and event.
             var formatId = new Func<string, string>(id => $@"Global\{id}");
 
-            _mutex = new Mutex(false, formatId(MutexId));
-            // The count starts at its maximum, so up to MaxReadersCount waits succeed before the
-            // next one blocks.
-            _semaphore = new Semaphore(MaxReadersCount, MaxReadersCount, formatId(SemaphoreId));
-            _event = new EventWaitHandle(true, EventResetMode.AutoReset, formatId(EventId));
+            try
+            {
+                _mutex = new Mutex(false, formatId(MutexId));
+                // The count starts at its maximum, so up to MaxReadersCount waits succeed before the
+                // next one blocks.
+                _semaphore = new Semaphore(MaxReadersCount, MaxReadersCount, formatId(SemaphoreId));
+                _event = new EventWaitHandle(true, EventResetMode.AutoReset, formatId(EventId));
+            }
+            catch
+            {
+                if (_mutex != null) _mutex.Close();
+                if (_semaphore != null) _semaphore.Close();
+                GC.SuppressFinalize(this);
+                throw;
+            }
         }
 
         ~ExclusiveLock()
