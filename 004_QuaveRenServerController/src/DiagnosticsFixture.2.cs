@@ -323,7 +323,7 @@ namespace QuaveRen.Server.Controller
                     ThreadPool.QueueUserWorkItem(eventHandle =>
                     {
                         // Any exception from connecting or diagnosing becomes a Failure entry for
-                        // that agent. The event is therefore still set and WaitAll does not hang
+                        // that agent. The event is therefore still set and the wait does not hang
                         // on a failed agent.
                         var childItems = new List<DiagnosticItem>();
                         try
@@ -362,11 +362,14 @@ namespace QuaveRen.Server.Controller
 
                 if (events.Count > 0)
                 {
-                    // Blocks until every queued agent check has signalled its event. The count
-                    // check is needed because WaitAll with an empty array throws. Each work item
+                    // Blocks until every queued agent check has signalled its event, one at a
+                    // time, so any number of agents can be waited on. Each work item
                     // sets its event after adding its category, so all results are in the
                     // collection before Populate runs.
-                    WaitHandle.WaitAll(events.ToArray());
+                    foreach (var waitEvent in events)
+                    {
+                        waitEvent.WaitOne();
+                    }
                 }
             }
             finally
