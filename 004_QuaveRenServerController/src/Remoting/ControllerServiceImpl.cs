@@ -415,6 +415,7 @@ namespace QuaveRen.Server.Controller.Remoting
                     With<IScheduler>(x =>
                     {
                         IPolicy instance = x.Select(new PolicyInstanceQuery(policy.Id));
+                        AuthorizationImpl.DenyAccess(ServiceProvider, user, instance.ToDataContract());
 
                         if (policy.PolicyType == PolicyType.ReportPolicy)
                         {
