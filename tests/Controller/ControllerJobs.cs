@@ -157,6 +157,15 @@ namespace QuaveRen.Tests.Controller
         }
 
         [Fact]
+        public void Data_AChainWhoseSaveFailsLeavesTheSourceUsable()
+        {
+            var source = new DataSource<ControllerDataContext>(new Dictionary<Type, string> { { typeof(Server.Controller.Data.Configuration), "Configurations" } });
+            var twice = new[] { new Server.Controller.Data.Configuration { ConfigurationSection = 200, Settings = "" }, new Server.Controller.Data.Configuration { ConfigurationSection = 200, Settings = "" } };
+            Assert.ThrowsAny<Exception>(() => source.Chain(x => x.Insert(twice)));
+            Assert.Equal(0, source.Query<Server.Controller.Data.Configuration, int>(x => x.Count(c => c.ConfigurationSection == 200)));
+        }
+
+        [Fact]
         public void Agents_RegisterNotifyQueryAndUnregister()
         {
             var registration = Register("jobs-agent-host");
