@@ -132,6 +132,7 @@ namespace QuaveRen.Server.Security
             }
             return userContext.Keys
                 .Where(key => !string.IsNullOrEmpty(key))
+                .Distinct()
                 .ToDictionary(key => key, key => string.Join(",", userContext.EnumerateValues(key)));
         }
 
