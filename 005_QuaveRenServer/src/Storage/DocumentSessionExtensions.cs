@@ -156,7 +156,9 @@ namespace QuaveRen.Server.Storage
                 return false;
 
             var aGuid = Guid.Parse(a);
-            var bGuid = Guid.Parse(b);
+            Guid bGuid;
+            if (!Guid.TryParse(b, out bGuid))
+                return false;
 
             return aGuid.Equals(bGuid);
         }
