@@ -378,10 +378,10 @@ namespace QuaveRen.Server.Controller.Scheduling
                 var occurrence = rule > 0 ? rule - 1 : occurrences.Count + rule;
                 indexes[i] = occurrence % occurrences.Count;
             }
+            // Each call sees the ticks of one group only, so the counter kept in the state object
+            // is reset and Skip leaves out no hits.
+            state.Occurrence = 0;
             var index = state.Occurrence;
-            // The counter lives on the shared state object, so it grows with each group evaluated
-            // and is saved with the state.
-            ++state.Occurrence;
             return indexes.Where(x => x >= 0).OrderBy(x => x).Skip(index).Select(index1 => occurrences[index1]);
         }
         /// <summary>
