@@ -89,6 +89,22 @@ namespace QuaveRen.Tests.Controller
 
             // A start in the past with no rule never fires.
             Assert.Equal(DateTime.MaxValue, Occurrences(Set(DateTime.Now.AddDays(-1)), 1).Single());
+
+            // Daily until Tuesday, and every third day: the second rule keeps its own progress.
+            var ended = new RecurrenceRule { Frequency = Frequency.Daily, Interval = 1, Termination = new TerminationByEndDate { Value = monday.AddDays(1) } };
+            var twoRules = Set(monday, ended, new RecurrenceRule { Frequency = Frequency.Daily, Interval = 3 });
+            Assert.Equal(new[] { 0, 1, 3, 6 }.Select(x => monday.AddDays(x)), Occurrences(twoRules, 4));
+
+            // Hourly at minutes 0 and 30, started two days ago: the next half hour.
+            var halfHours = Occurrences(Set(DateTime.Today.AddDays(-2), new RecurrenceRule { Frequency = Frequency.Hourly, Interval = 1, ByMinuteList = new[] { 0, 30 } }), 1).Single();
+            Assert.InRange(halfHours, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(30));
+            Assert.Contains(halfHours.Minute, new[] { 0, 30 });
+
+            // Monthly on the first Monday, month after month.
+            var firstMondays = Enumerable.Range(1, 2).Select(m => Enumerable.Range(0, 7)
+                .Select(d => new DateTime(monday.Year, monday.Month, 1).AddMonths(m).AddDays(d).AddHours(9)).First(x => x.DayOfWeek == DayOfWeek.Monday));
+            var monthly = Set(monday, new RecurrenceRule { Frequency = Frequency.Monthly, Interval = 1, ByDayList = new[] { new Day { DayOfWeek = DayOfWeek.Monday } }, ByOccurrenceList = new[] { 1 } });
+            Assert.Equal(new[] { monday }.Concat(firstMondays), Occurrences(monthly, 3));
         }
 
         [Fact]

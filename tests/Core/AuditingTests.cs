@@ -108,6 +108,11 @@ namespace QuaveRen.Tests.Core
             var row = Assert.Single(Query("SELECT \"ActionType\", \"RenderingFormat\", \"Parameters\", \"ResourceType\", \"ResourceName\", \"ModelID\", \"ModelVersion\" FROM \"OperationInfo\" WHERE \"RequestID\" = '" + id + "'"));
             Assert.Equal(new object[] { "Rendering", "PDF", "Region=EU;", "Report", "Sales", "m1", "3" }, row);
             Assert.Equal(new object[] { "Amount", "Orders" }, Assert.Single(attributes));
+
+            // A print whose context and printing info both carry details is still written.
+            var printed = Guid.NewGuid().ToString();
+            service.Log(new AuditRecord { Id = printed, OperationContext = new UserOperationContext { ActionType = AuditActionType.Printing, Details = "job", OperationInfo = new PrintingOperationInfo { Details = "printer" } } });
+            Assert.Equal(new object[] { "Printing", "job" }, Assert.Single(WaitFor("SELECT \"ActionType\", \"Details\" FROM \"OperationInfo\" WHERE \"RequestID\" = '" + printed + "'", 1)));
         }
 
         [Fact]

@@ -53,6 +53,8 @@ namespace QuaveRen.Tests.Core
             var combined = provider.GetPermissions(new[] { "Sales", "Admins" }, new[] { "Report:1", "Report:2" });
             Assert.Equal(Permissions.Read | Permissions.Modify, combined.Single(x => x.Key == "Report:1").Value);
             Assert.Equal(Permissions.None, combined.Single(x => x.Key == "Report:2").Value);
+            // A resource name is matched as it stands, not as a pattern.
+            Assert.Equal(Permissions.None, provider.GetPermission("Sales", "Report_1"));
 
             provider.RemoveUsersFromRoles(new[] { "anna" }, new[] { "Sales" });
             Assert.False(provider.IsUserInRole("anna", "Sales"));
