@@ -131,6 +131,11 @@ namespace QuaveRen.Tests.Core
             Assert.Equal("A+B", parameter.Name);
             Assert.Equal(ReportParameterDomain.Dynamic, parameter.Domain);
             Assert.Equal(new[] { "@d_b" }, parameter.Values);
+
+            // Dynamic values shift by months and quarters across more than one year boundary.
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            Assert.Equal(new DateTime(2019, 10, 1), DynamicDateEvaluator.Evaluate("@-5m", new DateTime(2020, 3, 10), DateDomain.Day, culture));
+            Assert.Equal(new DateTime(2019, 7, 1), DynamicDateEvaluator.Evaluate("@-2q", new DateTime(2020, 2, 10), DateDomain.Day, culture));
         }
 
         [Fact]
