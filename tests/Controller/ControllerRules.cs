@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Akka.Actor;
+using QuaveRen.Server;
 using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Controller.Licensing;
 using QuaveRen.Server.Controller.Licensing.Activation;
 using QuaveRen.Server.Controller.Scheduling;
+using QuaveRen.Server.Documents;
 using QuaveRen.Server.Execution;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Journal;
@@ -129,6 +131,11 @@ namespace QuaveRen.Tests.Controller
             stored.Schedule = null;
             Assert.True(new PolicyComparer(stored).Equals(new NotPersistentPolicy { CreatedBy = "owner", TargetId = "report" }));
             Assert.False(new PolicyComparer(stored).Equals(same));
+
+            // A report parameter with more values than the stored one is a difference.
+            Func<string[], Job> job = values => new Job(new[] { new RenderReportTask { Parameters = { new ReportParameter("Region", ReportParameterDomain.Values, values) } } });
+            stored.JobEntryTemplate = new QuaveRen.Server.Controller.Data.JobEntryTemplate { Data = job(new[] { "EU" }).ToBinaryData() };
+            Assert.False(new PolicyComparer(stored).Equals(new NotPersistentPolicy { CreatedBy = "owner", TargetId = "report", JobEntry = new QuaveRen.Server.Implementation.JobEntryTemplate { Job = job(new[] { "EU", "US" }) } }));
         }
 
         [Fact]
