@@ -157,7 +157,7 @@ namespace QuaveRen.Server.Runner.Distributing
                     {
                         ProcessToken();
                         // Multiple values are joined with ";", e.g. values A and B give "A;B".
-                        output.Append(param.Values.Aggregate((p1, p2) => p1 + ParameterValueDelimeter + p2));
+                        output.Append(string.Join(ParameterValueDelimeter, param.Values));
                         i += param.Name.Length;
                         continue;
                     }
