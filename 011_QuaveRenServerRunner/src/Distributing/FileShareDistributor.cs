@@ -81,9 +81,10 @@ namespace QuaveRen.Server.Runner.Distributing
                 using (var connection = new NetworkShareConnection(_method.Path, networkCredentials))
                 {
                     connection.Open();
-                    // ReportName must be present and be a string. Otherwise the indexer or cast
-                    // throws, and the catch-all below rethrows it.
-                    var reportName = (string)resource.Metadata[ResourceInfoMetadataKey.ReportName];
+                    // The metadata may have no report name entry; the name is then null.
+                    var reportName = resource.Metadata.ContainsKey(ResourceInfoMetadataKey.ReportName)
+                        ? (string)resource.Metadata[ResourceInfoMetadataKey.ReportName]
+                        : null;
                     var resourceName = resource.Name;
                     // Name priority: processed template first, then report name, then the
                     // resource's own name.
