@@ -281,7 +281,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 							new ParameterValue { Value = "(select all)" }
 						};
 					}
-					else if (runtimeParameter.SelectAllValue != null)
+					else if (rdlParameter.SelectAllValue != null)
 					{
 						newValues = new[]
 						{
@@ -360,10 +360,10 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 						break;
 				}
 			}
-			catch (FormatException)
+			catch (Exception ex) when (ex is FormatException || ex is OverflowException)
 			{
-				// Only FormatException is caught: "abc" as Integer is logged and returned as text,
-				// while "3000000000" raises OverflowException to the caller.
+				// Format errors and overflows, such as "abc" or "3000000000" as Integer, are
+				// logged and returned as text.
 				DiagContext.Runner.TraceError($"Cannot convert {value} value to {type} type.");
 			}
 
