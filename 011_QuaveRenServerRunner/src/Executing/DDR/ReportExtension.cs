@@ -425,8 +425,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 
         /// <summary>
         /// Collects, transitively, the report parameters that the valid-values dataset's query
-        /// parameters point to. Related parameters are found by query parameter name, not by the
-        /// name captured from the expression. The list can hold duplicates.
+        /// parameters point to. Related parameters are found by the name captured from the
+        /// expression, not by the query parameter name. The list can hold duplicates.
         /// </summary>
         private static IEnumerable<SD.ReportParameter> GetRelatedParameters(SD.ReportParameter parameter, SD.Report report)
         {
@@ -438,12 +438,14 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 return toReturn;
 
             var applicableQueryParameters = relatedDataSet.Query.QueryParameters.Cast<SD.QueryParameter>()
-                                                          .Where(p => Regex.Match(p.Value.Expression, RegexParameterPattern).Success)
-                                                          .Where(qp => qp.Name != parameter.Name);
+                                                          .Select(p => Regex.Match(p.Value.Expression, RegexParameterPattern))
+                                                          .Where(m => m.Success)
+                                                          .Select(m => m.Groups["name"].Success ? m.Groups["name"].Value : m.Groups["name2"].Value)
+                                                          .Where(name => name != parameter.Name);
 
-            foreach (var queryParameter in applicableQueryParameters)
+            foreach (var name in applicableQueryParameters)
             {
-                var match = report.ReportParameters.Cast<SD.ReportParameter>().FirstOrDefault(p => p.Name == queryParameter.Name);
+                var match = report.ReportParameters.Cast<SD.ReportParameter>().FirstOrDefault(p => p.Name == name);
                 if (match != null)
                 {
                     toReturn.Add(match);
