@@ -604,6 +604,10 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         private static IEnumerable<ReportParameter> GetRelatedParameters(ReportParameter parameter, Report report)
         {
             var parameters = new List<ReportParameter>();
+            if (parameter.ValidValues == null || parameter.ValidValues.DataSetReference == null)
+            {
+                return parameters;
+            }
 
             DataSet dataSetRelatedToSelectAll =
                 report.DataSets.Cast<DataSet>().
