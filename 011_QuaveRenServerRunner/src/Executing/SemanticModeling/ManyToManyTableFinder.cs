@@ -84,10 +84,10 @@ namespace QuaveRen.Server.Runner.Executing.SemanticModeling
                                 if (relatedEntities.TryGetValue(newName, out var entityIds))
                                 {
                                     //Если сущность, соответствующая таблице, попадает в роль с именем, которое уже было дано, то добавляем в имя суффикс
-                                    if (entityIds.Contains(role.RelatedEntity.Id))
+                                    if (entity.Roles.Where(x => x.Id != roleId).Any(x => entityIds.Contains(x.RelatedEntity.Id)))
                                     {
-                                        // Example: "Orders" maps to {P} and this role's related
-                                        // entity is P, so the role becomes "Orders (OrderItem)"
+                                        // Example: "Orders" maps to {P} and another role of this
+                                        // entity targets P, so the role becomes "Orders (OrderItem)"
                                         // for an entity named OrderItem. The suffixed name is not
                                         // recorded.
                                         newName = $"{role.RelatedEntity.CollectionName} ({entity.Name})";
