@@ -12,9 +12,7 @@ namespace QuaveRen.Server.ReportServices.Contracts.Descriptions
         [DataMember]
         public String DescriptionText { get; set; }
 
-        /// <summary>
-        /// Not a data member, so it is never serialized and arrives at its default.
-        /// </summary>
+        [DataMember]
         public int ScheduleCount { get; set; }
     }
 }
