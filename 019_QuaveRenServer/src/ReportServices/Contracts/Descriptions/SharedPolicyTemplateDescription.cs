@@ -9,9 +9,7 @@ namespace QuaveRen.Server.ReportServices.Contracts.Descriptions
         [DataMember]
         public string DescriptionText { get; set; }
 
-        /// <summary>
-        /// This is not a data member. It is never serialized and reads as 0 on the receiving side.
-        /// </summary>
+        [DataMember]
         public int ScheduleCount { get; set; }
     }
 }
