@@ -102,10 +102,11 @@ namespace QuaveRen.Server.ReportServices
         public void Logout(string token)
         {
             var securityService = GetSecurityProvider();
-            securityService.DisposeToken(token);
 
             if (IsAuditEnabled)
                  Audit(AuditActionType.Logout, securityService.GetUserDescription(token), true);
+
+            securityService.DisposeToken(token);
         }
 
         #endregion
