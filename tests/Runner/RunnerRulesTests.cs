@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -7,13 +8,23 @@ using QuaveRen.Server;
 using QuaveRen.Server.Caching;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
+using GrapeCity.QuaveRen;
+using GrapeCity.QuaveRen.SectionReportModel;
+using QuaveRen.Server.Licensing;
+using QuaveRen.Server.Remoting;
 using QuaveRen.Server.Runner.Distributing;
 using QuaveRen.Server.Runner.Executing;
+using QuaveRen.Server.Runner.Executing.AR;
+using QuaveRen.Server.Runner.Executing.Parameters;
 using QuaveRen.Server.Runner.Executing.DataSets;
 using QuaveRen.Server.Scheduling;
 using QuaveRen.Tests.Core;
 using Xunit;
 using Expiration = QuaveRen.Server.Implementation.Expiration;
+using ReportParameter = QuaveRen.Server.Documents.ReportParameter;
+using ReportParameterDomain = QuaveRen.Server.Documents.ReportParameterDomain;
+using ArReportParameter = QuaveRen.Server.Runner.Executing.AR.ReportParameter;
+using RdlParameter = GrapeCity.QuaveRen.PageReportModel.ReportParameter;
 
 namespace QuaveRen.Tests.Runner
 {
@@ -74,6 +85,20 @@ namespace QuaveRen.Tests.Runner
             Assert.Equal(new[] { "o", "s (1).csv", "s (2).csv", "s.csv" }, Files(share));
             Assert.Equal("c", File.ReadAllText(Path.Combine(share, "s (2).csv")));
             Assert.Equal("c", File.ReadAllText(Path.Combine(share, "o")));
+        }
+
+        [Fact]
+        public void FileShareTemplatesKeepTheTokenOrderAndAllowMissingValues()
+        {
+            var share = CoreTestHelpers.TempDirectory();
+            var unnamed = Cached("3", "Sales");
+            unnamed.Metadata.Remove(ResourceInfoMetadataKey.ReportName);
+
+            Distribute(share, new TaskFileShareDistributiveMethod { FileName = "&ReportName?Region" }, Cached("1", "Sales", new ReportParameter("Region", new[] { "North" })));
+            Distribute(share, new TaskFileShareDistributiveMethod { FileName = "none?Region" }, Cached("2", "Sales", new ReportParameter("Region", new string[0])));
+            Distribute(share, new TaskFileShareDistributiveMethod { FileName = "unnamed" }, unnamed);
+
+            Assert.Equal(new[] { "SalesNorth", "none", "unnamed" }, Files(share));
         }
 
         [Fact]
@@ -139,6 +164,78 @@ namespace QuaveRen.Tests.Runner
                 ExecutorPool.ReleaseExecutor(second);
                 ExecutorPool.ReleaseExecutor(special);
             }
+        }
+
+        [Fact]
+        public void ExecutorsAreFetchedWithTheAskedSpecialization()
+        {
+            Assert.NotNull(RunnerHarness.Instance);
+            var special = new ExecutorSpecialization { AssemblyResourceId = "facade" };
+
+            ExecutorFacade.UsingExecutor<TestConnectionExecutor>(null, null, default(LicenseStatus), executor =>
+            {
+                Assert.Equal("facade", executor.Specialization.AssemblyResourceId);
+                return null;
+            }, special);
+        }
+
+        [Fact]
+        public void ACallQueuedWhileTheQueueIsClearedStillRuns()
+        {
+            var queue = new CommunicationQueue(50);
+            var ran = false;
+
+            queue.Enqueue(() => { queue.Clear(); queue.Enqueue(() => ran = true); });
+
+            Assert.True(ran);
+        }
+
+        [Fact]
+        public void ASubreportUsedByTwoControlsIsReadForEach()
+        {
+            const string main = "<Report Name=\"Main\"><Sections><Section Name=\"Detail\">" +
+                "<Control Type=\"SubReport\" Name=\"a\" ReportName=\"server:///reports/sub\" /><Control Type=\"SubReport\" Name=\"b\" ReportName=\"server:///reports/sub\" />" +
+                "</Section></Sections></Report>";
+            var subreports = new Dictionary<string, Stream> { { "sub", new MemoryStream(Encoding.UTF8.GetBytes("<Report Name=\"Sub\" />")) } };
+            var report = SectionReportReader.Read(new MemoryStream(Encoding.UTF8.GetBytes(main)), subreports);
+
+            report.Run();
+
+            Assert.Equal(new[] { "Sub", "Sub" }, report.Sections.Cast<Section>().SelectMany(x => x.Controls.OfType<SubReport>()).Select(x => x.Report.Name));
+        }
+
+        [Fact]
+        public void AStringValueWithInvalidXmlCharactersAndNoLabelIsSerialized()
+        {
+            var parameter = new ArReportParameter(new Parameter { Key = "Note", Type = Parameter.DataType.String });
+            parameter.AddValue("a\u0001b");
+            var stream = new MemoryStream();
+
+            ParametersSurrogate.Serialize(new List<IReportParameter> { parameter }, stream);
+
+            Assert.Contains("Label=", Encoding.UTF8.GetString(stream.ToArray()));
+        }
+
+        private static bool OptimizesSelectAll(string queryParameter, string validValuesOfB)
+        {
+            var definition = new PageReport();
+            definition.Load(new StringReader("<Report><DataSources>" +
+                "<DataSource Name=\"sem\"><ConnectionProperties><DataProvider>SemanticDP</DataProvider></ConnectionProperties></DataSource>" +
+                "<DataSource Name=\"db\"><ConnectionProperties><DataProvider>POSTGRESQL</DataProvider></ConnectionProperties></DataSource></DataSources>" +
+                "<DataSets><DataSet Name=\"As\"><Query><DataSourceName>sem</DataSourceName><QueryParameters><QueryParameter Name=\"" + queryParameter + "\">" +
+                "<Value>=Parameters!B.Value</Value></QueryParameter></QueryParameters></Query></DataSet>" +
+                "<DataSet Name=\"Bs\"><Query><DataSourceName>db</DataSourceName></Query></DataSet></DataSets><ReportParameters>" +
+                "<ReportParameter Name=\"A\"><ValidValues><DataSetReference><DataSetName>As</DataSetName></DataSetReference></ValidValues></ReportParameter>" +
+                "<ReportParameter Name=\"B\">" + validValuesOfB + "</ReportParameter></ReportParameters></Report>"));
+            var task = new List<ReportParameter> { new ReportParameter("A", ReportParameterDomain.DataSource), new ReportParameter("B", ReportParameterDomain.DataSource) };
+            return QuaveRen.Server.Runner.Executing.DDR.ReportExtension.ShouldOptimizeSelectAll(definition.Report.ReportParameters.Cast<RdlParameter>().First(), task, definition.Report);
+        }
+
+        [Fact]
+        public void SelectAllIsNotOptimizedWhenAReferencedParameterDoesNotQualify()
+        {
+            Assert.False(OptimizesSelectAll("q", "<ValidValues><DataSetReference><DataSetName>Bs</DataSetName></DataSetReference></ValidValues>"));
+            Assert.False(OptimizesSelectAll("B", ""));
         }
     }
 }
