@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using QuaveRen.Server;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Errors;
@@ -161,6 +163,26 @@ namespace QuaveRen.Tests.ReportServices
             Assert.Equal(TimeSpan.FromMinutes(9), low.SlidingExpiration);
             var contract = new Ctl.Policy { Id = Guid.NewGuid(), CachePolicy = low }.ToContract(ReportType.SectionReport);
             Assert.Equal(Server.Storage.CacheItemPriority.Low, contract.CachePolicy.Priority);
+        }
+
+        [Fact]
+        public void AHistoryEntryWithoutAJournalEntryIsListed()
+        {
+            var item = Ctl.ConvertPolicy.ToHistoryItem(new Ctl.PolicyHistoryEntry { PolicyId = Guid.NewGuid(), PolicyName = "nightly" });
+
+            Assert.Equal("nightly", item.ScheduleName);
+            Assert.Null(item.DocumentLink);
+        }
+
+        [Fact]
+        public void ATemplateDescriptionReachesTheClientWithItsScheduleCount()
+        {
+            var serializer = new DataContractSerializer(typeof(SharedPolicyTemplateDescription));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new SharedPolicyTemplateDescription { Name = "Nightly", ScheduleCount = 3 });
+            stream.Position = 0;
+
+            Assert.Equal(3, ((SharedPolicyTemplateDescription)serializer.ReadObject(stream)).ScheduleCount);
         }
     }
 }
