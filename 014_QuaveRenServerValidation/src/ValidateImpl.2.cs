@@ -269,15 +269,19 @@ namespace QuaveRen.Server.Validation
 							return ValidationResult.FatalError(SR.AssemblyNotFound);
 
 						// The assembly content stream is passed to the validator as a resource.
-						resourceValidator = CreateValidator(resourceType, stream);
+						using (stream)
+						{
+							resourceValidator = CreateValidator(resourceType, stream);
+							using (var reportStream = new MemoryStream(resource))
+								return resourceValidator.Validate(reportStream);
+						}
 					}
-					break;
 				default:
 					throw new NotSupportedException("Not supported resource type.");
 			}
 
-			// Shared by the three branches that break out of the switch; the semantic branch has
-			// already returned.
+			// Shared by the two branches that break out of the switch; the semantic and code-based
+			// branches have already returned.
 			using (var stream = new MemoryStream(resource))
 				validationResult = resourceValidator.Validate(stream);
 			return validationResult;
