@@ -15,7 +15,7 @@ namespace QuaveRen.Server.ReportControls.Servicing
     /// The Report Service Proxy. This class serves as a mediator between the ReportService interface and a Proxy file.
     /// </summary>
     [ServiceBehavior(Namespace = "http://schemas.datadynamics.com/quaverenserver",
-        IncludeExceptionDetailInFaults = true)]
+        IncludeExceptionDetailInFaults = false)]
     public class ReportServiceProxy : ServiceProxyBase, IReportService
     {
         #region IReportService
