@@ -70,6 +70,8 @@ namespace QuaveRen.Tests.Storage
             Assert.True(report.Value.IsParametrized);
             var theme = _admin.Upload<Theme>(Files.Of(Files.Theme), new UploadOptions { Name = "Blue" });
             Assert.Equal("#4F81BD", theme.Value.Accent1);
+            var copy = _admin.Upload<Theme>(Files.Of(Files.Theme), new UploadOptions { Name = "Blue", OverwriteBehavior = OverwriteBehavior.CreateNew });
+            Assert.Equal(new[] { "Blue", "Blue (1)" }, new[] { _admin.Session.Get<Theme>(theme.Id).Value.Name, copy.Value.Name });
             _admin.RestClient.Put("themes/default", new { id = theme.Id.ToString() });
             Assert.True(_admin.Session.Get<Theme>(theme.Id).Value.IsDefault);
             var style = _admin.Upload<ReportStyle>(Files.Of(Files.Style), new UploadOptions { Name = "Plain" });
@@ -130,8 +132,10 @@ namespace QuaveRen.Tests.Storage
             var names = ((JArray)_admin.RestClient.Json("GET", "tags", null)).Select(t => t["Value"].Value<string>("Name")).ToArray();
             Assert.Equal(new[] { "Finance", "Finance (1)" }, names);
             Assert.Equal(2, _admin.RestClient.Json("GET", "tags/count", null).Value<int>("value"));
+            Assert.Equal(2, ((JArray)_admin.RestClient.Json("GET", "tags?personalQuery=true", null)).Count);
 
             _admin.RestClient.Post("tags/assign", new { collection = "reports", id = report.Id.ToString(), tags = new[] { finance } });
+            _admin.RestClient.Post("tags/assign", new { collection = "reports", ids = new[] { report.Id.ToString(), "0123456789abcdef01234567" }, tags = new[] { finance } });
             Assert.Equal(new[] { finance }, _admin.Session.Get<Report>(report.Id).Value.Tags.Select(t => t.ToString()).ToArray());
 
             Assert.True(_admin.RestClient.Json("DELETE", "tags/" + finance, null).Value<bool>());

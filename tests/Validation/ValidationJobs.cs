@@ -284,6 +284,7 @@ namespace QuaveRen.Tests.Validation
 
             Assert.True(ValidateImpl.ValidateModel(Utf8("<SemanticModel"), () => null).HasFatalErrors);
             Assert.Throws<ValidationException>(() => DescribeImpl.DescribeDataModel(Utf8("<SemanticModel xmlns=\"http://www.vendor.example/schemas/2008/9/semanticmodeling\"")));
+            Assert.Throws<ValidationException>(() => DescribeImpl.DescribeDataModel(Utf8("<SemanticModel xmlns=\"http://www.vendor.example/schemas/2008/9/semanticmodeling\" />")));
         }
 
         [Fact]
