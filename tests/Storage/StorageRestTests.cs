@@ -98,6 +98,10 @@ namespace QuaveRen.Tests.Storage
             _admin.Session.GetCollection<ReportStyle>().Remove(style.Id);
             Assert.Empty(reports.Scan());
             Assert.Null(_admin.Session.Get<ReportStyle>(style.Id));
+
+            var link = "<Action><Drillthrough><ReportName>Self</ReportName></Drillthrough></Action>";
+            var self = Files.Report.Replace("<ReportItems />", "<ReportItems><Textbox Name=\"a\">" + link + "<Value>a</Value></Textbox><Textbox Name=\"b\">" + link + "<Value>b</Value></Textbox></ReportItems>");
+            Assert.Equal("Self", _admin.Upload<Report>(Files.Of(self), new UploadOptions { Name = "Self" }).Value.Name);
         }
 
         /// <summary>A document's permissions: read them, share it with a role, replace them.</summary>
