@@ -126,7 +126,7 @@ namespace QuaveRen.Server.Management.Controls.Connection
                     // selects SSPI, so "integrated security=false" still parses as Windows
                     // authentication.
                     case Settings.IntegratedSecurity:
-                        values.Add(CustomId.Auth, AuthSchema.Sspi);
+                        values[CustomId.Auth] = AuthSchema.Sspi;
                         break;
                     case Settings.UserId:
                         // The indexer is used instead of Add so that user id and password can both
