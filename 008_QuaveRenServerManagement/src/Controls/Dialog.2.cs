@@ -176,7 +176,7 @@ namespace QuaveRen.Server.Management.Controls
 
             foreach (var button in _buttons.Where(x => x.Visible))
             {
-                sb.AppendFormat("{{text: '{0}', click: function() {{ {1} }}, id: '{2}' }},", button.Name, button.Handler, button.CustomId);
+                sb.AppendFormat("{{text: '{0}', click: function() {{ {1} }}, id: '{2}' }},", System.Web.HttpUtility.JavaScriptStringEncode(button.Name), button.Handler, button.CustomId);
             }
 
             if (sb.Length > 0)
