@@ -54,8 +54,9 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 
 		public void RemoveAt(int index)
 		{
-			// The index refers to the role's stored list, not to the name-sorted Items.
-			_role.HiddenFields.RemoveAt(index);
+			// The index refers to the name-sorted Items; its item is removed from the role's stored list.
+			var item = (FieldFolderItem)Items[index];
+			_role.HiddenFields.RemoveAt(_role.HiddenFields.Cast<FieldFolderItem>().ToList().IndexOf(item));
         }
 
         private class FieldTemplate : IFieldTemplate
