@@ -1344,10 +1344,10 @@ namespace QuaveRen.Server.Management.Controls
                 var now = DateTime.Now;
                 var date = ModelDraftDescription.Modified;
                 // The date part is shown only when the draft is from an earlier calendar day.
-                // Example: draft saved at 23:00, now 01:00 the next day gives 0 whole days + 1 =
-                // 1, so date and time are shown. A draft from earlier today gives 0, so only the
-                // time is shown.
-                var dayDifference = (now - date).Days + now.Day - date.Day;
+                // Example: draft saved at 23:00, now 01:00 the next day gives 1 calendar day, also
+                // across a month boundary, so date and time are shown. A draft from earlier today
+                // gives 0, so only the time is shown.
+                var dayDifference = (now.Date - date.Date).Days;
                 if (dayDifference > 0)
                 {
                     // Seven or more whole days old shows only the long date.
