@@ -267,7 +267,7 @@ namespace QuaveRen.Server.Management.Data
             if (dbExists)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(dbpath));
-                using (var file = File.OpenWrite(dbpath))
+                using (var file = File.Create(dbpath))
                 {
                     data.Seek(0, SeekOrigin.Begin); // Calculate md5 has moved position
 
