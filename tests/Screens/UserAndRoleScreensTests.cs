@@ -64,6 +64,10 @@ namespace QuaveRen.Tests.Screens
             page.PostBack(">carol</span>", "Update", new Dictionary<string, string> { { "_activityCheckbox", "on" }, { "_emailEditor", "carol@sales.test" }, { "_descriptionEditor", "Sales lead" } });
             Assert.Contains(">carol@sales.test</span>", page.Page.Body);
             Assert.Equal("carol@sales.test", StoredUser("carol").Email);
+            // An Update whose description the row's validator refuses saves nothing, also when no client validation ran.
+            page.PostBack(">carol</span>", "Edit");
+            page.PostBack(">carol</span>", "Update", new Dictionary<string, string> { { "_activityCheckbox", "on" }, { "_emailEditor", "carol@team.test" }, { "_descriptionEditor", "Sales > lead" } });
+            Assert.Equal("carol@sales.test", StoredUser("carol").Email);
 
             // The roles dialog: its editor lists the roles with a box for the user's membership.
             var editor = page.Instance("CollectionEditor");
