@@ -145,6 +145,8 @@ namespace QuaveRen.Tests.Models
                 var connection = (string)page.Callback(maria, "BuildAndTest", new { server = "127.0.0.1", database = "quaveren", user = "quaveren", pwd = "quaveren", rest = "port=33069;" })["connection"];
                 Assert.StartsWith("provider=MYSQL;", connection);
                 Assert.Contains("quaveren.mt_order", (string)page.Callback(page.Instance("NewModelWizard"), "Populate", new { connection })["tables"]);
+                // A string that names the user before integrated security is split into the panel's values.
+                Assert.True(page.Callback(page.Instance("ConnectionStringDialog"), "Parse", new { connection = "provider=SQLCLIENT;user id=u1;integrated security=SSPI;", commandTimeout = "" }).Succeeded);
 
                 var name = Unique("mt-wizard");
                 var status = Generate(page, name, connection, "quaveren.mt_customer,quaveren.mt_order");

@@ -96,6 +96,15 @@ namespace QuaveRen.Tests.Models
         }
 
         [Fact]
+        public void TheFormatOfAnAttributeWithoutAFixedFormatCanBeEdited()
+        {
+            var attribute = new QuaveRen.DataModel.SemanticModeling.Definition.Attribute { DataType = DataType.Number };
+            var html = new Server.Management.Controls.ModelEditorImpl.AttributeFormatProvider("Format", System.Globalization.CultureInfo.InvariantCulture).RenderValue("", attribute);
+            Assert.Contains("<select name=\"Format\"", html);
+            Assert.DoesNotContain("disabled", html);
+        }
+
+        [Fact]
         public void ASavedModelNamesAliasedEnumValuesAsTheFileFormatDoes()
         {
             SemanticModel model;
