@@ -84,8 +84,8 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
 										ON tc.constraint_catalog = kcu.constraint_catalog AND tc.constraint_schema = kcu.constraint_schema AND tc.constraint_name = kcu.constraint_name
 										LEFT JOIN information_schema.referential_constraints rc 
 										ON tc.constraint_catalog = rc.constraint_catalog AND tc.constraint_schema = rc.constraint_schema AND tc.constraint_name = rc.constraint_name
-										LEFT JOIN information_schema.constraint_column_usage ccu
-										ON rc.unique_constraint_catalog = ccu.constraint_catalog AND rc.unique_constraint_schema = ccu.constraint_schema AND rc.unique_constraint_name = ccu.constraint_name
+										LEFT JOIN information_schema.key_column_usage ccu
+										ON rc.unique_constraint_catalog = ccu.constraint_catalog AND rc.unique_constraint_schema = ccu.constraint_schema AND rc.unique_constraint_name = ccu.constraint_name AND ccu.ordinal_position = kcu.position_in_unique_constraint
 										WHERE LOWER(tc.constraint_type) = 'foreign key'";
             /// <summary>
             /// Restrictions apply to the referenced table, so a table filter returns the keys that
@@ -242,17 +242,18 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
                            let isPrimaryKey = record.GetBoolean(IndexInfo.IsPrimaryKey)
                            let isUnique = record.GetBoolean(IndexInfo.IsUnique)
                            let columnName = record.GetString(IndexInfo.ColumnName)
-                           select new { name = indexName, isPrimaryKey, isUnique, columnName };
+                           let schemaName = record.GetString("SchemaName")
+                           select new { schemaName, name = indexName, isPrimaryKey, isUnique, columnName };
                 // An index spanning several columns yields one row per column; all rows of one
                 // index share the primary and unique flags, so the first row's values stand for
                 // the group.
                 var indexed = (from row in rows
-                               group row by row.name into g
+                               group row by new { row.schemaName, row.name } into g
                                let first = g.First()
                                select new { g, first });
 
                 return indexed
-                            .Select(c => (SchemaItem)new Index("", c.g.Key, c.first.isPrimaryKey, c.first.isUnique, c.g.Select(y => new IndexedColumn(y.columnName))))
+                            .Select(c => (SchemaItem)new Index("", c.g.Key.name, c.first.isPrimaryKey, c.first.isUnique, c.g.Select(y => new IndexedColumn(y.columnName))))
                             .ToList()
                             .AsReadOnly();
             }

@@ -221,7 +221,7 @@ namespace QuaveRen.Server.Controller.Scheduling
             // list contributes MaxValue in place of its items.
             return Enumerable.Concat(
                 rules != null
-                    ? rules.Where(x => IsActive(origin, x)).Select((x, index) => GetNextOccurrence(origin, index + offset, x))
+                    ? rules.Select((x, index) => new { Rule = x, Index = index }).Where(y => IsActive(origin, y.Rule)).Select(y => GetNextOccurrence(origin, y.Index + offset, y.Rule))
                     : new[] { DateTime.MaxValue },
                 dates != null ? dates.Where(x => x > origin) : new[] { DateTime.MaxValue }).Min();
         }
@@ -378,10 +378,10 @@ namespace QuaveRen.Server.Controller.Scheduling
                 var occurrence = rule > 0 ? rule - 1 : occurrences.Count + rule;
                 indexes[i] = occurrence % occurrences.Count;
             }
+            // Each call sees the ticks of one group only, so the counter kept in the state object
+            // is reset and Skip leaves out no hits.
+            state.Occurrence = 0;
             var index = state.Occurrence;
-            // The counter lives on the shared state object, so it grows with each group evaluated
-            // and is saved with the state.
-            ++state.Occurrence;
             return indexes.Where(x => x >= 0).OrderBy(x => x).Skip(index).Select(index1 => occurrences[index1]);
         }
         /// <summary>
@@ -606,11 +606,11 @@ namespace QuaveRen.Server.Controller.Scheduling
             switch (rule.Frequency)
             {
                 case Frequency.Secondly:
-                    return TimeSpan.FromSeconds((currentSpan.Seconds / interval) * interval);
+                    return TimeSpan.FromSeconds(((long)currentSpan.TotalSeconds / interval) * interval);
                 case Frequency.Minutely:
-                    return TimeSpan.FromMinutes((currentSpan.Minutes / interval) * interval);
+                    return TimeSpan.FromMinutes(((long)currentSpan.TotalMinutes / interval) * interval);
                 case Frequency.Hourly:
-                    return TimeSpan.FromHours((currentSpan.Hours / interval) * interval);
+                    return TimeSpan.FromHours(((long)currentSpan.TotalHours / interval) * interval);
                 case Frequency.Weekly:
                     return TimeSpan.FromDays(currentSpan.Days / (7 * interval) * 7 * interval);
                 case Frequency.Daily:

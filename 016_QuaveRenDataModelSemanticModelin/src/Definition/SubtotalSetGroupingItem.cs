@@ -49,6 +49,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
             set
             {
                 _grouping = value;
+                _resolveGrouping = false;
                 if (_grouping != null)
                     _groupingName = _grouping.Name;
             }
@@ -81,7 +82,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
                 var semanticQuery = this.SemanticQuery;
                 if (semanticQuery != null)
                     _grouping = semanticQuery.FindGrouping(_groupingName);
-                if (_grouping == null)
+                if (semanticQuery == null || _grouping == null)
                 {
                     DiagContext.SemanticModeling.TraceWarning("Unable to resolve item: {0}.", _groupingName);
                 }

@@ -598,12 +598,16 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 
         /// <summary>
         /// Collects, transitively, the report parameters named by the dataset's query parameters.
-        /// It pairs them by the query parameter's own name, not by the name captured in the
-        /// expression. A parameter whose name equals the one being expanded is skipped.
+        /// It pairs them by the name captured in the expression, not by the query parameter's own
+        /// name. A parameter whose name equals the one being expanded is skipped.
         /// </summary>
         private static IEnumerable<ReportParameter> GetRelatedParameters(ReportParameter parameter, Report report)
         {
             var parameters = new List<ReportParameter>();
+            if (parameter.ValidValues == null || parameter.ValidValues.DataSetReference == null)
+            {
+                return parameters;
+            }
 
             DataSet dataSetRelatedToSelectAll =
                 report.DataSets.Cast<DataSet>().
@@ -618,11 +622,18 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 dataSetRelatedToSelectAll.Query.QueryParameters.Cast<QueryParameter>().
                     Where(p => Regex.Match(p.Value.Expression, RegexParameterPattern).Success);
 
-            foreach (QueryParameter queryParameter in queryParameters.Where(qp => qp.Name != parameter.Name))
+            foreach (QueryParameter queryParameter in queryParameters)
             {
+                Match match = Regex.Match(queryParameter.Value.Expression, RegexParameterPattern);
+                string referencedName = match.Groups["name"].Success ? match.Groups["name"].Value : match.Groups["name2"].Value;
+                if (referencedName == parameter.Name)
+                {
+                    continue;
+                }
+
                 ReportParameter relatedParameter =
                     report.ReportParameters.Cast<GrapeCity.QuaveRen.PageReportModel.ReportParameter>().
-                        FirstOrDefault(p => p.Name == queryParameter.Name);
+                        FirstOrDefault(p => p.Name == referencedName);
 
                 if (relatedParameter != null)
                 {

@@ -15,7 +15,7 @@ namespace QuaveRen.Server.ReportControls.Servicing
     /// The Report Service Proxy. This class serves as a mediator between the ReportService interface and a Proxy file.
     /// </summary>
     [ServiceBehavior(Namespace = "http://schemas.datadynamics.com/quaverenserver",
-        IncludeExceptionDetailInFaults = true)]
+        IncludeExceptionDetailInFaults = false)]
     public class ReportServiceProxy : ServiceProxyBase, IReportService
     {
         #region IReportService
@@ -137,7 +137,7 @@ namespace QuaveRen.Server.ReportControls.Servicing
         public Result SendReportEmail(string token, ReportDescription description, RenderOptions options,
             EMailDistribution distribution)
         {
-            return Call((client, s) => client.SendReportEmail(token, description, options, distribution));
+            return Call((client, s) => client.SendReportEmail(ChooseSecurityToken(token, s), description, options, distribution));
         }
 
         public UserCapabilitiesResult GetUserCapabilities(string token)
