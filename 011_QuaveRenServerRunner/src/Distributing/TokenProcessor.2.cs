@@ -159,8 +159,8 @@ namespace QuaveRen.Server.Runner.Distributing
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                // Parameters are matched only outside a token, and at the exact position after
-                // "?"; with no match "?" falls through as ordinary text.
+                // Parameters are matched outside braces, and at the exact position after "?"; a
+                // pending "&" token is written first. With no match "?" falls through as ordinary text.
                 if (c == ParameterTokenPreffix && !Is(State.Verbose))
                 {
                     // find parameters in text

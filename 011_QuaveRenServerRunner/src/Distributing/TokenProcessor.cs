@@ -150,8 +150,8 @@ namespace QuaveRen.Server.Runner.Distributing
 
                 if (symbol == ParameterTokenPreffix && !Is(State.Verbose))
                 {
-                    // Parameters are matched only outside tokens, case-sensitively, right after
-                    // the "?".
+                    // Parameters are matched outside braces, case-sensitively, right after the "?";
+                    // a pending "&" token is written first.
                     var param = parameters.FirstOrDefault(p => i + 1 + p.Name.Length <= text.Length && text.IndexOf(p.Name, (i + 1), p.Name.Length, StringComparison.InvariantCulture) == i + 1);
                     if (param != null)
                     {
