@@ -218,15 +218,15 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 			var hashCode = 0;
 			foreach ( var item in _attributes )
 			{
-				hashCode ^= item.Key.GetHashCode();
+				hashCode ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(item.Key);
 				if ( item.Value != null )
-					hashCode ^= item.Value.GetHashCode();
+					hashCode ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(item.Value);
 			}
 
 			foreach ( var group in _groups )
 			{
 				if ( group != null )
-					hashCode ^= group.GetHashCode();
+					hashCode ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(group);
 			}
 
 			return hashCode;
