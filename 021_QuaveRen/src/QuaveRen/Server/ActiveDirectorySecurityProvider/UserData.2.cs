@@ -199,14 +199,14 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             foreach (var pair in _attributes)
             {
                 // XOR is order-independent, so groups in another order still hash the same.
-                result ^= pair.Key.GetHashCode();
+                result ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(pair.Key);
                 if (pair.Value != null)
-                    result ^= pair.Value.GetHashCode();
+                    result ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(pair.Value);
             }
             foreach (var s in _groups)
             {
                 if (s != null)
-                    result ^= s.GetHashCode();
+                    result ^= StringComparer.InvariantCultureIgnoreCase.GetHashCode(s);
             }
             return result;
         }
