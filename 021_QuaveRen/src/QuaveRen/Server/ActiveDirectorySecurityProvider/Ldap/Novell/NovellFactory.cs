@@ -38,6 +38,16 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap.Novell
         GC.SuppressFinalize(this);
         try
         {
+          // Mono's reader thread ends the process (an unhandled ObjectDisposedException) when a bound
+          // connection's stream is closed between two replies. Disconnect stops that thread before it
+          // closes an anonymous connection's stream, so the user's bind is dropped first.
+          _connection.Bind(null, null);
+        }
+        catch (Exception)
+        {
+        }
+        try
+        {
           _connection.Disconnect();
         }
         catch (Exception)
