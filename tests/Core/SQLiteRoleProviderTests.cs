@@ -23,7 +23,7 @@ namespace QuaveRen.Tests.Core
             using (var command = connection.CreateCommand())
             {
                 connection.Open();
-                command.CommandText = File.ReadAllText(Path.Combine(CoreTestHelpers.RepositoryRoot(), "012_QuaveRenServer", "src", "SQLiteSecurity", "Schema.sql"));
+                command.CommandText = File.ReadAllText(Path.Combine(CoreTestHelpers.RepositoryRoot(), "QuaveRen.Server", "SQLiteSecurity", "Schema.sql"));
                 command.ExecuteNonQuery();
             }
 
