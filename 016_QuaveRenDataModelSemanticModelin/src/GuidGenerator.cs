@@ -96,8 +96,7 @@ namespace QuaveRen.DataModel.SemanticModeling
         /// <returns>An artificial dummy GUID.</returns>
         internal override Guid NewGuid()
         {
-            Guid guid = new Guid(lastOrdinal++, 2989, 0xffff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff);
-            return guid;
+            return new Guid(lastOrdinal++, 2989, 0xffff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff);
         }
     }
 }

@@ -153,22 +153,22 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
                 }
             }
 
-            foreach(var tableInfino in tables)
+            foreach(var tableInfo in tables)
             {
                 // retrieve the columns
                 var columns = getColumns
-                    ? GetColumnSchema(connection, tableInfino.TableSchema, tableInfino.TableName, tableInfino.TableType == TableType.Table)
+                    ? GetColumnSchema(connection, tableInfo.TableSchema, tableInfo.TableName, tableInfo.TableType == TableType.Table)
                     : new Column[0];
 
                 // create tabel/view
-                switch (tableInfino.TableType)
+                switch (tableInfo.TableType)
                 {
                     // Only tables and views are kept. System tables and system views are left out.
                     case TableType.Table:
-                        result.Add(new SemanticModeling.RelationalModel.Definition.Table(tableInfino.TableSchema, tableInfino.TableName, columns));
+                        result.Add(new SemanticModeling.RelationalModel.Definition.Table(tableInfo.TableSchema, tableInfo.TableName, columns));
                         break;
                     case TableType.View:
-                        result.Add(new View(tableInfino.TableSchema, tableInfino.TableName, columns));
+                        result.Add(new View(tableInfo.TableSchema, tableInfo.TableName, columns));
                         break;
                 }
             }

@@ -35,10 +35,10 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
             {
                 // DateTime values, boxed or nullable, are rounded to SQL Server datetime precision
                 // before being stored; everything else passes through unchanged.
-                var value1 = value as DateTime?;
-                if (value1 != null)
+                var dateTime = value as DateTime?;
+                if (dateTime != null)
                 {
-                    var val = value1.Value;
+                    var val = dateTime.Value;
                     val = val.MsSqlRound();
                     _parameter.Value = val;
                     return;
