@@ -237,7 +237,7 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
             var indexes = connection.GetSchema(Index.CollectionName, restrictions).Rows
                 .Cast<DataRow>()
                 .ToDictionary(
-                    row => createKey((object)row[Index.Catalog], row[Index.Schema], row[Index.Name], row[Index.TableName]));
+                    row => createKey(row[Index.Catalog], row[Index.Schema], row[Index.Name], row[Index.TableName]));
 
             // INDEX_CATALOG, INDEX_SCHEMA, INDEX_NAME, TABLE_NAME, COLUMN_NAME, ORDINAL_POSITION, SORT_ORDER
             var indexesCols = GetIndexColumns(connection, restrictions).Rows;
@@ -246,7 +246,7 @@ namespace QuaveRen.DataModel.DataProviders.MySQL
             var indexesInfo = new List<IndexConstraintInfo>();
             foreach (DataRow row in indexesCols)
             {
-                string key = createKey((object)row[IndexColumn.Catalog], row[IndexColumn.Schema], row[IndexColumn.Name], row[IndexColumn.TableName]);
+                string key = createKey(row[IndexColumn.Catalog], row[IndexColumn.Schema], row[IndexColumn.Name], row[IndexColumn.TableName]);
 
                 DataRow indexRow;
                 // Index columns with no matching index row are skipped.

@@ -138,7 +138,7 @@ namespace Custom
 
             // WiX ignores sel value in Wix.ComboCbox element for PopulateComboXXX standard controls
             // so we reset the valuse before populating
-            if ((string)session[property] == "Unspecified")
+            if (session[property] == "Unspecified")
             {
                 session[property] = null;
             }
@@ -247,7 +247,7 @@ namespace Custom
         {
             var propertyNames = data.Split(';');
             var verificationOption = propertyNames[0];
-            var server = (string)session[propertyNames[1]];
+            var server = session[propertyNames[1]];
             var endpointProperty = propertyNames[2];
 
             if (string.IsNullOrEmpty(server))
@@ -315,7 +315,7 @@ namespace Custom
                 }
             }
 
-            var endpointAsString = session[endpointProperty] as string;
+            var endpointAsString = session[endpointProperty];
             try
             {
                 PrepareConfigurationServiceClient(endpointAsString);
@@ -380,7 +380,7 @@ namespace Custom
         private static void DoInitializeAgentEndpoints(Session session, string data)
         {
             var propertyNames = data.Split(';');
-            var serverEndpoint = (string)session[propertyNames[0]];
+            var serverEndpoint = session[propertyNames[0]];
             var storageEndpointProperty = propertyNames[1];
             var agentEndpointProperty = propertyNames[2];
             var diagnosticEndpointProperty = propertyNames[3];
@@ -415,7 +415,7 @@ namespace Custom
         private static void DoRegisterAgent(Session session, string data)
         {
             var propertyNames = data.Split(';');
-            var serverEndpoint = (string)session[propertyNames[0]];
+            var serverEndpoint = session[propertyNames[0]];
             var agentIdProperty = propertyNames[1];
 
             if (string.IsNullOrEmpty(serverEndpoint))
@@ -459,8 +459,8 @@ namespace Custom
         private static void DoUnregisterAgent(Session session, string data)
         {
             var propertyNames = data.Split(';');
-            var serverEndpoint = (string)session[propertyNames[0]];
-            var agentId = (string)session[propertyNames[1]];
+            var serverEndpoint = session[propertyNames[0]];
+            var agentId = session[propertyNames[1]];
 
             if (string.IsNullOrEmpty(agentId))
             {
