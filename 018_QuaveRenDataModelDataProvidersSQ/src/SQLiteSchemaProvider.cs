@@ -187,7 +187,7 @@ namespace QuaveRen.DataModel.DataProviders.SQLite
 		{
 			try
 			{
-				// HACK! QA VS-24391 - System.Data.SQLite does not return Columns from the GetSchema("Columns") method and there seems
+				// System.Data.SQLite does not return Columns from the GetSchema("Columns") method and there seems
 				//	to be no way around this. Direct SQL needs to be used instead.
 				using (var command = connection.CreateCommand())
 				{
