@@ -77,9 +77,9 @@ namespace QuaveRen.DataModel.RelationalProvider
             {
                 var relation = role.Binding is RelationBinding ? view.Relations.Find(role.Binding.Name) : null;
                 // The binding names the end the role leads to; the entity sits at the other end.
-                var own = relation == null ? null
+                var ownTable = relation == null ? null
                     : ((RelationBinding)role.Binding).RelationEnd == RelationEnd.Source ? relation.DestinationTable : relation.SourceTable;
-                if (relation == null || (table != null && own != table))
+                if (relation == null || (table != null && ownTable != table))
                 {
                     Add(Error.StandardErrorCode.UnresolvedRoleBinding, ErrorMessages.UnresolvedRoleBinding, Describe(entity.Name + "." + role.Name, role.Binding));
                 }
