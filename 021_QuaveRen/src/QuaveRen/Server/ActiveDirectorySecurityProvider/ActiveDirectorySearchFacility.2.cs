@@ -147,9 +147,9 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             // Group DNs must be unique ignoring case, otherwise ToDictionary throws.
             var groupByDn = groups.ToDictionary(x => x.Dn, x => x, StringComparer.InvariantCultureIgnoreCase);
 
-            foreach (var dn in GetGroupsByDn(groupByDn, user.MemberOf))
+            foreach (var group in GetGroupsByDn(groupByDn, user.MemberOf))
             {
-                yield return dn;
+                yield return group;
             }
 
             if (user.PrimaryGroupSid != null)
@@ -161,9 +161,9 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             {
                 yield return defaultGroup;
 
-                foreach (var mdn in GetGroupsByDn(groupByDn, defaultGroup.MemberOf))
+                foreach (var parentGroup in GetGroupsByDn(groupByDn, defaultGroup.MemberOf))
                 {
-                    yield return mdn;
+                    yield return parentGroup;
                 }
             }
         }
