@@ -48,15 +48,15 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap
       return response;
     }
 
-    private static SearchResponse ConvertToResponse(LdapSearchResults lsc)
+    private static SearchResponse ConvertToResponse(LdapSearchResults searchResults)
     {
       var list = new List<SearchResultEntry>();
-      while (lsc.hasMore())
+      while (searchResults.hasMore())
       {
         LdapEntry item;
         try
         {
-          item = lsc.next();
+          item = searchResults.next();
         }
         catch (Exception e)
         {

@@ -93,10 +93,10 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap
       }
       try
       {
-        var conection = _factory.Create();
-        conection.Connect(Host, Port);
-        conection.Bind(username, password);
-        return conection;
+        var connection = _factory.Create();
+        connection.Connect(Host, Port);
+        connection.Bind(username, password);
+        return connection;
       }
       catch (Exception ex)
       {
