@@ -446,14 +446,14 @@ namespace Custom
 		{
       // The agent configuration sits one level below the install root and web.config sits two
       // levels below. Both prefixes end up pointing at the same DataProviders folder.
-      var upperRead = isAgent ? "..\\" : "..\\..\\";
+      var rootPathPrefix = isAgent ? "..\\" : "..\\..\\";
 
 			var arsElement = config.Root.Elements("quaveRen.server").FirstOrDefault();
 			if (arsElement == null)
 			{
 				config.Root.Add(
 								XElement.Parse(
-											   string.Format(ArsSection, upperRead
+											   string.Format(ArsSection, rootPathPrefix
 											   )));
 				return;
 			}
@@ -463,7 +463,7 @@ namespace Custom
 			{
 				arsElement.Add(
 							   XElement.Parse(
-											  string.Format(ArsDataModelSection, upperRead
+											  string.Format(ArsDataModelSection, rootPathPrefix
 											  )));
 				return;
 			}
@@ -473,7 +473,7 @@ namespace Custom
 			{
 				arsDmElement.Add(
 								   XElement.Parse(
-												  string.Format(ArsDataProvidersSection, upperRead
+												  string.Format(ArsDataProvidersSection, rootPathPrefix
 												  )));
 			}
 
