@@ -134,8 +134,8 @@ namespace QuaveRen.DataModel.SemanticModeling.Serialization
 			// A null Node writes no node element; reading that back leaves Node unset.
 			if (expression.Node != null)
 			{
-				var allNodeSurrogate = SerializationManager.GetSurrogate(expression.Node.GetType());
-				allNodeSurrogate.Write(expression.Node, writer);
+				var nodeSurrogate = SerializationManager.GetSurrogate(expression.Node.GetType());
+				nodeSurrogate.Write(expression.Node, writer);
 			}
 			Surrogate<SemanticModel> customPropertySurrogate = SerializationManager.GetSurrogate(expression.CustomProperties.GetType());
 			customPropertySurrogate.Write(expression.CustomProperties, writer);
