@@ -196,15 +196,13 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
 
 			// Every other property is copied unchanged. Only the type, size and provider type can
 			// differ from the input column.
-			var updatedColumn = new Column(column.Name, dataType, size, column.IsNullable, column.IsAutoIncrement, column.IsLong)
+			return new Column(column.Name, dataType, size, column.IsNullable, column.IsAutoIncrement, column.IsLong)
 			{
 				IsReadOnly = column.IsReadOnly,
 				NumericPrecision = column.NumericPrecision,
 				NumericScale = column.NumericScale,
 				ProviderType = providerType,
 			};
-
-			return updatedColumn;
 		}
 
 		/// <summary>
@@ -848,11 +846,9 @@ namespace QuaveRen.DataModel.DataProviders.MSSQL
 				// and only when the reported size exceeds the cap. For example, nvarchar with
 				// 2147483647 gives "max", while nchar with 5000 gives "4000" because nchar is not
 				// a large type.
-				var result = mapping.IsLargeType && desiredSize > mapping.MaxSize && mapping.MaxSize.HasValue
+				return mapping.IsLargeType && desiredSize > mapping.MaxSize && mapping.MaxSize.HasValue
 					? "max"
 					: $"{Math.Min(mapping.MaxSize.Value, desiredSize)}";
-
-				return result;
 			}
 
 			/// <summary>

@@ -541,7 +541,7 @@ namespace Custom
 		{
 			// Lets anonymous (?) and all (*) users reach the password recovery pages, and
 			// allowOverride=false prevents nested configuration files from changing this.
-			var element = XElement.Parse(string.Format(@"
+			return XElement.Parse(string.Format(@"
 				<location path=""{0}"" allowOverride=""false"">
 					<system.web>
 						<authorization>
@@ -549,8 +549,6 @@ namespace Custom
 						</authorization>
 					</system.web>
 				</location>", path));
-
-			return element;
 		}
 
     private static readonly XElement JsonEndpointElement = XElement.Parse(@"

@@ -130,7 +130,7 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 		{
 			// A shallow copy: the referenced objects, pending flags and containing expression are
 			// shared with the original.
-			var cloned = new AttributeReferenceNode
+			return new AttributeReferenceNode
 				{
 					// reference to the same objects are used to prevent recursion.
 					_attribute = _attribute,
@@ -141,7 +141,6 @@ namespace QuaveRen.DataModel.SemanticModeling.Definition
 					_resolveCalculatedAttribute = _resolveCalculatedAttribute,
 					Expression = this.Expression
 				};
-			return cloned;
 		}
 
 		private void ResolveAttributeReference()

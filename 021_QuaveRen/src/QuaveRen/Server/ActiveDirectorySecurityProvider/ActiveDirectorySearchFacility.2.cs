@@ -130,9 +130,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 
             var memberof = GetMemberOf(entry);
 
-            var groupInfo = new GroupInfo(entry.DistinguishedName, name, memberof, sid);
-
-            return groupInfo;
+            return new GroupInfo(entry.DistinguishedName, name, memberof, sid);
         }
 
         /// <summary>
@@ -220,9 +218,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 
             // Takes the first domain entry that carries a SID; null when none does, which later
             // disables primary group resolution.
-            var domainSid = response.Entries.Select(GetSid).FirstOrDefault(x => x != null);
-
-            return domainSid;
+            return response.Entries.Select(GetSid).FirstOrDefault(x => x != null);
         }
 
         private static bool IsMemberChainRuleSearchSupported(LdapProvider provider)
@@ -303,9 +299,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             }
 
             // Yields null when the first value is not binary.
-            var value = sidAttr.Values[0] as byte[];
-
-            return value;
+            return sidAttr.Values[0] as byte[];
         }
 
         /// <summary>
