@@ -15,7 +15,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap
       {
         DiagContext.Instance.TraceVerbose("search/{0}?{1}::{2}", request.DistinguishedName, request.Filter, string.Join("; ", request.Attributes.ToArray()));
       }
-      var constrains = new LdapSearchConstraints
+      var constraints = new LdapSearchConstraints
                        {
                          ReferralFollowing = true,
                          Dereference = LdapSearchConstraints.DEREF_ALWAYS
@@ -26,7 +26,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap
                           request.Filter,
                           request.Attributes.ToArray(),
                           false,
-                          constrains));
+                          constraints));
       if (response == null || response.Entries.Count == 0)
       {
         DiagContext.Instance.TraceVerbose("Response is empty.");
