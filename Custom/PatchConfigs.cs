@@ -446,14 +446,14 @@ namespace Custom
 		{
       // The agent configuration sits one level below the install root and web.config sits two
       // levels below. Both prefixes end up pointing at the same DataProviders folder.
-      var upperRead = isAgent ? "..\\" : "..\\..\\";
+      var rootPathPrefix = isAgent ? "..\\" : "..\\..\\";
 
 			var arsElement = config.Root.Elements("quaveRen.server").FirstOrDefault();
 			if (arsElement == null)
 			{
 				config.Root.Add(
 								XElement.Parse(
-											   string.Format(ArsSection, upperRead
+											   string.Format(ArsSection, rootPathPrefix
 											   )));
 				return;
 			}
@@ -463,7 +463,7 @@ namespace Custom
 			{
 				arsElement.Add(
 							   XElement.Parse(
-											  string.Format(ArsDataModelSection, upperRead
+											  string.Format(ArsDataModelSection, rootPathPrefix
 											  )));
 				return;
 			}
@@ -473,7 +473,7 @@ namespace Custom
 			{
 				arsDmElement.Add(
 								   XElement.Parse(
-												  string.Format(ArsDataProvidersSection, upperRead
+												  string.Format(ArsDataProvidersSection, rootPathPrefix
 												  )));
 			}
 
@@ -541,7 +541,7 @@ namespace Custom
 		{
 			// Lets anonymous (?) and all (*) users reach the password recovery pages, and
 			// allowOverride=false prevents nested configuration files from changing this.
-			var element = XElement.Parse(string.Format(@"
+			return XElement.Parse(string.Format(@"
 				<location path=""{0}"" allowOverride=""false"">
 					<system.web>
 						<authorization>
@@ -549,8 +549,6 @@ namespace Custom
 						</authorization>
 					</system.web>
 				</location>", path));
-
-			return element;
 		}
 
     private static readonly XElement JsonEndpointElement = XElement.Parse(@"

@@ -130,9 +130,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 
             var memberof = GetMemberOf(entry);
 
-            var groupInfo = new GroupInfo(entry.DistinguishedName, name, memberof, sid);
-
-            return groupInfo;
+            return new GroupInfo(entry.DistinguishedName, name, memberof, sid);
         }
 
         /// <summary>
@@ -147,9 +145,9 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             // Group DNs must be unique ignoring case, otherwise ToDictionary throws.
             var groupByDn = groups.ToDictionary(x => x.Dn, x => x, StringComparer.InvariantCultureIgnoreCase);
 
-            foreach (var dn in GetGroupsByDn(groupByDn, user.MemberOf))
+            foreach (var group in GetGroupsByDn(groupByDn, user.MemberOf))
             {
-                yield return dn;
+                yield return group;
             }
 
             if (user.PrimaryGroupSid != null)
@@ -161,9 +159,9 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             {
                 yield return defaultGroup;
 
-                foreach (var mdn in GetGroupsByDn(groupByDn, defaultGroup.MemberOf))
+                foreach (var parentGroup in GetGroupsByDn(groupByDn, defaultGroup.MemberOf))
                 {
-                    yield return mdn;
+                    yield return parentGroup;
                 }
             }
         }
@@ -220,9 +218,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
 
             // Takes the first domain entry that carries a SID; null when none does, which later
             // disables primary group resolution.
-            var domainSid = response.Entries.Select(GetSid).FirstOrDefault(x => x != null);
-
-            return domainSid;
+            return response.Entries.Select(GetSid).FirstOrDefault(x => x != null);
         }
 
         private static bool IsMemberChainRuleSearchSupported(LdapProvider provider)
@@ -303,9 +299,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider
             }
 
             // Yields null when the first value is not binary.
-            var value = sidAttr.Values[0] as byte[];
-
-            return value;
+            return sidAttr.Values[0] as byte[];
         }
 
         /// <summary>
