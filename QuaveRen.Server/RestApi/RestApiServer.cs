@@ -23,7 +23,7 @@ namespace QuaveRen.Server.RestApi
 {
     /// <summary>
     /// The REST API of the server on HttpListener, at http://localhost:Port/: under "api/" the
-    /// store's document routes and the storage routes (013's RestImpl.RegisterAppExtensions); any
+    /// store's document routes and the storage routes (Storage.Rest.RestImpl.RegisterAppExtensions); any
     /// other path is a file of the site directory.
     /// </summary>
     public sealed class RestApiServer : IDisposable

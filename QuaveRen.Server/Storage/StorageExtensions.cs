@@ -5,7 +5,7 @@ using TeslaDb.Common;
 
 namespace QuaveRen.Server.Storage
 {
-    /// <summary>Clean-up of the values that refer to a resource being deleted (013 DeleteTriggers).</summary>
+    /// <summary>Clean-up of the values that refer to a resource being deleted (Storage.Triggers.DeleteTriggers).</summary>
     internal static class ResourceCollectionExtensions
     {
         /// <summary>Clears the site logos that name the resource.</summary>
@@ -30,7 +30,7 @@ namespace QuaveRen.Server.Storage
 
 namespace QuaveRen.Server.ReportExecution.Jobs
 {
-    /// <summary>What deleting a schedule template does to the schedules made from it (013 DeleteTriggers).</summary>
+    /// <summary>What deleting a schedule template does to the schedules made from it (Storage.Triggers.DeleteTriggers).</summary>
     internal static class ReportJobExtensions
     {
         /// <summary>Withdraws every access entry of the schedules made from the template.</summary>

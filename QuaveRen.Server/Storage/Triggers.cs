@@ -85,7 +85,7 @@ namespace QuaveRen.Server.Storage
 {
     internal static class SettingsExtensions
     {
-        /// <summary>The setting, or the default when it is missing or empty (013 DisableEveryoneRoleMiddleware).</summary>
+        /// <summary>The setting, or the default when it is missing or empty (Storage.Rest.DisableEveryoneRoleMiddleware).</summary>
         public static string Get(this IDictionary<string, string> settings, string key, string defval)
         {
             string value;

@@ -1,7 +1,7 @@
 // Stand-in for Visual Studio's automation interfaces (EnvDTE and VsWebSite), which only Visual
-// Studio implements: the members the report controls' design-time designers call (019
-// ControlDesignerBase). Outside Visual Studio no designer host offers a ProjectItem, so the
-// designers find none and write no proxy file.
+// Studio implements: the members the report controls' design-time designers call
+// (QuaveRen.Server.ReportControls.ControlDesignerBase). Outside Visual Studio no designer host
+// offers a ProjectItem, so the designers find none and write no proxy file.
 namespace EnvDTE
 {
     /// <summary>An item of a Visual Studio project, e.g. the page being designed.</summary>

@@ -17,7 +17,7 @@ using Xunit;
 namespace QuaveRen.Tests.Installer
 {
     /// <summary>
-    /// The installer's custom actions (015) called as the Windows Installer calls them: a Session
+    /// The installer's custom actions called as the Windows Installer calls them: a Session
     /// (stand-in) holding the action's CustomActionData and properties. Files, registry and SQLite
     /// database live in a temporary folder; the ports are on 127.0.0.1.
     /// </summary>

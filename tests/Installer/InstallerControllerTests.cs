@@ -18,7 +18,7 @@ using Xunit;
 namespace QuaveRen.Tests.Installer
 {
     /// <summary>
-    /// The installer's actions that talk to the controller (015), against the report server of
+    /// The installer's actions that talk to the controller, against the report server of
     /// ControllerFixture.
     /// </summary>
     [Collection("Controller")]

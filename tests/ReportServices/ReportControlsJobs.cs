@@ -9,7 +9,7 @@ using Xunit;
 namespace QuaveRen.Tests.ReportServices
 {
     /// <summary>
-    /// A client site's proxies and controls (019, the site's example/): the proxies forward every
+    /// A client site's proxies and controls (the site's example/): the proxies forward every
     /// call to the report server named in the site's settings and sign in as the site's user for
     /// callers that send no token.
     /// </summary>

@@ -332,7 +332,7 @@ namespace TeslaDb.Engine
             }
         }
 
-        /// <summary>The root role carries the "$root" permission by which callers (013's tag assignment) recognise it.</summary>
+        /// <summary>The root role carries the "$root" permission by which callers (Storage.Rest.RestImpl.IsAllowedToAssignSystemTags) recognise it.</summary>
         private static Permission[] RootPermissions(string roleName) =>
             new Role(roleName).IsRoot() ? new[] { new Permission("$root", Operations.All) } : new Permission[0];
 
