@@ -34,7 +34,7 @@ namespace QuaveRen.Server.Management
 			}
 
 			var call = (HttpWebRequest)WebRequest.Create(Settings.StoreEndpoint.TrimEnd('/') + "/" + url);
-			call.Headers["AuthToken"] = AuthImpl.GetAdminToken() ?? string.Empty;
+			call.Headers[TeslaDb.Client.RestClient.AuthTokenHeader] = AuthImpl.GetAdminToken() ?? string.Empty;
 			HttpWebResponse answer;
 			try
 			{
