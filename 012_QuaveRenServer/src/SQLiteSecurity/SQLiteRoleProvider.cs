@@ -37,8 +37,8 @@ namespace QuaveRen.Server.SQLiteSecurity
         /// </summary>
         private const string PermissionsTable = "Permissions";
 
-        private const int MaxUserNameMaxLength = 255;
-        private const int MaxRoleNameMaxLength = 255;
+        private const int MaxUserNameLength = 255;
+        private const int MaxRoleNameLength = 255;
 
         private string _connectionString;
         private string _applicationName;
@@ -125,8 +125,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                 "INSERT INTO `" + RolesTable + "` (Rolename, ApplicationName)  Values($Rolename, $ApplicationName)",
                 connection))
             {
-                command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                 EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -172,7 +172,7 @@ namespace QuaveRen.Server.SQLiteSecurity
                         "DELETE FROM `" + PermissionsTable + "` WHERE Rolename = $Rolename COLLATE ARSRN",
                         connection, transaction))
                     {
-                        removePermissions.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
+                        removePermissions.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
                         removePermissions.ExecuteNonQuery();
                     }
 
@@ -180,8 +180,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                         "DELETE FROM `" + UsersInRolesTable + "` WHERE Rolename = $Rolename COLLATE ARSRN AND ApplicationName = $ApplicationName",
                         connection, transaction))
                     {
-                        removeUsersFromRoles.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                        removeUsersFromRoles.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                        removeUsersFromRoles.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                        removeUsersFromRoles.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
                         removeUsersFromRoles.ExecuteNonQuery();
                     }
 
@@ -189,8 +189,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                         "DELETE FROM `" + RolesTable + "` WHERE Rolename = $Rolename COLLATE ARSRN AND ApplicationName = $ApplicationName",
                         connection, transaction))
                     {
-                        deleteRole.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                        deleteRole.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                        deleteRole.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                        deleteRole.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
                         deleteRole.ExecuteNonQuery();
                     }
 
@@ -228,7 +228,7 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -269,8 +269,8 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$Username", DbType.String, MaxUserNameMaxLength).Value = username;
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                    command.Parameters.Add("$Username", DbType.String, MaxUserNameLength).Value = username;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -314,8 +314,8 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -357,9 +357,9 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$Username", DbType.String, MaxUserNameMaxLength).Value = username;
-                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                    command.Parameters.Add("$Username", DbType.String, MaxUserNameLength).Value = username;
+                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -405,9 +405,9 @@ namespace QuaveRen.Server.SQLiteSecurity
             var command = new ExclusiveCommand<WriterExclusiveLock>(
                 "INSERT INTO `" + UsersInRolesTable + "` (Username, Rolename, ApplicationName)  Values($Username, $Rolename, $ApplicationName)",
                 connection);
-            var userParameter = command.Parameters.Add("$Username", DbType.String, MaxUserNameMaxLength);
-            var roleParameter = command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength);
-            command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+            var userParameter = command.Parameters.Add("$Username", DbType.String, MaxUserNameLength);
+            var roleParameter = command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength);
+            command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
             EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -472,9 +472,9 @@ namespace QuaveRen.Server.SQLiteSecurity
             var command = new ExclusiveCommand<WriterExclusiveLock>(
                 "DELETE FROM `" + UsersInRolesTable + "` WHERE Username = $Username COLLATE ARSUN AND Rolename = $Rolename COLLATE ARSRN AND ApplicationName = $ApplicationName",
                 connection);
-            var userParameter = command.Parameters.Add("$Username", DbType.String, MaxUserNameMaxLength);
-            var roleParameter = command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength);
-            command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+            var userParameter = command.Parameters.Add("$Username", DbType.String, MaxUserNameLength);
+            var roleParameter = command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength);
+            command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
             EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -532,8 +532,8 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = ApplicationName;
+                    command.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = ApplicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -572,9 +572,9 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    command.Parameters.Add("$UsernameSearch", DbType.String, MaxUserNameMaxLength).Value = usernameToMatch;
-                    command.Parameters.Add("$RoleName", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameMaxLength).Value = _applicationName;
+                    command.Parameters.Add("$UsernameSearch", DbType.String, MaxUserNameLength).Value = usernameToMatch;
+                    command.Parameters.Add("$RoleName", DbType.String, MaxRoleNameLength).Value = rolename;
+                    command.Parameters.Add("$ApplicationName", DbType.String, MaxRoleNameLength).Value = _applicationName;
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -643,7 +643,7 @@ namespace QuaveRen.Server.SQLiteSecurity
                 try
                 {
                     for (var i = 0; i < rolenames.Length; i++)
-                        command.Parameters.Add(rolenameParameters[i], DbType.String, MaxRoleNameMaxLength).Value = rolenames[i];
+                        command.Parameters.Add(rolenameParameters[i], DbType.String, MaxRoleNameLength).Value = rolenames[i];
 #if DEBUG
                     EventLogger.Debug(command.CommandText, DefaultName);
 #endif
@@ -703,8 +703,8 @@ namespace QuaveRen.Server.SQLiteSecurity
             {
                 try
                 {
-                    selectCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                    selectCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameMaxLength).Value = resource;
+                    selectCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                    selectCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameLength).Value = resource;
 #if DEBUG
                     EventLogger.Debug(selectCommand.CommandText, DefaultName);
 #endif
@@ -761,8 +761,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                             "SELECT Count(*) FROM `" + PermissionsTable + "`  WHERE Rolename = $Rolename COLLATE ARSRN AND Resource = $Resource",
                             connection))
                         {
-                            selectCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                            selectCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameMaxLength).Value = resource;
+                            selectCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                            selectCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameLength).Value = resource;
 #if DEBUG
                             EventLogger.Debug(selectCommand.CommandText, DefaultName);
 #endif
@@ -778,8 +778,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                             else
                                 updateInsertCmd.CommandText = "UPDATE `" + PermissionsTable + "`  SET Permission = $Permission WHERE Rolename = $Rolename COLLATE ARSRN AND Resource = $Resource";
 
-                            updateInsertCmd.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                            updateInsertCmd.Parameters.Add("$Resource", DbType.String, MaxRoleNameMaxLength).Value = resource;
+                            updateInsertCmd.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                            updateInsertCmd.Parameters.Add("$Resource", DbType.String, MaxRoleNameLength).Value = resource;
                             updateInsertCmd.Parameters.Add("$Permission", DbType.Byte).Value = permissions;
 #if DEBUG
                             EventLogger.Debug(updateInsertCmd.CommandText, DefaultName);
@@ -809,8 +809,8 @@ namespace QuaveRen.Server.SQLiteSecurity
                 "DELETE FROM `" + PermissionsTable + "`  WHERE Rolename = $Rolename COLLATE ARSRN AND Resource = $Resource",
                 connection))
             {
-                removeCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
-                removeCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameMaxLength).Value = resource;
+                removeCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
+                removeCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameLength).Value = resource;
 #if DEBUG
                 EventLogger.Debug(removeCommand.CommandText, DefaultName);
 #endif
@@ -837,7 +837,7 @@ namespace QuaveRen.Server.SQLiteSecurity
                 "DELETE FROM `" + PermissionsTable + "`  WHERE Rolename = $Rolename COLLATE ARSRN",
                 connection))
             {
-                removeCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameMaxLength).Value = rolename;
+                removeCommand.Parameters.Add("$Rolename", DbType.String, MaxRoleNameLength).Value = rolename;
 #if DEBUG
                 EventLogger.Debug(removeCommand.CommandText, DefaultName);
 #endif
@@ -864,7 +864,7 @@ namespace QuaveRen.Server.SQLiteSecurity
                 "DELETE FROM `" + PermissionsTable + "`  WHERE Resource = $Resource",
                 connection))
             {
-                removeCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameMaxLength).Value = resource;
+                removeCommand.Parameters.Add("$Resource", DbType.String, MaxRoleNameLength).Value = resource;
 #if DEBUG
                 EventLogger.Debug(removeCommand.CommandText, DefaultName);
 #endif
@@ -920,7 +920,7 @@ namespace QuaveRen.Server.SQLiteSecurity
         /// <exception cref="ArgumentNullException"><paramref name="username"/> is <see langword="null" /></exception>
         /// <exception cref="ArgumentException">
         /// The <paramref name="username"/> is an empty string or
-        /// longer than <see cref="MaxUserNameMaxLength"/>.
+        /// longer than <see cref="MaxUserNameLength"/>.
         /// - or -
         /// <paramref name="username"/> contains a comma.
         /// </exception>
@@ -928,8 +928,8 @@ namespace QuaveRen.Server.SQLiteSecurity
         {
             if (username == null)
                 throw new ArgumentNullException("username");
-            if (username.Length <= 0 || username.Length > MaxUserNameMaxLength)
-                throw new ArgumentException(String.Format(Resources.UserNameOutOfRange, MaxUserNameMaxLength, username.Length));
+            if (username.Length <= 0 || username.Length > MaxUserNameLength)
+                throw new ArgumentException(String.Format(Resources.UserNameOutOfRange, MaxUserNameLength, username.Length));
             if (username.IndexOf(',') >= 0)
                 throw new ArgumentException(Resources.UserNameContainsComma);
         }
@@ -941,7 +941,7 @@ namespace QuaveRen.Server.SQLiteSecurity
         /// <exception cref="ArgumentNullException"><paramref name="rolename"/> is <see langword="null" /></exception>
         /// <exception cref="ArgumentException">
         /// The <paramref name="rolename"/> is an empty string or
-        /// longer than <see cref="MaxRoleNameMaxLength"/>.
+        /// longer than <see cref="MaxRoleNameLength"/>.
         /// - or -
         /// <paramref name="rolename"/> contains a comma.
         /// </exception>
@@ -949,8 +949,8 @@ namespace QuaveRen.Server.SQLiteSecurity
         {
             if (rolename == null)
                 throw new ArgumentNullException("rolename");
-            if (rolename.Length <= 0 || rolename.Length > MaxRoleNameMaxLength)
-                throw new ArgumentException(String.Format(Resources.RoleNameOutOfRange, MaxRoleNameMaxLength, rolename.Length));
+            if (rolename.Length <= 0 || rolename.Length > MaxRoleNameLength)
+                throw new ArgumentException(String.Format(Resources.RoleNameOutOfRange, MaxRoleNameLength, rolename.Length));
             if (rolename.IndexOf(',') >= 0)
                 throw new ArgumentException(Resources.RoleNameContainsComma);
         }
