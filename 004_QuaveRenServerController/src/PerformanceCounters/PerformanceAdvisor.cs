@@ -25,7 +25,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 		/// <summary>
 		/// Job entries and task entries share this map, keyed by their Id.
 		/// </summary>
-		private readonly IDictionary<Guid, QDesc> _jobs = new Dictionary<Guid, QDesc>();
+		private readonly IDictionary<Guid, TrackedEntry> _jobs = new Dictionary<Guid, TrackedEntry>();
         private readonly IDictionary<Guid, bool> _agents = new Dictionary<Guid, bool>();
 		private readonly IStatsSink _instance;
         private static Func<JobEntry, bool> _isActiveOrQueued;
@@ -40,12 +40,12 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 
             // Startup counts are read and change handlers registered only when real counters
             // exist. With NullSink nothing is subscribed.
-            bool jobSourceInitialized = false;
+            bool countersCreated = false;
 
             try
             {
                 _instance = new WindowsPerformanceCounters();
-		        jobSourceInitialized = true;
+		        countersCreated = true;
             }
             catch (Exception e)
             {
@@ -53,7 +53,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
                 _instance = new NullSink();
             }
 
-            if (jobSourceInitialized)
+            if (countersCreated)
             {
                 int qCount = 0;
                 int execCount = 0;
@@ -67,7 +67,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
                         // Seeding keeps jobs already queued at startup from being counted again by
                         // OnJobEntryUpdated. Their wait is measured from this moment, not from
                         // when they were queued.
-                        queuedJobs.ForEach((guid) => this[guid] = new QDesc());
+                        queuedJobs.ForEach((guid) => this[guid] = new TrackedEntry());
                         qCount = queuedJobs.Length;
 
                         // active tasks
@@ -100,13 +100,13 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 	    /// The setter uses Add, so setting an Id already present throws ArgumentException. Callers
 	    /// read the getter and set only on null.
 	    /// </summary>
-	    private QDesc this[Guid id]
+	    private TrackedEntry this[Guid id]
 		{
 			get
 			{ 
 				lock (_jobs)
 				{
-					QDesc item;
+					TrackedEntry item;
 					_jobs.TryGetValue(id, out item); 
 					return item;
 				}
@@ -124,9 +124,9 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 		/// Active is cleared once the elapsed time has been reported, so each entry reports at most
 		/// once.
 		/// </summary>
-		private class QDesc
+		private class TrackedEntry
 		{
-			public QDesc()
+			public TrackedEntry()
 			{
 				Added = DateTime.Now;
 				Active = true;
@@ -157,21 +157,21 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
             }
         }
 
-        private void OnJobRequestInserted(DataSourceOperation c, JobRequest _j)
+        private void OnJobRequestInserted(DataSourceOperation c, JobRequest request)
 	    {
                 _instance.OnJobRequest();
 	    }
 
 		private void OnJobEntryUpdated(DataSourceOperation c, JobEntry job)
         {
-            QDesc d = this[job.Id];
+            TrackedEntry d = this[job.Id];
             // Error counts together with Queued and Running, as in IsJobQueuedOrActive.
             if (IsActiveOrQueued(job))
             {
                 if (d == null)
                 {
                     _instance.OnJobEnqueue();
-                    this[job.Id] = new QDesc();
+                    this[job.Id] = new TrackedEntry();
                 }
             }
             else if (IsExecutionCompleted(job))
@@ -232,7 +232,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 
         private void OnTaskEntryUpdated(DataSourceOperation c, TaskEntry task)
 		{
-            QDesc d = this[task.Id];
+            TrackedEntry d = this[task.Id];
 
             switch (task.Status)
             {
@@ -240,7 +240,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
                 case TaskEntryStatus.Accepted:
                     if (d == null)
                     {
-                        this[task.Id] = new QDesc();
+                        this[task.Id] = new TrackedEntry();
                         _instance.OnJobStart();
                     }
 					break;
@@ -273,19 +273,19 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 			}
 			// Agents are never removed. The count is those whose last known status was Idle or
 			// Busy, and other statuses leave an agent's previous state as it was.
-			int retireStatus = _agents.Count(x => x.Value);
-			_instance.UpdateAgentCount(retireStatus);
+			int activeAgentCount = _agents.Count(x => x.Value);
+			_instance.UpdateAgentCount(activeAgentCount);
 		}
 
-	    private void UpdateAgentInfo(Guid IdAgend, bool isACtive)
+	    private void UpdateAgentInfo(Guid agentId, bool isActive)
 	    {
-	        if (_agents.ContainsKey(IdAgend))
+	        if (_agents.ContainsKey(agentId))
 	        {
-	            _agents[IdAgend] = isACtive;
+	            _agents[agentId] = isActive;
 	        }
 	        else
 	        {
-	            _agents.Add(IdAgend,isACtive);
+	            _agents.Add(agentId,isActive);
 	        }
 	    }
 	}
