@@ -166,12 +166,12 @@ namespace QuaveRen.Server.Controller.Journal
       TaskDistribution taskDistribution = null;
       // With no distribution in the response, the policy carries a null distribution while its
       // cache settings are still filled in.
-      IDistribution responseDistriution = response != null ? response.Distribution : null;
-      if (responseDistriution != null)
+      IDistribution responseDistribution = response != null ? response.Distribution : null;
+      if (responseDistribution != null)
       {
         // E-mail methods with no recipient list are dropped. The recipients are joined into one
         // comma-separated string with escaping.
-        TaskEMailDistributiveMethod[] eMailDistributiveMethods = responseDistriution.Methods
+        TaskEMailDistributiveMethod[] eMailDistributiveMethods = responseDistribution.Methods
           .OfType<EMailDistribution>()
           .Where(x => x.To != null)
           .Select(x =>
@@ -188,7 +188,7 @@ namespace QuaveRen.Server.Controller.Journal
           .ToArray();
 
         // File share methods with a null or empty path are dropped.
-        TaskFileShareDistributiveMethod[] fileShareDistributiveMethods = responseDistriution.Methods
+        TaskFileShareDistributiveMethod[] fileShareDistributiveMethods = responseDistribution.Methods
           .OfType<FileShareDistribution>()
           .Where(x => !String.IsNullOrEmpty(x.Path))
           .Select(x =>

@@ -15,7 +15,7 @@ namespace QuaveRen.Server.Controller.Scheduling
         private ICachePolicy _value;
 
         private bool _useStorage;
-        private ExpirationRule _epiration;
+        private ExpirationRule _expiration;
 
         public CachePolicy(QuaveRen.Server.Controller.Data.CachePolicy storage)
         {
@@ -46,7 +46,7 @@ namespace QuaveRen.Server.Controller.Scheduling
                 _useStorage = value;
                 // The expiration is copied into a separate rule, and edits to it reach the row
                 // only through Save. Set this to true only when _storage is not null.
-                _epiration = _useStorage ? new ExpirationRule(_storage.AbsoluteExpirationAppendage, _storage.SlidingExpiration) : null;
+                _expiration = _useStorage ? new ExpirationRule(_storage.AbsoluteExpirationAppendage, _storage.SlidingExpiration) : null;
             }
         }
 
@@ -64,11 +64,11 @@ namespace QuaveRen.Server.Controller.Scheduling
 
         public IExpirationRule Expiration
         {
-            get { return _value != null ? _value.Expiration : _epiration; }
+            get { return _value != null ? _value.Expiration : _expiration; }
             set
             {
                 if (_value != null) _value.Expiration = value;
-                else if (UseStorage) _epiration = value as ExpirationRule;
+                else if (UseStorage) _expiration = value as ExpirationRule;
             }
         }
 
@@ -90,7 +90,7 @@ namespace QuaveRen.Server.Controller.Scheduling
                 
                 if (UseStorage)
                 {
-                    CopyExpiration(_epiration);
+                    CopyExpiration(_expiration);
                     // Edits are made on _storage and applied through the context, but the policy
                     // is linked to the tracked entity returned by Find.
                     dc.ApplyCachePolicyChanges(_storage);

@@ -215,12 +215,12 @@ namespace QuaveRen.Server.Controller.Scheduling
             // An item that is already due fires at once on a timer thread.
             if (wait <= TimeSpan.Zero)
             {
-                _timer = new Timer(OnOccurance, _nextItem.Id, TimeSpan.Zero, Negative);
+                _timer = new Timer(OnOccurrence, _nextItem.Id, TimeSpan.Zero, Negative);
             }
             else
             {
                 _timer = wait <= Maintenance
-                    ? new Timer(OnOccurance, _nextItem.Id, wait, Negative)
+                    ? new Timer(OnOccurrence, _nextItem.Id, wait, Negative)
                     : new Timer(OnMaintenance, null, Maintenance, Negative);
             }
         }
@@ -236,7 +236,7 @@ namespace QuaveRen.Server.Controller.Scheduling
             }
         }
 
-        private void OnOccurance(object state)
+        private void OnOccurrence(object state)
         {
             using (var dc = new ScheduleDataContext())
             {
