@@ -29,7 +29,7 @@ namespace QuaveRen.Server.Controller.Execution
             /// </summary>
             public static AgentRegistration Load(Agent agent)
             {
-                var registration = new PersistentAgentRegistration(agent.Id)
+                return new PersistentAgentRegistration(agent.Id)
                 {
                     Status = agent.Status,
                     AgentVersion = agent.AgentVersion,
@@ -37,7 +37,6 @@ namespace QuaveRen.Server.Controller.Execution
                     DiagnosticMexEndpointAddress = agent.DiagnosticMexEndpoint,
                     Metadata = agent.RunnerMexEndpoint
                 };
-                return registration;
             }
 
             #endregion

@@ -134,8 +134,7 @@ namespace QuaveRen.Server.Controller.Journal {
             });
 
             // The job's scheduled time is the origin for cache expiration.
-            var persistentTask = PersistentTask.Create(_accessionCode, data.Data, _scheduler, data.ScheduledTime);
-            return persistentTask;
+            return PersistentTask.Create(_accessionCode, data.Data, _scheduler, data.ScheduledTime);
         }
 
         private string[] ImpersonatedRoles
