@@ -59,7 +59,7 @@ namespace QuaveRen.Server.Controller.Data
                 context.Configuration.Add(new Configuration {ConfigurationSection = (byte)ConfigurationSection.Web, Settings =  DictionaryToSettings(webConfigValue)});
 
                 context.DbVersions.Remove(existingDbVersion);
-                context.DbVersions.Add(new ControllerDbVersion { Version = 6 });
+                context.DbVersions.Add(new ControllerDbVersion { Version = BaseDbVersion });
                 context.SaveChanges();
             }
         }
