@@ -225,7 +225,7 @@ namespace QuaveRen.Server.Controller.Remoting
 					// authors' schedules.
 					roles.Remove("Everyone");
 
-					var ids2 = new List<string>();
+					var allowedIds = new List<string>();
 					// Author records are looked up in a LocalAdmin session, not the caller's.
 					using (var session = store.OpenSession(Users.LocalAdmin))
 					{
@@ -236,7 +236,7 @@ namespace QuaveRen.Server.Controller.Remoting
 							if (string.Equals(user.Name, policy.CreatedBy,
 								StringComparison.OrdinalIgnoreCase))
 							{
-								ids2.Add(policy.Id.ToString());
+								allowedIds.Add(policy.Id.ToString());
 							}
 							else
 							{
@@ -252,27 +252,27 @@ namespace QuaveRen.Server.Controller.Remoting
 								if (authors != null && authors.Length != 0 && authors[0].Value.Roles
 									    .Intersect(roles, StringComparer.OrdinalIgnoreCase).Any())
 								{
-									ids2.Add(policy.Id.ToString());
+									allowedIds.Add(policy.Id.ToString());
 								}
 							}
 						}
 					}
-					ids = ids2.ToArray();
+					ids = allowedIds.ToArray();
 					break;
 				case ScheduleSecurity.NoFilter:
 					ids = historyQuery.PolicyIds;
 					break;
 				case ScheduleSecurity.ConstraintToUser:
-					var q2 = new Implementation.TargetPolicyQuery(historyQuery.TargetId);
-					var policies2 = scheduler.Select(q2);
+					var targetQuery = new Implementation.TargetPolicyQuery(historyQuery.TargetId);
+					var targetPolicies = scheduler.Select(targetQuery);
 
 					if (historyQuery.PolicyIds != null)
 					{
-						policies2 = policies2.Where(p => historyQuery.PolicyIds.Contains(
+						targetPolicies = targetPolicies.Where(p => historyQuery.PolicyIds.Contains(
 							p.Id.ToString(), StringComparer.OrdinalIgnoreCase));
 					}
 
-					ids = policies2
+					ids = targetPolicies
 						.Where(x => string.Equals(x.CreatedBy, user.Name,
 							StringComparison.OrdinalIgnoreCase)).Select(x => x.Id.ToString())
 						.ToArray();
