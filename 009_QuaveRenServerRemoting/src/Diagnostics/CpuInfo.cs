@@ -28,13 +28,13 @@ namespace QuaveRen.Server.Remoting.Diagnostics
         /// </summary>
         public static List<CpuInfo> GetCpuInfo()
         {
-            using (var mc1 = new ManagementClass("Win32_Processor"))
+            using (var processorClass = new ManagementClass("Win32_Processor"))
             {
-                using (var moc1 = mc1.GetInstances())
+                using (var processors = processorClass.GetInstances())
                 {
                     // ToList runs the query before the collection and class are disposed.
                     // Returning the lazy sequence would read disposed objects.
-                    return moc1.Cast<ManagementObject>().Select(obj => new CpuInfo
+                    return processors.Cast<ManagementObject>().Select(obj => new CpuInfo
                     {
                         ProcessorId = GetProperty(obj, "ProcessorId"),
                         DeviceId = GetProperty(obj, "DeviceID"),
