@@ -155,14 +155,14 @@ namespace QuaveRen.Server.Controller
 		    Register<IJournalCleaner>(new JournalCleanupDaemon(journalSource, null));
             #endregion
 
-            var akkaFacade = new TeslaNbFacility(journalSource,scheduler, agentReception,() => container.Get<ILicenseManager>());
-			Register<ITeslaNbFacility>(akkaFacade);
+            var teslaNbFacility = new TeslaNbFacility(journalSource,scheduler, agentReception,() => container.Get<ILicenseManager>());
+			Register<ITeslaNbFacility>(teslaNbFacility);
 
 			// Director is constructed on a separate task, but opening blocks until it finishes. A
 			// constructor exception comes out of Wait wrapped in an AggregateException and fails
 			// the opening.
 			using (var director = new System.Threading.Tasks.Task(
-					() => new Director( new TransactionJournal( journalSource ), akkaFacade )))
+					() => new Director( new TransactionJournal( journalSource ), teslaNbFacility )))
 			{
 				director.Start();
 				director.Wait();
@@ -210,13 +210,13 @@ namespace QuaveRen.Server.Controller
 		private void OnClosed(Object sender, EventArgs e)
 		{
             // Each step tolerates a missing container or facade.
-            ServiceContainer.IfNotNull(sc => sc.Get<ITeslaNbFacility>()).IfNotNull(akkaFacade => akkaFacade.Dispose());
+            ServiceContainer.IfNotNull(sc => sc.Get<ITeslaNbFacility>()).IfNotNull(teslaNbFacility => teslaNbFacility.Dispose());
 
 		    // Only the concrete daemon type is disposed; any other registration is left alone.
-		    var jc = ServiceContainer.Get<IJournalCleaner>() as JournalCleanupDaemon;
+		    var journalCleaner = ServiceContainer.Get<IJournalCleaner>() as JournalCleanupDaemon;
 
-			if ( jc != null )
-				jc.Dispose();
+			if ( journalCleaner != null )
+				journalCleaner.Dispose();
 
 			Unregister<ISecurityProvider>();
 			Unregister<IAgentStateProvider>();
