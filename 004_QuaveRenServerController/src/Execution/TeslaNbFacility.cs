@@ -323,10 +323,10 @@ namespace QuaveRen.Server.Controller.Execution
             public StatusWatcher(WorkRegistry updater)
             {
                 var log = Akka.Event.Logging.GetLogger(Context);
-                this.Receive<WorkInProgress>(workResult =>
+                this.Receive<WorkInProgress>(workInProgress =>
                 {
-                    log.Info("Received work in progress for work {0} on worker {1}", workResult.WorkId.ToString(), workResult.WorkerId.ToString());
-                    updater.WorkInProgress(workResult.WorkId);
+                    log.Info("Received work in progress for work {0} on worker {1}", workInProgress.WorkId.ToString(), workInProgress.WorkerId.ToString());
+                    updater.WorkInProgress(workInProgress.WorkId);
                 });
 
                 this.Receive<WorkResult>(workResult =>
