@@ -145,11 +145,11 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
 			}
 		}
 
-        private static void SafeHandler<T>(DataSourceOperation arg1, T item, Action<DataSourceOperation, T> unsafeAction)
+        private static void SafeHandler<T>(DataSourceOperation operation, T item, Action<DataSourceOperation, T> unsafeAction)
         {
             try
             {
-                unsafeAction(arg1, item);
+                unsafeAction(operation, item);
             }
             catch (Exception e)
             {
@@ -157,12 +157,12 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
             }
         }
 
-        private void OnJobRequestInserted(DataSourceOperation c, JobRequest request)
+        private void OnJobRequestInserted(DataSourceOperation operation, JobRequest request)
 	    {
                 _instance.OnJobRequest();
 	    }
 
-		private void OnJobEntryUpdated(DataSourceOperation c, JobEntry job)
+		private void OnJobEntryUpdated(DataSourceOperation operation, JobEntry job)
         {
             TrackedEntry d = this[job.Id];
             // Error counts together with Queued and Running, as in IsJobQueuedOrActive.
@@ -230,7 +230,7 @@ namespace QuaveRen.Server.Controller.PerformanceCounters
             return false;
 		}
 
-        private void OnTaskEntryUpdated(DataSourceOperation c, TaskEntry task)
+        private void OnTaskEntryUpdated(DataSourceOperation operation, TaskEntry task)
 		{
             TrackedEntry d = this[task.Id];
 
