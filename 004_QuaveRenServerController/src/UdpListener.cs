@@ -73,12 +73,12 @@ namespace QuaveRen.Server.Controller
 			// EndReceive on the disposed socket.
 			if (_disposed)
 				return;
-			IPEndPoint val = new IPEndPoint( IPAddress.Any, 0 );
+			IPEndPoint remoteEndPoint = new IPEndPoint( IPAddress.Any, 0 );
 			try
 			{
-				EndReceive( asyncResult, ref val );
+				EndReceive( asyncResult, ref remoteEndPoint );
 				// The reply goes to the sender address that EndReceive filled in.
-				Send( _endpoint, _endpoint.Length, val );
+				Send( _endpoint, _endpoint.Length, remoteEndPoint );
 			}
 			catch ( SocketException ) {}
 			catch ( ObjectDisposedException )
