@@ -75,8 +75,8 @@ namespace QuaveRen.Server.Controller.Migration
 		{
 			using (var db = new ScheduleDataContext())
 			{
-				var applyMigration = db.DBVersions.SingleOrDefault();
-				if (applyMigration == null || applyMigration.Version != V8ScheduleDbVersion)
+				var dbVersion = db.DBVersions.SingleOrDefault();
+				if (dbVersion == null || dbVersion.Version != V8ScheduleDbVersion)
 				{
 					// No migration should be performed
 					return;
@@ -105,8 +105,8 @@ namespace QuaveRen.Server.Controller.Migration
 
 				// The version row is swapped in the same SaveChanges as the policy updates, so ids
 				// and version commit together.
-				db.DBVersions.Add(new DBVersion { Version = applyMigration.Version + 1 });
-				db.DBVersions.Remove(applyMigration);
+				db.DBVersions.Add(new DBVersion { Version = dbVersion.Version + 1 });
+				db.DBVersions.Remove(dbVersion);
 				db.SaveChanges();
 			}
 		}
@@ -140,26 +140,26 @@ namespace QuaveRen.Server.Controller.Migration
 
 		private static bool UpdateTaskDefinition(MigrationMapper mapper, ITaskDefinition task)
 		{
-			var map = task as ReportTask;
-			if (map != null)
+			var reportTask = task as ReportTask;
+			if (reportTask != null)
 			{
-				var update = mapper.MapId(map.ReportId, Conventions.GetCollectionName<Report>());
+				var mappedId = mapper.MapId(reportTask.ReportId, Conventions.GetCollectionName<Report>());
 				// True only when the id actually changed, so callers can skip rewriting unchanged
 				// tasks.
-				if (update != map.ReportId)
+				if (mappedId != reportTask.ReportId)
 				{
-					map.ReportId = update;
+					reportTask.ReportId = mappedId;
 					return true;
 				}
 			}
 
-			var export = task as ExportDocumentTask;
-			if (export != null)
+			var exportTask = task as ExportDocumentTask;
+			if (exportTask != null)
 			{
-				var update = mapper.MapId(export.ReportId, Conventions.GetCollectionName<Report>());
-				if (update != export.ReportId)
+				var mappedId = mapper.MapId(exportTask.ReportId, Conventions.GetCollectionName<Report>());
+				if (mappedId != exportTask.ReportId)
 				{
-					export.ReportId = update;
+					exportTask.ReportId = mappedId;
 					return true;
 				}
 			}
@@ -196,11 +196,11 @@ namespace QuaveRen.Server.Controller.Migration
 			public string MapId(string id, string collection)
 			{
 				Dictionary<string, string> collectionMap;
-				string map;
+				string mappedId;
 				// An id with no entry for its collection is returned unchanged.
-				if (id != null && _idMapper.TryGetValue(collection, out collectionMap) && collectionMap.TryGetValue(id, out map))
+				if (id != null && _idMapper.TryGetValue(collection, out collectionMap) && collectionMap.TryGetValue(id, out mappedId))
 				{
-					return map;
+					return mappedId;
 				}
 				return id;
 			}

@@ -69,18 +69,18 @@ namespace QuaveRen.Server.Controller.Migration
 				var reportSchedules = session.GetCollection<ReportSchedule>().Scan().ToArray();
 				using (var dataContext = new Data.ScheduleDataContext(_scheduleDbConnectionString))
 				{
-					foreach (var repSch in reportSchedules)
+					foreach (var reportSchedule in reportSchedules)
 					{
 						// new Guid throws if a schedule Id is not a guid, which stops the
 						// enumeration.
-						var userContext = ResolveUserContext(dataContext, new Guid(repSch.Value.Id));
+						var userContext = ResolveUserContext(dataContext, new Guid(reportSchedule.Value.Id));
 						yield return new
 						{
-							Key = repSch.Id,
-							Name = repSch.Value.Name,
+							Key = reportSchedule.Id,
+							Name = reportSchedule.Value.Name,
 							Owner = userContext.IfNotNull(uc => uc.ToDictionary()),
-							CreatedBy = repSch.CreatedBy,
-							ReportId = repSch.Value.ReportId
+							CreatedBy = reportSchedule.CreatedBy,
+							ReportId = reportSchedule.Value.ReportId
 						};
 					}
 				}
@@ -134,7 +134,7 @@ namespace QuaveRen.Server.Controller.Migration
 			// Returns null at the first missing link: no policy, no job data, data that is not a
 			// Job, no RenderReportTask, or no user context.
 			var policies = dataContext.Policies.Where(policy => policy.Id == policyId);
-			return policies.Select(policy => new {policy, jet = policy.JobEntryTemplate}).Select(h => h.jet.Data).FirstOrDefault()
+			return policies.Select(policy => new {policy, template = policy.JobEntryTemplate}).Select(h => h.template.Data).FirstOrDefault()
 				.IfNotNull(c => SerializationExtension.FromBinaryData<IJob>(c) as Implementation.Job)
 				.IfNotNull(j => j.Tasks.OfType<RenderReportTask>().FirstOrDefault())
 				.IfNotNull(t => t.UserContext)
