@@ -132,8 +132,8 @@ namespace QuaveRen.Server.Controller.Data
     {
       // Disposing the chain saves pending changes, releases the write lock and then raises the
       // queued events.
-      using (var dc = new ChainDataSource(this))
-        transaction.Invoke(dc);
+      using (var chain = new ChainDataSource(this))
+        transaction.Invoke(chain);
     }
 
     public int ExecuteCommand(string sqlCommand, params object[] parameters)
