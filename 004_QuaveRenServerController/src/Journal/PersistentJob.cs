@@ -50,13 +50,13 @@ namespace QuaveRen.Server.Controller.Journal
                 // ReSharper disable once PossibleMultipleEnumeration
                 var items = new List<PersistentTask>();
 
-                foreach (var definition1 in job.Tasks)
+                foreach (var taskDefinition in job.Tasks)
                 {
-                    string tempAccessionCode;
+                    string taskAccession;
                     // Every task is created with the entry's scheduled time, so all tasks of one
                     // job share it.
-                    items.Add(PersistentTask.Create(definition1, scheduler, entry.ScheduledTime, out tempAccessionCode));
-                    reducedAccessionCode += tempAccessionCode;
+                    items.Add(PersistentTask.Create(taskDefinition, scheduler, entry.ScheduledTime, out taskAccession));
+                    reducedAccessionCode += taskAccession;
                 }
 
                 definition =
