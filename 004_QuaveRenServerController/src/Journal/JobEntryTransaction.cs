@@ -172,13 +172,13 @@ namespace QuaveRen.Server.Controller.Journal
 
     private void Initialize()
     {
-      var array = _source.Query<TaskEntry, TaskEntry[]>(entries =>
+      var taskEntries = _source.Query<TaskEntry, TaskEntry[]>(entries =>
         entries.Where(x => x.JobEntry.Id == _entry.Id).ToArray());
       lock (_operations)
       {
         // Tasks the insert handler may have added since the query are skipped, so each task id has
         // at most one operation.
-        foreach (var entry in array)
+        foreach (var entry in taskEntries)
         {
           if (_operations.Any(x => x.TaskId == entry.Id))
             continue;
