@@ -374,15 +374,15 @@ namespace QuaveRen.Server.Controller.Scheduling
             var indexes = new int[ruleLength];
             for (var i = 0; i < ruleLength; i++)
             {
-                var rule = byOccurrenceList[i];
-                var occurrence = rule > 0 ? rule - 1 : occurrences.Count + rule;
+                var position = byOccurrenceList[i];
+                var occurrence = position > 0 ? position - 1 : occurrences.Count + position;
                 indexes[i] = occurrence % occurrences.Count;
             }
             // Each call sees the ticks of one group only, so the counter kept in the state object
             // is reset and Skip leaves out no hits.
             state.Occurrence = 0;
             var index = state.Occurrence;
-            return indexes.Where(x => x >= 0).OrderBy(x => x).Skip(index).Select(index1 => occurrences[index1]);
+            return indexes.Where(x => x >= 0).OrderBy(x => x).Skip(index).Select(occurrenceIndex => occurrences[occurrenceIndex]);
         }
         /// <summary>
         /// Ordinal n matches the n-th such weekday of the month: days 1 to 7 are the first, days 8
@@ -585,15 +585,15 @@ namespace QuaveRen.Server.Controller.Scheduling
         {
             // A BY list counts as an expansion only when it is finer than the frequency, such as a
             // daily rule with a by-hour list.
-            var byDayList = rule.ByDayList != null && rule.ByDayList.Length != 0 && rule.Frequency > Frequency.Daily;
-            var byHourList = rule.ByHourList != null && rule.ByHourList.Length != 0 &&
+            var expandsByDay = rule.ByDayList != null && rule.ByDayList.Length != 0 && rule.Frequency > Frequency.Daily;
+            var expandsByHour = rule.ByHourList != null && rule.ByHourList.Length != 0 &&
                              rule.Frequency > Frequency.Hourly;
-            var byMinuteList = rule.ByMinuteList != null && rule.ByMinuteList.Length != 0 &&
+            var expandsByMinute = rule.ByMinuteList != null && rule.ByMinuteList.Length != 0 &&
                                rule.Frequency > Frequency.Minutely;
-            var bySecondList = rule.BySecondList != null && rule.BySecondList.Length != 0 &&
+            var expandsBySecond = rule.BySecondList != null && rule.BySecondList.Length != 0 &&
                                rule.Frequency > Frequency.Secondly;
 
-            return bySecondList || byMinuteList || byHourList || byDayList;
+            return expandsBySecond || expandsByMinute || expandsByHour || expandsByDay;
         }
         private bool CanUseSubspan(DateTime tick, RecurrenceRule rule, int interval)
         {
