@@ -180,13 +180,13 @@ namespace QuaveRen.Server.Controller.Caching
         private void OnAgentOff(AgentRegistration agentRegistration)
         {
             // Keys are read before the delete, because the delete removes the rows that name them.
-            var caches = _cacheSource.Query<Cache, string[]>(
+            var keys = _cacheSource.Query<Cache, string[]>(
                 x => x.Where(obj => obj.AgentId == agentRegistration.Id).Select(obj => obj.Key).ToArray());
 
-            foreach (var cache in caches)
+            foreach (var key in keys)
             {
                 // The same keys are also evicted from HttpRuntime.Cache.
-                HttpRuntime.Cache.Remove(cache);
+                HttpRuntime.Cache.Remove(key);
             }
 
             _cacheSource.Delete<Cache>(entity => entity.AgentId == agentRegistration.Id);
