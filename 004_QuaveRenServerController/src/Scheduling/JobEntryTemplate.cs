@@ -122,7 +122,7 @@ namespace QuaveRen.Server.Controller.Scheduling
                 if (_value != null)
                     return _value.Version;
 
-                return UseStorage ? (int)_storage.Version : 0;
+                return UseStorage ? _storage.Version : 0;
             }
         }
 
