@@ -75,16 +75,16 @@ namespace QuaveRen.Server.Controller.Scheduling
 			if (cachePolicyQuery != null)
 			{
 				// A target's cache policy is the one with no schedule.
-				var policy = source
+				var cachePolicy = source
 					.Where(x => x.Schedule == null && x.TargetId == cachePolicyQuery.TargetId)
 					.Select(x => x.CachePolicy)
 					.FirstOrDefault();
-				if (policy == null)
+				if (cachePolicy == null)
 				{
 					return default(TResult);
 				}
 
-				return (TResult)(object)new CachePolicy(policy);
+				return (TResult)(object)new CachePolicy(cachePolicy);
 			}
 
 			var targetQuery = _query as TargetPolicyQuery;
