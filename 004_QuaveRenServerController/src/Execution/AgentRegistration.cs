@@ -227,8 +227,8 @@ namespace QuaveRen.Server.Controller.Execution
         /// </summary>
         private static EndpointAddress EndpointAddressFromString(string endpoint)
         {
-            using (var stringReader = new MemoryStream(Encoding.UTF8.GetBytes(endpoint)))
-            using (var reader = XmlReader.Create(stringReader))
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(endpoint)))
+            using (var reader = XmlReader.Create(stream))
                 return EndpointAddress.ReadFrom(AddressingVersion.WSAddressing10, reader);
         }
     }
