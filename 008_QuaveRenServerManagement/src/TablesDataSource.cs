@@ -205,9 +205,8 @@ namespace QuaveRen.Server.Management
 
 			var databaseName = DbTableName.ParseFromBinding(binding);
 
-			// The cast gives both branches the common type TableDescription.
 			var description1 = tableType == TableType.Table
-									? (TableDescription) new TableDescription(dataSource.Name, databaseName.TableName, databaseName.SchemaName, description)
+									? new TableDescription(dataSource.Name, databaseName.TableName, databaseName.SchemaName, description)
 									: new ViewDescription(dataSource.Name, databaseName.TableName, databaseName.SchemaName, description);
 			var descriptions = new[]
 			{

@@ -515,7 +515,7 @@ namespace QuaveRen.Server.Management.Controls
 				attr.Path.Insert(0, new RolePathItem(hierarchy.ParentRole));
 				hierarchy = hierarchy.Parent;
 			}
-			attr.Attribute = ((SemanticModelItem)ent).SemanticModel.FindItem<Attribute>(new Guid(attribute));
+			attr.Attribute = ent.SemanticModel.FindItem<Attribute>(new Guid(attribute));
 			// The reference itself, not an id, is stored under the key passed to the client in
 			// RenderScript.
 			Page.Session[AttributeIdSessionKey] = attr;

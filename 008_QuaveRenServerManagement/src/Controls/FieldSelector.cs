@@ -159,7 +159,7 @@ namespace QuaveRen.Server.Management.Controls
 		{
 			// Returns the related entity's Id as a string. A malformed roleId makes the Guid
 			// constructor throw.
-			return ((IdentifiableItem)EditingModel.FindItem<Role>(new Guid(roleId)).RelatedEntity).Id.ToString();
+			return EditingModel.FindItem<Role>(new Guid(roleId)).RelatedEntity.Id.ToString();
 		}
 
 		[Command]

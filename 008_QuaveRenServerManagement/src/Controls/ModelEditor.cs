@@ -1145,9 +1145,7 @@ namespace QuaveRen.Server.Management.Controls
 			RelationalDataSourceView newDsv;
 			try
 			{
-				newDsv =
-					(RelationalDataSourceView)
-						DataSourceViewManager.GenerateDataSourceView(newDataSource, timeout, false, false, null);
+				newDsv = DataSourceViewManager.GenerateDataSourceView(newDataSource, timeout, false, false, null);
 			}
 			catch (GenerationException ex)
 			{

@@ -255,9 +255,9 @@ namespace QuaveRen.Server.Management.Controls
 					// The stream is rewound so the upload reads from the start and not from the
 					// end.
 					stream.Seek(0, System.IO.SeekOrigin.Begin);
-					var comment = string.Format(SR.ModelList_CloneCommentTemplate, ((Document)model.Value).Name, Context.User.Identity.Name);
+					var comment = string.Format(SR.ModelList_CloneCommentTemplate, model.Value.Name, Context.User.Identity.Name);
 					var storage = ServiceFactory.Get<RestStorageClient>();
-					var modelName = SemanticModelStorageDataSource.GenerateUniqueModelName(((Document)model.Value).Name + " Copy");
+					var modelName = SemanticModelStorageDataSource.GenerateUniqueModelName(model.Value.Name + " Copy");
 					storage.UploadModel(null, stream, modelName, comment, OverwriteBehavior.Fail);
 				}
 			}

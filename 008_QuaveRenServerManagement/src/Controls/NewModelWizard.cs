@@ -140,7 +140,7 @@ namespace QuaveRen.Server.Management.Controls
     public string Populate(string connection)
     {
       var table = new System.Web.UI.WebControls.Table();
-      using (IDbConnection dbConnection = ((DataSource)CreateDataSource(connection)).CreateConnection())
+      using (IDbConnection dbConnection = CreateDataSource(connection).CreateConnection())
       {
         dbConnection.Open();
         // Only TableItem entries are kept, covering both tables and views; the Table check below

@@ -153,7 +153,7 @@ namespace QuaveRen.Server.Management.Controls
             }
 
             var name = eventArgs[0];
-            var id = (string) eventArgs[1];
+            var id = eventArgs[1];
             switch (name)
             {
                 case "Delete":
@@ -163,7 +163,7 @@ namespace QuaveRen.Server.Management.Controls
                     // stale or unknown id deletes nothing.
                     for (; index < dataSource.Length; index++)
                     {
-                        if (((IDocumentInfo) dataSource[index]).Id == (DocumentId) id)
+                        if (dataSource[index].Id == (DocumentId) id)
                         {
                             break;
                         }
@@ -186,7 +186,7 @@ namespace QuaveRen.Server.Management.Controls
                         }
 
                         var envelope = dataSource[index];
-                        StorageDataSource.DeleteSharedPolicyTemplate((string) ((IDocumentInfo) envelope).Id);
+                        StorageDataSource.DeleteSharedPolicyTemplate((string) envelope.Id);
                     }
                     break;
             }
@@ -395,7 +395,7 @@ namespace QuaveRen.Server.Management.Controls
             }
 
             _selectedSharedPolicyTemplate = (SharedPolicyTemplateView) sender;
-            SelectedSharedPolicyTemplateId = (string) ((IDocumentInfo) _selectedSharedPolicyTemplate.Model).Id;
+            SelectedSharedPolicyTemplateId = (string) _selectedSharedPolicyTemplate.Model.Id;
             _selectedSharedPolicyTemplate.IsSelected = true;
         }
 

@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Management.Controls
                     // The dialog title is JS-escaped because it goes inside a single-quoted script
                     // argument; it names the template as one that cannot be deleted while
                     // schedules use it.
-                    schedules.NavigateUrl = string.Format(SchedulesCommand, List.ScheduleListDialog.InstanceName, ((string)string.Format(SR.ResourceListDialog_CannotDeleteScheduleTemplateFormat, ModelName)).JsEscape(), ((IDocumentInfo)Model).Id);
+                    schedules.NavigateUrl = string.Format(SchedulesCommand, List.ScheduleListDialog.InstanceName, string.Format(SR.ResourceListDialog_CannotDeleteScheduleTemplateFormat, ModelName).JsEscape(), Model.Id);
                 }
                 else
                 {
@@ -94,7 +94,7 @@ namespace QuaveRen.Server.Management.Controls
             {
                 // Appends "?Id=<id>", so the editor URL property is expected to carry no query
                 // string of its own.
-                var editorUrl = ResolveClientUrl(List.SharedPolicyTemplateEditorUrl + string.Format(EditorQuery, ((IDocumentInfo)Model).Id));
+                var editorUrl = ResolveClientUrl(List.SharedPolicyTemplateEditorUrl + string.Format(EditorQuery, Model.Id));
                 editorUrl = string.Format(EditorCommand, editorUrl);
                 var script = Page.ClientScript;
                 var commands = new List<Command>()
@@ -108,9 +108,9 @@ namespace QuaveRen.Server.Management.Controls
                 if (schedules == 0)
                 {
                     var deleteCommand = new Command(SR.SharedPolicyTemplateView_Delete, 
-                        script.GetPostBackClientHyperlink(List, string.Join("$", "Delete", (string) ((IDocumentInfo)Model).Id)));
+                        script.GetPostBackClientHyperlink(List, string.Join("$", "Delete", (string) Model.Id)));
                     commands.Add(new Command(SR.SharedPolicyTemplateView_Delete, 
-                        string.Format("javascript:{0}.show('{1}', '{2}', '{3}', function() {{ {4} }});", List.DeleteConfirmationDialog.InstanceName, SR.ConfirmationDialog_DeleteAction, SR.ConfirmationDialog_SharedPolicyTemplateEntityType, ((string) ModelName).JsEscape(), deleteCommand.NavigateUrl)));
+                        string.Format("javascript:{0}.show('{1}', '{2}', '{3}', function() {{ {4} }});", List.DeleteConfirmationDialog.InstanceName, SR.ConfirmationDialog_DeleteAction, SR.ConfirmationDialog_SharedPolicyTemplateEntityType, ModelName.JsEscape(), deleteCommand.NavigateUrl)));
                 }
                 list.DataSource = commands;
                 list.ItemDataBound += (_, args) => CommandDataBound(args.Item);
@@ -173,7 +173,7 @@ namespace QuaveRen.Server.Management.Controls
 
         private int ScheduleCount()
         {
-            return ScheduleDataSource.SelectSchedulePoliciesCountByTemplateId((string) ((IDocumentInfo) Model).Id);
+            return ScheduleDataSource.SelectSchedulePoliciesCountByTemplateId((string) Model.Id);
         }
 
         #endregion

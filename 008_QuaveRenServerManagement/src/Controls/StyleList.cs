@@ -91,7 +91,7 @@ namespace QuaveRen.Server.Management.Controls
 		{
 			if (e.Item.ItemType == ListItemType.Header)
 			{
-				BindHeader((RepeaterItem)e.Item);
+				BindHeader(e.Item);
 			}
 			else
 			{

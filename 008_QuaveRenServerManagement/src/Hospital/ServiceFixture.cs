@@ -41,7 +41,7 @@ namespace QuaveRen.Server.Management.Hospital
 								{
 									// Each call gets its own copy of the parameters, so concurrent
 									// calls never share one dictionary.
-									var results = ((IDiagnosticService)proxy).Diagnose(null, new Dictionary<string, string>(parameters));
+									var results = proxy.Diagnose(null, new Dictionary<string, string>(parameters));
 									foreach (var item in results.Items)
 									{
 										items.Add(item);

@@ -61,7 +61,7 @@ namespace QuaveRen.Server.Management.Controls.Connection
 
 		protected override Control CreateContent()
 		{
-			var table = (Table)new Table().Apply(x => x.Style.Add(HtmlTextWriterStyle.Width, "100%"));
+			var table = new Table().Apply(x => x.Style.Add(HtmlTextWriterStyle.Width, "100%"));
 
 			#region Row 0
 

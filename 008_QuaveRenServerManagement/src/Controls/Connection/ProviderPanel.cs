@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Management.Controls.Connection
         protected override void RenderScript()
         {
             var input = this.ToExpression().Invoke("initialize");
-            Page.ClientScript.RegisterClientScriptBlock(GetType(), (string)(InstanceName + "_initialize"),
+            Page.ClientScript.RegisterClientScriptBlock(GetType(), InstanceName + "_initialize",
                 ScriptWriter.Write(input), true);
             base.RenderScript();
         }

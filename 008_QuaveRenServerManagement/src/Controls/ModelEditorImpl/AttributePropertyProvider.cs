@@ -221,7 +221,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
       {
         throw new ArgumentException(SR.Exception_AttributeNameIsRequiredAndShouldNotContainSpecialCharacters);
       }
-      var field = ((Field)_instance).Entity.Fields.Find(name);
+      var field = _instance.Entity.Fields.Find(name);
       if(field != null)
       {
         throw new ArgumentException((field is Attribute) ? SR.PropertyEditorAttributeNameAlreadyExists : SR.PropertyEditorRelationNameAlreadyExists);
