@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using A = QuaveRen.Server;
-using S = QuaveRen.Server.Security;
 using Documents = QuaveRen.Server.Documents;
 using QuaveRen.Server.Security;
 using TeslaDb.Common;
@@ -37,7 +35,7 @@ namespace QuaveRen.Server.Management
                     {
                         if (result[pair.Key] != pair.Value)
                         {
-                            result[pair.Key] = A.Security.Permissions.Custom;
+                            result[pair.Key] = Permissions.Custom;
                         }
                     }
                     else
@@ -63,7 +61,7 @@ namespace QuaveRen.Server.Management
                      .Where(x => !string.Equals(x.Role, "Administrator", StringComparison.OrdinalIgnoreCase))
                      .Concat(GetRoles().Select(x => new AccessControlEntry(x, Operations.None)))
                      .GroupBy(x => x.Role)
-                     .Select(x => new KeyValuePair<string, A.Security.Permissions>(x.Key, x.Aggregate(Operations.None, (res, perm) => res | perm.Operations).ToPermissions()));
+                     .Select(x => new KeyValuePair<string, Permissions>(x.Key, x.Aggregate(Operations.None, (res, perm) => res | perm.Operations).ToPermissions()));
         }
 
         /// <summary>
@@ -95,7 +93,7 @@ namespace QuaveRen.Server.Management
         /// </summary>
         /// <param name="id">The id of the document.</param>
         /// <param name="descriptors">The descriptors with permissions to commit.</param>
-        public static void Update<T>(string id, IEnumerable<KeyValuePair<string, A.Security.Permissions>> descriptors) where T : Document
+        public static void Update<T>(string id, IEnumerable<KeyValuePair<string, Permissions>> descriptors) where T : Document
         {
             // New entries are appended after the old ones, so Last keeps the new value for each
             // role, with names compared ignoring case. Roles not in descriptors keep their old

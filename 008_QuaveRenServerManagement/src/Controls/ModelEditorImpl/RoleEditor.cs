@@ -836,8 +836,7 @@ namespace QuaveRen.Server.Management.Controls.ModelEditorImpl
 			if (isSourceColumnsEqual == false)
 				return false;
 
-			var isTargeColumnsEqual = AreEqual(targetColumns, relation.DestinationColumns.Select(c => c.DbColumnName).ToArray());
-			return isTargeColumnsEqual;
+			return AreEqual(targetColumns, relation.DestinationColumns.Select(c => c.DbColumnName).ToArray());
 		}
 
 		private static bool AreEqual(string[] x, string[] y)
