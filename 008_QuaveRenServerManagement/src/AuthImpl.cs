@@ -20,7 +20,7 @@ namespace QuaveRen.Server.Management
 			// Outside a request there is no cookie and so no token.
 			if (HttpContext.Current == null)
 				return null;
-			HttpCookie cookie = HttpContext.Current.Request.Cookies["AdminSiteAuthToken"];
+			HttpCookie cookie = HttpContext.Current.Request.Cookies[AuthCookies.AdminPortal];
 			if (cookie == null || string.IsNullOrEmpty(cookie.Value))
 				return null;
 			return cookie.Value;
