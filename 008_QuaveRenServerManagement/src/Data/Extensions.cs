@@ -12,7 +12,7 @@ namespace QuaveRen.Server.Management.Data
         /// <summary>
         /// Uploads the semantic model to the server.
         /// </summary>
-        public static IDocumentEnvelope<Model> UploadModel(this RestStorageClient client, string id, Stream data, string name, string comment, OverwriteBehavior overwriteBehavior = OverwriteBehavior.Gendered)
+        public static IDocumentEnvelope<Model> UploadModel(this RestStorageClient client, string id, Stream data, string name, string comment, OverwriteBehavior overwriteBehavior = OverwriteBehavior.ReplaceExisting)
         {
             // When no model has this id, DocumentId.Null is passed to Upload instead of an
             // existing id.

@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Management.Data
             string name,
             byte[] data,
             string comment,
-            OverwriteBehavior overwriteBehavior = OverwriteBehavior.Gendered)
+            OverwriteBehavior overwriteBehavior = OverwriteBehavior.ReplaceExisting)
         {
             // Any failure comes back as a FatalError carrying the exception message.
             // InsertDataModel lets the same exceptions propagate instead.
@@ -86,7 +86,7 @@ namespace QuaveRen.Server.Management.Data
             string name,
             byte[] data,
             string comment,
-            OverwriteBehavior overwriteBehavior = OverwriteBehavior.Gendered)
+            OverwriteBehavior overwriteBehavior = OverwriteBehavior.ReplaceExisting)
         {
             // An empty array uploads an empty stream. A null array throws here, before the upload.
             using (var stream = new MemoryStream(data))
