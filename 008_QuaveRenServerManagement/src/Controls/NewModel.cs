@@ -117,28 +117,28 @@ namespace QuaveRen.Server.Management.Controls
                 try
                 {
                     var model = DescribeImpl.DescribeDataModel(modelBytes);
-                    // Looked up by the model's internal id; despite its name, nameExists is true
-                    // when a stored model shares the uploaded model's identity, not its name.
+                    // Looked up by the model's internal id: idExists is true when a stored model
+                    // shares the uploaded model's identity.
                     var storedModelWithSameId = SemanticModelStorageDataSource.Select(model.Id);
-                    var nameExists = storedModelWithSameId != null;
-                    // Looked up by the file name; despite its name, idExists is true when a stored
-                    // model shares the uploaded name.
+                    var idExists = storedModelWithSameId != null;
+                    // Looked up by the file name: nameExists is true when a stored model shares the
+                    // uploaded name.
                     var storedModels = SemanticModelStorageDataSource.SelectByName(name)
                         .ToList();
-                    var idExists = storedModels.Any();
+                    var nameExists = storedModels.Any();
 
-                    if (nameExists || idExists)
+                    if (idExists || nameExists)
                     {
                         // A name match takes precedence over an identity match when choosing which
                         // stored model the dialog reports.
-                        var existingModel = idExists ? storedModels.First() : storedModelWithSameId;
+                        var existingModel = nameExists ? storedModels.First() : storedModelWithSameId;
 
                         // When a conflict is found nothing is stored here; the user's choice in
                         // the dialog later calls CreateNewModel or ReplaceModel.
                         _modelAlreadyExistsDialog.IsVisible = true;
                         _modelAlreadyExistsDialog.ModelName = existingModel.Value.Name;
 
-                        ExistingModelId = idExists ? existingModel.Value.Id : model.Id;
+                        ExistingModelId = nameExists ? existingModel.Value.Id : model.Id;
                         ExistingModelName = existingModel.Value.Name;
                         UploadedModelName = name;
                         // The raw upload bytes are kept, not the unzipped and patched ones,
