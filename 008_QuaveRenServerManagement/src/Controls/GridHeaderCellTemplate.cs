@@ -11,8 +11,8 @@ namespace QuaveRen.Server.Management.Controls
     {
         private readonly string _label;
         private readonly string _expression;
-        private readonly string _ascendingButtonCssClass;
-        private readonly string _descendingButtonCssClass;
+        private readonly string _ascendingImage;
+        private readonly string _descendingImage;
 
         #region Constructors
         /// <summary>
@@ -42,9 +42,8 @@ namespace QuaveRen.Server.Management.Controls
             }
             _label = label;
             _expression = expression;
-            _ascendingButtonCssClass = ascendingImage;
-            // Despite the field names, these values are used as ImageUrl, not as CSS classes.
-            _descendingButtonCssClass = descendingImage;
+            _ascendingImage = ascendingImage;
+            _descendingImage = descendingImage;
         }
         #endregion
 
@@ -63,14 +62,14 @@ namespace QuaveRen.Server.Management.Controls
                 {
                     CommandName = "Sort",
                     CommandArgument = _expression + ";" + SortDirection.Descending,
-                    ImageUrl = _descendingButtonCssClass
+                    ImageUrl = _descendingImage
                 });
             container.Controls.Add(
                 new ImageButton 
                 { 
                     CommandName = "Sort", 
                     CommandArgument = _expression + ";" + SortDirection.Ascending,
-                    ImageUrl = _ascendingButtonCssClass
+                    ImageUrl = _ascendingImage
                 });
         }
         #endregion
