@@ -21,8 +21,7 @@ namespace QuaveRen.Server.Management
 
 			// Throws InvalidCastException if the model's view is not relational.
 			var relationalDataSourceView = (RelationalDataSourceView)role.SemanticModel.DataSourceView;
-			Relation relation = relationalDataSourceView.Relations.FirstOrDefault(x => x.Name == roleBinding.Name);
-			return relation;
+			return relationalDataSourceView.Relations.FirstOrDefault(x => x.Name == roleBinding.Name);
 		}
 
 		/// <summary>

@@ -168,8 +168,7 @@ namespace QuaveRen.Server.Management.Controls
 					throw new ArgumentException("Base Entity not specified.");
 				}
 
-				Entity entity = EditingModel.FindItem<Entity>(new Guid(BaseEntityId));
-				return entity;
+				return EditingModel.FindItem<Entity>(new Guid(BaseEntityId));
 			}
 		}
 

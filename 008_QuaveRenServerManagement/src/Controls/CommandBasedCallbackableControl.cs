@@ -51,11 +51,10 @@ namespace QuaveRen.Server.Management.Controls
 			var parameters = ProcessInputParameters(command, request.CommandArgs);
 			var ret = Invoke(command, parameters);
 			
-			var successData = new SuccessCallbackData
+			return new SuccessCallbackData
 			{
 				Values = new Dictionary<string, object>(ret)
 			};
-			return successData;
 		}
 
 		protected override void RenderScript()

@@ -111,9 +111,7 @@ namespace QuaveRen.Server.Management.Controls
             // Relies on InstantiateIn having run on this container. A missing box gives null here,
             // and then a NullReferenceException.
             TextBox control = (TextBox)container.FindControl(TextBoxId);
-            var result = new OrderedDictionary { { _expression, control.Text } };
-
-            return result;
+            return new OrderedDictionary { { _expression, control.Text } };
         }
     }
 }

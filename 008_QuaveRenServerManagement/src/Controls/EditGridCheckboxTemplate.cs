@@ -37,19 +37,19 @@ namespace QuaveRen.Server.Management.Controls
 
         public void InstantiateIn(Control container)
         {
-            var checbox = new CheckBox { ID = _baseId + CheckboxId, Enabled = Enabled };
+            var checkBox = new CheckBox { ID = _baseId + CheckboxId, Enabled = Enabled };
             // Convert.ToBoolean maps a null or DBNull value to false.
-            checbox.DataBinding += (sender, args) => { checbox.Checked = Convert.ToBoolean(DataBinder.Eval(((IDataItemContainer)checbox.NamingContainer).DataItem, _expression)); };
+            checkBox.DataBinding += (sender, args) => { checkBox.Checked = Convert.ToBoolean(DataBinder.Eval(((IDataItemContainer)checkBox.NamingContainer).DataItem, _expression)); };
             // ResolveEnabled is registered after the fixed Enabled value is set, so during data
             // binding it overrides Enabled for each data item.
             if (ResolveEnabled != null)
             {
-                checbox.DataBinding += (sender, args) => { checbox.Enabled = ResolveEnabled(checbox.GetDataItem<object>()); };
+                checkBox.DataBinding += (sender, args) => { checkBox.Enabled = ResolveEnabled(checkBox.GetDataItem<object>()); };
             }
 
             var panelHolder = new Panel();
             panelHolder.Style.Add(HtmlTextWriterStyle.TextAlign, "center");
-            panelHolder.Controls.Add(checbox);
+            panelHolder.Controls.Add(checkBox);
 
             container.Controls.Add(panelHolder);
         }
@@ -57,9 +57,7 @@ namespace QuaveRen.Server.Management.Controls
         public IOrderedDictionary ExtractValues(Control container)
         {
             var checkBox = (CheckBox)container.FindControl(_baseId + CheckboxId);
-            var result = new OrderedDictionary { { _expression, checkBox.Checked } };
-
-            return result;
+            return new OrderedDictionary { { _expression, checkBox.Checked } };
         }
     }
 }
