@@ -38,11 +38,7 @@ public const string SelectRelationDialog = "QuaveRen.Server.Management.Resources
 public const string SelectTableDialog = "QuaveRen.Server.Management.Resources.Scripts.SelectTableDialog.js";
 public const string StatusBar = "QuaveRen.Server.Management.Resources.Scripts.StatusBar.js";
 public const string Toolbar = "QuaveRen.Server.Management.Resources.Scripts.Toolbar.js";
-/// <summary>
-/// The constant name and the resource file name differ here. Only the resource string has to match
-/// the embedded file.
-/// </summary>
-public const string CheckboxTree = "QuaveRen.Server.Management.Resources.Scripts.EntityTree.js";
+public const string EntityTree = "QuaveRen.Server.Management.Resources.Scripts.EntityTree.js";
 public const string SecurityFilterEditor = "QuaveRen.Server.Management.Resources.Scripts.SecurityFilterEditor.js";
 public const string RemoveConfirmationDialog = "QuaveRen.Server.Management.Resources.Scripts.RemoveConfirmationDialog.js";
 }
