@@ -205,12 +205,12 @@ namespace QuaveRen.Server.Management
 
 			var databaseName = DbTableName.ParseFromBinding(binding);
 
-			var description1 = tableType == TableType.Table
+			var tableDescription = tableType == TableType.Table
 									? new TableDescription(dataSource.Name, databaseName.TableName, databaseName.SchemaName, description)
 									: new ViewDescription(dataSource.Name, databaseName.TableName, databaseName.SchemaName, description);
 			var descriptions = new[]
 			{
-				description1,
+				tableDescription,
 			};
 			var generator = ServiceFactory.Get<IGeneratorFactory>().CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), descriptions);
 
@@ -251,10 +251,10 @@ namespace QuaveRen.Server.Management
 			// name. For example, a second "Orders" is stored under a GUID.
 			var tableName = IsUniqueName(dataSourceView, name, schemaName) ? name : Guid.NewGuid().ToString();
 
-			var description1 = new LogicalTableDescription(dataSource.Name, tableName, schemaName, query, description);
+			var tableDescription = new LogicalTableDescription(dataSource.Name, tableName, schemaName, query, description);
 			var descriptions = new[]
 			                   	{
-			                   		description1,
+			                   		tableDescription,
 			                   	};
 			var generator = ServiceFactory.Get<IGeneratorFactory>().CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), descriptions);
 

@@ -183,14 +183,14 @@ namespace QuaveRen.Server.Management.Data
       var columnName = table.Columns.Find(friendlyName) == null
                          ? friendlyName
                          : Guid.NewGuid().ToString();
-      LogicalColumnDescription[] columns2 =
+      LogicalColumnDescription[] logicalColumns =
         {
             new LogicalColumnDescription(dataSource.Name, table, columnName, expression,
                                          description)
           };
-      var generator2 = ServiceFactory.Get<IGeneratorFactory>().CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), columns2);
+      var logicalGenerator = ServiceFactory.Get<IGeneratorFactory>().CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), logicalColumns);
       using (var dsvState = ConnectionStringFacility.ProcessConnectionStringTokens(dataSourceView))
-        dsvState.DataSourceView = dataSourceView = (RelationalDataSourceView)generator2.GenerateUnits(dataSourceView, columns2);
+        dsvState.DataSourceView = dataSourceView = (RelationalDataSourceView)logicalGenerator.GenerateUnits(dataSourceView, logicalColumns);
 
       if (string.CompareOrdinal(columnName, friendlyName) != 0)
       {
