@@ -253,8 +253,8 @@ namespace QuaveRen.Server.Management.Controls
                 }
             }
 
-            var post2 = script.GetPostBackClientHyperlink(List, "Refresh");
-            commands.Add(new ResourceView.Command(SR.RoleView_UsersAction, string.Format(PermissionsCommand, List.UsersInRole.InstanceName, roleName.JsEscape(), post2)));
+            var refreshPost = script.GetPostBackClientHyperlink(List, "Refresh");
+            commands.Add(new ResourceView.Command(SR.RoleView_UsersAction, string.Format(PermissionsCommand, List.UsersInRole.InstanceName, roleName.JsEscape(), refreshPost)));
 
             repeater.DataSource = commands;
             repeater.ItemDataBound += (_, args) => CommandDataBound(args.Item);

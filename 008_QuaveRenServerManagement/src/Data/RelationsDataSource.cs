@@ -76,17 +76,17 @@ namespace QuaveRen.Server.Management.Data
             // Only the view's first data source takes the new relation; its name goes into the
             // relation description.
             QuaveRen.DataModel.SemanticModeling.Definition.DataSource dataSource = dsv.DataSources[0];
-            Table btable = dsv.Tables.Find(baseTableName);
-            Table rtable = dsv.Tables.Find(relatedTableName);
+            Table baseTable = dsv.Tables.Find(baseTableName);
+            Table relatedTable = dsv.Tables.Find(relatedTableName);
 
             // Each column name is looked up in its table; a missing table throws here, and the
             // result of a failed column lookup is passed on unchecked. Null name lists throw
             // ArgumentNullException from Select.
-            var bcolumns = baseColumnNames.Select(x => btable.Columns.Find(x)).ToList();
-            var rcolumns = relatedColumnNames.Select(x => rtable.Columns.Find(x)).ToList();
+            var baseColumns = baseColumnNames.Select(x => baseTable.Columns.Find(x)).ToList();
+            var relatedColumns = relatedColumnNames.Select(x => relatedTable.Columns.Find(x)).ToList();
 
             // The builder name is stamped on the logical relation description.
-            var relations = new[] { new LogicalRelationDescription(dataSource.Name, BuilderName, bcolumns, rcolumns, name, description) };
+            var relations = new[] { new LogicalRelationDescription(dataSource.Name, BuilderName, baseColumns, relatedColumns, name, description) };
 
             var generationTools = ServiceFactory.Get<IGeneratorFactory>()
                 .CreateDataSourceViewGenerator(dataSource, model.GetCommandTimeout(), relations);
