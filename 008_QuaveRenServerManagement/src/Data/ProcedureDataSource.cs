@@ -367,8 +367,7 @@ namespace QuaveRen.Server.Management.Data
 
 			// True once the procedure was rebuilt and is present in the new view. False is
 			// returned earlier when nothing changed.
-			StoredProcedureTable procedure1 = (StoredProcedureTable)dataSourceView.Tables.Find(viewName, schemaName);
-			return procedure1 != null;
+			return (StoredProcedureTable)dataSourceView.Tables.Find(viewName, schemaName) != null;
 		}
 
 			
