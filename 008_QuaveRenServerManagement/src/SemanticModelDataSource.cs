@@ -156,11 +156,11 @@ namespace QuaveRen.Server.Management {
             // Unlike InsertRole, the entity is looked up again in the returned model, so the name
             // and description land on the entity in the result even if the generator produced new
             // objects.
-            var rentity = result.FindItem<Entity>(new Guid(entityId));
+            var resultEntity = result.FindItem<Entity>(new Guid(entityId));
             // We should find target entity and new attribute in the updated model.
-            var rAttribute = rentity.Attributes.First(a => !existingAttributes.Contains(a));
-            rAttribute.Name = name;
-            rAttribute.Description = description;
+            var newAttribute = resultEntity.Attributes.First(a => !existingAttributes.Contains(a));
+            newAttribute.Name = name;
+            newAttribute.Description = description;
             return result;
         }
 

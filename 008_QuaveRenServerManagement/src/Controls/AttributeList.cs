@@ -311,10 +311,10 @@ namespace QuaveRen.Server.Management.Controls
 		{
 			description = null;
 
-			var er = attribute.Expression != null ? attribute.Expression.Node as AttributeReferenceNode : null;
-			if (er != null)
+			var referenceNode = attribute.Expression != null ? attribute.Expression.Node as AttributeReferenceNode : null;
+			if (referenceNode != null)
 			{
-				if (!IsValidAttributeReference(er))
+				if (!IsValidAttributeReference(referenceNode))
 				{
 					description = "The referenced attribute is missing in the related entity";
 					return SR.FieldNullReference;
