@@ -42,8 +42,8 @@ namespace QuaveRen.Server.Management
             {
                 return false;
             }
-            var emp = Membership.Provider as IExtensibleMembershipProvider;
-            if (emp == null)
+            var membershipProvider = Membership.Provider as IExtensibleMembershipProvider;
+            if (membershipProvider == null)
             {
                 DiagContext.Global.TraceError("The membership provider does not support password recovering.");
                 return false;
@@ -54,9 +54,9 @@ namespace QuaveRen.Server.Management
             do
             {
                 key = GenerateKey();
-            } while (emp.FindUserDataByKey(PasswordResetKey)
+            } while (membershipProvider.FindUserDataByKey(PasswordResetKey)
                         .Select(userData => userData.Value.GetString()).Any(x => x == key));
-            emp.UpdateUserData(username, PasswordResetKey, key.GetBytes());
+            membershipProvider.UpdateUserData(username, PasswordResetKey, key.GetBytes());
 
             // A configured notification URL replaces the caller's root URL in the link.
             if (!string.IsNullOrEmpty(SiteSettings.NotificationLinkUrl))
