@@ -310,7 +310,7 @@ namespace QuaveRen.Server.Management {
         }
 
         private static Attribute FindSourceVariation(Attribute attribute, Attribute variation) {
-            return attribute.Variations.FirstOrDefault(x => SimularExpressionComparer.IsEqual(x.Expression, variation.Expression));
+            return attribute.Variations.FirstOrDefault(x => SimilarExpressionComparer.IsEqual(x.Expression, variation.Expression));
         }
 
         /// <summary>
@@ -519,7 +519,7 @@ namespace QuaveRen.Server.Management {
         /// <summary>
         /// This class compares <see cref="Expression"/>s.
         /// </summary>
-        private static class SimularExpressionComparer {
+        private static class SimilarExpressionComparer {
 
             /// <summary>
             /// This method checks two expressions for simularity.
