@@ -168,8 +168,7 @@ namespace QuaveRen.Server.Management.Controls
 					throw new ArgumentException("Base Entity not specified.");
 				}
 
-				Entity entity = EditingModel.FindItem<Entity>(new Guid(BaseEntityId));
-				return entity;
+				return EditingModel.FindItem<Entity>(new Guid(BaseEntityId));
 			}
 		}
 
@@ -515,7 +514,7 @@ namespace QuaveRen.Server.Management.Controls
 				attr.Path.Insert(0, new RolePathItem(hierarchy.ParentRole));
 				hierarchy = hierarchy.Parent;
 			}
-			attr.Attribute = ((SemanticModelItem)ent).SemanticModel.FindItem<Attribute>(new Guid(attribute));
+			attr.Attribute = ent.SemanticModel.FindItem<Attribute>(new Guid(attribute));
 			// The reference itself, not an id, is stored under the key passed to the client in
 			// RenderScript.
 			Page.Session[AttributeIdSessionKey] = attr;
