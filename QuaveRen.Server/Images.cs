@@ -3,10 +3,10 @@
 /// </summary>
 internal static class Images
 {
-	public const string HelpIcon = Ns.Images + "HelpIcon.png";
-	public const string Warning = Ns.Images + "Warning.png";
-	public const string Filler = Ns.Images + "Filler.png";
-	public const string WizardArrow = Ns.Images + "WizardArrow.png";
-	public const string WizardButtonHovered = Ns.Images + "WizardButtonHovered.png";
-	public const string WizardButtonActive = Ns.Images + "WizardButtonActive.png";
+	public const string HelpIcon = ResourcePrefixes.Images + "HelpIcon.png";
+	public const string Warning = ResourcePrefixes.Images + "Warning.png";
+	public const string Filler = ResourcePrefixes.Images + "Filler.png";
+	public const string WizardArrow = ResourcePrefixes.Images + "WizardArrow.png";
+	public const string WizardButtonHovered = ResourcePrefixes.Images + "WizardButtonHovered.png";
+	public const string WizardButtonActive = ResourcePrefixes.Images + "WizardButtonActive.png";
 }

@@ -25,14 +25,14 @@ namespace QuaveRen.Server.Management
 			var key = context.Request.QueryString["key"];
 
 			string resource = null;
-			if (!string.IsNullOrEmpty(script) && script.StartsWith(Ns.Scripts, StringComparison.Ordinal))
+			if (!string.IsNullOrEmpty(script) && script.StartsWith(ResourcePrefixes.Scripts, StringComparison.Ordinal))
 			{
 				resource = script;
 			}
 			else if (!string.IsNullOrEmpty(key))
 			{
 				resource = assembly.GetManifestResourceNames()
-					.FirstOrDefault(x => x.StartsWith(Ns.Images + key + ".", StringComparison.Ordinal));
+					.FirstOrDefault(x => x.StartsWith(ResourcePrefixes.Images + key + ".", StringComparison.Ordinal));
 			}
 
 			var stream = resource == null ? null : assembly.GetManifestResourceStream(resource);
@@ -54,14 +54,14 @@ namespace QuaveRen.Server.Management
 		{
 			switch (Path.GetExtension(resource).ToLowerInvariant())
 			{
-				case ".js": return Ct.Script;
-				case ".css": return Ct.Stylesheet;
-				case ".png": return Ct.Png;
-				case ".gif": return Ct.Gif;
+				case ".js": return ContentTypes.Script;
+				case ".css": return ContentTypes.Stylesheet;
+				case ".png": return ContentTypes.Png;
+				case ".gif": return ContentTypes.Gif;
 				case ".jpg":
-				case ".jpeg": return Ct.Jpeg;
-				case ".svg": return Ct.Svg;
-				default: return Ct.Stream;
+				case ".jpeg": return ContentTypes.Jpeg;
+				case ".svg": return ContentTypes.Svg;
+				default: return ContentTypes.Stream;
 			}
 		}
 	}

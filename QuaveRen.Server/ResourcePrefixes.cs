@@ -1,7 +1,7 @@
 /// <summary>
 /// Embedded resource name prefixes. Each ends with a dot so file names are appended directly.
 /// </summary>
-internal static class Ns
+internal static class ResourcePrefixes
 {
 	public const string Root = "QuaveRen.Server.Management.Resources.";
 	public const string Scripts = Root + "Scripts.";

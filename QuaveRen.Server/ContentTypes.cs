@@ -1,7 +1,7 @@
 /// <summary>
 /// MIME content-type strings, to be used as Content-Type values for served content.
 /// </summary>
-internal static class Ct
+internal static class ContentTypes
 {
 	public const string Text = "text/plain";
 	public const string Script = "application/javascript";
