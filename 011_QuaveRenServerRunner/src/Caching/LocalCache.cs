@@ -70,7 +70,7 @@ namespace QuaveRen.Server.Runner.Caching
 			Instance.Insert(
 					key: key,
 					value: localCacheValue,
-					dependencies: (CacheDependency) null,
+					dependencies: null,
 					absoluteExpiration: absoluteExpration,
 					slidingExpiration: slidingExpiration,
 					priority: System.Web.Caching.CacheItemPriority.NotRemovable,
@@ -102,7 +102,7 @@ namespace QuaveRen.Server.Runner.Caching
             Instance.Insert(
 					key: key,
 					value: localCacheValue,
-					dependencies: (CacheDependency) null,
+					dependencies: null,
 					absoluteExpiration: absoluteExpration,
 					slidingExpiration: slidingExpiration,
 					priority: System.Web.Caching.CacheItemPriority.NotRemovable,

@@ -55,7 +55,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 Uri = string.Format(Task.UrlTemplate, string.Empty, outSnapshotId, "{1}"),
                 Metadata = new Dictionary<string, object>
                 {
-                    { "ReportName", ((Region)ds.Data.ReportDataDefinition).Name }
+                    { "ReportName", ds.Data.ReportDataDefinition.Name }
                 }
             };
         }

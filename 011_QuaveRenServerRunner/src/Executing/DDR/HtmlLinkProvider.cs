@@ -51,7 +51,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 return string.Empty;
             // An entry on page 3 gives "PageNumber=3,Target=<id>". The id comes from the same hash
             // RenderBookmarkBeginTag writes as the anchor id, so link and target match.
-            return $"PageNumber={entry.LayoutArea.Page.PageNumber.ToString(CultureInfo.InvariantCulture)},Target={(((ILinkProvider)(this)).BookmarkLinkTarget(entry.ID, context))}";
+            return $"PageNumber={entry.LayoutArea.Page.PageNumber.ToString(CultureInfo.InvariantCulture)},Target={BookmarkLinkTarget(entry.ID, context)}";
         }
 
         public string BookmarkLinkTarget(string targetName, IHtmlRenderingExtensionContext context)

@@ -42,7 +42,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             {
                 using (var sectionDocument = new SectionDocument())
                 {
-                    sectionDocument.Load(((StreamProvider)msp).GetPrimaryStream().OpenStream());
+                    sectionDocument.Load(msp.GetPrimaryStream().OpenStream());
                     arPdfExtension.Instance.Export(sectionDocument, pdfMemoryStream);
                 }
 

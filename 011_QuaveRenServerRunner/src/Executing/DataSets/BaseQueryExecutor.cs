@@ -64,11 +64,11 @@ namespace QuaveRen.Server.Runner.Executing.DataSets
                 {
                     throw new ArgumentException(ex.Message, nameof(query));
                 }
-                if (string.IsNullOrWhiteSpace((string)dataQuery.DataSourceName))
+                if (string.IsNullOrWhiteSpace(dataQuery.DataSourceName))
                 {
                     throw new ArgumentException(SR.DataSetQueryExecutor_DataSourceEmpty, nameof(query));
                 }
-                if (string.IsNullOrWhiteSpace((string)dataQuery.CommandText))
+                if (string.IsNullOrWhiteSpace(dataQuery.CommandText))
                 {
                     throw new ArgumentException(SR.DataSetQueryExecutor_CommandTextEmpty, nameof(query));
                 }
@@ -125,7 +125,7 @@ namespace QuaveRen.Server.Runner.Executing.DataSets
                     row => new
                     {
                         row,
-                        vals = ((object[]) row.Values)
+                        vals = row.Values
                         .Select(ConvertValueToString)
                     })
                     .Select(a => new DataRow(a.vals.ToArray())));

@@ -31,7 +31,7 @@ namespace QuaveRen.Server.Runner.Executing.DataSets
                 writer.Write(JsonConvert.SerializeObject(result));
             }
 
-            return UriResult(documentId, ((DataSetQueryTask)Task).UrlTemplate);
+            return UriResult(documentId, Task.UrlTemplate);
         }
     }
 }
