@@ -133,8 +133,7 @@ namespace QuaveRen.Server.Runner.Executing
 				ConfigurationFile = configFile.FullName
 			};
 
-			var domain = AppDomain.CreateDomain(SandboxDomainName, evidence, appDomainSetup, permissions, FullTrustAssemblies.Concat(Settings.CustomFullTrustAssemblies).ToArray());
-			return domain;
+			return AppDomain.CreateDomain(SandboxDomainName, evidence, appDomainSetup, permissions, FullTrustAssemblies.Concat(Settings.CustomFullTrustAssemblies).ToArray());
 		}
 
         private static StrongName ArsStrongName(string assemblyShortName)

@@ -274,8 +274,7 @@ namespace QuaveRen.Server.Runner.Resources
                         var assemblyName = items[0];
                         var assemblyVersion = Version.Parse(items[1]);
                         var byteKey = items[2].IfNotNull(hex => hex.ParseHex());
-                        var strongName = new StrongName(new StrongNamePublicKeyBlob(byteKey), assemblyName, assemblyVersion);
-                        return strongName;
+                        return new StrongName(new StrongNamePublicKeyBlob(byteKey), assemblyName, assemblyVersion);
                     })
                     .OnError(error => DiagContext.Runner.TraceWarning("Failed to read custom full trust assembly specification, error is: " + error.Message));
             }

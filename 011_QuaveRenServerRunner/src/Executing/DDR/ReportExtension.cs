@@ -87,8 +87,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                     try
                     {
                         // Enum.Parse here is case-sensitive and also accepts numeric strings.
-                        var domain = (DateDomain)Enum.Parse(typeof(DateDomain), value);
-                        return domain;
+                        return (DateDomain)Enum.Parse(typeof(DateDomain), value);
                     }
                     catch (Exception)
                     {
@@ -121,8 +120,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 {
                     // Accepts "True" or "False" in any letter case; anything else throws
                     // FormatException and the result falls through to false.
-                    var result = Convert.ToBoolean(value, CultureInfo.InvariantCulture);
-                    return result;
+                    return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
