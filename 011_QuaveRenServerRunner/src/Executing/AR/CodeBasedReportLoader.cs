@@ -179,36 +179,36 @@ namespace QuaveRen.Server.Runner.Executing.AR
 
         private static string SaveAssembly(byte[] rawAssembly, string assemblyResourceId)
         {
-            var cashed = AssemblyCache;
-            if (!cashed.Exists)
+            var cacheDirectory = AssemblyCache;
+            if (!cacheDirectory.Exists)
             {
-                Directory.CreateDirectory(cashed.FullName);
+                Directory.CreateDirectory(cacheDirectory.FullName);
             }
 
-            var oppositeLocation = Path.Combine(cashed.FullName, assemblyResourceId + ".dll");
-            File.WriteAllBytes(oppositeLocation, rawAssembly);
+            var path = Path.Combine(cacheDirectory.FullName, assemblyResourceId + ".dll");
+            File.WriteAllBytes(path, rawAssembly);
 
             // Reads the assembly's metadata without loading it into the domain.
-            var name = AssemblyName.GetAssemblyName(oppositeLocation);
+            var name = AssemblyName.GetAssemblyName(path);
 
-            var oppositeToken = string.Join("", (name.GetPublicKeyToken() ?? new byte[0]).Select(x => x.ToString("x", CultureInfo.InvariantCulture)).ToArray());
+            var publicKeyToken = string.Join("", (name.GetPublicKeyToken() ?? new byte[0]).Select(x => x.ToString("x", CultureInfo.InvariantCulture)).ToArray());
 
-            var location = Path.Combine(cashed.FullName, $@"{name.Name}\{assembly_name_template_()}\{name.Name}.dll");
+            var location = Path.Combine(cacheDirectory.FullName, $@"{name.Name}\{VersionedFolderName()}\{name.Name}.dll");
 
             // When the versioned file already exists, it is kept and the new bytes are discarded.
             // The same resource ID and version therefore always reuses the first copy.
             if (!File.Exists(location))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(location));
-                File.Move(oppositeLocation, location);
+                File.Move(path, location);
             }
             else
             {
-                File.Delete(oppositeLocation);
+                File.Delete(path);
             }
 
-            string assembly_name_template_() =>
-                $"{assemblyResourceId}_{name.Version}{(string.IsNullOrEmpty(oppositeToken) ? oppositeToken : ("__" + oppositeToken))}";
+            string VersionedFolderName() =>
+                $"{assemblyResourceId}_{name.Version}{(string.IsNullOrEmpty(publicKeyToken) ? publicKeyToken : ("__" + publicKeyToken))}";
 
             return location;
         }
