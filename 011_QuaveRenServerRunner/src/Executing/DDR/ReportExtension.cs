@@ -178,8 +178,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 return;
             }
 
-            ParseConnectionString((string)dataSource.ConnectionProperties.ConnectString, out modelId, out var _modelVersion);
-            modelVersion = _modelVersion;
+            ParseConnectionString((string)dataSource.ConnectionProperties.ConnectString, out modelId, out var parsedModelVersion);
+            modelVersion = parsedModelVersion;
         }
 
         /// <summary>
@@ -192,8 +192,8 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         {
             var properties = connectionString.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
-            var modelId_ = string.Empty;
-            var modelVersion_ = string.Empty;
+            var initialCatalog = string.Empty;
+            var version = string.Empty;
 
             // Only entries that split into exactly two non-empty parts are kept, so "Version=" or
             // a value containing '=' is ignored.
@@ -206,23 +206,23 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 if (string.Compare(prop, InitialCatalogProperty,
                                    StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    modelId_ = value;
+                    initialCatalog = value;
                 }
                 else if (string.Compare(prop, VersionProperty,
                                         StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    modelVersion_ = value;
+                    version = value;
                 }
             }
             // If either key is missing or empty, the whole string is rejected.
-            if (string.IsNullOrEmpty(modelId_) || string.IsNullOrEmpty(modelVersion_))
+            if (string.IsNullOrEmpty(initialCatalog) || string.IsNullOrEmpty(version))
             {
                 throw new ArgumentException("The input string was not in correct format.",
                                             nameof(connectionString));
             }
-            modelId = modelId_;
+            modelId = initialCatalog;
             // A non-numeric or out-of-range version makes int.Parse throw.
-            modelVersion = int.Parse(modelVersion_);
+            modelVersion = int.Parse(version);
         }
 
         public static void CreateDataSourceContext(this ReportDefinition report, QuaveRen.DataModel.SemanticModeling.Extensibility.IUserContext userContext, QuaveRen.DataModel.SemanticModeling.Extensibility.ICommandProcessingObserver commandObserver, string authToken)
