@@ -75,7 +75,7 @@ namespace QuaveRen.Server.Runner.Executing
                 // An unknown paper name falls back to the printer's default paper size rather than
                 // failing.
                 pageSettings.PaperSize = ps.PaperSizes.OfType<PaperSize>()
-                            .FirstOrDefault(ps_size => string.Equals(ps_size.PaperName, taskOptions.PaperName, StringComparison.OrdinalIgnoreCase))
+                            .FirstOrDefault(paperSize => string.Equals(paperSize.PaperName, taskOptions.PaperName, StringComparison.OrdinalIgnoreCase))
                             ?? ps.DefaultPageSettings.PaperSize;
             }
 
@@ -83,7 +83,7 @@ namespace QuaveRen.Server.Runner.Executing
             {
                 // An unknown source name likewise falls back to the default paper source.
                 pageSettings.PaperSource = ps.PaperSources.OfType<PaperSource>()
-                    .FirstOrDefault(ps_source => string.Equals(ps_source.SourceName, taskOptions.PaperSourceName, StringComparison.OrdinalIgnoreCase))
+                    .FirstOrDefault(paperSource => string.Equals(paperSource.SourceName, taskOptions.PaperSourceName, StringComparison.OrdinalIgnoreCase))
                     ?? ps.DefaultPageSettings.PaperSource;
             }
 
