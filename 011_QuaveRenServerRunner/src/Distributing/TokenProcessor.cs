@@ -57,24 +57,24 @@ namespace QuaveRen.Server.Runner.Distributing
         private bool ProcessToken(string token, string format, out string value)
         {
             bool resolved = false;
-            Func<ResourceInfoMetadataKey, string> getvalue = key =>
+            Func<ResourceInfoMetadataKey, string> getValue = key =>
             {
-                object metadatavalue;
-                resolved = _metadata.TryGetValue(key, out metadatavalue);
+                object metadataValue;
+                resolved = _metadata.TryGetValue(key, out metadataValue);
                 if (!resolved)
                 {
                     return null;
                 }
-                return FormatValue(metadatavalue, format);
+                return FormatValue(metadataValue, format);
             };
 
             switch (token)
             {
                 case "ReportName":
-                    value = getvalue.Invoke(ResourceInfoMetadataKey.ReportName);
+                    value = getValue.Invoke(ResourceInfoMetadataKey.ReportName);
                     break;
                 case "ExecutionTime":
-                    value = getvalue.Invoke(ResourceInfoMetadataKey.ExecutionTime);
+                    value = getValue.Invoke(ResourceInfoMetadataKey.ExecutionTime);
                     break;
                 default:
                     value = null;
@@ -89,10 +89,10 @@ namespace QuaveRen.Server.Runner.Distributing
             // Formatting uses the worker's current culture, so ExecutionTime text depends on that
             // culture, e.g. "&{ExecutionTime:yyyy-MM-dd}".
             var culture = System.Globalization.CultureInfo.CurrentCulture;
-            IFormattable fvalue = value as IFormattable;
-            if (fvalue != null)
+            IFormattable formattable = value as IFormattable;
+            if (formattable != null)
             {
-                return fvalue.ToString(format, culture);
+                return formattable.ToString(format, culture);
             }
             return Convert.ToString(value, culture);
         }
@@ -122,7 +122,7 @@ namespace QuaveRen.Server.Runner.Distributing
             string tokenFormat = null;
             var state = State.Text;
 
-            Predicate<char> IsChar = char.IsLetterOrDigit;
+            Predicate<char> IsNameChar = char.IsLetterOrDigit;
             Predicate<State> Is = s => (state & s) == s;
             Action ProcessToken = () =>
             {
@@ -176,7 +176,7 @@ namespace QuaveRen.Server.Runner.Distributing
                     state = State.Token;
                     token += symbol;
                 }
-                else if (Is(State.Token) && IsChar(symbol))
+                else if (Is(State.Token) && IsNameChar(symbol))
                 {
                     state |= State.Name;
                     token += symbol;
