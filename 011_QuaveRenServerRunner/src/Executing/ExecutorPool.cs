@@ -135,12 +135,12 @@ namespace QuaveRen.Server.Runner.Executing
             lock (_syncRoot)
             {
                 // Get permission for retrieved executor type.
-                PermissionSet appDomainPermissons;
-                if (!_executorPermission.TryGetValue(typeof(TExecutor), out appDomainPermissons))
+                PermissionSet appDomainPermissions;
+                if (!_executorPermission.TryGetValue(typeof(TExecutor), out appDomainPermissions))
                 {
-                    appDomainPermissons = GetExecutorPermissions<TExecutor>();
+                    appDomainPermissions = GetExecutorPermissions<TExecutor>();
                     // Computed once per executor type, until DestroyExecutor clears this map.
-                    _executorPermission.Add(typeof(TExecutor), appDomainPermissons);
+                    _executorPermission.Add(typeof(TExecutor), appDomainPermissions);
                 }
 
                 List<Executor> cachedExecutors;
@@ -162,7 +162,7 @@ namespace QuaveRen.Server.Runner.Executing
 
                 if (executor == null)
                 {
-                    executor = InstantiateExecutor<TExecutor>(appDomainPermissons);
+                    executor = InstantiateExecutor<TExecutor>(appDomainPermissions);
                     if (executor == null)
                     {
                         throw new InvalidOperationException("Unable to instantiate executor.");
@@ -314,10 +314,10 @@ namespace QuaveRen.Server.Runner.Executing
                     }
                 }
 
-                var appDomainVacant = _appDomains.Where(x => x.Value.Id == id).Select(x => x.Key).FirstOrDefault();
-                if (appDomainVacant != null)
+                var permissions = _appDomains.Where(x => x.Value.Id == id).Select(x => x.Key).FirstOrDefault();
+                if (permissions != null)
                 {
-                    _appDomains.Remove(appDomainVacant);
+                    _appDomains.Remove(permissions);
                 }
 
                 _executorById.Remove(id);
