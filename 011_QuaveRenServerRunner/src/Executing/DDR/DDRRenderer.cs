@@ -381,7 +381,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         /// </summary>
         private void Audit(string requestId, PageDocument report, CommandProcessingObserver commandObserver)
         {
-            var token = new AuditHelper.CreateAuditContextParameters
+            var auditParams = new AuditHelper.CreateAuditContextParameters
                 {
                     ActionType = AuditActionType.Render,
                     ReportDef = report.PageReport,
@@ -391,7 +391,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                     AuthToken = AuthToken,
                     AgentHost = StateProvider.GetHostName()
                 };
-            Audit( () => new AuditRecord { Id = requestId, OperationContext = AuditHelper.CreateReportTaskAuditContext( token ) } );
+            Audit( () => new AuditRecord { Id = requestId, OperationContext = AuditHelper.CreateReportTaskAuditContext( auditParams ) } );
         }
 
         #region Private Properties
