@@ -128,9 +128,9 @@ namespace QuaveRen.Server.Runner.Executing.AR
             // TOC to the stream provider. Both lists are returned, HTML first.
             if (_configuration.GetExtensionProperty<bool>(extension, x => x.UseHtmlOutput))
             {
-                var psProvider = new OutputHtmlResource(provider, resourceUrlTemplate, cacheSalt, name);
-                ExportHtml(document, streamProvider, extension, extensionSettings, psProvider);
-                return psProvider.Resources.Concat(BuildResources(streamProvider));
+                var htmlOutput = new OutputHtmlResource(provider, resourceUrlTemplate, cacheSalt, name);
+                ExportHtml(document, streamProvider, extension, extensionSettings, htmlOutput);
+                return htmlOutput.Resources.Concat(BuildResources(streamProvider));
             }
             ExportDocument(document, streamProvider, extension, extensionSettings);
             return BuildResources(streamProvider);
