@@ -122,7 +122,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
         private void AuditPrinting(string printerName)
         {
             // Both records share this code, tying the request entry to the printing entry.
-            var accessionCode = Guid.NewGuid().ToString();
+            var recordId = Guid.NewGuid().ToString();
             var requestInfo = new RequestOperationContext
             {
                 ActionType = AuditActionType.RequestReport,
@@ -131,7 +131,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
 
             Audit(() => new AuditRecord
             {
-                Id = accessionCode,
+                Id = recordId,
                 OperationContext = requestInfo
             });
 
@@ -152,7 +152,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
 
             Audit(() => new AuditRecord
             {
-                Id = accessionCode,
+                Id = recordId,
                 OperationContext = operationInfo
             });
         }
