@@ -78,13 +78,13 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         /// </summary>
         private static DataExecutionContext GetContext(string reportId, IReportProvider reportProvider)
         {
-            string mimeType, name;
-            int? version;
+            string reportName, modelId;
+            int? modelVersion;
             var pageReport = new PageReport
             {
                 ConfigurationProvider = new ConfigurationProvider()
             };
-            using (var stream = reportProvider.Download(reportId, out mimeType, out name, out version))
+            using (var stream = reportProvider.Download(reportId, out reportName, out modelId, out modelVersion))
             using (var reader = new StreamReader(stream))
             {
                 pageReport.Load(reader);
