@@ -83,11 +83,11 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             // A name with no schema is treated as a report resource name.
             if (!ResourceLink.HasSchema(link))
                 link = ResourceLink.Create(ResourceLinkType.Report, link).ToString();
-            var cloudLink = ResourceLink.Resolve(link);
+            var resourceLink = ResourceLink.Resolve(link);
 
             // Shape before any escaping by JoinEscaped:
             // ./?ReportId=<id>&Parameters=Region=East,West;Year=2020
-            var reportUrl = new StringBuilder($@"./?ReportId={cloudLink.Id}");
+            var reportUrl = new StringBuilder($@"./?ReportId={resourceLink.Id}");
             // Omitted parameters are dropped. If none remain, no Parameters segment is added.
             var parameters = action.Drillthrough.Parameters.Where(p => !p.Omit).ToList();
             if (parameters.Count > 0)
@@ -122,16 +122,16 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 
         public string SortingToggleImageLink(ILayoutArea layoutArea, IHtmlRenderingExtensionContext context)
         {
-            var dictionary = GetInteractivity(layoutArea, SortKey);
-            if (dictionary == null)
+            var sortEntry = GetInteractivity(layoutArea, SortKey);
+            if (sortEntry == null)
                 return string.Empty;
             // Case-insensitive. "None" and "Ascending" get their own images, and any other name
             // shows the descending image.
-            if (string.Compare(dictionary.Name, "None", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(sortEntry.Name, "None", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 return SortingNoneImage;
             }
-            if (string.Compare(dictionary.Name, "Ascending", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(sortEntry.Name, "Ascending", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 return SortingAscImage;
             }
