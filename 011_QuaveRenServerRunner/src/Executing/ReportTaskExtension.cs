@@ -32,7 +32,7 @@ namespace QuaveRen.Server.Runner.Executing
             try
             {
                 var userContext = UserContextExtensions.Deserialize(taskUserContext);
-                var requestContext = new LancerUserContext();
+                var dataContext = new LancerUserContext();
                 foreach (var key in userContext.Keys)
                 {
                     // Empty keys are skipped because LancerUserContext rejects them.
@@ -41,16 +41,16 @@ namespace QuaveRen.Server.Runner.Executing
                     // A key's single value takes precedence. Its multiple values are copied only
                     // when it has no single value.
                     if (value != null)
-                        requestContext.SetValue(key, value);
+                        dataContext.SetValue(key, value);
                     else
                     {
                         var values = userContext.GetValues(key);
                         if (values != null)
-                            requestContext.SetValues(key, values);
+                            dataContext.SetValues(key, values);
                     }
                 }
 
-                return requestContext;
+                return dataContext;
             }
             catch (Exception e)
             {
