@@ -178,8 +178,8 @@ namespace QuaveRen.Server.Runner.Executing.AR
             {
                 // The primary stream takes the MIME type and file extension configured for this
                 // format.
-                var mimetype = _configuration.GetExtensionProperty<Tuple<string, string>>(extension, x => Tuple.Create(x.MIMEType, x.Extension));
-                StreamInfo primaryStreamInfo = provider.CreatePrimaryStream(mimetype.Item1, mimetype.Item2);
+                var mimeTypeAndExtension = _configuration.GetExtensionProperty<Tuple<string, string>>(extension, x => Tuple.Create(x.MIMEType, x.Extension));
+                StreamInfo primaryStreamInfo = provider.CreatePrimaryStream(mimeTypeAndExtension.Item1, mimeTypeAndExtension.Item2);
 
                 // NOTE: Apply server setting "PrintOnOpen" to renderer setting "OnlyForPrint".
                 string printOnOpen;
