@@ -245,7 +245,7 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
             bool hasBlank = false;
             // Default object equality applies, so a boxed 1 (int) and 1L (long) count as different
             // values and both are written.
-            var values2 = new HashSet<object>();
+            var serializedValues = new HashSet<object>();
             hasNullValidValue = false;
             foreach (var value in values)
             {
@@ -268,10 +268,10 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
                         hasBlank = true;
                     }
                 }
-                else if (!values2.Contains(value.Value))
+                else if (!serializedValues.Contains(value.Value))
                 {
                     SerializeValue(validValuesElement, parameter, value);
-                    values2.Add(value.Value);
+                    serializedValues.Add(value.Value);
                 }
             }
 
