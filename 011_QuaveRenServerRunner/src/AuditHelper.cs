@@ -141,7 +141,7 @@ namespace QuaveRen.Server.Runner
                 Name = x.AttributeName
             }).ToList();
 
-            var auditContext = new UserOperationContext
+            return new UserOperationContext
             {
                 ActionType = parameters.ActionType,
                 OperationInfo = auditOperationInfo,
@@ -157,8 +157,6 @@ namespace QuaveRen.Server.Runner
                     }
                 }
             };
-
-            return auditContext;
         }
 
         /// <summary>

@@ -205,7 +205,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         private AuditOperationContext CreateAuditContext(string reportName, string format)
         {
             var reportModel = Storage.GetReportModel(AuthToken, Task.ReportId);
-            var context = new UserOperationContext
+            return new UserOperationContext
             {
                 ActionType = AuditActionType.RenderReport,
                 ResourceInfo = new ReportResourceInfo
@@ -221,7 +221,6 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 },
                 OperationInfo = new RenderingOperationInfo { RenderingFormat = format }
             };
-            return context;
         }
     }
 }

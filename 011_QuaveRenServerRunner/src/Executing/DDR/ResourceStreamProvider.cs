@@ -303,9 +303,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 		public override GrapeCity.QuaveRen.Extensibility.Rendering.IO.StreamInfo[] GetSecondaryStreams()
 		{
 			// A copy is returned, so callers cannot change the stored list.
-			var streams = _secondaryStreams.ToArray();
-
-			return streams;
+			return _secondaryStreams.ToArray();
 		}
 
 		/// <summary>

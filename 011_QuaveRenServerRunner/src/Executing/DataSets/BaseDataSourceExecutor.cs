@@ -74,14 +74,13 @@ namespace QuaveRen.Server.Runner.Executing.DataSets
         /// </summary>
         protected static ConnectionProperties ConvertConnectionProperties(Server.Documents.ConnectionProperties connectionProperties)
         {
-            var properties = new ConnectionProperties
+            return new ConnectionProperties
             {
                 DataProvider = connectionProperties.DataProvider,
                 ConnectString = connectionProperties.ConnectString,
                 IntegratedSecurity = connectionProperties.IntegratedSecurity,
                 Prompt = connectionProperties.Prompt,
             };
-            return properties;
         }
 
         internal class DataSourceWrapper : DataSourceHelper, IDisposable
