@@ -114,7 +114,7 @@ namespace QuaveRen.Server.Runner.Executing.AR
 						// Only the salt is filled in, and the {0} and {1} placeholders are kept.
 						// For example, "r/{0}/{1}/{2}" with salt s gives "r/{0}/s/{1}".
 						var url = string.Format(Task.UrlTemplate, "{0}", cacheSalt, "{1}");
-						var result = new ResourceStreamProvider(cacheSalt, Task.Name, url, provider);
+						var streamProvider = new ResourceStreamProvider(cacheSalt, Task.Name, url, provider);
 
 						if (onlyDoc)
 						{
@@ -126,19 +126,19 @@ namespace QuaveRen.Server.Runner.Executing.AR
 						// which is passed to the exporter.
 						documentId = ext["DocumentId"] = (ext.GetSettingsBoolValue("UnitTest") ? Guid.Empty : Guid.NewGuid()).ToString();
 						ARDocumentRenderer.EmbedDocumentId(doc, documentId);
-						ARDocumentRenderer.SaveDocument(doc, result);
-						ARDocumentRenderer.CacheSectionReport(Cache, Policy, documentId, result);
+						ARDocumentRenderer.SaveDocument(doc, streamProvider);
+						ARDocumentRenderer.CacheSectionReport(Cache, Policy, documentId, streamProvider);
 
 						if (onlyDoc)
 						{
 							resources.AddRange(
-								result.Resources.Select(
+								streamProvider.Resources.Select(
 									x => new ResourceInfo(x.Name, x.MimeType, x.Uri.ToString(), x.CacheId)));
 						}
 						// StreamLength is the total length of the saved document streams. It stays
 						// 0 when no document is saved.
-						size = result.GetPrimaryStream().IfNotNull(x => x.OpenStream().IfNotNull(y => y.Length))
-							   + result.GetSecondaryStreams().Sum(secondaryStream => secondaryStream.OpenStream().IfNotNull(x => x.Length));
+						size = streamProvider.GetPrimaryStream().IfNotNull(x => x.OpenStream().IfNotNull(y => y.Length))
+							   + streamProvider.GetSecondaryStreams().Sum(secondaryStream => secondaryStream.OpenStream().IfNotNull(x => x.Length));
 					}
 
 					if (!onlyDoc)
