@@ -36,7 +36,7 @@ namespace QuaveRen.Server.Runner
 
         public AgentState Collect(AgentStatus agentStatus)
         {
-            var status = new MemoryStatus();
+            var memoryStatus = new MemoryStatus();
             // Only the first processor's frequency is read. If the registry key is absent, 0 is
             // reported.
             var cpu = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
@@ -52,9 +52,9 @@ namespace QuaveRen.Server.Runner
             properties[AgentVersionProperty] = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             properties[AgentHostProperty] = GetHostName();
             properties[ProcessorCountProperty] = Environment.ProcessorCount.ToString();
-            properties[MemoryLoadProperty] = status.MemoryLoad.ToString();
-            properties[AvailablePhysicalMemoryProperty] = status.AvailablePhysical.ToString();
-            properties[AvailablePageFileProperty] = status.AvailablePageFile.ToString();
+            properties[MemoryLoadProperty] = memoryStatus.MemoryLoad.ToString();
+            properties[AvailablePhysicalMemoryProperty] = memoryStatus.AvailablePhysical.ToString();
+            properties[AvailablePageFileProperty] = memoryStatus.AvailablePageFile.ToString();
             properties[CpuFrequencyProperty] = cpuFreq.ToString();
 
             // ExecutingTasks is always present and always empty here.
