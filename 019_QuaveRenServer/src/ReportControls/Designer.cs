@@ -358,10 +358,9 @@ namespace QuaveRen.Server.ReportControls
             // the other child controls.
             Controls.Add(container);
             
-            string designerSource = _designer;
             var flashBuilder = new FlashBuilder
                 {
-                    Source = designerSource, MIMEType = "application/x-shockwave-flash", 
+                    Source = _designer, MIMEType = "application/x-shockwave-flash", 
                     ProductInstallUri = _playerProductInstall, ProductInstallRedirectUri = Page.Request.Url.AbsoluteUri, 
                     FlashNotInstalledElementID = container.ClientID
                 };
