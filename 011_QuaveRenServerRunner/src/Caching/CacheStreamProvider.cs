@@ -64,8 +64,7 @@ namespace QuaveRen.Server.Runner.Caching
             {
                 _cache.ResetExpiration(kvp.Key, _priority, _expiration);
 
-                var stream = kvp.Value;
-                stream.Close();
+                kvp.Value.Close();
             }
         }
     }
