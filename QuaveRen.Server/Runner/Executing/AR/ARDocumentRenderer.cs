@@ -128,9 +128,9 @@ namespace QuaveRen.Server.Runner.Executing.AR
             // TOC to the stream provider. Both lists are returned, HTML first.
             if (_configuration.GetExtensionProperty<bool>(extension, x => x.UseHtmlOutput))
             {
-                var psProvider = new OutputHtmlResource(provider, resourceUrlTemplate, cacheSalt, name);
-                ExportHtml(document, streamProvider, extension, extensionSettings, psProvider);
-                return psProvider.Resources.Concat(BuildResources(streamProvider));
+                var htmlOutput = new OutputHtmlResource(provider, resourceUrlTemplate, cacheSalt, name);
+                ExportHtml(document, streamProvider, extension, extensionSettings, htmlOutput);
+                return htmlOutput.Resources.Concat(BuildResources(streamProvider));
             }
             ExportDocument(document, streamProvider, extension, extensionSettings);
             return BuildResources(streamProvider);
@@ -178,8 +178,8 @@ namespace QuaveRen.Server.Runner.Executing.AR
             {
                 // The primary stream takes the MIME type and file extension configured for this
                 // format.
-                var mimetype = _configuration.GetExtensionProperty<Tuple<string, string>>(extension, x => Tuple.Create(x.MIMEType, x.Extension));
-                StreamInfo primaryStreamInfo = provider.CreatePrimaryStream(mimetype.Item1, mimetype.Item2);
+                var mimeTypeAndExtension = _configuration.GetExtensionProperty<Tuple<string, string>>(extension, x => Tuple.Create(x.MIMEType, x.Extension));
+                StreamInfo primaryStreamInfo = provider.CreatePrimaryStream(mimeTypeAndExtension.Item1, mimeTypeAndExtension.Item2);
 
                 // NOTE: Apply server setting "PrintOnOpen" to renderer setting "OnlyForPrint".
                 string printOnOpen;

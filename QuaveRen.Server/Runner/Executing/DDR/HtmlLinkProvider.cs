@@ -51,7 +51,7 @@ namespace QuaveRen.Server.Runner.Executing.DDR
                 return string.Empty;
             // An entry on page 3 gives "PageNumber=3,Target=<id>". The id comes from the same hash
             // RenderBookmarkBeginTag writes as the anchor id, so link and target match.
-            return $"PageNumber={entry.LayoutArea.Page.PageNumber.ToString(CultureInfo.InvariantCulture)},Target={(((ILinkProvider)(this)).BookmarkLinkTarget(entry.ID, context))}";
+            return $"PageNumber={entry.LayoutArea.Page.PageNumber.ToString(CultureInfo.InvariantCulture)},Target={BookmarkLinkTarget(entry.ID, context)}";
         }
 
         public string BookmarkLinkTarget(string targetName, IHtmlRenderingExtensionContext context)
@@ -83,11 +83,11 @@ namespace QuaveRen.Server.Runner.Executing.DDR
             // A name with no schema is treated as a report resource name.
             if (!ResourceLink.HasSchema(link))
                 link = ResourceLink.Create(ResourceLinkType.Report, link).ToString();
-            var cloudLink = ResourceLink.Resolve(link);
+            var resourceLink = ResourceLink.Resolve(link);
 
             // Shape before any escaping by JoinEscaped:
             // ./?ReportId=<id>&Parameters=Region=East,West;Year=2020
-            var reportUrl = new StringBuilder($@"./?ReportId={cloudLink.Id}");
+            var reportUrl = new StringBuilder($@"./?ReportId={resourceLink.Id}");
             // Omitted parameters are dropped. If none remain, no Parameters segment is added.
             var parameters = action.Drillthrough.Parameters.Where(p => !p.Omit).ToList();
             if (parameters.Count > 0)
@@ -122,16 +122,16 @@ namespace QuaveRen.Server.Runner.Executing.DDR
 
         public string SortingToggleImageLink(ILayoutArea layoutArea, IHtmlRenderingExtensionContext context)
         {
-            var dictionary = GetInteractivity(layoutArea, SortKey);
-            if (dictionary == null)
+            var sortEntry = GetInteractivity(layoutArea, SortKey);
+            if (sortEntry == null)
                 return string.Empty;
             // Case-insensitive. "None" and "Ascending" get their own images, and any other name
             // shows the descending image.
-            if (string.Compare(dictionary.Name, "None", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(sortEntry.Name, "None", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 return SortingNoneImage;
             }
-            if (string.Compare(dictionary.Name, "Ascending", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(sortEntry.Name, "Ascending", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 return SortingAscImage;
             }
