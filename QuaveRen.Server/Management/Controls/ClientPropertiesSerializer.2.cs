@@ -1,144 +1,119 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Globalization;
 using System.Linq;
-using System.Reflection;
-using System.Web.UI;
 
 namespace QuaveRen.Server.Management.Controls
 {
-	static class ClientPropertiesSerializer
+	/// <summary>
+	/// Writes each [ClientProperty] property of a control as a script setter call on its client
+	/// instance, for example "viewer1.Zoom(2);".
+	/// </summary>
+	internal static class ClientPropertiesSerializer
 	{
 		private static Dictionary<Type, Func<object, string>> _converters;
+		/// <summary>
+		/// Lookups use the exact type. Serialize first maps enums to System.Enum and control
+		/// references to ClientControl so that they find an entry here.
+		/// </summary>
 		private static Dictionary<Type, Func<object, string>> Converters
 		{
 			get
 			{
-				// Converters are built on first access; concurrent first calls may each build a
-				// dictionary, and the last one assigned wins.
-				Func<object,string> simple = x => Convert.ToString(x, CultureInfo.InvariantCulture);
-				return _converters ?? (_converters = new Dictionary<Type, Func<object, string>>
+				Func<object, string> simpleConverter = x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture);
+				if (_converters == null)
+				{
+					_converters = new Dictionary<Type, Func<object, string>>
 					{
-						{ typeof(string), x => "'" + ((string)x).JsEscape() + "'" },
-						{ typeof(sbyte), simple },
-						{ typeof(byte), simple },
-						{ typeof(short), simple },
-						{ typeof(ushort), simple },
-						{ typeof(int), simple },
-						{ typeof(uint), simple },
-						{ typeof(long), simple },
-						{ typeof(ulong), simple },
-						{ typeof(float), simple },
-						{ typeof(double), simple },
-						{ typeof(decimal), simple },
-						{ typeof(Enum), x => ((int)x).ToString() },
-						{ typeof(ClientControl), x => ((ClientControl)x).InstanceName },
-						{ typeof(IStatusListener), x => ((ClientControl)x).InstanceName }
-					});
+						{typeof(string), x => "'" + ((string)x).JsEscape() + "'"},
+						{typeof(sbyte), simpleConverter},
+						{typeof(byte), simpleConverter},
+						{typeof(short), simpleConverter},
+						{typeof(ushort), simpleConverter},
+						{typeof(int), simpleConverter},
+						{typeof(uint), simpleConverter},
+						{typeof(long), simpleConverter},
+						{typeof(ulong), simpleConverter},
+						{typeof(float), simpleConverter},
+						{typeof(double), simpleConverter},
+						{typeof(decimal), simpleConverter},
+						{typeof(Enum), x => ((int)x).ToString()},
+						{typeof(ClientControl), x => ((ClientControl)x).InstanceName},
+						{typeof(IStatusListener), x => ((ClientControl)x).InstanceName}
+					};
+				}
+				return _converters;
 			}
 		}
 
-		/// <summary>
-		/// Writes one registered script call per property marked with ClientPropertyAttribute, for
-		/// example "grid1.setSize(10);", skipping properties still at their DefaultValue.
-		/// </summary>
-		public static void Serialize(ClientScriptManager scriptManager, ClientControl control,
-			IDictionary<Type, Func<object, string>> customSerializers)
+		public static void Serialize(System.Web.UI.ClientScriptManager scriptManager, ClientControl control, IDictionary<Type, Func<object, string>> customSerializers)
 		{
 			if (scriptManager == null)
+			{
 				throw new ArgumentNullException("scriptManager");
+			}
 			if (control == null)
+			{
 				throw new ArgumentNullException("control");
+			}
 
 			var controlType = control.GetType();
-			foreach (var propInfo in controlType.GetProperties())
+			foreach (var p in controlType.GetProperties())
 			{
-				var aClientProperty = propInfo.GetCustomAttributes(typeof(ClientPropertyAttribute), true).OfType<ClientPropertyAttribute>().FirstOrDefault();
-				if (aClientProperty != null)
+				var attr = p.GetCustomAttributes(typeof(ClientPropertyAttribute), true).OfType<ClientPropertyAttribute>().FirstOrDefault();
+				if (attr == null) continue;
+
+				var name = attr.Name;
+				var propertyType = p.PropertyType;
+				// Every ClientControl subtype shares one converter, which writes the instance
+				// name.
+				if (typeof(ClientControl).IsAssignableFrom(propertyType))
 				{
-					string methodName = aClientProperty.Name;
-					var propertyType = propInfo.PropertyType;
-					// Every ClientControl subtype shares the ClientControl converter, which writes
-					// the instance name.
-					if (typeof(ClientControl).IsAssignableFrom(propertyType))
-						propertyType = typeof(ClientControl);
-					else if (propertyType.IsEnum)
-						propertyType = propertyType.BaseType;
-
-					Func<object, string> scriptValue = null;
-					if (Converters.ContainsKey(propertyType))
-						scriptValue = Converters[propertyType];
-					// A custom serializer replaces a built-in one for the same type.
-					if (customSerializers != null && customSerializers.ContainsKey(propertyType))
-						scriptValue = customSerializers[propertyType];
-					// A marked property with no converter for its type fails the whole
-					// serialization.
-					if (scriptValue == null)
-						throw new NotSupportedException();
-
-					var value = propInfo.GetValue(control, null);
-					var defaultValueAttribute = propInfo.GetCustomAttributes(typeof(DefaultValueAttribute), false).OfType<DefaultValueAttribute>().FirstOrDefault();
-					// Comparer.Default throws ArgumentException when the value and the default are
-					// of types it cannot compare.
-					if (defaultValueAttribute == null || Comparer.Default.Compare(value, defaultValueAttribute.Value) != 0)
-					{
-						var code = string.Format("{0}.{1}({2});",
-							control.InstanceName,
-							methodName,
-							value == null ? "null" : scriptValue(value));
-						// The key joins instance and method name, so a second registration of the
-						// same property is ignored by the script manager.
-						scriptManager.RegisterClientScriptBlock(controlType, control.InstanceName + methodName,
-							code, true);
-					}
+					// make control reference field nullable
+					propertyType = typeof(ClientControl);
 				}
+				else if (propertyType.IsEnum)
+				{
+					// An enum's BaseType is System.Enum, which matches the entry that writes the
+					// numeric value.
+					propertyType = propertyType.BaseType;
+				}
+
+				Func<object, string> converter = null;
+				if (Converters.ContainsKey(propertyType))
+				{
+					converter = Converters[propertyType];
+				}
+				// A custom serializer replaces a built-in converter for the same type.
+				if (customSerializers != null && customSerializers.ContainsKey(propertyType))
+				{
+					converter = customSerializers[propertyType];
+				}
+				if (converter == null)
+				{
+					// If any marked property has an unsupported type, the whole call fails.
+					throw new NotSupportedException();
+				}
+
+				var val = p.GetValue(control, null);
+				var defAttr = p.GetCustomAttributes(typeof(System.ComponentModel.DefaultValueAttribute), false).OfType<System.ComponentModel.DefaultValueAttribute>().FirstOrDefault();
+				// A value equal to its [DefaultValue] emits no script, so the client keeps its own
+				// default.
+				if (defAttr != null && System.Collections.Comparer.Default.Compare(val, defAttr.Value) == 0)
+				{
+					continue;	// skip parameter if it is set to default value
+				}
+				// A null value is written as the literal null, and the converter is never called
+				// for it.
+				var propSetStatement = String.Format("{0}.{1}({2});", control.InstanceName, name, val == null ? "null" : converter(val));
+				// The key is the instance name plus the property name. ASP.NET keeps only the
+				// first block registered under a given type and key.
+				scriptManager.RegisterClientScriptBlock(controlType, control.InstanceName + name, propSetStatement, true);
 			}
 		}
 
-		public static void Serialize(ClientScriptManager scriptManager, ClientControl control)
+		public static void Serialize(System.Web.UI.ClientScriptManager scriptManager, ClientControl control)
 		{
 			Serialize(scriptManager, control, null);
-		}
-	}
-
-	[AttributeUsage(AttributeTargets.Property)]
-	public sealed class ClientPropertyAttribute : Attribute
-	{
-		private readonly string _name;
-
-		public ClientPropertyAttribute(string name)
-		{
-			_name = name;
-		}
-
-		public string Name
-		{
-			get { return _name; }
-		}
-	}
-
-	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Enum)]
-	public sealed class ClientStaticObjectAttribute : Attribute
-	{
-		private readonly string _name;
-		private readonly string _ns;
-
-		public ClientStaticObjectAttribute(string ns, string name)
-		{
-			_name = name;
-			_ns = ns;
-		}
-
-		public string Name
-		{
-			get { return _name; }
-		}
-
-		public string Namespace
-		{
-			get { return _ns; }
 		}
 	}
 }

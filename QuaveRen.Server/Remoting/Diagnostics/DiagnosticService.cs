@@ -1,60 +1,83 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ServiceModel;
+using QuaveRen.Server.Servicing;
+using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 
 namespace QuaveRen.Server.Remoting.Diagnostics
 {
+    /// <summary>
+    /// The service of diagnostics.
+    /// </summary>
     [ServiceBehavior(Namespace = "http://schemas.datadynamics.com/quaverenserver", IncludeExceptionDetailInFaults = true)]
     public sealed class DiagnosticService : IDiagnosticService
     {
-        private readonly IConfigurationProvider _configurationProvider;
-        private readonly Servicing.IServiceProvider _serviceProvider;
-
         internal const string Diagnostics = "Diagnostics";
 
+        private readonly IConfigurationProvider _configurationProvider;
+        private readonly IServiceProvider _serviceProvider;
+
         /// <summary>
-        /// Used when WCF creates the service by type. The configuration then comes from a
-        /// DiagnosticServiceHost.
+        /// Initializes a new instance of the <see cref="DiagnosticService"/>.
         /// </summary>
         public DiagnosticService()
         {
         }
 
-        public DiagnosticService(IConfigurationProvider configurationProvider, Servicing.IServiceProvider serviceProvider = null)
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DiagnosticService"/> with the <paramref name="configurationProvider"/> and <paramref name="serviceProvider"/>.
+        /// </summary>
+        /// <param name="configurationProvider">The provider of configuration</param>
+        /// <param name="serviceProvider">The service provider</param>
+        public DiagnosticService(IConfigurationProvider configurationProvider, IServiceProvider serviceProvider = null)
         {
             _configurationProvider = configurationProvider;
             _serviceProvider = serviceProvider;
         }
 
-        /// <summary>
-        /// An injected provider comes first, then the host's ServiceProvider extension. Outside an
-        /// operation context the result is null.
-        /// </summary>
-        private Servicing.IServiceProvider ServiceProvider
+        private IServiceProvider ServiceProvider
         {
             get
             {
-                if (_serviceProvider != null) return _serviceProvider;
+                if (_serviceProvider != null)
+                {
+                    return _serviceProvider;
+                }
 
-                var context = OperationContext.Current;
-                if (context == null) return null;
-                
-                var extension = context.Host.Extensions.Find<Servicing.ServiceProviderHostExtension>();
-                return extension != null ? extension.ServiceProvider : null;
+                // Without an explicit provider, one is taken from the host's extension. Outside a
+                // WCF call, or when no extension is present, the result is null.
+                var current = OperationContext.Current;
+                if (current == null)
+                {
+                    return null;
+                }
+
+                var extension = current.Host.Extensions.Find<ServiceProviderHostExtension>();
+                if (extension == null)
+                {
+                    return null;
+                }
+
+                return extension.ServiceProvider;
             }
         }
 
+        /// <summary>
+        /// Executes using fixtures.
+        /// </summary>
+        /// <param name="categories">Category for fixtures</param>
+        /// <param name="parameters">Parameters that will be passed to factory</param>
+        /// <returns>Diagnostic result</returns>
         public DiagnosticResult Diagnose(ICollection<Categories> categories, IDictionary<string, string> parameters)
         {
             var items = new List<DiagnosticItem>();
-            var exceptions = new List<DiagnosticItem>();
+            var errors = new List<DiagnosticItem>();
 
             DiagnosticsConfiguration configuration = null;
-            // Any exception while getting the configuration becomes an error in the Diagnostics
-            // category instead of failing the call.
             try
             {
+                // An explicit provider wins over the host configuration. With neither, there is no
+                // configuration and the result is empty but still complete.
                 if (_configurationProvider != null)
                 {
                     configuration = _configurationProvider.OpenConfiguration();
@@ -63,104 +86,84 @@ namespace QuaveRen.Server.Remoting.Diagnostics
                 {
                     configuration = ((DiagnosticServiceHost)OperationContext.Current.Host).DiagnosticsConfiguration;
                 }
-
             }
-            catch (Exception e)
+            catch (System.Exception ex)
             {
-                exceptions.Add(new DiagnosticTest(DiagnosticTestStatus.Error, DiagMessage.Create("Diag_InitDiagnosticsError"), new Detail(e)));
+                errors.Add(new DiagnosticTest(DiagnosticTestStatus.Error, DiagMessage.Create("Diag_InitDiagnosticsError"), new Detail(ex)));
             }
 
             if (configuration != null)
             {
-                var fixtureFactory = new FixtureFactory(ServiceProvider, parameters);
-                // A null category list is treated as empty.
-                categories = categories ?? new Categories[0];
-                foreach (FixtureElement fixtureElement in configuration.Fixtures)
+                var factory = new FixtureFactory(ServiceProvider, parameters);
+
+                // A null category list means an empty list, not all categories.
+                categories = (categories ?? new Categories[0]);
+                foreach (var fixtureElement in configuration.Fixtures)
                 {
-                    // Each fixture runs in its own try, so one failing fixture does not stop the
-                    // rest. The failing fixture's type name goes into the error.
                     try
                     {
-                        Fixture fixture = fixtureFactory.Create(Type.GetType(fixtureElement.Type));
+                        // If a type name cannot be resolved, Type.GetType returns null and the
+                        // factory gets null; any failure affects only this fixture and is reported
+                        // as an error.
+                        var fixture = factory.Create(Type.GetType(fixtureElement.Type));
                         items.AddRange(fixture.Run(categories));
                     }
-                    catch (Exception e)
+                    catch (System.Exception ex)
                     {
-                        exceptions.Add(new DiagnosticTest(DiagnosticTestStatus.Error, DiagMessage.Create("Diag_ExecutingDiagnosticsError", fixtureElement.Type), new Detail(e)));
+                        errors.Add(new DiagnosticTest(DiagnosticTestStatus.Error, DiagMessage.Create("Diag_ExecutingDiagnosticsError", fixtureElement.Type), new Detail(ex)));
                     }
                 }
             }
 
-            if (exceptions.Count > 0)
+            if (errors.Count > 0)
             {
-                // Failures are added as a category, so they merge with any Diagnostics category
-                // the fixtures return.
-                items.Add(new DiagnosticCategory(Diagnostics, exceptions));
+                // Setup and fixture failures go into one category, which Merge joins with any
+                // category of the same name.
+                items.Add(new DiagnosticCategory(Diagnostics, errors));
             }
 
-            return new DiagnosticResult(Merge(items))
-            {
-                IsCompleted = exceptions.Count == 0
-            };
+            // The result counts as complete only if no setup or fixture step failed; failed checks
+            // inside a fixture do not count.
+            return new DiagnosticResult(Merge(items)) { IsCompleted = errors.Count == 0 };
         }
 
         /// <summary>
-        /// Categories with equal names, by DiagMessage equality, are combined, and their contents
-        /// are merged the same way recursively. Top-level tests come out first, in input order,
-        /// followed by the categories. Items that are neither kind are dropped.
+        /// Tests keep their order and come first. Categories with the same name, compared by
+        /// DiagMessage equality, are joined into one, with their contents merged recursively.
         /// </summary>
         private static IEnumerable<DiagnosticItem> Merge(IEnumerable<DiagnosticItem> items)
         {
             var categories = new Dictionary<DiagMessage, List<DiagnosticItem>>();
+
             foreach (var item in items)
             {
                 var category = item as DiagnosticCategory;
                 var test = item as DiagnosticTest;
                 if (category != null)
                 {
-                    List<DiagnosticItem> existing;
-                    if (!categories.TryGetValue(category.Name, out existing))
+                    List<DiagnosticItem> existItems;
+                    if (!categories.TryGetValue(category.Name, out existItems))
                     {
-                        existing = new List<DiagnosticItem>();
-                        categories.Add(category.Name, existing);
+                        existItems = new List<DiagnosticItem>();
+                        categories.Add(category.Name, existItems);
                     }
 
-                    existing.AddRange(category.Items);
+                    existItems.AddRange(category.Items);
+                    continue;
                 }
-                else if (test != null)
+
+                if (test != null)
                 {
                     yield return test;
                 }
             }
 
-            foreach (var category in categories)
+            // Categories are output after all the tests; this runs lazily, but the
+            // DiagnosticResult constructor reads it to the end at once.
+            foreach (var group in categories)
             {
-                yield return new DiagnosticCategory(category.Key, Merge(category.Value));
+                yield return new DiagnosticCategory(group.Key, Merge(group.Value));
             }
-        }
-    }
-
-    /// <summary>
-    /// Reads the configuration once, at construction. Any exception from OpenConfiguration leaves
-    /// the constructor.
-    /// </summary>
-    public class DiagnosticServiceHost : ServiceHost
-    {
-        private readonly IConfigurationProvider _configurationProvider;
-        private readonly DiagnosticsConfiguration _configuration;
-
-        public DiagnosticServiceHost(IConfigurationProvider configurationProvider)
-            : base(typeof(DiagnosticService))
-        {
-            if (configurationProvider == null) throw new ArgumentNullException("configurationProvider");
-
-            _configurationProvider = configurationProvider;
-            _configuration = _configurationProvider.OpenConfiguration();
-        }
-
-        public DiagnosticsConfiguration DiagnosticsConfiguration
-        {
-            get { return _configuration; }
         }
     }
 }

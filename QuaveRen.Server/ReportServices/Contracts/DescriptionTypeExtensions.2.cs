@@ -1,30 +1,28 @@
 namespace QuaveRen.Server.ReportServices.Contracts
 {
-    /// <summary>
-    /// Maps client description types to storage types.
-    /// </summary>
     internal static class DescriptionTypeExtensions
     {
-
-        public static StorageType ToStorageType(this DescriptionType value)
+        /// <summary>
+        /// Maps a description kind to its storage type. Model maps to Smdl and Assembly maps to
+        /// Resource rather than to like-named types, and any other kind throws
+        /// NotSupportedException.
+        /// </summary>
+        public static Server.StorageType ToStorageType(this DescriptionType value)
         {
-
             switch (value)
             {
                 case DescriptionType.Model:
-                    return StorageType.Smdl;
+                    return Server.StorageType.Smdl;
                 case DescriptionType.Report:
-                    return StorageType.Report;
+                    return Server.StorageType.Report;
                 case DescriptionType.Style:
-                    return StorageType.Style;
+                    return Server.StorageType.Style;
                 case DescriptionType.Theme:
-                    return StorageType.Theme;
-                // Assemblies are stored as resources, not as StorageType.Assembly.
+                    return Server.StorageType.Theme;
                 case DescriptionType.Assembly:
-                    return StorageType.Resource;
-                // Any other value, including new enum members, throws.
+                    return Server.StorageType.Resource;
                 default:
-                    throw new System.NotSupportedException(string.Format("Description type {0} is not supported.", value));
+                    throw new System.NotSupportedException($"Description type {value} is not supported.");
             }
         }
     }

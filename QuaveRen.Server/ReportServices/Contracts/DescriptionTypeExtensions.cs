@@ -1,28 +1,30 @@
 namespace QuaveRen.Server.ReportServices.Contracts
 {
+    /// <summary>
+    /// Maps client description types to storage types.
+    /// </summary>
     internal static class DescriptionTypeExtensions
     {
-        /// <summary>
-        /// Maps a description kind to its storage type. Model maps to Smdl and Assembly maps to
-        /// Resource rather than to like-named types, and any other kind throws
-        /// NotSupportedException.
-        /// </summary>
-        public static Server.StorageType ToStorageType(this DescriptionType value)
+
+        public static StorageType ToStorageType(this DescriptionType value)
         {
+
             switch (value)
             {
                 case DescriptionType.Model:
-                    return Server.StorageType.Smdl;
+                    return StorageType.Smdl;
                 case DescriptionType.Report:
-                    return Server.StorageType.Report;
+                    return StorageType.Report;
                 case DescriptionType.Style:
-                    return Server.StorageType.Style;
+                    return StorageType.Style;
                 case DescriptionType.Theme:
-                    return Server.StorageType.Theme;
+                    return StorageType.Theme;
+                // Assemblies are stored as resources, not as StorageType.Assembly.
                 case DescriptionType.Assembly:
-                    return Server.StorageType.Resource;
+                    return StorageType.Resource;
+                // Any other value, including new enum members, throws.
                 default:
-                    throw new System.NotSupportedException($"Description type {value} is not supported.");
+                    throw new System.NotSupportedException(string.Format("Description type {0} is not supported.", value));
             }
         }
     }

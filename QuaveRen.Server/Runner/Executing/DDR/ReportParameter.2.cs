@@ -1,214 +1,203 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuaveRen.Server.Runner.Executing.Parameters;
-using GrapeCity.QuaveRen;
 using GrapeCity.QuaveRen.Expressions.ExpressionObjectModel;
-using ReportParameterType = QuaveRen.Server.Runner.Executing.Parameters.ReportParameterType;
-using ReportParameterState = QuaveRen.Server.Runner.Executing.Parameters.ReportParameterState;
-using QuaveRen.Server.Implementation;
+using PageReport = GrapeCity.QuaveRen.PageReport;
+using PageReportModel = GrapeCity.QuaveRen.PageReportModel;
 
 namespace QuaveRen.Server.Runner.Executing.DDR
 {
-  /// <summary>
-  /// Wraps an engine parameter as an IReportParameter. Most members read through to the wrapped
-  /// parameter on each access; only DateDomain and AllowSelectAll are fixed at construction.
-  /// </summary>
-  internal sealed class ReportParameter : IReportParameter
-  {
-    private readonly GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.Parameter _parameter;
-    private readonly PageReport _reportDefinition;
-    private IList<IReportParameterValue> _values;
-
-    public ReportParameter(GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.Parameter parameter, PageReport reportDefinition)
+    internal sealed partial class ReportParameter : Executing.Parameters.IReportParameter
     {
-      if (parameter == null)
-      {
-        throw new ArgumentNullException("parameter");
-      }
-      if (reportDefinition == null)
-      {
-        throw new ArgumentNullException("reportDefinition");
-      }
-      _parameter = parameter;
-      _reportDefinition = reportDefinition;
+        private readonly Parameter _parameter;
+        private readonly PageReport _reportDefinition;
+        private IList<Executing.Parameters.IReportParameterValue> _values;
 
-      //Parameter definition
-      GrapeCity.QuaveRen.PageReportModel.ReportParameter reportParametersDefenition = reportDefinition.Report.ReportParameters.Cast<GrapeCity.QuaveRen.PageReportModel.ReportParameter>().FirstOrDefault(x => x.Name == parameter.Name);
+        /// <summary>
+        /// Both arguments are required. The model parameter is matched by exact, case-sensitive
+        /// name. If nothing matches, null is passed to both lookups below.
+        /// </summary>
+        public ReportParameter(Parameter parameter, PageReport reportDefinition)
+        {
+            if (parameter is null)
+                throw new ArgumentNullException(nameof(parameter));
+            if (reportDefinition is null)
+                throw new ArgumentNullException(nameof(reportDefinition));
 
-      DateDomain = reportDefinition.GetPararameterDateDomain(reportParametersDefenition);
+            _parameter = parameter;
+            _reportDefinition = reportDefinition;
 
-      AllowSelectAll = reportDefinition.IsSelectAllEnabled(reportParametersDefenition);
+            var pageReportParameter = reportDefinition.Report.ReportParameters.Cast<PageReportModel.ReportParameter>()
+                .FirstOrDefault(x => x.Name == parameter.Name);
+
+
+            // Computed once here, so later changes to the definition are not reflected.
+            DateDomain = reportDefinition.GetPararameterDateDomain(pageReportParameter);
+            AllowSelectAll = reportDefinition.IsSelectAllEnabled(pageReportParameter);
+        }
+
+        #region IReportParameter Members
+
+        public Implementation.DateDomain DateDomain { get; private set; }
+
+        public Parameters.ReportParameterType DataType
+        {
+            get { return Convert(_parameter.DataType); }
+        }
+
+        public Executing.Parameters.ReportParameterState State
+        {
+            get { return Convert(_parameter.State); }
+        }
+
+        public string Name
+        {
+            get { return _parameter.Name; }
+        }
+
+        public string Prompt
+        {
+            get { return _parameter.Prompt; }
+        }
+
+        public bool Hidden
+        {
+            get { return _parameter.Hidden; }
+        }
+
+        public bool Nullable
+        {
+            get { return _parameter.Nullable; }
+        }
+
+        public bool Multiline
+        {
+            get { return _parameter.Multiline; }
+        }
+
+        public bool MultiValue
+        {
+            get { return _parameter.MultiValue; }
+        }
+
+        public bool AllowBlank
+        {
+            get { return _parameter.AllowBlank; }
+        }
+
+        public bool AllowSelectAll { get; private set; }
+
+        public bool DefinesValidValues
+        {
+            get { return _parameter.DefinesValidValues; }
+        }
+
+        /// <summary>
+        /// Builds a new read-only list on every access. Adding to or removing from it throws
+        /// NotSupportedException.
+        /// </summary>
+        public IList<Executing.Parameters.IReportParameterValue> ValidValues
+        {
+            get
+            {
+                return new List<Executing.Parameters.IReportParameterValue>(_parameter.ValidValues.Cast<ParameterValue>().Select(
+                    p => new ReportParameterValue(p.Label, p.Value))).
+                    AsReadOnly();
+            }
+        }
+
+        /// <summary>
+        /// A list assigned through the setter takes precedence and is returned as given. Assigning
+        /// null falls back to the wrapped parameter's values.
+        /// </summary>
+        public IList<Executing.Parameters.IReportParameterValue> Values
+        {
+            get
+            {
+                return _values ?? new List<Executing.Parameters.IReportParameterValue>(_parameter.Values.Cast<ParameterValue>().Select(
+                    p => new ReportParameterValue(p.Label, p.Value)))
+                    .AsReadOnly();
+            }
+
+            set => _values = value;
+        }
+
+        /// <summary>
+        /// Each access creates new wrappers that share this report definition, so each one repeats
+        /// the name lookup done in the constructor.
+        /// </summary>
+        public IList<Executing.Parameters.IReportParameter> DependentParameters
+        {
+            get
+            {
+                return new List<Executing.Parameters.IReportParameter>(_parameter.DependentParameters.Cast<Parameter>().Select(
+                    x => new ReportParameter(x, _reportDefinition))).
+                    AsReadOnly();
+            }
+        }
+
+        public bool IsSelectAll { get; set; }
+
+        public bool IsUnspecified { get; set; }
+
+        /// <summary>
+        /// Derived from the parameter itself. IsSelectAll is separate and only set by callers.
+        /// </summary>
+        public bool SelectAll => _parameter.SelectAllValue != null;
+
+        /// <summary>
+        /// Only the CurrentValue getter call matters here. The value is discarded.
+        /// </summary>
+        public void ResolveValues()
+        {
+            object x = _parameter.CurrentValue;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// One-to-one mapping. Any other ParameterType throws, so a type the library adds must be
+        /// mapped here before DataType can be read.
+        /// </summary>
+        private static Parameters.ReportParameterType Convert(ParameterType parameterType)
+        {
+            switch (parameterType)
+            {
+                case ParameterType.Boolean:
+                    return Parameters.ReportParameterType.Boolean;
+                case ParameterType.DateTime:
+                    return Parameters.ReportParameterType.DateTime;
+                case ParameterType.Integer:
+                    return Parameters.ReportParameterType.Integer;
+                case ParameterType.Float:
+                    return Parameters.ReportParameterType.Float;
+                case ParameterType.String:
+                    return Parameters.ReportParameterType.String;
+
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+
+        /// <summary>
+        /// Same rule as the type mapping: unmapped states throw when State is read.
+        /// </summary>
+        private static Parameters.ReportParameterState Convert(ParameterState state)
+        {
+            switch (state)
+            {
+                case ParameterState.HasValidValue:
+                    return Parameters.ReportParameterState.HasValidValue;
+                case ParameterState.MissingValidValue:
+                    return Parameters.ReportParameterState.MissingValidValue;
+                case ParameterState.HasOutstandingDependencies:
+                    return Parameters.ReportParameterState.HasOutstandingDependencies;
+                case ParameterState.DynamicValuesUnavailable:
+                    return Parameters.ReportParameterState.DynamicValuesUnavailable;
+
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
     }
-
-    public DateDomain DateDomain { get; private set; }
-
-    public ReportParameterType DataType
-    {
-      get { return Convert(_parameter.DataType); }
-    }
-
-    public ReportParameterState State
-    {
-      get { return Convert(_parameter.State); }
-    }
-
-    public string Name
-    {
-      get { return _parameter.Name; }
-    }
-
-    public string Prompt
-    {
-      get { return _parameter.Prompt; }
-    }
-
-    public bool Hidden
-    {
-      get { return _parameter.Hidden; }
-    }
-
-    public bool Nullable
-    {
-      get { return _parameter.Nullable; }
-    }
-
-    public bool Multiline
-    {
-      get { return _parameter.Multiline; }
-    }
-
-    public bool MultiValue
-    {
-      get { return _parameter.MultiValue; }
-    }
-
-    public bool AllowBlank
-    {
-      get { return _parameter.AllowBlank; }
-    }
-
-    public bool AllowSelectAll { get; private set; }
-
-    public bool DefinesValidValues
-    {
-      get { return _parameter.DefinesValidValues; }
-    }
-
-    /// <summary>
-    /// Builds a new read-only list on each call, so callers cannot change the engine's valid values
-    /// through it.
-    /// </summary>
-    public IList<IReportParameterValue> ValidValues
-    {
-      get
-      {
-        return
-          new List<IReportParameterValue>(
-            _parameter.ValidValues.Cast<ParameterValue>()
-                      .Select(p => new ReportParameterValue(p.Label, p.Value))).AsReadOnly();
-      }
-    }
-
-    /// <summary>
-    /// Once a list has been assigned, it is returned as given instead of the engine's current
-    /// values. Assigning null brings back the engine values.
-    /// </summary>
-    public IList<IReportParameterValue> Values
-    {
-      get
-      {
-        return
-          _values ??
-          new List<IReportParameterValue>(
-            _parameter.Values.Cast<ParameterValue>().Select(p => new ReportParameterValue(p.Label, p.Value)))
-            .AsReadOnly();
-      }
-      set { _values = value; }
-    }
-
-    /// <summary>
-    /// Each dependent is wrapped afresh on every call. Its DateDomain and AllowSelectAll are looked
-    /// up again against the same report definition.
-    /// </summary>
-    public IList<IReportParameter> DependentParameters
-    {
-      get
-      {
-        return
-          new List<IReportParameter>(
-            _parameter.DependentParameters.Cast<GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.Parameter>()
-                      .Select(x => new ReportParameter(x, _reportDefinition))).AsReadOnly();
-      }
-    }
-
-    public bool IsSelectAll { get; set; }
-
-    public bool IsUnspecified { get; set; }
-
-    /// <summary>
-    /// True whenever the engine parameter defines a select-all value, regardless of IsSelectAll.
-    /// </summary>
-    public bool SelectAll { get { return null != _parameter.SelectAllValue; } }
-
-    public void ResolveValues()
-    {
-      object currentValue = _parameter.CurrentValue;
-    }
-
-    public void ClearValues()
-    {
-      throw new NotImplementedException();
-    }
-
-    public void AddValue(object value)
-    {
-      throw new NotImplementedException();
-    }
-
-    /// <summary>
-    /// Maps the engine's type onto the server enum. Any engine value not listed here throws, so a
-    /// new engine type needs a case added.
-    /// </summary>
-    private static ReportParameterType Convert(
-      GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType parameterType)
-    {
-      switch (parameterType)
-      {
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType.Boolean:
-          return ReportParameterType.Boolean;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType.DateTime:
-          return ReportParameterType.DateTime;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType.Integer:
-          return ReportParameterType.Integer;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType.Float:
-          return ReportParameterType.Float;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterType.String:
-          return ReportParameterType.String;
-        default:
-          throw new ArgumentOutOfRangeException();
-      }
-    }
-
-    /// <summary>
-    /// Any engine state not listed here throws ArgumentOutOfRangeException.
-    /// </summary>
-    private static ReportParameterState Convert(
-      GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterState state)
-    {
-      switch (state)
-      {
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterState.HasValidValue:
-          return ReportParameterState.HasValidValue;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterState.MissingValidValue:
-          return ReportParameterState.MissingValidValue;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterState.HasOutstandingDependencies:
-          return ReportParameterState.HasOutstandingDependencies;
-        case GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.ParameterState.DynamicValuesUnavailable:
-          return ReportParameterState.DynamicValuesUnavailable;
-        default:
-          throw new ArgumentOutOfRangeException();
-      }
-    }
-  }
 }

@@ -1,118 +1,99 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuaveRen.DataModel.RelationalProvider;
 using QuaveRen.DataModel.RelationalProvider.Definition;
-using QuaveRen.DataModel.SemanticModeling;
 using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.Extensibility.Generation;
-
 namespace QuaveRen.Server.Runner.Executing.SemanticModeling
 {
     /// <summary>
-    /// Класс провайдера моделей данных, внедряющий поиск таблиц, реализующих связи многие ко многим.
+    /// Treats a table-bound entity as a pure link table when all of its attributes, apart from
+    /// default aggregates, are bound to columns that belong to unique-backed foreign keys. Such an
+    /// entity is hidden, and its roles are renamed after the collections they reach.
     /// </summary>
     public class ManyToManyTableFinder : ISemanticModelGeneratorTool
     {
-        /// <summary>
-        /// Set to true on every entity hidden as a link table.
-        /// </summary>
         internal const string CollapseInRolesPropertyName = "CollapseInRoles";
 
-        /// <summary>
-        /// Выполняет поиск таблиц, реализующих связи многие ко многим.
-        /// </summary>
-        /// <param name="semanticModel">Исходная семантическая модель.</param>
         public void Run(SemanticModel semanticModel)
         {
-            RelationalDataSourceView dataSourceView = (RelationalDataSourceView)semanticModel.DataSourceView;
-            var relatedEntities = new Dictionary<string, HashSet<Guid>>();
-            //Выбираем только сущности, соответствующие таблицам.
-            var tableEntities = from e in semanticModel.Entities
-                                where e.Binding != null && e.Binding.Type == BindingType.Table
-                                select e;
-            foreach (var entity in tableEntities)
+            var dataSourceView = (RelationalDataSourceView) semanticModel.DataSourceView;
+            var relationsDictionary = new Dictionary<string, HashSet<Guid>>();
+
+            foreach (var relatedEntity in semanticModel.Entities.Where(x => x.Binding != null && x.Binding.Type == BindingType.Table))
             {
-                // Default aggregate attributes are ignored when deciding whether an entity is a
-                // link table.
-                var attributes = entity.Attributes.Except(from a in entity.DefaultAggregateAttributes
-                                                          select a.Attribute);
-                //Если в сущности атрибуты только с типом привязки "Внешний ключ".
-                if (!attributes.Any(x => x.Binding == null || x.Binding.Type != BindingType.ForeignKey))
+                // If any of these attributes is not bound directly to a column, the entity is
+                // skipped and left unchanged.
+                var notDefaultAggrAttrs = relatedEntity.Attributes.Except(relatedEntity.DefaultAggregateAttributes.Select(x => x.Attribute)).ToList();
+                if (notDefaultAggrAttrs.Any(x => x.Binding == null || x.Binding.Type != BindingType.Column))
+                    continue;
+
+                var table = dataSourceView.Tables.Find(relatedEntity.Binding.Name);
+                var columns = notDefaultAggrAttrs.Select(x => table.Columns.Find(x.Binding.Name)).ToList();
+
+                foreach (var fkConstraint in table.ForeignKeyConstraints.Where(x => x.UniqueConstraint != null))
                 {
-                    // Reached when every remaining attribute is bound to a foreign key. That also
-                    // holds when there are no remaining attributes.
-                    var table = dataSourceView.Tables.Find(entity.Binding.Name);
-                    var columns = attributes.Select(x => table.Columns.Find(x.Binding.Name)).ToList();
-                    // Columns of foreign keys that reference a unique constraint are removed. The
-                    // table is treated as a link only if no attribute columns remain.
-                    foreach (var constraint in table.ForeignKeyConstraints.Where(x => x.UniqueConstraint != null))
+                    foreach (var column in fkConstraint.Columns)
                     {
-                        foreach (var column in constraint.Columns)
-                        {
-                            columns.Remove(column);
-                        }
+                        // Removes one occurrence per foreign-key column. Anything left over is a
+                        // column of its own data, which means the entity is not a pure link table.
+                        columns.Remove(column);
                     }
-                    if (columns.Count == 0)
+                }
+
+                if (columns.Count != 0)
+                    continue;
+
+                // The list is copied to an array first, because the loop removes items from the
+                // collection it would otherwise be iterating over.
+                foreach (var aggAttr in relatedEntity.DefaultAggregateAttributes.ToArray())
+                {
+                    relatedEntity.DefaultAggregateAttributes.Remove(aggAttr);
+                    relatedEntity.Fields.Remove(aggAttr.Attribute);
+                }
+                relatedEntity.Hidden = true;
+
+                // The existing property is reused so the entity never gets a second
+                // CollapseInRoles entry.
+                var customProp = relatedEntity.CustomProperties.Find(CollapseInRolesPropertyName);
+                if (customProp == null)
+                {
+                    customProp = new CustomProperty(CollapseInRolesPropertyName);
+                    relatedEntity.CustomProperties.Add(customProp);
+                }
+                customProp.Value = true;
+
+                // relationsDictionary maps each collection name to the entity ids already reached
+                // through it from other link tables. When a role reaches an entity already listed
+                // under that name, the role is named "Collection (LinkTable)" instead, so the two
+                // names stay distinct.
+                foreach (var role in relatedEntity.Roles)
+                {
+                    if (string.IsNullOrEmpty(role.RelatedEntity.CollectionName))
+                        continue;
+                    var roleId = role.Id;
+                    var relationName = role.RelatedEntity.CollectionName;
+                    HashSet<Guid> roleEntityIds;
+                    if (relationsDictionary.TryGetValue(relationName, out roleEntityIds))
                     {
-                        // ToArray copies the aggregates so the collection can be changed while
-                        // iterating.
-                        foreach (var aggregate in entity.DefaultAggregateAttributes.ToArray())
+                        if (relatedEntity.Roles.Where(x => x.Id != roleId).Any(x => roleEntityIds.Contains(x.RelatedEntity.Id)))
                         {
-                            entity.DefaultAggregateAttributes.Remove(aggregate);
-                            entity.Fields.Remove(aggregate.Attribute);
+                            relationName = string.Format("{0} ({1})", role.RelatedEntity.CollectionName, relatedEntity.Name);
                         }
-                        entity.Hidden = true;
-                        var customProperty = entity.CustomProperties.Find(CollapseInRolesPropertyName);
-                        if (customProperty == null)
+                        else
                         {
-                            customProperty = new CustomProperty(CollapseInRolesPropertyName);
-                            entity.CustomProperties.Add(customProperty);
-                        }
-                        customProperty.Value = true;
-                        // Each role is renamed to its related entity's collection name. Roles
-                        // whose related entity has no collection name keep their name.
-                        foreach (var role in entity.Roles)
-                        {
-                            if (!string.IsNullOrEmpty(role.RelatedEntity.CollectionName))
+                            foreach (var otherRel in relatedEntity.Roles.Where(x => x.Id != roleId).Select(x => x.RelatedEntity.Id))
                             {
-                                var roleId = role.Id;
-                                var newName = role.RelatedEntity.CollectionName;
-                                // relatedEntities maps a name already given to the ids of the
-                                // other role targets of the link entities that used it. The role's
-                                // own target is excluded.
-                                if (relatedEntities.TryGetValue(newName, out var entityIds))
-                                {
-                                    //Если сущность, соответствующая таблице, попадает в роль с именем, которое уже было дано, то добавляем в имя суффикс
-                                    if (entity.Roles.Where(x => x.Id != roleId).Any(x => entityIds.Contains(x.RelatedEntity.Id)))
-                                    {
-                                        // Example: "Orders" maps to {P} and another role of this
-                                        // entity targets P, so the role becomes "Orders (OrderItem)"
-                                        // for an entity named OrderItem. The suffixed name is not
-                                        // recorded.
-                                        newName = $"{role.RelatedEntity.CollectionName} ({entity.Name})";
-                                    }
-                                    //В остальных случаях добавляем к связанному сущностями идентификатор сущности, чтобы
-                                    //удаленная в роль сущность не создавала роль, если получит такое имя
-                                    else
-                                    {
-                                        foreach (var entityId in entity.Roles.Where(x => x.Id != roleId).Select(x => x.RelatedEntity.Id))
-                                        {
-                                            entityIds.Add(entityId);
-                                        }
-                                    }
-                                }
-                                else
-                                {
-                                    var ids = entity.Roles
-                                        .Where(x => x.Id != roleId)
-                                        .Select(x => x.RelatedEntity.Id);
-                                    relatedEntities.Add(newName, new HashSet<Guid>(ids));
-                                }
-                                role.Name = newName;
+                                roleEntityIds.Add(otherRel);
                             }
                         }
                     }
+                    else
+                    {
+                        var otherRels = relatedEntity.Roles.Where(x => x.Id != roleId).Select(x => x.RelatedEntity.Id);
+                        relationsDictionary.Add(relationName, new HashSet<Guid>(otherRels));
+                    }
+                    role.Name = relationName;
                 }
             }
         }
