@@ -202,15 +202,15 @@ namespace QuaveRen.Server.Storage
 			// Each document is converted to its typed class and back, which normalises its shape.
 			// These handlers are registered ahead of the per-type handlers below, which read and
 			// write e.Document as a JObject.
-			importHandlers.BeforeImport<Model>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<Model>()); });
-			importHandlers.BeforeImport<ModelDraft>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<ModelDraft>()); });
-			importHandlers.BeforeImport<Theme>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<Theme>()); });
-			importHandlers.BeforeImport<ReportStyle>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<ReportStyle>()); });
-			importHandlers.BeforeImport<Resource>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<Resource>()); });
-			importHandlers.BeforeImport<ScheduleTemplate>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<ScheduleTemplate>()); });
-			importHandlers.BeforeImport<DataSource>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<DataSource>()); });
-			importHandlers.BeforeImport<DataSet>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<DataSet>()); });
-			importHandlers.BeforeImport<Report>(e => { e.Document = JObject.FromObject(((JToken)e.Document).ToObject<Report>()); });
+			importHandlers.BeforeImport<Model>(e => { e.Document = JObject.FromObject(e.Document.ToObject<Model>()); });
+			importHandlers.BeforeImport<ModelDraft>(e => { e.Document = JObject.FromObject(e.Document.ToObject<ModelDraft>()); });
+			importHandlers.BeforeImport<Theme>(e => { e.Document = JObject.FromObject(e.Document.ToObject<Theme>()); });
+			importHandlers.BeforeImport<ReportStyle>(e => { e.Document = JObject.FromObject(e.Document.ToObject<ReportStyle>()); });
+			importHandlers.BeforeImport<Resource>(e => { e.Document = JObject.FromObject(e.Document.ToObject<Resource>()); });
+			importHandlers.BeforeImport<ScheduleTemplate>(e => { e.Document = JObject.FromObject(e.Document.ToObject<ScheduleTemplate>()); });
+			importHandlers.BeforeImport<DataSource>(e => { e.Document = JObject.FromObject(e.Document.ToObject<DataSource>()); });
+			importHandlers.BeforeImport<DataSet>(e => { e.Document = JObject.FromObject(e.Document.ToObject<DataSet>()); });
+			importHandlers.BeforeImport<Report>(e => { e.Document = JObject.FromObject(e.Document.ToObject<Report>()); });
 
 			importHandlers.BeforeImport<ReportStyle>(e =>
 			{
@@ -257,7 +257,7 @@ namespace QuaveRen.Server.Storage
 					return;
 				}
 				var theme = DescribeImpl.DescribeTheme(e.Data);
-				var document = ((JToken)e.Document).ToObject<Theme>();
+				var document = e.Document.ToObject<Theme>();
 				theme.Name = document.Name;
 				theme.Description = document.Description;
 				e.Document = JObject.FromObject(theme);
@@ -270,7 +270,7 @@ namespace QuaveRen.Server.Storage
 			});
 			importHandlers.BeforeImport<User>(e =>
 			{
-				var name = ((JToken)e.Document).Value<string>("Name");
+				var name = e.Document.Value<string>("Name");
 				var currentUser = e.Session.GetCurrentUser();
 				// An existing user with the same name (ignoring case) is removed, so the imported
 				// user can take its place. The current user is never removed this way.
@@ -284,7 +284,7 @@ namespace QuaveRen.Server.Storage
 				if (e.Data != null)
 				{
 					var conn = DescribeImpl.DescribeDataSource(e.Data);
-					var document = ((JToken)e.Document).ToObject<DataSource>();
+					var document = e.Document.ToObject<DataSource>();
 					conn.Name = document.Name;
 					conn.Description = document.Description;
 					e.Document = JObject.FromObject(conn);
@@ -431,7 +431,7 @@ namespace QuaveRen.Server.Storage
 
 		static void UpdateImportedId<T>(BeforeImportHandlerArgs e, string idProperty)
 		{
-			var oldId = ((JToken)e.Document).Value<string>(idProperty);
+			var oldId = e.Document.Value<string>(idProperty);
 			if (String.IsNullOrEmpty(oldId))
 			{
 				return;
@@ -444,7 +444,7 @@ namespace QuaveRen.Server.Storage
 		static void UpdateImportedIds<T>(BeforeImportHandlerArgs e, string idArrayProperty)
 		{
 			// A missing or null array leaves the property unchanged.
-			var oldIdsArray = ((JToken)e.Document).Value<JArray>(idArrayProperty);
+			var oldIdsArray = e.Document.Value<JArray>(idArrayProperty);
 			if (oldIdsArray == null)
 			{
 				return;
@@ -463,7 +463,7 @@ namespace QuaveRen.Server.Storage
 					// Exported JSON carries the decrypted connection properties in place of the
 					// stored ones.
 					e.Document.Value["ConnectionProperties"] =
-						JObject.FromObject(((JToken)e.Document.Value).ToObject<DataSource>().Decrypt())["ConnectionProperties"];
+						JObject.FromObject(e.Document.Value.ToObject<DataSource>().Decrypt())["ConnectionProperties"];
 				}
 			});
 			exportHandler.BeforeExportToZipHandlerToZip(e =>
@@ -623,7 +623,7 @@ namespace QuaveRen.Server.Storage
 
 		private static void CheckDocumentNameIsNotEmpty(TriggerArgs e)
 		{
-			if (String.IsNullOrWhiteSpace(((JToken)e.New.Value).Value<string>("Name")))
+			if (String.IsNullOrWhiteSpace(e.New.Value.Value<string>("Name")))
 			{
 				throw new ArsException("InvalidDocumentName", SR.DocumentNameIsNullOrEmpty);
 			}
@@ -631,7 +631,7 @@ namespace QuaveRen.Server.Storage
 
 		private static void CheckDocumentNameIsValid(TriggerArgs e)
 		{
-			var name = ((JToken)e.New.Value).Value<string>("Name");
+			var name = e.New.Value.Value<string>("Name");
 			if (NameRegex.IsMatch(name))
 			{
 				throw new ArsException("InvalidName", SR.SpecCharsMessage);
@@ -644,7 +644,7 @@ namespace QuaveRen.Server.Storage
 			if (e.NewStatus == DocumentStatus.UpToDate)
 				return;
 
-			var name = ((JToken)e.New.Value).Value<string>("Name");
+			var name = e.New.Value.Value<string>("Name");
 			if (String.IsNullOrWhiteSpace(name))
 			{
 				throw new ArsException("InvalidDocumentName", SR.DocumentNameIsNullOrEmpty);
@@ -652,12 +652,12 @@ namespace QuaveRen.Server.Storage
 
 			// When an update keeps the same name, the scan is skipped, because it would otherwise
 			// find the document itself and report a duplicate.
-			if (e.Old != null && String.Equals(((JToken)e.Old.Value).Value<string>("Name"), name, comparisonType))
+			if (e.Old != null && String.Equals(e.Old.Value.Value<string>("Name"), name, comparisonType))
 				return;
 
 			// This is a full scan of the collection, so its cost grows with the number of
 			// documents.
-			if (e.Session.GetCollection(collectionName).Scan().Any(d => String.Equals(((JToken)d.Value).Value<string>("Name"), name, comparisonType)))
+			if (e.Session.GetCollection(collectionName).Scan().Any(d => String.Equals(d.Value.Value<string>("Name"), name, comparisonType)))
 			{
 				throw new ArsException("DuplicateDocumentName", SR.DocumentNameIsNotUnique, collectionName);
 			}

@@ -11,8 +11,8 @@ namespace QuaveRen.Server.Implementation
 		/// </summary>
 		public ExpirationRule(long? absoluteExpirationAppendage, long? slidingExpiration)
 		{
-			AbsoluteExpirationAppendage = (absoluteExpirationAppendage != null) ? TimeSpan.FromTicks(absoluteExpirationAppendage.Value) : (TimeSpan?)null;
-			SlidingExpiration = (slidingExpiration != null) ? TimeSpan.FromTicks(slidingExpiration.Value) : (TimeSpan?)null;
+			AbsoluteExpirationAppendage = (absoluteExpirationAppendage != null) ? TimeSpan.FromTicks(absoluteExpirationAppendage.Value) : null;
+			SlidingExpiration = (slidingExpiration != null) ? TimeSpan.FromTicks(slidingExpiration.Value) : null;
 		}
 
 		public ExpirationRule(TimeSpan? absoluteExpirationAppendage = null, TimeSpan? slidingExpiration = null)
@@ -28,7 +28,7 @@ namespace QuaveRen.Server.Implementation
 		{
             // Origin 10:00 with a 30-minute appendage expires at 10:30. A null appendage gives
             // NoAbsoluteExpiration.
-            DateTime? expiration = AbsoluteExpirationAppendage == null ? (DateTime?)null : origin + AbsoluteExpirationAppendage.GetValueOrDefault();
+            DateTime? expiration = AbsoluteExpirationAppendage == null ? null : origin + AbsoluteExpirationAppendage.GetValueOrDefault();
 			return new Expiration(expiration, SlidingExpiration);
 		}
 	}

@@ -227,7 +227,7 @@ namespace QuaveRen.Server.Storage.Rest
 
 		public static object PatchTag(IOwinContext ctx)
 		{
-			var obj = ctx.ReadJObject() as JObject;
+			var obj = ctx.ReadJObject();
 			
 			return ctx.OpenDocumentSession(
 				session =>

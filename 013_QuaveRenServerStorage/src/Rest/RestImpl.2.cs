@@ -131,7 +131,7 @@ namespace QuaveRen.Server.Storage.Rest
                 }
                 finally
                 {
-                    ((ICommunicationObject)channel).Abort();
+                    channel.Abort();
                     channelFactory.Abort();
                 }
             }
@@ -1020,7 +1020,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             if (schedule.ReportParameters != null)
             {
-                ((System.Collections.Generic.List<ReportParameter>)template.Parameters).AddRange(schedule.ReportParameters.Select(p => new ReportParameter(p.Name, p.Domain, p.Values)));
+                template.Parameters.AddRange(schedule.ReportParameters.Select(p => new ReportParameter(p.Name, p.Domain, p.Values)));
             }
 
             var job = new Job

@@ -92,8 +92,8 @@ namespace QuaveRen.Server.Storage.Triggers
 		{
 			// A missing document or array counts as empty. An insert then flags every listed id,
 			// and a delete clears every one.
-			var oldSubreportIds = e.Old.IfNotNull(oldDoc => ((JObject)oldDoc.Value).Value<JArray>("SubreportIds")).IfNotNull(ids => ids.Select(val => val.ToObject<DocumentId>()).ToArray()) ?? new DocumentId[0];
-			var newSubreportIds = e.New.IfNotNull(newDoc => ((JObject)newDoc.Value).Value<JArray>("SubreportIds")).IfNotNull(ids => ids.Select(val => val.ToObject<DocumentId>()).ToArray()) ?? new DocumentId[0];
+			var oldSubreportIds = e.Old.IfNotNull(oldDoc => oldDoc.Value.Value<JArray>("SubreportIds")).IfNotNull(ids => ids.Select(val => val.ToObject<DocumentId>()).ToArray()) ?? new DocumentId[0];
+			var newSubreportIds = e.New.IfNotNull(newDoc => newDoc.Value.Value<JArray>("SubreportIds")).IfNotNull(ids => ids.Select(val => val.ToObject<DocumentId>()).ToArray()) ?? new DocumentId[0];
 			
 			if (oldSubreportIds.Length > 0)
 			{

@@ -41,7 +41,7 @@ namespace QuaveRen.Server.Storage.Triggers
         /// </summary>
         private static void ValidateUser(TriggerArgs e)
         {
-            string name = ((JToken)e.New.Value).Value<string>("Name");
+            string name = e.New.Value.Value<string>("Name");
             if (string.IsNullOrEmpty(name))
             {
                 throw new ArsException("InvalidUserName", SR.UserNameIsNullOrEmpty);
@@ -50,11 +50,11 @@ namespace QuaveRen.Server.Storage.Triggers
             {
                 throw new ArsException("InvalidUserName", SR.DocumentNameContainsSpecialChars);
             }
-            if (string.IsNullOrEmpty(((JToken)e.New.Value).Value<string>("Password")))
+            if (string.IsNullOrEmpty(e.New.Value.Value<string>("Password")))
             {
                 throw new ArsException("BadRequest", SR.PasswordIsNullOrEmpty);
             }
-            string email = ((JToken)e.New.Value).Value<string>("Email");
+            string email = e.New.Value.Value<string>("Email");
             if (string.IsNullOrEmpty(email))
             {
                 throw new ArsException("BadRequest", SR.EmailIsNullOrEmpty);
@@ -65,7 +65,7 @@ namespace QuaveRen.Server.Storage.Triggers
             }
             // Skipped when an update keeps the same name apart from case, so the user's own stored
             // record is not counted as a duplicate.
-            if (e.Old == null || !string.Equals(((JToken)e.Old.Value).Value<string>("Name"), name, StringComparison.OrdinalIgnoreCase))
+            if (e.Old == null || !string.Equals(e.Old.Value.Value<string>("Name"), name, StringComparison.OrdinalIgnoreCase))
             {
                 if (ArsDocumentCollections.Users(e.Session).Find(u => string.Equals(u.Name, name, StringComparison.InvariantCultureIgnoreCase)).Any())
                 {
@@ -73,7 +73,7 @@ namespace QuaveRen.Server.Storage.Triggers
                 }
             }
             // Same rule for the e-mail.
-            if (e.Old == null || !string.Equals(((JToken)e.Old.Value).Value<string>("Email"), email, StringComparison.OrdinalIgnoreCase))
+            if (e.Old == null || !string.Equals(e.Old.Value.Value<string>("Email"), email, StringComparison.OrdinalIgnoreCase))
             {
                 if (ArsDocumentCollections.Users(e.Session).Find(u => string.Equals(u.Email, email, StringComparison.InvariantCultureIgnoreCase)).Any())
                 {
@@ -90,12 +90,12 @@ namespace QuaveRen.Server.Storage.Triggers
 
             internal bool IsCreatedByUser(IDocumentEnvelope<Tag> document)
             {
-                return string.Equals(((IDocumentInfo)document).CreatedBy, Name, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(document.CreatedBy, Name, StringComparison.OrdinalIgnoreCase);
             }
 
             internal bool IsNotChildTag(IDocumentEnvelope<Tag> tag)
             {
-                return !ChildTags.Contains(((IDocumentInfo)tag).Id);
+                return !ChildTags.Contains(tag.Id);
             }
         }
 
@@ -107,7 +107,7 @@ namespace QuaveRen.Server.Storage.Triggers
             {
                 // Validation runs first, so bad data fails there before the self checks.
                 ValidateUser(e);
-                string oldName = ((JToken)e.Old.Value).Value<string>("Name");
+                string oldName = e.Old.Value.Value<string>("Name");
                 // Compared with the stored name, so these checks still apply when users rename
                 // themselves.
                 if (string.Equals(e.Session.GetCurrentUser().Name, oldName, StringComparison.OrdinalIgnoreCase))
@@ -130,7 +130,7 @@ namespace QuaveRen.Server.Storage.Triggers
             internal void OnBeforeDelete(TriggerArgs e)
             {
                 UserDeleteContext context = new UserDeleteContext();
-                context.Name = ((JToken)e.Old.Value).Value<string>("Name");
+                context.Name = e.Old.Value.Value<string>("Name");
                 if (string.Equals(e.Session.GetCurrentUser().Name, context.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new ArsException("DeleteSelf", SR.UserDeleteSelfDenied);
@@ -138,7 +138,7 @@ namespace QuaveRen.Server.Storage.Triggers
                 context.UserRoleId = DocumentSessionExtensions.GetCurrentUserRoleId(e.Session);
                 foreach (IDocumentEnvelope<DocumentTag> documentTag in ArsDocumentCollections.DocumentTags(e.Session).Find(dt => dt.UserRoleId == context.UserRoleId))
                 {
-                    e.Session.Delete<DocumentTag>(((IDocumentInfo)documentTag).Id);
+                    e.Session.Delete<DocumentTag>(documentTag.Id);
                 }
                 // System tags are never deleted; ownership is CreatedBy matched to the deleted
                 // name ignoring case.
@@ -164,7 +164,7 @@ namespace QuaveRen.Server.Storage.Triggers
 
             internal DocumentId GetTagId(IDocumentEnvelope<Tag> tag)
             {
-                return ((IDocumentInfo)tag).Id;
+                return tag.Id;
             }
         }
     }
