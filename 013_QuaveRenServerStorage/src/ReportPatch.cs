@@ -217,8 +217,7 @@ namespace QuaveRen.Server.Storage
       var match = Regex.Match(url, @"resource://local/report\?(?<id>[\da-fA-F]+)$");
       if (match.Success)
       {
-        var id = match.Groups["id"].Value;
-        return id;
+        return match.Groups["id"].Value;
       }
 
       return null;

@@ -50,8 +50,7 @@ namespace QuaveRen.Server.Scheduling
 
 		public static XElement GetRuntimeSandboxBindings(Version targetVersion, byte[] publicKeyToken)
 		{
-			var bindings = CreateAssemblyBindings(QuaveRenAssemblies, targetVersion, publicKeyToken);
-			return bindings;
+			return CreateAssemblyBindings(QuaveRenAssemblies, targetVersion, publicKeyToken);
 		}
 
 		/// <summary>

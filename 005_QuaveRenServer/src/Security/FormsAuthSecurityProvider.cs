@@ -24,8 +24,7 @@ namespace QuaveRen.Server.Security
             }
 
             // The ticket is persistent and expires 100 minutes after it is issued.
-            var token = FormsAuthentication.Encrypt(new FormsAuthenticationTicket(username, true, 100));
-            return token;
+            return FormsAuthentication.Encrypt(new FormsAuthenticationTicket(username, true, 100));
         }
 
         public bool ValidateToken(string token)

@@ -72,8 +72,7 @@ namespace QuaveRen.Server.Validation.Describe
                 result.HasFatalErrors = true;
             }
 
-            var info = new AssemblyInfo(assembly.IfNotNull(e => e.FullName), reports, result);
-            return info;
+            return new AssemblyInfo(assembly.IfNotNull(e => e.FullName), reports, result);
         }
 
         private static IEnumerable<CodeReportInfo> GatherValidReports(Assembly assembly)

@@ -27,8 +27,7 @@ namespace QuaveRen.Server.Validation.Describe
 
         private static string GetHumanReportName(string fullClassName)
         {
-            var className = fullClassName.Split('.').Last();
-            return className;
+            return fullClassName.Split('.').Last();
         }
 
         public string Name { get; private set; }

@@ -663,8 +663,7 @@ namespace QuaveRen.Server.Validation.Validators
                 var description = new ProcedureDescription(dataSource.Name, table.DbTableName, table.DbSchemaName, parameters);
                 // The model's own command timeout bounds this call to the database.
                 var data = description.GetData(dsv, GetDataBehavior.Schema, model.GetCommandTimeout());
-                var schema = data.GetSchema().OfType<QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.Column>();
-                return schema;
+                return data.GetSchema().OfType<QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition.Column>();
             }
 
             #endregion
