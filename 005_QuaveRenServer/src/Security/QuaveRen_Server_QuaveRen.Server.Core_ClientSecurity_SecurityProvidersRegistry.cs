@@ -38,7 +38,7 @@ namespace QuaveRen.Server.Security
         /// </summary>
         private const string ConfigKeyProviderKey = "ProviderFactory";
 
-        private const string BuildinProviderName = "Default (builtin)";
+        private const string BuiltinProviderName = "Default (builtin)";
 
         /// <summary>
         /// Joins provider key and setting name, so "My.Factory" and "Domain" are stored as
@@ -162,7 +162,7 @@ namespace QuaveRen.Server.Security
         {
             return new[]
             {
-                new KeyValuePair<string, string>(BuiltinProviderKey, BuildinProviderName)
+                new KeyValuePair<string, string>(BuiltinProviderKey, BuiltinProviderName)
             }
                 .Concat(GetRegisteredProviderFactories()
                             .Select(factoryType => new KeyValuePair<string, string>(factoryType.FullName, GetDisplayName(factoryType))));

@@ -15,7 +15,7 @@ namespace QuaveRen.Server.Security
 		/// </summary>
 		private const string EveryoneRole = "Everyone"; 
 		private const string AllowScheduleResource = "Report:FakeScheduleId";
-        private const string SharedPolicyTemplateResourcePreffix = "SharedPolicyTemplate:";
+        private const string SharedPolicyTemplateResourcePrefix = "SharedPolicyTemplate:";
         /// <summary>
         /// This is an inclusive upper bound. Template ids up to and including 100 count as
         /// built-in.
@@ -140,14 +140,14 @@ namespace QuaveRen.Server.Security
 	    private static bool IsSystemSharedPolicyTemplate(string resource)
 	    {
 	        // A null resource throws here.
-	        if (!resource.StartsWith(SharedPolicyTemplateResourcePreffix))
+	        if (!resource.StartsWith(SharedPolicyTemplateResourcePrefix))
 		    {
 	            return false;
 		    }
 
 	        // Replace strips every occurrence of the prefix, not only the leading one.
 	        // "SharedPolicyTemplate:12" becomes "12".
-	        var templateId = resource.Replace(SharedPolicyTemplateResourcePreffix, string.Empty);
+	        var templateId = resource.Replace(SharedPolicyTemplateResourcePrefix, string.Empty);
 
 	        int parsedTemplateId;
 	        // "SharedPolicyTemplate:100" is built-in, while "SharedPolicyTemplate:101" and

@@ -32,7 +32,7 @@ namespace QuaveRen.Server.Security
         private const string ProviderPathSetting = "SecurityProvidersPath";
         private const string DefaultProvidersPath = @"..\SecurityProviders";
         private const string ConfigKeyProviderKey = "ProviderFactory";
-        private const string BuildinProviderName = "Default (builtin)";
+        private const string BuiltinProviderName = "Default (builtin)";
         private const string PropertyKeyPropDelimiter = "$";
 
         private readonly Func<IConfiguration> _getConfig;
@@ -152,10 +152,10 @@ namespace QuaveRen.Server.Security
         /// </summary>
         public IEnumerable<KeyValuePair<string, string>> GetProviderList()
         {
-            var buidin = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>(BuiltinProviderKey, BuildinProviderName) };
+            var builtin = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>(BuiltinProviderKey, BuiltinProviderName) };
 
             return
-                buidin.Concat(GetRegisteredProviderFactories().Select(factoryType => new KeyValuePair<string, string>(factoryType.FullName, GetDisplayName(factoryType))));
+                builtin.Concat(GetRegisteredProviderFactories().Select(factoryType => new KeyValuePair<string, string>(factoryType.FullName, GetDisplayName(factoryType))));
         }
 
         #region [   Helpers   ]
@@ -180,12 +180,12 @@ namespace QuaveRen.Server.Security
 
         private static string GetDescription(MemberInfo memberInfo)
         {
-            var desctriptionAttribute = GetAttribute<DescriptionAttribute>(memberInfo);
-            if (desctriptionAttribute == null || String.IsNullOrEmpty(desctriptionAttribute.Description))
+            var descriptionAttribute = GetAttribute<DescriptionAttribute>(memberInfo);
+            if (descriptionAttribute == null || String.IsNullOrEmpty(descriptionAttribute.Description))
             {
                 return "";
             }
-            return desctriptionAttribute.Description;
+            return descriptionAttribute.Description;
         }
 
         private static bool IsPassword(MemberInfo memberInfo)

@@ -49,9 +49,9 @@ namespace QuaveRen.Server.Serialization
             }
 
             using (var stream = new MemoryStream(data))
-            using (var readed = XmlReader.Create(stream))
+            using (var reader = XmlReader.Create(stream))
             {
-                var xDoc = XDocument.Load(readed);
+                var xDoc = XDocument.Load(reader);
                 return DeserializePrinterOptions(xDoc.Root);
             }
         }

@@ -484,12 +484,12 @@ namespace QuaveRen.Server.Storage.Rest
                     {
                         Id = Guid.Parse(id)
                     });
-                    var policyInstancequeryResult = policiesQueryResult as PolicyInstanceQueryResult;
-                    if (policyInstancequeryResult == null)
+                    var policyInstanceQueryResult = policiesQueryResult as PolicyInstanceQueryResult;
+                    if (policyInstanceQueryResult == null)
                     {
                         throw new RestException(404);
                     }
-                    var policy = policyInstancequeryResult.Instance;
+                    var policy = policyInstanceQueryResult.Instance;
                     policy.ModifiedBy = ctx.GetCurrentUser().Name;
                     policy.ModifiedDate = DateTime.UtcNow;
                     policy.Name = body.Name;
