@@ -247,12 +247,12 @@ namespace QuaveRen.Server.Storage.Rest
             }
             // ChildTags are saved and restored around the patch so a patch body cannot change this
             // tag's children.
-            var fparents = current.Value.ChildTags;
+            var childTags = current.Value.ChildTags;
             var obj =
                 PatchImpl
                     .ApplyPatch(JObject.FromObject(current.Value), patch)
                     .ToObject<Tag>();
-            obj.ChildTags = fparents;
+            obj.ChildTags = childTags;
             tags.Update(docid, obj);
             return tags.Get(docid);
         }

@@ -62,12 +62,12 @@ namespace QuaveRen.Server.Storage.Rest
                 // A non-null result from link patching is returned to the caller as is, and
                 // nothing is stored. On success, data may be rewritten in place and the referenced
                 // subreport ids come back.
-                object patched = ReportPatchImpl.PatchReportLinks(reports, id, oldReport.Type, action, ref data, out string[] subrepoids);
+                object patched = ReportPatchImpl.PatchReportLinks(reports, id, oldReport.Type, action, ref data, out string[] subreportIds);
 
                 if (patched != null)
                     return patched;
 
-                oldReport.SubreportIds = subrepoids.Select(s => (DocumentId)s).ToArray();
+                oldReport.SubreportIds = subreportIds.Select(s => (DocumentId)s).ToArray();
 
 
                 // Reports and models pass true as the last argument, and every other collection
