@@ -70,20 +70,20 @@ namespace QuaveRen.Server.Storage.Rest
             var user = session.GetCurrentUser().Name;
             // A system tag is compared only with system tags; any other tag is compared with the
             // current user's own tags plus system tags.
-            var colls = session.GetCollection<Tag>().Scan()
+            var visibleTags = session.GetCollection<Tag>().Scan()
                 .Where(t => isSystem ? t.Value.IsSystem : t.CreatedBy == user || t.Value.IsSystem)
                 .ToDictionary(t => t.Id, t => t);
 
             Func<DocumentId, IDocumentEnvelope<Tag>> findChild = id =>
                 {
                     IDocumentEnvelope<Tag> child;
-                    colls.TryGetValue(id, out child);
+                    visibleTags.TryGetValue(id, out child);
                     return child;
                 };
 
             // The level is the given parents' children, or with no parents the root tags, meaning
             // visible tags that no visible tag lists as a child.
-            var childrenIds = parentTags.Length > 0 ? parentTags.Where(parentTag => parentTag != null && parentTag.Value.ChildTags != null).SelectMany(parentTag => parentTag.Value.ChildTags, (parentTag, childId) => childId) : colls.Keys.Where(tagId => colls.Values.All(x => x.Value.ChildTags == null || !x.Value.ChildTags.Contains(tagId)));
+            var childrenIds = parentTags.Length > 0 ? parentTags.Where(parentTag => parentTag != null && parentTag.Value.ChildTags != null).SelectMany(parentTag => parentTag.Value.ChildTags, (parentTag, childId) => childId) : visibleTags.Keys.Where(tagId => visibleTags.Values.All(x => x.Value.ChildTags == null || !x.Value.ChildTags.Contains(tagId)));
 
             // The tag being renamed is left out so it never collides with its own name.
             var levelNames = new HashSet<string>(childrenIds.Where(childId => childId != docId).Select(childId => new { childId, child = findChild(childId) }).Where(a => a.child != null).Select(a => a.child.Value.Name), StringComparer.InvariantCulture);

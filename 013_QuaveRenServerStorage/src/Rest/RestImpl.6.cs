@@ -59,7 +59,7 @@ namespace QuaveRen.Server.Storage.Rest
 
             if (IsCollection<Report>(collectionName))
             {
-                var metadata = ArsDocumentCollections.Reports(session);
+                var reports = ArsDocumentCollections.Reports(session);
 
                 Report report = DescribeImpl.DescribeReport(bytes);
                 report.Name = documentName;
@@ -80,49 +80,47 @@ namespace QuaveRen.Server.Storage.Rest
                                 documentName)));
                 }
 
-                var report1 = report;
-
                 if (envelope != null && string.Equals(overwrite, "new", StringComparison.OrdinalIgnoreCase))
                 {
-                    report1.Name = GetUniqueName(session, collectionName, report1.Name);
+                    report.Name = GetUniqueName(session, collectionName, report.Name);
                     envelope = null;
                 }
 
                 if (!string.IsNullOrEmpty(tagId))
                 {
-                    report1.Tags = new [] { (DocumentId)tagId };
+                    report.Tags = new [] { (DocumentId)tagId };
                 }
 
-                Validate(ctx, report1, bytes, session);
+                Validate(ctx, report, bytes, session);
 
                 bool noPatchRef = query.Get("nopatchref", false);
 
                 PatchAction patchAction = noPatchRef ? PatchAction.NoSubstitutions : PatchAction.Normal;
 
-                docId = metadata.Put(report1, envelope, bytes, comment);
+                docId = reports.Put(report, envelope, bytes, comment);
 
                 string[] subIds;
 
                 try
                 {
-                    var patch = ReportPatchImpl.PatchReportLinks(metadata, docId, report1.Type, patchAction, ref bytes, out subIds);
+                    var patch = ReportPatchImpl.PatchReportLinks(reports, docId, report.Type, patchAction, ref bytes, out subIds);
 
                     if (patch != null)
                     {
-                        metadata.Remove((DocumentId)docId);
+                        reports.Remove((DocumentId)docId);
 
                         return patch;
                     }
                 }
                 catch (Exception)
                 {
-                    metadata.Remove((DocumentId)docId);
+                    reports.Remove((DocumentId)docId);
                     throw;
                 }
 
-                report1.SubreportIds = subIds.Select(s => (DocumentId)s).ToArray();
+                report.SubreportIds = subIds.Select(s => (DocumentId)s).ToArray();
 
-                metadata.Update((DocumentId)docId, report1, stream => stream.Write(bytes, 0, bytes.Length), comment);
+                reports.Update((DocumentId)docId, report, stream => stream.Write(bytes, 0, bytes.Length), comment);
 
                 session.ApplyChanges();
 
@@ -300,11 +298,9 @@ namespace QuaveRen.Server.Storage.Rest
                     Description = description,
                 };
 
-                var template = document;
+                Validate(ctx, document, bytes, session);
 
-                Validate(ctx, template, bytes, session);
-
-                docId = (string)ArsDocumentCollections.SharedPolicyTemplates(session).Add(template, stream => stream.Write(bytes, 0, bytes.Length), comment);
+                docId = (string)ArsDocumentCollections.SharedPolicyTemplates(session).Add(document, stream => stream.Write(bytes, 0, bytes.Length), comment);
             }
             else if (IsCollection<Resource>(collectionName))
             {
@@ -315,11 +311,9 @@ namespace QuaveRen.Server.Storage.Rest
                     MimeType = ctx.Request.ContentType,
                 };
 
-                var resource = document;
+                Validate(ctx, document, bytes, session);
 
-                Validate(ctx, resource, bytes, session);
-
-                docId = (string)ArsDocumentCollections.Resources(session).Add(resource, stream => stream.Write(bytes, 0, bytes.Length), comment);
+                docId = (string)ArsDocumentCollections.Resources(session).Add(document, stream => stream.Write(bytes, 0, bytes.Length), comment);
             }
             else if (IsCollection<TemporaryDocument>(collectionName))
             {
