@@ -60,17 +60,17 @@ namespace QuaveRen.Server.Scheduling
 		/// </summary>
 		public static void AppendRuntimeSandboxBindings(XDocument config, Version targetArVersion, byte[] publicKeyToken)
 		{
-			var ar = GetRuntimeSandboxBindings(targetArVersion, publicKeyToken);
+			var bindings = GetRuntimeSandboxBindings(targetArVersion, publicKeyToken);
 			XNamespace ns = XNamespace.Get(UrnSchemasMicrosoftComAsmV1);
-			var rt = config.GetOrCreateElement("configuration", "runtime", ar.Name);
-			rt.Nodes().OfType<XElement>().Where(el => el.Element(ns + "assemblyIdentity")
+			var assemblyBinding = config.GetOrCreateElement("configuration", "runtime", bindings.Name);
+			assemblyBinding.Nodes().OfType<XElement>().Where(el => el.Element(ns + "assemblyIdentity")
 				.IfNotNull(a => a.Attribute("name"))
 				.IfNotNull(a => a.Value)
 				.IfNotNull(a => a.StartsWith("GrapeCity.QuaveRen.", StringComparison.OrdinalIgnoreCase)))
 				.Remove();
 			// Nodes are added individually so they land inside the existing binding element, not
 			// as a nested one.
-			rt.Add(ar.Nodes());
+			assemblyBinding.Add(bindings.Nodes());
 		}
 
 		private static XElement CreateAssemblyBindings(IEnumerable<string> assemblyNames , Version targetVersion, byte[] publicKeyToken)
@@ -79,20 +79,20 @@ namespace QuaveRen.Server.Scheduling
 			var publicToken = string.Concat(publicKeyToken.Select(t => t.ToString("x2")).ToArray());
 			var sourceVersion = string.Format("{0}-{1}", new Version(targetVersion.Major, 0, 0, 0), new Version(targetVersion.Major, targetVersion.Minor, 65535, 0));
 			XNamespace ns = XNamespace.Get(UrnSchemasMicrosoftComAsmV1);
-			XElement runtime = new XElement(ns + "assemblyBinding");
+			XElement assemblyBinding = new XElement(ns + "assemblyBinding");
 			foreach (var assemblyName in assemblyNames)
 			{
-				var id = new XElement(ns + "assemblyIdentity",
+				var assemblyIdentity = new XElement(ns + "assemblyIdentity",
 					new XAttribute("name", assemblyName),
 					new XAttribute("publicKeyToken", publicToken),
 					new XAttribute("culture", "neutral"));
-				var rd = new XElement(ns + "bindingRedirect",
+				var bindingRedirect = new XElement(ns + "bindingRedirect",
 					new XAttribute("oldVersion", sourceVersion),
 					new XAttribute("newVersion", targetVersion.ToString()));
-				runtime.Add(new XElement(ns + "dependentAssembly", id, rd));
+				assemblyBinding.Add(new XElement(ns + "dependentAssembly", assemblyIdentity, bindingRedirect));
 			}
 
-			return runtime;
+			return assemblyBinding;
 		}
 	}
 }
