@@ -20,7 +20,7 @@ namespace QuaveRen.Server.Implementation
             June = 6,
             July = 7,
             August = 8,
-            Septemper = 9,
+            September = 9,
             October = 10,
             November = 11,
             December = 12
@@ -93,7 +93,7 @@ namespace QuaveRen.Server.Implementation
                                  Month.June,
                                  Month.July,
                                  Month.August,
-                                 Month.Septemper,
+                                 Month.September,
                                  Month.October,
                                  Month.November,
                                  Month.December,
@@ -207,7 +207,7 @@ namespace QuaveRen.Server.Implementation
                 case Month.June:
                 case Month.July:
                 case Month.August:
-                case Month.Septemper:
+                case Month.September:
                 case Month.October:
                 case Month.November:
                 case Month.December:

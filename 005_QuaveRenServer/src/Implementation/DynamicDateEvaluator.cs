@@ -48,7 +48,7 @@ namespace QuaveRen.Server.Implementation
 			June,
 			July,
 			August,
-			Septemper,
+			September,
 			October,
 			November,
 			December
@@ -88,25 +88,25 @@ namespace QuaveRen.Server.Implementation
 			var abbrs = string.Join("|", dtf.AbbreviatedMonthNames.Select(x => "(" + x.ToLower() + ")").ToArray());
 			var names = string.Join("|", dtf.MonthNames.Select(x => "("  + x.ToLower() + ")").ToArray());
 			// working ranges
-			var drx = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", "[dwmqy]");
+			var letterPattern = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", "[dwmqy]");
 			// month based
-			var mrx = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", abbrs);
-			var nrx = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", names);
+			var abbreviationPattern = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", abbrs);
+			var fullNamePattern = string.Format(@"@(?<shift>[-+]?\d*)?(?<range>{0}){{1}}(?<end>_[be])?", names);
 			Patterns = new []
 			{
-				new Regex(drx, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline),
-				new Regex(mrx, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline),
-				new Regex(nrx, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline)
+				new Regex(letterPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline),
+				new Regex(abbreviationPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline),
+				new Regex(fullNamePattern, RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline)
 			};
 
 			// collect month names
-			var names2 = new[] {Month.January, Month.February, Month.March, Month.April, Month.May, Month.June, Month.July, Month.August, Month.Septemper, Month.October, Month.November, Month.December};
+			var calendarMonths = new[] {Month.January, Month.February, Month.March, Month.April, Month.May, Month.June, Month.July, Month.August, Month.September, Month.October, Month.November, Month.December};
 			Months = new Dictionary<string, Month>(StringComparer.OrdinalIgnoreCase);
 			// Index i of the invariant name arrays pairs with month i + 1. Only the first twelve
 			// entries are read.
-			for (int i = 0; i < names2.Length; i++)
+			for (int i = 0; i < calendarMonths.Length; i++)
 			{
-				var month = names2[i];
+				var month = calendarMonths[i];
 				var abbr = dtf.AbbreviatedMonthNames[i].ToLower();
 				var name = dtf.MonthNames[i].ToLower();
 				Months.Add(abbr, month);

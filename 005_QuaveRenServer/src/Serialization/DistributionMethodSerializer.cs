@@ -45,9 +45,9 @@ namespace QuaveRen.Server.Serialization
     {
       if (data == null) throw new ArgumentNullException("data");
       using (var stream = new MemoryStream(data))
-      using (var readed = XmlReader.Create(stream))
+      using (var reader = XmlReader.Create(stream))
       {
-        var xDoc = XDocument.Load(readed);
+        var xDoc = XDocument.Load(reader);
         // Returns null when the root holds neither distribution element.
         return DeserializeDistribution(xDoc.Root);
       }
