@@ -91,16 +91,16 @@ namespace QuaveRen.Server.Validation
 
 		private readonly IUserKeysResolver _userKeysResolver;
 
-		public static ValidationResult ValidateModel(byte[] data, Func<UserContext> userContextProvder)
+		public static ValidationResult ValidateModel(byte[] data, Func<UserContext> userContextProvider)
 		{
-			var resolver = new UserKeyResolver(userContextProvder);
+			var resolver = new UserKeyResolver(userContextProvider);
 			var validator = new ValidateImpl(resolver);
 			return validator.ValidateModel(data);
 		}
 
-		public static ValidationResult Validate(Document document, byte[] resource, IDocumentSession storageSession, Func<UserContext> userContextProvder)
+		public static ValidationResult Validate(Document document, byte[] resource, IDocumentSession storageSession, Func<UserContext> userContextProvider)
 		{
-			var impl = new ValidateImpl(new UserKeyResolver(userContextProvder));
+			var impl = new ValidateImpl(new UserKeyResolver(userContextProvider));
 			return impl.Validate(document, resource, storageSession);
 		}
 
@@ -141,8 +141,8 @@ namespace QuaveRen.Server.Validation
 			if (theme != null)
 				return Validate(ResourceType.Theme, resource);
 
-			var themeestilo = document as ReportStyle;
-			if (themeestilo != null)
+			var reportStyle = document as ReportStyle;
+			if (reportStyle != null)
 				return Validate(ResourceType.Style, resource);
 
 			var policyTemplate = document as ScheduleTemplate;

@@ -28,12 +28,12 @@ namespace QuaveRen.Server.Validation
         /// Validates model.
         /// </summary>
         /// <param name="data">Model document data represented as a byte stream.</param>
-        /// <param name="userContextProvder">Instance implementing <see cref="UserContext"/> method(s).</param>
+        /// <param name="userContextProvider">Instance implementing <see cref="UserContext"/> method(s).</param>
         /// <returns><see cref="ValidationResult"/></returns>
-        public static ValidationResult ValidateModel(byte[] data,  Func<UserContext> userContextProvder)
+        public static ValidationResult ValidateModel(byte[] data,  Func<UserContext> userContextProvider)
         {
             // A new validator is built per call, bound to the given user context provider.
-            var validator = new ValidateImpl(new UserKeyResolver(userContextProvder));
+            var validator = new ValidateImpl(new UserKeyResolver(userContextProvider));
             return validator.ValidateModel(data);
         }
 
@@ -43,11 +43,11 @@ namespace QuaveRen.Server.Validation
         /// <param name="document"><see cref="Document"/></param>
         /// <param name="resource">Resource document data represented as byte stream.</param>
         /// <param name="storageSession"><see cref="IDocumentSession"/></param>
-        /// <param name="userContextProvder">Instance implementing <see cref="UserContext"/> method(s).</param>
+        /// <param name="userContextProvider">Instance implementing <see cref="UserContext"/> method(s).</param>
         /// <returns><see cref="ValidationResult"/></returns>
-        public static ValidationResult Validate(Document document, byte[] resource, IDocumentSession storageSession, Func<UserContext> userContextProvder)
+        public static ValidationResult Validate(Document document, byte[] resource, IDocumentSession storageSession, Func<UserContext> userContextProvider)
         {
-            var validator = new ValidateImpl(new UserKeyResolver(userContextProvder));
+            var validator = new ValidateImpl(new UserKeyResolver(userContextProvider));
             return validator.Validate(document, resource, storageSession);
         }
         #endregion
