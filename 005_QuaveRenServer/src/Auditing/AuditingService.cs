@@ -140,16 +140,16 @@ namespace QuaveRen.Server.Auditing
             // rather than NULL or empty text.
             result.AddIfNotEmpty("Details", auditOperationContext.Details);
 
-            var requestInfo = auditOperationContext as RequestOperationContext;
-            if (requestInfo != null)
+            var requestOperationContext = auditOperationContext as RequestOperationContext;
+            if (requestOperationContext != null)
             {
-                result.Add("RequestSource", requestInfo.RequestSource.ToString());
-                result.AddIfNotEmpty("Link", requestInfo.Link);
-                result.AddIfNotEmpty("User", requestInfo.User);
-                result.AddIfNotEmpty("Email", requestInfo.Email);
-                result.AddIfNotEmpty("ClientIP", requestInfo.ClientIp);
-                result.AddIfNotEmpty("ServerIP", requestInfo.ServerIp);
-                result.AddIfNotEmpty("UserContext", requestInfo.UserContext);
+                result.Add("RequestSource", requestOperationContext.RequestSource.ToString());
+                result.AddIfNotEmpty("Link", requestOperationContext.Link);
+                result.AddIfNotEmpty("User", requestOperationContext.User);
+                result.AddIfNotEmpty("Email", requestOperationContext.Email);
+                result.AddIfNotEmpty("ClientIP", requestOperationContext.ClientIp);
+                result.AddIfNotEmpty("ServerIP", requestOperationContext.ServerIp);
+                result.AddIfNotEmpty("UserContext", requestOperationContext.UserContext);
             }
 
             var serviceOperationContext = auditOperationContext as ServiceOperationContext;
@@ -194,14 +194,14 @@ namespace QuaveRen.Server.Auditing
                     result.AddIfNotEmpty("ResourceID", userOperationContext.ResourceInfo.ResourceId);
                     result.AddIfNotEmpty("ResourceName", userOperationContext.ResourceInfo.ResourceName);
 
-                    var repResourceInfo = userOperationContext.ResourceInfo as ReportResourceInfo;
-                    if (repResourceInfo != null && repResourceInfo.RelatedModel != null)
+                    var reportResourceInfo = userOperationContext.ResourceInfo as ReportResourceInfo;
+                    if (reportResourceInfo != null && reportResourceInfo.RelatedModel != null)
                     {
                         // For a report, the related model's Id and name are stored under ModelID
                         // and ModelName, separate from the report's own ResourceID.
-                        result.AddIfNotEmpty("ModelVersion", repResourceInfo.RelatedModel.ModelVersion);
-                        result.AddIfNotEmpty("ModelID", repResourceInfo.RelatedModel.ResourceId);
-                        result.AddIfNotEmpty("ModelName", repResourceInfo.RelatedModel.ResourceName);
+                        result.AddIfNotEmpty("ModelVersion", reportResourceInfo.RelatedModel.ModelVersion);
+                        result.AddIfNotEmpty("ModelID", reportResourceInfo.RelatedModel.ResourceId);
+                        result.AddIfNotEmpty("ModelName", reportResourceInfo.RelatedModel.ResourceName);
                     }
 
                     var modelResourceInfo = userOperationContext.ResourceInfo as ModelResourceInfo;
