@@ -283,11 +283,11 @@ namespace QuaveRen.Server.Storage
 			{
 				if (e.Data != null)
 				{
-					var conn = DescribeImpl.DescribeDataSource(e.Data);
+					var dataSource = DescribeImpl.DescribeDataSource(e.Data);
 					var document = e.Document.ToObject<DataSource>();
-					conn.Name = document.Name;
-					conn.Description = document.Description;
-					e.Document = JObject.FromObject(conn);
+					dataSource.Name = document.Name;
+					dataSource.Description = document.Description;
+					e.Document = JObject.FromObject(dataSource);
 				}
 			});
 			importHandlers.BeforeImport<DataSet>(e =>

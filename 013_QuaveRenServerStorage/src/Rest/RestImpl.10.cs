@@ -37,15 +37,15 @@ namespace QuaveRen.Server.Storage.Rest
 		{
 			// The version and product come from the assembly that contains this code. A missing
 			// product attribute gives an empty string.
-			var callingAssembly = Assembly.GetExecutingAssembly();
-			var assemblyVersion = callingAssembly.GetName().Version.ToString();
-			var att = callingAssembly.GetCustomAttributes(false)
+			var executingAssembly = Assembly.GetExecutingAssembly();
+			var assemblyVersion = executingAssembly.GetName().Version.ToString();
+			var productAttribute = executingAssembly.GetCustomAttributes(false)
 				.FirstOrDefault(x => x is AssemblyProductAttribute) as AssemblyProductAttribute;
 
 			await ctx.WriteJson(new
 			{
 				Version = assemblyVersion,
-				Product = att == null ? string.Empty : att.Product,
+				Product = productAttribute == null ? string.Empty : productAttribute.Product,
 				CultureName = "en-us"
 			});
 		}

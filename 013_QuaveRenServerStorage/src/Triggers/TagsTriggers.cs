@@ -28,14 +28,14 @@ namespace QuaveRen.Server.Storage.Triggers
 					}
 				}
 
-				var jtag = e.Old.Value["ChildTags"];
-				if (jtag != null)
+				var childTagIds = e.Old.Value["ChildTags"];
+				if (childTagIds != null)
 				{
 					var isSystem = e.Old.Value["IsSystem"];
 					// A missing IsSystem value counts as personal. Deleting a personal tag removes
 					// all its children. Deleting a system tag removes only its system children.
 					var isPersonal = isSystem == null || isSystem.ToString() == "False";
-					jtag.ForEach(ct =>
+					childTagIds.ForEach(ct =>
 					{
 						var childTagId = new TeslaDb.Common.DocumentId(ct.ToString());
 						var childTag = tags.Get(childTagId);
