@@ -23,17 +23,17 @@ namespace QuaveRen.Server.Storage.Triggers
 			{
 				// Scans every report and collects those whose SubreportIds list the deleted
 				// report. Any match blocks the delete.
-				var subreports = ArsDocumentCollections.Reports(e.Session).Scan()
-					.Select(r => new { r, hasMaster = r.Value.SubreportIds != null && r.Value.SubreportIds.Any(i => i == e.Old.Id) })
-					.Where(d => d.hasMaster)
+				var parentReports = ArsDocumentCollections.Reports(e.Session).Scan()
+					.Select(r => new { r, usesReport = r.Value.SubreportIds != null && r.Value.SubreportIds.Any(i => i == e.Old.Id) })
+					.Where(d => d.usesReport)
 					.Select(d => d.r)
 					.ToArray();
 
-				if (subreports.Any())
+				if (parentReports.Any())
 				{
-					string masterReportName = e.Old.Value.Value<string>("Name");
-					string subreportNames = String.Join(", ", subreports.Select(r => r.Value.Name));
-					throw new ArsException("SubreportIsUsed", String.Format(SR.SubreportIsStillUsed, masterReportName, subreportNames), masterReportName, subreportNames);
+					string reportName = e.Old.Value.Value<string>("Name");
+					string parentReportNames = String.Join(", ", parentReports.Select(r => r.Value.Name));
+					throw new ArsException("SubreportIsUsed", String.Format(SR.SubreportIsStillUsed, reportName, parentReportNames), reportName, parentReportNames);
 				}  
 				
 				var isMaster = e.Old.Value.Value<bool>("IsMaster");
