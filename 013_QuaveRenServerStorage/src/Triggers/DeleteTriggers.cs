@@ -96,10 +96,10 @@ namespace QuaveRen.Server.Storage.Triggers
             }
 
             // The name comes from the raw stored JSON because the old document is not typed here.
-            var resource = e.Old.Value.Value<string>("Name");
+            var resourceName = e.Old.Value.Value<string>("Name");
             // Two reports "Sales" and "Stock" give the list "Sales, Stock".
-            var list = string.Join(", ", reports.Select(report => report.Value.Name));
-            throw new ArsException(errorCode, string.Format(errorMessage, resource, list), resource, list);
+            var reportNames = string.Join(", ", reports.Select(report => report.Value.Name));
+            throw new ArsException(errorCode, string.Format(errorMessage, resourceName, reportNames), resourceName, reportNames);
         }
     }
 }

@@ -104,16 +104,16 @@ namespace QuaveRen.Server.Storage.Triggers
 				throw new ArsException("SetAdminRootTag", SR.CannotSetAdminRootTag);
 			}
 
-			var r = ArsDocumentCollections.Roles(session).Any(r2 => string.Equals(r2.Name, value.Role, StringComparison.OrdinalIgnoreCase));
-			if (!r)
+			var roleExists = ArsDocumentCollections.Roles(session).Any(role => string.Equals(role.Name, value.Role, StringComparison.OrdinalIgnoreCase));
+			if (!roleExists)
 			{
 				throw new DocumentNotFoundException(ArsDocumentCollections.Roles(session).Name, new DocumentId(value.Role));
 			}
 
-			var t = ArsDocumentCollections.Tags(session).Get(value.RootTagId);
+			var rootTag = ArsDocumentCollections.Tags(session).Get(value.RootTagId);
 			// The root tag must exist and be a system tag. A personal tag is reported as not
 			// found.
-			if (t == null || !t.Value.IsSystem)
+			if (rootTag == null || !rootTag.Value.IsSystem)
 			{
 				throw new DocumentNotFoundException(ArsDocumentCollections.Tags(session).Name, value.RootTagId);
 			}
