@@ -214,31 +214,31 @@ namespace QuaveRen.Server.Storage.Rest
             using (var superSession = session.Impersonate(Users.LocalAdmin))
             {
                 var tagCollection = superSession.GetCollection<Tag>();
-                var old = tagCollection.Scan().ToArray();
+                var allTags = tagCollection.Scan().ToArray();
 
                 // Cycles are checked against the full tag set before any tag is written.
-                CheckCycles(docid, parentsIds, old);
+                CheckCycles(docid, parentsIds, allTags);
 
-                var convertParentIds = parentsIds.IfNotNull(ids => ids.Select(id => superSession.Get<Tag>(id)).Where(x => x != null).ToArray());
+                var parentTags = parentsIds.IfNotNull(ids => ids.Select(id => superSession.Get<Tag>(id)).Where(x => x != null).ToArray());
                 
                 if (current.Value.IsSystem)
-                    CheckSystemParents(convertParentIds);
+                    CheckSystemParents(parentTags);
 
                 // Every tag that currently lists this one as a child; it is detached from all of
                 // them and then reattached to the requested parents.
-                var children = old.Where(
+                var previousParents = allTags.Where(
                     t => t.Value.ChildTags != null && t.Value.ChildTags.Contains(docid)).ToArray();
 
                 // Uniqueness is checked before detaching so a failure leaves the hierarchy
                 // unchanged.
-                EnsureNameIsUnique(current, patch, convertParentIds, children, session);
+                EnsureNameIsUnique(current, patch, parentTags, previousParents, session);
 
-                foreach (var child in children)
+                foreach (var parent in previousParents)
                 {
-                    var tag = child.Value;
-                    var cs = child.Value.ChildTags;
+                    var tag = parent.Value;
+                    var cs = parent.Value.ChildTags;
                     tag.ChildTags = cs.Where(id => id != docid).ToArray();
-                    tagCollection.Update(child.Id, child.Value);
+                    tagCollection.Update(parent.Id, parent.Value);
                 }
                 if (parentsIds != null)
                 {
