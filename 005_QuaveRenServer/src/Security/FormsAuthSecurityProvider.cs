@@ -130,9 +130,7 @@ namespace QuaveRen.Server.Security
         {
             // The context holds no values whatever the token is, matching the empty key list
             // below.
-            var context = new UserContextImpl();
-
-            return context;
+            return new UserContextImpl();
         }
 
         public UserContext GetAdminContext()

@@ -276,9 +276,7 @@ namespace QuaveRen.Server.Security
                 return systemProvider;
             }
 
-            var chainedProvider = new SecurityProviderChain(systemProvider, customProvider);
-            
-            return chainedProvider;
+            return new SecurityProviderChain(systemProvider, customProvider);
         }
         
         public ISecurityProvider CreateCustomProvider()
