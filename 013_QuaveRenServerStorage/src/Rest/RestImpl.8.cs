@@ -43,7 +43,7 @@ namespace QuaveRen.Server.Storage.Rest
     {
       var controller = GetController(ctx);
 
-      var handle = ctx.GetAuthToken();
+      var authToken = ctx.GetAuthToken();
 
       var id = ctx.GetRouteValue("id");
 
@@ -80,7 +80,7 @@ namespace QuaveRen.Server.Storage.Rest
             },
           };
 
-          controller.InsertPolicy(handle, policy);
+          controller.InsertPolicy(authToken, policy);
         }
       }
       else
@@ -94,13 +94,13 @@ namespace QuaveRen.Server.Storage.Rest
 
           policy.CachePolicy.AbsoluteExpirationAppendage = expirationTimeSpan;
 
-          controller.UpdatePolicy(handle, policy);
+          controller.UpdatePolicy(authToken, policy);
         }
         else
         {
           // Disabling deletes the whole policy rather than clearing its cache settings, so the
           // reply below reports Enabled false.
-          controller.DeletePolicy(handle, policy.Id);
+          controller.DeletePolicy(authToken, policy.Id);
           policy = null;
         }
       }
@@ -111,12 +111,12 @@ namespace QuaveRen.Server.Storage.Rest
     /// <summary>
     /// Expiration appears in the reply only when a policy is present.
     /// </summary>
-    private static async Task WritePolicy(IOwinContext ctx, Remoting.Controller.CachePolicy pol)
+    private static async Task WritePolicy(IOwinContext ctx, Remoting.Controller.CachePolicy cachePolicy)
     {
       object result;
 
-      if (pol != null)
-        result = new { Enabled = true, Expiration = pol.AbsoluteExpirationAppendage };
+      if (cachePolicy != null)
+        result = new { Enabled = true, Expiration = cachePolicy.AbsoluteExpirationAppendage };
       else
         result = new { Enabled = false };
 
@@ -224,9 +224,7 @@ namespace QuaveRen.Server.Storage.Rest
 
       doc.Load(stream);
 
-      var queryParameters = ParseParameters(doc.DocumentElement);
-
-      return queryParameters;
+      return ParseParameters(doc.DocumentElement);
     }
 
     private static async Task<RequestInfo> PollRequest(IControllerService controller, Guid requestId)

@@ -147,19 +147,19 @@ namespace QuaveRen.Server.Storage.Rest
       {
         var id = ctx.GetRouteValue("id");
 
-        var e = session.Get<SharedPolicyTemplate>(id);
-        if (e == null)
+        var envelope = session.Get<SharedPolicyTemplate>(id);
+        if (envelope == null)
           throw new ArsException("ScheduleTemplateNotFound", string.Format(Resources.SR.ScheduleTemplateNotFound, id));
 
-        SharedPolicyTemplateData data = GetData(session, e);
+        SharedPolicyTemplateData data = GetData(session, envelope);
         if (data == null)
           throw new ArsException("InvalidScheduleTemplateData", string.Format(Resources.SR.ScheduleTemplateHasInvalidData, id));
 
         return new
         {
-          id = e.Id,
-          name = e.Value.Name,
-          description = e.Value.Description,
+          id = envelope.Id,
+          name = envelope.Value.Name,
+          description = envelope.Value.Description,
           distributionMethod = data.DistributionMethod,
           format = data.RenderingFormat,
           defaultFormat = data.RenderingFormat
