@@ -70,17 +70,17 @@ namespace QuaveRen.Server.Storage.Rest
 			// unreadable data stops the request with an ArsException, and nothing is inserted.
 			var data = ctx.OpenDocumentSession(session =>
 			{
-				var tpl = session.Get<SharedPolicyTemplate>(templateId);
-				if (tpl == null)
+				var template = session.Get<SharedPolicyTemplate>(templateId);
+				if (template == null)
 				{
 					throw new ArsException("ScheduleTemplateNotFound", string.Format(SR.ScheduleTemplateNotFound, templateId));
 				}
-				var d = GetData(session, tpl);
-				if (d == null)
+				var templateData = GetData(session, template);
+				if (templateData == null)
 				{
 					throw new ArsException("InvalidScheduleTemplateData", string.Format(SR.ScheduleTemplateHasInvalidData, templateId));
 				}
-				return d;
+				return templateData;
 			});
 			
 			scheduleNamePrefix = ctx.ReadJObject().Value<string>("scheduleNamePrefix") + " ";
