@@ -17,8 +17,8 @@ namespace QuaveRen.Server.Storage.Rest
                 var type = typeof(T);
                 // Reports and models pass true as the last update argument; every other document
                 // type passes false.
-                var isReport = type== typeof(Report) || type== typeof(Model);
-                collection.Update(existing.Id, doc, stream => { stream.Write(data, 0, data.Length);}, comment, ((bool?)isReport)  ?? false);
+                var newRevision = type== typeof(Report) || type== typeof(Model);
+                collection.Update(existing.Id, doc, stream => { stream.Write(data, 0, data.Length);}, comment, newRevision);
                 id = existing.Id;
             }
             else
