@@ -32,8 +32,8 @@ namespace QuaveRen.Server.Storage.Updater
             }
 
 			// Последняя версия 
-            if (session.DbVersion() != 17)
-                throw new Exception(string.Format("Fail update store to version {0}. Current version {1}", 17, session.DbVersion()));
+            if (session.DbVersion() != ArsDocumentStore.SchemaVersion)
+                throw new Exception(string.Format("Fail update store to version {0}. Current version {1}", ArsDocumentStore.SchemaVersion, session.DbVersion()));
 
             // Reached only after every step and the final version check succeed.
             session.ApplyChanges();
