@@ -6,13 +6,13 @@ namespace QuaveRen.Server.Storage
     internal static class Extensions
     {
         /// <summary>
-        /// Returns defval when the key is absent or its value is empty; otherwise the string is
+        /// Returns defaultValue when the key is absent or its value is empty; otherwise the string is
         /// converted with ToType.
         /// </summary>
-        public static T Get<T>(this IReadableStringCollection collection, string key, T defval)
+        public static T Get<T>(this IReadableStringCollection collection, string key, T defaultValue)
         {
-            var obj = collection.Get(key);
-            return !string.IsNullOrEmpty(obj) ? obj.ToType<T>() : defval;
+            var value = collection.Get(key);
+            return !string.IsNullOrEmpty(value) ? value.ToType<T>() : defaultValue;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace QuaveRen.Server.Storage
     /// Returns null in every path shown; an unresolved reference throws instead. data is replaced,
     /// and patchedIds set, only when at least one reference was found.
     /// </summary>
-    public static object PatchReportLinks(IDocumentCollection<Report> reports, string reportId, ReportType reportType, PatchAction dir, ref byte[] data, out string[] patchedIds)
+    public static object PatchReportLinks(IDocumentCollection<Report> reports, string reportId, ReportType reportType, PatchAction action, ref byte[] data, out string[] patchedIds)
     {
       patchedIds = new string[] { };
 
@@ -55,7 +55,7 @@ namespace QuaveRen.Server.Storage
       var ns = document.Root.GetDefaultNamespace();
       var map = new Dictionary<string, string>();
 
-      switch(dir)
+      switch(action)
       {
         case PatchAction.NameToId:
           if (isSubreport)
