@@ -78,8 +78,8 @@ namespace QuaveRen.Server.Storage.Rest
             }
             else if (IsCollection<Model>(collectionName))
             {
-                var model = ArsDocumentCollections.Models(session);
-                var envelope = model.Get(id);
+                var models = ArsDocumentCollections.Models(session);
+                var envelope = models.Get(id);
                 var oldModel = envelope.Value;
                 // Model content is patched with the number of the revision this update is about to
                 // create, one past the stored version, before it is described and validated.
@@ -87,7 +87,7 @@ namespace QuaveRen.Server.Storage.Rest
                 DescribeImpl.DescribeDataModel(data);
 
                 Validate(ctx, oldModel, data, session);
-                model.Update(
+                models.Update(
                     id,
                     oldModel,
                     stream =>
@@ -97,13 +97,13 @@ namespace QuaveRen.Server.Storage.Rest
             }
             else if (IsCollection<ModelDraft>(collectionName))
             {
-                var model = session.ModelDrafts();
-                var oldModel = model.Get(id).Value;
+                var drafts = session.ModelDrafts();
+                var oldModel = drafts.Get(id).Value;
 
                 DescribeImpl.DescribeDataModel(data);
 
                 Validate(ctx, oldModel, data, session);
-                model.Update(id, oldModel, stream => stream.Write(data, 0, data.Length), revisionComment, false);
+                drafts.Update(id, oldModel, stream => stream.Write(data, 0, data.Length), revisionComment, false);
             }
             else if (IsCollection<Theme>(collectionName))
             {

@@ -196,16 +196,16 @@ namespace QuaveRen.Server.Storage.Rest
                     bytes = ModelPatcher.Patch(new MemoryStream(bytes), null, connectionString).ToArray();
                 }
 
-                IDocumentEnvelope<Model> em = idEnvelope ?? nameEnvelope;
-                docId = ArsDocumentCollections.Models(session).Put(model, em, bytes, comment);
+                IDocumentEnvelope<Model> existingModel = idEnvelope ?? nameEnvelope;
+                docId = ArsDocumentCollections.Models(session).Put(model, existingModel, bytes, comment);
 
-                if (em == null)
+                if (existingModel == null)
                 {
                     AuditImpl.OnUpload<Model>(ctx, session, (DocumentId)docId);
                 }
                 else
                 {
-                    AuditImpl.OnOverwrite<Model>(ctx, session, em.Id);
+                    AuditImpl.OnOverwrite<Model>(ctx, session, existingModel.Id);
                 }
             }
             else if (IsCollection<ModelDraft>(collectionName))
@@ -365,9 +365,9 @@ namespace QuaveRen.Server.Storage.Rest
             }
         }
 
-        private static string GetUniqueName(this IDocumentSession store, string collectionName, string name)
+        private static string GetUniqueName(this IDocumentSession session, string collectionName, string name)
         {
-            JObject[] docs = store.GetCollection(collectionName).Scan().Select(d => d.Value).ToArray();
+            JObject[] docs = session.GetCollection(collectionName).Scan().Select(d => d.Value).ToArray();
             bool nameAvailable =
                 docs.All(d => !string.Equals(GetName(d), name, StringComparison.InvariantCultureIgnoreCase));
 

@@ -97,12 +97,12 @@ namespace QuaveRen.Server.Storage.Rest
 
         internal static Func<IOwinContext, AccountInfo, Task<string>> Login(IServiceProvider serviceProvider)
         {
-            return async (ctx, login) =>
+            return async (ctx, account) =>
             {
                 string token = null;
                 var provider = serviceProvider.Get<ISecurityProvider>();
                 if (provider != null)
-                    token = provider.CreateToken(login.UserName, login.Password, login.Custom);
+                    token = provider.CreateToken(account.UserName, account.Password, account.Custom);
 
                 // A null or empty token means sign-in failed. In that case the provider is never
                 // asked for a description, because it may be null here.
@@ -111,7 +111,7 @@ namespace QuaveRen.Server.Storage.Rest
                 // description exists without a token.
                 var userDescription = authenticated ?
                     provider.GetUserDescription(token) :
-                    new UserDescription { FriendlyUserName = login.UserName };
+                    new UserDescription { FriendlyUserName = account.UserName };
 
                 AuditImpl.OnLogin(ctx, userDescription, authenticated);
 
