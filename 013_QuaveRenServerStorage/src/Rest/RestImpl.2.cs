@@ -77,7 +77,7 @@ namespace QuaveRen.Server.Storage.Rest
         {
             return xmlElement.ChildNodes.OfType<XmlElement>().Select(xmlParam =>
             {
-                var aValues = xmlParam["ValidValues"] == null ? null : xmlParam["ValidValues"]
+                var availableValues = xmlParam["ValidValues"] == null ? null : xmlParam["ValidValues"]
                                     .ChildNodes.OfType<XmlElement>().Select(n => new
                                     {
                                         Value = n.InnerText,
@@ -95,7 +95,7 @@ namespace QuaveRen.Server.Storage.Rest
                     Prompt = xmlParam.Attributes["Prompt"].Value,
                     Nullable = xmlParam.HasAttribute("Nullable") && bool.Parse(xmlParam.Attributes["Nullable"].Value),
                     SelectAllEnabled = xmlParam.HasAttribute("SelectAllEnabled") && bool.Parse(xmlParam.Attributes["SelectAllEnabled"].Value),
-                    AvailableValues = aValues,
+                    AvailableValues = availableValues,
                     State = xmlParam.Attributes["State"].Value,
                     Values = values
                 };
@@ -959,13 +959,13 @@ namespace QuaveRen.Server.Storage.Rest
                         throw new Errors.ArsException("ScheduleTemplateNotFound", string.Format(SR.ScheduleTemplateNotFound, schedule.TemplateId));
                     }
 
-                    var schedulesData = session.GetData(template);
-                    if (schedulesData == null)
+                    var templateData = session.GetData(template);
+                    if (templateData == null)
                     {
                         throw new Errors.ArsException("InvalidScheduleTemplateData", string.Format(SR.ScheduleTemplateHasInvalidData, schedule.TemplateId));
                     }
 
-                    return schedulesData;
+                    return templateData;
                 });
 
                 policy.SharedPolicyTemplateId = schedule.TemplateId;
@@ -1006,7 +1006,7 @@ namespace QuaveRen.Server.Storage.Rest
         private static Job CreateJob(IOwinContext ctx, ReportSchedule schedule)
         {
             var userInfoValue = ctx.GetUserInfo();
-            var template = new RenderReportTask
+            var task = new RenderReportTask
             {
                 ReportId = schedule.ReportId,
                 Name = schedule.Name,
@@ -1020,20 +1020,19 @@ namespace QuaveRen.Server.Storage.Rest
 
             if (schedule.ReportParameters != null)
             {
-                template.Parameters.AddRange(schedule.ReportParameters.Select(p => new ReportParameter(p.Name, p.Domain, p.Values)));
+                task.Parameters.AddRange(schedule.ReportParameters.Select(p => new ReportParameter(p.Name, p.Domain, p.Values)));
             }
 
-            var job = new Job
+            return new Job
             {
                 Tasks = new[]
                 {
                     new QuaveRen.Server.Remoting.Controller.Task
                     {
-                        Definition = template.GetProperties()
+                        Definition = task.GetProperties()
                     }
                 }
             };
-            return job;
         }
 
         internal static bool CheckExportExtension(ReportEngineType reportType, String extensionName)
