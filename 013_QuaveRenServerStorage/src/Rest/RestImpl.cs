@@ -536,12 +536,12 @@ namespace QuaveRen.Server.Storage.Rest
                 return TimeSpan.FromMilliseconds(ms);
             }
 
-            var u = s.Substring(s.Length - 1, 1);
+            var unit = s.Substring(s.Length - 1, 1);
 
             int value;
             if (Int32.TryParse(s.Substring(0, s.Length - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
             {
-                switch (u.ToLowerInvariant())
+                switch (unit.ToLowerInvariant())
                 {
                     case "m":
                         return TimeSpan.FromMinutes(value);
