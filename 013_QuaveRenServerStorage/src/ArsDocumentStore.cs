@@ -188,9 +188,9 @@ namespace QuaveRen.Server.Storage
 				{
 					// The zip format is chosen by file extension, ignoring case, so ".ZIP" also
 					// counts.
-					var checkZip = String.Equals(Path.GetExtension(importFile.FullName), ".zip",
+					var zip = String.Equals(Path.GetExtension(importFile.FullName), ".zip",
 						StringComparison.OrdinalIgnoreCase);
-					var mapper = session.Import(openImportFile, new ImportOptions { Zip = checkZip });
+					var mapper = session.Import(openImportFile, new ImportOptions { Zip = zip });
 					session.ApplyChanges();
 					return mapper;
 				}
@@ -234,8 +234,7 @@ namespace QuaveRen.Server.Storage
 					e.Session.Reports().Where(r => r.SubreportIds != null && r.SubreportIds.Contains(e.Id)).Any();
 				// Links are rewritten before DescribeReport runs, so the description is built from
 				// the remapped content.
-				var data = UpdateReportLinks(e.Document, e.Data, e.Mapper);
-				e.Data = data;
+				e.Data = UpdateReportLinks(e.Document, e.Data, e.Mapper);
 				if (e.Data != null)
 				{
 					var reportDesc = DescribeImpl.DescribeReport(e.Data, e.Session);
