@@ -54,12 +54,12 @@ namespace QuaveRen.Server.Security
         /// Empty or unparsable values fall back to the default; a parse failure is logged. Enum
         /// names are matched without regard to case.
         /// </summary>
-        private static T GetSetting<T>(string key, T defValue)
+        private static T GetSetting<T>(string key, T defaultValue)
         {
             var setting = ConfigurationManager.AppSettings[key];
             if (String.IsNullOrEmpty(setting))
             {
-                return defValue;
+                return defaultValue;
             }
             try
             {
@@ -73,7 +73,7 @@ namespace QuaveRen.Server.Security
             catch (Exception)
             {
                 DiagContext.Controller.TraceError("Failed to parse {0} setting", key);
-                return defValue;
+                return defaultValue;
             }
         }
     }
