@@ -234,7 +234,7 @@ namespace QuaveRen.Server.Validation.Describe
                 result.MimeType = ImageUtils.GetMimeTypeFromRawFormat(img.RawFormat);
                 using (var resultStream = new MemoryStream())
                 {
-                    var size = ImageUtils.GetThumbnailSize(img.Size, 64);
+                    var size = ImageUtils.GetThumbnailSize(img.Size, RestApi.ImageType.ThumbnailMaxSize);
                     img.GetThumbnailImage(size.Width, size.Height, null, IntPtr.Zero).Save(resultStream, ImageFormat.Png);
                     result.Thumbnail = resultStream.ToArray();                    
                 }
