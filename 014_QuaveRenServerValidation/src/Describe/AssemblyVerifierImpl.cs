@@ -95,7 +95,7 @@ namespace QuaveRen.Server.Validation.Describe
             var inheritants = new HashSet<string>(inheritances.Select(p => p.FullName), StringComparer.Ordinal);
             var masters = new HashSet<string>(inheritances.Select(p => p.BaseClassName).Distinct(), StringComparer.Ordinal);
 
-            var reports = assembly.GetExportedTypes()
+            return assembly.GetExportedTypes()
                                 .Select(type => new
                                                {
                                                    type,
@@ -103,8 +103,6 @@ namespace QuaveRen.Server.Validation.Describe
                                                })
                                 .Where(e => (reportClasses.Contains(e.className) || inheritants.Contains(e.className)) && !masters.Contains(e.className))
                                 .Select(e => ValidateReportClass(e.type));
-
-            return reports;
         }
 
         private static CodeReportInfo ValidateReportClass(Type type)
