@@ -136,7 +136,7 @@ namespace QuaveRen.Server.Validation
         /// <returns><c>True</c> if report contains DDM connection string, <c>False</c> otherwise</returns>
         private static Boolean ResolveModel(XmlReader reader, ref Guid modelId, ref Int32 modelVersion)
         {
-            var modelConnectionString = false;
+            var isSemanticDataProvider = false;
             var connectionString = String.Empty;
             // ReadElementString already leaves the reader on the next node. If that node is an
             // element, it is processed without an extra Read, which would otherwise skip it.
@@ -150,7 +150,7 @@ namespace QuaveRen.Server.Validation
                         // A later DataProvider overrides an earlier one. If the element has child
                         // elements, ReadElementString throws, and the outer catch turns that into
                         // false.
-                        modelConnectionString = SemanticDataProviderName == reader.ReadElementString();
+                        isSemanticDataProvider = SemanticDataProviderName == reader.ReadElementString();
                         break;
                     case "ConnectString":
                         connectionString = reader.ReadElementString();
@@ -163,7 +163,7 @@ namespace QuaveRen.Server.Validation
 
             // All three are required: the semantic provider, a non-empty connect string, and both
             // keys parsing.
-            return modelConnectionString && !String.IsNullOrEmpty(connectionString) && TryParseConnectionString(connectionString, out modelId, out modelVersion);
+            return isSemanticDataProvider && !String.IsNullOrEmpty(connectionString) && TryParseConnectionString(connectionString, out modelId, out modelVersion);
         }
 
         /// <summary>
@@ -289,15 +289,15 @@ namespace QuaveRen.Server.Validation
             // Disposing the StreamReader also closes the caller's stream.
             using (var sr = new StreamReader(report))
             {
-                using (var pr = new PageReport())
+                using (var pageReport = new PageReport())
                 {
                     // The existing locator is wrapped so that master reports are looked up through
                     // the session before the default locator is used.
-                    pr.ResourceLocator = new MasterReportLocator(pr.ResourceLocator, session);
+                    pageReport.ResourceLocator = new MasterReportLocator(pageReport.ResourceLocator, session);
                     try
                     {
-                        pr.Load(sr);
-                        return IsPageReportParametrized(pr);
+                        pageReport.Load(sr);
+                        return IsPageReportParametrized(pageReport);
                     }
                     catch (MasterReportNotFoundException ex)
                     {

@@ -39,8 +39,8 @@ namespace QuaveRen.Server.Validation.Describe
                 _sandbox = AppDomain.CreateDomain("Sandbox", AppDomain.CurrentDomain.Evidence, setup);
             }
 
-            var ver = (AssemblyVerifierImpl)_sandbox.CreateInstance(assemblyName, type.FullName).Unwrap();
-            return ver.Validate(rawAssembly);
+            var verifier = (AssemblyVerifierImpl)_sandbox.CreateInstance(assemblyName, type.FullName).Unwrap();
+            return verifier.Validate(rawAssembly);
         }
 
         public void Dispose()

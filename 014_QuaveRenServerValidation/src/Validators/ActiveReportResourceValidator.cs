@@ -72,7 +72,7 @@ namespace QuaveRen.Server.Validation.Validators
                         {
                             // Only controls held directly in each section's Controls collection
                             // are checked.
-                            if (section.Sections.Cast<GrapeCity.QuaveRen.SectionReportModel.Section>().Any(section1 => section1.Controls.OfType<OleObject>().Any()))
+                            if (section.Sections.Cast<GrapeCity.QuaveRen.SectionReportModel.Section>().Any(reportSection => reportSection.Controls.OfType<OleObject>().Any()))
                             {
                                 result.AddError(SR.ActiveReportResourceValidator_OleObjectsAreNotSupported, "OleObjectsAreNotSupported");
                             }
