@@ -65,29 +65,29 @@ namespace QuaveRen.Server.Storage
             var resourceCollection = session.GetCollection<Documents.ResourceSetting>();
             // Only the first ResourceSetting is ever read or written; one is created on the first
             // call.
-            var resource = resourceCollection.Scan().FirstOrDefault();
-            if (resource == null)
+            var resourceSetting = resourceCollection.Scan().FirstOrDefault();
+            if (resourceSetting == null)
             {
                 resourceCollection.Add(new Documents.ResourceSetting { DefaultThemeId = id });
             }
             else
             {
-                resource.Value.DefaultThemeId = id;
-                session.Update(resource.Id, resource.Value);
+                resourceSetting.Value.DefaultThemeId = id;
+                session.Update(resourceSetting.Id, resourceSetting.Value);
             }
         }
 
         public static DocumentId GetDefaultTheme(this IDocumentSession session)
         {
             var resourceCollection = session.GetCollection<Documents.ResourceSetting>();
-            var resource = resourceCollection.Scan().FirstOrDefault();
-            if (resource == null)
+            var resourceSetting = resourceCollection.Scan().FirstOrDefault();
+            if (resourceSetting == null)
             {
                 // Null means no default theme has been set yet.
                 return null;
             }
 
-            return resource.Value.DefaultThemeId;
+            return resourceSetting.Value.DefaultThemeId;
         }
 
         public static IDocumentEnvelope<Documents.ModelDraft> FindModelDraft(this IDocumentSession session, string id, string userName)
@@ -112,15 +112,15 @@ namespace QuaveRen.Server.Storage
 
         public static void EnsurePermissions(this IDocumentSession session, string roleName, params Permission[] permissions)
         {
-            var adminRole = session.GetCollection<Role>().Find(r => string.Equals(r.Name, roleName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-            if (adminRole == null)
+            var role = session.GetCollection<Role>().Find(r => string.Equals(r.Name, roleName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+            if (role == null)
                 throw new InvalidOperationException($"No {roleName} role");
 
             // Permissions for the same Object (ignoring case) are replaced, and all others are
             // kept. A role holding {Reports, Users} given {reports} ends with {Users, reports}.
             var objNames = new HashSet<string>(permissions.Select(p => p.Object), StringComparer.OrdinalIgnoreCase);
-            adminRole.Value.Permissions = adminRole.Value.Permissions.Where(p => !objNames.Contains(p.Object)).Concat(permissions).ToArray();
-            session.Update(adminRole.Id, adminRole.Value);
+            role.Value.Permissions = role.Value.Permissions.Where(p => !objNames.Contains(p.Object)).Concat(permissions).ToArray();
+            session.Update(role.Id, role.Value);
         }
 
         public static void CheckDataSetsAccess(this IDocumentSession session, Documents.Report report)
