@@ -107,13 +107,13 @@ namespace QuaveRen.Server.Servicing
                 parameters[key] = value;
             }
 
-            string providerKey;
-            if (!parameters.TryGetValue(ProviderKey, out providerKey))
+            string provider;
+            if (!parameters.TryGetValue(ProviderKey, out provider))
             {
                 return UnknownProvider;
             }
 
-            return providerKey;
+            return provider;
         }
 
         /// <summary>

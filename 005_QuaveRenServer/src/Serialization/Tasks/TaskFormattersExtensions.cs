@@ -16,10 +16,10 @@ namespace QuaveRen.Server.Serialization.Tasks
 	{
 		public static IEnumerable<ReportParameter> ConvertJsonToParameters(this string json)
 		{
-			var jsonSettings = new JsonConverter[] { new ReportParametersJsonConverter() };
+			var converters = new JsonConverter[] { new ReportParametersJsonConverter() };
 
 			// The converter accepts either Name/_name style property names for each field.
-			return JsonConvert.DeserializeObject<ReportParameter[]>(json, jsonSettings);
+			return JsonConvert.DeserializeObject<ReportParameter[]>(json, converters);
 		}
 
 		public static string ConvertParametersToJson(this IEnumerable<ReportParameter> parameters)
