@@ -24,8 +24,7 @@ namespace QuaveRen.Server.Security
             }
 
             // The ticket is persistent and expires 100 minutes after it is issued.
-            var token = FormsAuthentication.Encrypt(new FormsAuthenticationTicket(username, true, 100));
-            return token;
+            return FormsAuthentication.Encrypt(new FormsAuthenticationTicket(username, true, 100));
         }
 
         public bool ValidateToken(string token)
@@ -131,9 +130,7 @@ namespace QuaveRen.Server.Security
         {
             // The context holds no values whatever the token is, matching the empty key list
             // below.
-            var context = new UserContextImpl();
-
-            return context;
+            return new UserContextImpl();
         }
 
         public UserContext GetAdminContext()

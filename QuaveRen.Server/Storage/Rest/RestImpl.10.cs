@@ -37,15 +37,15 @@ namespace QuaveRen.Server.Storage.Rest
 		{
 			// The version and product come from the assembly that contains this code. A missing
 			// product attribute gives an empty string.
-			var callingAssembly = Assembly.GetExecutingAssembly();
-			var assemblyVersion = callingAssembly.GetName().Version.ToString();
-			var att = callingAssembly.GetCustomAttributes(false)
+			var executingAssembly = Assembly.GetExecutingAssembly();
+			var assemblyVersion = executingAssembly.GetName().Version.ToString();
+			var productAttribute = executingAssembly.GetCustomAttributes(false)
 				.FirstOrDefault(x => x is AssemblyProductAttribute) as AssemblyProductAttribute;
 
 			await ctx.WriteJson(new
 			{
 				Version = assemblyVersion,
-				Product = att == null ? string.Empty : att.Product,
+				Product = productAttribute == null ? string.Empty : productAttribute.Product,
 				CultureName = "en-us"
 			});
 		}
@@ -70,17 +70,17 @@ namespace QuaveRen.Server.Storage.Rest
 			// unreadable data stops the request with an ArsException, and nothing is inserted.
 			var data = ctx.OpenDocumentSession(session =>
 			{
-				var tpl = session.Get<SharedPolicyTemplate>(templateId);
-				if (tpl == null)
+				var template = session.Get<SharedPolicyTemplate>(templateId);
+				if (template == null)
 				{
 					throw new ArsException("ScheduleTemplateNotFound", string.Format(SR.ScheduleTemplateNotFound, templateId));
 				}
-				var d = GetData(session, tpl);
-				if (d == null)
+				var templateData = GetData(session, template);
+				if (templateData == null)
 				{
 					throw new ArsException("InvalidScheduleTemplateData", string.Format(SR.ScheduleTemplateHasInvalidData, templateId));
 				}
-				return d;
+				return templateData;
 			});
 			
 			scheduleNamePrefix = ctx.ReadJObject().Value<string>("scheduleNamePrefix") + " ";
@@ -227,7 +227,7 @@ namespace QuaveRen.Server.Storage.Rest
 
 		public static object PatchTag(IOwinContext ctx)
 		{
-			var obj = ctx.ReadJObject() as JObject;
+			var obj = ctx.ReadJObject();
 			
 			return ctx.OpenDocumentSession(
 				session =>
