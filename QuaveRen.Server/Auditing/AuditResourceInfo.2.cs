@@ -3,24 +3,48 @@ using System;
 namespace QuaveRen.Server.Auditing
 {
     /// <summary>
-    /// Represents a base resource info.
+    /// Represents the source of the operation
     /// </summary>
     [Serializable]
     public class AuditResourceInfo
     {
-        /// <summary>
-        /// Gets or sets the resource Id.
-        /// </summary>
         public string ResourceId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the resource name.
-        /// </summary>
         public string ResourceName { get; set; }
-
         /// <summary>
-        /// Gets or sets the resource type.
+        /// Base instances keep the enum default unless this is set.
         /// </summary>
         public AuditResourceType ResourceType { get; set; }
+    }
+
+    /// <summary>
+    /// Represents the report resource source of the operation
+    /// </summary>
+    [Serializable]
+    public class ReportResourceInfo : AuditResourceInfo
+    {
+        public ReportResourceInfo()
+        {
+            // Fixed at construction, but the public setter can still change it later.
+            ResourceType = AuditResourceType.Report;
+        }
+
+        /// <summary>
+        /// Links the report to its data model; null when none is assigned.
+        /// </summary>
+        public ModelResourceInfo RelatedModel { get; set; }
+    }
+
+    /// <summary>
+    /// Represents the model resource source of the operation
+    /// </summary>
+    [Serializable]
+    public class ModelResourceInfo : AuditResourceInfo
+    {
+        public ModelResourceInfo()
+        {
+            ResourceType = AuditResourceType.Model;
+        }
+
+        public string ModelVersion { get; set; }
     }
 }

@@ -1,77 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using QuaveRen.Server.Extensibility.Tasks;
+using Newtonsoft.Json;
+using QuaveRen.Server.Execution;
+
 namespace QuaveRen.Server.Implementation
 {
-  using System;
-  using System.Collections.Generic;
-  using System.Collections.ObjectModel;
-  using Execution;
-  using Serialization.Tasks;
-
-  [Serializable]
-  public abstract class DataSetQueryTask : ITaskDefinition
-  {
-    protected DataSetQueryTask()
+    /// <summary>
+    /// Defines a specification of a base task that must perform dataset query.
+    /// </summary>
+    [System.Serializable]
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1010:CollectionsShouldImplementGenericInterface", Justification = "Not needed")]
+    public abstract class DataSetQueryTask : ITaskDefinition
     {
-      // AllowedAgents is created here and has a private setter, so callers add to this one
-      // collection and it is not null.
-      AllowedAgents = new Collection<Guid>();
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DataSetQueryTask"/> class.
+        /// </summary>
+        protected DataSetQueryTask()
+        {
+            AllowedAgents = new Collection<Guid>();
+        }
+
+        /// <summary>
+        /// Gets or sets query.
+        /// </summary>
+        public string Query { get; set; }
+
+        /// <summary>
+        /// Gets or sets parameters.
+        /// </summary>
+        public string Parameters { get; set; }
+
+        /// <summary>
+        /// Gets or sets user name.
+        /// </summary>
+        public string UserName { get; set; }
+
+        /// <summary>
+        /// Gets or sets password.
+        /// </summary>
+        public string Password { get; set; }
+
+        /// <summary>
+        /// Gets or sets a template used for dynamic URIs.
+        /// </summary>
+        public string UrlTemplate { get; set; }
+
+        /// <summary>
+        /// Gets or sets user context.
+        /// </summary>
+        public string UserContext { get; set; }
+
+        /// <summary>
+        /// Gets the list of IDs of agents allowed to work this task.
+        /// </summary>
+        public ICollection<Guid> AllowedAgents { get; private set; }
     }
-
-    public string Query { get; set; }
-
-    public string Parameters { get; set; }
-
-    public string UserName { get; set; }
-
-    public string Password { get; set; }
-
-    public string UrlTemplate { get; set; }
-
-    public string UserContext { get; set; }
-
-    public ICollection<Guid> AllowedAgents { get; private set; }
-  }
-
-  internal abstract class DataSetQueryTaskFormatter<TTask> : TaskDefinitionFormatter<TTask>
-    where TTask : DataSetQueryTask, new()
-  {
-    protected const string ParametersProperty = "Parameters";
-    protected const string QueryProperty = "Query";
-    protected const string UserNameProperty = "UserName";
-    protected const string PasswordProperty = "Password";
-    protected const string UserContextProperty = "UserContext";
-
-    protected override void SetProperties(TTask task, IDictionary<string, string> properties)
-    {
-      base.SetProperties(task, properties);
-      task.Query = properties.GetValue<string>(QueryProperty);
-      task.Parameters = properties.GetValue<string>(ParametersProperty);
-      task.UserName = properties.GetValue<string>(UserNameProperty);
-      task.Password = properties.GetValue<string>(PasswordProperty);
-      task.UrlTemplate = properties.GetValue<string>(UrlTemplateProperty);
-      task.UserContext = properties.GetValue<string>(UserContextProperty);
-    }
-
-    protected override IEnumerable<KeyValuePair<string, string>> EnumerateProperties(TTask task, bool isAccession)
-    {
-      if (isAccession)
-      {
-        // When isAccession is set, the only property is one keyed by the empty string with a new
-        // random GUID, so no two such lists ever match and nothing else about the task is written.
-        yield return new KeyValuePair<string, string>(string.Empty, Guid.NewGuid().ToString());
-        yield break;
-      }
-
-      // AllowedAgents is written as an empty string rather than null when GetAllowedAgentsString
-      // returns nothing; SetProperties does not read it back.
-      yield return new KeyValuePair<string, string>("AllowedAgents", task.GetAllowedAgentsString() ?? string.Empty);
-      yield return new KeyValuePair<string, string>(QueryProperty, task.Query);
-      yield return new KeyValuePair<string, string>(UserNameProperty, task.UserName);
-      yield return new KeyValuePair<string, string>(PasswordProperty, task.Password);
-      yield return new KeyValuePair<string, string>(ParametersProperty, task.Parameters);
-      // The UrlTemplate key is a literal here but is read through UrlTemplateProperty, so the two
-      // must stay equal or the value is lost on the way back.
-      yield return new KeyValuePair<string, string>("UrlTemplate", task.UrlTemplate);
-      yield return new KeyValuePair<string, string>(UserContextProperty, task.UserContext);
-    }
-  }
 }

@@ -1,397 +1,397 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Configuration;
-using System.Linq;
-using System.Reflection;
-using System.Web;
 using System.IO;
-using QuaveRen.Server.Configuration;
+using System.Web;
+using System.Linq;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Configuration;
 using QuaveRen.Server.Diagnostics;
+using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Servicing;
-using QuaveRen.Server.Extensibility.Contracts;
-using QuaveRen.Server.Extensibility.Contracts.Diagnostics;
-using QuaveRen.Server.Extensibility.Contracts.Security;
 using TeslaDb.Common;
-using ISecurityProvider = QuaveRen.Server.Extensibility.Contracts.Security.ISecurityProvider;
+using System.ComponentModel;
+using QuaveRen.DataModel.SemanticModeling.RelationalModel;
 using IServiceProvider = QuaveRen.Server.Servicing.IServiceProvider;
 using ConfigurationSection = QuaveRen.Server.Configuration.ConfigurationSection;
 
 namespace QuaveRen.Server.Security
 {
     /// <summary>
-    /// Finds add-on security provider factories on disk, lists them alongside the built-in
-    /// provider, and keeps each provider's settings in the shared configuration under keys of the
-    /// form "providerKey$settingName".
+    /// This class serves as a registry - and instance generator - for security provider factories.
+    /// The registry is backed by a directory that it reads assemblies from.
     /// </summary>
     public class SecurityProvidersRegistry : ISecurityProvidersRegistry
     {
+        /// <summary>
+        /// Stored as the current provider when no custom factory is selected. It is never matched
+        /// to a factory type, so it yields no settings and no custom provider.
+        /// </summary>
         public const string BuiltinProviderKey = "$intrinsic";
+
         public const string UserContextPrefix = "UserContext.";
 
         private const string ProviderPathSetting = "SecurityProvidersPath";
-        private const string DefaultProvidersPath = @"..\SecurityProviders";
+        private static readonly string DefaultProvidersPath = Path.Combine("..", "SecurityProviders");
+
+        /// <summary>
+        /// Saved with no provider prefix, so the config key is exactly "ProviderFactory".
+        /// </summary>
         private const string ConfigKeyProviderKey = "ProviderFactory";
+
         private const string BuiltinProviderName = "Default (builtin)";
+
+        /// <summary>
+        /// Joins provider key and setting name, so "My.Factory" and "Domain" are stored as
+        /// "My.Factory$Domain".
+        /// </summary>
         private const string PropertyKeyPropDelimiter = "$";
 
         private readonly Func<IConfiguration> _getConfig;
+        
         private readonly Lazy<IDocumentEngine> _store;
 
         public SecurityProvidersRegistry(IServiceProvider serviceProvider)
         {
-            if (serviceProvider == null)
-            {
-                throw new ArgumentNullException("serviceProvider");
-            }
-
-            {
-                IConfiguration cfg = null;
-                // Fetches the configuration from the service provider on first use and caches it;
-                // a null result is not cached, so the next call asks again.
-                _getConfig = () =>
-                {
-                    IConfiguration c = (cfg ?? serviceProvider.Get<IConfiguration>());
-                    IConfiguration result = c;
-                    cfg = c;
-                    return result;
-                };
-            }
-
+            if (serviceProvider == null) throw new ArgumentNullException("serviceProvider");
+            IConfiguration config = null;
+            // Configuration is resolved on first use and then reused. The document engine is
+            // likewise created only when a provider is first built.
+            _getConfig = () => config ?? (config = serviceProvider.Get<IConfiguration>());
             _store = new Lazy<IDocumentEngine>(() => serviceProvider.Get<IDocumentEngine>());
-
-            // The handler is added once per instance and never removed, so each new registry adds
-            // another handler for the life of the AppDomain.
+            // The handler serves every assembly load in the domain, not just those made by this
+            // registry.
             AppDomain.CurrentDomain.AssemblyResolve += ResolveExtensibilityAssembly;
         }
 
         /// <summary>
-        /// Redirects requests for the extensibility contracts assembly to whichever copy is already
-        /// loaded, so add-ons built against an older version still bind.
+        /// Lets provider assemblies built against another version of the extensibility library bind
+        /// to the copy already loaded. It returns the first loaded assembly whose name starts with
+        /// the library name, which is null if none is loaded yet.
         /// </summary>
         private static Assembly ResolveExtensibilityAssembly(object sender, ResolveEventArgs args)
         {
+            // Whenever any assembly is loaded - that references the extensibility library
+            // - Load the latest version of the Extensibility library loaded in current domain
+            // So that we dont run into class not found problems
+
             if (args.Name.StartsWith("QuaveRen.Server.Extensibility", StringComparison.InvariantCultureIgnoreCase))
             {
-                var assemblyName = new AssemblyName(args.Name);
-                var version = assemblyName.Version;
-                var coreVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                // We are resolving the assembly, find the latest version in the current domain
+                var argsAssemblyName = new AssemblyName(args.Name);
+                var argsVersion = argsAssemblyName.Version;
+                // Versions are compared against the executing assembly, not the requested library.
+                // For example, when running 2.3, a request for 2.1 is redirected.
+                var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                var latestExtensibilityAssembly = AppDomain.CurrentDomain.GetAssemblies()
+                    .FirstOrDefault(assembly => assembly.FullName.StartsWith("QuaveRen.Server.Extensibility", StringComparison.InvariantCultureIgnoreCase));
 
-                // Find a suitable assembly. Because of this preemptive resolver, we cannot try to reload / reference inevitable other versions from hardcoded paths.
-                var result = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.FullName.StartsWith("QuaveRen.Server.Extensibility", StringComparison.InvariantCultureIgnoreCase));
-
-                // An add-on built against major version 0 is accepted when the core is major
-                // version 1.
-                if (coreVersion.Major == 1 && version.Major == 0)
+                // V1 Providers create assemblies with version 0.x Never use them
+                if (currentVersion.Major == 1 && argsVersion.Major == 0)
                 {
-                    return result;
+                    return latestExtensibilityAssembly;
                 }
 
-                // Otherwise the requested version is accepted only when its major number is lower
-                // than the core's, or equal with a minor number no higher; for example, a request for 1.2 against
-                // core 1.3 is accepted, but 2.0 against 1.3 is not.
-                if (version.Major < coreVersion.Major || (version.Major == coreVersion.Major && version.Minor <= coreVersion.Minor))
+                if (argsVersion.Major < currentVersion.Major || (argsVersion.Major == currentVersion.Major && argsVersion.Minor <= currentVersion.Minor))
                 {
-                    return result;
+                    return latestExtensibilityAssembly;
                 }
             }
 
-            // Returning null lets the runtime carry on with its normal failure or with other
-            // handlers.
+            // Returning null lets the runtime continue with its usual failure for this request.
             return null;
         }
-        #region [   ISecurityProvidersRegistry   ]
 
         /// <summary>
-        /// Scans the providers folder on every call; nothing is cached, so each call reloads and
-        /// re-reflects every DLL.
+        /// Rescans the folder and reloads its assemblies on every call. GetProviderList and
+        /// GetFactory, and through them ReadSettings and CreateProvider, all pay this cost.
         /// </summary>
         public IEnumerable<Type> GetRegisteredProviderFactories()
         {
-            // Without the app setting, the folder sits next to the web root (or the base directory
-            // outside ASP.NET).
             var path = ConfigurationManager.AppSettings[ProviderPathSetting];
             if (string.IsNullOrEmpty(path))
             {
-                DiagContext.ReportService.TraceInformation("Cannot locale '{0}' setting in .config file, defaulting to relative path '{1}'", ProviderPathSetting, DefaultProvidersPath);
+                DiagContext.ReportService.TraceInformation(
+                    "Cannot locale '{0}' setting in .config file, defaulting to relative path '{1}'", ProviderPathSetting,
+                    DefaultProvidersPath);
+
+                // Under ASP.NET the default folder is taken relative to the application root.
+                // Otherwise it is relative to the application base directory.
                 if (HttpContext.Current != null)
                 {
+                    // web app
                     path = Path.Combine(HttpContext.Current.Server.MapPath("~"), DefaultProvidersPath);
                 }
                 else
                 {
+                    // self-host
                     path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"../SecurityProviders");
                 }
             }
+            else if (HttpContext.Current != null && !Path.IsPathRooted(path))
+            {
+                // A relative setting of a web app is taken relative to its root, as the default is.
+                path = Path.Combine(HttpContext.Current.Server.MapPath("~"), path);
+            }
+
             DiagContext.ReportService.TraceInformation("Reading custom provider assemblies from file system folder '{0}'", path);
-
-            // Each OnError step logs a failure at that stage instead of aborting the scan; a bad
-            // DLL or one whose types cannot be loaded is only logged.
-            var assemblies = new[] { path }
-                .SelectMany(s => Directory.GetFiles(path))
-                .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
-                .Where(p => ".dll".Equals(Path.GetExtension(p), StringComparison.OrdinalIgnoreCase))
-                .Select(fullPath => Assembly.LoadFrom(fullPath))
-                .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
-                .SelectMany(assembly => assembly.GetTypes())
-                .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
-                .Where(type => typeof(ISecurityProviderFactory).IsAssignableFrom(type) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null);
-
-            // Materialising here runs the whole scan once, so the trace below and the caller see
-            // the same list.
-            var list = assemblies.ToList();
-
-            DiagContext.ReportService.TraceInformation("Done reading custom provider factories '{0}'", string.Join(", ", list.Select(type => type.Name).ToArray()));
-
-            return list;
+            // Only concrete types that implement ISecurityProviderFactory and have a public
+            // parameterless constructor qualify, since GetFactory builds them with
+            // Activator.CreateInstance. ToList fixes the result, so the trace and the caller see
+            // the same scan.
+            var factories =
+                new[] { path }.SelectMany(s => Directory.GetFiles(path))
+                    .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
+                    .Where(p => ".dll".Equals(Path.GetExtension(p), StringComparison.OrdinalIgnoreCase))
+                    .Select(fullPath => Assembly.LoadFrom(fullPath))
+                    .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
+                    .SelectMany(assembly => assembly.GetTypes())
+                    .OnError(exception => DiagContext.ReportService.TraceError(exception.ToString()))
+                    .Where(type => typeof(ISecurityProviderFactory).IsAssignableFrom(type) &&
+                                   !type.IsAbstract &&
+                                   type.GetConstructor(Type.EmptyTypes) != null)
+                    .ToList();
+            DiagContext.ReportService.TraceInformation("Done reading custom provider factories '{0}'", string.Join(", ", factories.Select(type => type.Name).ToArray()));
+            return factories;
         }
 
         /// <summary>
-        /// Keys are factory full names, with the built-in provider always first under
-        /// BuiltinProviderKey; values are display names.
+        /// The built-in entry always comes first. Keys are type full names, which are what
+        /// CurrentProviderKey stores and what GetFactory matches exactly and case-sensitively.
         /// </summary>
         public IEnumerable<KeyValuePair<string, string>> GetProviderList()
         {
-            var builtin = new KeyValuePair<string, string>[] { new KeyValuePair<string, string>(BuiltinProviderKey, BuiltinProviderName) };
-
-            return
-                builtin.Concat(GetRegisteredProviderFactories().Select(factoryType => new KeyValuePair<string, string>(factoryType.FullName, GetDisplayName(factoryType))));
+            return new[]
+            {
+                new KeyValuePair<string, string>(BuiltinProviderKey, BuiltinProviderName)
+            }
+                .Concat(GetRegisteredProviderFactories()
+                            .Select(factoryType => new KeyValuePair<string, string>(factoryType.FullName, GetDisplayName(factoryType))));
         }
 
-        #region [   Helpers   ]
-
+        /// <summary>
+        /// Inherited attributes count. When several are applied, only the first one returned is
+        /// used. Returns null when there are none.
+        /// </summary>
         private static T GetAttribute<T>(MemberInfo memberInfo) where T : class
         {
-            // Only the first matching attribute is used, including inherited ones.
-            var customAttributes = (T[])memberInfo.GetCustomAttributes(typeof(T), true);
-
-            return customAttributes.Length > 0 ? customAttributes[0] : null;
+            var attributes = (T[])memberInfo.GetCustomAttributes(typeof(T), true);
+            if (attributes.Length == 0)
+            {
+                return default(T);
+            }
+            return attributes[0];
         }
 
         private static string GetDisplayName(MemberInfo memberInfo)
         {
-            var displayNameAttribute = GetAttribute<DisplayNameAttribute>(memberInfo);
-            if (displayNameAttribute == null || String.IsNullOrEmpty(displayNameAttribute.DisplayName))
+            var attribute = GetAttribute<DisplayNameAttribute>(memberInfo);
+            if (attribute == null || string.IsNullOrEmpty(attribute.DisplayName))
             {
                 return memberInfo.Name;
             }
-            return displayNameAttribute.DisplayName;
+            return attribute.DisplayName;
         }
 
         private static string GetDescription(MemberInfo memberInfo)
         {
-            var descriptionAttribute = GetAttribute<DescriptionAttribute>(memberInfo);
-            if (descriptionAttribute == null || String.IsNullOrEmpty(descriptionAttribute.Description))
+            var attribute = GetAttribute<DescriptionAttribute>(memberInfo);
+            if (attribute == null || string.IsNullOrEmpty(attribute.Description))
             {
                 return "";
             }
-            return descriptionAttribute.Description;
+            return attribute.Description;
         }
 
         private static bool IsPassword(MemberInfo memberInfo)
         {
-            var passwordAttribute = GetAttribute<PasswordPropertyTextAttribute>(memberInfo);
-            if (passwordAttribute == null)
+            var attribute = GetAttribute<PasswordPropertyTextAttribute>(memberInfo);
+            if (attribute == null)
             {
                 return false;
             }
-            return passwordAttribute.Password;
+            return attribute.Password;
         }
-
+        
         /// <summary>
-        /// Settings are typed bool only when the public getter returns bool; everything else,
-        /// including write-only properties, is treated as string.
+        /// Only properties with a public bool getter are reported as bool. Write-only properties
+        /// and all others show as string.
         /// </summary>
         private static Type GetSettingType(PropertyInfo propertyInfo)
         {
-            var getMethod = propertyInfo.GetGetMethod();
-            if (getMethod == null)
+            var getter = propertyInfo.GetGetMethod();
+            if (getter == null)
             {
                 return typeof(string);
             }
-
-            if (getMethod.ReturnType != typeof(bool))
+            if (getter.ReturnType != typeof(bool))
             {
                 return typeof(string);
             }
-
             return typeof(bool);
         }
 
+        /// <summary>
+        /// A missing entry means the built-in provider. Setting null removes the entry, so the
+        /// getter falls back to BuiltinProviderKey.
+        /// </summary>
         public string CurrentProviderKey
         {
             get
             {
-                string result;
-
-                // With no stored selection, the built-in provider is the current one.
-                if (!_getConfig().Get(ConfigurationSection.All).TryGetValue(ConfigKeyProviderKey, out result))
+                string value;
+                if (!_getConfig().Get(ConfigurationSection.SecurityProvider).TryGetValue(ConfigKeyProviderKey, out value))
                 {
-                    result = BuiltinProviderKey;
+                    value = BuiltinProviderKey;
                 }
-
-                return result;
+                return value;
             }
-
-            // A null provider key makes the stored key plain "ProviderFactory"; assigning null
-            // removes the selection, so the built-in provider applies again.
-            set { SaveSetting(null, ConfigKeyProviderKey, value); }
+            set
+            {
+                SaveSetting(null, ConfigKeyProviderKey, value);
+            }
         }
 
-        #endregion
-
-
         /// <summary>
-        /// The built-in provider is always consulted first; if the add-on cannot be created, its
-        /// exception is logged and sign-in falls back to the built-in accounts alone.
+        /// The built-in provider is always present and comes first in the chain. Any failure
+        /// building the custom provider is logged and leaves the built-in provider working alone.
         /// </summary>
         public ISecurityProvider CreateProvider()
         {
-            ISecurityProvider core = new DefaultSecurityProvider(this._store.Value);
-            ISecurityProvider custom = null;
+            // Build client security providers chain
+
+            var systemProvider = new DefaultSecurityProvider(_store.Value);
+            ISecurityProvider customProvider = null;
 
             try
             {
-                custom = this.CreateCustomProvider();
+                customProvider = CreateCustomProvider();
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                DiagContext.ReportService.TraceError("Failed to instantiate custom security provider due to exception '{0}'", e);
+                DiagContext.ReportService.TraceError("Failed to instantiate custom security provider due to exception '{0}'", ex);
             }
 
-            return custom == null ? core : new SecurityProviderChain(core, custom);
+            if (customProvider == null)
+            {
+                return systemProvider;
+            }
+
+            return new SecurityProviderChain(systemProvider, customProvider);
         }
-
-
+        
         public ISecurityProvider CreateCustomProvider()
         {
-            var key = this.CurrentProviderKey;
-            if (String.IsNullOrEmpty(key) || key == BuiltinProviderKey)
+            var providerKey = CurrentProviderKey;
+            if (string.IsNullOrEmpty(providerKey) || providerKey == BuiltinProviderKey)
             {
                 return null;
             }
-            // Settings are passed to the factory by name with only their string values.
-            var settings = this.ReadSettings(key).ToDictionary(x => x.Key, x => x.Value.Value);
-
-            return this.CreateCustomProvider(key, settings);
+            // Only the values reach the factory; display metadata is dropped. Supported settings
+            // that were never saved arrive as empty strings.
+            var currentSettings = ReadSettings(providerKey).ToDictionary(x => x.Key, x => x.Value.Value);
+            return CreateCustomProvider(providerKey, currentSettings);
         }
 
+        /// <summary>
+        /// Returns null for the built-in key or when no registered factory has this full name.
+        /// </summary>
         public ISecurityProvider CreateCustomProvider(string providerKey, IDictionary<string, string> providerSettings)
         {
             if (string.IsNullOrEmpty(providerKey) || providerKey == BuiltinProviderKey)
             {
                 return null;
             }
-            var factory = this.GetFactory(providerKey);
 
-            return factory != null ? factory.Create(providerSettings) : null;
+            var factory = GetFactory(providerKey);
+
+            if (factory != null)
+            {
+                return factory.Create(providerSettings);
+            }
+            return null;
         }
-
 
         public IDictionary<string, Setting> ReadSettings(string providerKey)
         {
-            var factory = this.GetFactory(providerKey);
-
-            return ReadSettings(providerKey, factory);
+            return ReadSettings(providerKey, GetFactory(providerKey));
         }
+
 
         public void SaveSetting(string providerKey, string settingName, string value)
         {
-            // Empty parts are dropped, so a null provider key gives just the setting name;
-            // otherwise the key is "providerKey$settingName".
-            var key = String.Join(PropertyKeyPropDelimiter, new[] { providerKey, settingName }.Where(s => !string.IsNullOrEmpty(s)).ToArray());
-
-            var cfg = _getConfig().Get(ConfigurationSection.All);
-
-            // A null value deletes the key; when the key is already absent, the configuration is
-            // not written back at all.
+            // Empty parts are dropped, so a null providerKey stores the bare setting name. A null
+            // value deletes the entry, and deleting a missing entry skips the write.
+            var name = string.Join(PropertyKeyPropDelimiter, new[] { providerKey, settingName }.Where(s => !string.IsNullOrEmpty(s)).ToArray());
+            var config = _getConfig().Get(ConfigurationSection.SecurityProvider);
             if (value == null)
             {
-                if (!cfg.ContainsKey(key))
+                if (!config.ContainsKey(name))
                 {
                     return;
                 }
-
-                cfg.Remove(key);
+                config.Remove(name);
             }
             else
             {
-                cfg[key] = value;
+                config[name] = value;
             }
-
-            // The whole section is written back, so every change rewrites all stored settings.
-            _getConfig().Set(ConfigurationSection.All, cfg);
+            _getConfig().Set(ConfigurationSection.SecurityProvider, config);
         }
-
-        #region [   Helpers   ]
 
         private ISecurityProviderFactory GetFactory(string providerKey)
         {
-            // Factories are matched by type full name, which is the key stored in
-            // CurrentProviderKey.
-            var result = GetRegisteredProviderFactories()
-                .Where(x => x.FullName == providerKey)
+            var factory = GetRegisteredProviderFactories()
+                .Where(type => type.FullName == providerKey)
                 .Select(type => (ISecurityProviderFactory)Activator.CreateInstance(type))
                 .OnError(exception => DiagContext.ReportService.TraceError("Failed to instantiate factory '{0}'.\r\n Exception '{1}'", providerKey, exception))
                 .FirstOrDefault();
-
-            if (result == null)
+            if (factory == null)
             {
-                DiagContext.ReportService.TraceError("Failed to locate factory '{0}'", providerKey);
+                DiagContext.ReportService.TraceError("Failed to locate factory '{0}'", providerKey);   
             }
-
-            return result;
+            return factory;
         }
 
         /// <summary>
-        /// Returns an entry for every setting the factory supports, with an empty value where
-        /// nothing is stored; stored keys the factory does not list are left out.
+        /// The result's keys come from the factory's supported settings; stored values under other
+        /// names are left out. With no factory the result is empty, which also keeps
+        /// GetSettingMetadata from being called with a null factory. Duplicate names would make
+        /// ToDictionary throw.
         /// </summary>
         private IDictionary<string, Setting> ReadSettings(string providerKey, ISecurityProviderFactory factory)
         {
-            if (String.IsNullOrEmpty(providerKey) || providerKey == BuiltinProviderKey)
+            if (string.IsNullOrEmpty(providerKey) || providerKey == BuiltinProviderKey)
             {
                 return new Dictionary<string, Setting>();
             }
-
-            var currentSettings = this._getConfig()
-                .Get(ConfigurationSection.All)
+            var currentSettings = _getConfig().Get(ConfigurationSection.SecurityProvider)
                 .Where(pair => pair.Key.StartsWith(providerKey + PropertyKeyPropDelimiter))
                 .ToDictionary(pair => pair.Key.Substring(providerKey.Length + PropertyKeyPropDelimiter.Length), pair => pair.Value);
 
-            // With no factory, no setting names are known, so the result is empty.
-            IEnumerable<string> settingNames = factory != null ? factory.GetSupportedSettings() : new string[0];
+            var names = (factory == null) ? new string[] {} : factory.GetSupportedSettings();
 
-            // Auto generated settings exposure, related to the test login button in config form, used to provide check box items.
+            // Only this factory also lists every stored setting whose name starts with
+            // "UserContext.", since those names are not known to the factory.
             if (providerKey == "QuaveRen.Server.ActiveDirectorySecurityProvider.ActiveDirectorySecurityProviderFactory")
             {
-                // Stored "UserContext." settings are added for this provider even though its
-                // factory does not list them.
-                settingNames = settingNames.Concat(currentSettings.Keys.Where(x => x.StartsWith(UserContextPrefix))).ToArray();
+                // We support reading user context properties in the security provider config
+                // The names for user context properties need to be read from the db
+                names = names.Concat(currentSettings.Keys.Where(x => x.StartsWith(UserContextPrefix))).ToArray();
             }
 
-            // ToDictionary throws if a setting name appears twice.
-            var settings = settingNames.ToDictionary(
-                s => s, // Key
-                name =>
+            return names.ToDictionary(s => s, name =>
+            {
+                string value;
+                if (!currentSettings.TryGetValue(name, out value))
                 {
-                    string settingValue;
-
-                    if (!currentSettings.TryGetValue(name, out settingValue))
-                    {
-                        settingValue = String.Empty;
-                    }
-                    var settingDisplayName = GetSettingDisplayName(factory, name);
-                    var settingDescription = GetSettingDescription(factory, name);
-                    var settingIsPassword = GetSettingIsPassword(factory, name);
-
-                    return new Setting(name, settingValue, settingDisplayName, settingDescription, settingIsPassword, GetSettingType(factory, name)); // Value
-                });
-
-            return settings;
+                    value = string.Empty;
+                }
+                var displayName = GetSettingDisplayName(factory, name);
+                var description = GetSettingDescription(factory, name);
+                var isPassword = GetSettingIsPassword(factory, name);
+                return new Setting(name, value, displayName, description, isPassword, GetSettingType(factory, name));
+            });
         }
-
-        #region [   ISecurityProviderFactory.GetSupportedSettings() handling   ]
 
         private static string GetSettingDisplayName(ISecurityProviderFactory factory, string name)
         {
@@ -400,9 +400,8 @@ namespace QuaveRen.Server.Security
 
         private static string GetSettingDescription(ISecurityProviderFactory factory, string name)
         {
-            return GetSettingMetadata(factory, name, GetDescription, String.Empty);
+            return GetSettingMetadata(factory, name, GetDescription, string.Empty);
         }
-
 
         private static bool GetSettingIsPassword(ISecurityProviderFactory factory, string name)
         {
@@ -415,29 +414,28 @@ namespace QuaveRen.Server.Security
         }
 
         /// <summary>
-        /// A setting name matches a public property either by the property name with spaces removed
-        /// (for example, "User Name" matches UserName) or by its display name, ignoring case; with
-        /// no match, the default is returned.
+        /// Matches a property by name ignoring case and spaces ("Admin Group" finds AdminGroup), or
+        /// by display name ignoring case. Static properties are searched too. Falls back to
+        /// defaultValue when nothing matches.
         /// </summary>
         private static TResult GetSettingMetadata<TResult>(ISecurityProviderFactory factory, string name, Func<PropertyInfo, TResult> selector, TResult defaultValue)
         {
-            // The factory must not be null here.
-            var properties = factory.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
-            var propertyInfo = properties.FirstOrDefault(x => String.Compare(x.Name, RemoveSpaces(name), StringComparison.InvariantCultureIgnoreCase) == 0
-                                                              || String.Compare(GetDisplayName(x), name, StringComparison.InvariantCultureIgnoreCase) == 0);
-
-            return propertyInfo != null ? selector(propertyInfo) : defaultValue;
+            var propertyInfo = factory
+                .GetType()
+                .GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .FirstOrDefault(x => string.Compare(x.Name, RemoveSpaces(name), 
+                    StringComparison.InvariantCultureIgnoreCase)==0 
+                    || string.Compare(GetDisplayName(x), name, StringComparison.InvariantCultureIgnoreCase)==0);
+            if (propertyInfo == null)
+            {
+                return defaultValue;
+            }
+            return selector(propertyInfo);
         }
 
         private static string RemoveSpaces(string value)
         {
             return value.Replace(" ", "");
         }
-
-        #endregion
-
-        #endregion
-
-        #endregion
     }
 }

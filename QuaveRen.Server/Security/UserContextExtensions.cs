@@ -5,144 +5,158 @@ using System.Text;
 
 namespace QuaveRen.Server.Security
 {
-	/// <summary>
-	/// Packs a user context into a base64 string of tagged records and back, and renders it as text
-	/// for queries or as a flat dictionary.
-	/// </summary>
-	public static class UserContextExtensions
-	{
-		private const byte SingleValue = 1;
-		private const byte MultiValue = 2;
+    public static class UserContextExtensions
+    {
+        private const byte SingleValue = 1;
+        private const byte MultiValue = 2;
 
-		public static string Serialize(this UserContext userContext)
-		{
-			if (userContext == null)
-			{
-				return ""; // to track anonymous user in this manner
-			}
-			var ms = new MemoryStream();
-			BinaryWriter bw = new BinaryWriter(ms, Encoding.UTF8);
+        /// <summary>
+        /// Each entry is a tag byte (1 for single, 2 for multiple) followed by length-prefixed
+        /// UTF-8 strings. The value count is written as a decimal string, not an int. Entries with
+        /// an empty key, or with neither a value nor values, are skipped, and a single value wins
+        /// over values. Null gives "", which deserializes to an empty context rather than null.
+        /// </summary>
+        public static string Serialize(this UserContext userContext)
+        {
+            if(userContext == null)
+            {
+                return "";
+            }
+            var serialized = new MemoryStream();
+            var writer = new BinaryWriter(serialized, Encoding.UTF8);
 
-			foreach (string key in userContext.Keys)
-			{
-				if (string.IsNullOrEmpty(key))
-					continue;
-				string sv = userContext.GetValue(key);
-				if (sv != null)
-				{
-					// Record layout is a one-byte tag, then length-prefixed UTF-8 strings;
-					// Deserialize reads in exactly this order.
-					ms.WriteByte(SingleValue);
-					bw.Write(key);
-					bw.Write(sv);
-				}
-				else
-				{
-					string[] mv = userContext.GetValues(key);
-					if (mv != null)
-					{
-						ms.WriteByte(MultiValue);
-						bw.Write(key);
-						// The count is written as a string, not an int, so Deserialize must parse
-						// it with int.Parse.
-						bw.Write(mv.Length.ToString());
-						foreach (string s in mv)
-							bw.Write(s);
-					}
-				}
-			}
-			ms.Flush();
-			ms.Close();
-			// ToArray still works after Close on a MemoryStream; the BinaryWriter needs no flush
-			// because it writes straight through.
-			return System.Convert.ToBase64String(ms.ToArray());
-		}
+            foreach (var key in userContext.Keys)
+            {
+                if (string.IsNullOrEmpty(key))
+                {
+                    continue;
+                }
+                var value = userContext.GetValue(key);
+                if (value != null)
+                {
+                    serialized.WriteByte(SingleValue);
+                    writer.Write(key);
+                    writer.Write(value);
+                }
+                else
+                {
+                    var values = userContext.GetValues(key);
+                    if(values == null)
+                    {
+                        continue;
+                    }
+                    serialized.WriteByte(MultiValue);
+                    writer.Write(key);
+                    writer.Write(values.Length.ToString());
+                    foreach (var item in values)
+                    {
+                        writer.Write(item);
+                    }
+                }
+            }
+            serialized.Flush();
+            serialized.Close();
 
-		public static UserContext Deserialize(this string s)
-		{
-			byte[] bytes = System.Convert.FromBase64String(s);
-			MemoryStream ms = new MemoryStream(bytes);
-			BinaryReader br = new BinaryReader(ms, Encoding.UTF8);
-			UserContextImpl userContext = new UserContextImpl();
-			int recordType;
-			// Reads until end of stream; an unknown tag byte is skipped without consuming any
-			// strings, so later records would be misread.
-			while ((recordType = ms.ReadByte()) >= 0)
-			{
-				switch (recordType)
-				{
-					case SingleValue:
-						string key = br.ReadString();
-						string value = br.ReadString();
-						userContext.SetValue(key, value);
-						break;
-					case MultiValue:
-						key = br.ReadString();
-						int n = int.Parse(br.ReadString());
-						var res = new List<string>();
-						for (int i = 0; i < n; i++)
-						{
-							value = br.ReadString();
-							res.Add(value);
-						}
-						userContext.SetValues(key, res.ToArray());
-						break;
-				}
-			}
-			return userContext;
-		}
+            // ToArray still works after the MemoryStream is closed.
+            return System.Convert.ToBase64String(serialized.ToArray());
+        }
 
-		public static string GetKeyValueString(this UserContext userContext)
-		{
-			if (userContext != null)
-			{
-				// Example: keys a="x" and b=["1","it's"] give a=('x');b=('1','it''s'). Single
-				// quotes are doubled so values stay quoted.
-				return string.Join(";",
-					userContext.Keys
-						.Where(key => !string.IsNullOrEmpty(key))
-						.Select(key =>
-							string.Format("{0}=({1})",
-								key,
-								string.Join(",",
-									EnumerateValues(userContext, key)
-										.Select(value => string.Format("'{0}'", value.Replace("'", "''")))
-										.ToArray()))).ToArray());
-			}
-			return string.Empty;
-		}
+        /// <summary>
+        /// Throws on null or non-Base64 input, and ReadString throws on truncated data.
+        /// </summary>
+        public static UserContext Deserialize(this string s)
+        {
+            var serialized = new MemoryStream(System.Convert.FromBase64String(s));
+            var reader = new BinaryReader(serialized, Encoding.UTF8);
 
-		public static IDictionary<string, string> ToDictionary(this UserContext userContext)
-		{
-			return
-				userContext == null
-					? new Dictionary<string, string>()
-					: userContext.Keys
-						.Where(key => !string.IsNullOrEmpty(key))
-						.Distinct()
-						.ToDictionary(key => key, key => string.Join(",", EnumerateValues(userContext, key)));
-		}
+            var userContext = new UserContextImpl();
 
-		/// <summary>
-		/// A key that has a single value yields only that value, even if it also has a multi-value
-		/// entry.
-		/// </summary>
-		private static IEnumerable<string> EnumerateValues(this UserContext userContext, string key)
-		{
-			string value = userContext.GetValue(key);
-			if (value != null)
-				yield return value;
-			else
-			{
-				string[] values = userContext.GetValues(key);
-				if (values != null)
-				{
-					foreach (var v in values)
-					{
-						yield return v;
-					}
-				}
-			}
-		}
-	}
+            int b;
+            while ((b = serialized.ReadByte()) >= 0)
+            {
+                string key;
+                switch (b)
+                {
+                    case SingleValue:
+                        {
+                            key = reader.ReadString();
+                            var value = reader.ReadString();
+                            userContext.SetValue(key, value);
+                        }
+                        break;
+
+                    case MultiValue:
+                        {
+                            key = reader.ReadString();
+                            var cnt = int.Parse(reader.ReadString());
+                            var values = new List<string>();
+                            for (var i = 0; i < cnt; i++)
+                            {
+                                var value = reader.ReadString();
+                                values.Add(value);
+                            }
+                            userContext.SetValues(key, values.ToArray());
+                        }
+                        break;
+                }
+            }
+            return userContext;
+        }
+
+        /// <summary>
+        /// Example: key "role" with values a and O'Neil gives role=('a','O''Neil'). Pairs are
+        /// joined with ";".
+        /// </summary>
+        public static string GetKeyValueString(this UserContext userContext)
+        {
+            if (userContext == null)
+            {
+                return string.Empty;
+            }
+            return string.Join(";", userContext.Keys.Where(key => !string.IsNullOrEmpty(key))
+                                                    .Select(key => string.Format("{0}=({1})", key,
+                                                            string.Join(",", userContext.EnumerateValues(key).Select(value => string.Format("'{0}'", value.Replace("'", "''")))
+                                                                                                                  .ToArray())))
+                                                    .ToArray());
+        }
+
+        /// <summary>
+        /// Multiple values are joined with commas, so {"a","b"} and the single value "a,b" give the
+        /// same string.
+        /// </summary>
+        public static IDictionary<string,string> ToDictionary(this UserContext userContext)
+        {
+            if(userContext == null)
+            {
+                return new Dictionary<string, string>();
+            }
+            return userContext.Keys
+                .Where(key => !string.IsNullOrEmpty(key))
+                .Distinct()
+                .ToDictionary(key => key, key => string.Join(",", userContext.EnumerateValues(key)));
+        }
+
+        /// <summary>
+        /// Yields the single value if set, otherwise each of the values, otherwise nothing.
+        /// </summary>
+        private static IEnumerable<string> EnumerateValues(this UserContext userContext, string key)
+        {
+            var value = userContext.GetValue(key);
+            if (value != null)
+            {
+                yield return value;
+            }
+            else
+            {
+                var values = userContext.GetValues(key);
+                if (values != null)
+                {
+                    foreach(var item in values)
+                    {
+                        yield return item;
+                    }
+                }
+            }
+        }
+    }
 }

@@ -5,7 +5,7 @@ namespace QuaveRen.Server.Storage.Rest
 {
     internal static partial class RestImpl
     {
-        /// <summary>The themes route: docs/themes/default makes the theme {"id"} of the body the default one (RestImpl.11 SaveTheme).</summary>
+        /// <summary>The themes route: docs/themes/default makes the theme {"id"} of the body the default one (RestImpl.DocumentHandlers SaveTheme).</summary>
         public static IAppBuilder UseThemesApi(this IAppBuilder app)
         {
             app.Route("docs/themes/default")

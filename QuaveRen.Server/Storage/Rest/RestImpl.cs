@@ -70,7 +70,7 @@ namespace QuaveRen.Server.Storage.Rest
         /// </summary>
         private static IAppBuilder UseAuth(this IAppBuilder app, IServiceProvider serviceProvider)
         {
-#if false // other version: its token operations and access rules are missing; the account handlers of RestImpl.7.cs are registered
+#if false // other version: its token operations and access rules are missing; the account handlers of RestImpl.AccountAndLicenseHandlers.cs are registered
             AccountMiddleware.UseAccountsApi(app, async (ctx, account) =>
             {
                 using (var controller = ctx.GetService<IControllerService>())
@@ -96,7 +96,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         private static IAppBuilder UseBugSubmissionApi(this IAppBuilder app)
         {
-#if false // other version: its bug report and captcha messaging types are missing; the handler of RestImpl.7.cs is registered
+#if false // other version: its bug report and captcha messaging types are missing; the handler of RestImpl.AccountAndLicenseHandlers.cs is registered
             if (app == null)
             {
                 throw new ArgumentNullException("app");
@@ -207,7 +207,7 @@ namespace QuaveRen.Server.Storage.Rest
         /// </summary>
         private static IAppBuilder UseLicensingApi(this IAppBuilder app)
         {
-#if false // other version: its licence-pack documents and licence client are missing; the handlers of RestImpl.7.cs (controller ILicenseManager) are registered
+#if false // other version: its licence-pack documents and licence client are missing; the handlers of RestImpl.AccountAndLicenseHandlers.cs (controller ILicenseManager) are registered
             app.Route("licenses")
                 .Get(ctx =>
                 {
@@ -397,7 +397,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         private static IAppBuilder UseReportCachingApi(this IAppBuilder app)
         {
-#if false // other version: its cache-mode policy and operation types are missing; the handlers of RestImpl.8.cs are registered
+#if false // other version: its cache-mode policy and operation types are missing; the handlers of RestImpl.CachingAndParameterHandlers.cs are registered
             if (app == null)
             {
                 throw new ArgumentNullException("app");
@@ -513,7 +513,7 @@ namespace QuaveRen.Server.Storage.Rest
                 .IfNotNull(x => x.FirstOrDefault(t => t.PolicyType == PolicyType.Caching));
         }
 
-        #if false // other copy of WritePolicy: the caching routes register RestImpl.8.cs's handlers, which call the one there
+        #if false // other copy of WritePolicy: the caching routes register RestImpl.CachingAndParameterHandlers.cs's handlers, which call the one there
         private static async Task WritePolicy(IOwinContext ctx, CachePolicy pol)
         {
             var expires = pol.Expiration.Policy == CacheExpirationPolicy.Never ? "never" : pol.Expiration.Policy == CacheExpirationPolicy.AbsoluteMidnight ? "expireAtMidnight" : Math.Ceiling(pol.Expiration.Time.TotalSeconds).ToString();
@@ -565,7 +565,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         private static IAppBuilder UseReportParametersApi(this IAppBuilder app)
         {
-#if false // other version: its helpers (report cache state, parameter XML) are missing; the handlers of RestImpl.8.cs are registered
+#if false // other version: its helpers (report cache state, parameter XML) are missing; the handlers of RestImpl.CachingAndParameterHandlers.cs are registered
             app.Route("docs/reports/{id}/parameters")
                 .Get(ctx =>
                 {

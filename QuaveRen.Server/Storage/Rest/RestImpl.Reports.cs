@@ -39,7 +39,7 @@ namespace QuaveRen.Server.Storage.Rest
 {
     internal static partial class RestImpl
     {
-        #if false // older copy of ResolveParameters: RestImpl.8.cs holds the one built
+        #if false // older copy of ResolveParameters: RestImpl.CachingAndParameterHandlers.cs holds the one built
         private static async Task<ReportParameterInfo[]> ResolveParameters(IOwinContext ctx, TeslaDb.Common.IDocumentEnvelope<QuaveRen.Server.Documents.Report> report, ReportParameter[] parameters)
         {
             var runner = ctx.Get<IRunnerStrategy>("al:runner.strategy");
@@ -160,7 +160,7 @@ namespace QuaveRen.Server.Storage.Rest
             return query;
         }
 
-        #if false // older copy of PollRequest: RestImpl.8.cs holds the one built
+        #if false // older copy of PollRequest: RestImpl.CachingAndParameterHandlers.cs holds the one built
         private static async Task<RequestInfo> PollRequest(IControllerService controller, Guid requestId)
         {
             RequestInfo requestInfo = null;
@@ -205,7 +205,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         public static IAppBuilder UseReportsApi(this IAppBuilder app)
         {
-#if false // other version: its shared cache data and reference reports are missing; the handler of RestImpl.9.cs is registered
+#if false // other version: its shared cache data and reference reports are missing; the handler of RestImpl.ReportAndScheduleHandlers.cs is registered
             app.Route("docs/reports")
                 .Delete(async ctx =>
                 {
@@ -264,7 +264,7 @@ namespace QuaveRen.Server.Storage.Rest
 #endif
         }
 
-        #if false // older copy of DeleteReports: RestImpl.9.cs holds the one built
+        #if false // older copy of DeleteReports: RestImpl.ReportAndScheduleHandlers.cs holds the one built
         private static int DeleteReports(TeslaDb.Common.IDocumentSession session, JObject selector)
         {
             var collection = session.GetCollection<QuaveRen.Server.Documents.Report>();
@@ -309,7 +309,7 @@ namespace QuaveRen.Server.Storage.Rest
 
         public static IAppBuilder UseReportSchedulesApi(this IAppBuilder app)
         {
-#if false // other version: its recurrence, distribution and policy-batch types are missing; the handlers of RestImpl.9.cs and RestImpl.10.cs are registered
+#if false // other version: its recurrence, distribution and policy-batch types are missing; the handlers of RestImpl.ReportAndScheduleHandlers.cs and RestImpl.AboutScheduleAndTagHandlers.cs are registered
             app.Route("docs/reports/{id}/schedules")
                 .Get(async ctx =>
                 {
@@ -701,7 +701,7 @@ namespace QuaveRen.Server.Storage.Rest
         }
         
 
-        #if false // older copy of CreateSchedule: RestImpl.10.cs holds the one built
+        #if false // older copy of CreateSchedule: RestImpl.AboutScheduleAndTagHandlers.cs holds the one built
         private static async System.Threading.Tasks.Task CreateSchedule(IOwinContext ctx)
         {
             var id = ctx.Parameters["id"];
