@@ -4,13 +4,13 @@ namespace QuaveRen.Server.Management.Remoting
 {
 	internal partial class SchedulerServiceFacade
 	{
-		private partial class PolycyDistributionUpdateHelper<TPolicyDistribution, TTemplate>
+		private partial class PolicyDistributionUpdateHelper<TPolicyDistribution, TTemplate>
 		{
 			/// <summary>
 			/// Updates the policy's delivery of the template's kind; a policy that delivers
 			/// otherwise gets a new delivery of that kind.
 			/// </summary>
-			public PolycyDistributionUpdateHelper(Policy policy, TTemplate template, TTemplate oldTemplate)
+			public PolicyDistributionUpdateHelper(Policy policy, TTemplate template, TTemplate oldTemplate)
 			{
 				_policyDistribution = policy.Distribution as TPolicyDistribution;
 				if (_policyDistribution == null)

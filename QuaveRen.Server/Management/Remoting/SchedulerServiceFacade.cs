@@ -115,7 +115,7 @@ namespace QuaveRen.Server.Management.Remoting
 		{
                         if (template is EMailDistribution emailTemplate)
                         {
-				var helper = new PolycyDistributionUpdateHelper<EMailDistribution, EMailDistribution>(policy, emailTemplate, oldTemplate as EMailDistribution);
+				var helper = new PolicyDistributionUpdateHelper<EMailDistribution, EMailDistribution>(policy, emailTemplate, oldTemplate as EMailDistribution);
 				helper.UpdateProperty(x => new[] { x.AsAttachment, x.AsLink }, (x, value) => { x.AsAttachment = value[0]; x.AsLink = value[1]; });
 
 				helper.UpdateProperty(x => x.BaseUri, (x, value) => x.BaseUri = value);
@@ -130,7 +130,7 @@ namespace QuaveRen.Server.Management.Remoting
                                 var fileShareTemplate = template as FileShareDistribution;
                                 if (fileShareTemplate != null)
                                 {
-                                        var helper = new PolycyDistributionUpdateHelper<FileShareDistribution, FileShareDistribution>(policy, fileShareTemplate, oldTemplate as FileShareDistribution);
+                                        var helper = new PolicyDistributionUpdateHelper<FileShareDistribution, FileShareDistribution>(policy, fileShareTemplate, oldTemplate as FileShareDistribution);
 					helper.UpdateProperty(x => x.FileName, (x, value) => x.FileName = value);
 					helper.UpdateProperty(x => x.Path, (x, value) => x.Path = value);
 					helper.UpdateProperty(x => x.User, (x, value) => x.User = value);
@@ -205,7 +205,7 @@ namespace QuaveRen.Server.Management.Remoting
 			return _serviceProvider.Get<IControllerServiceChannel>();
 		}
 
-		private partial class PolycyDistributionUpdateHelper<TPolicyDistribution, TTemplate> where TPolicyDistribution : DistributionMethod, new()
+		private partial class PolicyDistributionUpdateHelper<TPolicyDistribution, TTemplate> where TPolicyDistribution : DistributionMethod, new()
                         where TTemplate : class
 		{
 			readonly TPolicyDistribution _policyDistribution;
