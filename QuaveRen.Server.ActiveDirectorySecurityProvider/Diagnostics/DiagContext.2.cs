@@ -146,9 +146,9 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Diagnostics
             // A failed assertion is traced as an error only; it never throws or shows a dialog.
             if (!condition)
             {
-                // The message is used as a format string with no arguments, so literal braces in
-                // it make string.Format throw a FormatException.
-                TraceError(message);
+                // The message is passed as an argument, not as the format string, so braces in it
+                // are written as they are.
+                TraceError("{0}", message);
             }
         }
 
@@ -156,7 +156,7 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Diagnostics
         [DebuggerStepThrough]
         public void Fail(string message)
         {
-            TraceError(message);
+            TraceError("{0}", message);
         }
 
         #endregion .Asserting

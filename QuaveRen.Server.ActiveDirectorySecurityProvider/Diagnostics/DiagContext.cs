@@ -135,14 +135,14 @@ namespace QuaveRen.Server.ActiveDirectorySecurityProvider.Diagnostics
 		public void Assert(bool condition, string message)
 		{
 			if ( !condition )
-				TraceError(message);
+				TraceError("{0}", message);
 		}
 
 		[DebuggerStepThrough]
 		[DebuggerHidden]
 		public void Fail(string message)
 		{
-			TraceError(message);
+			TraceError("{0}", message);
 		}
 
 		bool TraceWarnings

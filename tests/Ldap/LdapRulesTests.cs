@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using QuaveRen.Server.ActiveDirectorySecurityProvider;
+using QuaveRen.Server.ActiveDirectorySecurityProvider.Diagnostics;
 using QuaveRen.Server.ActiveDirectorySecurityProvider.Ldap;
 using QuaveRen.Server.ActiveDirectorySecurityProvider.Provider;
 using QuaveRen.Server.ActiveDirectorySecurityProvider.Provider.ActiveDirectory;
@@ -162,6 +164,29 @@ namespace QuaveRen.Tests.Ldap
             var ad = new ActiveDirectorySearchFacility(new ActiveDirectoryLdapSettings(new Dictionary<string, string>()));
             new LdapProvider(ad, directory).Initialize("LDAP://127.0.0.1/dc=x", "svc", "pw");
             Assert.Equal(new[] { "A", "B" }, ad.GroupSearchStrategy.ProcessResponse(user, cycle));
+        }
+
+        [Fact]
+        public void FailAndAssertTraceMessagesWithBracesAsTheyAre()
+        {
+            var diag = new DiagContext(new TraceSwitch("QuaveRen.Tests.Ldap", "") { Level = TraceLevel.Error });
+            var text = new System.IO.StringWriter();
+            var listener = new TextWriterTraceListener(text);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                diag.Fail("Filter (cn={0}) has no match.");
+                diag.Assert(false, "Group {A} is missing.");
+                diag.Assert(true, "Not written {");
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            Assert.Contains("QuaveRen.Tests.Ldap: Filter (cn={0}) has no match.", text.ToString());
+            Assert.Contains("QuaveRen.Tests.Ldap: Group {A} is missing.", text.ToString());
+            Assert.DoesNotContain("Not written", text.ToString());
         }
     }
 }
