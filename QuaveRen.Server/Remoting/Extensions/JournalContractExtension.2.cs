@@ -17,6 +17,8 @@ public static JournalEntryPriority ToDataContract( this JobEntryPriority priorit
 {
 switch ( priority )
 {
+case JobEntryPriority.None:
+return JournalEntryPriority.None;
 case JobEntryPriority.Low:
 return JournalEntryPriority.Low;
 case JobEntryPriority.Normal:
@@ -26,7 +28,7 @@ return JournalEntryPriority.High;
 case JobEntryPriority.Highest:
 return JournalEntryPriority.Highest;
 default:
-// Any priority value outside the four known members is rejected rather than mapped to a default.
+// Any priority value outside the known members is rejected rather than mapped to a default.
 throw new System.ArgumentOutOfRangeException( "priority" );
 }
 }
