@@ -146,6 +146,7 @@ namespace Custom
 						null);
 					waiter();
 
+					var connected = false;
 					foreach (var address in Dns.GetHostAddresses(Dns.GetHostName()))
 					{
 					    // IPv6 link-local, site-local and loopback addresses are skipped. IPv4
@@ -163,6 +164,7 @@ namespace Custom
 							// Waits with no timeout until the listener accepts the connection. A
 							// refused connect throws first and is only logged.
 							accepted.WaitOne();
+							connected = true;
 						}
 						catch (SocketException exception)
 						{
@@ -171,9 +173,9 @@ namespace Custom
 					}
 
 					tcpListener.Stop();
-					// Reports accessible even when every connect failed. Only an exception outside
-					// the per-address loop yields unknown.
-					result = accessible;
+					// Accessible once a connect to any of the addresses was accepted; when every
+					// connect failed, or an exception ends the check, the result is unknown.
+					result = connected ? accessible : unknown;
 				}
 				catch (Exception exception)
 				{

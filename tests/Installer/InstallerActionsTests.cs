@@ -191,6 +191,24 @@ namespace QuaveRen.Tests.Installer
         }
 
         [Fact]
+        public void VerifyPortAccessibility_PortThatTakesConnectionsIsAccessibleAndRefusedOneIsUnknown()
+        {
+            var holder = new TcpListener(IPAddress.Loopback, 0);
+            holder.Start();
+            var port = ((IPEndPoint)holder.LocalEndpoint).Port;
+            holder.Stop();
+
+            var session = Session(port + ";RESULT;Accessible;Unknown");
+            Assert.Equal(ActionResult.Success, PortChecker.VerifyPortAccessibility(session));
+            Assert.Equal("Accessible", session["RESULT"]);
+
+            // Nothing can connect to port 0: every attempt is refused.
+            session = Session("0;RESULT;Accessible;Unknown");
+            Assert.Equal(ActionResult.Success, PortChecker.VerifyPortAccessibility(session));
+            Assert.Equal("Unknown", session["RESULT"]);
+        }
+
+        [Fact]
         public void UnregisterAgent_ConfigWithoutAgentIdDoesNotFailTheUninstall()
         {
             Write("QuaveRen.Server.Agent.exe.config", AgentConfigText);
