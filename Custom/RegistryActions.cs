@@ -33,9 +33,9 @@ namespace Custom
 		{
 			try
 			{
-				// Deferred actions cannot read ordinary properties, so the key path and property
-				// name arrive packed as "path;name"; fewer than two parts throws and the action
-				// reports NotExecuted.
+				// An immediate action: it sets a session property, which a deferred one cannot. The
+				// key path and property name arrive packed as "path;name"; fewer than two parts
+				// throws and the action reports NotExecuted.
 				string customActionData = session["CustomActionData"];
 				string[] customActionArgs = customActionData.Split(';');
 				string regPath = customActionArgs[0];
