@@ -15,15 +15,15 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
     {
       foreach (global::GrapeCity.QuaveRen.Expressions.ExpressionObjectModel.Parameter parameter in reportParameters)
       {
-        // Names already placed are skipped, so a parameter reached through several paths is
-        // emitted once.
+        // Names already reached are skipped, so a parameter reached through several paths, or
+        // again through a cycle of dependencies, is emitted once.
         if (!hashParameters.Contains(parameter.Name))
         {
+          hashParameters.Add(parameter.Name);
           SortParameters(parameter.DependentParameters, sortedParameters, hashParameters);
           // Dependents are pushed before the parameter itself. Since a Stack enumerates
           // last-pushed first, the parameter is emitted ahead of them.
           sortedParameters.Push(parameter);
-          hashParameters.Add(parameter.Name);
         }
       }
     }

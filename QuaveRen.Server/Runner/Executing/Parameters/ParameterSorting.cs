@@ -7,7 +7,8 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
     {
         /// <summary>
         /// Depth-first: a parameter's DependentParameters are pushed before it, so it sits above
-        /// them. A name already in the set is skipped, so each parameter is pushed once.
+        /// them. A name is added to the set before its dependents are visited and a name already in
+        /// the set is skipped, so each parameter is pushed once, even where dependencies form a cycle.
         /// </summary>
         private static void SortParameters(ParameterCollection reportParameters,
             Stack<Parameter> sortedParameters,
@@ -17,9 +18,9 @@ namespace QuaveRen.Server.Runner.Executing.Parameters
             {
                 if (!hashParameters.Contains(reportParameter.Name))
                 {
+                    hashParameters.Add(reportParameter.Name);
                     SortParameters(reportParameter.DependentParameters, sortedParameters, hashParameters);
                     sortedParameters.Push(reportParameter);
-                    hashParameters.Add(reportParameter.Name);
                 }
             }
         }
