@@ -18,9 +18,9 @@ namespace QuaveRen.Server.Runner.Executing.DDR
         protected override ExecutorResult ExecuteImpl()
         {
             var snapshotId = DoSnapshot();
-            // The third argument puts the literal text "{1}" into the URL, so the returned value
-            // still holds a placeholder for a later format call.
-            return UriResult(string.Format(Task.UrlTemplate, "", snapshotId,"{1}"));
+            // The first and third arguments put the literal text "{0}" and "{1}" into the URL, so
+            // the returned value still holds both placeholders for a later format call.
+            return UriResult(string.Format(Task.UrlTemplate, "{0}", snapshotId,"{1}"));
         }
 
         private string DoSnapshot()
