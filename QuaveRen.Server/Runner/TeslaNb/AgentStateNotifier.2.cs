@@ -67,7 +67,7 @@ namespace QuaveRen.Server.Runner.TeslaNb
 					// We should say that Runner left.
 					await _consumer.Ask(new AgentState(Guid.Empty, AgentStatus.FailedToStart, agentState.Properties), Timeout);
 					// And ask for registration.
-					var regResult = await _consumer.Ask(agentState, Timeout);
+					var regResult = await _consumer.Ask(new AgentState(Guid.Empty, AgentStatus.Registration, agentState.Properties), Timeout);
 					// Any reply other than an AgentRegistration ends the re-registration attempt
 					// with an exception to the caller.
 					var registration = regResult as AgentRegistration;
