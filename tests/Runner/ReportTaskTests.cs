@@ -1,8 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Implementation;
 using QuaveRen.Server.Scheduling;
+using QuaveRen.Server.Storage;
 using Xunit;
 
 namespace QuaveRen.Tests.Runner
@@ -40,6 +43,17 @@ namespace QuaveRen.Tests.Runner
         }
 
         [Fact]
+        public void ReportSnapshotAddressKeepsTheSlotsOfTheTemplate()
+        {
+            var harness = RunnerHarness.Instance;
+            var snapshot = (TaskResult)harness.Run(WithSales(new SnapshotReportTask { UrlTemplate = "{0}?Salt={1}&Name={2}" }, 30));
+
+            // Only the salt is filled in, with the snapshot's id: the name slots stay for the
+            // resources exported from it.
+            Assert.Matches("^\\{0\\}\\?Salt=[0-9a-f-]{36}&Name=\\{1\\}$", snapshot.PrimaryUrl);
+        }
+
+        [Fact]
         public void DataSnapshotIsFetchedAndSorted()
         {
             var harness = RunnerHarness.Instance;
@@ -70,6 +84,39 @@ namespace QuaveRen.Tests.Runner
             Assert.Contains("MinAmount", parameters);
             Assert.Contains("North", parameters);
             Assert.Contains("40", parameters);
+        }
+
+        [Fact]
+        public void ParametersThatDependOnEachOtherArePopulated()
+        {
+            DataSetTaskTests.CreateSalesData();
+            const string report =
+                "<Report xmlns=\"http://schemas.microsoft.com/sqlserver/reporting/2005/01/reportdefinition\">" +
+                "<DataSources><DataSource Name=\"db\"><ConnectionProperties><DataProvider>POSTGRESQL</DataProvider>" +
+                "<ConnectString>" + DataSetTaskTests.PostgreSql + "</ConnectString></ConnectionProperties></DataSource></DataSources>" +
+                "<DataSets><DataSet Name=\"Above\"><Query><DataSourceName>db</DataSourceName>" +
+                "<CommandText>select amount from runner_sales where amount &gt; coalesce(@to::int, 0) order by amount</CommandText>" +
+                "<QueryParameters><QueryParameter Name=\"to\"><Value>=Parameters!To.Value</Value></QueryParameter></QueryParameters></Query></DataSet>" +
+                "<DataSet Name=\"Below\"><Query><DataSourceName>db</DataSourceName>" +
+                "<CommandText>select amount from runner_sales where amount &lt; coalesce(@from::int, 100) order by amount</CommandText>" +
+                "<QueryParameters><QueryParameter Name=\"from\"><Value>=Parameters!From.Value</Value></QueryParameter></QueryParameters></Query></DataSet></DataSets>" +
+                "<ReportParameters><ReportParameter Name=\"From\"><DataType>Integer</DataType><Nullable>true</Nullable>" +
+                "<ValidValues><DataSetReference><DataSetName>Above</DataSetName><ValueField>amount</ValueField></DataSetReference></ValidValues></ReportParameter>" +
+                "<ReportParameter Name=\"To\"><DataType>Integer</DataType><Nullable>true</Nullable>" +
+                "<ValidValues><DataSetReference><DataSetName>Below</DataSetName><ValueField>amount</ValueField></DataSetReference></ValidValues></ReportParameter></ReportParameters>" +
+                "<Body><ReportItems /><Height>1in</Height></Body><Width>6.5in</Width></Report>";
+            var harness = RunnerHarness.Instance;
+            string reportId;
+            using (var client = harness.Store.Client(harness.AdminToken))
+            {
+                reportId = (string)client.Upload<Report>(new MemoryStream(Encoding.UTF8.GetBytes(report)), new UploadOptions { Name = "Range" }).Id;
+            }
+
+            var result = (TaskResult)harness.Run(new PopulateParametersTask { ReportId = reportId, ReportType = ReportEngineType.DDR, UrlTemplate = "{1}" });
+
+            var parameters = harness.ReadCached(result.PrimaryUrl);
+            Assert.Contains("From", parameters);
+            Assert.Contains("To", parameters);
         }
 
         [Fact]
