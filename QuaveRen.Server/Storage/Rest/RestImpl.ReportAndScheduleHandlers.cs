@@ -96,17 +96,16 @@ namespace QuaveRen.Server.Storage.Rest
       visit = r =>
       {
         // The visited check stops a report from being removed twice when it is reached through
-        // several masters.
+        // several masters. The id is marked before its masters are visited, so a loop of reports
+        // naming each other (or themselves) as subreports ends the recursion.
         if (visited.Contains(r.Id))
           return;
+        visited.Add(r.Id);
 
         foreach (IDocumentEnvelope<Report> m in masters[r.Id])
           visit(m);
 
         collection.Remove(r.Id);
-        // The id is marked only after its masters return, so a loop of reports naming each other
-        // as subreports never ends the recursion.
-        visited.Add(r.Id);
       };
 
       foreach (IDocumentEnvelope<Report> report in reports)
