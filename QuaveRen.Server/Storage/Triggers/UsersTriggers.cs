@@ -135,7 +135,10 @@ namespace QuaveRen.Server.Storage.Triggers
                 {
                     throw new ArsException("DeleteSelf", SR.UserDeleteSelfDenied);
                 }
-                context.UserRoleId = DocumentSessionExtensions.GetCurrentUserRoleId(e.Session);
+                // The deleted user's personal role ("user$" + name) owns its document tag records;
+                // a user who never signed in has none, and no record has the role id 0.
+                IDocumentEnvelope<Role> userRole = e.Session.Impersonate(Users.LocalAdmin).GetRoleByName(Role.UserRolePrefix + context.Name);
+                context.UserRoleId = userRole != null ? userRole.Value.Id : 0;
                 foreach (IDocumentEnvelope<DocumentTag> documentTag in ArsDocumentCollections.DocumentTags(e.Session).Find(dt => dt.UserRoleId == context.UserRoleId))
                 {
                     e.Session.Delete<DocumentTag>(documentTag.Id);
