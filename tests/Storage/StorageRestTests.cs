@@ -147,6 +147,50 @@ namespace QuaveRen.Tests.Storage
             Assert.Empty(_admin.Session.Get<Report>(report.Id).Value.Tags);
         }
 
+        /// <summary>
+        /// Deleting two reports that list each other, or one that lists itself, as subreports is
+        /// refused as any delete of a used subreport, and the reports stay.
+        /// </summary>
+        [Fact]
+        public void DeletingReportsThatListEachOtherAsSubreportsIsRefused()
+        {
+            using (var session = _server.Box.Store.OpenSession(Users.LocalAdmin))
+            {
+                var reports = session.GetCollection<Report>();
+                DocumentId a = reports.Add(new Report { Name = "A" }), self = reports.Add(new Report { Name = "Self" });
+                var b = reports.Add(new Report { Name = "B", SubreportIds = new[] { a } });
+                reports.Update(a, new Report { Name = "A", SubreportIds = new[] { b } });
+                reports.Update(self, new Report { Name = "Self", SubreportIds = new[] { self } });
+                session.ApplyChanges();
+            }
+            foreach (var url in new[] { "reports?selector=" + Uri.EscapeDataString("{\"Name\":\"Self\"}"), "reports" })
+                Assert.Contains("SubreportIsUsed", Assert.Throws<InvalidOperationException>(() => _admin.RestClient.Json("DELETE", url, null)).Message);
+            Assert.Equal(3, _admin.Session.GetCollection<Report>().Scan().Count());
+        }
+
+        /// <summary>An administrator who deletes a user removes that user's document tag records and keeps his own.</summary>
+        [Fact]
+        public void DeletingAUserRemovesItsDocumentTagRecords()
+        {
+            _server.AddUser("bob", "secret2");
+            // A user's personal role is made by the first request the user signs.
+            foreach (var client in new[] { _admin, _server.Client(_server.Login("bob", "secret2")) })
+                client.Session.GetCollection<Report>().Scan().ToArray();
+            int adminRole;
+            using (var session = _server.Box.Store.OpenSession<IRootSession>(Users.LocalAdmin))
+            {
+                var report = session.GetCollection<Report>().Add(new Report { Name = "Sales" });
+                adminRole = session.GetRoleByName("user$admin").Value.Id;
+                foreach (var role in new[] { adminRole, session.GetRoleByName("user$bob").Value.Id })
+                    session.GetCollection<DocumentTag>().Add(new DocumentTag { DocumentId = report, Tags = new DocumentId[0], UserRoleId = role });
+                session.ApplyChanges();
+            }
+            var users = _admin.Session.GetCollection<User>();
+            users.Remove(users.Scan().Single(u => u.Value.Name == "bob").Id);
+            using (var session = _server.Box.Store.OpenSession(Users.LocalAdmin))
+                Assert.Equal(new[] { adminRole }, session.GetCollection<DocumentTag>().Scan().Select(t => t.Value.UserRoleId).ToArray());
+        }
+
         /// <summary>A store error over REST carries its message's parameters: a duplicate name names the collection.</summary>
         [Fact]
         public void DuplicateNameErrorNamesTheCollection()
