@@ -556,12 +556,13 @@ namespace QuaveRen.Server.Storage.Rest
                         };
                     }
 
-                    var distributions = new object[] { };
+                    // Each distribution is keyed by the name of its section in the body.
+                    var distributions = new System.Collections.Generic.KeyValuePair<string, object>[] { };
                     if (body.EMail != null)
                     {
-                        distributions = distributions.Concat(new object[]
+                        distributions = distributions.Concat(new[]
                         {
-                            new
+                            new System.Collections.Generic.KeyValuePair<string, object>("EMail", new
                             {
                                 body.EMail.To,
                                 body.EMail.Cc,
@@ -569,27 +570,27 @@ namespace QuaveRen.Server.Storage.Rest
                                 body.EMail.DefaultFileName,
                                 body.EMail.Subject,
                                 body.EMail.Message
-                            }
+                            })
                         }).ToArray();
                     }
                     if (body.FileShare != null)
                     {
                         distributions = distributions.Concat(new[]
                         {
-                            new
+                            new System.Collections.Generic.KeyValuePair<string, object>("FileShare", new
                             {
                                 body.FileShare.FileName
-                            }
+                            })
                         }).ToArray();
                     }
                     if (body.FileSystem != null)
                     {
                         distributions = distributions.Concat(new[]
                         {
-                            new
+                            new System.Collections.Generic.KeyValuePair<string, object>("FileSystem", new
                             {
                                 body.FileSystem.FileName
-                            }
+                            })
                         }).ToArray();
                     }
                     var descr = string.Empty;
@@ -598,7 +599,7 @@ namespace QuaveRen.Server.Storage.Rest
                         dynamic distr = new ExpandoObject();
                         foreach (var distItem in distributions)
                         {
-                            ((System.Collections.Generic.IDictionary<string, object>) distr).Add(distItem.GetType().Name, distItem);
+                            ((System.Collections.Generic.IDictionary<string, object>) distr).Add(distItem.Key, distItem.Value);
                         }
 
                         policy.Distribution = DistributionMethodsManager.DeserializeFromObject("eGov", ((object) distr));
