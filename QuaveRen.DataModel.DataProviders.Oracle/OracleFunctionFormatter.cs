@@ -121,9 +121,9 @@ namespace QuaveRen.DataModel.DataProviders.Oracle
 
 		public override string FormatDayOfWeek(string date)
 		{
-			// With an NLS setting that makes Monday day 1, this maps Monday to 7 and Sunday to 1.
-			// The result depends on the session's NLS_TERRITORY setting.
-			return string.Format("(MOD(CAST(TO_CHAR({0}, 'D') AS INTEGER) + 5, 7) + 1)", date);
+			// Days since the Monday of the date's ISO week ('IW', which no NLS setting moves), plus
+			// 1: Monday gives 1 and Sunday 7, as in the other providers.
+			return string.Format("(TRUNC({0}) - TRUNC({0}, 'IW') + 1)", date);
 		}
 
 		public override string FormatDayOfYear(string date)
