@@ -228,7 +228,14 @@ namespace QuaveRen.DataModel.DataProviders.Oracle {
 				.Select(x => new { x, targetColumn = (string)x.x.x.x.x.columnRow[ForeignKeyColumn.ColumnName] })
 				.Select(x => new { x, sourceTableSchema = (string)x.x.x.x.x.x.row[ForeignKeyInfo.PrimaryKeyOwner] })
 				.Select(x => new { x, sourceTableName = (string)x.x.x.x.x.x.x.row[ForeignKeyInfo.PrimaryKeyTableName] })
-				.Select(x => new { x, sourceColumn = (string)x.x.x.x.x.x.x.x.row[ForeignKeyInfo.PrimaryKeyName] })
+				// The referenced column is the column of the referenced key constraint at the same
+				// position as the foreign key column.
+				.Select(x => new { x, sourceColumn = connection.GetSchema(ForeignKeyColumn.CollectionName, new[] { x.x.sourceTableSchema, x.sourceTableName, null }).Rows
+					.Cast<DataRow>()
+					.Where(keyColumnRow => keyColumnRow[ForeignKeyColumn.Name].Equals(x.x.x.x.x.x.referencedName) &&
+										   keyColumnRow[ForeignKeyColumn.Position].Equals(x.x.x.x.x.x.x.x.columnRow[ForeignKeyColumn.Position]))
+					.Select(keyColumnRow => (string)keyColumnRow[ForeignKeyColumn.ColumnName])
+					.FirstOrDefault() })
 				.Select(x => new {
 					Name = x.x.x.x.x.x.x.x.Name,
 					ReferencedName = x.x.x.x.x.x.x.referencedName,
@@ -248,6 +255,7 @@ namespace QuaveRen.DataModel.DataProviders.Oracle {
 			public const string Name = "CONSTRAINT_NAME";
 			public const string TableName = "TABLE_NAME";
 			public const string ColumnName = "COLUMN_NAME";
+			public const string Position = "POSITION";
 		}
 
 		private static class ForeignKeyInfo {
