@@ -15,15 +15,15 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
         }
 
         /// <summary>
-        /// The interval arrives as a quoted literal, so quotes are stripped. Units that fail to
-        /// parse leave number at 0, adding nothing. QUARTER has no direct form here and is turned
-        /// into months: 2 quarters gives INTERVAL '6 month'.
+        /// The interval arrives as a quoted literal, so quotes are stripped. The units may be any
+        /// expression (a literal, a column, a parameter) and multiply a one-unit interval.
+        /// QUARTER has no direct form here and is turned into months: 2 quarters gives
+        /// (2) * INTERVAL '3 month'.
         /// </summary>
         public override string FormatDateAdd(string interval, string units, string datetime)
         {
             interval = interval.Replace("'", string.Empty);
-            int number;
-            int.TryParse(units, out number);
+            int number = 1;
 
             if (interval.ToUpper() == "QUARTER")
             {
@@ -31,7 +31,7 @@ namespace QuaveRen.DataModel.DataProviders.PostgreSQL
                 number *= 3;
             }
 
-            return $"{datetime} + INTERVAL '{number} {interval}'";
+            return $"{datetime} + ({units}) * INTERVAL '{number} {interval}'";
         }
 
         public override string FormatDateDiff(string interval, string startDate, string endDate)
