@@ -55,5 +55,16 @@ namespace QuaveRen.Tests.DataModel
             Assert.Equal("'2021-03-04 05:06:07.997'", sqlServer.Format(DataType.DateTime, date).Single());
             Assert.Equal(new[] { "7", "CAST(3000000000 AS BIGINT)" }, sqlServer.Format(DataType.Integer, new object[] { 7, 3000000000L }));
         }
+
+        /// <summary>
+        /// Oracle's day of week counts from the Monday of the ISO week, which no NLS territory
+        /// moves: Monday 1 to Sunday 7, as the other providers give.
+        /// </summary>
+        [Fact]
+        public void OracleDayOfWeekDoesNotDependOnTheTerritory()
+        {
+            Assert.Equal("(TRUNC(d) - TRUNC(d, 'IW') + 1)",
+                DataProviderRegistry.GetFactory("ORACLE").CreateSyntaxProvider().FunctionFormatter.FormatDayOfWeek("d"));
+        }
     }
 }

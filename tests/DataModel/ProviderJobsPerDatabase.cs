@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using QuaveRen.DataModel.SemanticModeling.Data;
+using QuaveRen.DataModel.SemanticModeling.Definition;
 using QuaveRen.DataModel.SemanticModeling.RelationalModel.Definition;
 using Xunit;
 
@@ -96,6 +97,23 @@ namespace QuaveRen.Tests.DataModel
                     "CREATE TABLE dm_pair_child (x INT, y INT, CONSTRAINT dm_pair_fk FOREIGN KEY (x, y) REFERENCES dm_pair (a, b))");
                 var key = connection.GetDataSourceSchema(SchemaType.ForeignKeys).OfType<ForeignKey>().Single(k => k.Name == "dm_pair_fk");
                 Assert.Equal(new[] { "x=a", "y=b" }, key.Relations.Select(r => r.Source.ColumnName + "=" + r.Target.ColumnName).OrderBy(n => n));
+            }
+        }
+
+        /// <summary>
+        /// The amount a date add adds may be a column, not only an integer literal; quarters are
+        /// three months each.
+        /// </summary>
+        [Fact]
+        public void DateAddTakesTheAmountFromAColumn()
+        {
+            var syntax = Factory.CreateSyntaxProvider();
+            var date = syntax.LiteralFormatter.Format(DataType.DateTime, new DateTime(2021, 3, 4)).Single();
+            var sql = string.Format("SELECT {0}, {1} FROM dm_parent WHERE id = 2",
+                syntax.FunctionFormatter.FormatDateAdd("'DAY'", "id", date), syntax.FunctionFormatter.FormatDateAdd("'QUARTER'", "id", date));
+            using (var connection = Open())
+            {
+                Assert.Equal(new[] { new DateTime(2021, 3, 6), new DateTime(2021, 9, 4) }, Query(connection, sql).Single().Select(Convert.ToDateTime));
             }
         }
     }
