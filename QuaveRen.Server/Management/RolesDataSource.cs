@@ -76,9 +76,14 @@ namespace QuaveRen.Server.Management
                                       HasRelatedItems = HasRelatedResources(role.name),
                                   };
 
-                // Paging runs before sorting, so orderBy only reorders the rows of the current
-                // page. For example, startRowIndex 10 and maximumRows 5 take the sixth to tenth
-                // roles in role manager order and then sort those five.
+                // Sorting runs before paging, so a page holds the rows at its place in the sorted
+                // list. For example, startRowIndex 10 and maximumRows 5 take the eleventh to
+                // fifteenth roles in orderBy order.
+                if (!string.IsNullOrEmpty(orderBy))
+                {
+                    roleContracts = roleContracts.SortBy(orderBy);
+                }
+
                 if (startRowIndex > 0)
                 {
                     roleContracts = roleContracts.Skip(startRowIndex);
@@ -88,11 +93,6 @@ namespace QuaveRen.Server.Management
                 if (maximumRows >= 0)
                 {
                     roleContracts = roleContracts.Take(maximumRows);
-                }
-
-                if (!string.IsNullOrEmpty(orderBy))
-                {
-                    roleContracts = roleContracts.SortBy(orderBy);
                 }
 
                 return roleContracts.ToArray();
