@@ -67,9 +67,11 @@ namespace QuaveRen.Server.Management.Controls
       }
       set
       {
-        // When the section is missing this writes into a fresh dictionary that is thrown away, so
-        // the value does not persist.
-        Settings[PreviewModeKey] = value.ToString();
+        // The section is read, changed and written back whole, so the value persists also when
+        // the section is missing.
+        var settings = Settings;
+        settings[PreviewModeKey] = value.ToString();
+        ConfigurationService.Set(ConfigurationSection.Shell, settings);
       }
     }
   }
