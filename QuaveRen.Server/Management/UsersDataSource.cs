@@ -27,6 +27,11 @@ namespace QuaveRen.Server.Management
                     IsDeletable = current == null || !string.Equals(current.UserName, x.UserName, StringComparison.OrdinalIgnoreCase)
                 });
 
+            if (!string.IsNullOrEmpty(orderBy))
+            {
+                users = users.SortBy(orderBy);
+            }
+
             if (startRowIndex > 0)
             {
                 users = users.Skip(startRowIndex);
@@ -36,11 +41,6 @@ namespace QuaveRen.Server.Management
             if (maximumRows >= 0)
             {
                 users = users.Take(maximumRows);
-            }
-
-            if (!string.IsNullOrEmpty(orderBy))
-            {
-                users = users.SortBy(orderBy);
             }
 
             return users.ToArray();

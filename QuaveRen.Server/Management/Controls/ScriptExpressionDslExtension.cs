@@ -7,8 +7,8 @@ namespace QuaveRen.Server.Management.Controls
   {
     public static Const ToExpression(this ClientControl value)
     {
-      // The instance name is left as a string-typed constant, so Build emits it quoted rather than
-      // as a bare identifier.
+      // The constant has no type, so Build emits the instance name bare, as an identifier, not
+      // quoted.
       return new Const{ Value = value.InstanceName };
     }
 
