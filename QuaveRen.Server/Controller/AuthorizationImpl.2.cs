@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Security.Authentication;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Remoting.Controller;
 using QuaveRen.Server.Servicing;
@@ -13,7 +16,9 @@ namespace QuaveRen.Server.Controller
     {
         public static IUser ResolveAuthorizedUser(QuaveRen.Server.Servicing.IServiceProvider serviceProvider, string token)
         {
-            if (string.Equals(token, TeslaDb.Common.Users.LocalAdmin.Name, StringComparison.OrdinalIgnoreCase))
+            // The local admin's name counts only from this machine; from another it is looked up
+            // as any token.
+            if (string.Equals(token, TeslaDb.Common.Users.LocalAdmin.Name, StringComparison.OrdinalIgnoreCase) && IsLocalCaller())
             {
                 return TeslaDb.Common.Users.LocalAdmin;
             }
@@ -35,6 +40,27 @@ namespace QuaveRen.Server.Controller
             }
 
             return user;
+        }
+
+        /// <summary>
+        /// True for a call in this process, or a service call from a loopback address. Mono's tcp
+        /// transport sets no RemoteEndpointMessageProperty; there the channel's remote address is
+        /// the caller's socket address.
+        /// </summary>
+        private static bool IsLocalCaller()
+        {
+            var context = OperationContext.Current;
+            if (context == null)
+            {
+                return true;
+            }
+
+            object property;
+            var address = context.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out property)
+                ? ((RemoteEndpointMessageProperty)property).Address
+                : context.Channel.RemoteAddress?.Uri.DnsSafeHost;
+            IPAddress ip;
+            return IPAddress.TryParse(address, out ip) && IPAddress.IsLoopback(ip);
         }
 
         public static void DenyAccess(QuaveRen.Server.Servicing.IServiceProvider serviceProvider, IUser user, Policy policy)

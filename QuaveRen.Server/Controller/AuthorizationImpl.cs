@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
 using QuaveRen.Server.Configuration;
 using QuaveRen.Server.Documents;
 using QuaveRen.Server.Remoting.Controller;
@@ -21,8 +24,9 @@ namespace QuaveRen.Server.Controller
 		public static IUser ResolveAuthorizedUser(IServiceProvider serviceProvider, String token)
 		{
 			// Both special names are matched without case before any token lookup, and they skip
-			// it.
-			if ( String.Equals(token, Users.LocalAdmin.Name, StringComparison.OrdinalIgnoreCase))
+			// it. The local admin's name counts only from this machine; from another it is looked
+			// up as any token.
+			if ( String.Equals(token, Users.LocalAdmin.Name, StringComparison.OrdinalIgnoreCase) && IsLocalCaller())
 				return Users.LocalAdmin;
 
 			if (String.Equals(token, "$anonymous", StringComparison.OrdinalIgnoreCase))
@@ -40,6 +44,25 @@ namespace QuaveRen.Server.Controller
 				throw new AccessDeniedException("Invalid auth token.");
 
 			return user;
+		}
+
+		/// <summary>
+		/// True for a call in this process, or a service call from a loopback address. Mono's tcp
+		/// transport sets no RemoteEndpointMessageProperty; there the channel's remote address is
+		/// the caller's socket address.
+		/// </summary>
+		private static bool IsLocalCaller()
+		{
+			var context = OperationContext.Current;
+			if (context == null)
+				return true;
+
+			object property;
+			var address = context.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out property)
+				? ((RemoteEndpointMessageProperty)property).Address
+				: context.Channel.RemoteAddress?.Uri.DnsSafeHost;
+			IPAddress ip;
+			return IPAddress.TryParse(address, out ip) && IPAddress.IsLoopback(ip);
 		}
 
         public static void DenyAccess(IServiceProvider serviceProvider, IUser user, Policy policy)
