@@ -24,6 +24,7 @@ using Job = QuaveRen.Server.Implementation.Job;
 using JobEntry = QuaveRen.Server.Implementation.JobEntry;
 using JobEntryPriority = QuaveRen.Server.Journal.JobEntryPriority;
 using JobEntryStatus = QuaveRen.Server.Controller.Data.JobEntryStatus;
+using ScheduleData = QuaveRen.Server.Controller.Data;
 
 namespace QuaveRen.Tests.Controller
 {
@@ -136,6 +137,41 @@ namespace QuaveRen.Tests.Controller
             Func<string[], Job> job = values => new Job(new[] { new RenderReportTask { Parameters = { new ReportParameter("Region", ReportParameterDomain.Values, values) } } });
             stored.JobEntryTemplate = new QuaveRen.Server.Controller.Data.JobEntryTemplate { Data = job(new[] { "EU" }).ToBinaryData() };
             Assert.False(new PolicyComparer(stored).Equals(new NotPersistentPolicy { CreatedBy = "owner", TargetId = "report", JobEntry = new QuaveRen.Server.Implementation.JobEntryTemplate { Job = job(new[] { "EU", "US" }) } }));
+        }
+
+        [Fact]
+        public void PolicyDeletion_TakesItsScheduleDistributionCacheRuleAndJobTemplateAlong()
+        {
+            var policy = new ScheduleData.Policy
+            {
+                Id = Guid.NewGuid(), TargetId = "report", Name = "rules-deleted", CreatedBy = "owner", ModifiedBy = "owner",
+                CreationDate = DateTime.Now, ModifiedDate = DateTime.Now,
+                Schedule = new ScheduleData.Schedule { RecurrenceSet = RecurrenceSetSerializer.Serialize(Set(NextMonday())) },
+                Distribution = new ScheduleData.Distribution { Methods = new byte[] { 0 } },
+                CachePolicy = new ScheduleData.CachePolicy { SlidingExpiration = 60 },
+                JobEntryTemplate = new ScheduleData.JobEntryTemplate { AccessionCode = "rules-deleted", Data = new Job(new ITaskDefinition[0]).ToBinaryData() }
+            };
+            using (var data = new ScheduleDataContext())
+            {
+                data.AddPolicy(policy);
+                data.SaveChanges();
+            }
+            long schedule = policy.Schedule.Id, distribution = policy.Distribution.Id, cache = policy.CachePolicy.Id, template = policy.JobEntryTemplate.Id;
+
+            // Deleted as the scheduler deletes a policy: loaded in a context of its own.
+            using (var data = new ScheduleDataContext())
+            {
+                data.DeletePolicy(data.Policies.Single(x => x.Id == policy.Id));
+                data.SaveChanges();
+            }
+            using (var data = new ScheduleDataContext())
+            {
+                Assert.False(data.Policies.Any(x => x.Id == policy.Id));
+                Assert.False(data.Schedules.Any(x => x.Id == schedule));
+                Assert.False(data.Distributions.Any(x => x.Id == distribution));
+                Assert.False(data.CachePolicies.Any(x => x.Id == cache));
+                Assert.False(data.JobEntryTemplates.Any(x => x.Id == template));
+            }
         }
 
         [Fact]

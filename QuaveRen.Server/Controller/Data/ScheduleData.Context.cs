@@ -257,11 +257,10 @@ namespace QuaveRen.Server.Controller.Data
         /// <param name="policy">The policy object to delete from the database.</param>
         public void DeletePolicy(Policy policy)
         {
-            // The policy is marked deleted first, and its related records follow through its
-            // navigation properties. Only related records the context has already loaded are
-            // reached. A reference that was never loaded reads as null, so that row is left in the
-            // database.
-            DeleteObject(policy);
+            // The related records are marked deleted through the policy's navigation properties
+            // before the policy itself, whose deletion clears them. Only related records the
+            // context has already loaded are reached. A reference that was never loaded reads as
+            // null, so that row is left in the database.
             // Each null check lets a policy that lacks a schedule, distribution, cache rule or job
             // template be deleted without an error. Nothing is written until SaveChanges runs on
             // this context.
@@ -273,6 +272,7 @@ namespace QuaveRen.Server.Controller.Data
                 DeleteObject(policy.CachePolicy);
             if (policy.JobEntryTemplate != null)
                 DeleteObject(policy.JobEntryTemplate);
+            DeleteObject(policy);
         }
 
         #region Entity Object Specialized Apply Model

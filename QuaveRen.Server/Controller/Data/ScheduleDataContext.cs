@@ -158,8 +158,8 @@ namespace QuaveRen.Server.Controller.Data
         {
             // Remove only marks entities as deleted in the change tracker. The order of the DELETE
             // statements is worked out at SaveChanges from the relationships, not from the order
-            // of these calls.
-            Policies.Remove(policy);
+            // of these calls. The related objects go first: removing the policy clears its
+            // navigation properties, which would then read null.
             // Only related objects reachable through the navigation properties at this point are
             // removed. A null navigation is skipped.
             if (policy.Schedule != null)
@@ -178,6 +178,7 @@ namespace QuaveRen.Server.Controller.Data
             {
                 JobEntryTemplates.Remove(policy.JobEntryTemplate);
             }
+            Policies.Remove(policy);
         }
 
         /// <summary>
