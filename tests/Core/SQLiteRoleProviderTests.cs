@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using QuaveRen.Server.Controller.Data;
 using QuaveRen.Server.Security;
 using QuaveRen.Server.SQLiteSecurity;
 using Xunit;
@@ -60,6 +63,63 @@ namespace QuaveRen.Tests.Core
             Assert.False(provider.IsUserInRole("anna", "Sales"));
             provider.ClearPermissionForRole("Sales");
             Assert.Equal(Permissions.None, provider.GetPermission("Sales", "Report:1"));
+        }
+
+        [Fact]
+        public void AWriteWaitsUntilAReaderHasReadItsRows()
+        {
+            // The provider's commands: a reader's rows are read on one connection while a write
+            // runs on another, which SQLite gives up on after a second of a busy database.
+            var source = "Data Source=" + Path.Combine(CoreTestHelpers.TempDirectory(), "items.db");
+            using (var connection = new SQLiteConnection(source))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "CREATE TABLE Item (Name TEXT); INSERT INTO Item VALUES ('a'); INSERT INTO Item VALUES ('b');";
+                command.ExecuteNonQuery();
+            }
+
+            var read = new List<string>();
+            var writing = new ManualResetEventSlim();
+            Exception writeError = null;
+            var writer = new Thread(() =>
+            {
+                try
+                {
+                    using (var connection = new SQLiteConnection(source))
+                    using (var insert = new ExclusiveCommand<WriterExclusiveLock>("INSERT INTO Item VALUES ('c')", connection) { CommandTimeout = 1 })
+                    {
+                        connection.Open();
+                        writing.Set();
+                        insert.ExecuteNonQuery();
+                    }
+                }
+                catch (Exception e)
+                {
+                    writeError = e;
+                }
+            });
+            using (var connection = new SQLiteConnection(source))
+            using (var select = new ExclusiveCommand<ReaderExclusiveLock>("SELECT Name FROM Item", connection))
+            {
+                connection.Open();
+                using (var reader = select.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    read.Add(reader.GetString(0));
+                    writer.Start();
+                    writing.Wait();
+                    Thread.Sleep(2000);
+                    while (reader.Read())
+                    {
+                        read.Add(reader.GetString(0));
+                    }
+                }
+            }
+
+            Assert.True(writer.Join(10000));
+            Assert.Null(writeError);
+            Assert.Equal(new[] { "a", "b" }, read);
         }
 
         [Fact]

@@ -18,6 +18,12 @@ namespace QuaveRen.Server.Controller.Data
         private readonly DbCommand _command;
 
         /// <summary>
+        /// The lock taken by the first ExecuteReader: it is held while the rows are read and
+        /// released when this command is disposed.
+        /// </summary>
+        private TLock _readerLock;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="ExclusiveCommand&lt;TLock&gt;"/> class.
         /// </summary>
         /// <param name="command">The command.</param>
@@ -227,14 +233,12 @@ namespace QuaveRen.Server.Controller.Data
         /// </returns>
         public new SQLiteDataReader ExecuteReader()
         {
-            // TLock is created before the command runs and is disposed when the using block exits,
-            // even if execution throws. ReaderExclusiveLock lets up to MaxReadersCount callers in
-            // at once, while WriterExclusiveLock admits one. The lock covers only opening the
-            // reader: the rows are read after the lock has been released.
-            using (new TLock())
-            {
-                return (SQLiteDataReader)_command.ExecuteReader();
-            }
+            // TLock is created before the command runs and is held until this command is disposed,
+            // even if execution throws, so it covers reading the rows too; callers dispose the
+            // reader first. ReaderExclusiveLock lets up to MaxReadersCount callers in at once,
+            // while WriterExclusiveLock admits one.
+            _readerLock = _readerLock ?? new TLock();
+            return (SQLiteDataReader)_command.ExecuteReader();
         }
 
         /// <summary>
@@ -246,10 +250,8 @@ namespace QuaveRen.Server.Controller.Data
         /// </returns>
         public new SQLiteDataReader ExecuteReader(CommandBehavior behavior)
         {
-            using (new TLock())
-            {
-                return (SQLiteDataReader)_command.ExecuteReader(behavior);
-            }
+            _readerLock = _readerLock ?? new TLock();
+            return (SQLiteDataReader)_command.ExecuteReader(behavior);
         }
 
         /// <summary>
@@ -261,10 +263,8 @@ namespace QuaveRen.Server.Controller.Data
         /// </returns>
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            using (new TLock())
-            {
-                return _command.ExecuteReader(behavior);
-            }
+            _readerLock = _readerLock ?? new TLock();
+            return _command.ExecuteReader(behavior);
         }
 
         /// <summary>
@@ -308,6 +308,10 @@ namespace QuaveRen.Server.Controller.Data
             if (disposing)
             {
                 _command.Dispose();
+                if (_readerLock != null)
+                {
+                    _readerLock.Dispose();
+                }
             }
         }
     }
