@@ -26,13 +26,13 @@ namespace QuaveRen.Server.Host.Upgrading.TemplatesCreation.JobEntryTemplateFake
         }
         
         /// <summary>
-        /// The domain defaults to Query. A null value gives a one-element array holding null, not
+        /// The domain defaults to SpecifiedValues. A null value gives a one-element array holding null, not
         /// an empty array.
         /// </summary>
-        public ReportParameter(string name, string value) : this(name, ReportParameterDomain.Query, new [] {value})
+        public ReportParameter(string name, string value) : this(name, ReportParameterDomain.SpecifiedValues, new [] {value})
         {}
 
-        public ReportParameter(string name, string[] values): this(name, ReportParameterDomain.Query, values)
+        public ReportParameter(string name, string[] values): this(name, ReportParameterDomain.SpecifiedValues, values)
         {}
 
         public ReportParameter(string name, ReportParameterDomain domain) : this(name, domain, new string[0])
